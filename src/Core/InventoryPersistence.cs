@@ -1969,6 +1969,69 @@ namespace CyriBex.Core
             }
         }
 
+        /// <summary>
+        /// Once a second, one of the local player's grave sources in this world is walked: its
+        /// shadows are confirmed, and its custody goes to the loaded grave, a claim on it, or the
+        /// bag once the server proves the grave gone.
+        /// </summary>
+        private static void TickCore()
+        {
+            var net = ZNet.instance;
+            var routed = ZRoutedRpc.instance;
+            if (!Enabled || net == null || routed == null) return;
+            if (!ReferenceEquals(_rpc, routed))
+            {
+                _rpc = routed;
+                _rpc.Register<string>(LocateRpc, Locate);
+                _rpc.Register<string, bool>(LocatedRpc, Located);
+            }
+            _world = net.GetWorldUID();
+            if (Time.time < _next) return;
+            _next = Time.time + 1f;
+            var player = Player.m_localPlayer;
+            if (player == null || _busy || player.IsDead() || !CharacterReadable(player)) return;
+            var owner = player.GetPlayerID();
+            var ledger = Live(player);
+            RecoverLegacy(player, ledger);
+            var sources = ledger.Sources(owner).Where(s => s.StartsWith(OverflowRecoveryRules.GravePrefix, StringComparison.Ordinal))
+                .Concat(GraveShadowRules.Graves(ledger, owner))
+                .Concat(Containers.Values.Where(c => c != null && c.GetComponent<TombStone>() != null && c.m_nview?.GetZDO() != null &&
+                    c.m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) == owner).Select(c => GraveSource(c.m_nview.GetZDO())))
+                .Where(s => OverflowRecoveryRules.TryStableSource(s, out var world, out _) && world == _world)
+                .Distinct(StringComparer.Ordinal).ToArray();
+            if (sources.Length == 0) return;
+            var source = sources[_sourceCursor++ % sources.Length];
+            var shadows = ledger.Tokens(owner, GraveShadowRules.Source(source));
+            if (shadows.Length != 0) GraveWorldCommit.Query(owner, source, shadows);
+            var zdo = GraveWorldCommit.Resolve(source);
+            Container grave = null;
+            if (zdo != null) ByZdo.TryGetValue(zdo.m_uid, out grave);
+            bool? exists = zdo != null ? true : Missing.TryGetValue(source, out var until) && until > Time.time ? false : (bool?)null;
+            if (exists == null && (!Pending.TryGetValue(source, out var asked) || Time.time - asked > 5f))
+            {
+                Pending[source] = Time.time;
+                _rpc.InvokeRoutedRPC(_rpc.GetServerPeerID(), LocateRpc, source);
+            }
+            switch (OverflowRecoveryRules.Destination(true, zdo == null || zdo.GetLong(ZDOVars.s_owner, 0L) == owner, exists,
+                grave != null, grave != null && grave.m_nview.IsOwner()))
+            {
+                case OverflowDestination.Owner:
+                    RestorePlayer(player, source);
+                    break;
+                case OverflowDestination.ClaimSource:
+                    ClaimGrave(grave);
+                    break;
+                case OverflowDestination.Source:
+                    var receipts = OverflowLedgerRules.TryDecode(zdo.GetByteArray(ReceiptHash, null), out var decoded)
+                        ? decoded.Tokens(owner, source) : Array.Empty<string>();
+                    if (GraveShadowRules.ShouldRecover(ledger.Has(owner, source), true, GraveShadowRules.Covered(ledger, owner, source, receipts)))
+                        RestoreGrave(player, grave, source);
+                    else
+                        StashGrave(grave);
+                    break;
+            }
+        }
+
         private static void ClaimGrave(Container grave)
         {
             if (RequestGraveOwnership?.Invoke(grave) != true)
