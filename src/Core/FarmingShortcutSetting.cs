@@ -86,7 +86,7 @@ namespace CyriBex.Core
                 }
                 // The registry is updated first, and config is written only if it accepts, so the
                 // two never disagree after a failed set.
-                if (Keys.Set(_key.Id, ShortcutText.From(shortcut), out error) != KeyResult.Ok)
+                if (Keys.Set(_key.Id, ShortcutText.From(shortcut), out error) != BindResult.Ok)
                     return false;
                 _entry.Value = shortcut;
                 _entry.ConfigFile.Save();

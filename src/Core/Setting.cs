@@ -79,7 +79,7 @@ namespace CyriBex.Core
                 // default otherwise), then the wait for the host, then the local value. Value
                 // mirrors this order.
                 if (ServerInEffect) return ServerText;
-                if (CheatDenied) return Kind == SettingKind.Bool ? SettingText.FormatBool(false) : DefaultText;
+                if (CheatDenied) return Kind == SettingKind.Toggle ? SettingText.FormatBool(false) : DefaultText;
                 // Never ship this client's override while the host's value has
                 // not arrived.
                 if (WaitsForServerValue) return DefaultText;
@@ -233,7 +233,7 @@ namespace CyriBex.Core
         /// <summary>
         /// default(T) is false for Bool, matching EffectiveText's FormatBool(false).
         /// </summary>
-        public T Value { get { return ServerInEffect ? _server : (CheatDenied ? (Kind == SettingKind.Bool ? default(T) : Default) : (WaitsForServerValue ? Default : _entry.Value)); } }
+        public T Value { get { return ServerInEffect ? _server : (CheatDenied ? (Kind == SettingKind.Toggle ? default(T) : Default) : (WaitsForServerValue ? Default : _entry.Value)); } }
         public T Local { get { return _entry.Value; } }
         public T Default { get { return (T)_entry.DefaultValue; } }
         public override string DefaultText { get { return _format(Default); } }
