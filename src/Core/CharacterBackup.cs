@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using BepInEx;
 using HarmonyLib;
-using CyriBex.Boot;
 using CyriBex.UI;
 
 namespace CyriBex.Core

@@ -12,6 +12,9 @@ public sealed class ItemComparison
     public System.Collections.Generic.List<ComparisonLine> Lines = new();
 }
 
+/// <summary>One line of a comparison, filled by the provider.</summary>
+public sealed class ComparisonLine { }
+
 /// <summary>Binds comparison evidence to the model being tooltipped.</summary>
 public static class ItemComparisons
 {

@@ -8,6 +8,9 @@ using HarmonyLib;
 
 namespace CyriBex.Core
 {
+    // SuitePackageRules is built from SuiteLink.cs: its AcceptFragment is the one
+    // SuiteFragmentBook.Add calls, and it holds what the other callers use.
+#if false
     public static class SuitePackageRules
     {
         /// <summary>
@@ -29,6 +32,7 @@ namespace CyriBex.Core
                (duplicate || existing < count && existing < assemblyLimit && bytes + length <= totalLimit &&
                 total + length <= globalLimit && sender + length <= globalLimit && (bytes > 0 || senders < assemblyLimit));
     }
+#endif
 
     /// <summary>Reassembles suite fragments per sender and id, bounded and expiring.</summary>
     /// <remarks>

@@ -5,6 +5,12 @@ using System.Text.RegularExpressions;
 
 namespace CyriBex.Core
 {
+    /// <summary>What the weather readout shows; Applied fills Environment, Name and Id.</summary>
+    public struct WeatherDisplayData
+    {
+        public string Environment, Name, Id;
+    }
+
     /// <summary>
     /// Today's weather as the player sees it: what is active and what follows.
     ///
