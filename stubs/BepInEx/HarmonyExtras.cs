@@ -1,0 +1,12 @@
+// Stand-in for the BepInEx mod loader: the loader's Harmony calls that Lib.Harmony 2.4.3 lacks, forwarded to Lib.Harmony.
+using System;
+
+namespace HarmonyLib
+{
+    public static class LoaderHarmonyExtensions
+    {
+        public static void PatchAll(this Harmony harmony, Type type) => harmony.CreateClassProcessor(type).Patch();
+
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
