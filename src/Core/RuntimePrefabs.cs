@@ -558,10 +558,87 @@ namespace CyriBex.Core
         }
     }
 
+    /// <summary>
+    /// A world save copies the extra data of only the objects it saves, instead of the game's copy
+    /// of every object's. Any doubt (another patcher on the copy, a missing or repeated copy call,
+    /// an unreadable save membership) falls back to the game's full copy.
+    /// </summary>
     public static class SavedExtraData
     {
+        static Setting<bool> _on;
+        static bool _installed, _capturing;
+        static int _calls;
+
         public static void Init(SettingsPage page)
         {
+            _on = page.Toggle("saved_objects_extra_data", "Saved objects extra data", false, SettingPolicy.Local, true);
+            var harmony = new Harmony("miteren.cyribex.core.savedextradata");
+            LedgerTrack.Patch(harmony, "saved extra data");
+            harmony.PatchAll(typeof(Patches));
+            _installed = true;
+            Ledger.Add("saved extra data", () => { _installed = _capturing = false; _on = null; });
+        }
+
+        static void Capture(HashSet<ZDOID> ids)
+        {
+            ZDOExtraData.s_saveFloats = Keep(ZDOExtraData.s_floats, ids);
+            ZDOExtraData.s_saveVec3s = Keep(ZDOExtraData.s_vec3, ids);
+            ZDOExtraData.s_saveQuats = Keep(ZDOExtraData.s_quats, ids);
+            ZDOExtraData.s_saveInts = Keep(ZDOExtraData.s_ints, ids);
+            ZDOExtraData.s_saveLongs = Keep(ZDOExtraData.s_longs, ids);
+            ZDOExtraData.s_saveStrings = Keep(ZDOExtraData.s_strings, ids);
+            ZDOExtraData.s_saveByteArrays = Keep(ZDOExtraData.s_byteArrays, ids);
+            ZDOExtraData.s_saveConnections = SavedExtraDataRules.CopySelected(ZDOExtraData.s_connectionsHashData, ids, c => c);
+        }
+
+        static Dictionary<ZDOID, BinarySearchDictionary<int, T>> Keep<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> live, HashSet<ZDOID> ids) =>
+            SavedExtraDataRules.CopySelected(live, ids, values =>
+            {
+                var copy = new BinarySearchDictionary<int, T>();
+                foreach (KeyValuePair<int, T> value in values) copy[value.Key] = value.Value;
+                return copy;
+            });
+
+        [HarmonyPatch]
+        static class Patches
+        {
+            // Decided before the save starts: only a server with the setting on, and only while no
+            // other plug-in patches the game's copy.
+            [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.PrepareSave)), HarmonyPrefix, HarmonyPriority(Priority.First)]
+            static void Preparing()
+            {
+                _calls = 0;
+                bool on = _on != null && _on.Value;
+                var owners = Harmony.GetPatchInfo(AccessTools.Method(typeof(ZDOExtraData), nameof(ZDOExtraData.PrepareSave)))?.Owners;
+                _capturing = SavedExtraDataRules.CanReduce(on, ZNet.instance != null && ZNet.instance.IsServer(), true)
+                    && SavedExtraDataRules.CaptureLive(on, _installed, !SavedExtraDataRules.HasForeignOwner(owners?.Where(o => o != "miteren.cyribex.core.savedextradata")));
+            }
+
+            [HarmonyPatch(typeof(ZDOExtraData), nameof(ZDOExtraData.PrepareSave)), HarmonyPrefix]
+            static bool Copying()
+            {
+                _calls++;
+                return !_capturing;
+            }
+
+            // Runs first, so every later postfix reads the save tables already filled.
+            [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.PrepareSave)), HarmonyPostfix, HarmonyPriority(Priority.First)]
+            static void Prepared(ZDOMan __instance)
+            {
+                if (!_capturing) return;
+                _capturing = false;
+                string status = SavedExtraDataRules.CaptureStatus(true, _installed, true, _calls);
+                HashSet<ZDOID> ids = null;
+                if (status == null && SavedExtraDataRules.TryMembership(
+                        __instance.m_saveData?.m_objectsByChunk?.Select(chunk => chunk.Item2?.Select(zdo => zdo.m_uid)),
+                        id => !id.IsNone(), out ids))
+                {
+                    Capture(ids);
+                    return;
+                }
+                MwLog.WarnOnce("saved-extra-data", "Saved objects extra data: " + (status ?? "save membership unreadable") + "; the full copy is used.");
+                ZDOExtraData.PrepareSave();
+            }
         }
     }
 }
