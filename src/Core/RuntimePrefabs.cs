@@ -611,7 +611,7 @@ namespace CyriBex.Core
                 bool on = _on != null && _on.Value;
                 var owners = Harmony.GetPatchInfo(AccessTools.Method(typeof(ZDOExtraData), nameof(ZDOExtraData.PrepareSave)))?.Owners;
                 _capturing = SavedExtraDataRules.CanReduce(on, ZNet.instance != null && ZNet.instance.IsServer(), true)
-                    && SavedExtraDataRules.CaptureLive(on, _installed, !SavedExtraDataRules.HasForeignOwner(owners?.Where(o => o != "miteren.cyribex.core.savedextradata")));
+                    && SavedExtraDataRules.CaptureLive(on, _installed, !SavedExtraDataRules.HasForeignOwner(owners));
             }
 
             [HarmonyPatch(typeof(ZDOExtraData), nameof(ZDOExtraData.PrepareSave)), HarmonyPrefix]
