@@ -17,7 +17,7 @@ internal static partial class AdminRoster
         bool self = sender != null && Handles.TryGetValue(sender.m_rpc, out long own) && own == peer;
         AdminResult result = AdminRosterRules.Decide(on, target != null,
             peer == 0 && previous.Contains(offlineId), peer == HostHandle, self);
-        string[] aliases = target?.Ids ?? (peer == 0 ? AdminAccountIds.FromSavedEntry(offlineId) : []);
+        string[] aliases = target?.Ids ?? (peer == 0 ? AdminAccountIds.FromSavedEntry(offlineId) : Array.Empty<string>());
         if (result == AdminResult.Saved && aliases.Length == 0) result = AdminResult.Invalid;
         if (result != AdminResult.Saved)
         {

@@ -8,8 +8,8 @@ namespace CyriBex.Core
     /// </summary>
     public static class FoodCountdown
     {
-        /// <summary>Under a minute left, the timer shows as a warning: time to eat again.</summary>
-        const float WarnSeconds = 60f;
+        /// <summary>In a food's last minute its timer shows as a warning.</summary>
+        const float LastMinute = 60f;
 
         public sealed class Entry
         {
@@ -77,10 +77,13 @@ namespace CyriBex.Core
             return new Reading { State = Eaten };
         }
 
+        /// <summary>The timer as the "hud_food_timers" choice asks: always, only in the last minute, or off.</summary>
         public static string Label(Entry entry, out bool holdsRest)
         {
-            holdsRest = entry != null && entry.Active && entry.Time < WarnSeconds;
-            return entry != null && entry.Active ? FoodCountdownRules.MeadLabel(entry.Time) : "";
+            holdsRest = entry != null && entry.Active && entry.Time < LastMinute;
+            string mode = HudShell.FoodTimers;
+            bool shown = entry != null && entry.Active && (mode == "Always" || mode == "Low" && holdsRest);
+            return shown ? FoodCountdownRules.MeadLabel(entry.Time) : "";
         }
 
         internal static void Clear() => Eaten.Entries.Clear();
