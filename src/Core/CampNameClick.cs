@@ -34,7 +34,7 @@ namespace CyriBex.Core
                 return;
 
             TitleParty.CampClicked();
-            CharacterSelect.Select(Menu, Member.Profile);
+            CharacterSelect.Select(Menu, Member.Profile, true, 1);
         }
     }
 }

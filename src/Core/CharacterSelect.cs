@@ -225,11 +225,11 @@ namespace CyriBex.Core
             int index = menu.m_profiles.IndexOf(profile);
             if (index < 0) return;
             if (!StartFlowRules.MayStart(menu.IsInvoking("LoadMainSceneIfBackendSelected"))) return;
-            // Only pointer clicks go through the click memory, which may return None to ignore the
-            // click, Choose, or Start. Keyboard, gamepad and search selections always count as
-            // Choose.
-            CharacterSelectRules.ClickResult click = pointerClick ? CharacterSelectRules.Click(ref _click, Press(), Key(profile), target, Time.unscaledTimeAsDouble) : CharacterSelectRules.ClickResult.Choose;
-            if (click == CharacterSelectRules.ClickResult.None) return;
+            // Only pointer clicks go through the click memory, which may return Ignored, Chosen,
+            // or Start. Keyboard, gamepad and search selections always count as
+            // Chosen.
+            CharacterSelectRules.ClickResult click = pointerClick ? CharacterSelectRules.Click(ref _click, Press(), Key(profile), target, Time.unscaledTimeAsDouble) : CharacterSelectRules.ClickResult.Chosen;
+            if (click == CharacterSelectRules.ClickResult.Ignored) return;
             StartWorldSelection.Pick(menu, profile);
             // UpdateCharacterList runs only when the index actually changes. Otherwise only the
             // world selection is reapplied.

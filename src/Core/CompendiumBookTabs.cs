@@ -102,7 +102,7 @@ namespace CyriBex.Core {
             Pages[kind] = page;
             // On release the list and detail are dropped, so FillList and FillDetail return early
             // until the tab is built again.
-            CompendiumHost.AddTab(id, label, body => Build(page, body), () => { page.List = null; page.Detail = null; page.Entries = []; }, read, storedSteps: readSteps);
+            CompendiumHost.AddTab(id, label, body => Build(page, body), () => { page.List = null; page.Detail = null; page.Entries = []; }, read, readSteps: readSteps);
         }
 
         /// <summary>

@@ -156,7 +156,7 @@ namespace CyriBex.Core
         /// book tabs.
         public static void BuildReference(RectTransform body, string tabId,
             Func<List<BookEntry>> read,
-            (string Key, string Label)[] groups,
+            (string Name, string Hex)[] groups,
             CompendiumFilter[] filters, string guideTitle, Action<Transform> guide) =>
             CompendiumBookTabs.BuildReference(body, tabId, read, groups, filters, guideTitle,
                 guide);

@@ -244,7 +244,7 @@ namespace CyriBex.Core
                 return;
             ContainerProjectionRules.Saved saved = !InventoryPersistence.Enabled && width > 0
                 ? ContainerProjectionRules.Project(
-                    legacyPayload, null, width, Kind, destructive: true)
+                    legacyPayload, null, width, Kind, force: true)
                 : null;
             // Binary data is written before the text is cleared, so an exception between the two
             // leaves the text to convert again.
@@ -335,7 +335,7 @@ namespace CyriBex.Core
             if (current.Exists(item => item.Prefab != 0 && Maximum(item.Prefab) <= 0))
             {
                 ContainerProjectionRules.Saved saved = ContainerProjectionRules.Project(
-                    raw, field, width, SaveKind, destructive: false, out bool blocked, keepUnplanned: true);
+                    raw, field, width, SaveKind, force: false, out bool blocked, worldCustody: true);
                 if (saved is null) return;
                 remaining = ContainerProjectionRules.JoinCustody(ContainerProjectionRules.DetachCustody(saved), remaining);
                 WriteReturn(manager, source, saved.Items, saved.Field, legacy);

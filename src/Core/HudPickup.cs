@@ -396,7 +396,7 @@ namespace CyriBex.Core
                 v.Group.interactable = v.Group.blocksRaycasts = false;
 
                 RectTransform card = HudShell.Stretch("NoticeCard", rt);
-                HudShell.Box(card, Theme.PanelHud, Theme.Border, Theme.RadiusTip);
+                HudShell.Box(card, Theme.PanelHud, Theme.Border, Theme.RadiusTip, 1f);
                 var accent = Parts.Round("Accent", card,
                     ShapeMath.ClampRadius(Theme.Radius, 3f, AccentHeight));
                 accent.color = Theme.Accent;

@@ -25,8 +25,8 @@ public sealed class ItemTooltip {
     public string Rarity { get; set; }
     public Color? RarityColor { get; set; }
     public List<TooltipStat> Stats { get; } = new List<TooltipStat>();
-    public List<(string Name, string Value)> Bonuses { get; } = new List<(string, string)>();
-    public List<(string Name, string Value, string Description)> Enchantments { get; } = new List<(string, string, string)>();
+    public List<(string Name, string Effect)> Bonuses { get; } = new List<(string, string)>();
+    public List<(string Name, string Effect, string Color)> Enchantments { get; } = new List<(string, string, string)>();
     public List<string> Gems { get; } = new List<string>();
     public int EmptySockets { get; set; }
     /// Trailing text appended after the card's rows.

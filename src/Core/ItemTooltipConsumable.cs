@@ -157,7 +157,7 @@ internal static class ItemTooltipFallback {
             // that exact repeats are removed at the end.
             HashSet<string> skipped = new HashSet<string>(card.Footer, StringComparer.Ordinal);
             foreach ((string title, string body) in card.Bonuses.Concat(
-                    card.Enchantments.Select(entry => (entry.Title, entry.Body)))) {
+                    card.Enchantments.Select(entry => (entry.Name, entry.Effect)))) {
                 skipped.Add(title);
                 foreach (string line in body.Split('\n')) skipped.Add(line.Trim());
             }

@@ -75,9 +75,9 @@ namespace CyriBex.Core {
 
         internal static void Init(SettingsPage page) {
             _enabled = page.Toggle("loading_overlay", "Loading screen", true,
-                SettingPolicy.Personal, restyle: true);
+                SettingPolicy.Personal, advanced: true);
             _pictures = page.Toggle("loading_pictures", "Loading pictures", true,
-                SettingPolicy.Personal, restyle: true);
+                SettingPolicy.Personal, advanced: true);
             page.Depends(_pictures, _enabled);
             _enabled.Changed += Changed;
             _pictures.Changed += Changed;

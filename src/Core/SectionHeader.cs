@@ -15,7 +15,7 @@ namespace CyriBex.Core
         /// </summary>
         public RectTransform Rect { get { return _section.Rect; } }
 
-        public static SectionHeader Create(Transform parent, string name, string label, string meta)
+        public static SectionHeader Create(Transform parent, string name, string label, string meta = null)
         {
             var header = new SectionHeader();
             // name becomes the GameObject name; label and meta are what is shown.

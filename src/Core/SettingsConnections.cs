@@ -35,7 +35,7 @@ namespace CyriBex.Core
                 {
                     ZNetPeer native = link.NativePeer(peer);
                     return native == null ? null : OnChange(ZNet.instance, native.m_rpc, body);
-                }, OnResult, allowInside: false, reliable: true);
+                }, OnResult, beforeJoin: false, rateLimitedReply: true);
             Ledger.Add("settings connections", () =>
             {
                 Reset();

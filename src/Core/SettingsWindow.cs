@@ -926,7 +926,7 @@ namespace CyriBex.Core
                 bool canAdmin = SettingsSync.CanAdmin;
                 // The server's copy of the module is looked up only for non-admins on synced rows
                 // that have a server value. Everyone else gets Absent.
-                ModulePresence module = !canAdmin && s.Policy != RemoteApply.Unsynced && s.ServerHasValue ? ModuleSetParity.ServerModule(s.Module) : ModulePresence.Absent;
+                ModulePresence module = !canAdmin && s.Policy != SettingPolicy.Local && s.ServerHasValue ? ModuleSetParity.ServerModule(s.Module) : ModulePresence.Absent;
                 provenance = SettingTips.Note(s.Policy, canAdmin, s.ServerHasValue, module);
             }
             else provenance = SettingTips.PermissionNote(s.Permission, s.AdminsAlways && !Setting.OwnValues && AdminRoster.ReadOnly);

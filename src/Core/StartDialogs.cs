@@ -749,7 +749,7 @@ namespace CyriBex.Core
             field.MaxLength = menu.m_csNewCharacterName.characterLimit;
             field.NativeInput.characterValidation = menu.m_csNewCharacterName.characterValidation;
             TMP_Text nativeError = menu.m_newCharacterError.GetComponentInChildren<TMP_Text>(true);
-            _characterError = Kit.Label(_name.Content, "NameError", Lang.T(nativeError != null ? nativeError.text : "Name already in use"));
+            _characterError = Kit.Label(_name.Content, "NameError", nativeError != null ? nativeError.text : Lang.T("core.name_in_use", "Name already in use"));
             _characterError.color = Theme.Bad;
             _characterError.gameObject.SetActive(menu.m_newCharacterError.activeSelf);
             Kit.Button(_name.Foot, Lang.T("core.cancel", "Cancel"), menu.OnNewCharacterCancel);

@@ -273,14 +273,14 @@ namespace CyriBex.Core
         public bool ReceiveValue(SuitePeer peer, byte[] frame, long now)
         {
             // Values are accepted only from the current server. Unknown keys get a size limit of
-            // 0. Any result other than Ignored returns true.
+            // 0. Any result other than Dropped returns true.
             if (peer == null || peer != server) return false;
             var result = peer.ReadValue(frame, name =>
                 channels.TryGetValue(name, out var channel) ? channel.MaxBytes : 0,
                 now, out var key, out var value);
             if (result == SuitePeer.FrameResult.Applied)
                 channels[key].Apply(value);
-            return result != SuitePeer.FrameResult.Ignored;
+            return result != SuitePeer.FrameResult.Dropped;
         }
         public void RegisterRequest(string name,
             Func<SuitePeer, bool> allowed,

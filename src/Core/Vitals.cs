@@ -210,8 +210,8 @@ namespace CyriBex.Core
             v._secLine = secLine;
 
             // Top to bottom: Health, Stamina, then Eitr and Adrenaline side by side in one row.
-            v._health = Bar.Create(go.transform, "Health", "HP", Theme.Health, flat: true, trim: false);
-            v._stamina = Bar.Create(go.transform, "Stamina", "ST", Theme.Stamina, flat: false, trim: false);
+            v._health = Bar.Create(go.transform, "Health", "HP", Theme.Health, withMax: true, withFlash: false);
+            v._stamina = Bar.Create(go.transform, "Stamina", "ST", Theme.Stamina, withMax: false, withFlash: false);
 
             // The third row: Eitr in the left half, Adrenaline in the right; the row hides when
             // neither bar shows.
@@ -221,8 +221,8 @@ namespace CyriBex.Core
             pairRow.spacing = 8; pairRow.childControlWidth = true; pairRow.childControlHeight = true;
             pairRow.childForceExpandWidth = true; pairRow.childForceExpandHeight = false;
             v._pair = pair;
-            v._eitr = Bar.Create(pair.transform, "Eitr", "EITR", Theme.Eitr, flat: false, trim: false);
-            v._adrenaline = Bar.Create(pair.transform, "Adrenaline", "ADRENALINE", Theme.Adrenaline, flat: false, trim: true);
+            v._eitr = Bar.Create(pair.transform, "Eitr", "EITR", Theme.Eitr, withMax: false, withFlash: false);
+            v._adrenaline = Bar.Create(pair.transform, "Adrenaline", "ADRENALINE", Theme.Adrenaline, withMax: false, withFlash: true);
 
             v._slots = Strip(parent, "Food", left: true, VitalsMath.StripWidth(v._food.Length));
             v._slots.anchoredPosition += new Vector2(barsOffset, 0);
@@ -391,7 +391,7 @@ namespace CyriBex.Core
             var timer = CyriBex.UI.Kit.CountdownBadge(go.transform);
             // The equipped mark: an accent ring over the box.
             var ring = CyriBex.UI.RoundedBox.Ring(go.transform, "Equipped");
-            CyriBex.UI.EquipMark.Apply(ring, Theme.RadiusSmall);
+            CyriBex.UI.EquipMark.Apply(ring, Theme.RadiusSmall, text);
             ring.gameObject.SetActive(false);
             var shortcut = HudText.Create(go.transform, "Shortcut", "");
             shortcut.fontSize = shortcut.fontSizeMax = 11; shortcut.fontSizeMin = 5f; shortcut.characterWidthAdjustment = 35f;

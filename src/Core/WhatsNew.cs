@@ -249,7 +249,7 @@ namespace CyriBex.Core
                     if (section.Mod.Length > 0)
                     {
                         Gap(page, 4f);
-                        Kit.Section(page, section.Mod, narrow: true);
+                        Kit.Section(page, section.Mod);
                     }
                     foreach (NotesItem item in section.Items)
                     {

@@ -238,7 +238,7 @@ namespace CyriBex.UI
             go.transform.SetParent(parent, false);
             KitTextField f = go.AddComponent<KitTextField>();
             f._size = go.AddComponent<LayoutElement>();
-            f._box = RoundedBox.Attach(go, fill: false);
+            f._box = RoundedBox.Attach(go, false);
             f._box.BorderOverride = 1f;
             f._ring = RoundedBox.Ring(go.transform, "Focus");
             RectTransform ring = (RectTransform)f._ring.transform;
@@ -429,7 +429,7 @@ namespace CyriBex.UI
         {
             // Callers get null when either argument is missing.
             if (panel == null || bounds == null) { return null; }
-            return new KitTips(SettingTipView.Create(panel, bounds));
+            return new KitTips(SettingTipView.Create(panel, bounds, null));
         }
 
         public void Add(GameObject row, string tip)

@@ -336,7 +336,7 @@ namespace CyriBex.UI
         // It is not navigable and does not catch the pointer.
         public static RectTransform Cap(Transform parent, string text)
         {
-            KitChip chip = Kit.Chip(parent, KeyHintMath.ChipCap(text));
+            KitChip chip = Kit.Chip(parent, KeyHintMath.ChipCap(text), null);
             chip.Readout = true;
             chip.navigation = new Navigation { mode = Navigation.Mode.None };
             chip.gameObject.AddComponent<CanvasGroup>().blocksRaycasts = false;

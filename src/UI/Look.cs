@@ -296,8 +296,8 @@ namespace CyriBex.UI
                 if (rise == null)
                 {
                     rise = img.gameObject.AddComponent<LookRise>();
-                    rise.Kind = slot.Place == LookPlace.Corners ? LookRise.Cue.Corner
-                        : slot.Place == LookPlace.Hang ? LookRise.Cue.Flag : LookRise.Cue.Breath;
+                    rise.Kind = slot.Place == LookPlace.Corners ? LookRise.Cue.Drift
+                        : slot.Place == LookPlace.Hang ? LookRise.Cue.Drop : LookRise.Cue.Rise;
                     rise.Play();
                 }
             }

@@ -66,7 +66,7 @@ namespace CyriBex.UI {
 			// nothing.
 			if (!_on) return;
 			// The glass rear: one band the honey paints over, soft at its top edge.
-			PlateDress.Surface.Put(LookPlace.Foot, 0f, 0f, MotifMath.FootShare, MotifMath.FootCap);
+			PanelLook.Surface.Put(LookPlace.Foot, 0f, 0f, MotifMath.FootShare, MotifMath.FootCap);
 			PanelLook.Surface.Paint(() => Theme.Honey, MotifMath.HudShare, true);
 			// The previous ramp releases only once this look's own art stands, so a
 			// repaint neither lets it dip through nor keeps a new glass off until the next repaint.
