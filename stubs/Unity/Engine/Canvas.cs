@@ -1,0 +1,91 @@
+// Stand-in for the Unity engine: canvases and canvas groups (property holders; the layout maths lives in RectTransform).
+using System;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    [Flags]
+    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+
+    public sealed class Canvas : Behaviour
+    {
+        public delegate void WillRenderCanvases();
+        public static event WillRenderCanvases preWillRenderCanvases;
+        public static event WillRenderCanvases willRenderCanvases;
+
+        public RenderMode renderMode;
+        public int sortingOrder;
+        public int sortingLayerID;
+        public string sortingLayerName = "Default";
+        public bool overrideSorting;
+        public bool pixelPerfect;
+        public float referencePixelsPerUnit = 100f;
+        public float planeDistance = 100f;
+        public Camera worldCamera;
+        public AdditionalCanvasShaderChannels additionalShaderChannels;
+        float m_scaleFactor = 1f;
+
+        public float scaleFactor
+        {
+            get => m_scaleFactor;
+            set
+            {
+                if (m_scaleFactor == value) return;
+                m_scaleFactor = value;
+                if (isRootCanvas) (transform as RectTransform)?.DimensionsChanged();
+            }
+        }
+
+        public bool isRootCanvas
+        {
+            get
+            {
+                for (Transform t = transform.m_parent; t != null; t = t.m_parent)
+                    if (t.gameObject.GetComponent<Canvas>() != null) return false;
+                return true;
+            }
+        }
+
+        public Canvas rootCanvas
+        {
+            get
+            {
+                Canvas root = this;
+                for (Transform t = transform.m_parent; t != null; t = t.m_parent)
+                    root = t.gameObject.GetComponent<Canvas>() ?? root;
+                return root;
+            }
+        }
+
+        public int renderOrder => sortingOrder;
+
+        public static void ForceUpdateCanvases() => SendWillRenderCanvases();
+
+        internal static void SendWillRenderCanvases()
+        {
+            preWillRenderCanvases?.Invoke();
+            willRenderCanvases?.Invoke();
+        }
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha = 1f;
+        public bool interactable = true;
+        public bool blocksRaycasts = true;
+        public bool ignoreParentGroups;
+    }
+
+    public sealed class CanvasRenderer : Component
+    {
+        Color m_color = Color.white;
+        float m_alpha = 1f;
+        public bool cull;
+        public Color GetColor() => m_color;
+        public void SetColor(Color color) => m_color = color;
+        public float GetAlpha() => m_alpha;
+        public void SetAlpha(float alpha) => m_alpha = alpha;
+        public void Clear() { }
+    }
+}

@@ -1,0 +1,576 @@
+// Stand-in for the Unity engine: objects, game objects, components, behaviours and their messages.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
+
+    public class Object
+    {
+        static int s_nextId;
+        internal static readonly HashSet<Object> s_live = new HashSet<Object>(ReferenceEqualityComparer.Instance);
+        int m_id = ++s_nextId;
+        internal bool m_destroyed;
+        string m_name = "";
+        public HideFlags hideFlags;
+
+        public Object() { s_live.Add(this); }
+
+        public virtual string name { get => m_name; set => m_name = value ?? ""; }
+        public int GetInstanceID() => m_id;
+        public override string ToString() => name + " (" + GetType().FullName + ")";
+
+        static bool Dead(Object o) => o is null || o.m_destroyed;
+        public static bool operator ==(Object a, Object b) => ReferenceEquals(a, b) || (Dead(a) && Dead(b));
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !Dead(o);
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && Dead(this);
+        public override int GetHashCode() => m_id;
+
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t)
+        {
+            if (!Dead(obj)) PlayerLoopStandIn.s_doomed.Add((obj, Time.time + t));
+        }
+        public static void DestroyImmediate(Object obj) { if (!Dead(obj)) obj.DestroyNow(); }
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
+
+        internal virtual void DestroyNow()
+        {
+            m_destroyed = true;
+            s_live.Remove(this);
+        }
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.m_dontDestroy = true;
+        }
+
+        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
+        {
+            foreach (Object o in Live())
+                if (o is T t && Found(o, includeInactive)) return t;
+            return null;
+        }
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        {
+            List<T> list = new List<T>();
+            foreach (Object o in Live())
+                if (o is T t && Found(o, includeInactive)) list.Add(t);
+            return list.ToArray();
+        }
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
+            FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
+
+        internal static List<Object> Live()
+        {
+            List<Object> list = new List<Object>(s_live);
+            list.Sort((a, b) => a.m_id.CompareTo(b.m_id));
+            return list;
+        }
+
+        static bool Found(Object o, bool includeInactive)
+        {
+            if (o is GameObject go) return includeInactive || go.activeInHierarchy;
+            if (o is Component c) return c.gameObject != null && (includeInactive || c.gameObject.activeInHierarchy);
+            return includeInactive;
+        }
+
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
+            (T)Clone(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            (T)Clone(original, null, false, (position, rotation));
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
+            (T)Clone(original, parent, false, (position, rotation));
+        public static Object Instantiate(Object original) => Clone(original, null, false, null);
+
+        static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? place)
+        {
+            if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
+            if (source == null)
+            {
+                Object copy = (Object)original.MemberwiseClone();
+                copy.Reborn();
+                copy.name = original.name + "(Clone)";
+                return copy;
+            }
+            Dictionary<Object, Object> map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            GameObject root = CloneTree.Copy(source, map);
+            root.name = source.name + "(Clone)";
+            root.m_activeSelf = false;
+            Transform t = root.transform;
+            if (place != null)
+            {
+                t.SetParent(parent, false);
+                t.position = place.Value.Item1;
+                t.rotation = place.Value.Item2;
+            }
+            else if (parent != null)
+            {
+                if (worldPositionStays) { t.localPosition = source.transform.position; t.localRotation = source.transform.rotation; }
+                t.SetParent(parent, worldPositionStays);
+            }
+            CloneTree.Fill(map);
+            root.m_activeSelf = source.m_activeSelf;
+            if (root.activeInHierarchy) root.Activation();
+            return map[original];
+        }
+
+        internal void Reborn()
+        {
+            m_destroyed = false;
+            m_id = ++s_nextId;
+            s_live.Add(this);
+        }
+    }
+
+    // Copies a hierarchy the way the engine copies serialized data: public and [SerializeField] fields,
+    // arrays, lists and [Serializable] classes deep, references into the copied hierarchy remapped.
+    static class CloneTree
+    {
+        static readonly List<(Component from, Component to)> s_pending = new List<(Component, Component)>();
+
+        public static GameObject Copy(GameObject source, Dictionary<Object, Object> map)
+        {
+            GameObject go = new GameObject(source.name, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
+            go.m_activeSelf = source.m_activeSelf;
+            go.layer = source.layer;
+            go.tag = source.tag;
+            go.hideFlags = source.hideFlags;
+            map[source] = go;
+            go.transform.CopyFrom(source.transform);
+            map[source.transform] = go.transform;
+            foreach (Component c in source.m_components)
+            {
+                if (c is Transform || c.m_destroyed) continue;
+                Component n = (Component)Activator.CreateInstance(c.GetType(), true);
+                n.gameObject = go;
+                go.m_components.Add(n);
+                if (n is Behaviour b) b.m_enabled = ((Behaviour)c).m_enabled;
+                map[c] = n;
+                s_pending.Add((c, n));
+            }
+            foreach (Transform child in source.transform.m_children.ToArray())
+                Copy(child.gameObject, map).transform.SetParent(go.transform, false);
+            return go;
+        }
+
+        public static void Fill(Dictionary<Object, Object> map)
+        {
+            foreach ((Component from, Component to) in s_pending.ToArray())
+                foreach (FieldInfo f in Fields(from.GetType()))
+                    f.SetValue(to, Value(f.GetValue(from), map, 0));
+            s_pending.Clear();
+            foreach (Object o in map.Values)
+                if (o is MonoBehaviour b) MonoBehaviour.s_all.Add(b);
+        }
+
+        static readonly Dictionary<Type, List<FieldInfo>> s_fields = new Dictionary<Type, List<FieldInfo>>();
+        static List<FieldInfo> Fields(Type type)
+        {
+            if (s_fields.TryGetValue(type, out List<FieldInfo> list)) return list;
+            list = new List<FieldInfo>();
+            for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && Serializable(f.FieldType))
+                        list.Add(f);
+            s_fields[type] = list;
+            return list;
+        }
+
+        static bool Serializable(Type t)
+        {
+            if (t.IsArray) return Serializable(t.GetElementType());
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
+            return t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t) ||
+                (t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && !t.IsGenericType && !t.IsAbstract && t.Namespace?.StartsWith("System") != true);
+        }
+
+        static object Value(object v, Dictionary<Object, Object> map, int depth)
+        {
+            switch (v)
+            {
+                case null: return null;
+                case Object o: return map.TryGetValue(o, out Object m) ? m : o;
+                case string _: return v;
+                case Array a:
+                    Array arr = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
+                    for (int i = 0; i < a.Length; i++) arr.SetValue(Value(a.GetValue(i), map, depth + 1), i);
+                    return arr;
+                case IList l when v.GetType().IsGenericType:
+                    IList copy = (IList)Activator.CreateInstance(v.GetType());
+                    foreach (object e in l) copy.Add(Value(e, map, depth + 1));
+                    return copy;
+            }
+            Type type = v.GetType();
+            if (type.IsValueType) return v;
+            if (depth > 10) return null;
+            object n = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                ? Activator.CreateInstance(type, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+            foreach (FieldInfo f in Fields(type)) f.SetValue(n, Value(f.GetValue(v), map, depth + 1));
+            return n;
+        }
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> m_components = new List<Component>();
+        internal Transform m_transform;
+        internal bool m_activeSelf = true;
+        internal bool m_dontDestroy;
+        internal bool m_dying;
+        public int layer;
+        public string tag = "Untagged";
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            Type first = Array.IndexOf(components, typeof(RectTransform)) >= 0 ? typeof(RectTransform) : typeof(Transform);
+            m_transform = (Transform)Activator.CreateInstance(first, true);
+            m_transform.gameObject = this;
+            m_components.Add(m_transform);
+            foreach (Type t in components)
+                if (t != typeof(RectTransform)) AddComponent(t);
+        }
+
+        public Transform transform => m_transform;
+        public GameObject gameObject => this;
+        public bool activeSelf => m_activeSelf;
+        public bool activeInHierarchy => !m_dying && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
+        public bool isStatic;
+        public SceneManagement.Scene scene => SceneManagement.SceneManager.SceneOf(this);
+
+        public bool CompareTag(string tag) => this.tag == tag;
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type componentType)
+        {
+            if (componentType == typeof(Transform)) return m_transform;
+            if (componentType == typeof(RectTransform))
+            {
+                if (m_transform is RectTransform rt) return rt;
+                return Transform.Upgrade(this);
+            }
+            Component c = (Component)Activator.CreateInstance(componentType, true);
+            c.gameObject = this;
+            m_components.Add(c);
+            if (c is MonoBehaviour mb) MonoBehaviour.s_all.Add(mb);
+            if (activeInHierarchy) c.Wake();
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in m_components)
+                if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>() { List<T> l = new List<T>(); Collect(l, false, false); return l.ToArray(); }
+        public void GetComponents<T>(List<T> results) { results.Clear(); Collect(results, false, false); }
+        public Component[] GetComponents(Type type) { List<Component> l = new List<Component>(); CollectType(type, l, false, false); return l.ToArray(); }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
+        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
+        public Component GetComponentInChildren(Type type, bool includeInactive)
+        {
+            List<Component> l = new List<Component>();
+            CollectType(type, l, true, includeInactive);
+            return l.Count > 0 ? l[0] : null;
+        }
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) { List<T> l = new List<T>(); Collect(l, true, includeInactive); return l.ToArray(); }
+        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(results, true, includeInactive); }
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
+        {
+            List<Component> l = new List<Component>();
+            CollectType(type, l, true, includeInactive);
+            return l.ToArray();
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
+        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
+        public Component GetComponentInParent(Type type, bool includeInactive)
+        {
+            for (Transform t = m_transform; t != null; t = t.m_parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                {
+                    Component c = t.gameObject.GetComponent(type);
+                    if (c != null) return c;
+                }
+            return null;
+        }
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        {
+            List<T> l = new List<T>();
+            for (Transform t = m_transform; t != null; t = t.m_parent)
+                if (includeInactive || t.gameObject.activeInHierarchy) t.gameObject.Collect(l, false, true);
+            return l.ToArray();
+        }
+
+        void Collect<T>(List<T> list, bool children, bool includeInactive)
+        {
+            if (children && !includeInactive && !activeInHierarchy) return;
+            foreach (Component c in m_components)
+                if (!c.m_destroyed && c is T t) list.Add(t);
+            if (children)
+                foreach (Transform child in m_transform.m_children)
+                    child.gameObject.Collect(list, true, includeInactive);
+        }
+
+        void CollectType(Type type, List<Component> list, bool children, bool includeInactive)
+        {
+            if (children && !includeInactive && !activeInHierarchy) return;
+            foreach (Component c in m_components)
+                if (!c.m_destroyed && type.IsInstanceOfType(c)) list.Add(c);
+            if (children)
+                foreach (Transform child in m_transform.m_children)
+                    child.gameObject.CollectType(type, list, true, includeInactive);
+        }
+
+        public void SetActive(bool value)
+        {
+            if (m_activeSelf == value || m_destroyed) return;
+            bool was = activeInHierarchy;
+            m_activeSelf = value;
+            if (was == activeInHierarchy) return;
+            if (value) Activation();
+            else Deactivation();
+        }
+
+        // Awake (once) and OnEnable for this now-active object and its active children.
+        internal void Activation()
+        {
+            foreach (Component c in m_components.ToArray())
+            {
+                if (!activeInHierarchy) return;
+                c.Wake();
+            }
+            foreach (Transform child in m_transform.m_children.ToArray())
+                if (child.gameObject.m_activeSelf && activeInHierarchy) child.gameObject.Activation();
+        }
+
+        internal void Deactivation()
+        {
+            foreach (Component c in m_components.ToArray())
+                if (c is Behaviour b)
+                {
+                    if (b is MonoBehaviour mb) mb.StopAllCoroutines();
+                    b.Refresh();
+                }
+            foreach (Transform child in m_transform.m_children.ToArray())
+                if (child.gameObject.m_activeSelf) child.gameObject.Deactivation();
+        }
+
+        internal override void DestroyNow()
+        {
+            if (m_destroyed) return;
+            bool active = activeInHierarchy;
+            m_dying = true;
+            if (active) Deactivation();
+            Teardown();
+            m_transform.DetachFromParent();
+        }
+
+        void Teardown()
+        {
+            foreach (Transform child in m_transform.m_children.ToArray())
+                child.gameObject.Teardown();
+            foreach (Component c in m_components.ToArray())
+                if (!c.m_destroyed) c.Dispose();
+            base.DestroyNow();
+        }
+
+        public void SendMessage(string methodName) => Messages.SendAll(this, methodName);
+        public void BroadcastMessage(string methodName)
+        {
+            Messages.SendAll(this, methodName);
+            foreach (Transform child in m_transform.m_children.ToArray()) child.gameObject.BroadcastMessage(methodName);
+        }
+    }
+
+    public class Component : Object
+    {
+        internal bool m_awoken;
+        public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject?.m_transform;
+        public override string name { get => gameObject?.name ?? ""; set { if (gameObject != null) gameObject.name = value; } }
+        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+
+        public bool CompareTag(string tag) => gameObject.CompareTag(tag);
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
+        public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
+        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentInChildren(type, includeInactive);
+        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(results);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type type, bool includeInactive = false) => gameObject.GetComponentInParent(type, includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
+        public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
+        public void BroadcastMessage(string methodName) => gameObject.BroadcastMessage(methodName);
+
+        // Awake once, then OnEnable when a behaviour is enabled.
+        internal void Wake()
+        {
+            if (!m_awoken)
+            {
+                m_awoken = true;
+                Messages.Send(this, "Awake");
+            }
+            if (this is Behaviour b && !m_destroyed) b.Refresh();
+        }
+
+        internal override void DestroyNow()
+        {
+            if (m_destroyed || this is Transform) return;
+            Dispose();
+            gameObject.m_components.Remove(this);
+        }
+
+        internal void Dispose()
+        {
+            if (this is Behaviour b && b.m_live) { b.m_live = false; if (this is MonoBehaviour mb) mb.StopAllCoroutines(); Messages.Send(this, "OnDisable"); }
+            if (m_awoken) Messages.Send(this, "OnDestroy");
+            base.DestroyNow();
+            if (this is MonoBehaviour m) MonoBehaviour.s_all.Remove(m);
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool m_enabled = true;
+        internal bool m_live;
+
+        public bool enabled
+        {
+            get => m_enabled;
+            set { if (m_enabled == value) return; m_enabled = value; if (gameObject != null && gameObject.activeInHierarchy) Wake(); }
+        }
+        public bool isActiveAndEnabled => m_live;
+
+        // Sends OnEnable or OnDisable when the enabled-and-active state changed.
+        internal void Refresh()
+        {
+            bool live = m_enabled && !m_destroyed && gameObject.activeInHierarchy;
+            if (live == m_live) return;
+            m_live = live;
+            Messages.Send(this, live ? "OnEnable" : "OnDisable");
+        }
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal static readonly HashSet<MonoBehaviour> s_all = new HashSet<MonoBehaviour>(ReferenceEqualityComparer.Instance);
+        internal bool m_started;
+        readonly List<Coroutine> m_coroutines = new List<Coroutine>();
+        readonly Dictionary<string, float> m_invokes = new Dictionary<string, float>();
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (!gameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                return null;
+            }
+            Coroutine c = new Coroutine(this, routine);
+            m_coroutines.Add(c);
+            PlayerLoopStandIn.s_coroutines.Add(c);
+            c.Advance();
+            return c;
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine == null || !m_coroutines.Remove(routine)) return;
+            routine.m_done = true;
+        }
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (Coroutine c in m_coroutines.ToArray())
+                if (c.m_root == routine) StopCoroutine(c);
+        }
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine c in m_coroutines) c.m_done = true;
+            m_coroutines.Clear();
+        }
+        internal void Forget(Coroutine c) => m_coroutines.Remove(c);
+
+        public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1f);
+        public void InvokeRepeating(string methodName, float time, float repeatRate)
+        {
+            PlayerLoopStandIn.s_invokes.Add(new PlayerLoopStandIn.Pending(this, methodName, Time.time + time, repeatRate));
+        }
+        public void CancelInvoke() => PlayerLoopStandIn.s_invokes.RemoveAll(p => p.owner == this);
+        public void CancelInvoke(string methodName) => PlayerLoopStandIn.s_invokes.RemoveAll(p => p.owner == this && p.method == methodName);
+        public bool IsInvoking() => PlayerLoopStandIn.s_invokes.Exists(p => p.owner == this);
+        public bool IsInvoking(string methodName) => PlayerLoopStandIn.s_invokes.Exists(p => p.owner == this && p.method == methodName);
+
+        public static void print(object message) => Debug.Log(message);
+    }
+
+    // Finds the engine's messages (Awake, OnEnable, Update, ...) by name on each type, once, and calls them.
+    internal static class Messages
+    {
+        static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
+
+        public static MethodInfo Find(Type type, string name)
+        {
+            if (s_cache.TryGetValue((type, name), out MethodInfo m)) return m;
+            for (Type t = type; t != null && m == null; t = t.BaseType)
+                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            return s_cache[(type, name)] = m;
+        }
+
+        public static bool Has(Component c, string name) => Find(c.GetType(), name) != null;
+
+        // Calls the message; an exception is logged, not thrown, as the engine does.
+        public static void Send(Component c, string name, params object[] args)
+        {
+            MethodInfo m = args.Length == 0 ? Find(c.GetType(), name) : null;
+            if (m == null && args.Length > 0)
+                for (Type t = c.GetType(); t != null && m == null; t = t.BaseType)
+                    m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+            if (m == null) return;
+            try { m.Invoke(c, args.Length == 0 ? null : args); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, c); }
+        }
+
+        public static void SendAll(GameObject go, string name, params object[] args)
+        {
+            foreach (Component c in go.m_components.ToArray())
+                if (!c.m_destroyed && (!(c is Behaviour b) || b.m_live)) Send(c, name, args);
+        }
+    }
+}

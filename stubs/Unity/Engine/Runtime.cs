@@ -1,0 +1,275 @@
+// Stand-in for the Unity engine: the player loop, coroutines, time, screen, application and the log.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+
+namespace UnityEngine
+{
+    // The host's entry to the engine's player loop: one call plays one frame.
+    public static class PlayerLoopStandIn
+    {
+        internal static readonly List<(Object obj, float at)> s_doomed = new List<(Object, float)>();
+        internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
+        internal static readonly List<Pending> s_invokes = new List<Pending>();
+
+        internal sealed class Pending
+        {
+            public readonly MonoBehaviour owner;
+            public readonly string method;
+            public float at;
+            public readonly float repeat;
+            public Pending(MonoBehaviour owner, string method, float at, float repeat) { this.owner = owner; this.method = method; this.at = at; this.repeat = repeat; }
+        }
+
+        public static void Frame(float deltaTime)
+        {
+            Time.Advance(deltaTime);
+            MonoBehaviour[] all = Behaviours();
+            foreach (MonoBehaviour b in all)
+                if (b.m_live && !b.m_started) { b.m_started = true; Messages.Send(b, "Start"); }
+            foreach (MonoBehaviour b in all)
+                if (b.m_live && b.m_started) Messages.Send(b, "Update");
+            RunInvokes();
+            RunCoroutines(false);
+            foreach (MonoBehaviour b in all)
+                if (b.m_live && b.m_started) Messages.Send(b, "LateUpdate");
+            Canvas.SendWillRenderCanvases();
+            RunCoroutines(true);
+            DestroyPending();
+        }
+
+        static MonoBehaviour[] Behaviours()
+        {
+            MonoBehaviour[] all = new MonoBehaviour[MonoBehaviour.s_all.Count];
+            MonoBehaviour.s_all.CopyTo(all);
+            Array.Sort(all, (a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
+            return all;
+        }
+
+        static void RunInvokes()
+        {
+            foreach (Pending p in s_invokes.ToArray())
+            {
+                if (p.owner == null) { s_invokes.Remove(p); continue; }
+                if (!p.owner.m_live || Time.time < p.at) continue;
+                if (p.repeat < 0) s_invokes.Remove(p);
+                else p.at = Time.time + p.repeat;
+                Messages.Send(p.owner, p.method);
+            }
+        }
+
+        static void RunCoroutines(bool endOfFrame)
+        {
+            foreach (Coroutine c in s_coroutines.ToArray())
+                if (!c.m_done && c.m_frame != Time.frameCount && c.Ready(endOfFrame)) c.Advance();
+            s_coroutines.RemoveAll(c => c.m_done);
+        }
+
+        // Objects passed to Object.Destroy go at the end of the frame (or when their delay is over).
+        public static void DestroyPending()
+        {
+            foreach ((Object obj, float at) d in s_doomed.ToArray())
+                if (d.at <= Time.time)
+                {
+                    s_doomed.Remove(d);
+                    Object.DestroyImmediate(d.obj);
+                }
+        }
+    }
+
+    public class YieldInstruction { }
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_Seconds;
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
+    }
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public void Reset() { }
+    }
+    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        readonly float m_until;
+        public WaitForSecondsRealtime(float time) { m_until = Time.realtimeSinceStartup + time; }
+        public override bool keepWaiting => Time.realtimeSinceStartup < m_until;
+    }
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> m_predicate;
+        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
+        public override bool keepWaiting => !m_predicate();
+    }
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> m_predicate;
+        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
+        public override bool keepWaiting => m_predicate();
+    }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        readonly MonoBehaviour m_owner;
+        internal readonly IEnumerator m_root;
+        readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
+        object m_wait;
+        float m_until;
+        internal bool m_done;
+        internal int m_frame = -1;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            m_owner = owner;
+            m_root = routine;
+            m_stack.Push(routine);
+        }
+
+        internal bool Ready(bool endOfFrame)
+        {
+            if (m_wait is WaitForEndOfFrame) return endOfFrame;
+            if (endOfFrame) return false;
+            switch (m_wait)
+            {
+                case WaitForSeconds _: return Time.time >= m_until;
+                case Coroutine c: return c.m_done;
+                default: return true;
+            }
+        }
+
+        // Runs the routine to its next yield; a nested IEnumerator runs inside it to its end.
+        internal void Advance()
+        {
+            m_frame = Time.frameCount;
+            while (m_stack.Count > 0)
+            {
+                IEnumerator top = m_stack.Peek();
+                bool moved;
+                try { moved = top.MoveNext(); }
+                catch (Exception e) { Debug.LogException(e, m_owner); break; }
+                if (!moved) { m_stack.Pop(); continue; }
+                object y = top.Current;
+                if (y is IEnumerator nested) { m_stack.Push(nested); continue; }
+                m_wait = y;
+                if (y is WaitForSeconds w) m_until = Time.time + w.m_Seconds;
+                return;
+            }
+            m_done = true;
+            m_owner.Forget(this);
+        }
+    }
+
+    public static class Time
+    {
+        static readonly Stopwatch s_clock = Stopwatch.StartNew();
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static int frameCount { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
+
+        internal static void Advance(float dt)
+        {
+            frameCount++;
+            unscaledDeltaTime = dt;
+            unscaledTime += dt;
+            deltaTime = dt * timeScale;
+            time += deltaTime;
+        }
+    }
+
+    public static class Screen
+    {
+        static int s_width = 1920, s_height = 1080;
+        public static int width { get => s_width; set => SetResolution(value, s_height, fullScreen); }
+        public static int height { get => s_height; set => SetResolution(s_width, value, fullScreen); }
+        public static bool fullScreen { get; set; } = true;
+        public static float dpi => 96f;
+
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+            fullScreen = fullscreen;
+            if (width == s_width && height == s_height) return;
+            s_width = width;
+            s_height = height;
+            foreach (Canvas c in Object.FindObjectsOfType<Canvas>())
+                if (c.isRootCanvas) (c.transform as RectTransform)?.DimensionsChanged();
+        }
+    }
+
+    public static class Application
+    {
+        public static event Action quitting;
+        public static bool isFocused { get; set; } = true;
+        public static bool isPlaying => true;
+        public static bool isBatchMode => false;
+        public static string version { get; set; } = "0.0.0";
+        public static string productName { get; set; } = "Game";
+        public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
+        public static string dataPath { get; set; } = AppContext.BaseDirectory;
+        public static bool isQuitting { get; private set; }
+
+        // The host ends the game here: quitting is raised once, OnApplicationQuit goes to every behaviour.
+        public static void Quit()
+        {
+            if (isQuitting) return;
+            isQuitting = true;
+            foreach (MonoBehaviour b in Object.FindObjectsOfType<MonoBehaviour>(true)) Messages.Send(b, "OnApplicationQuit");
+            quitting?.Invoke();
+        }
+
+        public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Debug
+    {
+        // Every line written through Debug goes here too (the host and the game stand-in may listen).
+        public static event Action<LogType, string> logged;
+
+        static void Write(LogType type, object message, Object context)
+        {
+            string text = message?.ToString() ?? "Null";
+            Console.Error.WriteLine("[" + type + "] " + text);
+            logged?.Invoke(type, text);
+        }
+
+        public static void Log(object message) => Write(LogType.Log, message, null);
+        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
+        public static void LogWarning(object message) => Write(LogType.Warning, message, null);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
+        public static void LogError(object message) => Write(LogType.Error, message, null);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
+        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
+        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
+        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+    }
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DisallowMultipleComponent : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public int order { get; }
+        public DefaultExecutionOrder(int order) { this.order = order; }
+    }
+}
