@@ -267,6 +267,8 @@ namespace UnityEngine
                 if (m_transform is RectTransform rt) return rt;
                 return Transform.Upgrade(this);
             }
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             Component c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObject = this;
             m_components.Add(c);
@@ -492,6 +494,9 @@ namespace UnityEngine
     {
         internal static readonly HashSet<MonoBehaviour> s_all = new HashSet<MonoBehaviour>(ReferenceEqualityComparer.Instance);
         internal bool m_started;
+        internal readonly int m_order;
+
+        public MonoBehaviour() { m_order = PlayerLoopStandIn.Order(GetType()); }
         readonly List<Coroutine> m_coroutines = new List<Coroutine>();
         readonly Dictionary<string, float> m_invokes = new Dictionary<string, float>();
 
@@ -553,10 +558,10 @@ namespace UnityEngine
             return s_cache[(type, name)] = m;
         }
 
-        public static bool Has(Component c, string name) => Find(c.GetType(), name) != null;
+        public static bool Has(Object c, string name) => Find(c.GetType(), name) != null;
 
         // Calls the message; an exception is logged, not thrown, as the engine does.
-        public static void Send(Component c, string name, params object[] args)
+        public static void Send(Object c, string name, params object[] args)
         {
             MethodInfo m = args.Length == 0 ? Find(c.GetType(), name) : null;
             if (m == null && args.Length > 0)
@@ -565,6 +570,7 @@ namespace UnityEngine
             if (m == null) return;
             try { m.Invoke(c, args.Length == 0 ? null : args); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, c); }
+            catch (Exception e) { Debug.LogException(e, c); }
         }
 
         public static void SendAll(GameObject go, string name, params object[] args)

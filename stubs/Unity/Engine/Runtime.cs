@@ -37,14 +37,23 @@ namespace UnityEngine
             Canvas.SendWillRenderCanvases();
             RunCoroutines(true);
             DestroyPending();
+            Input.EndFrame();
         }
 
         static MonoBehaviour[] Behaviours()
         {
             MonoBehaviour[] all = new MonoBehaviour[MonoBehaviour.s_all.Count];
             MonoBehaviour.s_all.CopyTo(all);
-            Array.Sort(all, (a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
+            Array.Sort(all, (a, b) => a.m_order != b.m_order ? a.m_order.CompareTo(b.m_order) : a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return all;
+        }
+
+        static readonly Dictionary<Type, int> s_orders = new Dictionary<Type, int>();
+        internal static int Order(Type type)
+        {
+            if (!s_orders.TryGetValue(type, out int order))
+                s_orders[type] = order = (Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder)) as DefaultExecutionOrder)?.order ?? 0;
+            return order;
         }
 
         static void RunInvokes()
@@ -215,6 +224,7 @@ namespace UnityEngine
         public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
         public static string dataPath { get; set; } = AppContext.BaseDirectory;
         public static bool isQuitting { get; private set; }
+        public static RuntimePlatform platform { get; set; } = OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
         // The host ends the game here: quitting is raised once, OnApplicationQuit goes to every behaviour.
         public static void Quit()

@@ -1,0 +1,260 @@
+// Stand-in for the Unity engine: input state, random, cursor, resources, asset bundles and small engine statics.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39, LeftParen = 40, RightParen = 41,
+        Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312,
+        AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5, JoystickButton6,
+        JoystickButton7, JoystickButton8, JoystickButton9, JoystickButton10, JoystickButton11, JoystickButton12, JoystickButton13,
+        JoystickButton14, JoystickButton15, JoystickButton16, JoystickButton17, JoystickButton18, JoystickButton19
+    }
+
+    // Input is plain state: the host or a test presses keys and moves the mouse; PlayerLoopStandIn.Frame
+    // ends each frame's downs and ups.
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
+        static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
+        public static Vector3 mousePosition { get; set; }
+        public static Vector2 mouseScrollDelta { get; set; }
+        public static string inputString { get; set; } = "";
+
+        public static void Press(KeyCode key) { if (s_held.Add(key)) s_down.Add(key); }
+        public static void Release(KeyCode key) { if (s_held.Remove(key)) s_up.Add(key); }
+        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
+        internal static void EndFrame() { s_down.Clear(); s_up.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
+
+        public static bool GetKey(KeyCode key) => s_held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
+        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+        public static bool anyKey => s_held.Count > 0;
+        public static bool anyKeyDown => s_down.Count > 0;
+    }
+
+    public enum CursorMode { Auto, ForceSoftware }
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Cursor
+    {
+        public static Texture2D texture { get; private set; }
+        public static Vector2 hotspot { get; private set; }
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { Cursor.texture = texture; Cursor.hotspot = hotspot; }
+    }
+
+    public static class Random
+    {
+        static System.Random s_random = new System.Random();
+        public static void InitState(int seed) => s_random = new System.Random(seed);
+        public static float value => (float)s_random.NextDouble();
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive);
+        public static Vector3 insideUnitSphere
+        {
+            get
+            {
+                Vector3 v;
+                do v = new Vector3(value * 2f - 1f, value * 2f - 1f, value * 2f - 1f); while (v.sqrMagnitude > 1f);
+                return v;
+            }
+        }
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                Vector2 v;
+                do v = new Vector2(value * 2f - 1f, value * 2f - 1f); while (v.sqrMagnitude > 1f);
+                return v;
+            }
+        }
+    }
+
+    public static class Resources
+    {
+        // Every live object of the type, inactive and assets included.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live().FindAll(type.IsInstanceOfType).ToArray();
+    }
+
+    // Bundles hold named assets; the game stand-in may load one (nothing is read from disk).
+    public sealed class AssetBundle : Object
+    {
+        static readonly List<AssetBundle> s_loaded = new List<AssetBundle>();
+        readonly Dictionary<string, Object> m_assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+
+        public static AssetBundle Create(string name, IDictionary<string, Object> assets)
+        {
+            AssetBundle b = new AssetBundle { name = name };
+            foreach (KeyValuePair<string, Object> p in assets) b.m_assets[p.Key] = p.Value;
+            s_loaded.Add(b);
+            return b;
+        }
+
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.FindAll(b => b != null);
+        public bool Contains(string name) => m_assets.ContainsKey(name);
+        public Object LoadAsset(string name, Type type) => m_assets.TryGetValue(name, out Object o) && type.IsInstanceOfType(o) ? o : null;
+        public void Unload(bool unloadAllLoadedObjects) { s_loaded.Remove(this); DestroyImmediate(this); }
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            ScriptableObject o = (ScriptableObject)Activator.CreateInstance(type, true);
+            Messages.Send(o, "Awake");
+            Messages.Send(o, "OnEnable");
+            return o;
+        }
+    }
+
+    public struct Keyframe
+    {
+        public float time, value, inTangent, outTangent;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
+    }
+
+    [Serializable]
+    public class AnimationCurve
+    {
+        public Keyframe[] keys = Array.Empty<Keyframe>();
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public int length => keys.Length;
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f;
+            if (time <= keys[0].time) return keys[0].value;
+            for (int i = 1; i < keys.Length; i++)
+                if (time <= keys[i].time)
+                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
+            return keys[keys.Length - 1].value;
+        }
+    }
+
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+    [Serializable]
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+        public override string ToString() => "RectOffset (l:" + left + " r:" + right + " t:" + top + " b:" + bottom + ")";
+    }
+
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
+
+    public static class QualitySettings
+    {
+        public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear;
+    }
+
+    public static class SystemInfo
+    {
+        // The stand-in draws nothing; the host may say there is no graphics device (as a batch-mode server).
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Vulkan;
+    }
+
+    public static class RenderSettings
+    {
+        public static bool fog;
+        public static Rendering.AmbientMode ambientMode;
+        public static Color ambientLight;
+        public static float reflectionIntensity = 1f;
+        public static Rendering.DefaultReflectionMode defaultReflectionMode;
+        public static Texture customReflectionTexture;
+    }
+
+    public static class Graphics
+    {
+        // Nothing is drawn; a blit leaves the target as it is.
+        public static void Blit(Texture source, RenderTexture dest) { }
+    }
+
+    public static class AudioListener
+    {
+        public static float volume { get; set; } = 1f;
+    }
+
+    public static class ColorUtility
+    {
+        static string Hex(float f) => ((byte)MathF.Round(Mathf.Clamp01(f) * 255f)).ToString("X2");
+        public static string ToHtmlStringRGB(Color color) => Hex(color.r) + Hex(color.g) + Hex(color.b);
+        public static string ToHtmlStringRGBA(Color color) => ToHtmlStringRGB(color) + Hex(color.a);
+
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = Color.black;
+            if (string.IsNullOrEmpty(htmlString)) return false;
+            string s = htmlString;
+            if (s[0] == '#') s = s.Substring(1);
+            else
+            {
+                switch (s.ToLowerInvariant())
+                {
+                    case "white": color = Color.white; return true;
+                    case "black": color = Color.black; return true;
+                    case "red": color = Color.red; return true;
+                    case "green": color = Color.green; return true;
+                    case "blue": color = Color.blue; return true;
+                    case "yellow": color = Color.yellow; return true;
+                    case "clear": color = Color.clear; return true;
+                    default: return false;
+                }
+            }
+            if (s.Length == 3 || s.Length == 4)
+            {
+                string wide = "";
+                foreach (char c in s) wide += new string(c, 2);
+                s = wide;
+            }
+            if ((s.Length != 6 && s.Length != 8) || !uint.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
+            if (s.Length == 6) v = (v << 8) | 0xFF;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum DefaultReflectionMode { Skybox, Custom }
+}
+
+namespace UnityEngine.TextCore.LowLevel
+{
+    public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4105, RASTER = 4101, SDF = 4134, SDFAA_HINTED = 4169, SDFAA = 4165 }
+}
