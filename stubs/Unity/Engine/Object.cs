@@ -57,16 +57,18 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object
         {
-            foreach (Object o in Live())
-                if (o is T t && Found(o, includeInactive)) return t;
-            return null;
+            T first = null;
+            foreach (Object o in s_live)
+                if (o is T t && Found(o, includeInactive) && (first is null || o.m_id < first.m_id)) first = t;
+            return first;
         }
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
             List<T> list = new List<T>();
-            foreach (Object o in Live())
+            foreach (Object o in s_live)
                 if (o is T t && Found(o, includeInactive)) list.Add(t);
+            list.Sort((a, b) => a.m_id.CompareTo(b.m_id));
             return list.ToArray();
         }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
@@ -138,8 +140,9 @@ namespace UnityEngine
         }
     }
 
-    // Copies a hierarchy the way the engine copies serialized data: public and [SerializeField] fields,
-    // arrays, lists and [Serializable] classes deep, references into the copied hierarchy remapped.
+    // Copies a hierarchy the way the engine copies serialized data: public and [SerializeField] fields are
+    // copied (arrays, lists and plain classes deep, references into the copied hierarchy remapped); other
+    // fields keep the new instance's initial values.
     static class CloneTree
     {
         static readonly List<(Component from, Component to)> s_pending = new List<(Component, Component)>();
@@ -197,7 +200,7 @@ namespace UnityEngine
             if (t.IsArray) return Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
             return t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t) ||
-                (t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && !t.IsGenericType && !t.IsAbstract && t.Namespace?.StartsWith("System") != true);
+                (t.IsClass && !typeof(Delegate).IsAssignableFrom(t) && !t.IsAbstract && t.Namespace?.StartsWith("System") != true);
         }
 
         static object Value(object v, Dictionary<Object, Object> map, int depth)

@@ -218,7 +218,7 @@ namespace UnityEngine
         public static event Action quitting;
         public static bool isFocused { get; set; } = true;
         public static bool isPlaying => true;
-        public static bool isBatchMode => false;
+        public static bool isBatchMode { get; set; }
         public static string version { get; set; } = "0.0.0";
         public static string productName { get; set; } = "Game";
         public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
