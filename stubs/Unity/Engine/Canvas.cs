@@ -82,6 +82,21 @@ namespace UnityEngine
         Color m_color = Color.white;
         float m_alpha = 1f;
         public bool cull;
+        public bool cullTransparentMesh;
+
+        // The alpha after every canvas group above (up to one that ignores its parents).
+        public float GetInheritedAlpha()
+        {
+            float a = m_alpha;
+            for (Transform t = transform; t != null; t = t.m_parent)
+            {
+                CanvasGroup g = t.gameObject.GetComponent<CanvasGroup>();
+                if (g == null || !g.enabled) continue;
+                a *= g.alpha;
+                if (g.ignoreParentGroups) break;
+            }
+            return a;
+        }
         public Color GetColor() => m_color;
         public void SetColor(Color color) => m_color = color;
         public float GetAlpha() => m_alpha;

@@ -91,7 +91,11 @@ namespace UnityEngine
         public float GetFloat(string name) => m_parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void SetInteger(string name, int value) => m_parameters[name] = value;
         public void SetTrigger(string name) => m_parameters[name] = true;
+        public void ResetTrigger(string name) => m_parameters.Remove(name);
+        public RuntimeAnimatorController runtimeAnimatorController;
     }
+
+    public class RuntimeAnimatorController : Object { }
 
     public sealed class Rigidbody : Component
     {
@@ -161,7 +165,7 @@ namespace UnityEngine
                     yield return c;
         }
 
-        static bool Hits(Bounds b, Vector3 origin, Vector3 direction, float maxDistance, out float distance)
+        internal static bool RayHits(Bounds b, Vector3 origin, Vector3 direction, float maxDistance, out float distance)
         {
             distance = 0f;
             float tMin = 0f, tMax = maxDistance;
@@ -186,7 +190,7 @@ namespace UnityEngine
             List<RaycastHit> hits = new List<RaycastHit>();
             Vector3 d = direction.normalized;
             foreach (Collider c in Colliders(layerMask, queryTriggerInteraction))
-                if (Hits(c.bounds, origin, d, maxDistance, out float t))
+                if (RayHits(c.bounds, origin, d, maxDistance, out float t))
                     hits.Add(new RaycastHit { collider = c, distance = t, point = origin + d * t, normal = -d });
             return hits.ToArray();
         }

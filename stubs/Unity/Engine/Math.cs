@@ -361,7 +361,17 @@ namespace UnityEngine
             extents = (hi - lo) * 0.5f;
         }
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        public bool IntersectRay(Ray ray, out float distance) => Physics.RayHits(this, ray.origin, ray.direction, float.PositiveInfinity, out distance);
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+    }
+
+    public struct Ray
+    {
+        Vector3 m_direction;
+        public Vector3 origin;
+        public Vector3 direction { get => m_direction; set => m_direction = value.normalized; }
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; m_direction = direction.normalized; }
+        public Vector3 GetPoint(float distance) => origin + m_direction * distance;
     }
 
     public static class Mathf

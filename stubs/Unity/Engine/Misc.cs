@@ -133,10 +133,13 @@ namespace UnityEngine
         }
     }
 
+    public enum WeightedMode { None, In, Out, Both }
+
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
+        public float time, value, inTangent, outTangent, inWeight, outWeight;
+        public WeightedMode weightedMode;
+        public Keyframe(float time, float value) : this() { this.time = time; this.value = value; }
     }
 
     [Serializable]

@@ -183,14 +183,20 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
+        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
+        public static double unscaledTimeAsDouble => s_unscaled;
+        public static double timeAsDouble => s_time;
+        static double s_time, s_unscaled;
 
         internal static void Advance(float dt)
         {
             frameCount++;
             unscaledDeltaTime = dt;
-            unscaledTime += dt;
+            s_unscaled += dt;
+            unscaledTime = (float)s_unscaled;
             deltaTime = dt * timeScale;
-            time += deltaTime;
+            s_time += deltaTime;
+            time = (float)s_time;
         }
     }
 

@@ -109,6 +109,12 @@ namespace UnityEngine
             return new Vector3(pixelWidth / 2f + p.x / s * pixelHeight / 2f, pixelHeight / 2f + p.y / s * pixelHeight / 2f, p.z);
         }
 
+        public Ray ScreenPointToRay(Vector3 pos)
+        {
+            Vector3 near = ScreenToWorldPoint(new Vector3(pos.x, pos.y, orthographic ? 0f : 1f));
+            return orthographic ? new Ray(near, transform.forward) : new Ray(transform.position, near - transform.position);
+        }
+
         public Vector3 ScreenToWorldPoint(Vector3 position)
         {
             float s = Scale(position.z);
