@@ -464,7 +464,8 @@ namespace UnityEngine
 
         internal void Dispose()
         {
-            if (this is Behaviour b && b.m_live) { b.m_live = false; if (this is MonoBehaviour mb) mb.StopAllCoroutines(); Messages.Send(this, "OnDisable"); }
+            if (this is MonoBehaviour mb) mb.StopAllCoroutines();
+            if (this is Behaviour b && b.m_live) { b.m_live = false; Messages.Send(this, "OnDisable"); }
             if (m_awoken) Messages.Send(this, "OnDestroy");
             base.DestroyNow();
             if (this is MonoBehaviour m) MonoBehaviour.s_all.Remove(m);

@@ -40,6 +40,8 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
+        static bool Due(List<Object> due, Object o) { due.Add(o); return true; }
+
         static MonoBehaviour[] Behaviours()
         {
             MonoBehaviour[] all = new MonoBehaviour[MonoBehaviour.s_all.Count];
@@ -78,12 +80,9 @@ namespace UnityEngine
         // Objects passed to Object.Destroy go at the end of the frame (or when their delay is over).
         public static void DestroyPending()
         {
-            foreach ((Object obj, float at) d in s_doomed.ToArray())
-                if (d.at <= Time.time)
-                {
-                    s_doomed.Remove(d);
-                    Object.DestroyImmediate(d.obj);
-                }
+            List<Object> due = new List<Object>();
+            s_doomed.RemoveAll(d => d.at <= Time.time && Due(due, d.obj));
+            foreach (Object o in due) Object.DestroyImmediate(o);
         }
     }
 
@@ -254,7 +253,7 @@ namespace UnityEngine
         static void Write(LogType type, object message, Object context)
         {
             string text = message?.ToString() ?? "Null";
-            Console.Error.WriteLine("[" + type + "] " + text);
+            Console.WriteLine("[" + type + "] " + text);
             logged?.Invoke(type, text);
         }
 
