@@ -1,0 +1,603 @@
+// Stand-in for the game: network classes (ZNet, peers, RPC, routed RPC, packages), in-process only.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using UnityEngine;
+
+public enum OnlineBackendType { None, Steamworks, PlayFab, CustomSocket }
+
+public interface ISocket
+{
+    bool IsConnected();
+    void Send(ZPackage pkg);
+    ZPackage Recv();
+    string GetHostName();
+    void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec);
+}
+
+public class ZSteamSocket : ISocket
+{
+    public string m_hostName = "";
+    public bool IsConnected() => true;
+    public void Send(ZPackage pkg) { }
+    public ZPackage Recv() => null;
+    public string GetHostName() => m_hostName;
+    public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
+    { localQuality = remoteQuality = outByteSec = inByteSec = 0f; ping = 0; }
+}
+
+public class ZPackage
+{
+    public MemoryStream m_stream = new MemoryStream();
+    public BinaryWriter m_writer;
+    public BinaryReader m_reader;
+
+    public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
+    public ZPackage(byte[] data) : this() { Load(data); }
+    public ZPackage(string base64) : this() { Load(Convert.FromBase64String(base64)); }
+
+    public void Load(byte[] data) { Clear(); m_stream.Write(data, 0, data.Length); m_stream.Position = 0; }
+    public void Clear() { m_writer.Flush(); m_stream.SetLength(0); m_stream.Position = 0; }
+    public void Write(ZPackage pkg) { Write(pkg.GetArray()); }
+    public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
+    public void Write(byte value) => m_writer.Write(value);
+    public void Write(sbyte value) => m_writer.Write(value);
+    public void Write(char value) => m_writer.Write(value);
+    public void Write(short value) => m_writer.Write(value);
+    public void Write(ushort value) => m_writer.Write(value);
+    public void Write(int value) => m_writer.Write(value);
+    public void Write(uint value) => m_writer.Write(value);
+    public void Write(long value) => m_writer.Write(value);
+    public void Write(ulong value) => m_writer.Write(value);
+    public void Write(float value) => m_writer.Write(value);
+    public void Write(double value) => m_writer.Write(value);
+    public void Write(bool value) => m_writer.Write(value);
+    public void Write(string value) => m_writer.Write(value ?? "");
+    public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
+    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
+    public void Write(Vector2i v) { m_writer.Write(v.x); m_writer.Write(v.y); }
+    public void Write(Vector2s v) { m_writer.Write(v.x); m_writer.Write(v.y); }
+    public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
+    public void WriteCompressed(ZPackage pkg)
+    {
+        byte[] raw = pkg.GetArray();
+        MemoryStream output = new MemoryStream();
+        using (GZipStream zip = new GZipStream(output, CompressionLevel.Fastest)) zip.Write(raw, 0, raw.Length);
+        Write(output.ToArray());
+    }
+
+    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
+    public ZPackage ReadCompressedPackage()
+    {
+        using GZipStream zip = new GZipStream(new MemoryStream(ReadByteArray()), CompressionMode.Decompress);
+        MemoryStream output = new MemoryStream();
+        zip.CopyTo(output);
+        return new ZPackage(output.ToArray());
+    }
+    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
+    public byte ReadByte() => m_reader.ReadByte();
+    public sbyte ReadSByte() => m_reader.ReadSByte();
+    public char ReadChar() => m_reader.ReadChar();
+    public short ReadShort() => m_reader.ReadInt16();
+    public ushort ReadUShort() => m_reader.ReadUInt16();
+    public int ReadInt() => m_reader.ReadInt32();
+    public uint ReadUInt() => m_reader.ReadUInt32();
+    public long ReadLong() => m_reader.ReadInt64();
+    public ulong ReadULong() => m_reader.ReadUInt64();
+    public float ReadSingle() => m_reader.ReadSingle();
+    public double ReadDouble() => m_reader.ReadDouble();
+    public bool ReadBool() => m_reader.ReadBoolean();
+    public string ReadString() => m_reader.ReadString();
+    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
+    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+    public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
+    public Vector2s ReadVector2s() => new Vector2s(m_reader.ReadInt16(), m_reader.ReadInt16());
+    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+
+    public string GetBase64() => Convert.ToBase64String(GetArray());
+    public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
+    public void SetPos(int pos) => m_stream.Position = pos;
+    public int GetPos() => (int)m_stream.Position;
+    public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
+}
+
+public static class ZLog
+{
+    public static void Log(object o) => Debug.Log(o);
+    public static void LogWarning(object o) => Debug.LogWarning(o);
+    public static void LogError(object o) => Debug.LogError(o);
+}
+
+// Argument packing shared by ZRpc, ZRoutedRpc and ZNetView.
+public static class ZRpcArgs
+{
+    public static void Serialize(object[] parameters, ZPackage pkg)
+    {
+        foreach (object p in parameters)
+        {
+            switch (p)
+            {
+                case int v: pkg.Write(v); break;
+                case uint v: pkg.Write(v); break;
+                case long v: pkg.Write(v); break;
+                case ulong v: pkg.Write(v); break;
+                case float v: pkg.Write(v); break;
+                case double v: pkg.Write(v); break;
+                case bool v: pkg.Write(v); break;
+                case string v: pkg.Write(v); break;
+                case byte v: pkg.Write(v); break;
+                case short v: pkg.Write(v); break;
+                case ushort v: pkg.Write(v); break;
+                case byte[] v: pkg.Write(v); break;
+                case ZPackage v: pkg.Write(v); break;
+                case ZDOID v: pkg.Write(v); break;
+                case Vector3 v: pkg.Write(v); break;
+                case Vector2i v: pkg.Write(v); break;
+                case Quaternion v: pkg.Write(v); break;
+                case List<string> v: pkg.Write(v.Count); foreach (string s in v) pkg.Write(s); break;
+                case HitData v: ZPackage hit = new ZPackage(); v.Serialize(ref hit); pkg.Write(hit); break;
+                default: throw new ArgumentException("ZRpc cannot send " + (p == null ? "null" : p.GetType().Name));
+            }
+        }
+    }
+
+    public static object Read(ZPackage pkg, Type t)
+    {
+        if (t == typeof(int)) return pkg.ReadInt();
+        if (t == typeof(uint)) return pkg.ReadUInt();
+        if (t == typeof(long)) return pkg.ReadLong();
+        if (t == typeof(ulong)) return pkg.ReadULong();
+        if (t == typeof(float)) return pkg.ReadSingle();
+        if (t == typeof(double)) return pkg.ReadDouble();
+        if (t == typeof(bool)) return pkg.ReadBool();
+        if (t == typeof(string)) return pkg.ReadString();
+        if (t == typeof(byte)) return pkg.ReadByte();
+        if (t == typeof(short)) return pkg.ReadShort();
+        if (t == typeof(ushort)) return pkg.ReadUShort();
+        if (t == typeof(byte[])) return pkg.ReadByteArray();
+        if (t == typeof(ZPackage)) return pkg.ReadPackage();
+        if (t == typeof(ZDOID)) return pkg.ReadZDOID();
+        if (t == typeof(Vector3)) return pkg.ReadVector3();
+        if (t == typeof(Vector2i)) return pkg.ReadVector2i();
+        if (t == typeof(Quaternion)) return pkg.ReadQuaternion();
+        if (t == typeof(List<string>)) { int n = pkg.ReadInt(); List<string> l = new List<string>(); for (int i = 0; i < n; i++) l.Add(pkg.ReadString()); return l; }
+        if (t == typeof(HitData)) { HitData h = new HitData(); h.Deserialize(pkg.ReadPackage()); return h; }
+        throw new ArgumentException("ZRpc cannot read " + t.Name);
+    }
+
+    public static object[] ReadAll(ZPackage pkg, Type[] types)
+    {
+        object[] values = new object[types.Length];
+        for (int i = 0; i < types.Length; i++) values[i] = Read(pkg, types[i]);
+        return values;
+    }
+}
+
+// One connection's RPC end. With no socket it is a loopback: Invoke reaches this instance's handlers.
+public class ZRpc : IDisposable
+{
+    public static bool m_DEBUG = false;
+    public static float m_timeout = 30f;
+    public ISocket m_socket;
+    public Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    public Dictionary<int, Type[]> m_types = new Dictionary<int, Type[]>();
+
+    public ZRpc(ISocket socket) { m_socket = socket; }
+    public ZRpc() { }
+
+    public ISocket GetSocket() => m_socket;
+    public bool IsConnected() => m_socket == null || m_socket.IsConnected();
+    public void Dispose() { m_functions.Clear(); m_socket = null; }
+
+    void Add(string name, Delegate d, params Type[] types) { int h = name.GetStableHashCode(); m_functions[h] = d; m_types[h] = types; }
+    public void Register(string name, Action<ZRpc> f) => Add(name, f);
+    public void Register<T>(string name, Action<ZRpc, T> f) => Add(name, f, typeof(T));
+    public void Register<T, U>(string name, Action<ZRpc, T, U> f) => Add(name, f, typeof(T), typeof(U));
+    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
+    public void Register<T, U, V, W>(string name, Action<ZRpc, T, U, V, W> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(W));
+    public void Unregister(string name) { int h = name.GetStableHashCode(); m_functions.Remove(h); m_types.Remove(h); }
+
+    public void Invoke(string method, params object[] parameters)
+    {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(method.GetStableHashCode());
+        ZRpcArgs.Serialize(parameters, pkg);
+        pkg.SetPos(0);
+        if (m_socket == null) HandlePackage(pkg);
+        else m_socket.Send(pkg);
+    }
+
+    public void Update(float dt)
+    {
+        if (m_socket == null) return;
+        for (ZPackage pkg = m_socket.Recv(); pkg != null; pkg = m_socket.Recv()) HandlePackage(pkg);
+    }
+
+    public void HandlePackage(ZPackage package)
+    {
+        int hash = package.ReadInt();
+        if (!m_functions.TryGetValue(hash, out Delegate f)) return;
+        object[] args = ZRpcArgs.ReadAll(package, m_types[hash]);
+        object[] all = new object[args.Length + 1];
+        all[0] = this;
+        Array.Copy(args, 0, all, 1, args.Length);
+        f.DynamicInvoke(all);
+    }
+}
+
+public class ZRoutedRpc
+{
+    public class RoutedRPCData
+    {
+        public long m_msgID;
+        public long m_senderPeerID;
+        public long m_targetPeerID;
+        public ZDOID m_targetZDO;
+        public int m_methodHash;
+        public ZPackage m_parameters = new ZPackage();
+
+        public void Serialize(ZPackage pkg)
+        {
+            pkg.Write(m_msgID); pkg.Write(m_senderPeerID); pkg.Write(m_targetPeerID); pkg.Write(m_targetZDO);
+            pkg.Write(m_methodHash); pkg.Write(m_parameters);
+        }
+
+        public void Deserialize(ZPackage pkg)
+        {
+            m_msgID = pkg.ReadLong(); m_senderPeerID = pkg.ReadLong(); m_targetPeerID = pkg.ReadLong(); m_targetZDO = pkg.ReadZDOID();
+            m_methodHash = pkg.ReadInt(); m_parameters = pkg.ReadPackage();
+        }
+    }
+
+    public class RoutedMethod
+    {
+        public Delegate m_action;
+        public Type[] m_types;
+        public void Invoke(long sender, ZPackage pkg)
+        {
+            object[] args = ZRpcArgs.ReadAll(pkg, m_types);
+            object[] all = new object[args.Length + 1];
+            all[0] = sender;
+            Array.Copy(args, 0, all, 1, args.Length);
+            m_action.DynamicInvoke(all);
+        }
+    }
+
+    public const long Everybody = 0L;
+    public static ZRoutedRpc instance;
+    public bool m_server;
+    public long m_id;
+    public int m_rpcMsgID = 1;
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public Dictionary<int, RoutedMethod> m_functions = new Dictionary<int, RoutedMethod>();
+
+    public ZRoutedRpc(bool server) { instance = this; m_server = server; }
+
+    public void SetUID(long uid) => m_id = uid;
+    public long GetServerPeerID() => m_server ? m_id : m_peers.Count > 0 ? m_peers[0].m_uid : 0L;
+
+    public void AddPeer(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", RPC_RoutedRPC);
+    }
+
+    public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
+
+    void Add(string name, Delegate d, params Type[] types) => m_functions[name.GetStableHashCode()] = new RoutedMethod { m_action = d, m_types = types };
+    public void Register(string name, Action<long> f) => Add(name, f);
+    public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
+    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
+    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(W));
+
+    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
+
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
+    {
+        RoutedRPCData data = new RoutedRPCData
+        {
+            m_msgID = m_id + m_rpcMsgID++, m_senderPeerID = m_id, m_targetPeerID = targetPeerID,
+            m_targetZDO = targetZDO, m_methodHash = methodName.GetStableHashCode()
+        };
+        ZRpcArgs.Serialize(parameters, data.m_parameters);
+        data.m_parameters.SetPos(0);
+        if (targetPeerID == m_id || targetPeerID == Everybody) HandleRoutedRPC(data);
+        if (targetPeerID != m_id) RouteRPC(data);
+    }
+
+    public void RouteRPC(RoutedRPCData data)
+    {
+        ZPackage pkg = new ZPackage();
+        data.Serialize(pkg);
+        foreach (ZNetPeer peer in m_peers)
+            if (peer.IsReady() && (data.m_targetPeerID == Everybody || data.m_targetPeerID == peer.m_uid || !m_server) && peer.m_uid != data.m_senderPeerID)
+                peer.m_rpc.Invoke("RoutedRPC", pkg);
+    }
+
+    public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
+    {
+        RoutedRPCData data = new RoutedRPCData();
+        data.Deserialize(pkg);
+        if (data.m_targetPeerID == m_id || data.m_targetPeerID == Everybody) HandleRoutedRPC(data);
+        if (m_server && data.m_targetPeerID != m_id) RouteRPC(data);
+    }
+
+    public void HandleRoutedRPC(RoutedRPCData data)
+    {
+        data.m_parameters.SetPos(0);
+        if (data.m_targetZDO.IsNone())
+        {
+            if (m_functions.TryGetValue(data.m_methodHash, out RoutedMethod method)) method.Invoke(data.m_senderPeerID, data.m_parameters);
+            return;
+        }
+        GameObject go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(data.m_targetZDO) : null;
+        ZNetView view = go != null ? go.GetComponent<ZNetView>() : null;
+        if (view != null) view.HandleRoutedRPC(data);
+    }
+}
+
+public class ZNetPeer : IDisposable
+{
+    public ZRpc m_rpc;
+    public ISocket m_socket;
+    public long m_uid;
+    public bool m_server;
+    public Vector3 m_refPos;
+    public bool m_publicRefPos;
+    public ZDOID m_characterID = ZDOID.None;
+    public string m_playerName = "";
+
+    public ZNetPeer(ISocket socket, bool server) { m_socket = socket; m_rpc = new ZRpc(socket); m_server = server; }
+    public bool IsReady() => m_uid != 0L;
+    public Vector3 GetRefPos() => m_refPos;
+    public void Dispose() => m_rpc.Dispose();
+}
+
+public class SyncedList
+{
+    public FileHelpers.FileLocation m_fileLocation;
+    public List<string> m_list = new List<string>();
+
+    public SyncedList(FileHelpers.FileLocation fileLocation, string defaultFileComment)
+    {
+        m_fileLocation = fileLocation;
+        Load(defaultFileComment);
+    }
+
+    public List<string> GetList() => new List<string>(m_list);
+    public bool Contains(string s) => m_list.Contains(s);
+    public void Add(string s) { if (!m_list.Contains(s)) { m_list.Add(s); Save(); } }
+    public void Remove(string s) { if (m_list.Remove(s)) Save(); }
+
+    public void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(m_fileLocation.m_path));
+        File.WriteAllLines(m_fileLocation.m_path, m_list);
+    }
+
+    void Load(string comment)
+    {
+        if (!File.Exists(m_fileLocation.m_path))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(m_fileLocation.m_path));
+            File.WriteAllText(m_fileLocation.m_path, "// " + comment + "\n");
+        }
+        foreach (string line in File.ReadAllLines(m_fileLocation.m_path))
+            if (line.Length > 0 && !line.StartsWith("//")) m_list.Add(line.Trim());
+    }
+}
+
+public static class Version
+{
+    public enum Item { Base = 100, Current = 106 }
+    public const uint c_networkVersion = 34;
+    public static string CurrentVersion = "0.221.4";
+    public static string GetVersionString() => CurrentVersion;
+}
+
+public partial class ZNet : MonoBehaviour
+{
+    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull }
+
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public string m_host;
+        public ZDOID m_characterID;
+        public bool m_publicPosition;
+        public Vector3 m_position;
+    }
+
+    public static ZNet instance;
+    public static bool m_isServer = true;
+    public static bool m_openServer;
+    public static bool m_loadError;
+    public static World m_world;
+    public static OnlineBackendType m_onlineBackend = OnlineBackendType.None;
+    public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
+    public static long m_uid;
+
+    public RectTransform m_passwordDialog;
+    public RectTransform m_connectingDialog;
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public ZDOMan m_zdoMan;
+    public ZRoutedRpc m_routedRpc;
+    public SyncedList m_adminList;
+    public SyncedList m_bannedList;
+    public SyncedList m_permittedList;
+    public List<PlayerInfo> m_players = new List<PlayerInfo>();
+    public Vector3 m_referencePosition;
+    public bool m_publicReferencePosition;
+    public ZDOID m_characterID = ZDOID.None;
+
+    public static World World => m_world;
+    public static bool IsSinglePlayer => m_isServer && !m_openServer;
+    public static bool IsOpenServer() => m_openServer;
+    public static long GetUID() => m_uid;
+    public static ConnectionStatus GetConnectionStatus() => m_isServer && instance != null ? ConnectionStatus.Connected : m_connectionStatus;
+
+    public ZDOID LocalPlayerCharacterID => m_characterID;
+
+    public void Awake()
+    {
+        instance = this;
+        if (m_uid == 0L) m_uid = Utils.GenerateUID();
+        m_routedRpc = new ZRoutedRpc(m_isServer);
+        m_routedRpc.SetUID(m_uid);
+        m_zdoMan = new ZDOMan(10);
+        m_zdoMan.m_sessionID = m_uid;
+        string save = m_world != null ? m_world.GetRootPath(m_world.m_fileSource) : Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "server");
+        string dir = Utils.GetSaveDataPath(FileHelpers.FileSource.Local);
+        m_adminList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "adminlist.txt")), "List admin players ID  ONE per line");
+        m_bannedList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "bannedlist.txt")), "List banned players ID  ONE per line");
+        m_permittedList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "permittedlist.txt")), "List permitted players ID ONE per line");
+    }
+
+    public void Start()
+    {
+        if (m_isServer) ServerLoadWorld();
+    }
+
+    public void ServerLoadWorld()
+    {
+        if (m_world == null) return;
+        m_zdoMan.Load(m_world);
+    }
+
+    public void Update()
+    {
+        float dt = Time.deltaTime;
+        foreach (ZNetPeer peer in m_peers.ToArray()) peer.m_rpc.Update(dt);
+        UpdatePlayerList();
+    }
+
+    public void OnDestroy()
+    {
+        StopAll();
+        if (instance == this) instance = null;
+    }
+
+    public void StopAll()
+    {
+        foreach (ZNetPeer peer in m_peers.ToArray()) Disconnect(peer);
+        m_peers.Clear();
+    }
+
+    public void OnNewConnection(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        peer.m_rpc.Register<List<string>>("AdminList", RPC_AdminList);
+        peer.m_rpc.Register<ZPackage>("ServerSyncedPlayerData", RPC_ServerSyncedPlayerData);
+        if (!m_isServer) SendPeerInfo(peer.m_rpc);
+    }
+
+    public void SendPeerInfo(ZRpc rpc, string password = "")
+    {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(m_uid);
+        pkg.Write(Version.CurrentVersion);
+        pkg.Write(Version.c_networkVersion);
+        pkg.Write(m_referencePosition);
+        pkg.Write(Game.instance != null ? Game.instance.GetPlayerProfile().GetName() : "");
+        if (m_isServer) { pkg.Write(m_world != null ? m_world.m_name : ""); pkg.Write(m_world != null ? m_world.m_seed : 0); pkg.Write(m_world != null ? m_world.m_uid : 0L); }
+        rpc.Invoke("PeerInfo", pkg);
+    }
+
+    public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
+    {
+        ZNetPeer peer = GetPeer(rpc);
+        if (peer == null) return;
+        peer.m_uid = pkg.ReadLong();
+        pkg.ReadString();
+        pkg.ReadUInt();
+        peer.m_refPos = pkg.ReadVector3();
+        peer.m_playerName = pkg.ReadString();
+        if (m_isServer) SendPeerInfo(rpc);
+        m_routedRpc.AddPeer(peer);
+        m_zdoMan.AddPeer(peer);
+        if (m_isServer) { SendAdminList(); SendPlayerList(); }
+    }
+
+    public void RPC_AdminList(ZRpc rpc, List<string> list) { }
+    public void RPC_ServerSyncedPlayerData(ZRpc rpc, ZPackage data) { ZNetPeer peer = GetPeer(rpc); if (peer != null) peer.m_refPos = data.ReadVector3(); }
+
+    public void Disconnect(ZNetPeer peer)
+    {
+        m_peers.Remove(peer);
+        m_routedRpc.RemovePeer(peer);
+        peer.Dispose();
+    }
+
+    public void SendAdminList()
+    {
+        foreach (ZNetPeer peer in m_peers) if (peer.IsReady()) peer.m_rpc.Invoke("AdminList", m_adminList.GetList());
+    }
+
+    public void SendPlayerList()
+    {
+        UpdatePlayerList();
+        ZPackage pkg = new ZPackage();
+        pkg.Write(m_players.Count);
+        foreach (PlayerInfo info in m_players) { pkg.Write(info.m_name); pkg.Write(info.m_host); pkg.Write(info.m_characterID); pkg.Write(info.m_position); }
+        foreach (ZNetPeer peer in m_peers) if (peer.IsReady()) peer.m_rpc.Invoke("PlayerList", pkg);
+    }
+
+    void UpdatePlayerList()
+    {
+        m_players.Clear();
+        if (Game.instance != null && Player.m_localPlayer != null)
+            m_players.Add(new PlayerInfo { m_name = Game.instance.GetPlayerProfile().GetName(), m_host = "", m_characterID = Player.m_localPlayer.GetZDOID(), m_publicPosition = m_publicReferencePosition, m_position = Player.m_localPlayer.transform.position });
+        foreach (ZNetPeer peer in m_peers)
+            if (peer.IsReady()) m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_host = peer.m_socket != null ? peer.m_socket.GetHostName() : "", m_characterID = peer.m_characterID, m_publicPosition = peer.m_publicRefPos, m_position = peer.m_refPos });
+    }
+
+    public List<PlayerInfo> GetPlayerList() => m_players;
+    public bool IsServer() => m_isServer;
+    public bool IsDedicated() => false;
+    public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
+    public string GetWorldName() => m_world != null ? m_world.m_name : "";
+    public List<ZNetPeer> GetPeers() => m_peers;
+    public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
+    public ZRpc GetServerRPC() => GetServerPeer()?.m_rpc;
+    public int GetPeerConnections() => m_peers.FindAll(p => p.IsReady()).Count;
+    public List<string> GetAdminList() => m_adminList.GetList();
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
+    public bool LocalPlayerIsAdminOrHost() => m_isServer || IsAdmin(UserInfo.GetLocalUser().UserId.ToString());
+    public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : m_referencePosition;
+    public void SetReferencePosition(Vector3 position) => m_referencePosition = position;
+    public bool IsReferencePositionPublic() => m_publicReferencePosition;
+    public bool InPasswordDialog() => m_passwordDialog != null && m_passwordDialog.gameObject.activeSelf;
+    public bool InConnectingScreen() => m_connectingDialog != null && m_connectingDialog.gameObject.activeSelf;
+    public void SetCharacterID(ZDOID id) => m_characterID = id;
+
+    public void SaveWorld(bool sync)
+    {
+        if (!m_isServer || m_world == null) return;
+        m_zdoMan.PrepareSave();
+        SaveWorldThread();
+    }
+
+    public void SaveWorldThread()
+    {
+        FileHelpers.FileSource source = m_world.m_fileSource;
+        SaveSystem.BeginSave(source);
+        bool ok;
+        try { ok = m_zdoMan.SaveChunks(m_world.GetDBPath(source)) && m_world.SaveWorldMetaData(); }
+        catch (Exception e) { ZLog.LogError("World save failed: " + e); ok = false; }
+        if (ok)
+        {
+            FileWriter marker = new FileWriter(m_world.GetSaveDirectory(source) + SaveSystem.MainOKFileName(false), FileHelpers.FileHelperType.Binary, source);
+            marker.m_binary.Write(SaveSystem.GetSaveNumber() + 1u);
+            marker.Finish();
+            ok = marker.Status == FileWriter.WriterStatus.Finished;
+        }
+        SaveSystem.EndSave(ok);
+    }
+}
