@@ -59,8 +59,8 @@ namespace UnityEngine.UI
             }
         }
 
-        protected override void OnEnable() { Live.Add(this); SetVerticesDirty(); }
-        protected override void OnDisable() { Live.Remove(this); }
+        protected override void OnEnable() { Live.Add(this); SetAllDirty(); }
+        protected override void OnDisable() { Live.Remove(this); SetLayoutDirty(); }
 
         public void RegisterDirtyVerticesCallback(UnityAction action) { _dirtyVertices.Add(action); }
         public void UnregisterDirtyVerticesCallback(UnityAction action) { _dirtyVertices.Remove(action); }
@@ -74,6 +74,7 @@ namespace UnityEngine.UI
 
         public virtual void SetLayoutDirty()
         {
+            LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
             foreach (UnityAction a in _dirtyLayout.ToArray()) a();
         }
 

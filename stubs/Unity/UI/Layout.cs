@@ -28,14 +28,22 @@ namespace UnityEngine.UI
 
     public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
     {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
+        private bool _ignore;
+        private float _minW = -1f, _minH = -1f, _prefW = -1f, _prefH = -1f, _flexW = -1f, _flexH = -1f;
+        private int _priority = 1;
+
+        public bool ignoreLayout { get { return _ignore; } set { _ignore = value; Dirty(); } }
+        public float minWidth { get { return _minW; } set { _minW = value; Dirty(); } }
+        public float minHeight { get { return _minH; } set { _minH = value; Dirty(); } }
+        public float preferredWidth { get { return _prefW; } set { _prefW = value; Dirty(); } }
+        public float preferredHeight { get { return _prefH; } set { _prefH = value; Dirty(); } }
+        public float flexibleWidth { get { return _flexW; } set { _flexW = value; Dirty(); } }
+        public float flexibleHeight { get { return _flexH; } set { _flexH = value; Dirty(); } }
+        public int layoutPriority { get { return _priority; } set { _priority = value; Dirty(); } }
+
+        private void Dirty() { LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform); }
+        protected override void OnEnable() { Dirty(); }
+        protected override void OnDisable() { Dirty(); }
     }
 
     public static class LayoutUtility
@@ -98,10 +106,18 @@ namespace UnityEngine.UI
         public static void MarkLayoutForRebuild(RectTransform rect)
         {
             if (rect == null) return;
+            for (Transform up = rect.parent; up is RectTransform parent && Controls(parent); up = up.parent) rect = parent;
             List<ICanvasElement> queue = CanvasUpdateRegistry.instance.m_LayoutRebuildQueue;
             foreach (ICanvasElement e in queue)
                 if (e is Pending p && p.Rect == rect) return;
             queue.Add(new Pending { Rect = rect });
+        }
+
+        private static bool Controls(RectTransform rect)
+        {
+            foreach (Component c in rect.GetComponents<Component>())
+                if (c is ILayoutController && (!(c is Behaviour b) || b.isActiveAndEnabled)) return true;
+            return false;
         }
 
         private static void RebuildQueued()
@@ -117,9 +133,12 @@ namespace UnityEngine.UI
         private static void Pass(RectTransform rect, int axis)
         {
             if (!rect.gameObject.activeInHierarchy) return;
-            foreach (Component c in rect.GetComponents<Component>())
+            // The object's own size is fitted before its group lays out the children.
+            var controllers = new List<Component>(rect.GetComponents<Component>());
+            controllers.RemoveAll(c => !(c is ILayoutController) || (c is Behaviour b && !b.isActiveAndEnabled));
+            controllers.Sort((x, y) => (y is ContentSizeFitter).CompareTo(x is ContentSizeFitter));
+            foreach (ILayoutController controller in controllers)
             {
-                if (!(c is ILayoutController controller) || (c is Behaviour b && !b.isActiveAndEnabled)) continue;
                 if (axis == 0) controller.SetLayoutHorizontal();
                 else controller.SetLayoutVertical();
             }
@@ -139,6 +158,10 @@ namespace UnityEngine.UI
 
         public FitMode horizontalFit;
         public FitMode verticalFit;
+
+        protected override void OnEnable() { LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform); }
+        protected override void OnDisable() { LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform); }
+        protected override void OnRectTransformDimensionsChange() { LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform); }
 
         public void SetLayoutHorizontal() { Fit(0, horizontalFit); }
         public void SetLayoutVertical() { Fit(1, verticalFit); }
@@ -160,6 +183,10 @@ namespace UnityEngine.UI
         public TextAnchor childAlignment = TextAnchor.UpperLeft;
 
         protected RectTransform rectTransform { get { return transform as RectTransform; } }
+
+        protected override void OnEnable() { LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform); }
+        protected override void OnDisable() { LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform); }
+        protected override void OnRectTransformDimensionsChange() { LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform); }
 
         protected List<RectTransform> rectChildren
         {

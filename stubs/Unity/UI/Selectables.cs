@@ -210,7 +210,7 @@ namespace UnityEngine.UI
         {
             if (_on == value) return;
             _on = value;
-            if (graphic != null) graphic.enabled = value;
+            if (graphic != null) graphic.CrossFadeAlpha(value ? 1f : 0f, 0f, true);
             if (value && group != null) group.TurnOffOthers(this);
             if (notify) onValueChanged.Invoke(value);
         }
