@@ -19,7 +19,16 @@ public class HitData
 
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit, m_nonPlayer;
+
+        public void IncreaseEqually(float totalDamageIncrease, bool seperateUtilityDamage = false)
+        {
+            float total = m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+            if (total <= 0f) return;
+            float factor = 1f + totalDamageIncrease / total;
+            m_blunt *= factor; m_slash *= factor; m_pierce *= factor; m_fire *= factor; m_frost *= factor; m_lightning *= factor; m_poison *= factor; m_spirit *= factor;
+            if (seperateUtilityDamage) { m_chop += totalDamageIncrease; m_pickaxe += totalDamageIncrease; }
+        }
 
         public DamageTypes Clone() => this;
         public void Add(DamageTypes other, int multiplier = 1)
@@ -87,6 +96,13 @@ public class Skills : MonoBehaviour
 
     public float GetSkillLevel(SkillType skillType) => m_skillData.TryGetValue(skillType, out float level) ? level : 0f;
     public float GetSkillFactor(SkillType skillType) => Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
+    public void GetRandomSkillRange(out float min, out float max, SkillType skillType)
+    {
+        float factor = GetSkillFactor(skillType);
+        min = Mathf.Lerp(0.4f, 1f, factor * 0.85f);
+        max = Mathf.Lerp(0.4f, 1f, Mathf.Min(1f, factor * 0.85f + 0.15f));
+    }
+
     public void RaiseSkill(SkillType skill, float factor = 1f) => m_skillData[skill] = Mathf.Min(100f, GetSkillLevel(skill) + factor);
 
     public void Save(ZPackage pkg)
@@ -109,6 +125,16 @@ public class Attack
     public float m_attackEitr;
     public float m_attackHealth;
     public bool m_isHomeItem;
+    public string m_attackAnimation = "";
+    public float m_attackHealthPercentage;
+    public float m_attackHealthReturnHit;
+    public float m_attackEitrAdd;
+    public float m_drawStaminaDrain;
+    public float m_damageMultiplierPerMissingHP;
+    public float m_damageMultiplierByTotalHealthMissing;
+    public bool m_harvest;
+    public bool m_snowShovel;
+    public GameObject m_attackProjectile;
     public Attack Clone() => (Attack)MemberwiseClone();
 }
 
@@ -169,6 +195,11 @@ public class SEMan
     public SEMan(Character character, ZNetView nview) { m_character = character; }
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
+    public void GetHUDStatusEffects(List<StatusEffect> effects)
+    {
+        effects.Clear();
+        foreach (StatusEffect effect in m_statusEffects) if (effect.m_icon != null) effects.Add(effect);
+    }
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Exists(s => s.NameHash() == nameHash);
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(s => s.NameHash() == nameHash);
 
@@ -564,6 +595,8 @@ public class Player : Humanoid
     public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
     public int GetComfortLevel() => m_comfortLevel;
     public bool InShelter() => false;
+    public float GetMaxCarryWeight() => 300f;
+    public bool InPlaceMode() => m_buildPieces != null;
     public List<string> GetTrophies() => new List<string>(m_trophies);
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
@@ -636,8 +669,9 @@ public class Player : Humanoid
             TombStone stone = grave.GetComponent<TombStone>();
             stone.Setup(m_playerName, m_playerID);
         }
-        Game.instance?.GetPlayerProfile().m_playerStats[0][PlayerStatType.Deaths] += 1f;
-        Game.instance?.RequestRespawn(10f);
+        if (Game.instance == null) return;
+        Game.instance.GetPlayerProfile().m_playerStats[0][PlayerStatType.Deaths] += 1f;
+        Game.instance.RequestRespawn(10f);
     }
 
     public void Save(ZPackage pkg)

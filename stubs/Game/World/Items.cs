@@ -86,6 +86,7 @@ public class ItemDrop : MonoBehaviour
             public bool m_projectileToolTip;
             public string m_ammoType = "";
             public PieceTable m_buildPieces;
+            public ItemDrop m_appendToolTip;
         }
 
         public int m_stack = 1;
@@ -211,6 +212,13 @@ public class ItemDrop : MonoBehaviour
     public string m_autoStackItemName;
     public bool m_autoPickup = true;
     public float m_spawnTime;
+    public Action<ItemDrop> m_onDrop;
+
+    public void SetQuality(int quality)
+    {
+        m_itemData.m_quality = quality;
+        Save();
+    }
 
     public void Awake()
     {
@@ -231,7 +239,7 @@ public class ItemDrop : MonoBehaviour
     {
         byte[] data = m_nview.GetZDO().GetByteArray(ZDOVars.s_items, null);
         if (data == null) return;
-        SharedData shared = m_itemData.m_shared;
+        ItemData.SharedData shared = m_itemData.m_shared;
         GameObject prefab = m_itemData.m_dropPrefab;
         m_itemData = ItemData.Load(new ZPackage(data), Version.Item.Current).Item2;
         m_itemData.m_shared = shared;
@@ -294,6 +302,11 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public float GetTotalWeight() => m_totalWeight;
+    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(item => item.m_equipped);
+    public void GetValuableItems(List<ItemDrop.ItemData> items)
+    {
+        foreach (ItemDrop.ItemData item in m_inventory) if (item.m_shared.m_value > 0) items.Add(item);
+    }
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public bool TopFirst(ItemDrop.ItemData item) => item.IsWeapon() || item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Tool or ItemDrop.ItemData.ItemType.Shield or ItemDrop.ItemData.ItemType.Utility;
 
@@ -866,6 +879,7 @@ public class Piece : MonoBehaviour
         public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
+        public bool m_upgraderResource;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
@@ -918,6 +932,7 @@ public class Recipe : ScriptableObject
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
+    public bool m_noCraftOnlyUpgrade;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
@@ -945,11 +960,6 @@ public class Beehive : MonoBehaviour
     public ItemDrop m_honeyItem;
 }
 
-public class Fermenter : MonoBehaviour
-{
-    public string m_name = "Fermentation barrel";
-}
-
 public class Chair : MonoBehaviour
 {
     public string m_name = "Chair";
@@ -964,11 +974,22 @@ public class Trader : MonoBehaviour
         public ItemDrop m_prefab;
         public int m_stack = 1;
         public int m_price = 100;
+        public string m_name = "";
+        public Sprite m_icon;
+        public string m_tooltip = "";
         public string m_requiredGlobalKey = "";
+        public string m_buyKey = "";
+        public string m_incrementKey = "";
     }
 
     public string m_name = "Haldor";
     public List<TradeItem> m_items = new List<TradeItem>();
+    public int m_soldCount;
+
+    public List<TradeItem> GetAvailableItems()
+        => m_items.FindAll(item => string.IsNullOrEmpty(item.m_requiredGlobalKey) || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey)));
+
+    public void OnSold() => m_soldCount++;
 }
 
 public class Talker : MonoBehaviour

@@ -173,6 +173,7 @@ public class SaveFile
     public FileHelpers.FileSource m_source;
     public string PathPrimary;
     public string[] AllPaths;
+    public DateTime LastModified => File.Exists(PathPrimary) ? File.GetLastWriteTimeUtc(PathPrimary) : DateTime.MinValue;
     public SaveFile(string path, FileHelpers.FileSource source) { PathPrimary = path; AllPaths = new[] { path }; m_source = source; }
 }
 
@@ -373,6 +374,8 @@ public class PlayerProfile
     public void ClearCustomSpawnPoint() => m_haveCustomSpawnPoint = false;
     public void SetLogoutPoint(Vector3 point) { m_logoutPoint = point; m_haveLogoutPoint = true; }
     public void SetDeathPoint(Vector3 point) { m_deathPoint = point; m_haveDeathPoint = true; }
+    public bool HaveDeathPoint() => m_haveDeathPoint;
+    public Vector3 GetDeathPoint() => m_deathPoint;
 
     public void SavePlayerData(Player player)
     {
@@ -388,7 +391,7 @@ public class PlayerProfile
         else player.GiveDefaultItems();
     }
 
-    public bool SavePlayerToDisk()
+    public bool Save()
     {
         ZPackage pkg = new ZPackage();
         pkg.Write(m_playerID);

@@ -78,6 +78,10 @@ public class Game : MonoBehaviour
     public bool m_requestRespawn;
     public float m_respawnWait;
     public bool m_firstSpawn = true;
+    public bool m_shuttingDown;
+    public int m_worldLevelGearBaseAC = 38;
+    public int m_worldLevelGearBaseDamage = 24;
+    public HashSet<int> PortalPrefabHash = new HashSet<int> { "portal_wood".GetStableHashCode(), "portal_stone".GetStableHashCode() };
 
     public static bool IsPaused() => s_paused;
     public static void Pause() => s_paused = true;
@@ -95,6 +99,16 @@ public class Game : MonoBehaviour
     public PlayerProfile GetPlayerProfile() => m_profile;
 
     public void Update() => UpdateRespawn(Time.deltaTime);
+
+    public bool WaitingForRespawn() => m_requestRespawn;
+
+    public void Logout()
+    {
+        if (m_shuttingDown) return;
+        m_shuttingDown = true;
+        SavePlayerProfile(true);
+        ZNet.instance?.SaveWorld(true);
+    }
 
     public void RequestRespawn(float delay)
     {
@@ -132,7 +146,7 @@ public class Game : MonoBehaviour
             m_profile.SavePlayerData(Player.m_localPlayer);
             if (setLogoutPoint) m_profile.SetLogoutPoint(Player.m_localPlayer.transform.position);
         }
-        m_profile.SavePlayerToDisk();
+        m_profile.Save();
     }
 }
 
@@ -206,7 +220,10 @@ public class PrivateArea : MonoBehaviour
     public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 10f;
     public ZNetView m_nview;
-    public void Awake() { m_allAreas.Add(this); m_nview = GetComponent<ZNetView>(); }
+    public Piece m_piece;
+    public List<long> m_permitted = new List<long>();
+    public void Awake() { m_allAreas.Add(this); m_nview = GetComponent<ZNetView>(); m_piece = GetComponent<Piece>(); }
+    public bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
     public void OnDestroy() => m_allAreas.Remove(this);
     public bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("enabled");
     public bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;

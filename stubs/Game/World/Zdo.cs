@@ -23,6 +23,10 @@ public struct Vector2i
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
+    public override bool Equals(object obj) => obj is Vector2i other && this == other;
+    public override int GetHashCode() => x * 65536 + y;
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -30,6 +34,10 @@ public struct Vector2s
 {
     public short x, y;
     public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
+    public static bool operator ==(Vector2s a, Vector2s b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(Vector2s a, Vector2s b) => !(a == b);
+    public override bool Equals(object obj) => obj is Vector2s other && this == other;
+    public override int GetHashCode() => x * 65536 + y;
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -62,6 +70,8 @@ public static class ZDOExtraData
     public static Dictionary<ZDOID, BinarySearchDictionary<int, long>> s_longs = new();
     public static Dictionary<ZDOID, BinarySearchDictionary<int, string>> s_strings = new();
     public static Dictionary<ZDOID, BinarySearchDictionary<int, byte[]>> s_byteArrays = new();
+    public static Dictionary<ZDOID, ZDOConnectionHashData> s_connectionsHashData = new();
+    public static Dictionary<ZDOID, ZDOConnectionHashData> s_saveConnections;
     public static Dictionary<ZDOID, BinarySearchDictionary<int, float>> s_saveFloats;
     public static Dictionary<ZDOID, BinarySearchDictionary<int, Vector3>> s_saveVec3s;
     public static Dictionary<ZDOID, BinarySearchDictionary<int, Quaternion>> s_saveQuats;
@@ -141,10 +151,12 @@ public static class ZDOExtraData
     {
         s_saveFloats = Copy(s_floats); s_saveVec3s = Copy(s_vec3); s_saveQuats = Copy(s_quats); s_saveInts = Copy(s_ints);
         s_saveLongs = Copy(s_longs); s_saveStrings = Copy(s_strings); s_saveByteArrays = Copy(s_byteArrays);
+        s_saveConnections = new Dictionary<ZDOID, ZDOConnectionHashData>(s_connectionsHashData);
     }
 
     public static void ClearSave()
     {
+        s_saveConnections = null;
         s_saveFloats = null; s_saveVec3s = null; s_saveQuats = null; s_saveInts = null; s_saveLongs = null; s_saveStrings = null; s_saveByteArrays = null;
     }
 
@@ -261,6 +273,7 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => ZDOExtraData.GetByteArray(m_uid, hash, out byte[] v) ? v : defaultValue;
     public ZDOID GetZDOID(string name) => new ZDOID(GetLong(name + "_u"), (uint)GetLong(name + "_i"));
     public bool RemoveInt(int hash) => ZDOExtraData.Remove(m_uid, hash);
+    public void RemoveByteArray(int hash) { if (ZDOExtraData.Remove(m_uid, hash)) IncreaseDataRevision(); }
 
     static void WriteTable<T>(ZPackage pkg, Dictionary<ZDOID, BinarySearchDictionary<int, T>> table, ZDOID id, Action<T> write)
     {
@@ -394,6 +407,11 @@ public class ZDOMan
     }
 
     public void SetDirtySector(ZDO zdo) => m_dirtySectors.Add(zdo);
+    public bool m_portalsDirty;
+    public void SetDirtyPortals() => m_portalsDirty = true;
+
+    // Sends the object to a peer at once: here the data is shared in-process, so its revision moves on.
+    public void ForceSendZDO(long peerID, ZDOID id) { ZDO zdo = GetZDO(id); if (zdo != null) zdo.IncreaseDataRevision(); }
 
     public void FindSectorObjects(Vector2s sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
     {
@@ -587,6 +605,8 @@ public class ZNetScene : MonoBehaviour
         if (m_instances.TryGetValue(zdo, out ZNetView view)) { m_instances.Remove(zdo); if (view != null) UnityEngine.Object.Destroy(view.gameObject); }
     }
 
+    public bool IsAreaReady(Vector3 point) => ZoneSystem.instance == null || ZoneSystem.instance.IsZoneLoaded(point);
+
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
 
@@ -640,6 +660,7 @@ public class ZoneSystem : MonoBehaviour
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
     public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
     public float GetGroundHeight(Vector3 p) => 0f;
 }

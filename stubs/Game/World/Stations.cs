@@ -1,0 +1,151 @@
+// Stand-in for the game: production stations, creature drops, special status effects and small world pieces.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+public class Smelter : MonoBehaviour
+{
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+    }
+
+    public string m_name = "Smelter";
+    public ItemDrop m_fuelItem;
+    public int m_maxOre = 10;
+    public int m_maxFuel = 10;
+    public int m_fuelPerProduct = 4;
+    public float m_secPerProduct = 10f;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+}
+
+public class CookingStation : MonoBehaviour
+{
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+        public float m_cookTime = 10f;
+    }
+
+    public string m_name = "Cooking station";
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+}
+
+public class Fermenter : MonoBehaviour
+{
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+        public int m_producedItems = 4;
+    }
+
+    public string m_name = "Fermentation barrel";
+    public float m_fermentationDuration = 2400f;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+}
+
+public class CharacterDrop : MonoBehaviour
+{
+    public class Drop
+    {
+        public GameObject m_prefab;
+        public int m_amountMin = 1;
+        public int m_amountMax = 1;
+        public float m_chance = 1f;
+    }
+
+    public List<Drop> m_drops = new List<Drop>();
+}
+
+public class SE_Stats : StatusEffect
+{
+    public float m_healthUpFront;
+    public float m_healthOverTime;
+    public float m_healthOverTimeDuration;
+    public float m_staminaUpFront;
+    public float m_staminaOverTime;
+    public float m_staminaOverTimeDuration;
+    public float m_eitrUpFront;
+    public float m_eitrOverTime;
+    public float m_eitrOverTimeDuration;
+}
+
+public class SE_Rested : SE_Stats
+{
+    public float m_baseTTL = 300f;
+    public float m_TTLPerComfortLevel = 60f;
+}
+
+public class SE_Cozy : SE_Stats
+{
+}
+
+public class EffectList
+{
+    public GameObject[] m_effectPrefabs = new GameObject[0];
+}
+
+public class Bed : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public void Awake() => m_nview = GetComponent<ZNetView>();
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
+}
+
+public class TeleportWorld : MonoBehaviour
+{
+}
+
+public class Ship : MonoBehaviour
+{
+}
+
+public class Vagon : MonoBehaviour
+{
+}
+
+// Key-value preferences of the game, kept in a text file under the save folder.
+public static class PlatformPrefs
+{
+    static Dictionary<string, string> s_values;
+
+    static string FilePath => Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "prefs.txt");
+
+    static Dictionary<string, string> Values
+    {
+        get
+        {
+            if (s_values != null) return s_values;
+            s_values = new Dictionary<string, string>();
+            if (File.Exists(FilePath))
+                foreach (string line in File.ReadAllLines(FilePath))
+                {
+                    int eq = line.IndexOf('=');
+                    if (eq > 0) s_values[line.Substring(0, eq)] = line.Substring(eq + 1);
+                }
+            return s_values;
+        }
+    }
+
+    public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out string v) ? v : defaultValue;
+    public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out string v) && int.TryParse(v, out int i) ? i : defaultValue;
+    public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out string v) && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f) ? f : defaultValue;
+    public static bool GetBool(string key, bool defaultValue = false) => GetInt(key, defaultValue ? 1 : 0) != 0;
+    public static void SetString(string key, string value) => Values[key] = value ?? "";
+    public static void SetInt(string key, int value) => Values[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    public static void SetFloat(string key, float value) => Values[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    public static void SetBool(string key, bool value) => SetInt(key, value ? 1 : 0);
+    public static bool HasKey(string key) => Values.ContainsKey(key);
+
+    public static void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+        List<string> lines = new List<string>();
+        foreach (KeyValuePair<string, string> entry in Values) lines.Add(entry.Key + "=" + entry.Value);
+        File.WriteAllLines(FilePath, lines);
+    }
+}
