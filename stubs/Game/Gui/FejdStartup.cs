@@ -92,6 +92,7 @@ public class FejdStartup : MonoBehaviour
         m_startGamePanel = Panel("StartGame");
         m_creditsPanel = Panel("Credits");
         m_changeLog = Panel("ChangeLog");
+        m_changeLog.AddComponent<ChangeLog>();
         m_changeLogNotice = Panel("ChangeLogNotice");
         m_connectionFailedPanel = Panel("ConnectionFailed");
         m_removeCharacterDialog = Panel("RemoveCharacterDialog");
@@ -232,7 +233,7 @@ public class FejdStartup : MonoBehaviour
         if (exists || name.Length < 3) return;
         var profile = new PlayerProfile(name.ToLowerInvariant(), FileHelpers.FileSource.Local);
         profile.m_playerName = name;
-        profile.SavePlayerToDisk();
+        profile.Save();
         m_profiles = SaveSystem.GetAllPlayerProfiles();
         m_profileIndex = Math.Max(0, m_profiles.FindIndex(p => p.GetName() == name));
         m_newCharacterPanel.SetActive(false);

@@ -175,6 +175,7 @@ public class HotkeyBar : MonoBehaviour
     {
         public bool m_used;
         public GameObject m_go;
+        public GameObject m_equiped;
         public Image m_icon;
         public TMP_Text m_amount;
     }
@@ -211,9 +212,10 @@ public class HotkeyBar : MonoBehaviour
             var data = new ElementData { m_go = go };
             data.m_icon = GuiParts.Add<Image>(go.transform, "icon");
             data.m_amount = GuiParts.Add<TextMeshProUGUI>(go.transform, "amount");
+            data.m_equiped = GuiParts.Panel(go.transform, "equiped");
             m_elements.Add(data);
         }
-        foreach (ElementData e in m_elements) { e.m_used = false; e.m_icon.sprite = null; e.m_amount.text = ""; }
+        foreach (ElementData e in m_elements) { e.m_used = false; e.m_icon.sprite = null; e.m_amount.text = ""; e.m_equiped.SetActive(false); }
         foreach (ItemDrop.ItemData item in m_items)
         {
             if (item.m_gridPos.y != 0 || item.m_gridPos.x < 0 || item.m_gridPos.x >= m_elements.Count) continue;
@@ -221,6 +223,7 @@ public class HotkeyBar : MonoBehaviour
             e.m_used = true;
             e.m_icon.sprite = item.GetIcon();
             e.m_amount.text = item.m_stack > 1 ? item.m_stack.ToString() : "";
+            e.m_equiped.SetActive(item.m_equipped);
         }
     }
 }

@@ -320,6 +320,12 @@ public class GuiBar : MonoBehaviour
         m_value = Mathf.Clamp01(value);
         m_bar.sizeDelta = new Vector2(m_width * m_value, m_bar.sizeDelta.y);
     }
+
+    public void SetWidth(float width)
+    {
+        m_width = width;
+        SetValue(m_value);
+    }
 }
 
 public class UITooltip : MonoBehaviour

@@ -45,8 +45,9 @@ public class ServerListGui : MonoBehaviour
 
     public void Initialize()
     {
-        m_favoriteServersList = new LocalServerList();
-        m_recentServersList = new LocalServerList();
+        string folder = Utils.GetSaveDataPath(FileHelpers.FileSource.Local);
+        m_favoriteServersList = new LocalServerList("$menu_favorites", System.IO.Path.Combine(folder, "favorite_servers.txt"));
+        m_recentServersList = new LocalServerList("$menu_recent", System.IO.Path.Combine(folder, "recent_servers.txt"));
         m_serverLists.Clear();
         m_serverLists.Add(m_favoriteServersList);
         m_serverLists.Add(m_recentServersList);
@@ -78,6 +79,12 @@ public class ServerListGui : MonoBehaviour
     {
         string address = m_addServerTextInput.text;
         if (string.IsNullOrEmpty(address)) return;
+        int colon = address.LastIndexOf(':');
+        ushort port = 2456;
+        if (colon > 0 && ushort.TryParse(address.Substring(colon + 1), out ushort given)) { port = given; address = address.Substring(0, colon); }
+        var server = new ServerJoinData(address, port);
+        m_favoriteServersList.Add(server);
+        if (FejdStartup.instance != null) FejdStartup.instance.m_joinServer = server;
         m_addServerTextInput.text = "";
         m_isAwaitingServerAdd = false;
         m_filteredListOutdated = true;
@@ -232,4 +239,12 @@ public class EulaWindow : MonoBehaviour
     }
 }
 
-public class ChangeLog : MonoBehaviour { }
+public class ChangeLog : MonoBehaviour
+{
+    public TMP_Text m_textField;
+    public string m_changeLog = "";
+
+    public void Awake() { m_textField = GuiParts.Add<TextMeshProUGUI>(transform, "Text"); }
+
+    public string GetPlatformText() => m_changeLog;
+}
