@@ -71,7 +71,9 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth;
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
+        public RenderTextureFormat format;
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
+            new RenderTexture(width, height, depthBuffer) { format = format };
         public static void ReleaseTemporary(RenderTexture temp) => Destroy(temp);
         public bool Create() => true;
         public void Release() { }
@@ -86,7 +88,7 @@ namespace UnityEngine
         public Cubemap(int width, TextureFormat textureFormat, bool mipChain) { this.width = height = width; format = textureFormat; }
         public void SetPixels(Color[] colors, CubemapFace face) => m_faces[face] = (Color[])colors.Clone();
         public Color[] GetPixels(CubemapFace face) => m_faces.TryGetValue(face, out Color[] c) ? (Color[])c.Clone() : new Color[width * height];
-        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
     }
 
     public sealed class Sprite : Object

@@ -77,6 +77,14 @@ namespace UnityEngine
         public LightShadows shadows;
     }
 
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+
+    public class AnimatorControllerParameter
+    {
+        public string name;
+        public AnimatorControllerParameterType type;
+    }
+
     public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
 
     public sealed class Animator : Behaviour
@@ -93,9 +101,13 @@ namespace UnityEngine
         public void SetTrigger(string name) => m_parameters[name] = true;
         public void ResetTrigger(string name) => m_parameters.Remove(name);
         public RuntimeAnimatorController runtimeAnimatorController;
+        public AnimatorControllerParameter[] parameters => runtimeAnimatorController?.parameters ?? Array.Empty<AnimatorControllerParameter>();
     }
 
-    public class RuntimeAnimatorController : Object { }
+    public class RuntimeAnimatorController : Object
+    {
+        public AnimatorControllerParameter[] parameters = Array.Empty<AnimatorControllerParameter>();
+    }
 
     public sealed class Rigidbody : Component
     {

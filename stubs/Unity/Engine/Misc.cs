@@ -142,10 +142,14 @@ namespace UnityEngine
         public Keyframe(float time, float value) : this() { this.time = time; this.value = value; }
     }
 
+    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+
     [Serializable]
     public class AnimationCurve
     {
         public Keyframe[] keys = Array.Empty<Keyframe>();
+        public WrapMode preWrapMode = WrapMode.ClampForever;
+        public WrapMode postWrapMode = WrapMode.ClampForever;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public int length => keys.Length;
         public float Evaluate(float time)

@@ -325,12 +325,12 @@ namespace UnityEngine
                 }
             return null;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) { List<T> l = new List<T>(); GetComponentsInParent(includeInactive, l); return l.ToArray(); }
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
         {
-            List<T> l = new List<T>();
+            results.Clear();
             for (Transform t = m_transform; t != null; t = t.m_parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) t.gameObject.Collect(l, false, true);
-            return l.ToArray();
+                if (includeInactive || t.gameObject.activeInHierarchy) t.gameObject.Collect(results, false, true);
         }
 
         void Collect<T>(List<T> list, bool children, bool includeInactive)
@@ -441,6 +441,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type, bool includeInactive = false) => gameObject.GetComponentInParent(type, includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInParent(includeInactive, results);
         public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
         public void BroadcastMessage(string methodName) => gameObject.BroadcastMessage(methodName);
 
