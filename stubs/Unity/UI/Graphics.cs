@@ -18,10 +18,10 @@ namespace UnityEngine.UI
 
     public class VertexHelper
     {
-        public readonly List<Vector3> positions = new List<Vector3>();
-        public readonly List<Color> colors = new List<Color>();
-        public readonly List<Vector2> uvs = new List<Vector2>();
-        public readonly List<int> indices = new List<int>();
+        private readonly List<Vector3> positions = new List<Vector3>();
+        private readonly List<Color> colors = new List<Color>();
+        private readonly List<Vector2> uvs = new List<Vector2>();
+        private readonly List<int> indices = new List<int>();
         public int currentVertCount { get { return positions.Count; } }
         public void Clear() { positions.Clear(); colors.Clear(); uvs.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color color, Vector2 uv0) { positions.Add(position); colors.Add(color); uvs.Add(uv0); }
@@ -67,18 +67,18 @@ namespace UnityEngine.UI
         public void RegisterDirtyLayoutCallback(UnityAction action) { _dirtyLayout.Add(action); }
         public void UnregisterDirtyLayoutCallback(UnityAction action) { _dirtyLayout.Remove(action); }
 
-        public virtual void SetVerticesDirty()
+        internal void SetVerticesDirty()
         {
             foreach (UnityAction a in _dirtyVertices.ToArray()) a();
         }
 
-        public virtual void SetLayoutDirty()
+        internal void SetLayoutDirty()
         {
             LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
             foreach (UnityAction a in _dirtyLayout.ToArray()) a();
         }
 
-        public void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); }
+        internal void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); }
 
         protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
 

@@ -20,12 +20,7 @@ namespace UnityEngine.InputSystem
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
     }
 
-    public abstract class InputDevice
-    {
-        public string name { get { return GetType().Name; } }
-    }
-
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         public static Keyboard current { get; set; } = new Keyboard();
 
@@ -61,21 +56,20 @@ namespace UnityEngine.InputSystem
         public ButtonControl shiftKey { get; }
     }
 
-    public class Mouse : InputDevice
+    public class Mouse
     {
         public static Mouse current { get; set; } = new Mouse();
 
         public Vector2Control position { get; } = new Vector2Control("/Mouse/position");
         public Vector2Control scroll { get; } = new Vector2Control("/Mouse/scroll");
         public ButtonControl leftButton { get; } = new ButtonControl("/Mouse/leftButton");
-        public ButtonControl rightButton { get; } = new ButtonControl("/Mouse/rightButton");
         public ButtonControl middleButton { get; } = new ButtonControl("/Mouse/middleButton");
         public ButtonControl backButton { get; } = new ButtonControl("/Mouse/backButton");
         public ButtonControl forwardButton { get; } = new ButtonControl("/Mouse/forwardButton");
     }
 
     /// No pad is plugged in until the host or a test sets one.
-    public class Gamepad : InputDevice
+    public class Gamepad
     {
         public static Gamepad current { get; set; }
 
@@ -96,7 +90,6 @@ namespace UnityEngine.InputSystem
     {
         protected InputControl(string path) { this.path = path; }
         public string path { get; }
-        public string name { get { return path.Substring(path.LastIndexOf('/') + 1); } }
     }
 
     public struct InputBinding
@@ -105,10 +98,9 @@ namespace UnityEngine.InputSystem
 
         public InputBinding(string path) : this() { this.path = path; }
         public string path { get; set; }
-        public string overridePath { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
-        public string effectivePath { get { return string.IsNullOrEmpty(overridePath) ? path : overridePath; } }
+        public string effectivePath { get { return path; } }
 
         /// The control's name from the path, e.g. "<Keyboard>/f8" shows as "F8".
         public string ToDisplayString(DisplayStringOptions options = 0)
@@ -131,7 +123,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public IReadOnlyList<InputBinding> bindings { get { return _bindings; } }
-        public void AddBinding(string path) { _bindings.Add(new InputBinding(path)); }
     }
 
     public static class InputControlPath

@@ -48,12 +48,12 @@ namespace UnityEngine.UI
 
     public static class LayoutUtility
     {
-        public static float GetMinWidth(RectTransform rect) { return Get(rect, e => e.minWidth, 0f); }
-        public static float GetMinHeight(RectTransform rect) { return Get(rect, e => e.minHeight, 0f); }
+        internal static float GetMinWidth(RectTransform rect) { return Get(rect, e => e.minWidth, 0f); }
+        internal static float GetMinHeight(RectTransform rect) { return Get(rect, e => e.minHeight, 0f); }
         public static float GetPreferredWidth(RectTransform rect) { return Mathf.Max(GetMinWidth(rect), Get(rect, e => e.preferredWidth, 0f)); }
         public static float GetPreferredHeight(RectTransform rect) { return Mathf.Max(GetMinHeight(rect), Get(rect, e => e.preferredHeight, 0f)); }
-        public static float GetFlexibleWidth(RectTransform rect) { return Get(rect, e => e.flexibleWidth, 0f); }
-        public static float GetFlexibleHeight(RectTransform rect) { return Get(rect, e => e.flexibleHeight, 0f); }
+        internal static float GetFlexibleWidth(RectTransform rect) { return Get(rect, e => e.flexibleWidth, 0f); }
+        internal static float GetFlexibleHeight(RectTransform rect) { return Get(rect, e => e.flexibleHeight, 0f); }
 
         internal static float Preferred(RectTransform rect, int axis) { return axis == 0 ? GetPreferredWidth(rect) : GetPreferredHeight(rect); }
         internal static float Flexible(RectTransform rect, int axis) { return axis == 0 ? GetFlexibleWidth(rect) : GetFlexibleHeight(rect); }

@@ -73,7 +73,7 @@ namespace UnityEngine.UI
             Refresh(true);
         }
 
-        protected SelectionState currentSelectionState
+        private SelectionState currentSelectionState
         {
             get
             {
@@ -135,11 +135,8 @@ namespace UnityEngine.UI
                 : eventData.moveDir == MoveDirection.Up ? FindSelectableOnUp()
                 : eventData.moveDir == MoveDirection.Down ? FindSelectableOnDown()
                 : null;
-            if (next != null && next.IsActive())
-            {
-                eventData.selectedObject = next.gameObject;
-                if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(next.gameObject, eventData);
-            }
+            if (next != null && next.IsActive() && EventSystem.current != null)
+                EventSystem.current.SetSelectedGameObject(next.gameObject, eventData);
         }
 
         public virtual Selectable FindSelectableOnLeft() { return Find(Vector3.left, navigation.selectOnLeft); }
@@ -194,7 +191,6 @@ namespace UnityEngine.UI
         public class ToggleEvent : UnityEvent<bool> { }
 
         public Graphic graphic;
-        public ToggleGroup group;
         public ToggleEvent onValueChanged = new ToggleEvent();
         private bool _on;
 
@@ -211,7 +207,6 @@ namespace UnityEngine.UI
             if (_on == value) return;
             _on = value;
             if (graphic != null) graphic.CrossFadeAlpha(value ? 1f : 0f, 0f, true);
-            if (value && group != null) group.TurnOffOthers(this);
             if (notify) onValueChanged.Invoke(value);
         }
 
@@ -228,16 +223,7 @@ namespace UnityEngine.UI
         public virtual void OnSubmit(BaseEventData eventData) { Flip(); }
     }
 
-    public class ToggleGroup : UIBehaviour
-    {
-        internal void TurnOffOthers(Toggle on)
-        {
-            foreach (Toggle t in Object.FindObjectsOfType<Toggle>())
-                if (t != on && t.group == this) t.isOn = false;
-        }
-    }
-
-    public class Slider : Selectable, IDragHandler
+    public class Slider : Selectable
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public class SliderEvent : UnityEvent<float> { }
@@ -287,25 +273,11 @@ namespace UnityEngine.UI
     public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-        public class ScrollEvent : UnityEvent<float> { }
 
         public RectTransform handleRect;
         public Direction direction;
-        public float size = 0.2f;
-        public ScrollEvent onValueChanged = new ScrollEvent();
-        private float _value;
-
-        public float value
-        {
-            get { return _value; }
-            set
-            {
-                float v = Mathf.Clamp01(value);
-                if (v == _value) return;
-                _value = v;
-                onValueChanged.Invoke(v);
-            }
-        }
+        // Where the scrolled view stands, 0..1; the ScrollRect it serves keeps it current.
+        internal float value;
     }
 
     public class ScrollRect : UIBehaviour, IScrollHandler

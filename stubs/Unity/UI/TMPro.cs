@@ -215,7 +215,7 @@ namespace TMPro
             selectionStringFocusPosition = _text.Length;
         }
 
-        public void DeactivateInputField()
+        private void DeactivateInputField()
         {
             if (!isFocused) return;
             isFocused = false;
@@ -278,10 +278,9 @@ namespace TMPro
         private int _value;
 
         public RectTransform template;
-        public TMP_Text captionText;
         public List<OptionData> options = new List<OptionData>();
         public DropdownEvent onValueChanged = new DropdownEvent();
-        public bool IsExpanded { get; private set; }
+        private GameObject _list;
 
         public int value
         {
@@ -296,22 +295,24 @@ namespace TMPro
             int v = options.Count == 0 ? 0 : Mathf.Clamp(input, 0, options.Count - 1);
             if (v == _value) return;
             _value = v;
-            RefreshShownValue();
             if (notify) onValueChanged.Invoke(v);
         }
 
-        public void RefreshShownValue()
-        {
-            if (captionText != null) captionText.text = _value < options.Count ? options[_value].text : "";
-        }
-
+        // Opens the list: a copy of the template named "Dropdown List" under the dropdown.
         public void Show()
         {
-            if (!IsActive() || !IsInteractable()) return;
-            IsExpanded = true;
+            if (!IsActive() || !IsInteractable() || template == null || _list != null) return;
+            _list = Object.Instantiate(template.gameObject, transform, false);
+            _list.name = "Dropdown List";
+            _list.SetActive(true);
         }
 
-        public void Hide() { IsExpanded = false; }
+        protected override void OnDisable()
+        {
+            if (_list != null) Object.Destroy(_list);
+            _list = null;
+            base.OnDisable();
+        }
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
