@@ -391,7 +391,9 @@ public class PlayerProfile
         else player.GiveDefaultItems();
     }
 
-    public bool Save()
+    public bool Save() => SavePlayerToDisk();
+
+    public bool SavePlayerToDisk()
     {
         ZPackage pkg = new ZPackage();
         pkg.Write(m_playerID);

@@ -324,11 +324,11 @@ public class LocalServerList : IServerList
     public string m_filter = "";
     public List<ServerJoinData> m_servers = new List<ServerJoinData>();
 
-    public LocalServerList(string name, string path)
+    public LocalServerList(string name = "", string path = null)
     {
         m_name = name;
         m_path = path;
-        if (!File.Exists(path)) return;
+        if (path == null || !File.Exists(path)) return;
         foreach (string line in File.ReadAllLines(path))
         {
             int colon = line.LastIndexOf(':');
@@ -355,6 +355,7 @@ public class LocalServerList : IServerList
 
     public void Save()
     {
+        if (m_path == null) { ServerListUpdated?.Invoke(); return; }
         Directory.CreateDirectory(Path.GetDirectoryName(m_path));
         List<string> lines = new List<string>();
         foreach (ServerJoinData server in m_servers) lines.Add(server.ToString());
