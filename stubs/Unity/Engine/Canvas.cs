@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
-
     public sealed class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
@@ -16,14 +13,9 @@ namespace UnityEngine
 
         public RenderMode renderMode;
         public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
         public bool overrideSorting;
-        public bool pixelPerfect;
         public float referencePixelsPerUnit = 100f;
-        public float planeDistance = 100f;
         public Camera worldCamera;
-        public AdditionalCanvasShaderChannels additionalShaderChannels;
         float m_scaleFactor = 1f;
 
         public float scaleFactor
@@ -58,8 +50,6 @@ namespace UnityEngine
             }
         }
 
-        public int renderOrder => sortingOrder;
-
         public static void ForceUpdateCanvases() => SendWillRenderCanvases();
 
         internal static void SendWillRenderCanvases()
@@ -81,7 +71,6 @@ namespace UnityEngine
     {
         Color m_color = Color.white;
         float m_alpha = 1f;
-        public bool cull;
         public bool cullTransparentMesh;
 
         // The alpha after every canvas group above (up to one that ignores its parents).
@@ -97,10 +86,7 @@ namespace UnityEngine
             }
             return a;
         }
-        public Color GetColor() => m_color;
         public void SetColor(Color color) => m_color = color;
-        public float GetAlpha() => m_alpha;
         public void SetAlpha(float alpha) => m_alpha = alpha;
-        public void Clear() { }
     }
 }

@@ -10,16 +10,12 @@ namespace UnityEngine
         public Material[] sharedMaterials = Array.Empty<Material>();
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class MeshRenderer : Renderer
@@ -42,25 +38,19 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public void BakeMesh(Mesh mesh)
         {
-            mesh.vertices = (Vector3[])sharedMesh.vertices.Clone();
-            mesh.triangles = (int[])sharedMesh.triangles.Clone();
-            mesh.uv = (Vector2[])sharedMesh.uv.Clone();
             mesh.bounds = sharedMesh.bounds;
         }
     }
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
     }
 
     public sealed class LODGroup : Component
     {
-        LOD[] m_lods = Array.Empty<LOD>();
+        readonly LOD[] m_lods = Array.Empty<LOD>();
         public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-        public void SetLODs(LOD[] lods) => m_lods = (LOD[])lods.Clone();
     }
 
     public enum LightType { Spot, Directional, Point }
@@ -92,12 +82,7 @@ namespace UnityEngine
         readonly Dictionary<string, object> m_parameters = new Dictionary<string, object>();
         public AnimatorUpdateMode updateMode;
         public bool applyRootMotion;
-        public float speed = 1f;
         public void SetBool(string name, bool value) => m_parameters[name] = value;
-        public bool GetBool(string name) => m_parameters.TryGetValue(name, out object v) && v is bool b && b;
-        public void SetFloat(string name, float value) => m_parameters[name] = value;
-        public float GetFloat(string name) => m_parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => m_parameters[name] = value;
         public void SetTrigger(string name) => m_parameters[name] = true;
         public void ResetTrigger(string name) => m_parameters.Remove(name);
         public RuntimeAnimatorController runtimeAnimatorController;
@@ -109,13 +94,7 @@ namespace UnityEngine
         public AnimatorControllerParameter[] parameters = Array.Empty<AnimatorControllerParameter>();
     }
 
-    public sealed class Rigidbody : Component
-    {
-        public bool isKinematic;
-        public bool useGravity = true;
-        public Vector3 velocity;
-        public float mass = 1f;
-    }
+    public sealed class Rigidbody : Component { }
 
     public class Collider : Component
     {
@@ -125,20 +104,13 @@ namespace UnityEngine
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
-    public sealed class BoxCollider : Collider
-    {
-        public Vector3 center;
-        public Vector3 size = Vector3.one;
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
-    }
-
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public struct RaycastHit
     {
         public Vector3 point;
         public Vector3 normal;
-        public float distance;
+        internal float distance;
         public Collider collider;
         public Transform transform => collider?.transform;
     }
@@ -146,30 +118,19 @@ namespace UnityEngine
     public struct LayerMask
     {
         static readonly List<string> s_names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
         public static string LayerToName(int layer) => layer >= 0 && layer < s_names.Count ? s_names[layer] : "";
-        public static int NameToLayer(string layerName) => s_names.IndexOf(layerName);
+        static int NameToLayer(string layerName) => s_names.IndexOf(layerName);
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
             foreach (string n in layerNames) { int i = NameToLayer(n); if (i >= 0) mask |= 1 << i; }
             return mask;
         }
-        // The game stand-in names its layers here.
-        public static void SetLayerName(int layer, string name)
-        {
-            while (s_names.Count <= layer) s_names.Add("");
-            s_names[layer] = name;
-        }
     }
 
     // No physics runs: queries look only at enabled colliders' bounds, in plain geometry.
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-
         static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)
         {
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
@@ -207,8 +168,6 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
@@ -230,8 +189,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask) =>
-            CheckBox(center, halfExtents, orientation, layermask, QueryTriggerInteraction.UseGlobal);
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask, QueryTriggerInteraction queryTriggerInteraction)
         {
             Bounds box = new Bounds(center, halfExtents * 2f);

@@ -28,52 +28,19 @@ namespace UnityEngine
         JoystickButton14, JoystickButton15, JoystickButton16, JoystickButton17, JoystickButton18, JoystickButton19
     }
 
-    // Input is plain state: the host or a test presses keys and moves the mouse; PlayerLoopStandIn.Frame
-    // ends each frame's downs and ups.
-    public static class Input
-    {
-        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
-        static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
-        public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
-        public static string inputString { get; set; } = "";
-
-        public static void Press(KeyCode key) { if (s_held.Add(key)) s_down.Add(key); }
-        public static void Release(KeyCode key) { if (s_held.Remove(key)) s_up.Add(key); }
-        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
-        internal static void EndFrame() { s_down.Clear(); s_up.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
-
-        public static bool GetKey(KeyCode key) => s_held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
-    }
-
     public enum CursorMode { Auto, ForceSoftware }
-    public enum CursorLockMode { None, Locked, Confined }
 
     public static class Cursor
     {
         public static Texture2D texture { get; private set; }
         public static Vector2 hotspot { get; private set; }
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
         public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { Cursor.texture = texture; Cursor.hotspot = hotspot; }
     }
 
     public static class Random
     {
-        static System.Random s_random = new System.Random();
-        public static void InitState(int seed) => s_random = new System.Random(seed);
+        static readonly System.Random s_random = new System.Random();
         public static float value => (float)s_random.NextDouble();
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive);
         public static Vector3 insideUnitSphere
         {
             get
@@ -83,22 +50,12 @@ namespace UnityEngine
                 return v;
             }
         }
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                Vector2 v;
-                do v = new Vector2(value * 2f - 1f, value * 2f - 1f); while (v.sqrMagnitude > 1f);
-                return v;
-            }
-        }
     }
 
     public static class Resources
     {
         // Every live object of the type, inactive and assets included.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live().FindAll(type.IsInstanceOfType).ToArray();
     }
 
     // Bundles hold named assets; the game stand-in may load one (nothing is read from disk).
@@ -118,13 +75,12 @@ namespace UnityEngine
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.FindAll(b => b != null);
         public bool Contains(string name) => m_assets.ContainsKey(name);
         public Object LoadAsset(string name, Type type) => m_assets.TryGetValue(name, out Object o) && type.IsInstanceOfType(o) ? o : null;
-        public void Unload(bool unloadAllLoadedObjects) { s_loaded.Remove(this); DestroyImmediate(this); }
     }
 
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        static ScriptableObject CreateInstance(Type type)
         {
             ScriptableObject o = (ScriptableObject)Activator.CreateInstance(type, true);
             Messages.Send(o, "Awake");
@@ -139,7 +95,6 @@ namespace UnityEngine
     {
         public float time, value, inTangent, outTangent, inWeight, outWeight;
         public WeightedMode weightedMode;
-        public Keyframe(float time, float value) : this() { this.time = time; this.value = value; }
     }
 
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
@@ -150,21 +105,9 @@ namespace UnityEngine
         public Keyframe[] keys = Array.Empty<Keyframe>();
         public WrapMode preWrapMode = WrapMode.ClampForever;
         public WrapMode postWrapMode = WrapMode.ClampForever;
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public int length => keys.Length;
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (time <= keys[i].time)
-                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     [Serializable]
     public class RectOffset
@@ -173,13 +116,11 @@ namespace UnityEngine
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
-        public int vertical => top + bottom;
-        public override string ToString() => "RectOffset (l:" + left + " r:" + right + " t:" + top + " b:" + bottom + ")";
     }
 
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public static class QualitySettings
     {
@@ -223,22 +164,8 @@ namespace UnityEngine
         {
             color = Color.black;
             if (string.IsNullOrEmpty(htmlString)) return false;
-            string s = htmlString;
-            if (s[0] == '#') s = s.Substring(1);
-            else
-            {
-                switch (s.ToLowerInvariant())
-                {
-                    case "white": color = Color.white; return true;
-                    case "black": color = Color.black; return true;
-                    case "red": color = Color.red; return true;
-                    case "green": color = Color.green; return true;
-                    case "blue": color = Color.blue; return true;
-                    case "yellow": color = Color.yellow; return true;
-                    case "clear": color = Color.clear; return true;
-                    default: return false;
-                }
-            }
+            if (htmlString[0] != '#') return false;
+            string s = htmlString.Substring(1);
             if (s.Length == 3 || s.Length == 4)
             {
                 string wide = "";
@@ -263,5 +190,6 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.TextCore.LowLevel
 {
-    public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4105, RASTER = 4101, SDF = 4134, SDFAA_HINTED = 4169, SDFAA = 4165 }
+    // src names this namespace in a using; nothing in it is called.
+    public enum GlyphRenderMode { SDFAA = 4165 }
 }

@@ -7,10 +7,9 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
 
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
 
     public class Object
     {
@@ -40,7 +39,6 @@ namespace UnityEngine
             if (!Dead(obj)) PlayerLoopStandIn.s_doomed.Add((obj, Time.time + t));
         }
         public static void DestroyImmediate(Object obj) { if (!Dead(obj)) obj.DestroyNow(); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
 
         internal virtual void DestroyNow()
         {
@@ -72,15 +70,6 @@ namespace UnityEngine
             return list.ToArray();
         }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
-            FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-
-        internal static List<Object> Live()
-        {
-            List<Object> list = new List<Object>(s_live);
-            list.Sort((a, b) => a.m_id.CompareTo(b.m_id));
-            return list;
-        }
 
         static bool Found(Object o, bool includeInactive)
         {
@@ -95,9 +84,6 @@ namespace UnityEngine
             (T)Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, parent, false, (position, rotation));
-        public static Object Instantiate(Object original) => Clone(original, null, false, null);
 
         static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? place)
         {
@@ -140,7 +126,7 @@ namespace UnityEngine
         }
     }
 
-    // Copies a hierarchy the way the engine copies serialized data: public and [SerializeField] fields are
+    // Copies a hierarchy the way the engine copies serialized data: public fields are
     // copied (arrays, lists and plain classes deep, references into the copied hierarchy remapped); other
     // fields keep the new instance's initial values.
     static class CloneTree
@@ -189,7 +175,7 @@ namespace UnityEngine
             list = new List<FieldInfo>();
             for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && Serializable(f.FieldType))
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && f.IsPublic && Serializable(f.FieldType))
                         list.Add(f);
             s_fields[type] = list;
             return list;
@@ -256,10 +242,7 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_dying && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
-        public bool isStatic;
         public SceneManagement.Scene scene => SceneManagement.SceneManager.SceneOf(this);
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
@@ -270,8 +253,6 @@ namespace UnityEngine
                 if (m_transform is RectTransform rt) return rt;
                 return Transform.Upgrade(this);
             }
-            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             Component c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObject = this;
             m_components.Add(c);
@@ -287,14 +268,11 @@ namespace UnityEngine
                 if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+
         public T[] GetComponents<T>() { List<T> l = new List<T>(); Collect(l, false, false); return l.ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); Collect(results, false, false); }
-        public Component[] GetComponents(Type type) { List<Component> l = new List<Component>(); CollectType(type, l, false, false); return l.ToArray(); }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             List<Component> l = new List<Component>();
@@ -303,18 +281,10 @@ namespace UnityEngine
         }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { List<T> l = new List<T>(); Collect(l, true, includeInactive); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(results, true, includeInactive); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            List<Component> l = new List<Component>();
-            CollectType(type, l, true, includeInactive);
-            return l.ToArray();
-        }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (Transform t = m_transform; t != null; t = t.m_parent)
@@ -325,7 +295,6 @@ namespace UnityEngine
                 }
             return null;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) { List<T> l = new List<T>(); GetComponentsInParent(includeInactive, l); return l.ToArray(); }
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -405,13 +374,6 @@ namespace UnityEngine
                 if (!c.m_destroyed) c.Dispose();
             base.DestroyNow();
         }
-
-        public void SendMessage(string methodName) => Messages.SendAll(this, methodName);
-        public void BroadcastMessage(string methodName)
-        {
-            Messages.SendAll(this, methodName);
-            foreach (Transform child in m_transform.m_children.ToArray()) child.gameObject.BroadcastMessage(methodName);
-        }
     }
 
     public class Component : Object
@@ -420,30 +382,18 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.m_transform;
         public override string name { get => gameObject?.name ?? ""; set { if (gameObject != null) gameObject.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
-        public bool CompareTag(string tag) => gameObject.CompareTag(tag);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => gameObject.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInParent(includeInactive, results);
-        public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
-        public void BroadcastMessage(string methodName) => gameObject.BroadcastMessage(methodName);
 
         // Awake once, then OnEnable when a behaviour is enabled.
         internal void Wake()
@@ -537,17 +487,8 @@ namespace UnityEngine
         }
         internal void Forget(Coroutine c) => m_coroutines.Remove(c);
 
-        public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            PlayerLoopStandIn.s_invokes.Add(new PlayerLoopStandIn.Pending(this, methodName, Time.time + time, repeatRate));
-        }
-        public void CancelInvoke() => PlayerLoopStandIn.s_invokes.RemoveAll(p => p.owner == this);
-        public void CancelInvoke(string methodName) => PlayerLoopStandIn.s_invokes.RemoveAll(p => p.owner == this && p.method == methodName);
-        public bool IsInvoking() => PlayerLoopStandIn.s_invokes.Exists(p => p.owner == this);
+        public void Invoke(string methodName, float time) => PlayerLoopStandIn.s_invokes.Add(new PlayerLoopStandIn.Pending(this, methodName, Time.time + time));
         public bool IsInvoking(string methodName) => PlayerLoopStandIn.s_invokes.Exists(p => p.owner == this && p.method == methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     // Finds the engine's messages (Awake, OnEnable, Update, ...) by name on each type, once, and calls them.
@@ -563,8 +504,6 @@ namespace UnityEngine
             return s_cache[(type, name)] = m;
         }
 
-        public static bool Has(Object c, string name) => Find(c.GetType(), name) != null;
-
         // Calls the message; an exception is logged, not thrown, as the engine does.
         public static void Send(Object c, string name, params object[] args)
         {
@@ -574,8 +513,8 @@ namespace UnityEngine
                     m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
             if (m == null) return;
             try { m.Invoke(c, args.Length == 0 ? null : args); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, c); }
-            catch (Exception e) { Debug.LogException(e, c); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            catch (Exception e) { Debug.LogException(e); }
         }
 
         public static void SendAll(GameObject go, string name, params object[] args)

@@ -13,14 +13,7 @@ namespace UnityEngine
         internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         internal static readonly List<Pending> s_invokes = new List<Pending>();
 
-        internal sealed class Pending
-        {
-            public readonly MonoBehaviour owner;
-            public readonly string method;
-            public float at;
-            public readonly float repeat;
-            public Pending(MonoBehaviour owner, string method, float at, float repeat) { this.owner = owner; this.method = method; this.at = at; this.repeat = repeat; }
-        }
+        internal sealed record Pending(MonoBehaviour owner, string method, float at);
 
         public static void Frame(float deltaTime)
         {
@@ -37,7 +30,6 @@ namespace UnityEngine
             Canvas.SendWillRenderCanvases();
             RunCoroutines(true);
             DestroyPending();
-            Input.EndFrame();
         }
 
         static bool Due(List<Object> due, Object o) { due.Add(o); return true; }
@@ -64,8 +56,7 @@ namespace UnityEngine
             {
                 if (p.owner == null) { s_invokes.Remove(p); continue; }
                 if (!p.owner.m_live || Time.time < p.at) continue;
-                if (p.repeat < 0) s_invokes.Remove(p);
-                else p.at = Time.time + p.repeat;
+                s_invokes.Remove(p);
                 Messages.Send(p.owner, p.method);
             }
         }
@@ -78,7 +69,7 @@ namespace UnityEngine
         }
 
         // Objects passed to Object.Destroy go at the end of the frame (or when their delay is over).
-        public static void DestroyPending()
+        static void DestroyPending()
         {
             List<Object> due = new List<Object>();
             s_doomed.RemoveAll(d => d.at <= Time.time && Due(due, d.obj));
@@ -88,7 +79,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
@@ -106,18 +96,6 @@ namespace UnityEngine
         readonly float m_until;
         public WaitForSecondsRealtime(float time) { m_until = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < m_until;
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -158,7 +136,7 @@ namespace UnityEngine
                 IEnumerator top = m_stack.Peek();
                 bool moved;
                 try { moved = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e, m_owner); break; }
+                catch (Exception e) { Debug.LogException(e); break; }
                 if (!moved) { m_stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is IEnumerator nested) { m_stack.Push(nested); continue; }
@@ -180,11 +158,9 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
         public static double unscaledTimeAsDouble => s_unscaled;
-        public static double timeAsDouble => s_time;
         static double s_time, s_unscaled;
 
         internal static void Advance(float dt)
@@ -202,14 +178,12 @@ namespace UnityEngine
     public static class Screen
     {
         static int s_width = 1920, s_height = 1080;
-        public static int width { get => s_width; set => SetResolution(value, s_height, fullScreen); }
-        public static int height { get => s_height; set => SetResolution(s_width, value, fullScreen); }
-        public static bool fullScreen { get; set; } = true;
-        public static float dpi => 96f;
+        public static int width { get => s_width; set => Resize(value, s_height); }
+        public static int height { get => s_height; set => Resize(s_width, value); }
 
-        public static void SetResolution(int width, int height, bool fullscreen)
+        // The host sets the screen size; root canvases follow.
+        static void Resize(int width, int height)
         {
-            fullScreen = fullscreen;
             if (width == s_width && height == s_height) return;
             s_width = width;
             s_height = height;
@@ -222,65 +196,40 @@ namespace UnityEngine
     {
         public static event Action quitting;
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
         public static bool isBatchMode { get; set; }
-        public static string version { get; set; } = "0.0.0";
-        public static string productName { get; set; } = "Game";
         public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
-        public static string dataPath { get; set; } = AppContext.BaseDirectory;
-        public static bool isQuitting { get; private set; }
+        static bool s_quitting;
         public static RuntimePlatform platform { get; set; } = OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
         // The host ends the game here: quitting is raised once, OnApplicationQuit goes to every behaviour.
         public static void Quit()
         {
-            if (isQuitting) return;
-            isQuitting = true;
+            if (s_quitting) return;
+            s_quitting = true;
             foreach (MonoBehaviour b in Object.FindObjectsOfType<MonoBehaviour>(true)) Messages.Send(b, "OnApplicationQuit");
             quitting?.Invoke();
         }
-
-        public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
         // Every line written through Debug goes here too (the host and the game stand-in may listen).
         public static event Action<LogType, string> logged;
 
-        static void Write(LogType type, object message, Object context)
+        static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
             Console.WriteLine("[" + type + "] " + text);
             logged?.Invoke(type, text);
         }
 
-        public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogWarning(object message) => Write(LogType.Warning, message, null);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
-        public static void LogError(object message) => Write(LogType.Error, message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
+        public static void Log(object message) => Write(LogType.Log, message);
+        public static void LogWarning(object message) => Write(LogType.Warning, message);
+        public static void LogError(object message) => Write(LogType.Error, message);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-    }
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
     {

@@ -10,9 +10,6 @@ namespace UnityEngine.SceneManagement
     {
         internal string m_name;
         public string name => m_name;
-        public int buildIndex => SceneManager.s_order.IndexOf(m_name);
-        public bool isLoaded => m_name != null;
-        public bool IsValid() => m_name != null;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -22,25 +19,18 @@ namespace UnityEngine.SceneManagement
             return roots.ToArray();
         }
 
-        public static bool operator ==(Scene a, Scene b) => a.m_name == b.m_name;
-        public static bool operator !=(Scene a, Scene b) => a.m_name != b.m_name;
-        public override bool Equals(object o) => o is Scene s && s == this;
-        public override int GetHashCode() => m_name?.GetHashCode() ?? 0;
     }
 
     public static class SceneManager
     {
-        internal static readonly List<string> s_order = new List<string>();
         static string s_active = "";
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
 
         // The game stand-in builds each scene's objects in code: it sets this to a method taking the scene name.
         public static Action<string> sceneBuilder;
 
-        public static Scene GetActiveScene() => new Scene { m_name = s_active };
-        public static int sceneCount => 1;
+        static Scene GetActiveScene() => new Scene { m_name = s_active };
 
         internal static Scene SceneOf(GameObject go) => new Scene { m_name = go.transform.root.gameObject.m_dontDestroy ? "DontDestroyOnLoad" : s_active };
 
@@ -52,10 +42,8 @@ namespace UnityEngine.SceneManagement
             {
                 Scene old = GetActiveScene();
                 foreach (GameObject go in old.GetRootGameObjects()) Object.DestroyImmediate(go);
-                if (old.IsValid() && old.name != "") sceneUnloaded?.Invoke(old);
                 s_active = sceneName;
             }
-            if (!s_order.Contains(sceneName)) s_order.Add(sceneName);
             sceneBuilder?.Invoke(sceneName);
             sceneLoaded?.Invoke(new Scene { m_name = sceneName }, mode);
         }
@@ -73,7 +61,6 @@ namespace UnityEngine
         public float orthographicSize = 5f;
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
-        public float depth;
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public int cullingMask = -1;
@@ -87,7 +74,7 @@ namespace UnityEngine
             {
                 Camera first = null;
                 foreach (Camera c in FindObjectsOfType<Camera>())
-                    if (c.enabled && (first = first ?? c).CompareTag("MainCamera")) return c;
+                    if (c.enabled && (first = first ?? c).gameObject.tag == "MainCamera") return c;
                 return first;
             }
         }
