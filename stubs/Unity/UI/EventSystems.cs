@@ -50,6 +50,13 @@ namespace UnityEngine.EventSystems
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
+        public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, d) => h.OnPointerEnter((PointerEventData)d);
+        public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, d) => h.OnPointerExit((PointerEventData)d);
+        public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, d) => h.OnPointerDown((PointerEventData)d);
+        public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, d) => h.OnPointerUp((PointerEventData)d);
+        public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, d) => h.OnPointerClick((PointerEventData)d);
+        public static readonly EventFunction<IScrollHandler> scrollHandler = (h, d) => h.OnScroll((PointerEventData)d);
+        public static readonly EventFunction<ICancelHandler> cancelHandler = (h, d) => h.OnCancel(d);
         public static readonly EventFunction<IMoveHandler> moveHandler = (h, d) => h.OnMove((AxisEventData)d);
         public static readonly EventFunction<ISubmitHandler> submitHandler = (h, d) => h.OnSubmit(d);
         public static readonly EventFunction<ISelectHandler> selectHandler = (h, d) => h.OnSelect(d);
@@ -70,6 +77,24 @@ namespace UnityEngine.EventSystems
                 }
             }
             return any;
+        }
+
+        /// The nearest object at or above the target with an enabled handler of that kind.
+        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        {
+            for (Transform t = root != null ? root.transform : null; t != null; t = t.parent)
+                foreach (Component c in t.GetComponents<Component>())
+                    if (c is T && (!(c is Behaviour b) || b.isActiveAndEnabled)) return t.gameObject;
+            return null;
+        }
+
+        /// Runs the event on the nearest handler at or above the target and returns that object.
+        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction)
+            where T : IEventSystemHandler
+        {
+            GameObject handler = GetEventHandler<T>(root);
+            Execute(handler, eventData, callbackFunction);
+            return handler;
         }
     }
 
@@ -132,7 +157,7 @@ namespace UnityEngine.EventSystems
                     && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventDataCurrentPosition.position, null))
                     hits.Add(g);
             }
-            hits.Sort((a, b) => DrawOrder(b.transform).CompareTo(DrawOrder(a.transform)));
+            hits.Sort((a, b) => DrawOrder(b.transform, a.transform));
             foreach (Graphic g in hits) raycastResults.Add(new RaycastResult { gameObject = g.gameObject });
         }
 
@@ -155,11 +180,30 @@ namespace UnityEngine.EventSystems
             return true;
         }
 
-        // Depth-first position in the hierarchy: sibling indices from the root, compared as a path.
-        private static string DrawOrder(Transform t)
+        // Draw order: the root canvas's sorting order, then the root object (oldest first), then
+        // the sibling indices down the hierarchy; later draws on top.
+        private static int DrawOrder(Transform a, Transform b)
         {
-            string key = "";
-            for (; t != null; t = t.parent) key = t.GetSiblingIndex().ToString("D6") + "/" + key;
+            List<int> x = OrderKey(a), y = OrderKey(b);
+            for (int i = 0; i < x.Count && i < y.Count; i++)
+                if (x[i] != y[i]) return x[i].CompareTo(y[i]);
+            return x.Count.CompareTo(y.Count);
+        }
+
+        private static List<int> OrderKey(Transform t)
+        {
+            var key = new List<int>();
+            Transform root = t;
+            int sorting = 0;
+            for (; t != null; t = t.parent)
+            {
+                key.Insert(0, t.GetSiblingIndex());
+                Canvas canvas = t.GetComponent<Canvas>();
+                if (canvas != null) sorting = canvas.sortingOrder;
+                root = t;
+            }
+            key[0] = root.gameObject.GetInstanceID();
+            key.Insert(0, sorting);
             return key;
         }
     }

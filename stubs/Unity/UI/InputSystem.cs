@@ -222,5 +222,75 @@ namespace UnityEngine.InputSystem.Controls
 
 namespace UnityEngine.InputSystem.UI
 {
-    public class InputSystemUIInputModule : BaseInputModule { }
+    /// Turns the device state into UI events each frame: the mouse over raycast targets gives
+    /// enter/exit, down/up/click and scroll; arrows or the d-pad move the selection, Enter or the
+    /// south button submits, Escape or the east button cancels.
+    public class InputSystemUIInputModule : BaseInputModule
+    {
+        private GameObject _hover, _pressed, _clickTarget;
+
+        private void Update()
+        {
+            EventSystem events = EventSystem.current;
+            if (events == null) return;
+            Mouse mouse = Mouse.current;
+            if (mouse != null) Pointer(events, mouse);
+            Keys(events);
+        }
+
+        private void Pointer(EventSystem events, Mouse mouse)
+        {
+            var hits = new List<RaycastResult>();
+            var data = new PointerEventData(events) { position = mouse.position.ReadValue(), pointerId = -1 };
+            events.RaycastAll(data, hits);
+            data.pointerCurrentRaycast = hits.Count > 0 ? hits[0] : new RaycastResult();
+            GameObject over = data.pointerCurrentRaycast.gameObject;
+            if (over != _hover)
+            {
+                ExecuteEvents.ExecuteHierarchy(_hover, data, ExecuteEvents.pointerExitHandler);
+                _hover = over;
+                ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.pointerEnterHandler);
+            }
+            if (mouse.leftButton.wasPressedThisFrame)
+            {
+                _pressed = ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.pointerDownHandler);
+                _clickTarget = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
+                if (_pressed == null && over == null) events.SetSelectedGameObject(null, data);
+            }
+            if (mouse.leftButton.wasReleasedThisFrame)
+            {
+                ExecuteEvents.Execute(_pressed, data, ExecuteEvents.pointerUpHandler);
+                if (_clickTarget != null && _clickTarget == ExecuteEvents.GetEventHandler<IPointerClickHandler>(over))
+                    ExecuteEvents.Execute(_clickTarget, data, ExecuteEvents.pointerClickHandler);
+                _pressed = _clickTarget = null;
+            }
+            if (mouse.scroll.ReadValue() != Vector2.zero)
+                ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.scrollHandler);
+        }
+
+        private static void Keys(EventSystem events)
+        {
+            GameObject selected = events.currentSelectedGameObject;
+            if (selected == null) return;
+            Keyboard kb = Keyboard.current;
+            Gamepad pad = Gamepad.current;
+            MoveDirection dir =
+                Down(kb?[Key.LeftArrow], pad?.dpad.left) ? MoveDirection.Left
+                : Down(kb?[Key.RightArrow], pad?.dpad.right) ? MoveDirection.Right
+                : Down(kb?[Key.UpArrow], pad?.dpad.up) ? MoveDirection.Up
+                : Down(kb?[Key.DownArrow], pad?.dpad.down) ? MoveDirection.Down
+                : MoveDirection.None;
+            if (dir != MoveDirection.None)
+                ExecuteEvents.Execute(selected, new AxisEventData(events) { moveDir = dir }, ExecuteEvents.moveHandler);
+            if (Down(kb?[Key.Enter], pad?.buttonSouth))
+                ExecuteEvents.Execute(events.currentSelectedGameObject, new BaseEventData(events), ExecuteEvents.submitHandler);
+            if (Down(kb?[Key.Escape], pad?.buttonEast))
+                ExecuteEvents.Execute(events.currentSelectedGameObject, new BaseEventData(events), ExecuteEvents.cancelHandler);
+        }
+
+        private static bool Down(ButtonControl key, ButtonControl button)
+        {
+            return (key != null && key.wasPressedThisFrame) || (button != null && button.wasPressedThisFrame);
+        }
+    }
 }
