@@ -132,7 +132,7 @@ public class BuildUi : MonoBehaviour
     {
         m_open = true;
         gameObject.SetActive(true);
-        Hud.instance.m_pieceSelectionVisible = true;
+        if (Hud.instance != null) Hud.instance.m_pieceSelectionVisible = true;
     }
 
     public void CloseBuildMenu()
