@@ -77,6 +77,14 @@ namespace UnityEngine
         public LightShadows shadows;
     }
 
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+
+    public class AnimatorControllerParameter
+    {
+        public string name;
+        public AnimatorControllerParameterType type;
+    }
+
     public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
 
     public sealed class Animator : Behaviour
@@ -91,6 +99,14 @@ namespace UnityEngine
         public float GetFloat(string name) => m_parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void SetInteger(string name, int value) => m_parameters[name] = value;
         public void SetTrigger(string name) => m_parameters[name] = true;
+        public void ResetTrigger(string name) => m_parameters.Remove(name);
+        public RuntimeAnimatorController runtimeAnimatorController;
+        public AnimatorControllerParameter[] parameters => runtimeAnimatorController?.parameters ?? Array.Empty<AnimatorControllerParameter>();
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
+        public AnimatorControllerParameter[] parameters = Array.Empty<AnimatorControllerParameter>();
     }
 
     public sealed class Rigidbody : Component
@@ -161,7 +177,7 @@ namespace UnityEngine
                     yield return c;
         }
 
-        static bool Hits(Bounds b, Vector3 origin, Vector3 direction, float maxDistance, out float distance)
+        internal static bool RayHits(Bounds b, Vector3 origin, Vector3 direction, float maxDistance, out float distance)
         {
             distance = 0f;
             float tMin = 0f, tMax = maxDistance;
@@ -186,7 +202,7 @@ namespace UnityEngine
             List<RaycastHit> hits = new List<RaycastHit>();
             Vector3 d = direction.normalized;
             foreach (Collider c in Colliders(layerMask, queryTriggerInteraction))
-                if (Hits(c.bounds, origin, d, maxDistance, out float t))
+                if (RayHits(c.bounds, origin, d, maxDistance, out float t))
                     hits.Add(new RaycastHit { collider = c, distance = t, point = origin + d * t, normal = -d });
             return hits.ToArray();
         }

@@ -325,12 +325,12 @@ namespace UnityEngine
                 }
             return null;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) { List<T> l = new List<T>(); GetComponentsInParent(includeInactive, l); return l.ToArray(); }
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
         {
-            List<T> l = new List<T>();
+            results.Clear();
             for (Transform t = m_transform; t != null; t = t.m_parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) t.gameObject.Collect(l, false, true);
-            return l.ToArray();
+                if (includeInactive || t.gameObject.activeInHierarchy) t.gameObject.Collect(results, false, true);
         }
 
         void Collect<T>(List<T> list, bool children, bool includeInactive)
@@ -441,6 +441,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type, bool includeInactive = false) => gameObject.GetComponentInParent(type, includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInParent(includeInactive, results);
         public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
         public void BroadcastMessage(string methodName) => gameObject.BroadcastMessage(methodName);
 
@@ -464,7 +465,8 @@ namespace UnityEngine
 
         internal void Dispose()
         {
-            if (this is Behaviour b && b.m_live) { b.m_live = false; if (this is MonoBehaviour mb) mb.StopAllCoroutines(); Messages.Send(this, "OnDisable"); }
+            if (this is MonoBehaviour mb) mb.StopAllCoroutines();
+            if (this is Behaviour b && b.m_live) { b.m_live = false; Messages.Send(this, "OnDisable"); }
             if (m_awoken) Messages.Send(this, "OnDestroy");
             base.DestroyNow();
             if (this is MonoBehaviour m) MonoBehaviour.s_all.Remove(m);

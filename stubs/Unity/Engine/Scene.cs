@@ -94,7 +94,8 @@ namespace UnityEngine
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public float aspect => pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight;
+        float? m_aspect;
+        public float aspect { get => m_aspect ?? (pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight); set => m_aspect = value; }
 
         // Nothing is drawn: a render leaves the target texture as it is.
         public void Render() { }
@@ -107,6 +108,12 @@ namespace UnityEngine
             float s = Scale(p.z);
             if (s == 0) s = 1e-6f;
             return new Vector3(pixelWidth / 2f + p.x / s * pixelHeight / 2f, pixelHeight / 2f + p.y / s * pixelHeight / 2f, p.z);
+        }
+
+        public Ray ScreenPointToRay(Vector3 pos)
+        {
+            Vector3 near = ScreenToWorldPoint(new Vector3(pos.x, pos.y, orthographic ? 0f : 1f));
+            return orthographic ? new Ray(near, transform.forward) : new Ray(transform.position, near - transform.position);
         }
 
         public Vector3 ScreenToWorldPoint(Vector3 position)
