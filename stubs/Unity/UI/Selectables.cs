@@ -338,4 +338,12 @@ namespace UnityEngine.UI
 
         public virtual void OnScroll(PointerEventData data) { }
     }
+
+    // The legacy text field: focused while it is the selection.
+    public class InputField : Selectable
+    {
+        public bool isFocused { get; private set; }
+        public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); isFocused = IsInteractable(); }
+        public override void OnDeselect(BaseEventData eventData) { isFocused = false; base.OnDeselect(eventData); }
+    }
 }
