@@ -563,7 +563,7 @@ internal static class KitNavigation
 
         [HarmonyPostfix]
         [HarmonyPatch(typeof(Selectable),
-            nameof(Selectable.OnDisable))]
+            "OnDisable")]
         private static void Disabled(Selectable __instance)
         {
             Transform target = __instance.transform;
