@@ -310,7 +310,10 @@ public interface IServerList
 {
     string DisplayName { get; }
     bool CanRefresh { get; }
+    DateTime LastRefreshTimeUtc { get; }
     event Action ServerListUpdated;
+    void Tick();
+    void OnClose();
     void Refresh();
     void SetFilter(string filter, bool refresh);
     void GetFilteredList(List<ServerListEntryData> list);
@@ -323,6 +326,7 @@ public class LocalServerList : IServerList
     public string m_path;
     public string m_filter = "";
     public List<ServerJoinData> m_servers = new List<ServerJoinData>();
+    public DateTime LastRefreshTimeUtc { get; private set; } = DateTime.UtcNow;
 
     public LocalServerList(string name = "", string path = null)
     {
@@ -340,6 +344,14 @@ public class LocalServerList : IServerList
     public bool CanRefresh => true;
     public event Action ServerListUpdated;
     public bool Contains(ServerJoinData server) => m_servers.Contains(server);
+    public int Count => m_servers.Count;
+    public bool TryGetIndexOf(ServerJoinData server, out int index) => (index = m_servers.IndexOf(server)) >= 0;
+
+    public void Swap(int a, int b)
+    {
+        (m_servers[a], m_servers[b]) = (m_servers[b], m_servers[a]);
+        Save();
+    }
 
     public void Add(ServerJoinData server)
     {
@@ -363,7 +375,9 @@ public class LocalServerList : IServerList
         ServerListUpdated?.Invoke();
     }
 
-    public void Refresh() => ServerListUpdated?.Invoke();
+    public void Refresh() { LastRefreshTimeUtc = DateTime.UtcNow; ServerListUpdated?.Invoke(); }
+    public void Tick() { }
+    public void OnClose() { }
     public void SetFilter(string filter, bool refresh) { m_filter = filter ?? ""; if (refresh) Refresh(); }
 
     public void GetFilteredList(List<ServerListEntryData> list)

@@ -87,6 +87,14 @@ public class SE_Cozy : SE_Stats
 public class EffectList
 {
     public GameObject[] m_effectPrefabs = new GameObject[0];
+
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
+    {
+        GameObject[] made = new GameObject[m_effectPrefabs.Length];
+        for (int i = 0; i < made.Length; i++)
+            if (m_effectPrefabs[i] != null) made[i] = UnityEngine.Object.Instantiate(m_effectPrefabs[i], basePos, baseRot);
+        return made;
+    }
 }
 
 public class Bed : MonoBehaviour
@@ -147,5 +155,54 @@ public static class PlatformPrefs
         List<string> lines = new List<string>();
         foreach (KeyValuePair<string, string> entry in Values) lines.Add(entry.Key + "=" + entry.Value);
         File.WriteAllLines(FilePath, lines);
+    }
+}
+
+public class WorldGenerator
+{
+    public static WorldGenerator instance;
+    public World m_world;
+    public WorldGenerator(World world) { m_world = world; instance = this; }
+    public float GetHeight(Vector3 point) => 0f;
+}
+
+public enum UGCType { CharacterName, WorldName, ServerName, Text, Chat }
+
+public static class CensorShittyWords
+{
+    public static HashSet<string> s_blocked = new HashSet<string>();
+
+    public static string FilterUGC(string text, UGCType type, long playerID = 0L)
+    {
+        if (string.IsNullOrEmpty(text)) return text;
+        foreach (string word in s_blocked) text = text.Replace(word, new string('*', word.Length));
+        return text;
+    }
+}
+
+public static class CheatUtils
+{
+    public static bool HasCheatedProperties(ItemDrop.ItemData item)
+        => item.m_quality > item.m_shared.m_maxQuality || item.m_stack > item.m_shared.m_maxStackSize;
+}
+
+public static class ZPlayFabMatchmaking
+{
+    public static bool IsJoinCode(string text)
+    {
+        if (text == null || text.Length != 6) return false;
+        foreach (char c in text) if (!char.IsDigit(c)) return false;
+        return true;
+    }
+}
+
+public static class ServerJoinDataUtils
+{
+    public static void GetAddressAndPortFromString(string text, out string address, out ushort port)
+    {
+        port = 2456;
+        address = text;
+        int colon = text.LastIndexOf(':');
+        if (colon > 0 && text.IndexOf(':') == colon && ushort.TryParse(text.Substring(colon + 1), out ushort parsed)) { address = text.Substring(0, colon); port = parsed; }
     }
 }

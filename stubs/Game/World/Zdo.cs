@@ -258,6 +258,7 @@ public class ZDO
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => ZDOExtraData.GetVec3(m_uid, hash, out Vector3 v) ? v : defaultValue;
     public bool GetVec3(int hash, out Vector3 value) => ZDOExtraData.GetVec3(m_uid, hash, out value);
+    public bool GetVec3(string name, out Vector3 value) => GetVec3(name.GetStableHashCode(), out value);
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => ZDOExtraData.GetQuaternion(m_uid, hash, out Quaternion v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => ZDOExtraData.GetInt(m_uid, hash, out int v) ? v : defaultValue;
@@ -595,6 +596,13 @@ public class ZNetScene : MonoBehaviour
         ZNetView view = go.GetComponent<ZNetView>();
         if (view != null) { view.SetZDO(zdo); m_instances[zdo] = view; }
         return go;
+    }
+
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null) { ZDO zdo = view.GetZDO(); view.SetZDO(null); m_instances.Remove(zdo); ZDOMan.instance?.DestroyZDO(zdo); }
+        UnityEngine.Object.Destroy(go);
     }
 
     public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
