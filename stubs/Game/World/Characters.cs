@@ -263,9 +263,9 @@ public class Character : MonoBehaviour
     public float m_health = 100f;
     public int m_level = 1;
     public ZNetView m_nview;
-    public SEMan m_seman;
+    [NonSerialized] public SEMan m_seman;
     public BaseAI m_baseAI;
-    public HitData m_lastHit;
+    [NonSerialized] public HitData m_lastHit;
 
     public virtual void Awake()
     {
@@ -317,7 +317,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    [NonSerialized] public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
     public ItemDrop.ItemData m_chestItem;

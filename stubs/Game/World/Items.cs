@@ -675,7 +675,7 @@ public class Container : MonoBehaviour
     public bool m_autoDestroyEmpty;
     public ZNetView m_nview;
     public Piece m_piece;
-    public Inventory m_inventory;
+    [NonSerialized] public Inventory m_inventory;
     public bool m_inUse;
     public bool m_loading;
     public uint m_lastRevision = uint.MaxValue;

@@ -98,6 +98,11 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_profile;
 
+    public void Start()
+    {
+        if (Player.m_localPlayer == null) SpawnPlayer(m_profile.HaveCustomSpawnPoint() ? m_profile.GetCustomSpawnPoint() : m_profile.GetHomePoint());
+    }
+
     public void Update() => UpdateRespawn(Time.deltaTime);
 
     public bool WaitingForRespawn() => m_requestRespawn;
@@ -130,6 +135,7 @@ public class Game : MonoBehaviour
         if (Player.m_localPlayer != null && !Player.m_localPlayer.IsDead()) return Player.m_localPlayer;
         if (Player.m_localPlayer != null) Player.m_localPlayer.m_nview.Destroy();
         GameObject go = m_playerPrefab != null ? UnityEngine.Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity) : new GameObject("Player");
+        if (go.GetComponent<ZNetView>() == null) go.AddComponent<ZNetView>();
         Player player = go.GetComponent<Player>() ?? go.AddComponent<Player>();
         if (ZNet.instance != null) ZNet.instance.SetCharacterID(player.GetZDOID());
         player.SetLocalPlayer();

@@ -509,7 +509,7 @@ public class ZNetView : MonoBehaviour
     public bool m_distant;
     public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
-    public ZDO m_zdo;
+    [NonSerialized] public ZDO m_zdo;
     public Dictionary<int, ZRoutedRpc.RoutedMethod> m_functions = new Dictionary<int, ZRoutedRpc.RoutedMethod>();
 
     public void Awake()
