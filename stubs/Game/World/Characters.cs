@@ -38,8 +38,6 @@ public class HitData
             m_fire += other.m_fire * multiplier; m_frost += other.m_frost * multiplier; m_lightning += other.m_lightning * multiplier;
             m_poison += other.m_poison * multiplier; m_spirit += other.m_spirit * multiplier;
         }
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
     }
 
@@ -59,7 +57,6 @@ public class HitData
         return go != null ? go.GetComponent<Character>() : null;
     }
 
-    public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 
     public void Serialize(ref ZPackage pkg)
@@ -103,7 +100,6 @@ public class Skills : MonoBehaviour
         max = Mathf.Lerp(0.4f, 1f, Mathf.Min(1f, factor * 0.85f + 0.15f));
     }
 
-    public void RaiseSkill(SkillType skill, float factor = 1f) => m_skillData[skill] = Mathf.Min(100f, GetSkillLevel(skill) + factor);
 
     public void Save(ZPackage pkg)
     {
@@ -489,7 +485,6 @@ public class Player : Humanoid
     public bool m_teleporting;
     public Vector3 m_teleportTargetPos;
     public Quaternion m_teleportTargetRot;
-    public Piece m_placementGhostPiece;
     public PieceTable m_buildPieces;
     public Skills m_skills;
     public StatusEffect m_guardianSE;
@@ -497,11 +492,8 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public List<Food> m_foods = new List<Food>();
     public HashSet<string> m_knownRecipes = new HashSet<string>();
-    public Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     public HashSet<string> m_knownMaterial = new HashSet<string>();
     public HashSet<string> m_trophies = new HashSet<string>();
-    public HashSet<string> m_uniques = new HashSet<string>();
-    public List<string> m_uniqueKeys = new List<string>();
     public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
     public int m_comfortLevel;
     public bool m_pvp;
@@ -529,7 +521,6 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public static Player GetPlayer(long playerID) => s_players.Find(p => p.GetPlayerID() == playerID);
 
     public void SetLocalPlayer()
     {
@@ -547,11 +538,9 @@ public class Player : Humanoid
     }
 
     public long GetPlayerID() => m_playerID;
-    public string GetPlayerName() => m_playerName;
     public override string GetHoverName() => m_playerName;
     public override bool IsPlayer() => true;
     public override bool IsPVPEnabled() => m_pvp;
-    public void SetPVP(bool enabled) => m_pvp = enabled;
 
     public void OnSpawned(bool spawnValkyrie) { }
 
@@ -659,6 +648,7 @@ public class Player : Humanoid
     public override void OnDeath()
     {
         if (!m_nview.IsOwner()) return;
+        Game.instance?.GetPlayerProfile().SetDeathPoint(transform.position);
         UnequipAllItems();
         GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player_tombstone") : null;
         if (prefab != null && m_inventory.NrOfItems() > 0)
@@ -734,5 +724,4 @@ public class PlayerController : MonoBehaviour
     public Player m_character;
     public void Awake() => m_character = GetComponent<Player>();
     public bool TakeInput() => m_character != null && m_character == Player.m_localPlayer && !Game.IsPaused();
-    public void FixedUpdate() { if (TakeInput()) { } }
 }

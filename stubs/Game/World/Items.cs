@@ -20,17 +20,14 @@ public class ItemDrop : MonoBehaviour
             public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
             public float m_scaleWeightByQuality;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
-            public float m_equipDuration = 1f;
             public int m_variants;
             public string m_subtitle = "";
             public string m_setName = "";
@@ -54,12 +51,9 @@ public class ItemDrop : MonoBehaviour
             public float m_foodBurnTime;
             public float m_foodRegen;
             public bool m_useDurability;
-            public bool m_destroyBroken = true;
             public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
             public float m_armor;
             public float m_armorPerLevel;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
@@ -72,7 +66,6 @@ public class ItemDrop : MonoBehaviour
             public float m_maxAdrenaline;
             public StatusEffect m_fullAdrenalineSE;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
-            public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_attackForce = 30f;
@@ -104,7 +97,6 @@ public class ItemDrop : MonoBehaviour
         public bool m_equipped;
         public GameObject m_dropPrefab;
         public float m_lastAttackTime;
-        public GameObject m_lastProjectile;
 
         public ItemData Clone()
         {
@@ -118,9 +110,6 @@ public class ItemDrop : MonoBehaviour
             or ItemType.Shoulder or ItemType.Ammo or ItemType.Torch or ItemType.Utility or ItemType.Trinket;
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon
             or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
-        public bool IsTwoHanded() => m_shared.m_itemType is ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Bow;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null;
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null;
 
         public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name
             && (m_shared.m_maxQuality > 1 ? m_quality == other.m_quality : true) && m_variant == other.m_variant;
@@ -209,9 +198,6 @@ public class ItemDrop : MonoBehaviour
 
     public ItemData m_itemData = new ItemData();
     public ZNetView m_nview;
-    public string m_autoStackItemName;
-    public bool m_autoPickup = true;
-    public float m_spawnTime;
     public Action<ItemDrop> m_onDrop;
 
     public void SetQuality(int quality)
@@ -313,13 +299,6 @@ public class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
         foreach (ItemDrop.ItemData item in m_inventory) if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item;
-        return null;
-    }
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if ((isPrefabName ? item.m_dropPrefab != null && item.m_dropPrefab.name == name : item.m_shared.m_name == name) && (quality < 0 || item.m_quality == quality)) return item;
         return null;
     }
 
@@ -540,7 +519,6 @@ public class Inventory
         return false;
     }
 
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name) > 0;
 
     public void MoveAll(Inventory fromInventory)
     {
@@ -652,17 +630,6 @@ public class ObjectDB : MonoBehaviour
             if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
         return null;
     }
-
-    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        List<ItemDrop> list = new List<ItemDrop>();
-        foreach (GameObject go in m_items)
-        {
-            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_itemType == type && go.name.StartsWith(startWith)) list.Add(drop);
-        }
-        return list;
-    }
 }
 
 public class Container : MonoBehaviour
@@ -679,7 +646,6 @@ public class Container : MonoBehaviour
     public bool m_inUse;
     public bool m_loading;
     public uint m_lastRevision = uint.MaxValue;
-    public string m_lastDataString = "";
     public float m_lastTakeAllTime;
 
     public void Awake()
@@ -830,10 +796,8 @@ public class Container : MonoBehaviour
 public class TombStone : MonoBehaviour
 {
     public string m_text = "$piece_tombstone";
-    public float m_despawnTime = 600f;
     public Container m_container;
     public ZNetView m_nview;
-    public GameObject m_floater;
 
     public void Awake()
     {
@@ -849,7 +813,6 @@ public class TombStone : MonoBehaviour
     }
 
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
-    public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "") : "";
     public bool IsOwner() => Game.instance != null && GetOwner() == Game.instance.GetPlayerProfile().GetPlayerID();
 
     public void Update() => UpdateDespawn();
@@ -876,9 +839,7 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public bool m_upgraderResource;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
@@ -891,7 +852,6 @@ public class Piece : MonoBehaviour
     public Sprite m_icon;
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
-    public GameObject m_comfortObject;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public string m_dlc = "";
@@ -903,7 +863,6 @@ public class Piece : MonoBehaviour
     public int GetComfort() => m_comfort;
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L;
     public bool IsCreator() => Game.instance != null && GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID();
-    public void SetCreator(long uid) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
 
     public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
     {
@@ -917,8 +876,6 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
 }
 
 public class Recipe : ScriptableObject
@@ -926,8 +883,6 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;

@@ -69,13 +69,6 @@ public class ZPackage
     }
 
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
-    public ZPackage ReadCompressedPackage()
-    {
-        using GZipStream zip = new GZipStream(new MemoryStream(ReadByteArray()), CompressionMode.Decompress);
-        MemoryStream output = new MemoryStream();
-        zip.CopyTo(output);
-        return new ZPackage(output.ToArray());
-    }
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public byte ReadByte() => m_reader.ReadByte();
     public sbyte ReadSByte() => m_reader.ReadSByte();
@@ -93,10 +86,8 @@ public class ZPackage
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
-    public Vector2s ReadVector2s() => new Vector2s(m_reader.ReadInt16(), m_reader.ReadInt16());
     public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public void SetPos(int pos) => m_stream.Position = pos;
     public int GetPos() => (int)m_stream.Position;
@@ -187,7 +178,6 @@ public class ZRpc : IDisposable
     public ZRpc(ISocket socket) { m_socket = socket; }
     public ZRpc() { }
 
-    public ISocket GetSocket() => m_socket;
     public bool IsConnected() => m_socket == null || m_socket.IsConnected();
     public void Dispose() { m_functions.Clear(); m_socket = null; }
 
@@ -396,7 +386,6 @@ public static class Version
     public enum Item { Base = 100, Current = 106 }
     public const uint c_networkVersion = 34;
     public static string CurrentVersion = "0.221.4";
-    public static string GetVersionString() => CurrentVersion;
 }
 
 public partial class ZNet : MonoBehaviour
@@ -558,7 +547,6 @@ public partial class ZNet : MonoBehaviour
 
     public List<PlayerInfo> GetPlayerList() => m_players;
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
     public string GetWorldName() => m_world != null ? m_world.m_name : "";
     public List<ZNetPeer> GetPeers() => m_peers;

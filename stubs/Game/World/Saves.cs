@@ -194,7 +194,6 @@ public static class SaveSystem
     public static string MainOKFileName(bool backup) => backup ? "save.old.ok" : "save.ok";
     public static uint GetSaveNumber() => s_saveNumber;
     public static bool HasSessionFlag(SaveSystemSessionFlags flag) => (s_sessionFlags & flag) != 0;
-    public static void SetSessionFlag(SaveSystemSessionFlags flag) => s_sessionFlags |= flag;
 
     public static void BeginSave(FileHelpers.FileSource fileSource) => s_saving = true;
 
@@ -371,7 +370,6 @@ public class PlayerProfile
     public bool HaveCustomSpawnPoint() => m_haveCustomSpawnPoint;
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint;
     public void SetCustomSpawnPoint(Vector3 point) { m_customSpawnPoint = point; m_haveCustomSpawnPoint = true; }
-    public void ClearCustomSpawnPoint() => m_haveCustomSpawnPoint = false;
     public void SetLogoutPoint(Vector3 point) { m_logoutPoint = point; m_haveLogoutPoint = true; }
     public void SetDeathPoint(Vector3 point) { m_deathPoint = point; m_haveDeathPoint = true; }
     public bool HaveDeathPoint() => m_haveDeathPoint;

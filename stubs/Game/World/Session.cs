@@ -184,7 +184,6 @@ public class GameCamera : MonoBehaviour
 public class EnvSetup
 {
     public string m_name = "Clear";
-    public bool m_default = true;
 }
 
 public class EnvMan : MonoBehaviour
@@ -233,7 +232,6 @@ public class PrivateArea : MonoBehaviour
     public void OnDestroy() => m_allAreas.Remove(this);
     public bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("enabled");
     public bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
-    public bool HaveLocalAccess() => m_nview == null || !m_nview.IsValid() || m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) == (Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L);
 }
 
 public class LocationProxy : MonoBehaviour

@@ -184,17 +184,6 @@ public static class ZDOVars
     public static readonly int s_location = "location".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawn_time".GetStableHashCode();
-    public static readonly int s_timeOfDeath = "timeOfDeath".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
-    public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_crafterID = "crafterID".GetStableHashCode();
-    public static readonly int s_crafterName = "crafterName".GetStableHashCode();
-    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_pickedUp = "pickedUp".GetStableHashCode();
-    public static readonly int s_dataCount = "dataCount".GetStableHashCode();
 }
 
 public class ZDO
@@ -344,7 +333,6 @@ public class ZDOMan
     }
 
     public static ZDOMan instance;
-    public static long s_compareReceiver;
     public long m_sessionID;
     public uint m_nextUid = 1u;
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -508,7 +496,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     [NonSerialized] public ZDO m_zdo;
     public Dictionary<int, ZRoutedRpc.RoutedMethod> m_functions = new Dictionary<int, ZRoutedRpc.RoutedMethod>();
 
@@ -640,7 +627,6 @@ public class ZoneSystem : MonoBehaviour
     public GameObject m_locationProxyPrefab;
     public int m_solidRayMask;
     public int m_terrainRayMask;
-    public int m_blockRayMask;
     public float m_waterLevel = 30f;
     public bool LocationsGenerated = true;
     public float GenerateLocationsProgress = 1f;
@@ -652,7 +638,6 @@ public class ZoneSystem : MonoBehaviour
     public void OnDestroy() { if (instance == this) instance = null; }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
     public static ChunkIndex SectorToIndex(int x, int y) => new ChunkIndex((uint)((y + 32768) * 65536 + (x + 32768)));
 
     public bool IsZoneLoaded(Vector2s zoneID) => m_loadedZones.Contains(zoneID);
@@ -665,8 +650,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
     public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
