@@ -617,6 +617,11 @@ public class Player : Humanoid
             m_knownMaterial.Add(item.m_shared.m_name);
             if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy) m_trophies.Add(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
         }
+        if (ObjectDB.instance == null) return;
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null && !m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name)
+                && recipe.m_resources.Length > 0 && Array.TrueForAll(recipe.m_resources, r => r.m_resItem != null && m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name)))
+                AddKnownRecipe(recipe);
     }
 
     public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)

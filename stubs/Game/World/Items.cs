@@ -260,6 +260,7 @@ public class ItemDrop : MonoBehaviour
         ItemDrop drop = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
         drop.m_itemData = copy;
         drop.Save();
+        drop.AutoStackItems();
         return drop;
     }
 }
@@ -378,7 +379,7 @@ public class Inventory
         ItemDrop.ItemData target = GetItemAt(pos.x, pos.y);
         if (target != null)
         {
-            if (target.m_shared.m_name != item.m_shared.m_name || target.m_quality != item.m_quality) return false;
+            if (!target.IsSameType(item)) return false;
             int room = target.m_shared.m_maxStackSize - target.m_stack;
             if (room <= 0) return false;
             int moved = Math.Min(room, item.m_stack);
@@ -401,7 +402,7 @@ public class Inventory
         bool result;
         if (target != null)
         {
-            if (target.m_shared.m_name != item.m_shared.m_name || target.m_quality != item.m_quality) return false;
+            if (!target.IsSameType(item)) return false;
             int moved = Math.Min(target.m_shared.m_maxStackSize - target.m_stack, amount);
             target.m_stack = target.m_stack + moved;
             item.m_stack = item.m_stack - moved;

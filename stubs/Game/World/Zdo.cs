@@ -420,7 +420,18 @@ public class ZDOMan
         foreach (ZDO zdo in m_objectsByID.Values) toSync.Add(zdo);
     }
 
-    public void ConvertContainers() { }
+    // Older saves hold container items as base64 text; they become byte arrays.
+    public void ConvertContainers()
+    {
+        foreach (ZDOID id in ZDOExtraData.GetAllZDOIDsWithHash(ZDOExtraData.Type.String, ZDOVars.s_items))
+        {
+            ZDO zdo = GetZDO(id);
+            string text = zdo?.GetString(ZDOVars.s_items, "");
+            if (string.IsNullOrEmpty(text)) continue;
+            zdo.Set(ZDOVars.s_items, Convert.FromBase64String(text));
+            ZDOExtraData.s_strings[id].Remove(ZDOVars.s_items);
+        }
+    }
 
     public void UpdateSaveState() => m_dirtySectors.Clear();
 
@@ -468,6 +479,7 @@ public class ZDOMan
         string path = world.GetDBPath(world.m_fileSource);
         if (!File.Exists(path)) return;
         LoadChunks(new ZPackage(File.ReadAllBytes(path)));
+        ConvertContainers();
     }
 
     public void LoadChunks(ZPackage pkg)
@@ -636,6 +648,15 @@ public class ZoneSystem : MonoBehaviour
 
     public void Awake() { instance = this; }
     public void OnDestroy() { if (instance == this) instance = null; }
+
+    // Zones around the reference position count as loaded.
+    public void Update()
+    {
+        if (ZNet.instance == null) return;
+        Vector2s centre = GetZone(ZNet.instance.GetReferencePosition());
+        for (int y = -1; y <= 1; y++)
+            for (int x = -1; x <= 1; x++) PokeLocalZone(new Vector2s(centre.x + x, centre.y + y));
+    }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
     public static ChunkIndex SectorToIndex(int x, int y) => new ChunkIndex((uint)((y + 32768) * 65536 + (x + 32768)));
