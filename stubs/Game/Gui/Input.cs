@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 public class ZInput
 {
@@ -12,64 +13,101 @@ public class ZInput
     {
         public string Name;
         public InputAction ButtonAction;
-        public bool Held;
-        public int PressedFrame = -1;
-        public int ReleasedFrame = -1;
     }
 
     public static ZInput instance;
-    public static Dictionary<KeyCode, Key> s_keyCodeToKeyMap = new Dictionary<KeyCode, Key>();
-    public static Vector2 pointerPosition;
-    public static float s_mouseScroll;
+    public static Dictionary<KeyCode, Key> s_keyCodeToKeyMap = KeyMap();
     public static float s_joyRightStickY;
-    public static bool s_gamepadActive;
-    public static readonly HashSet<KeyCode> s_keysHeld = new HashSet<KeyCode>();
-    public static readonly Dictionary<KeyCode, int> s_keysDownFrame = new Dictionary<KeyCode, int>();
-    public static readonly Dictionary<KeyCode, int> s_keysUpFrame = new Dictionary<KeyCode, int>();
     public Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
+
+    public static Vector2 pointerPosition => Mouse.current != null ? Mouse.current.position.ReadValue() : Vector2.zero;
+
+    public ZInput()
+    {
+        foreach (string[] b in new[] {
+            new[] { "Use", "<Keyboard>/e" }, new[] { "Inventory", "<Keyboard>/tab" }, new[] { "Map", "<Keyboard>/m" },
+            new[] { "JoyUse", "<Gamepad>/buttonWest" }, new[] { "JoyButtonA", "<Gamepad>/buttonSouth" }, new[] { "JoyButtonB", "<Gamepad>/buttonEast" },
+            new[] { "JoyButtonY", "<Gamepad>/buttonNorth" }, new[] { "JoyMenu", "<Gamepad>/start" },
+            new[] { "JoyTabLeft", "<Gamepad>/leftShoulder" }, new[] { "JoyTabRight", "<Gamepad>/rightShoulder" },
+            new[] { "JoyDPadUp", "<Gamepad>/dpad/up" }, new[] { "JoyDPadDown", "<Gamepad>/dpad/down" },
+            new[] { "JoyDPadLeft", "<Gamepad>/dpad/left" }, new[] { "JoyDPadRight", "<Gamepad>/dpad/right" },
+            new[] { "JoyLStickUp", "<Gamepad>/dpad/up" }, new[] { "JoyLStickDown", "<Gamepad>/dpad/down" },
+            new[] { "JoyLStickLeft", "<Gamepad>/dpad/left" }, new[] { "JoyLStickRight", "<Gamepad>/dpad/right" } })
+            m_buttons[b[0]] = new ButtonDef { Name = b[0], ButtonAction = new InputAction(b[0], b[1]) };
+    }
 
     public static void Initialize() { if (instance == null) instance = new ZInput(); }
 
-    public ButtonDef AddButton(string name, InputAction action = null)
+    private static Dictionary<KeyCode, Key> KeyMap()
     {
-        var def = new ButtonDef { Name = name, ButtonAction = action };
-        m_buttons[name] = def;
-        return def;
+        var map = new Dictionary<KeyCode, Key>();
+        var renamed = new Dictionary<string, string> { { "Return", "Enter" }, { "BackQuote", "Backquote" }, { "LeftControl", "LeftCtrl" }, { "RightControl", "RightCtrl" },
+            { "LeftCommand", "LeftMeta" }, { "RightCommand", "RightMeta" }, { "Numlock", "NumLock" }, { "Print", "PrintScreen" }, { "Menu", "ContextMenu" } };
+        foreach (KeyCode code in Enum.GetValues(typeof(KeyCode)))
+        {
+            string name = code.ToString();
+            if (renamed.TryGetValue(name, out string other)) name = other;
+            else if (name.StartsWith("Alpha", StringComparison.Ordinal)) name = "Digit" + name.Substring(5);
+            else if (name.StartsWith("Keypad", StringComparison.Ordinal)) name = "Numpad" + name.Substring(6);
+            if (Enum.TryParse(name, out Key key) && key != Key.None) map[code] = key;
+        }
+        return map;
     }
 
-    // Host and tests drive input through these.
-    public static void SetButton(string name, bool held)
+    private static IEnumerable<ButtonControl> Controls()
     {
-        Initialize();
-        if (!instance.m_buttons.TryGetValue(name, out ButtonDef def)) def = instance.AddButton(name);
-        if (held && !def.Held) def.PressedFrame = Time.frameCount;
-        if (!held && def.Held) def.ReleasedFrame = Time.frameCount;
-        def.Held = held;
+        if (Keyboard.current != null) foreach (KeyControl key in Keyboard.current.allKeys) yield return key;
+        Mouse mouse = Mouse.current;
+        if (mouse != null) { yield return mouse.leftButton; yield return mouse.middleButton; yield return mouse.backButton; yield return mouse.forwardButton; }
+        Gamepad pad = Gamepad.current;
+        if (pad == null) yield break;
+        foreach (ButtonControl b in new[] { pad.buttonSouth, pad.buttonEast, pad.buttonWest, pad.buttonNorth, pad.leftShoulder, pad.rightShoulder, pad.selectButton, pad.startButton, pad.leftStickButton, pad.rightStickButton, pad.dpad.up, pad.dpad.down, pad.dpad.left, pad.dpad.right })
+            yield return b;
     }
 
-    public static void SetKey(KeyCode key, bool held)
+    private static ButtonControl Control(KeyCode code)
     {
-        if (held && s_keysHeld.Add(key)) s_keysDownFrame[key] = Time.frameCount;
-        if (!held && s_keysHeld.Remove(key)) s_keysUpFrame[key] = Time.frameCount;
+        Mouse mouse = Mouse.current;
+        Gamepad pad = Gamepad.current;
+        switch (code)
+        {
+            case KeyCode.Mouse0: return mouse?.leftButton;
+            case KeyCode.Mouse2: return mouse?.middleButton;
+            case KeyCode.Mouse3: return mouse?.backButton;
+            case KeyCode.Mouse4: return mouse?.forwardButton;
+        }
+        if (code >= KeyCode.JoystickButton0 && code <= KeyCode.JoystickButton9)
+        {
+            if (pad == null) return null;
+            return new[] { pad.buttonSouth, pad.buttonEast, pad.buttonWest, pad.buttonNorth, pad.leftShoulder, pad.rightShoulder, pad.selectButton, pad.startButton, pad.leftStickButton, pad.rightStickButton }[code - KeyCode.JoystickButton0];
+        }
+        return Keyboard.current != null && TryKeyCodeToKey(code, out Key key) ? Keyboard.current[key] : null;
     }
 
-    private static ButtonDef Def(string name) => instance != null && name != null && instance.m_buttons.TryGetValue(name, out ButtonDef def) ? def : null;
+    private static bool Any(string name, Func<ButtonControl, bool> state)
+    {
+        if (instance == null || name == null || !instance.m_buttons.TryGetValue(name, out ButtonDef def) || def.ButtonAction == null) return false;
+        foreach (InputBinding binding in def.ButtonAction.bindings)
+            foreach (ButtonControl control in Controls())
+                if (InputControlPath.Matches(binding.effectivePath, control) && state(control)) return true;
+        return false;
+    }
 
-    public static bool GetButton(string name) { ButtonDef d = Def(name); return d != null && d.Held; }
-    public static bool GetButtonDown(string name) { ButtonDef d = Def(name); return d != null && d.PressedFrame == Time.frameCount; }
-    public static bool GetButtonUp(string name) { ButtonDef d = Def(name); return d != null && d.ReleasedFrame == Time.frameCount; }
+    public static bool GetButton(string name) => Any(name, c => c.isPressed);
+    public static bool GetButtonDown(string name) => Any(name, c => c.wasPressedThisFrame);
+    public static bool GetButtonUp(string name) => Any(name, c => c.wasReleasedThisFrame);
 
-    public static bool GetKey(KeyCode key, bool logWarning = true) => s_keysHeld.Contains(key);
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => s_keysDownFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => s_keysUpFrame.TryGetValue(key, out int f) && f == Time.frameCount;
+    public static bool GetKey(KeyCode key, bool logWarning = true) { ButtonControl c = Control(key); return c != null && c.isPressed; }
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) { ButtonControl c = Control(key); return c != null && c.wasPressedThisFrame; }
+    public static bool GetKeyUp(KeyCode key, bool logWarning = true) { ButtonControl c = Control(key); return c != null && c.wasReleasedThisFrame; }
 
     public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button, false);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button, false);
     public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button, false);
-    public static float GetMouseScrollWheel() => s_mouseScroll;
+    public static float GetMouseScrollWheel() => Mouse.current != null ? Mouse.current.scroll.ReadValue().y : 0f;
     public static float GetJoyRightStickY() => s_joyRightStickY;
-    public static bool IsGamepadActive() => s_gamepadActive;
-    public static bool IsExclusiveGamepadActive() => s_gamepadActive;
+    public static bool IsGamepadActive() => Gamepad.current != null;
+    public static bool IsExclusiveGamepadActive() => Gamepad.current != null;
 
     public static bool TryKeyCodeToKey(KeyCode keyCode, out Key key) => s_keyCodeToKeyMap.TryGetValue(keyCode, out key);
 

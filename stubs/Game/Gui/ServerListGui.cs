@@ -122,8 +122,8 @@ public class TabHandler : MonoBehaviour
     public void Update()
     {
         if (m_tabs.Count == 0) return;
-        if (ZInput.GetButtonDown("TabLeft")) SetActiveTab(Math.Max(0, m_selected - 1), false, true);
-        if (ZInput.GetButtonDown("TabRight")) SetActiveTab(Math.Min(m_tabs.Count - 1, m_selected + 1), false, true);
+        if (ZInput.GetButtonDown("JoyTabLeft")) SetActiveTab(Math.Max(0, m_selected - 1), false, true);
+        if (ZInput.GetButtonDown("JoyTabRight")) SetActiveTab(Math.Min(m_tabs.Count - 1, m_selected + 1), false, true);
     }
 }
 
