@@ -124,6 +124,11 @@ public class FejdStartup : MonoBehaviour
         m_serverOptions = Part<ServerOptionsGUI>("ServerOptions");
         m_eulaWindow = Part<EulaWindow>("Eula");
         m_serverListGui = Part<ServerListGui>("ServerList");
+        m_menuList.AddComponent<VerticalLayoutGroup>();
+        GuiParts.LabelButton(m_menuList.transform, "StartGame", "$menu_start", ShowCharacterSelection);
+        GuiParts.LabelButton(m_menuList.transform, "Settings", "$menu_settings", OnSettings);
+        GuiParts.LabelButton(m_menuList.transform, "Credits", "$menu_credits", OnCredits);
+        GuiParts.LabelButton(m_menuList.transform, "Exit", "$menu_exit", Application.Quit);
         m_menuButtons = m_menuList.GetComponentsInChildren<Button>();
         foreach (GameObject p in new[] { m_characterSelectScreen, m_selectCharacterPanel, m_newCharacterPanel, m_newCharacterError, m_createWorldPanel, m_startGamePanel, m_creditsPanel, m_changeLog, m_changeLogNotice, m_connectionFailedPanel, m_removeCharacterDialog, m_ndaPanel, m_newGameVersionPanel, m_playerVersionPanel, m_worldVersionPanel, m_cloudStorageWarningNextSave, m_cinematicsMenuList, m_manageSavesMenu })
             p.SetActive(false);
@@ -175,6 +180,7 @@ public class FejdStartup : MonoBehaviour
     public void OnCharacterStart() { if (SelectedProfile() == null) return; m_selectCharacterPanel.SetActive(false); ShowStartGame(); }
     public void OnCredits() { m_creditsPanel.SetActive(true); m_menuList.SetActive(false); }
     public void OnCreditsEnd() { m_creditsPanel.SetActive(false); m_menuList.SetActive(true); }
+    public void OnSettings() { new GameObject("Settings").AddComponent<Settings>(); }
     public void OnCinematics() { m_cinematicsMenuList.SetActive(true); }
     public void OnButtonShowChangelog() { m_changeLog.SetActive(true); m_changeLogNotice.SetActive(false); }
     public void CheckShowChangelogNotice() { m_changeLogNotice.SetActive(PlatformPrefs.GetInt("ChangeLogHash", 0) != GetChangelogHash()); }

@@ -15,6 +15,14 @@ internal static class GuiParts
     }
 
     public static GameObject Panel(Transform parent, string name) => Add<RectTransform>(parent, name).gameObject;
+
+    public static Button LabelButton(Transform parent, string name, string label, UnityEngine.Events.UnityAction onClick)
+    {
+        Button button = Add<Button>(parent, name);
+        Add<TextMeshProUGUI>(button.transform, "Text").text = label;
+        button.onClick.AddListener(onClick);
+        return button;
+    }
 }
 
 public class Hud : MonoBehaviour

@@ -22,8 +22,11 @@ public class Menu : MonoBehaviour
         m_menuDialog = GuiParts.Add<RectTransform>(m_root, "MenuDialog");
         m_quitDialog = GuiParts.Add<RectTransform>(m_root, "QuitDialog");
         m_logoutDialog = GuiParts.Add<RectTransform>(m_root, "LogoutDialog");
-        m_settingsButton = GuiParts.Add<Button>(m_menuDialog, "Settings");
-        m_settingsButton.onClick.AddListener(OnSettings);
+        m_menuDialog.gameObject.AddComponent<VerticalLayoutGroup>();
+        GuiParts.LabelButton(m_menuDialog, "Continue", "$menu_continue", Hide);
+        m_settingsButton = GuiParts.LabelButton(m_menuDialog, "Settings", "$menu_settings", OnSettings);
+        GuiParts.LabelButton(m_menuDialog, "Logout", "$menu_logout", OnLogout);
+        GuiParts.LabelButton(m_menuDialog, "Exit", "$menu_exit", OnQuit);
         m_quitDialog.gameObject.SetActive(false);
         m_logoutDialog.gameObject.SetActive(false);
         m_root.gameObject.SetActive(false);
