@@ -345,7 +345,10 @@ public class SceneLoader : MonoBehaviour
     {
         if (_sceneLoadOperation == null) return;
         _sceneLoadOperation.Progress = Mathf.Min(1f, _sceneLoadOperation.Progress + 0.5f);
-        if (_sceneLoadOperation.IsDone) Destroy(gameObject);
+        if (!_sceneLoadOperation.IsDone) return;
+        _sceneLoadOperation = null;
+        UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName);
+        if (this != null) Destroy(gameObject);
     }
 
     public void OnDestroy() { }
