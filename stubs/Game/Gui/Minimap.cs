@@ -52,6 +52,12 @@ public class Minimap : MonoBehaviour
 
     public void OnDestroy() { if (instance == this) instance = null; }
 
+    public void Update()
+    {
+        if (ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+        else if (m_mode == MapMode.Large && ZInput.GetKeyDown(KeyCode.Escape, true)) SetMapMode(MapMode.Small);
+    }
+
     public static bool IsOpen() => instance != null && instance.m_largeRoot.activeSelf;
 
     public void SetMapMode(MapMode mode)

@@ -44,6 +44,7 @@ public class StoreGui : MonoBehaviour
     public void Show(Trader trader)
     {
         m_trader = trader;
+        if (m_coinPrefab == null && ObjectDB.instance != null) m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins")?.GetComponent<ItemDrop>();
         m_rootPanel.SetActive(true);
         FillList();
     }
