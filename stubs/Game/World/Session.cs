@@ -98,6 +98,11 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_profile;
 
+    public void Start()
+    {
+        if (Player.m_localPlayer == null) SpawnPlayer(m_profile.HaveCustomSpawnPoint() ? m_profile.GetCustomSpawnPoint() : m_profile.GetHomePoint());
+    }
+
     public void Update() => UpdateRespawn(Time.deltaTime);
 
     public bool WaitingForRespawn() => m_requestRespawn;
@@ -130,6 +135,7 @@ public class Game : MonoBehaviour
         if (Player.m_localPlayer != null && !Player.m_localPlayer.IsDead()) return Player.m_localPlayer;
         if (Player.m_localPlayer != null) Player.m_localPlayer.m_nview.Destroy();
         GameObject go = m_playerPrefab != null ? UnityEngine.Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity) : new GameObject("Player");
+        if (go.GetComponent<ZNetView>() == null) go.AddComponent<ZNetView>();
         Player player = go.GetComponent<Player>() ?? go.AddComponent<Player>();
         if (ZNet.instance != null) ZNet.instance.SetCharacterID(player.GetZDOID());
         player.SetLocalPlayer();
@@ -178,7 +184,6 @@ public class GameCamera : MonoBehaviour
 public class EnvSetup
 {
     public string m_name = "Clear";
-    public bool m_default = true;
 }
 
 public class EnvMan : MonoBehaviour
@@ -227,7 +232,6 @@ public class PrivateArea : MonoBehaviour
     public void OnDestroy() => m_allAreas.Remove(this);
     public bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("enabled");
     public bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
-    public bool HaveLocalAccess() => m_nview == null || !m_nview.IsValid() || m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) == (Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L);
 }
 
 public class LocationProxy : MonoBehaviour
@@ -310,7 +314,10 @@ public interface IServerList
 {
     string DisplayName { get; }
     bool CanRefresh { get; }
+    DateTime LastRefreshTimeUtc { get; }
     event Action ServerListUpdated;
+    void Tick();
+    void OnClose();
     void Refresh();
     void SetFilter(string filter, bool refresh);
     void GetFilteredList(List<ServerListEntryData> list);
@@ -323,6 +330,7 @@ public class LocalServerList : IServerList
     public string m_path;
     public string m_filter = "";
     public List<ServerJoinData> m_servers = new List<ServerJoinData>();
+    public DateTime LastRefreshTimeUtc { get; private set; } = DateTime.UtcNow;
 
     public LocalServerList(string name = "", string path = null)
     {
@@ -340,6 +348,14 @@ public class LocalServerList : IServerList
     public bool CanRefresh => true;
     public event Action ServerListUpdated;
     public bool Contains(ServerJoinData server) => m_servers.Contains(server);
+    public int Count => m_servers.Count;
+    public bool TryGetIndexOf(ServerJoinData server, out int index) => (index = m_servers.IndexOf(server)) >= 0;
+
+    public void Swap(int a, int b)
+    {
+        (m_servers[a], m_servers[b]) = (m_servers[b], m_servers[a]);
+        Save();
+    }
 
     public void Add(ServerJoinData server)
     {
@@ -363,7 +379,9 @@ public class LocalServerList : IServerList
         ServerListUpdated?.Invoke();
     }
 
-    public void Refresh() => ServerListUpdated?.Invoke();
+    public void Refresh() { LastRefreshTimeUtc = DateTime.UtcNow; ServerListUpdated?.Invoke(); }
+    public void Tick() { }
+    public void OnClose() { }
     public void SetFilter(string filter, bool refresh) { m_filter = filter ?? ""; if (refresh) Refresh(); }
 
     public void GetFilteredList(List<ServerListEntryData> list)

@@ -87,6 +87,14 @@ public class SE_Cozy : SE_Stats
 public class EffectList
 {
     public GameObject[] m_effectPrefabs = new GameObject[0];
+
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
+    {
+        GameObject[] made = new GameObject[m_effectPrefabs.Length];
+        for (int i = 0; i < made.Length; i++)
+            if (m_effectPrefabs[i] != null) made[i] = UnityEngine.Object.Instantiate(m_effectPrefabs[i], basePos, baseRot);
+        return made;
+    }
 }
 
 public class Bed : MonoBehaviour
@@ -133,13 +141,8 @@ public static class PlatformPrefs
 
     public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out string v) ? v : defaultValue;
     public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out string v) && int.TryParse(v, out int i) ? i : defaultValue;
-    public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out string v) && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f) ? f : defaultValue;
     public static bool GetBool(string key, bool defaultValue = false) => GetInt(key, defaultValue ? 1 : 0) != 0;
-    public static void SetString(string key, string value) => Values[key] = value ?? "";
     public static void SetInt(string key, int value) => Values[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-    public static void SetFloat(string key, float value) => Values[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-    public static void SetBool(string key, bool value) => SetInt(key, value ? 1 : 0);
-    public static bool HasKey(string key) => Values.ContainsKey(key);
 
     public static void Save()
     {
@@ -147,5 +150,54 @@ public static class PlatformPrefs
         List<string> lines = new List<string>();
         foreach (KeyValuePair<string, string> entry in Values) lines.Add(entry.Key + "=" + entry.Value);
         File.WriteAllLines(FilePath, lines);
+    }
+}
+
+public class WorldGenerator
+{
+    public static WorldGenerator instance;
+    public World m_world;
+    public WorldGenerator(World world) { m_world = world; instance = this; }
+    public float GetHeight(Vector3 point) => 0f;
+}
+
+public enum UGCType { CharacterName, WorldName, ServerName, Text, Chat }
+
+public static class CensorShittyWords
+{
+    public static HashSet<string> s_blocked = new HashSet<string>();
+
+    public static string FilterUGC(string text, UGCType type, long playerID = 0L)
+    {
+        if (string.IsNullOrEmpty(text)) return text;
+        foreach (string word in s_blocked) text = text.Replace(word, new string('*', word.Length));
+        return text;
+    }
+}
+
+public static class CheatUtils
+{
+    public static bool HasCheatedProperties(ItemDrop.ItemData item)
+        => item.m_quality > item.m_shared.m_maxQuality || item.m_stack > item.m_shared.m_maxStackSize;
+}
+
+public static class ZPlayFabMatchmaking
+{
+    public static bool IsJoinCode(string text)
+    {
+        if (text == null || text.Length != 6) return false;
+        foreach (char c in text) if (!char.IsDigit(c)) return false;
+        return true;
+    }
+}
+
+public static class ServerJoinDataUtils
+{
+    public static void GetAddressAndPortFromString(string text, out string address, out ushort port)
+    {
+        port = 2456;
+        address = text;
+        int colon = text.LastIndexOf(':');
+        if (colon > 0 && text.IndexOf(':') == colon && ushort.TryParse(text.Substring(colon + 1), out ushort parsed)) { address = text.Substring(0, colon); port = parsed; }
     }
 }
