@@ -5,6 +5,9 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
+    [Flags]
+    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+
     public sealed class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
@@ -16,6 +19,7 @@ namespace UnityEngine
         public bool overrideSorting;
         public float referencePixelsPerUnit = 100f;
         public Camera worldCamera;
+        public AdditionalCanvasShaderChannels additionalShaderChannels;
         float m_scaleFactor = 1f;
 
         public float scaleFactor
