@@ -275,9 +275,11 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            List<Component> l = new List<Component>();
-            CollectType(type, l, true, includeInactive);
-            return l.Count > 0 ? l[0] : null;
+            if (!includeInactive && !activeInHierarchy) return null;
+            Component c = GetComponent(type);
+            for (int i = 0; c == null && i < m_transform.m_children.Count; i++)
+                c = m_transform.m_children[i].gameObject.GetComponentInChildren(type, includeInactive);
+            return c;
         }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { List<T> l = new List<T>(); Collect(l, true, includeInactive); return l.ToArray(); }
@@ -310,16 +312,6 @@ namespace UnityEngine
             if (children)
                 foreach (Transform child in m_transform.m_children)
                     child.gameObject.Collect(list, true, includeInactive);
-        }
-
-        void CollectType(Type type, List<Component> list, bool children, bool includeInactive)
-        {
-            if (children && !includeInactive && !activeInHierarchy) return;
-            foreach (Component c in m_components)
-                if (!c.m_destroyed && type.IsInstanceOfType(c)) list.Add(c);
-            if (children)
-                foreach (Transform child in m_transform.m_children)
-                    child.gameObject.CollectType(type, list, true, includeInactive);
         }
 
         public void SetActive(bool value)
