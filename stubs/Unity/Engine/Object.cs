@@ -486,23 +486,21 @@ namespace UnityEngine
     // Finds the engine's messages (Awake, OnEnable, Update, ...) by name on each type, once, and calls them.
     internal static class Messages
     {
-        static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<(Type, string, int), MethodInfo> s_cache = new Dictionary<(Type, string, int), MethodInfo>();
 
-        public static MethodInfo Find(Type type, string name)
+        static MethodInfo Find(Type type, string name, int argc)
         {
-            if (s_cache.TryGetValue((type, name), out MethodInfo m)) return m;
+            if (s_cache.TryGetValue((type, name, argc), out MethodInfo m)) return m;
             for (Type t = type; t != null && m == null; t = t.BaseType)
-                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            return s_cache[(type, name)] = m;
+                foreach (MethodInfo c in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (c.Name == name && c.GetParameters().Length == argc && !c.IsGenericMethodDefinition) { m = c; break; }
+            return s_cache[(type, name, argc)] = m;
         }
 
         // Calls the message; an exception is logged, not thrown, as the engine does.
         public static void Send(Object c, string name, params object[] args)
         {
-            MethodInfo m = args.Length == 0 ? Find(c.GetType(), name) : null;
-            if (m == null && args.Length > 0)
-                for (Type t = c.GetType(); t != null && m == null; t = t.BaseType)
-                    m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+            MethodInfo m = Find(c.GetType(), name, args.Length);
             if (m == null) return;
             try { m.Invoke(c, args.Length == 0 ? null : args); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }

@@ -195,19 +195,32 @@ namespace UnityEngine
     public static class Application
     {
         public static event Action quitting;
-        public static bool isFocused { get; set; } = true;
+        static bool s_focused = true;
+        public static bool isFocused
+        {
+            get => s_focused;
+            set
+            {
+                if (s_focused == value) return;
+                s_focused = value;
+                foreach (MonoBehaviour b in Object.FindObjectsOfType<MonoBehaviour>()) Messages.Send(b, "OnApplicationFocus", value);
+            }
+        }
         public static bool isBatchMode { get; set; }
         public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
         static bool s_quitting;
         public static RuntimePlatform platform { get; set; } = OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
-        // The host ends the game here: quitting is raised once, OnApplicationQuit goes to every behaviour.
+        // The host ends the game here: OnApplicationQuit goes to every behaviour, quitting is raised once,
+        // then every object goes (OnDisable, OnDestroy).
         public static void Quit()
         {
             if (s_quitting) return;
             s_quitting = true;
             foreach (MonoBehaviour b in Object.FindObjectsOfType<MonoBehaviour>(true)) Messages.Send(b, "OnApplicationQuit");
             quitting?.Invoke();
+            foreach (GameObject go in Object.FindObjectsOfType<GameObject>(true))
+                if (go.transform.parent == null) Object.DestroyImmediate(go);
         }
     }
 
