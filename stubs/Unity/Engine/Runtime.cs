@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 
 namespace UnityEngine
 {
@@ -149,17 +148,18 @@ namespace UnityEngine
         }
     }
 
+    // The host's frames are the only clock: real time is the sum of the frames' unscaled deltas, so
+    // timeouts behave the same in every run.
     public static class Time
     {
-        static readonly Stopwatch s_clock = Stopwatch.StartNew();
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
+        public static float realtimeSinceStartup => unscaledTime;
+        public static double realtimeSinceStartupAsDouble => s_unscaled;
         public static double unscaledTimeAsDouble => s_unscaled;
         static double s_time, s_unscaled;
 
