@@ -126,9 +126,9 @@ namespace UnityEngine
         }
     }
 
-    // Copies a hierarchy the way the engine copies serialized data: public fields are
-    // copied (arrays, lists and plain classes deep, references into the copied hierarchy remapped); other
-    // fields keep the new instance's initial values.
+    // Copies a hierarchy the way the engine copies serialized data: public fields, and the private fields of
+    // the engine's own types (its serialized state), are copied: arrays, lists and plain classes deep,
+    // references into the copied hierarchy remapped. Other fields keep the new instance's initial values.
     static class CloneTree
     {
         static readonly List<(Component from, Component to)> s_pending = new List<(Component, Component)>();
@@ -173,9 +173,9 @@ namespace UnityEngine
         {
             if (s_fields.TryGetValue(type, out List<FieldInfo> list)) return list;
             list = new List<FieldInfo>();
-            for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
+            for (Type t = type; t != null && t != typeof(Object) && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && f.IsPublic && Serializable(f.FieldType))
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || t.Assembly == typeof(Object).Assembly) && Serializable(f.FieldType))
                         list.Add(f);
             s_fields[type] = list;
             return list;
