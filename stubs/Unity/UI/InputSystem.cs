@@ -227,7 +227,8 @@ namespace UnityEngine.InputSystem.UI
     /// south button submits, Escape or the east button cancels.
     public class InputSystemUIInputModule : BaseInputModule
     {
-        private GameObject _hover, _pressed, _clickTarget;
+        private GameObject _hover, _pressed, _clickTarget, _dragTarget;
+        private Vector2 _last;
 
         private void Update()
         {
@@ -255,14 +256,18 @@ namespace UnityEngine.InputSystem.UI
             {
                 _pressed = ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.pointerDownHandler);
                 _clickTarget = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
+                _dragTarget = ExecuteEvents.GetEventHandler<IDragHandler>(over);
                 if (_pressed == null && over == null) events.SetSelectedGameObject(null, data);
             }
+            else if (mouse.leftButton.isPressed && data.position != _last)
+                ExecuteEvents.Execute(_dragTarget, data, ExecuteEvents.dragHandler);
+            _last = data.position;
             if (mouse.leftButton.wasReleasedThisFrame)
             {
                 ExecuteEvents.Execute(_pressed, data, ExecuteEvents.pointerUpHandler);
                 if (_clickTarget != null && _clickTarget == ExecuteEvents.GetEventHandler<IPointerClickHandler>(over))
                     ExecuteEvents.Execute(_clickTarget, data, ExecuteEvents.pointerClickHandler);
-                _pressed = _clickTarget = null;
+                _pressed = _clickTarget = _dragTarget = null;
             }
             if (mouse.scroll.ReadValue() != Vector2.zero)
                 ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.scrollHandler);

@@ -223,7 +223,7 @@ namespace UnityEngine.UI
         public virtual void OnSubmit(BaseEventData eventData) { Flip(); }
     }
 
-    public class Slider : Selectable
+    public class Slider : Selectable, IDragHandler
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public class SliderEvent : UnityEvent<float> { }
@@ -267,7 +267,25 @@ namespace UnityEngine.UI
             value = _value + (up ? step : -step);
         }
 
-        public virtual void OnDrag(PointerEventData eventData) { }
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            base.OnPointerDown(eventData);
+            OnDrag(eventData);
+        }
+
+        // The value follows the pointer across the handle's (or fill's) area.
+        public virtual void OnDrag(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            RectTransform slide = handleRect != null ? handleRect : fillRect;
+            RectTransform area = slide != null && slide.parent is RectTransform p ? p : (RectTransform)transform;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(area, eventData.position, null, out Vector2 local)) return;
+            Rect r = area.rect;
+            bool horizontal = direction == Direction.LeftToRight || direction == Direction.RightToLeft;
+            float t = horizontal ? Mathf.InverseLerp(r.xMin, r.xMax, local.x) : Mathf.InverseLerp(r.yMin, r.yMax, local.y);
+            if (direction == Direction.RightToLeft || direction == Direction.TopToBottom) t = 1f - t;
+            value = Mathf.Lerp(minValue, maxValue, t);
+        }
     }
 
     public class Scrollbar : Selectable
