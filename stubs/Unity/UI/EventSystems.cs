@@ -177,7 +177,9 @@ namespace UnityEngine.EventSystems
             for (; t != null; t = t.parent)
             {
                 CanvasGroup group = t.GetComponent<CanvasGroup>();
-                if (group != null && !group.blocksRaycasts) return false;
+                if (group == null || !group.enabled) continue;
+                if (!group.blocksRaycasts) return false;
+                if (group.ignoreParentGroups) break;
             }
             return true;
         }

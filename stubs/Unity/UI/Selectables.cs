@@ -58,7 +58,19 @@ namespace UnityEngine.UI
             set { _interactable = value; Refresh(false); }
         }
 
-        public virtual bool IsInteractable() { return _interactable; }
+        // A CanvasGroup above that is not interactable switches the control off, up to a group that ignores its parents.
+        public virtual bool IsInteractable()
+        {
+            if (!_interactable) return false;
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (group == null || !group.enabled) continue;
+                if (!group.interactable) return false;
+                if (group.ignoreParentGroups) break;
+            }
+            return true;
+        }
 
         protected override void OnEnable()
         {
