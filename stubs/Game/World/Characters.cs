@@ -497,6 +497,8 @@ public class Player : Humanoid
     public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
     public int m_comfortLevel;
     public bool m_pvp;
+    public float m_timeSinceDeath = 999999f;
+    public float m_hardDeathCooldown = 600f;
 
     public override void Awake()
     {
@@ -516,6 +518,7 @@ public class Player : Humanoid
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         TakeInput();
+        m_timeSinceDeath += Time.deltaTime;
         UpdateTeleport(Time.deltaTime);
         m_seman.Update(Time.deltaTime);
     }
@@ -649,6 +652,9 @@ public class Player : Humanoid
     {
         if (m_localPlayer == this && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
+
+    // A death soon after the previous one does not lower skills.
+    public bool HardDeath() => m_timeSinceDeath > m_hardDeathCooldown;
 
     public override void OnDeath()
     {

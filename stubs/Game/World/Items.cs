@@ -157,38 +157,55 @@ public class ItemDrop : MonoBehaviour
             return text.ToString();
         }
 
+        // One item, version 110: durability in hundredths, cell, world level, a flag byte saying which
+        // optional parts follow (1 picked up, 2 equipped, 4 quality, 8 count, 16 variant, 32 crafter,
+        // 64 prefab, 128 custom data), then those parts and a closing byte (1 = cheated).
         public void Save(ZPackage pkg)
         {
-            pkg.Write(m_dropPrefab != null ? Utils.GetPrefabName(m_dropPrefab).GetStableHashCode() : 0);
-            pkg.Write(m_stack);
-            pkg.Write(m_durability);
-            pkg.Write(m_gridPos);
-            pkg.Write(m_equipped);
-            pkg.Write(m_quality);
-            pkg.Write(m_variant);
-            pkg.Write(m_crafterID);
-            pkg.Write(m_crafterName ?? "");
-            pkg.Write(m_customData.Count);
-            foreach (KeyValuePair<string, string> entry in m_customData) { pkg.Write(entry.Key); pkg.Write(entry.Value); }
-            pkg.Write(m_worldLevel);
-            pkg.Write(m_pickedUp);
-            pkg.Write(m_cheated);
+            int prefab = m_dropPrefab != null ? Utils.GetPrefabName(m_dropPrefab).GetStableHashCode() : 0;
+            int flags = (m_pickedUp ? 1 : 0) | (m_equipped ? 2 : 0) | (m_quality != 1 ? 4 : 0) | (m_stack != 1 ? 8 : 0)
+                | (m_variant != 0 ? 16 : 0) | (m_crafterID != 0L ? 32 : 0) | (prefab != 0 ? 64 : 0) | (m_customData.Count != 0 ? 128 : 0);
+            pkg.Write((int)(m_durability * 100f));
+            pkg.Write((byte)m_gridPos.x);
+            pkg.Write((byte)m_gridPos.y);
+            pkg.Write((byte)m_worldLevel);
+            pkg.Write((byte)flags);
+            if ((flags & 4) != 0) pkg.Write((ushort)m_quality);
+            if ((flags & 8) != 0) pkg.Write((ushort)m_stack);
+            if ((flags & 16) != 0) pkg.Write(m_variant);
+            if ((flags & 32) != 0) { pkg.Write(m_crafterID); pkg.Write(m_crafterName ?? ""); }
+            if ((flags & 64) != 0) pkg.Write(prefab);
+            if ((flags & 128) != 0)
+            {
+                int pairs = m_customData.Count;
+                if (pairs < 128) pkg.Write((byte)pairs);
+                else { pkg.Write((byte)(128 | (pairs >> 8))); pkg.Write((byte)pairs); }
+                foreach (KeyValuePair<string, string> entry in m_customData) { pkg.Write(entry.Key); pkg.Write(entry.Value ?? ""); }
+            }
+            pkg.Write((byte)(m_cheated ? 1 : 0));
         }
 
         // Reads one saved item: its prefab hash and the per-instance data (shared data is the prefab's).
         public static (int, ItemData) Load(ZPackage pkg, Version.Item version)
         {
-            int hash = pkg.ReadInt();
-            ItemData item = new ItemData
+            ItemData item = new ItemData { m_durability = pkg.ReadInt() / 100f };
+            item.m_gridPos = new Vector2i(pkg.ReadByte(), pkg.ReadByte());
+            item.m_worldLevel = pkg.ReadByte();
+            int flags = pkg.ReadByte();
+            item.m_pickedUp = (flags & 1) != 0;
+            item.m_equipped = (flags & 2) != 0;
+            item.m_quality = (flags & 4) != 0 ? pkg.ReadUShort() : 1;
+            item.m_stack = (flags & 8) != 0 ? pkg.ReadUShort() : 1;
+            if ((flags & 16) != 0) item.m_variant = pkg.ReadInt();
+            if ((flags & 32) != 0) { item.m_crafterID = pkg.ReadLong(); item.m_crafterName = pkg.ReadString(); }
+            int hash = (flags & 64) != 0 ? pkg.ReadInt() : 0;
+            if ((flags & 128) != 0)
             {
-                m_stack = pkg.ReadInt(), m_durability = pkg.ReadSingle(), m_gridPos = pkg.ReadVector2i(), m_equipped = pkg.ReadBool(),
-                m_quality = pkg.ReadInt(), m_variant = pkg.ReadInt(), m_crafterID = pkg.ReadLong(), m_crafterName = pkg.ReadString()
-            };
-            int count = pkg.ReadInt();
-            for (int i = 0; i < count; i++) item.m_customData[pkg.ReadString()] = pkg.ReadString();
-            item.m_worldLevel = pkg.ReadInt();
-            item.m_pickedUp = pkg.ReadBool();
-            item.m_cheated = pkg.ReadBool();
+                int pairs = pkg.ReadByte();
+                if ((pairs & 128) != 0) pairs = ((pairs & 127) << 8) | pkg.ReadByte();
+                for (int i = 0; i < pairs; i++) item.m_customData[pkg.ReadString()] = pkg.ReadString();
+            }
+            item.m_cheated = (pkg.ReadByte() & 1) != 0;
             GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop != null) { item.m_shared = drop.m_itemData.m_shared; item.m_dropPrefab = prefab; }
@@ -562,18 +579,17 @@ public class Inventory
     public void Save(ZPackage pkg)
     {
         pkg.Write((int)Version.Item.Current);
-        pkg.Write(m_inventory.Count);
+        pkg.Write((ushort)m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory) item.Save(pkg);
     }
 
     public void Load(ZPackage pkg)
     {
         int version = pkg.ReadInt();
-        int count = pkg.ReadInt();
+        int count = pkg.ReadUShort();
         m_inventory.Clear();
         for (int i = 0; i < count; i++)
         {
-            int start = pkg.GetPos();
             (int hash, ItemDrop.ItemData data) = ItemDrop.ItemData.Load(pkg, (Version.Item)version);
             if (hash == 0) continue;
             AddItem(hash, data.m_stack, data.m_durability, data.m_gridPos, data.m_equipped, data.m_quality, data.m_variant, data.m_crafterID,

@@ -383,7 +383,7 @@ public class SyncedList
 
 public static class Version
 {
-    public enum Item { Base = 100, Current = 106 }
+    public enum Item { Current = 110 }
     public const uint c_networkVersion = 34;
     public static string CurrentVersion = "0.221.4";
 }
