@@ -44,6 +44,7 @@ public class StoreGui : MonoBehaviour
     public void Show(Trader trader)
     {
         m_trader = trader;
+        if (m_coinPrefab == null && ObjectDB.instance != null) m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins")?.GetComponent<ItemDrop>();
         m_rootPanel.SetActive(true);
         FillList();
     }
@@ -132,7 +133,7 @@ public class BuildUi : MonoBehaviour
     {
         m_open = true;
         gameObject.SetActive(true);
-        Hud.instance.m_pieceSelectionVisible = true;
+        if (Hud.instance != null) Hud.instance.m_pieceSelectionVisible = true;
     }
 
     public void CloseBuildMenu()

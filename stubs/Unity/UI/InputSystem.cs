@@ -20,12 +20,7 @@ namespace UnityEngine.InputSystem
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
     }
 
-    public abstract class InputDevice
-    {
-        public string name { get { return GetType().Name; } }
-    }
-
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         public static Keyboard current { get; set; } = new Keyboard();
 
@@ -61,21 +56,20 @@ namespace UnityEngine.InputSystem
         public ButtonControl shiftKey { get; }
     }
 
-    public class Mouse : InputDevice
+    public class Mouse
     {
         public static Mouse current { get; set; } = new Mouse();
 
         public Vector2Control position { get; } = new Vector2Control("/Mouse/position");
         public Vector2Control scroll { get; } = new Vector2Control("/Mouse/scroll");
         public ButtonControl leftButton { get; } = new ButtonControl("/Mouse/leftButton");
-        public ButtonControl rightButton { get; } = new ButtonControl("/Mouse/rightButton");
         public ButtonControl middleButton { get; } = new ButtonControl("/Mouse/middleButton");
         public ButtonControl backButton { get; } = new ButtonControl("/Mouse/backButton");
         public ButtonControl forwardButton { get; } = new ButtonControl("/Mouse/forwardButton");
     }
 
     /// No pad is plugged in until the host or a test sets one.
-    public class Gamepad : InputDevice
+    public class Gamepad
     {
         public static Gamepad current { get; set; }
 
@@ -96,7 +90,6 @@ namespace UnityEngine.InputSystem
     {
         protected InputControl(string path) { this.path = path; }
         public string path { get; }
-        public string name { get { return path.Substring(path.LastIndexOf('/') + 1); } }
     }
 
     public struct InputBinding
@@ -105,10 +98,9 @@ namespace UnityEngine.InputSystem
 
         public InputBinding(string path) : this() { this.path = path; }
         public string path { get; set; }
-        public string overridePath { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
-        public string effectivePath { get { return string.IsNullOrEmpty(overridePath) ? path : overridePath; } }
+        public string effectivePath { get { return path; } }
 
         /// The control's name from the path, e.g. "<Keyboard>/f8" shows as "F8".
         public string ToDisplayString(DisplayStringOptions options = 0)
@@ -131,7 +123,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public IReadOnlyList<InputBinding> bindings { get { return _bindings; } }
-        public void AddBinding(string path) { _bindings.Add(new InputBinding(path)); }
     }
 
     public static class InputControlPath
@@ -231,5 +222,75 @@ namespace UnityEngine.InputSystem.Controls
 
 namespace UnityEngine.InputSystem.UI
 {
-    public class InputSystemUIInputModule : BaseInputModule { }
+    /// Turns the device state into UI events each frame: the mouse over raycast targets gives
+    /// enter/exit, down/up/click and scroll; arrows or the d-pad move the selection, Enter or the
+    /// south button submits, Escape or the east button cancels.
+    public class InputSystemUIInputModule : BaseInputModule
+    {
+        private GameObject _hover, _pressed, _clickTarget;
+
+        private void Update()
+        {
+            EventSystem events = EventSystem.current;
+            if (events == null) return;
+            Mouse mouse = Mouse.current;
+            if (mouse != null) Pointer(events, mouse);
+            Keys(events);
+        }
+
+        private void Pointer(EventSystem events, Mouse mouse)
+        {
+            var hits = new List<RaycastResult>();
+            var data = new PointerEventData(events) { position = mouse.position.ReadValue(), pointerId = -1 };
+            events.RaycastAll(data, hits);
+            data.pointerCurrentRaycast = hits.Count > 0 ? hits[0] : new RaycastResult();
+            GameObject over = data.pointerCurrentRaycast.gameObject;
+            if (over != _hover)
+            {
+                ExecuteEvents.ExecuteHierarchy(_hover, data, ExecuteEvents.pointerExitHandler);
+                _hover = over;
+                ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.pointerEnterHandler);
+            }
+            if (mouse.leftButton.wasPressedThisFrame)
+            {
+                _pressed = ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.pointerDownHandler);
+                _clickTarget = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
+                if (_pressed == null && over == null) events.SetSelectedGameObject(null, data);
+            }
+            if (mouse.leftButton.wasReleasedThisFrame)
+            {
+                ExecuteEvents.Execute(_pressed, data, ExecuteEvents.pointerUpHandler);
+                if (_clickTarget != null && _clickTarget == ExecuteEvents.GetEventHandler<IPointerClickHandler>(over))
+                    ExecuteEvents.Execute(_clickTarget, data, ExecuteEvents.pointerClickHandler);
+                _pressed = _clickTarget = null;
+            }
+            if (mouse.scroll.ReadValue() != Vector2.zero)
+                ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.scrollHandler);
+        }
+
+        private static void Keys(EventSystem events)
+        {
+            GameObject selected = events.currentSelectedGameObject;
+            if (selected == null) return;
+            Keyboard kb = Keyboard.current;
+            Gamepad pad = Gamepad.current;
+            MoveDirection dir =
+                Down(kb?[Key.LeftArrow], pad?.dpad.left) ? MoveDirection.Left
+                : Down(kb?[Key.RightArrow], pad?.dpad.right) ? MoveDirection.Right
+                : Down(kb?[Key.UpArrow], pad?.dpad.up) ? MoveDirection.Up
+                : Down(kb?[Key.DownArrow], pad?.dpad.down) ? MoveDirection.Down
+                : MoveDirection.None;
+            if (dir != MoveDirection.None)
+                ExecuteEvents.Execute(selected, new AxisEventData(events) { moveDir = dir }, ExecuteEvents.moveHandler);
+            if (Down(kb?[Key.Enter], pad?.buttonSouth))
+                ExecuteEvents.Execute(events.currentSelectedGameObject, new BaseEventData(events), ExecuteEvents.submitHandler);
+            if (Down(kb?[Key.Escape], pad?.buttonEast))
+                ExecuteEvents.Execute(events.currentSelectedGameObject, new BaseEventData(events), ExecuteEvents.cancelHandler);
+        }
+
+        private static bool Down(ButtonControl key, ButtonControl button)
+        {
+            return (key != null && key.wasPressedThisFrame) || (button != null && button.wasPressedThisFrame);
+        }
+    }
 }
