@@ -20,17 +20,14 @@ public class ItemDrop : MonoBehaviour
             public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
             public float m_scaleWeightByQuality;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
-            public float m_equipDuration = 1f;
             public int m_variants;
             public string m_subtitle = "";
             public string m_setName = "";
@@ -54,12 +51,9 @@ public class ItemDrop : MonoBehaviour
             public float m_foodBurnTime;
             public float m_foodRegen;
             public bool m_useDurability;
-            public bool m_destroyBroken = true;
             public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
             public float m_armor;
             public float m_armorPerLevel;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
@@ -72,7 +66,6 @@ public class ItemDrop : MonoBehaviour
             public float m_maxAdrenaline;
             public StatusEffect m_fullAdrenalineSE;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
-            public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_attackForce = 30f;
@@ -104,7 +97,6 @@ public class ItemDrop : MonoBehaviour
         public bool m_equipped;
         public GameObject m_dropPrefab;
         public float m_lastAttackTime;
-        public GameObject m_lastProjectile;
 
         public ItemData Clone()
         {
@@ -118,9 +110,6 @@ public class ItemDrop : MonoBehaviour
             or ItemType.Shoulder or ItemType.Ammo or ItemType.Torch or ItemType.Utility or ItemType.Trinket;
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon
             or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
-        public bool IsTwoHanded() => m_shared.m_itemType is ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Bow;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null;
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null;
 
         public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name
             && (m_shared.m_maxQuality > 1 ? m_quality == other.m_quality : true) && m_variant == other.m_variant;
@@ -168,38 +157,55 @@ public class ItemDrop : MonoBehaviour
             return text.ToString();
         }
 
+        // One item, version 110: durability in hundredths, cell, world level, a flag byte saying which
+        // optional parts follow (1 picked up, 2 equipped, 4 quality, 8 count, 16 variant, 32 crafter,
+        // 64 prefab, 128 custom data), then those parts and a closing byte (1 = cheated).
         public void Save(ZPackage pkg)
         {
-            pkg.Write(m_dropPrefab != null ? Utils.GetPrefabName(m_dropPrefab).GetStableHashCode() : 0);
-            pkg.Write(m_stack);
-            pkg.Write(m_durability);
-            pkg.Write(m_gridPos);
-            pkg.Write(m_equipped);
-            pkg.Write(m_quality);
-            pkg.Write(m_variant);
-            pkg.Write(m_crafterID);
-            pkg.Write(m_crafterName ?? "");
-            pkg.Write(m_customData.Count);
-            foreach (KeyValuePair<string, string> entry in m_customData) { pkg.Write(entry.Key); pkg.Write(entry.Value); }
-            pkg.Write(m_worldLevel);
-            pkg.Write(m_pickedUp);
-            pkg.Write(m_cheated);
+            int prefab = m_dropPrefab != null ? Utils.GetPrefabName(m_dropPrefab).GetStableHashCode() : 0;
+            int flags = (m_pickedUp ? 1 : 0) | (m_equipped ? 2 : 0) | (m_quality != 1 ? 4 : 0) | (m_stack != 1 ? 8 : 0)
+                | (m_variant != 0 ? 16 : 0) | (m_crafterID != 0L ? 32 : 0) | (prefab != 0 ? 64 : 0) | (m_customData.Count != 0 ? 128 : 0);
+            pkg.Write((int)(m_durability * 100f));
+            pkg.Write((byte)m_gridPos.x);
+            pkg.Write((byte)m_gridPos.y);
+            pkg.Write((byte)m_worldLevel);
+            pkg.Write((byte)flags);
+            if ((flags & 4) != 0) pkg.Write((ushort)m_quality);
+            if ((flags & 8) != 0) pkg.Write((ushort)m_stack);
+            if ((flags & 16) != 0) pkg.Write(m_variant);
+            if ((flags & 32) != 0) { pkg.Write(m_crafterID); pkg.Write(m_crafterName ?? ""); }
+            if ((flags & 64) != 0) pkg.Write(prefab);
+            if ((flags & 128) != 0)
+            {
+                int pairs = m_customData.Count;
+                if (pairs < 128) pkg.Write((byte)pairs);
+                else { pkg.Write((byte)(128 | (pairs >> 8))); pkg.Write((byte)pairs); }
+                foreach (KeyValuePair<string, string> entry in m_customData) { pkg.Write(entry.Key); pkg.Write(entry.Value ?? ""); }
+            }
+            pkg.Write((byte)(m_cheated ? 1 : 0));
         }
 
         // Reads one saved item: its prefab hash and the per-instance data (shared data is the prefab's).
         public static (int, ItemData) Load(ZPackage pkg, Version.Item version)
         {
-            int hash = pkg.ReadInt();
-            ItemData item = new ItemData
+            ItemData item = new ItemData { m_durability = pkg.ReadInt() / 100f };
+            item.m_gridPos = new Vector2i(pkg.ReadByte(), pkg.ReadByte());
+            item.m_worldLevel = pkg.ReadByte();
+            int flags = pkg.ReadByte();
+            item.m_pickedUp = (flags & 1) != 0;
+            item.m_equipped = (flags & 2) != 0;
+            item.m_quality = (flags & 4) != 0 ? pkg.ReadUShort() : 1;
+            item.m_stack = (flags & 8) != 0 ? pkg.ReadUShort() : 1;
+            if ((flags & 16) != 0) item.m_variant = pkg.ReadInt();
+            if ((flags & 32) != 0) { item.m_crafterID = pkg.ReadLong(); item.m_crafterName = pkg.ReadString(); }
+            int hash = (flags & 64) != 0 ? pkg.ReadInt() : 0;
+            if ((flags & 128) != 0)
             {
-                m_stack = pkg.ReadInt(), m_durability = pkg.ReadSingle(), m_gridPos = pkg.ReadVector2i(), m_equipped = pkg.ReadBool(),
-                m_quality = pkg.ReadInt(), m_variant = pkg.ReadInt(), m_crafterID = pkg.ReadLong(), m_crafterName = pkg.ReadString()
-            };
-            int count = pkg.ReadInt();
-            for (int i = 0; i < count; i++) item.m_customData[pkg.ReadString()] = pkg.ReadString();
-            item.m_worldLevel = pkg.ReadInt();
-            item.m_pickedUp = pkg.ReadBool();
-            item.m_cheated = pkg.ReadBool();
+                int pairs = pkg.ReadByte();
+                if ((pairs & 128) != 0) pairs = ((pairs & 127) << 8) | pkg.ReadByte();
+                for (int i = 0; i < pairs; i++) item.m_customData[pkg.ReadString()] = pkg.ReadString();
+            }
+            item.m_cheated = (pkg.ReadByte() & 1) != 0;
             GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop != null) { item.m_shared = drop.m_itemData.m_shared; item.m_dropPrefab = prefab; }
@@ -209,9 +215,6 @@ public class ItemDrop : MonoBehaviour
 
     public ItemData m_itemData = new ItemData();
     public ZNetView m_nview;
-    public string m_autoStackItemName;
-    public bool m_autoPickup = true;
-    public float m_spawnTime;
     public Action<ItemDrop> m_onDrop;
 
     public void SetQuality(int quality)
@@ -274,6 +277,7 @@ public class ItemDrop : MonoBehaviour
         ItemDrop drop = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
         drop.m_itemData = copy;
         drop.Save();
+        drop.AutoStackItems();
         return drop;
     }
 }
@@ -313,13 +317,6 @@ public class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
         foreach (ItemDrop.ItemData item in m_inventory) if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item;
-        return null;
-    }
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if ((isPrefabName ? item.m_dropPrefab != null && item.m_dropPrefab.name == name : item.m_shared.m_name == name) && (quality < 0 || item.m_quality == quality)) return item;
         return null;
     }
 
@@ -399,7 +396,7 @@ public class Inventory
         ItemDrop.ItemData target = GetItemAt(pos.x, pos.y);
         if (target != null)
         {
-            if (target.m_shared.m_name != item.m_shared.m_name || target.m_quality != item.m_quality) return false;
+            if (!target.IsSameType(item)) return false;
             int room = target.m_shared.m_maxStackSize - target.m_stack;
             if (room <= 0) return false;
             int moved = Math.Min(room, item.m_stack);
@@ -422,7 +419,7 @@ public class Inventory
         bool result;
         if (target != null)
         {
-            if (target.m_shared.m_name != item.m_shared.m_name || target.m_quality != item.m_quality) return false;
+            if (!target.IsSameType(item)) return false;
             int moved = Math.Min(target.m_shared.m_maxStackSize - target.m_stack, amount);
             target.m_stack = target.m_stack + moved;
             item.m_stack = item.m_stack - moved;
@@ -540,7 +537,6 @@ public class Inventory
         return false;
     }
 
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name) > 0;
 
     public void MoveAll(Inventory fromInventory)
     {
@@ -583,18 +579,17 @@ public class Inventory
     public void Save(ZPackage pkg)
     {
         pkg.Write((int)Version.Item.Current);
-        pkg.Write(m_inventory.Count);
+        pkg.Write((ushort)m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory) item.Save(pkg);
     }
 
     public void Load(ZPackage pkg)
     {
         int version = pkg.ReadInt();
-        int count = pkg.ReadInt();
+        int count = pkg.ReadUShort();
         m_inventory.Clear();
         for (int i = 0; i < count; i++)
         {
-            int start = pkg.GetPos();
             (int hash, ItemDrop.ItemData data) = ItemDrop.ItemData.Load(pkg, (Version.Item)version);
             if (hash == 0) continue;
             AddItem(hash, data.m_stack, data.m_durability, data.m_gridPos, data.m_equipped, data.m_quality, data.m_variant, data.m_crafterID,
@@ -652,17 +647,6 @@ public class ObjectDB : MonoBehaviour
             if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
         return null;
     }
-
-    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        List<ItemDrop> list = new List<ItemDrop>();
-        foreach (GameObject go in m_items)
-        {
-            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_itemType == type && go.name.StartsWith(startWith)) list.Add(drop);
-        }
-        return list;
-    }
 }
 
 public class Container : MonoBehaviour
@@ -675,11 +659,10 @@ public class Container : MonoBehaviour
     public bool m_autoDestroyEmpty;
     public ZNetView m_nview;
     public Piece m_piece;
-    public Inventory m_inventory;
+    [NonSerialized] public Inventory m_inventory;
     public bool m_inUse;
     public bool m_loading;
     public uint m_lastRevision = uint.MaxValue;
-    public string m_lastDataString = "";
     public float m_lastTakeAllTime;
 
     public void Awake()
@@ -830,10 +813,8 @@ public class Container : MonoBehaviour
 public class TombStone : MonoBehaviour
 {
     public string m_text = "$piece_tombstone";
-    public float m_despawnTime = 600f;
     public Container m_container;
     public ZNetView m_nview;
-    public GameObject m_floater;
 
     public void Awake()
     {
@@ -849,7 +830,6 @@ public class TombStone : MonoBehaviour
     }
 
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
-    public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "") : "";
     public bool IsOwner() => Game.instance != null && GetOwner() == Game.instance.GetPlayerProfile().GetPlayerID();
 
     public void Update() => UpdateDespawn();
@@ -876,9 +856,7 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public bool m_upgraderResource;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
@@ -891,7 +869,6 @@ public class Piece : MonoBehaviour
     public Sprite m_icon;
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
-    public GameObject m_comfortObject;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public string m_dlc = "";
@@ -903,7 +880,6 @@ public class Piece : MonoBehaviour
     public int GetComfort() => m_comfort;
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L;
     public bool IsCreator() => Game.instance != null && GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID();
-    public void SetCreator(long uid) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
 
     public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
     {
@@ -917,8 +893,6 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
 }
 
 public class Recipe : ScriptableObject
@@ -926,8 +900,6 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;

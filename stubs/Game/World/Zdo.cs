@@ -184,17 +184,6 @@ public static class ZDOVars
     public static readonly int s_location = "location".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawn_time".GetStableHashCode();
-    public static readonly int s_timeOfDeath = "timeOfDeath".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
-    public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_crafterID = "crafterID".GetStableHashCode();
-    public static readonly int s_crafterName = "crafterName".GetStableHashCode();
-    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_pickedUp = "pickedUp".GetStableHashCode();
-    public static readonly int s_dataCount = "dataCount".GetStableHashCode();
 }
 
 public class ZDO
@@ -258,6 +247,7 @@ public class ZDO
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => ZDOExtraData.GetVec3(m_uid, hash, out Vector3 v) ? v : defaultValue;
     public bool GetVec3(int hash, out Vector3 value) => ZDOExtraData.GetVec3(m_uid, hash, out value);
+    public bool GetVec3(string name, out Vector3 value) => GetVec3(name.GetStableHashCode(), out value);
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => ZDOExtraData.GetQuaternion(m_uid, hash, out Quaternion v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => ZDOExtraData.GetInt(m_uid, hash, out int v) ? v : defaultValue;
@@ -343,7 +333,6 @@ public class ZDOMan
     }
 
     public static ZDOMan instance;
-    public static long s_compareReceiver;
     public long m_sessionID;
     public uint m_nextUid = 1u;
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -431,7 +420,18 @@ public class ZDOMan
         foreach (ZDO zdo in m_objectsByID.Values) toSync.Add(zdo);
     }
 
-    public void ConvertContainers() { }
+    // Older saves hold container items as base64 text; they become byte arrays.
+    public void ConvertContainers()
+    {
+        foreach (ZDOID id in ZDOExtraData.GetAllZDOIDsWithHash(ZDOExtraData.Type.String, ZDOVars.s_items))
+        {
+            ZDO zdo = GetZDO(id);
+            string text = zdo?.GetString(ZDOVars.s_items, "");
+            if (string.IsNullOrEmpty(text)) continue;
+            zdo.Set(ZDOVars.s_items, Convert.FromBase64String(text));
+            ZDOExtraData.s_strings[id].Remove(ZDOVars.s_items);
+        }
+    }
 
     public void UpdateSaveState() => m_dirtySectors.Clear();
 
@@ -479,6 +479,7 @@ public class ZDOMan
         string path = world.GetDBPath(world.m_fileSource);
         if (!File.Exists(path)) return;
         LoadChunks(new ZPackage(File.ReadAllBytes(path)));
+        ConvertContainers();
     }
 
     public void LoadChunks(ZPackage pkg)
@@ -507,8 +508,7 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
-    public ZDO m_zdo;
+    [NonSerialized] public ZDO m_zdo;
     public Dictionary<int, ZRoutedRpc.RoutedMethod> m_functions = new Dictionary<int, ZRoutedRpc.RoutedMethod>();
 
     public void Awake()
@@ -597,6 +597,13 @@ public class ZNetScene : MonoBehaviour
         return go;
     }
 
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null) { ZDO zdo = view.GetZDO(); view.SetZDO(null); m_instances.Remove(zdo); ZDOMan.instance?.DestroyZDO(zdo); }
+        UnityEngine.Object.Destroy(go);
+    }
+
     public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     public void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
 
@@ -632,7 +639,6 @@ public class ZoneSystem : MonoBehaviour
     public GameObject m_locationProxyPrefab;
     public int m_solidRayMask;
     public int m_terrainRayMask;
-    public int m_blockRayMask;
     public float m_waterLevel = 30f;
     public bool LocationsGenerated = true;
     public float GenerateLocationsProgress = 1f;
@@ -643,8 +649,16 @@ public class ZoneSystem : MonoBehaviour
     public void Awake() { instance = this; }
     public void OnDestroy() { if (instance == this) instance = null; }
 
+    // Zones around the reference position count as loaded.
+    public void Update()
+    {
+        if (ZNet.instance == null) return;
+        Vector2s centre = GetZone(ZNet.instance.GetReferencePosition());
+        for (int y = -1; y <= 1; y++)
+            for (int x = -1; x <= 1; x++) PokeLocalZone(new Vector2s(centre.x + x, centre.y + y));
+    }
+
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
     public static ChunkIndex SectorToIndex(int x, int y) => new ChunkIndex((uint)((y + 32768) * 65536 + (x + 32768)));
 
     public bool IsZoneLoaded(Vector2s zoneID) => m_loadedZones.Contains(zoneID);
@@ -657,8 +671,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
     public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
