@@ -12,7 +12,8 @@ namespace UnityEngine.UI
         public static CanvasUpdateRegistry instance { get; } = new CanvasUpdateRegistry();
         // Elements queued for a layout rebuild; LayoutRebuilder fills and empties it.
         public readonly List<ICanvasElement> m_LayoutRebuildQueue = new List<ICanvasElement>();
-        public static bool IsRebuildingLayout() { return false; }
+        internal static bool s_rebuildingLayout;
+        public static bool IsRebuildingLayout() { return s_rebuildingLayout; }
         public static bool IsRebuildingGraphics() { return false; }
     }
 
@@ -38,9 +39,9 @@ namespace UnityEngine.UI
         private readonly List<UnityAction> _dirtyLayout = new List<UnityAction>();
 
         public bool raycastTarget = true;
-        public virtual Material material { get; set; }
+        public Material material { get; set; }
 
-        public virtual Color color
+        public Color color
         {
             get { return _color; }
             set { if (_color == value) return; _color = value; SetVerticesDirty(); }

@@ -126,8 +126,16 @@ namespace UnityEngine.UI
             if (queue.Count == 0) return;
             ICanvasElement[] due = queue.ToArray();
             queue.Clear();
-            foreach (ICanvasElement e in due)
-                if (e is Pending p && p.Rect != null) ForceRebuildLayoutImmediate(p.Rect);
+            CanvasUpdateRegistry.s_rebuildingLayout = true;
+            try
+            {
+                foreach (ICanvasElement e in due)
+                    if (e is Pending p && p.Rect != null) ForceRebuildLayoutImmediate(p.Rect);
+            }
+            finally
+            {
+                CanvasUpdateRegistry.s_rebuildingLayout = false;
+            }
         }
 
         private static void Pass(RectTransform rect, int axis)

@@ -52,7 +52,7 @@ namespace UnityEngine.UI
         public ColorBlock colors = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic;
 
-        public virtual bool interactable
+        public bool interactable
         {
             get { return _interactable; }
             set { _interactable = value; Refresh(false); }
@@ -248,15 +248,15 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged = new SliderEvent();
         private float _value;
 
-        public virtual float value
+        public float value
         {
             get { return _value; }
             set { Set(value, true); }
         }
 
-        public virtual void SetValueWithoutNotify(float input) { Set(input, false); }
+        public void SetValueWithoutNotify(float input) { Set(input, false); }
 
-        protected virtual void Set(float input, bool sendCallback)
+        private void Set(float input, bool sendCallback)
         {
             float v = Mathf.Clamp(input, Mathf.Min(minValue, maxValue), Mathf.Max(minValue, maxValue));
             if (wholeNumbers) v = Mathf.Round(v);
