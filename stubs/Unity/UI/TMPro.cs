@@ -76,7 +76,14 @@ namespace TMPro
         public virtual string text
         {
             get { return _text; }
-            set { _text = value ?? ""; SetVerticesDirty(); SetLayoutDirty(); }
+            set
+            {
+                string v = value ?? "";
+                if (v == _text) return;
+                _text = v;
+                SetVerticesDirty();
+                SetLayoutDirty();
+            }
         }
 
         public bool enableWordWrapping
