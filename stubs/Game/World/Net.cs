@@ -388,7 +388,7 @@ public static class Version
     public static string CurrentVersion = "0.221.4";
 }
 
-public partial class ZNet : MonoBehaviour
+public class ZNet : MonoBehaviour
 {
     public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull }
 
@@ -437,9 +437,8 @@ public partial class ZNet : MonoBehaviour
         if (m_uid == 0L) m_uid = Utils.GenerateUID();
         m_routedRpc = new ZRoutedRpc(m_isServer);
         m_routedRpc.SetUID(m_uid);
-        m_zdoMan = new ZDOMan(10);
+        m_zdoMan = new ZDOMan(ZoneSystem.c_SectorWidth);
         m_zdoMan.m_sessionID = m_uid;
-        string save = m_world != null ? m_world.GetRootPath(m_world.m_fileSource) : Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "server");
         string dir = Utils.GetSaveDataPath(FileHelpers.FileSource.Local);
         m_adminList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "adminlist.txt")), "List admin players ID  ONE per line");
         m_bannedList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "bannedlist.txt")), "List banned players ID  ONE per line");

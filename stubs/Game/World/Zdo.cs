@@ -337,8 +337,6 @@ public class ZDOMan
     public uint m_nextUid = 1u;
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     public List<ZDO>[] m_objectsBySector;
-    public int m_width;
-    public int m_halfWidth;
     public List<ZDOID> m_destroySendList = new List<ZDOID>();
     public HashSet<ZDO> m_dirtySectors = new HashSet<ZDO>();
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
@@ -348,8 +346,6 @@ public class ZDOMan
     public ZDOMan(int width)
     {
         instance = this;
-        m_width = width;
-        m_halfWidth = width / 2;
         m_objectsBySector = new List<ZDO>[width * width];
     }
 
@@ -359,8 +355,8 @@ public class ZDOMan
 
     int SectorIndex(Vector2s sector)
     {
-        int x = sector.x + m_halfWidth, y = sector.y + m_halfWidth;
-        return x < 0 || y < 0 || x >= m_width || y >= m_width ? -1 : y * m_width + x;
+        uint index = ZoneSystem.SectorToIndex(sector.x, sector.y).Sector;
+        return index < m_objectsBySector.Length ? (int)index : -1;
     }
 
     void AddToSector(ZDO zdo)
@@ -635,6 +631,7 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public const float c_ZoneSize = 64f;
+    public const int c_SectorWidth = 512;
     public static ZoneSystem instance;
     public GameObject m_locationProxyPrefab;
     public int m_solidRayMask;
@@ -659,7 +656,12 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static ChunkIndex SectorToIndex(int x, int y) => new ChunkIndex((uint)((y + 32768) * 65536 + (x + 32768)));
+    public static ChunkIndex SectorToIndex(int x, int y)
+    {
+        int half = c_SectorWidth / 2;
+        bool inside = x >= -half && y >= -half && x < half && y < half;
+        return new ChunkIndex(inside ? (uint)((y + half) * c_SectorWidth + x + half) : uint.MaxValue);
+    }
 
     public bool IsZoneLoaded(Vector2s zoneID) => m_loadedZones.Contains(zoneID);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
