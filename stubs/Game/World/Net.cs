@@ -283,7 +283,6 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
     public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(W));
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
@@ -416,8 +415,6 @@ public class ZNet : MonoBehaviour
     public ZDOMan m_zdoMan;
     public ZRoutedRpc m_routedRpc;
     public SyncedList m_adminList;
-    public SyncedList m_bannedList;
-    public SyncedList m_permittedList;
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
     public Vector3 m_referencePosition;
     public bool m_publicReferencePosition;
@@ -441,8 +438,6 @@ public class ZNet : MonoBehaviour
         m_zdoMan.m_sessionID = m_uid;
         string dir = Utils.GetSaveDataPath(FileHelpers.FileSource.Local);
         m_adminList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "adminlist.txt")), "List admin players ID  ONE per line");
-        m_bannedList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "bannedlist.txt")), "List banned players ID  ONE per line");
-        m_permittedList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "permittedlist.txt")), "List permitted players ID ONE per line");
     }
 
     public void Start()
