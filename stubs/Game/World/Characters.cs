@@ -220,15 +220,6 @@ public class SEMan
         return copy;
     }
 
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false)
-    {
-        StatusEffect effect = GetStatusEffect(nameHash);
-        if (effect == null) return false;
-        effect.Stop();
-        m_statusEffects.Remove(effect);
-        return true;
-    }
-
     public void Update(float dt)
     {
         foreach (StatusEffect effect in m_statusEffects.ToArray())

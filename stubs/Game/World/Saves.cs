@@ -312,15 +312,6 @@ public class World
         catch (Exception) { world.m_dataError = SaveDataError.Corrupt; }
         return world;
     }
-
-    public static World GetCreateWorld(string name, FileHelpers.FileSource fileSource)
-    {
-        World world = LoadWorld(name, fileSource);
-        if (world.m_dataError != SaveDataError.MissingMeta) return world;
-        world = new World(name, GenerateSeed()) { m_fileSource = fileSource };
-        world.SaveWorldMetaData();
-        return world;
-    }
 }
 
 public enum PlayerStatType { Deaths, EnemyKills, BossKills, TimeInBase, TimeOutOfBase, ItemsPickedUp, Builds, Crafts, Jumps }
@@ -361,15 +352,12 @@ public class PlayerProfile
     }
 
     public string GetName() => m_playerName;
-    public void SetName(string name) => m_playerName = name;
     public string GetFilename() => m_filename;
     public long GetPlayerID() => m_playerID;
     public string GetPath() => Path.Combine(SaveSystem.GetCharacterFolderPath(m_fileSource), m_filename + ".fch");
     public Vector3 GetHomePoint() => m_homePoint;
-    public void SetHomePoint(Vector3 point) => m_homePoint = point;
     public bool HaveCustomSpawnPoint() => m_haveCustomSpawnPoint;
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint;
-    public void SetCustomSpawnPoint(Vector3 point) { m_customSpawnPoint = point; m_haveCustomSpawnPoint = true; }
     public void SetLogoutPoint(Vector3 point) { m_logoutPoint = point; m_haveLogoutPoint = true; }
     public void SetDeathPoint(Vector3 point) { m_deathPoint = point; m_haveDeathPoint = true; }
     public bool HaveDeathPoint() => m_haveDeathPoint;

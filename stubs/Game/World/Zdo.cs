@@ -54,8 +54,6 @@ public class BinarySearchDictionary<TKey, TValue> : SortedList<TKey, TValue>
 
 public class ZDOConnectionHashData
 {
-    public int m_type;
-    public int m_hash;
 }
 
 // Values of all objects, by object id and key hash.
@@ -219,7 +217,6 @@ public class ZDO
     public void SetType(ObjectType type) => Type = type;
     public void SetDistant(bool distant) => Distant = distant;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 position) { m_position = position; IncreaseDataRevision(); }
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) { m_rotation = rotation; IncreaseDataRevision(); }
     public Vector2s GetSector() => ZoneSystem.GetZone(m_position);
@@ -495,7 +492,6 @@ public class ZDOMan
 
 public class ZDOPeer
 {
-    public ZNetPeer m_peer;
 }
 
 public class ZNetView : MonoBehaviour
