@@ -1,4 +1,4 @@
-// Stand-in for the game: the title screen (FejdStartup), the scene loader and the server browser.
+// Stand-in for the game: the title screen (FejdStartup) and the scene loader.
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -299,6 +299,10 @@ public class FejdStartup : MonoBehaviour
     {
         if (m_world == null || SelectedProfile() == null) return;
         m_joinServer = default(ServerJoinData);
+        Game.SetProfile(SelectedProfile());
+        ZNet.m_world = m_world;
+        ZNet.m_isServer = true;
+        ZNet.m_openServer = m_openServerToggle.isOn;
         TransitionToMainScene();
     }
 
@@ -306,6 +310,9 @@ public class FejdStartup : MonoBehaviour
     {
         if (!m_joinServer.IsValid || SelectedProfile() == null) return;
         m_world = null;
+        Game.SetProfile(SelectedProfile());
+        ZNet.m_world = null;
+        ZNet.m_isServer = false;
         TransitionToMainScene();
     }
 
