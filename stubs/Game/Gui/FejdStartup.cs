@@ -184,7 +184,7 @@ public class FejdStartup : MonoBehaviour
     public void OnCinematics() { m_cinematicsMenuList.SetActive(true); }
     public void OnButtonShowChangelog() { m_changeLog.SetActive(true); m_changeLogNotice.SetActive(false); }
     public void CheckShowChangelogNotice() { m_changeLogNotice.SetActive(PlatformPrefs.GetInt("ChangeLogHash", 0) != GetChangelogHash()); }
-    public int GetChangelogHash() => "changelog".GetHashCode();
+    public int GetChangelogHash() => (m_changeLog.GetComponent<ChangeLog>()?.GetPlatformText() ?? "").GetStableHashCode();
     public void ShowConnectError() { m_connectionFailedPanel.SetActive(true); }
 
     // Characters
