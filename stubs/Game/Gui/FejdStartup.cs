@@ -288,7 +288,12 @@ public class FejdStartup : MonoBehaviour
 
     public void OnButtonRemoveWorldYes() { m_world = null; UpdateWorldList(true); }
     public void OnServerOptionsDone() { if (m_world != null) m_serverOptions.SetKeys(m_world); m_serverOptions.gameObject.SetActive(false); }
-    public void OnServerListTab() { m_serverListGui.gameObject.SetActive(true); if (!m_serverListGui.m_initialized) m_serverListGui.Initialize(); }
+    public void OnServerListTab()
+    {
+        if (!PlatformPrefs.GetBool("EulaAccepted", false)) { m_eulaWindow.Open(); return; }
+        m_serverListGui.gameObject.SetActive(true);
+        if (!m_serverListGui.m_initialized) m_serverListGui.Initialize();
+    }
     public void OnToggleSamePlatformOnly(Toggle toggle) { PlatformPrefs.SetInt("SameOnlinePlatformOnly", toggle.isOn ? 1 : 0); }
     public bool CanStartServer() => m_world != null;
     public bool HasServerToJoin() => m_joinServer.IsValid || m_queuedJoinServer.IsValid;

@@ -34,6 +34,7 @@ public class ServerListGui : MonoBehaviour
         m_filterInputField = Part<GuiInputField>("Filter");
         m_addServerTextInput = Part<GuiInputField>("AddServer");
         m_serverListTabHandler = Part<TabHandler>("Tabs");
+        m_serverListTabHandler.ActiveTabChanged += index => { m_currentServerList = index; m_filteredListOutdated = true; };
     }
 
     private T Part<T>(string name) where T : Component
@@ -224,13 +225,16 @@ public class EulaWindow : MonoBehaviour
 
     public void Awake()
     {
-        m_window = new GameObject("Window");
-        m_window.transform.SetParent(transform, false);
+        m_window = GuiParts.Panel(transform, "Window");
+        GuiParts.LabelButton(m_window.transform, "Accept", "$menu_accept", OnAccept);
+        GuiParts.LabelButton(m_window.transform, "Decline", "$menu_decline", () => SetOpen(false));
         m_window.SetActive(false);
     }
 
     public void Open() { SetOpen(true); }
     public bool IsWindowActive() => m_window != null && m_window.activeSelf;
+
+    public void OnAccept() { PlatformPrefs.SetInt("EulaAccepted", 1); PlatformPrefs.Save(); SetOpen(false); }
 
     public void SetOpen(bool open)
     {
