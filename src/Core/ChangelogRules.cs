@@ -9,6 +9,8 @@ using UnityEngine.UI;
 
 namespace CyriBex.Core
 {
+    using Version = System.Version;
+
     /// <summary>One bulleted item for players.</summary>
     public sealed class NotesItem
     {

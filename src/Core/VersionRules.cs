@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace CyriBex.Core
 {
+    using Version = System.Version;
+
     public static class VersionRules
     {
         public const string ConflictMessage = "CyriBex version mismatch: the client sent two different CyriBex versions. Install the same suite package as the server.";

@@ -2,6 +2,8 @@ using System;
 
 namespace CyriBex.Core
 {
+    using Version = System.Version;
+
     /// <summary>
     /// Whether the build a player is running is one they have not yet seen.
     ///
