@@ -588,6 +588,7 @@ namespace CyriBex.Core
             ZDOExtraData.s_saveLongs = Keep(ZDOExtraData.s_longs, ids);
             ZDOExtraData.s_saveStrings = Keep(ZDOExtraData.s_strings, ids);
             ZDOExtraData.s_saveByteArrays = Keep(ZDOExtraData.s_byteArrays, ids);
+            ZDOExtraData.s_saveConnections = SavedExtraDataRules.CopySelected(ZDOExtraData.s_connectionsHashData, ids, c => c);
         }
 
         static Dictionary<ZDOID, BinarySearchDictionary<int, T>> Keep<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> live, HashSet<ZDOID> ids) =>
