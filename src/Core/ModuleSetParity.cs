@@ -80,7 +80,7 @@ namespace CyriBex.Core
             if (net == null) return;
             if (net.IsServer())
             {
-                if (ModuleSetRules.Publication(_tables.Published, table) != null) _link.Session.Publish(_tables, table);
+                if (ModuleSetRules.Publication(_tables.Published, table) != null && _link.Session.Publish(_tables, table)) ModuleRevision++;
                 foreach (ZRpc rpc in Gate.Held()) Settle(net, rpc, table, now);
                 return;
             }
