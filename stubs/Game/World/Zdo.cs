@@ -184,17 +184,6 @@ public static class ZDOVars
     public static readonly int s_location = "location".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawn_time".GetStableHashCode();
-    public static readonly int s_timeOfDeath = "timeOfDeath".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
-    public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_crafterID = "crafterID".GetStableHashCode();
-    public static readonly int s_crafterName = "crafterName".GetStableHashCode();
-    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_pickedUp = "pickedUp".GetStableHashCode();
-    public static readonly int s_dataCount = "dataCount".GetStableHashCode();
 }
 
 public class ZDO
@@ -344,13 +333,10 @@ public class ZDOMan
     }
 
     public static ZDOMan instance;
-    public static long s_compareReceiver;
     public long m_sessionID;
     public uint m_nextUid = 1u;
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     public List<ZDO>[] m_objectsBySector;
-    public int m_width;
-    public int m_halfWidth;
     public List<ZDOID> m_destroySendList = new List<ZDOID>();
     public HashSet<ZDO> m_dirtySectors = new HashSet<ZDO>();
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
@@ -360,8 +346,6 @@ public class ZDOMan
     public ZDOMan(int width)
     {
         instance = this;
-        m_width = width;
-        m_halfWidth = width / 2;
         m_objectsBySector = new List<ZDO>[width * width];
     }
 
@@ -371,8 +355,8 @@ public class ZDOMan
 
     int SectorIndex(Vector2s sector)
     {
-        int x = sector.x + m_halfWidth, y = sector.y + m_halfWidth;
-        return x < 0 || y < 0 || x >= m_width || y >= m_width ? -1 : y * m_width + x;
+        uint index = ZoneSystem.SectorToIndex(sector.x, sector.y).Sector;
+        return index < m_objectsBySector.Length ? (int)index : -1;
     }
 
     void AddToSector(ZDO zdo)
@@ -432,7 +416,18 @@ public class ZDOMan
         foreach (ZDO zdo in m_objectsByID.Values) toSync.Add(zdo);
     }
 
-    public void ConvertContainers() { }
+    // Older saves hold container items as base64 text; they become byte arrays.
+    public void ConvertContainers()
+    {
+        foreach (ZDOID id in ZDOExtraData.GetAllZDOIDsWithHash(ZDOExtraData.Type.String, ZDOVars.s_items))
+        {
+            ZDO zdo = GetZDO(id);
+            string text = zdo?.GetString(ZDOVars.s_items, "");
+            if (string.IsNullOrEmpty(text)) continue;
+            zdo.Set(ZDOVars.s_items, Convert.FromBase64String(text));
+            ZDOExtraData.s_strings[id].Remove(ZDOVars.s_items);
+        }
+    }
 
     public void UpdateSaveState() => m_dirtySectors.Clear();
 
@@ -480,6 +475,7 @@ public class ZDOMan
         string path = world.GetDBPath(world.m_fileSource);
         if (!File.Exists(path)) return;
         LoadChunks(new ZPackage(File.ReadAllBytes(path)));
+        ConvertContainers();
     }
 
     public void LoadChunks(ZPackage pkg)
@@ -508,7 +504,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     [NonSerialized] public ZDO m_zdo;
     public Dictionary<int, ZRoutedRpc.RoutedMethod> m_functions = new Dictionary<int, ZRoutedRpc.RoutedMethod>();
 
@@ -636,11 +631,11 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public const float c_ZoneSize = 64f;
+    public const int c_SectorWidth = 512;
     public static ZoneSystem instance;
     public GameObject m_locationProxyPrefab;
     public int m_solidRayMask;
     public int m_terrainRayMask;
-    public int m_blockRayMask;
     public float m_waterLevel = 30f;
     public bool LocationsGenerated = true;
     public float GenerateLocationsProgress = 1f;
@@ -651,9 +646,22 @@ public class ZoneSystem : MonoBehaviour
     public void Awake() { instance = this; }
     public void OnDestroy() { if (instance == this) instance = null; }
 
+    // Zones around the reference position count as loaded.
+    public void Update()
+    {
+        if (ZNet.instance == null) return;
+        Vector2s centre = GetZone(ZNet.instance.GetReferencePosition());
+        for (int y = -1; y <= 1; y++)
+            for (int x = -1; x <= 1; x++) PokeLocalZone(new Vector2s(centre.x + x, centre.y + y));
+    }
+
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
-    public static ChunkIndex SectorToIndex(int x, int y) => new ChunkIndex((uint)((y + 32768) * 65536 + (x + 32768)));
+    public static ChunkIndex SectorToIndex(int x, int y)
+    {
+        int half = c_SectorWidth / 2;
+        bool inside = x >= -half && y >= -half && x < half && y < half;
+        return new ChunkIndex(inside ? (uint)((y + half) * c_SectorWidth + x + half) : uint.MaxValue);
+    }
 
     public bool IsZoneLoaded(Vector2s zoneID) => m_loadedZones.Contains(zoneID);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
@@ -665,8 +673,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
     public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
