@@ -283,7 +283,6 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
     public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(W));
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
@@ -383,12 +382,12 @@ public class SyncedList
 
 public static class Version
 {
-    public enum Item { Base = 100, Current = 106 }
+    public enum Item { Current = 110 }
     public const uint c_networkVersion = 34;
     public static string CurrentVersion = "0.221.4";
 }
 
-public partial class ZNet : MonoBehaviour
+public class ZNet : MonoBehaviour
 {
     public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull }
 
@@ -416,8 +415,6 @@ public partial class ZNet : MonoBehaviour
     public ZDOMan m_zdoMan;
     public ZRoutedRpc m_routedRpc;
     public SyncedList m_adminList;
-    public SyncedList m_bannedList;
-    public SyncedList m_permittedList;
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
     public Vector3 m_referencePosition;
     public bool m_publicReferencePosition;
@@ -437,13 +434,10 @@ public partial class ZNet : MonoBehaviour
         if (m_uid == 0L) m_uid = Utils.GenerateUID();
         m_routedRpc = new ZRoutedRpc(m_isServer);
         m_routedRpc.SetUID(m_uid);
-        m_zdoMan = new ZDOMan(10);
+        m_zdoMan = new ZDOMan(ZoneSystem.c_SectorWidth);
         m_zdoMan.m_sessionID = m_uid;
-        string save = m_world != null ? m_world.GetRootPath(m_world.m_fileSource) : Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "server");
         string dir = Utils.GetSaveDataPath(FileHelpers.FileSource.Local);
         m_adminList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "adminlist.txt")), "List admin players ID  ONE per line");
-        m_bannedList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "bannedlist.txt")), "List banned players ID  ONE per line");
-        m_permittedList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "permittedlist.txt")), "List permitted players ID ONE per line");
     }
 
     public void Start()

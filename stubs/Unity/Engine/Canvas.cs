@@ -16,12 +16,8 @@ namespace UnityEngine
 
         public RenderMode renderMode;
         public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
         public bool overrideSorting;
-        public bool pixelPerfect;
         public float referencePixelsPerUnit = 100f;
-        public float planeDistance = 100f;
         public Camera worldCamera;
         public AdditionalCanvasShaderChannels additionalShaderChannels;
         float m_scaleFactor = 1f;
@@ -58,8 +54,6 @@ namespace UnityEngine
             }
         }
 
-        public int renderOrder => sortingOrder;
-
         public static void ForceUpdateCanvases() => SendWillRenderCanvases();
 
         internal static void SendWillRenderCanvases()
@@ -81,7 +75,6 @@ namespace UnityEngine
     {
         Color m_color = Color.white;
         float m_alpha = 1f;
-        public bool cull;
         public bool cullTransparentMesh;
 
         // The alpha after every canvas group above (up to one that ignores its parents).
@@ -97,10 +90,7 @@ namespace UnityEngine
             }
             return a;
         }
-        public Color GetColor() => m_color;
         public void SetColor(Color color) => m_color = color;
-        public float GetAlpha() => m_alpha;
         public void SetAlpha(float alpha) => m_alpha = alpha;
-        public void Clear() { }
     }
 }
