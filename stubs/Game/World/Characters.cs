@@ -220,15 +220,6 @@ public class SEMan
         return copy;
     }
 
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false)
-    {
-        StatusEffect effect = GetStatusEffect(nameHash);
-        if (effect == null) return false;
-        effect.Stop();
-        m_statusEffects.Remove(effect);
-        return true;
-    }
-
     public void Update(float dt)
     {
         foreach (StatusEffect effect in m_statusEffects.ToArray())
@@ -497,6 +488,8 @@ public class Player : Humanoid
     public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
     public int m_comfortLevel;
     public bool m_pvp;
+    public float m_timeSinceDeath = 999999f;
+    public float m_hardDeathCooldown = 600f;
 
     public override void Awake()
     {
@@ -516,6 +509,7 @@ public class Player : Humanoid
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         TakeInput();
+        m_timeSinceDeath += Time.deltaTime;
         UpdateTeleport(Time.deltaTime);
         m_seman.Update(Time.deltaTime);
     }
@@ -649,6 +643,9 @@ public class Player : Humanoid
     {
         if (m_localPlayer == this && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
+
+    // A death soon after the previous one does not lower skills.
+    public bool HardDeath() => m_timeSinceDeath > m_hardDeathCooldown;
 
     public override void OnDeath()
     {
