@@ -366,19 +366,26 @@ public class Inventory
         bool added = true;
         if (item.m_shared.m_maxStackSize > 1)
         {
-            for (int i = 0; i < item.m_stack; i++)
+            int remaining = item.m_stack;
+            while (remaining > 0)
             {
                 ItemDrop.ItemData stack = FindFreeStackItem(item.m_shared.m_name, item.m_quality, item.m_worldLevel);
-                if (stack != null) { stack.m_stack++; continue; }
-                int rest = item.m_stack - i;
+                if (stack != null)
+                {
+                    int moved = Math.Min(stack.m_shared.m_maxStackSize - stack.m_stack, remaining);
+                    stack.m_stack += moved;
+                    remaining -= moved;
+                    continue;
+                }
                 Vector2i slot = FindEmptySlot(TopFirst(item));
-                if (slot.x < 0) { item.m_stack = rest; added = false; break; }
+                if (slot.x < 0) { added = false; break; }
                 ItemDrop.ItemData copy = item.Clone();
-                copy.m_stack = rest;
+                copy.m_stack = Math.Min(item.m_shared.m_maxStackSize, remaining);
                 copy.m_gridPos = slot;
                 m_inventory.Add(copy);
-                break;
+                remaining -= copy.m_stack;
             }
+            item.m_stack = remaining > 0 ? remaining : item.m_stack;
         }
         else
         {
