@@ -1,4 +1,4 @@
-// Stand-in for the game: the title screen (FejdStartup), the scene loader and the server browser.
+// Stand-in for the game: the title screen (FejdStartup) and the scene loader.
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -184,7 +184,7 @@ public class FejdStartup : MonoBehaviour
     public void OnCinematics() { m_cinematicsMenuList.SetActive(true); }
     public void OnButtonShowChangelog() { m_changeLog.SetActive(true); m_changeLogNotice.SetActive(false); }
     public void CheckShowChangelogNotice() { m_changeLogNotice.SetActive(PlatformPrefs.GetInt("ChangeLogHash", 0) != GetChangelogHash()); }
-    public int GetChangelogHash() => "changelog".GetHashCode();
+    public int GetChangelogHash() => (m_changeLog.GetComponent<ChangeLog>()?.GetPlatformText() ?? "").GetStableHashCode();
     public void ShowConnectError() { m_connectionFailedPanel.SetActive(true); }
 
     // Characters
@@ -288,7 +288,12 @@ public class FejdStartup : MonoBehaviour
 
     public void OnButtonRemoveWorldYes() { m_world = null; UpdateWorldList(true); }
     public void OnServerOptionsDone() { if (m_world != null) m_serverOptions.SetKeys(m_world); m_serverOptions.gameObject.SetActive(false); }
-    public void OnServerListTab() { m_serverListGui.gameObject.SetActive(true); if (!m_serverListGui.m_initialized) m_serverListGui.Initialize(); }
+    public void OnServerListTab()
+    {
+        if (!PlatformPrefs.GetBool("EulaAccepted", false)) { m_eulaWindow.Open(); return; }
+        m_serverListGui.gameObject.SetActive(true);
+        if (!m_serverListGui.m_initialized) m_serverListGui.Initialize();
+    }
     public void OnToggleSamePlatformOnly(Toggle toggle) { PlatformPrefs.SetInt("SameOnlinePlatformOnly", toggle.isOn ? 1 : 0); }
     public bool CanStartServer() => m_world != null;
     public bool HasServerToJoin() => m_joinServer.IsValid || m_queuedJoinServer.IsValid;
@@ -299,6 +304,10 @@ public class FejdStartup : MonoBehaviour
     {
         if (m_world == null || SelectedProfile() == null) return;
         m_joinServer = default(ServerJoinData);
+        Game.SetProfile(SelectedProfile());
+        ZNet.m_world = m_world;
+        ZNet.m_isServer = true;
+        ZNet.m_openServer = m_openServerToggle.isOn;
         TransitionToMainScene();
     }
 
@@ -306,6 +315,9 @@ public class FejdStartup : MonoBehaviour
     {
         if (!m_joinServer.IsValid || SelectedProfile() == null) return;
         m_world = null;
+        Game.SetProfile(SelectedProfile());
+        ZNet.m_world = null;
+        ZNet.m_isServer = false;
         TransitionToMainScene();
     }
 

@@ -52,13 +52,25 @@ namespace UnityEngine.UI
         public ColorBlock colors = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic;
 
-        public virtual bool interactable
+        public bool interactable
         {
             get { return _interactable; }
             set { _interactable = value; Refresh(false); }
         }
 
-        public virtual bool IsInteractable() { return _interactable; }
+        // A CanvasGroup above that is not interactable switches the control off, up to a group that ignores its parents.
+        public virtual bool IsInteractable()
+        {
+            if (!_interactable) return false;
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (group == null || !group.enabled) continue;
+                if (!group.interactable) return false;
+                if (group.ignoreParentGroups) break;
+            }
+            return true;
+        }
 
         protected override void OnEnable()
         {
@@ -223,7 +235,7 @@ namespace UnityEngine.UI
         public virtual void OnSubmit(BaseEventData eventData) { Flip(); }
     }
 
-    public class Slider : Selectable
+    public class Slider : Selectable, IDragHandler
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public class SliderEvent : UnityEvent<float> { }
@@ -236,15 +248,15 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged = new SliderEvent();
         private float _value;
 
-        public virtual float value
+        public float value
         {
             get { return _value; }
             set { Set(value, true); }
         }
 
-        public virtual void SetValueWithoutNotify(float input) { Set(input, false); }
+        public void SetValueWithoutNotify(float input) { Set(input, false); }
 
-        protected virtual void Set(float input, bool sendCallback)
+        private void Set(float input, bool sendCallback)
         {
             float v = Mathf.Clamp(input, Mathf.Min(minValue, maxValue), Mathf.Max(minValue, maxValue));
             if (wholeNumbers) v = Mathf.Round(v);
@@ -267,7 +279,25 @@ namespace UnityEngine.UI
             value = _value + (up ? step : -step);
         }
 
-        public virtual void OnDrag(PointerEventData eventData) { }
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            base.OnPointerDown(eventData);
+            OnDrag(eventData);
+        }
+
+        // The value follows the pointer across the handle's (or fill's) area.
+        public virtual void OnDrag(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            RectTransform slide = handleRect != null ? handleRect : fillRect;
+            RectTransform area = slide != null && slide.parent is RectTransform p ? p : (RectTransform)transform;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(area, eventData.position, null, out Vector2 local)) return;
+            Rect r = area.rect;
+            bool horizontal = direction == Direction.LeftToRight || direction == Direction.RightToLeft;
+            float t = horizontal ? Mathf.InverseLerp(r.xMin, r.xMax, local.x) : Mathf.InverseLerp(r.yMin, r.yMax, local.y);
+            if (direction == Direction.RightToLeft || direction == Direction.TopToBottom) t = 1f - t;
+            value = Mathf.Lerp(minValue, maxValue, t);
+        }
     }
 
     public class Scrollbar : Selectable
