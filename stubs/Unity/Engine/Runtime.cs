@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 
 namespace UnityEngine
 {
@@ -149,17 +148,18 @@ namespace UnityEngine
         }
     }
 
+    // The host's frames are the only clock: real time is the sum of the frames' unscaled deltas, so
+    // timeouts behave the same in every run.
     public static class Time
     {
-        static readonly Stopwatch s_clock = Stopwatch.StartNew();
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
+        public static float realtimeSinceStartup => unscaledTime;
+        public static double realtimeSinceStartupAsDouble => s_unscaled;
         public static double unscaledTimeAsDouble => s_unscaled;
         static double s_time, s_unscaled;
 
@@ -195,19 +195,32 @@ namespace UnityEngine
     public static class Application
     {
         public static event Action quitting;
-        public static bool isFocused { get; set; } = true;
+        static bool s_focused = true;
+        public static bool isFocused
+        {
+            get => s_focused;
+            set
+            {
+                if (s_focused == value) return;
+                s_focused = value;
+                foreach (MonoBehaviour b in Object.FindObjectsOfType<MonoBehaviour>()) Messages.Send(b, "OnApplicationFocus", value);
+            }
+        }
         public static bool isBatchMode { get; set; }
         public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
         static bool s_quitting;
         public static RuntimePlatform platform { get; set; } = OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
-        // The host ends the game here: quitting is raised once, OnApplicationQuit goes to every behaviour.
+        // The host ends the game here: OnApplicationQuit goes to every behaviour, quitting is raised once,
+        // then every object goes (OnDisable, OnDestroy).
         public static void Quit()
         {
             if (s_quitting) return;
             s_quitting = true;
             foreach (MonoBehaviour b in Object.FindObjectsOfType<MonoBehaviour>(true)) Messages.Send(b, "OnApplicationQuit");
             quitting?.Invoke();
+            foreach (GameObject go in Object.FindObjectsOfType<GameObject>(true))
+                if (go.transform.parent == null) Object.DestroyImmediate(go);
         }
     }
 
