@@ -95,7 +95,7 @@ internal static partial class AdminRoster
                     watch == "1");
                 else MwLog.Debug("Dropped malformed admin watch request");
                 return null;
-            });
+            }, null);
         session.RegisterRequest(ChangeRequest,
             peer => _link.NativePeer(peer) != null,
             (peer, body) =>

@@ -90,7 +90,7 @@ namespace CyriBex.Core
             corePage.Group("HUD");
             HudDock.Init();
             HudPickup.Init(corePage);
-            KeyHints.Init(corePage);
+            CyriBex.UI.KeyHints.Init(corePage);
             // Both reset to null so inits after this point inherit neither the hud target nor a
             // group.
             corePage.ShowOn(null);
@@ -181,7 +181,7 @@ namespace CyriBex.Core
             // Input after every owner has adopted its current host state.
             try { WindowInput.Pump(); }
             catch (Exception exception) { MwLog.WarnOnce("pump.input", "Window input failed: " + LedgerRules.Reason(exception)); }
-            try { KeyHints.Pump(); }
+            try { CyriBex.UI.KeyHints.Pump(); }
             catch (Exception exception) { MwLog.WarnOnce("pump.hints", "Key hints failed: " + LedgerRules.Reason(exception)); }
             try { HudChat.Pump(); }
             catch (Exception exception) { MwLog.WarnOnce("pump.chat", "Chat presentation failed: " + LedgerRules.Reason(exception)); }

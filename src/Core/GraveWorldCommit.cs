@@ -202,10 +202,10 @@ internal static class GraveWorldCommit {
   private static void Answer(ZRpc rpc, long owner, string source, string[] tokens) {
     ZNet net = ZNet.instance;
     if (net.IsServer() && WorldSaveReceipts.Handles(source)) {
-      GraveCommitRules.Delivery changes = Cache.Query(owner, source, true);
-      if (changes != null) {
-        changes.Tokens = GraveCommitRules.Confirmed(changes.Tokens, tokens);
-        Send(rpc, net.GetWorldUID(), changes);
+      GraveCommitRules.Delivery cached = Cache.Query(owner, source, true);
+      if (cached != null) {
+        cached.Tokens = GraveCommitRules.Confirmed(cached.Tokens, tokens);
+        Send(rpc, net.GetWorldUID(), cached);
       }
       return;
     }

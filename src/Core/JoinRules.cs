@@ -4,6 +4,8 @@ using System.Linq;
 
 namespace CyriBex.Core;
 
+using Version = System.Version;
+
 /// <summary>
 /// Same-version-only join judgement.
 /// </summary>
