@@ -75,7 +75,7 @@ namespace CyriBex.Core
         {
             get
             {
-                // Precedence: the server value, then the cheat refusal (false for Bool, the
+                // Precedence: the server value, then the cheat refusal (false for a toggle, the
                 // default otherwise), then the wait for the host, then the local value. Value
                 // mirrors this order.
                 if (ServerInEffect) return ServerText;
@@ -231,7 +231,7 @@ namespace CyriBex.Core
         internal override bool HasPermission { get { return true; } }
 
         /// <summary>
-        /// default(T) is false for Bool, matching EffectiveText's FormatBool(false).
+        /// default(T) is false for a toggle, matching EffectiveText's FormatBool(false).
         /// </summary>
         public T Value { get { return ServerInEffect ? _server : (CheatDenied ? (Kind == SettingKind.Toggle ? default(T) : Default) : (WaitsForServerValue ? Default : _entry.Value)); } }
         public T Local { get { return _entry.Value; } }
