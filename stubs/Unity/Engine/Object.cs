@@ -355,7 +355,9 @@ namespace UnityEngine
             m_dying = true;
             if (active) Deactivation();
             Teardown();
+            Transform parent = m_transform.m_parent;
             m_transform.DetachFromParent();
+            if (parent != null) Messages.SendAll(parent.gameObject, "OnTransformChildrenChanged");
         }
 
         void Teardown()
@@ -442,10 +444,9 @@ namespace UnityEngine
         internal static readonly HashSet<MonoBehaviour> s_all = new HashSet<MonoBehaviour>(ReferenceEqualityComparer.Instance);
         internal bool m_started;
         internal readonly int m_order;
+        readonly List<Coroutine> m_coroutines = new List<Coroutine>();
 
         public MonoBehaviour() { m_order = PlayerLoopStandIn.Order(GetType()); }
-        readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-        readonly Dictionary<string, float> m_invokes = new Dictionary<string, float>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
