@@ -63,7 +63,7 @@ namespace UnityEngine
         static void RunCoroutines(bool endOfFrame)
         {
             foreach (Coroutine c in s_coroutines.ToArray())
-                if (!c.m_done && c.m_frame != Time.frameCount && c.Ready(endOfFrame)) c.Advance();
+                if (!c.m_done && (endOfFrame || c.m_frame != Time.frameCount) && c.Ready(endOfFrame)) c.Advance();
             s_coroutines.RemoveAll(c => c.m_done);
         }
 
