@@ -253,6 +253,8 @@ namespace UnityEngine
                 if (m_transform is RectTransform rt) return rt;
                 return Transform.Upgrade(this);
             }
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             Component c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObject = this;
             m_components.Add(c);
