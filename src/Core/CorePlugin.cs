@@ -51,6 +51,7 @@ namespace CyriBex.Core
             Isolated("AdminRoster-init", "Admin roster", AdminRoster.Init);
             BulkTables.Init();
             MapData.Init();
+            PinTeleport.Init();
 
             // The Group and ShowOn calls are interleaved with the inits, and an init's place
             // decides which of them precede it. Moving an init line can move its settings.
@@ -166,6 +167,7 @@ namespace CyriBex.Core
             LangLoader.Pump();
             Theme.Pump();
             Keys.Pump();
+            Keys.PumpFarmingPlanting();
             IconBake.Pump();
         }
 
