@@ -81,7 +81,8 @@ public class FejdStartup : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        m_mainCamera = Panel("MainCamera");
+        Camera camera = Camera.main;
+        m_mainCamera = camera != null ? camera.gameObject : null;
         m_cameraMarkerCharacter = Part<Transform>("CameraMarkerCharacter");
         m_characterPreviewPoint = Part<Transform>("CharacterPreviewPoint");
         m_characterSelectScreen = Panel("CharacterSelectScreen");
@@ -141,6 +142,8 @@ public class FejdStartup : MonoBehaviour
         m_profiles = SaveSystem.GetAllPlayerProfiles();
         m_menuList.SetActive(true);
         CheckShowChangelogNotice();
+        if (ZNet.GetConnectionStatus() >= ZNet.ConnectionStatus.ErrorVersion) ShowConnectError();
+        ZNet.m_connectionStatus = ZNet.ConnectionStatus.None;
     }
 
     public void Update()
@@ -185,7 +188,12 @@ public class FejdStartup : MonoBehaviour
     public void OnButtonShowChangelog() { m_changeLog.SetActive(true); m_changeLogNotice.SetActive(false); }
     public void CheckShowChangelogNotice() { m_changeLogNotice.SetActive(PlatformPrefs.GetInt("ChangeLogHash", 0) != GetChangelogHash()); }
     public int GetChangelogHash() => (m_changeLog.GetComponent<ChangeLog>()?.GetPlatformText() ?? "").GetStableHashCode();
-    public void ShowConnectError() { m_connectionFailedPanel.SetActive(true); }
+    public void ShowConnectError()
+    {
+        string status = ZNet.GetConnectionStatus().ToString();
+        m_connectionFailedError.text = Localization.instance.Localize("$error_" + status.Substring(status.StartsWith("Error") ? 5 : 0).ToLowerInvariant());
+        m_connectionFailedPanel.SetActive(true);
+    }
 
     // Characters
     private PlayerProfile SelectedProfile() => m_profiles != null && m_profileIndex >= 0 && m_profileIndex < m_profiles.Count ? m_profiles[m_profileIndex] : null;

@@ -20,7 +20,7 @@ public class ZInput
     public static float s_joyRightStickY;
     public Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
 
-    public static Vector2 pointerPosition => Mouse.current != null ? Mouse.current.position.ReadValue() : Vector2.zero;
+    public static Vector3 pointerPosition => Mouse.current != null ? (Vector3)Mouse.current.position.ReadValue() : Vector3.zero;
 
     public ZInput()
     {
