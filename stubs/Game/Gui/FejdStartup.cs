@@ -71,7 +71,7 @@ public class FejdStartup : MonoBehaviour
 
     private T Part<T>(string name) where T : Component
     {
-        var go = new GameObject(name);
+        var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(transform, false);
         return go.AddComponent<T>();
     }
@@ -183,7 +183,7 @@ public class FejdStartup : MonoBehaviour
     public void OnCharacterStart() { if (SelectedProfile() == null) return; m_selectCharacterPanel.SetActive(false); ShowStartGame(); }
     public void OnCredits() { m_creditsPanel.SetActive(true); m_menuList.SetActive(false); }
     public void OnCreditsEnd() { m_creditsPanel.SetActive(false); m_menuList.SetActive(true); }
-    public void OnSettings() { new GameObject("Settings").AddComponent<Settings>(); }
+    public void OnSettings() { GuiParts.Add<Settings>(transform, "Settings"); }
     public void OnCinematics() { m_cinematicsMenuList.SetActive(true); }
     public void OnButtonShowChangelog() { m_changeLog.SetActive(true); m_changeLogNotice.SetActive(false); }
     public void CheckShowChangelogNotice() { m_changeLogNotice.SetActive(PlatformPrefs.GetInt("ChangeLogHash", 0) != GetChangelogHash()); }

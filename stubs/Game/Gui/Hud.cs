@@ -9,7 +9,7 @@ internal static class GuiParts
 {
     public static T Add<T>(Transform parent, string name) where T : Component
     {
-        var go = new GameObject(name);
+        var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);
         return go.AddComponent<T>();
     }
@@ -102,6 +102,10 @@ public class Hud : MonoBehaviour
         m_pieceHealthRoot = GuiParts.Add<RectTransform>(root, "PieceHealth");
         m_statusEffectListRoot = GuiParts.Add<RectTransform>(root, "StatusEffects");
         m_statusEffectTemplate = GuiParts.Add<RectTransform>(m_statusEffectListRoot, "Template");
+        GuiParts.Add<Image>(m_statusEffectTemplate, "Icon");
+        GuiParts.Add<Image>(m_statusEffectTemplate, "Cooldown");
+        GuiParts.Add<TextMeshProUGUI>(m_statusEffectTemplate, "Name");
+        GuiParts.Add<TextMeshProUGUI>(m_statusEffectTemplate, "TimeText");
         m_statusEffectTemplate.gameObject.SetActive(false);
         m_buildUi = GuiParts.Add<BuildUi>(m_buildHud.transform, "BuildUi");
         m_buildHud.SetActive(false);
@@ -161,8 +165,13 @@ public class Hud : MonoBehaviour
         }
         for (int i = 0; i < statusEffects.Count; i++)
         {
-            m_statusEffects[i].name = statusEffects[i].name;
-            m_statusEffects[i].anchoredPosition = new Vector2(i % m_effectsPerRow * m_statusEffectSpacing, -(i / m_effectsPerRow) * m_statusEffectSpacing);
+            RectTransform row = m_statusEffects[i];
+            StatusEffect effect = statusEffects[i];
+            row.name = effect.name;
+            row.Find("Icon").GetComponent<Image>().sprite = effect.m_icon;
+            row.Find("Name").GetComponent<TMP_Text>().text = Localization.instance.Localize(effect.m_name);
+            row.Find("TimeText").GetComponent<TMP_Text>().text = StatusEffect.GetTimeString(effect.GetRemaningTime());
+            row.anchoredPosition = new Vector2(i % m_effectsPerRow * m_statusEffectSpacing, -(i / m_effectsPerRow) * m_statusEffectSpacing);
         }
     }
 

@@ -11,7 +11,6 @@ public class Menu : MonoBehaviour
     public Transform m_quitDialog;
     public Transform m_logoutDialog;
     public Button m_settingsButton;
-    public GameObject m_settingsPrefab;
     public GameObject m_settingsInstance;
     public DateTime m_lastSavedDate = DateTime.MinValue;
 
@@ -64,8 +63,7 @@ public class Menu : MonoBehaviour
 
     public void OnSettings()
     {
-        m_settingsInstance = m_settingsPrefab != null ? Instantiate(m_settingsPrefab, transform) : new GameObject("Settings");
-        if (m_settingsInstance.GetComponent<Settings>() == null) m_settingsInstance.AddComponent<Settings>();
+        m_settingsInstance = GuiParts.Add<Settings>(transform, "Settings").gameObject;
     }
 
     public void OnQuit() { m_quitDialog.gameObject.SetActive(true); m_menuDialog.gameObject.SetActive(false); }

@@ -39,7 +39,7 @@ public class ServerListGui : MonoBehaviour
 
     private T Part<T>(string name) where T : Component
     {
-        var go = new GameObject(name);
+        var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(transform, false);
         return go.AddComponent<T>();
     }
@@ -62,7 +62,7 @@ public class ServerListGui : MonoBehaviour
         m_serverListTabHandler.m_tabs.Clear();
         for (int i = 0; i < m_serverLists.Count; i++)
         {
-            var go = new GameObject("Tab" + i);
+            var go = new GameObject("Tab" + i, typeof(RectTransform));
             go.transform.SetParent(m_serverListTabHandler.transform, false);
             m_serverListTabHandler.m_tabs.Add(new TabHandler.Tab { m_button = go.AddComponent<Button>() });
         }
