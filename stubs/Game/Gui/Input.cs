@@ -138,9 +138,25 @@ public class Localization
         get { if (s_instance == null) { s_instance = new Localization(); s_instance.SetupLanguage("English"); } return s_instance; }
     }
 
+    // The game's English words for the keys its own screens (these stand-ins) and the plug-in's native lookups show.
+    private static readonly string[] s_english = {
+        "menu_start", "Start game", "menu_settings", "Settings", "menu_credits", "Credits", "menu_exit", "Exit", "menu_continue", "Continue",
+        "menu_logout", "Logout", "menu_accept", "Accept", "menu_decline", "Decline", "menu_default", "Default", "menu_favorites", "Favorites",
+        "menu_recent", "Recent", "menu_cancel", "Cancel", "menu_connect", "Connect", "menu_worlds", "Worlds", "menu_joingame", "Join game",
+        "menu_filter", "Filter", "menu_serveroptions", "Server options", "menu_addserver", "Add server", "menu_refresh", "Refresh",
+        "menu_favorite", "Favorite", "menu_removeserver", "Remove server", "menu_join", "Join", "menu_password", "Password", "menu_players", "Players",
+        "menu_pleasewait", "Please wait...", "file_source_local", "Local", "file_source_cloud", "Cloud", "file_source_legacy", "Legacy", "file_source_unknown", "Unknown",
+        "error_version", "Incompatible version", "error_disconnected", "Disconnected", "error_connectfailed", "Failed to connect", "error_password", "Wrong password",
+        "error_alreadyconnected", "Already connected", "error_banned", "You are banned", "error_full", "Server is full",
+        "item_sword_iron", "Iron sword", "item_hammer", "Hammer", "item_wood", "Wood", "item_resin", "Resin", "item_feathers", "Feathers", "item_coins", "Coins",
+        "item_arrow_fire", "Fire arrow", "item_cape_deerhide", "Deer hide cape", "item_beltstrength", "Megingjord", "item_cookedmeat", "Cooked meat",
+        "msg_inuse", "In use", "msg_newpiece", "New piece", "msg_newrecipe", "New recipe", "msg_added", "Added", "msg_noroom", "No room", "piece_tombstone", "Tombstone" };
+
     public bool SetupLanguage(string language)
     {
         m_language = language;
+        m_translations.Clear();
+        if (language == "English") for (int i = 0; i < s_english.Length; i += 2) m_translations[s_english[i]] = s_english[i + 1];
         m_cache.EvictAll();
         OnLanguageChange?.Invoke();
         return true;
