@@ -114,6 +114,13 @@ public static class GameScenes
         player.AddComponent<ZNetView>().m_persistent = true;
         player.AddComponent<Player>();
         player.AddComponent<PlayerController>();
+        GameObject chest = new GameObject("piece_chest_wood");
+        chest.transform.SetParent(s_prefabs.transform, false);
+        chest.AddComponent<ZNetView>().m_persistent = true;
+        chest.AddComponent<Piece>().m_name = "$piece_chestwood";
+        Container box = chest.AddComponent<Container>();
+        box.m_name = "$piece_chestwood";
+        box.m_width = 5;
         Item("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1.5f, 4, s => s.m_useDurability = true);
         Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 1, s => s.m_useDurability = true);
         Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f, 1);

@@ -19,7 +19,7 @@ internal static class GuiParts
     public static Button LabelButton(Transform parent, string name, string label, UnityEngine.Events.UnityAction onClick)
     {
         Button button = Add<Button>(parent, name);
-        Add<TextMeshProUGUI>(button.transform, "Text").text = label;
+        Add<TextMeshProUGUI>(button.transform, "Text").text = Localization.instance.Localize(label);
         button.onClick.AddListener(onClick);
         return button;
     }
