@@ -55,7 +55,9 @@ public static class GameScenes
         Common(new Vector3(0f, 1.5f, 5f));
         Transform statics = new GameObject("Static").transform;
         new GameObject("MenuFire").transform.SetParent(statics, false);
-        FejdStartup menu = Add<FejdStartup>(Canvas("GUI"), "StartGui", f => f.m_playerPrefab = Prefabs().Find("Player").gameObject);
+        Transform gui = Canvas("GUI");
+        FejdStartup menu = Add<FejdStartup>(gui, "StartGui", f => f.m_playerPrefab = Prefabs().Find("Player").gameObject);
+        Popups(gui);
         menu.m_characterPreviewPoint.SetParent(statics, false);
         menu.m_cameraMarkerCharacter.SetParent(statics, false);
         menu.m_cameraMarkerCharacter.position = new Vector3(0f, 1.5f, 4f);
@@ -95,8 +97,16 @@ public static class GameScenes
         Add<MessageHud>(gui, "MessageHud");
         Add<KeyHints>(gui, "KeyHints");
         Add<StoreGui>(gui, "Store_Screen");
-        Add<TextInput>(gui, "TextInput");
+        Add<TextViewer>(gui, "TextViewer");
+        Add<DamageText>(gui, "DamageText");
         Add<Menu>(gui, "Menu");
+        Popups(gui);
+    }
+
+    static void Popups(Transform gui)
+    {
+        Add<TextInput>(gui, "TextInput");
+        Add<UnifiedPopup>(gui, "UnifiedPopup");
     }
 
     static Piece.Requirement Need(Transform prefabs, string item, int amount) =>
