@@ -71,7 +71,7 @@ public class FejdStartup : MonoBehaviour
 
     private T Part<T>(string name) where T : Component
     {
-        var go = new GameObject(name);
+        var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(transform, false);
         return go.AddComponent<T>();
     }
@@ -81,7 +81,8 @@ public class FejdStartup : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        m_mainCamera = Panel("MainCamera");
+        Camera camera = Camera.main;
+        m_mainCamera = camera != null ? camera.gameObject : null;
         m_cameraMarkerCharacter = Part<Transform>("CameraMarkerCharacter");
         m_characterPreviewPoint = Part<Transform>("CharacterPreviewPoint");
         m_characterSelectScreen = Panel("CharacterSelectScreen");
@@ -141,6 +142,8 @@ public class FejdStartup : MonoBehaviour
         m_profiles = SaveSystem.GetAllPlayerProfiles();
         m_menuList.SetActive(true);
         CheckShowChangelogNotice();
+        if (ZNet.GetConnectionStatus() >= ZNet.ConnectionStatus.ErrorVersion) ShowConnectError();
+        ZNet.m_connectionStatus = ZNet.ConnectionStatus.None;
     }
 
     public void Update()
@@ -180,12 +183,17 @@ public class FejdStartup : MonoBehaviour
     public void OnCharacterStart() { if (SelectedProfile() == null) return; m_selectCharacterPanel.SetActive(false); ShowStartGame(); }
     public void OnCredits() { m_creditsPanel.SetActive(true); m_menuList.SetActive(false); }
     public void OnCreditsEnd() { m_creditsPanel.SetActive(false); m_menuList.SetActive(true); }
-    public void OnSettings() { new GameObject("Settings").AddComponent<Settings>(); }
+    public void OnSettings() { GuiParts.Add<Settings>(transform, "Settings"); }
     public void OnCinematics() { m_cinematicsMenuList.SetActive(true); }
     public void OnButtonShowChangelog() { m_changeLog.SetActive(true); m_changeLogNotice.SetActive(false); }
     public void CheckShowChangelogNotice() { m_changeLogNotice.SetActive(PlatformPrefs.GetInt("ChangeLogHash", 0) != GetChangelogHash()); }
     public int GetChangelogHash() => (m_changeLog.GetComponent<ChangeLog>()?.GetPlatformText() ?? "").GetStableHashCode();
-    public void ShowConnectError() { m_connectionFailedPanel.SetActive(true); }
+    public void ShowConnectError()
+    {
+        string status = ZNet.GetConnectionStatus().ToString();
+        m_connectionFailedError.text = Localization.instance.Localize("$error_" + status.Substring(status.StartsWith("Error") ? 5 : 0).ToLowerInvariant());
+        m_connectionFailedPanel.SetActive(true);
+    }
 
     // Characters
     private PlayerProfile SelectedProfile() => m_profiles != null && m_profileIndex >= 0 && m_profileIndex < m_profiles.Count ? m_profiles[m_profileIndex] : null;
