@@ -648,7 +648,7 @@ namespace CyriBex.Core
         {
             [HarmonyPatch(typeof(ZNet), nameof(ZNet.Start))]
             [HarmonyPrefix]
-            private static void Opening(ZNet __instance, ref bool __runOriginal)
+            private static void Opening(ZNet __instance, bool __runOriginal)
             {
                 if (__runOriginal) Begin(__instance);
             }
@@ -671,7 +671,7 @@ namespace CyriBex.Core
 
             [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.PrepareSave))]
             [HarmonyPrefix]
-            private static void Preparing(ZDOMan __instance, ref bool __runOriginal)
+            private static void Preparing(ZDOMan __instance, bool __runOriginal)
             {
                 if (__runOriginal) Guard("chunk selection", () => PrepareSnapshot(__instance));
             }
@@ -687,7 +687,7 @@ namespace CyriBex.Core
 
             [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.SaveChunks))]
             [HarmonyPrefix]
-            private static bool SaveChunks(ZDOMan __instance, ref bool __result, ref bool __runOriginal)
+            private static bool SaveChunks(ZDOMan __instance, ref bool __result, bool __runOriginal)
             {
                 if (!__runOriginal) return false;
                 if (!_blockedSave || !Session.Owns(ZNet.instance, __instance)) return true;
@@ -755,7 +755,7 @@ namespace CyriBex.Core
             [HarmonyPrefix]
             [HarmonyPriority(Priority.VeryHigh)]
             [HarmonyBefore("miteren.cyribex.equipment.containers")]
-            private static void LoadingContainer(Container __instance, ref bool __runOriginal)
+            private static void LoadingContainer(Container __instance, bool __runOriginal)
             {
                 if (__runOriginal) Guard("container load", () => BeforeContainerLoad(__instance));
             }
@@ -768,7 +768,7 @@ namespace CyriBex.Core
             [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ConvertContainers))]
             [HarmonyPrefix]
             [HarmonyPriority(Priority.VeryHigh)]
-            private static void ProtectText(ZDOMan __instance, out Dictionary<ZDO, string> __state, ref bool __runOriginal)
+            private static void ProtectText(ZDOMan __instance, out Dictionary<ZDO, string> __state, bool __runOriginal)
             {
                 __state = null;
                 if (!__runOriginal) return;

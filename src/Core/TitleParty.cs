@@ -751,7 +751,7 @@ namespace CyriBex.Core
                 catch (Exception ex) { Fail(ex); }
             }
             [HarmonyLib.HarmonyPrefix, HarmonyLib.HarmonyPatch(typeof(FejdStartup), nameof(FejdStartup.ClearCharacterPreview))]
-            private static bool ClearPreview(FejdStartup __instance, ref bool __runOriginal)
+            private static bool ClearPreview(FejdStartup __instance, bool __runOriginal)
             {
                 // Another prefix already skipped the original, so this one does nothing either.
                 if (!__runOriginal) return false;
@@ -773,7 +773,7 @@ namespace CyriBex.Core
             private static void ProfilesChanged() { RefreshCharacters(); }
 
             [HarmonyLib.HarmonyPrefix, HarmonyLib.HarmonyPatch(typeof(FejdStartup), nameof(FejdStartup.UpdateCamera))]
-            private static bool EaseCamera(FejdStartup __instance, ref bool __runOriginal)
+            private static bool EaseCamera(FejdStartup __instance, bool __runOriginal)
             {
                 if (!__runOriginal) return false;
                 // An exception releases the camera and lets the game's own update run.
