@@ -326,6 +326,7 @@ public class FejdStartup : MonoBehaviour
         Game.SetProfile(SelectedProfile());
         ZNet.m_world = null;
         ZNet.m_isServer = false;
+        ZNet.SetServerHost(m_joinServer.m_host, m_joinServer.m_port);
         TransitionToMainScene();
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game: network classes (ZNet, peers, RPC, routed RPC, packages), in-process only.
+// Stand-in for the game: network classes (ZNet, peers, RPC, routed RPC, packages) over the loopback transport in Transport.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -199,10 +199,14 @@ public class ZRpc : IDisposable
         else m_socket.Send(pkg);
     }
 
+    // Each package is handled on its own: a failing handler is logged and the rest still arrive.
     public void Update(float dt)
     {
-        if (m_socket == null) return;
-        for (ZPackage pkg = m_socket.Recv(); pkg != null; pkg = m_socket.Recv()) HandlePackage(pkg);
+        for (ZPackage pkg = m_socket?.Recv(); pkg != null; pkg = m_socket?.Recv())
+        {
+            try { HandlePackage(pkg); }
+            catch (Exception e) { ZLog.LogError("RPC failed: " + (e.InnerException ?? e)); }
+        }
     }
 
     public void HandlePackage(ZPackage package)
@@ -343,7 +347,7 @@ public class ZNetPeer : IDisposable
     public ZNetPeer(ISocket socket, bool server) { m_socket = socket; m_rpc = new ZRpc(socket); m_server = server; }
     public bool IsReady() => m_uid != 0L;
     public Vector3 GetRefPos() => m_refPos;
-    public void Dispose() => m_rpc.Dispose();
+    public void Dispose() { (m_socket as IDisposable)?.Dispose(); m_rpc.Dispose(); }
 }
 
 public class SyncedList
@@ -357,7 +361,8 @@ public class SyncedList
         Load(defaultFileComment);
     }
 
-    public List<string> GetList() => new List<string>(m_list);
+    // The live list: a caller edits it and then saves.
+    public List<string> GetList() => m_list;
     public bool Contains(string s) => m_list.Contains(s);
     public void Add(string s) { if (!m_list.Contains(s)) { m_list.Add(s); Save(); } }
     public void Remove(string s) { if (m_list.Remove(s)) Save(); }
@@ -400,6 +405,8 @@ public class ZNet : MonoBehaviour
         public Vector3 m_position;
     }
 
+    // The server's port comes from the host (argument or this environment value); 0 lets the system pick a free one.
+    public const string PortVariable = "CYRIBEX_SERVER_PORT";
     public static ZNet instance;
     public static bool m_isServer = true;
     public static bool m_openServer;
@@ -408,6 +415,8 @@ public class ZNet : MonoBehaviour
     public static OnlineBackendType m_onlineBackend = OnlineBackendType.None;
     public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
     public static long m_uid;
+    public static string m_serverHost = "";
+    public static int m_serverPort;
 
     public RectTransform m_passwordDialog;
     public RectTransform m_connectingDialog;
@@ -419,12 +428,17 @@ public class ZNet : MonoBehaviour
     public Vector3 m_referencePosition;
     public bool m_publicReferencePosition;
     public ZDOID m_characterID = ZDOID.None;
+    public ZTcpListener m_listener;
+    public ZTcpSocket m_connecting;
+    public float m_syncTimer;
+    public string m_sentAdminList = "";
 
     public static World World => m_world;
     public static bool IsSinglePlayer => m_isServer && !m_openServer;
     public static bool IsOpenServer() => m_openServer;
     public static long GetUID() => m_uid;
     public static ConnectionStatus GetConnectionStatus() => m_isServer && instance != null ? ConnectionStatus.Connected : m_connectionStatus;
+    public static void SetServerHost(string host, int port) { m_serverHost = host; m_serverPort = port; }
 
     public ZDOID LocalPlayerCharacterID => m_characterID;
 
@@ -438,11 +452,30 @@ public class ZNet : MonoBehaviour
         m_zdoMan.m_sessionID = m_uid;
         string dir = Utils.GetSaveDataPath(FileHelpers.FileSource.Local);
         m_adminList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "adminlist.txt")), "List admin players ID  ONE per line");
+        // A client holds the server's list, as it arrives.
+        if (!m_isServer) m_adminList.m_list.Clear();
     }
 
     public void Start()
     {
         if (m_isServer) ServerLoadWorld();
+        if (m_isServer && m_openServer) OpenServer();
+        if (!m_isServer) Connect();
+    }
+
+    public void OpenServer()
+    {
+        int.TryParse(Environment.GetEnvironmentVariable(PortVariable), out int port);
+        try { m_listener = new ZTcpListener(port); }
+        catch (Exception e) { ZLog.LogError("Server could not listen on port " + port + ": " + e.Message); return; }
+        ZLog.Log("Server listening on 127.0.0.1:" + m_listener.Port);
+    }
+
+    public void Connect()
+    {
+        m_connectionStatus = ConnectionStatus.Connecting;
+        ZLog.Log("Connecting to " + m_serverHost + ":" + m_serverPort);
+        m_connecting = new ZTcpSocket(m_serverHost, m_serverPort);
     }
 
     public void ServerLoadWorld()
@@ -454,8 +487,42 @@ public class ZNet : MonoBehaviour
     public void Update()
     {
         float dt = Time.deltaTime;
-        foreach (ZNetPeer peer in m_peers.ToArray()) peer.m_rpc.Update(dt);
-        UpdatePlayerList();
+        if (m_listener != null)
+            for (ZTcpSocket socket = m_listener.Accept(); socket != null; socket = m_listener.Accept())
+            {
+                ZLog.Log("Connection from " + socket.GetAddress());
+                OnNewConnection(new ZNetPeer(socket, false));
+            }
+        if (m_connecting != null && !m_connecting.IsConnecting())
+        {
+            ZTcpSocket socket = m_connecting;
+            m_connecting = null;
+            if (socket.IsConnected()) OnNewConnection(new ZNetPeer(socket, true));
+            else ConnectionLost(ConnectionStatus.ErrorConnectFailed);
+        }
+        foreach (ZNetPeer peer in m_peers.ToArray())
+        {
+            if (peer.m_socket.IsConnected()) peer.m_rpc.Update(dt);
+            if (m_peers.Contains(peer) && !peer.m_socket.IsConnected())
+            {
+                ZLog.Log("Connection lost: " + peer.m_socket.GetHostName());
+                Disconnect(peer);
+                if (peer.m_server) ConnectionLost(ConnectionStatus.ErrorDisconnected);
+            }
+        }
+        m_syncTimer += dt;
+        if (m_syncTimer < 1f) return;
+        m_syncTimer = 0f;
+        if (m_isServer && m_peers.Count > 0) { SendPlayerList(); if (string.Join("\n", m_adminList.m_list) != m_sentAdminList) SendAdminList(); }
+        if (!m_isServer) SendServerSyncedPlayerData();
+    }
+
+    // A client whose server went away (or never answered) goes back to the title screen, which shows the status.
+    void ConnectionLost(ConnectionStatus status)
+    {
+        if (m_connectionStatus == ConnectionStatus.Connecting || m_connectionStatus == ConnectionStatus.Connected) m_connectionStatus = status;
+        ZLog.Log("Connection status: " + m_connectionStatus);
+        Game.instance?.Logout();
     }
 
     public void OnDestroy()
@@ -468,16 +535,37 @@ public class ZNet : MonoBehaviour
     {
         foreach (ZNetPeer peer in m_peers.ToArray()) Disconnect(peer);
         m_peers.Clear();
+        m_listener?.Stop();
+        m_listener = null;
+        m_connecting?.Close();
+        m_connecting = null;
     }
 
     public void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        if (m_isServer)
+        {
+            peer.m_rpc.Register("ServerHandshake", RPC_ServerHandshake);
+            peer.m_rpc.Register<ZPackage>("ServerSyncedPlayerData", RPC_ServerSyncedPlayerData);
+            return;
+        }
+        peer.m_rpc.Register<bool, string>("ClientHandshake", RPC_ClientHandshake);
+        peer.m_rpc.Register<int>("Error", RPC_Error);
         peer.m_rpc.Register<List<string>>("AdminList", RPC_AdminList);
-        peer.m_rpc.Register<ZPackage>("ServerSyncedPlayerData", RPC_ServerSyncedPlayerData);
-        if (!m_isServer) SendPeerInfo(peer.m_rpc);
+        peer.m_rpc.Register<ZPackage>("PlayerList", RPC_PlayerList);
+        peer.m_rpc.Invoke("ServerHandshake");
     }
+
+    // The server answers a client's hello with its handshake; the client then sends its peer info.
+    public void RPC_ServerHandshake(ZRpc rpc)
+    {
+        if (GetPeer(rpc) == null) return;
+        rpc.Invoke("ClientHandshake", false, m_uid.ToString());
+    }
+
+    public void RPC_ClientHandshake(ZRpc rpc, bool needPassword, string salt) => SendPeerInfo(rpc, FejdStartup.ServerPassword ?? "");
 
     public void SendPeerInfo(ZRpc rpc, string password = "")
     {
@@ -485,9 +573,10 @@ public class ZNet : MonoBehaviour
         pkg.Write(m_uid);
         pkg.Write(Version.CurrentVersion);
         pkg.Write(Version.c_networkVersion);
-        pkg.Write(m_referencePosition);
+        pkg.Write(GetReferencePosition());
         pkg.Write(Game.instance != null ? Game.instance.GetPlayerProfile().GetName() : "");
         if (m_isServer) { pkg.Write(m_world != null ? m_world.m_name : ""); pkg.Write(m_world != null ? m_world.m_seed : 0); pkg.Write(m_world != null ? m_world.m_uid : 0L); }
+        else pkg.Write(password);
         rpc.Invoke("PeerInfo", pkg);
     }
 
@@ -495,29 +584,78 @@ public class ZNet : MonoBehaviour
     {
         ZNetPeer peer = GetPeer(rpc);
         if (peer == null) return;
-        peer.m_uid = pkg.ReadLong();
+        long uid = pkg.ReadLong();
         pkg.ReadString();
-        pkg.ReadUInt();
+        uint network = pkg.ReadUInt();
         peer.m_refPos = pkg.ReadVector3();
         peer.m_playerName = pkg.ReadString();
+        if (m_isServer && network != Version.c_networkVersion)
+        {
+            rpc.Invoke("Error", (int)ConnectionStatus.ErrorVersion);
+            Disconnect(peer);
+            return;
+        }
+        peer.m_uid = uid;
         if (m_isServer) SendPeerInfo(rpc);
+        else
+        {
+            m_world = new World { m_name = pkg.ReadString(), m_seed = pkg.ReadInt(), m_uid = pkg.ReadLong() };
+            m_connectionStatus = ConnectionStatus.Connected;
+        }
         m_routedRpc.AddPeer(peer);
         m_zdoMan.AddPeer(peer);
+        ZLog.Log("Peer " + uid + " (" + peer.m_playerName + ") joined");
         if (m_isServer) { SendAdminList(); SendPlayerList(); }
     }
 
-    public void RPC_AdminList(ZRpc rpc, List<string> list) { }
-    public void RPC_ServerSyncedPlayerData(ZRpc rpc, ZPackage data) { ZNetPeer peer = GetPeer(rpc); if (peer != null) peer.m_refPos = data.ReadVector3(); }
+    public void RPC_Error(ZRpc rpc, int error)
+    {
+        ZLog.Log("Server refused the connection: " + (ConnectionStatus)error);
+        m_connectionStatus = (ConnectionStatus)error;
+        Game.instance?.Logout();
+    }
+
+    public void RPC_AdminList(ZRpc rpc, List<string> list) { m_adminList.m_list = list; }
+
+    public void RPC_PlayerList(ZRpc rpc, ZPackage pkg)
+    {
+        m_players.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+            m_players.Add(new PlayerInfo { m_name = pkg.ReadString(), m_host = pkg.ReadString(), m_characterID = pkg.ReadZDOID(), m_publicPosition = pkg.ReadBool(), m_position = pkg.ReadVector3() });
+    }
+
+    public void SendServerSyncedPlayerData()
+    {
+        ZRpc rpc = GetServerRPC();
+        if (rpc == null || !GetServerPeer().IsReady()) return;
+        ZPackage pkg = new ZPackage();
+        pkg.Write(GetReferencePosition());
+        pkg.Write(m_publicReferencePosition);
+        pkg.Write(m_characterID);
+        rpc.Invoke("ServerSyncedPlayerData", pkg);
+    }
+
+    public void RPC_ServerSyncedPlayerData(ZRpc rpc, ZPackage data)
+    {
+        ZNetPeer peer = GetPeer(rpc);
+        if (peer == null) return;
+        peer.m_refPos = data.ReadVector3();
+        peer.m_publicRefPos = data.ReadBool();
+        peer.m_characterID = data.ReadZDOID();
+    }
 
     public void Disconnect(ZNetPeer peer)
     {
-        m_peers.Remove(peer);
+        if (!m_peers.Remove(peer)) return;
         m_routedRpc.RemovePeer(peer);
+        m_zdoMan.m_peers.Remove(peer);
         peer.Dispose();
+        if (m_isServer && peer.IsReady()) SendPlayerList();
     }
 
     public void SendAdminList()
     {
+        m_sentAdminList = string.Join("\n", m_adminList.m_list);
         foreach (ZNetPeer peer in m_peers) if (peer.IsReady()) peer.m_rpc.Invoke("AdminList", m_adminList.GetList());
     }
 
@@ -526,7 +664,7 @@ public class ZNet : MonoBehaviour
         UpdatePlayerList();
         ZPackage pkg = new ZPackage();
         pkg.Write(m_players.Count);
-        foreach (PlayerInfo info in m_players) { pkg.Write(info.m_name); pkg.Write(info.m_host); pkg.Write(info.m_characterID); pkg.Write(info.m_position); }
+        foreach (PlayerInfo info in m_players) { pkg.Write(info.m_name); pkg.Write(info.m_host); pkg.Write(info.m_characterID); pkg.Write(info.m_publicPosition); pkg.Write(info.m_position); }
         foreach (ZNetPeer peer in m_peers) if (peer.IsReady()) peer.m_rpc.Invoke("PlayerList", pkg);
     }
 
@@ -534,12 +672,12 @@ public class ZNet : MonoBehaviour
     {
         m_players.Clear();
         if (Game.instance != null && Player.m_localPlayer != null)
-            m_players.Add(new PlayerInfo { m_name = Game.instance.GetPlayerProfile().GetName(), m_host = "", m_characterID = Player.m_localPlayer.GetZDOID(), m_publicPosition = m_publicReferencePosition, m_position = Player.m_localPlayer.transform.position });
+            m_players.Add(new PlayerInfo { m_name = Game.instance.GetPlayerProfile().GetName(), m_host = UserInfo.GetLocalUser().UserId.ToString(), m_characterID = Player.m_localPlayer.GetZDOID(), m_publicPosition = m_publicReferencePosition, m_position = Player.m_localPlayer.transform.position });
         foreach (ZNetPeer peer in m_peers)
-            if (peer.IsReady()) m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_host = peer.m_socket != null ? peer.m_socket.GetHostName() : "", m_characterID = peer.m_characterID, m_publicPosition = peer.m_publicRefPos, m_position = peer.m_refPos });
+            if (peer.IsReady()) m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_host = peer.m_socket.GetHostName(), m_characterID = peer.m_characterID, m_publicPosition = peer.m_publicRefPos, m_position = peer.m_refPos });
     }
 
-    public List<PlayerInfo> GetPlayerList() => m_players;
+    public List<PlayerInfo> GetPlayerList() { if (m_isServer) UpdatePlayerList(); return m_players; }
     public bool IsServer() => m_isServer;
     public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
     public string GetWorldName() => m_world != null ? m_world.m_name : "";

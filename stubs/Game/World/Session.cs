@@ -62,7 +62,8 @@ public class UserInfo
     public string Name = "";
     public Splatform.PlatformUserID UserId;
 
-    public static UserInfo GetLocalUser() => s_localUser ??= new UserInfo { Name = Environment.UserName, UserId = new Splatform.PlatformUserID(new Splatform.Platform("Steam"), "76561190000000001") };
+    // Two copies on one machine tell their users apart by this environment value (the host may set it).
+    public static UserInfo GetLocalUser() => s_localUser ??= new UserInfo { Name = Environment.UserName, UserId = new Splatform.PlatformUserID(new Splatform.Platform("Steam"), Environment.GetEnvironmentVariable("CYRIBEX_USER_ID") ?? "76561190000000001") };
     public string GetDisplayName() => Name;
 }
 
@@ -113,6 +114,7 @@ public class Game : MonoBehaviour
         m_shuttingDown = true;
         SavePlayerProfile(true);
         ZNet.instance?.SaveWorld(true);
+        new GameObject("SceneLoader").AddComponent<SceneLoader>().sceneName = "start";
     }
 
     public void RequestRespawn(float delay)
