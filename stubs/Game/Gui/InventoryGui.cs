@@ -312,7 +312,7 @@ public class GuiBar : MonoBehaviour
     public float m_width = -1f;
     public float m_value = 1f;
 
-    public void Awake() { m_bar = GuiParts.Add<RectTransform>(transform, "bar"); }
+    public void Awake() { if (m_bar == null) m_bar = GuiParts.Add<RectTransform>(transform, "bar"); }
 
     public void SetValue(float value)
     {
