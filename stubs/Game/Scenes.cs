@@ -21,12 +21,13 @@ public static class GameScenes
     }
 
     // The component is added while its object is inactive, so the setup plays the scene's serialized
-    // fields before Awake, as the engine does when it loads a scene.
+    // fields before Awake, as the engine does when it loads a scene. Screens under a canvas fill it.
     static T Add<T>(Transform parent, string name, Action<T> setup = null) where T : Component
     {
         GameObject go = parent is RectTransform || typeof(T) == typeof(Canvas) ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
         go.SetActive(false);
         go.transform.SetParent(parent, false);
+        if (parent is RectTransform) { RectTransform rt = (RectTransform)go.transform; rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero; }
         T c = go.AddComponent<T>();
         setup?.Invoke(c);
         go.SetActive(true);
