@@ -63,7 +63,7 @@ namespace UnityEngine
         static void RunCoroutines(bool endOfFrame)
         {
             foreach (Coroutine c in s_coroutines.ToArray())
-                if (!c.m_done && c.m_frame != Time.frameCount && c.Ready(endOfFrame)) c.Advance();
+                if (!c.m_done && (endOfFrame || c.m_frame != Time.frameCount) && c.Ready(endOfFrame)) c.Advance();
             s_coroutines.RemoveAll(c => c.m_done);
         }
 
@@ -243,6 +243,14 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
     }
+    // AddComponent adds the required component first (a Canvas turns its Transform into a RectTransform).
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+    }
+
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
     {
