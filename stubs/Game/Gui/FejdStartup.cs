@@ -69,14 +69,14 @@ public class FejdStartup : MonoBehaviour
     public FileHelpers.FileSource m_tempRemoveCharacterSource;
     public int m_tempRemoveCharacterIndex = -1;
 
-    private T Part<T>(string name) where T : Component
+    private T Part<T>(string name, GameObject panel = null) where T : Component
     {
         var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(transform, false);
+        go.transform.SetParent(panel != null ? panel.transform : transform, false);
         return go.AddComponent<T>();
     }
 
-    private GameObject Panel(string name) => Part<RectTransform>(name).gameObject;
+    private GameObject Panel(string name, GameObject parent = null) => Part<RectTransform>(name, parent).gameObject;
 
     public void Awake()
     {
@@ -88,7 +88,7 @@ public class FejdStartup : MonoBehaviour
         m_characterSelectScreen = Panel("CharacterSelectScreen");
         m_selectCharacterPanel = Panel("SelectCharacter");
         m_newCharacterPanel = Panel("NewCharacter");
-        m_newCharacterError = Panel("NewCharacterError");
+        m_newCharacterError = Panel("NewCharacterError", m_newCharacterPanel);
         m_createWorldPanel = Panel("CreateWorld");
         m_startGamePanel = Panel("StartGame");
         m_creditsPanel = Panel("Credits");
@@ -105,26 +105,26 @@ public class FejdStartup : MonoBehaviour
         m_menuList = Panel("MenuList");
         m_cinematicsMenuList = Panel("CinematicsMenuList");
         m_manageSavesMenu = Panel("ManageSaves");
-        m_patchLogScroll = Part<ScrollRect>("PatchLogScroll");
-        m_csStartButton = Part<Button>("Start");
-        m_csLeftButton = Part<Button>("Left");
-        m_csRightButton = Part<Button>("Right");
-        m_csSourceInfo = Part<TextMeshProUGUI>("SourceInfo");
-        m_passwordError = Part<TextMeshProUGUI>("PasswordError");
-        m_connectionFailedError = Part<TextMeshProUGUI>("ConnectionFailedError");
-        m_removeCharacterName = Part<TextMeshProUGUI>("RemoveCharacterName");
-        m_csNewCharacterName = Part<GuiInputField>("NewCharacterName");
-        m_newWorldName = Part<GuiInputField>("NewWorldName");
-        m_newWorldSeed = Part<GuiInputField>("NewWorldSeed");
-        m_serverPassword = Part<GuiInputField>("ServerPassword");
-        m_openServerToggle = Part<Toggle>("OpenServer");
-        m_publicServerToggle = Part<Toggle>("PublicServer");
-        m_crossplayServerToggle = Part<Toggle>("CrossplayServer");
-        m_samePlatformOnlyToggleJoinPanel = Part<Toggle>("SamePlatformOnlyJoin");
-        m_samePlatformOnlyToggleWorldPanel = Part<Toggle>("SamePlatformOnlyWorld");
+        m_patchLogScroll = Part<ScrollRect>("PatchLogScroll", m_changeLog);
+        m_csStartButton = Part<Button>("Start", m_selectCharacterPanel);
+        m_csLeftButton = Part<Button>("Left", m_selectCharacterPanel);
+        m_csRightButton = Part<Button>("Right", m_selectCharacterPanel);
+        m_csSourceInfo = Part<TextMeshProUGUI>("SourceInfo", m_selectCharacterPanel);
+        m_passwordError = Part<TextMeshProUGUI>("PasswordError", m_startGamePanel);
+        m_connectionFailedError = Part<TextMeshProUGUI>("ConnectionFailedError", m_connectionFailedPanel);
+        m_removeCharacterName = Part<TextMeshProUGUI>("RemoveCharacterName", m_removeCharacterDialog);
+        m_csNewCharacterName = Part<GuiInputField>("NewCharacterName", m_newCharacterPanel);
+        m_newWorldName = Part<GuiInputField>("NewWorldName", m_createWorldPanel);
+        m_newWorldSeed = Part<GuiInputField>("NewWorldSeed", m_createWorldPanel);
+        m_serverPassword = Part<GuiInputField>("ServerPassword", m_startGamePanel);
+        m_openServerToggle = Part<Toggle>("OpenServer", m_startGamePanel);
+        m_publicServerToggle = Part<Toggle>("PublicServer", m_startGamePanel);
+        m_crossplayServerToggle = Part<Toggle>("CrossplayServer", m_startGamePanel);
+        m_samePlatformOnlyToggleJoinPanel = Part<Toggle>("SamePlatformOnlyJoin", m_startGamePanel);
+        m_samePlatformOnlyToggleWorldPanel = Part<Toggle>("SamePlatformOnlyWorld", m_startGamePanel);
         m_serverOptions = Part<ServerOptionsGUI>("ServerOptions");
         m_eulaWindow = Part<EulaWindow>("Eula");
-        m_serverListGui = Part<ServerListGui>("ServerList");
+        m_serverListGui = Part<ServerListGui>("ServerList", m_startGamePanel);
         m_menuList.AddComponent<VerticalLayoutGroup>();
         GuiParts.LabelButton(m_menuList.transform, "StartGame", "$menu_start", ShowCharacterSelection);
         GuiParts.LabelButton(m_menuList.transform, "Settings", "$menu_settings", OnSettings);
