@@ -4,6 +4,7 @@ using System.Linq;
 using CyriBex.Core;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -17,6 +18,22 @@ namespace CyriBex.Tests
             Setting setting = CyriBex.Core.Settings.All.SelectMany(p => p.Settings).First(s => s.Id == id);
             Assert.True(setting.TrySetLocal(value, out string error), error);
             Play.Frames();
+        }
+
+        /// <summary>A left click on the shown button (game or kit) that carries the label.</summary>
+        private static void Click(string label)
+        {
+            Selectable button = Object.FindObjectsOfType<Selectable>().First(b => b is IPointerClickHandler && b.isActiveAndEnabled
+                && b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label));
+            ((IPointerClickHandler)button).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Play.Frames();
+        }
+
+        private sealed class Sign : TextReceiver
+        {
+            public string Text = "Hi";
+            public string GetText() => Text;
+            public void SetText(string text) => Text = text;
         }
 
         [Fact]
@@ -58,6 +75,22 @@ namespace CyriBex.Tests
             Assert.False(menu.m_changeLog.activeSelf);
             Assert.Contains("whats_new_seen = 1.0.1", File.ReadAllText(Path.Combine(Play.Config, "miteren.cyribex.core.cfg")));
             Assert.DoesNotContain("Version: 1.0.1", Play.Screen());
+        }
+
+        [Fact]
+        public void SignPromptOpensAsAKitDialogWithACounter()
+        {
+            Play.World();
+            var sign = new Sign();
+            TextInput.instance.RequestText(sign, "Sign text", 10);
+            Play.Frames();
+            string screen = Play.Screen();
+            Assert.Contains("Title: Sign text", screen);
+            Assert.Contains("Counter: 2 / 10", screen);
+            Object.FindObjectsOfType<TMP_InputField>().First(f => f.isActiveAndEnabled && f.name == "CyriBex.TextField").text = "Ahoy";
+            Click("OK");
+            Assert.Equal("Ahoy", sign.Text);
+            Assert.DoesNotContain("Title: Sign text", Play.Screen());
         }
     }
 }

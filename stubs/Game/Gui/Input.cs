@@ -237,7 +237,7 @@ public class TextInput : MonoBehaviour
         m_inputField.ActivateInputField();
     }
 
-    public void OnInput() { }
+    public void OnInput() => OnEnter();
     public void OnCancel() { Hide(); }
 
     public void OnEnter()
