@@ -92,5 +92,29 @@ namespace CyriBex.Tests
             Assert.Equal("Ahoy", sign.Text);
             Assert.DoesNotContain("Title: Sign text", Play.Screen());
         }
+
+        [Fact]
+        public void TraderWindowBuysSellsAndSellsAll()
+        {
+            Inventory bag = Play.World().GetInventory();
+            bag.AddItem("Coins", 100, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            bag.AddItem("Amber", 3, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            int coins = bag.CountItems("$item_coins");
+            var trader = new GameObject("Haldor").AddComponent<Trader>();
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("ArrowFire").GetComponent<ItemDrop>(), m_stack = 20, m_price = 30 });
+            StoreGui.instance.Show(trader);
+            Play.Frames();
+            Click("Fire arrow ×20");
+            Click("Buy · 30");
+            Assert.Equal(20, bag.CountItems("$item_arrow_fire"));
+            Click("Sell");
+            Click("Sell all · 15");
+            Assert.Equal(0, bag.CountItems("$item_amber"));
+            Assert.Equal(coins - 30 + 15, bag.CountItems("$item_coins"));
+            StoreGui.instance.Hide();
+            Object.Destroy(trader.gameObject);
+            Play.Frames();
+            Assert.DoesNotContain("Title: Haldor", Play.Screen());
+        }
     }
 }

@@ -138,6 +138,7 @@ public static class GameScenes
         Item("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 100, 0.1f, 1);
         Item("Feathers", "$item_feathers", ItemDrop.ItemData.ItemType.Material, 100, 0.1f, 1);
         Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.01f, 1, s => s.m_value = 1);
+        Item("Amber", "$item_amber", ItemDrop.ItemData.ItemType.Material, 20, 0.1f, 1, s => s.m_value = 5);
         Item("ArrowFire", "$item_arrow_fire", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f, 1);
         Item("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1, 1f, 4, s => s.m_armor = 1f);
         Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, 1, 1f, 1);
