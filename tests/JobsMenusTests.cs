@@ -116,5 +116,26 @@ namespace CyriBex.Tests
             Play.Frames();
             Assert.DoesNotContain("Title: Haldor", Play.Screen());
         }
+
+        [Fact]
+        public void HoveredItemShowsTheCompactCard()
+        {
+            Inventory bag = Play.World().GetInventory();
+            ItemDrop.ItemData sword = bag.AddItem("SwordIron", 1, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            InventoryGui.instance.Show(null);
+            Play.Frames();
+            InventoryElement cell = InventoryGui.instance.m_playerGrid.m_elements.First(e => e.m_pos.x == sword.m_gridPos.x && e.m_pos.y == sword.m_gridPos.y);
+            cell.m_tooltip.OnHoverStart(cell.gameObject);
+            Play.Frames();
+            string screen = Play.Screen();
+            cell.m_tooltip.OnPointerExit();
+            InventoryGui.instance.Hide();
+            bag.RemoveItem(sword);
+            Play.Frames();
+            Assert.Contains("Item name: Iron sword", screen);
+            Assert.Contains("Item details: Sword · One-handed · 1.5 kg", screen);
+            Assert.Contains("Label: $item_durability", screen);
+            Assert.DoesNotContain("Topic: $item_sword_iron", screen);
+        }
     }
 }

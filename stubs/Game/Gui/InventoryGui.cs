@@ -340,8 +340,9 @@ public class UITooltip : MonoBehaviour
     public static GameObject PlainPrefab(Transform parent)
     {
         GameObject prefab = GuiParts.Panel(parent, "InventoryTooltip");
-        GuiParts.Add<TextMeshProUGUI>(prefab.transform, "Topic");
-        GuiParts.Add<TextMeshProUGUI>(prefab.transform, "Text");
+        GameObject bkg = GuiParts.Panel(prefab.transform, "Bkg");
+        GuiParts.Add<TextMeshProUGUI>(bkg.transform, "Topic");
+        GuiParts.Add<TextMeshProUGUI>(bkg.transform, "Text");
         prefab.SetActive(false);
         return prefab;
     }
@@ -370,7 +371,7 @@ public class UITooltip : MonoBehaviour
     public void UpdateTextElements()
     {
         if (m_tooltip == null) return;
-        Transform topic = m_tooltip.transform.Find("Topic"), text = m_tooltip.transform.Find("Text");
+        Transform topic = Utils.FindChild(m_tooltip.transform, "Topic"), text = Utils.FindChild(m_tooltip.transform, "Text");
         string Say(string s) => Localization.instance != null ? Localization.instance.Localize(s) : s;
         if (topic != null) topic.GetComponent<TMP_Text>().text = Say(m_topic);
         if (text != null) text.GetComponent<TMP_Text>().text = Say(m_text);
