@@ -137,5 +137,21 @@ namespace CyriBex.Tests
             Assert.Contains("Label: $item_durability", screen);
             Assert.DoesNotContain("Topic: $item_sword_iron", screen);
         }
+
+        [Fact]
+        public void GameSettingsWindowWearsTheSkinWhileRestyleIsOn()
+        {
+            Play.Title().OnSettings();
+            Play.Frames();
+            Transform tab = global::Settings.instance.transform.Find("Tabs/GameplaySettingsTab");
+            Assert.NotNull(tab.Find("CyriBex.ControlSkin"));
+            Set("core.restyle", "false");
+            Play.Frames();
+            bool offBare = tab.Find("CyriBex.ControlSkin") == null;
+            Set("core.restyle", "true");
+            Object.Destroy(global::Settings.instance.gameObject);
+            Play.Frames();
+            Assert.True(offBare);
+        }
     }
 }
