@@ -153,5 +153,29 @@ namespace CyriBex.Tests
             Play.Frames();
             Assert.True(offBare);
         }
+
+        [Fact]
+        public void CharacterSelectionMakesANewCharacterAndOffersTheWorlds()
+        {
+            Play.World();
+            FejdStartup menu = Play.Title();
+            Click("Start game");
+            Click("New character");
+            Assert.Contains("Title: New character", Play.Screen());
+            Object.FindObjectsOfType<TMP_InputField>().First(f => f.isActiveAndEnabled && f.name == "CyriBex.TextField"
+                && f.transform.parent.parent.parent == menu.m_characterSelectScreen.transform).text = "Zora";
+            Play.Frames();
+            Click("Create");
+            string screen = Play.Screen();
+            bool saved = Directory.GetFiles(Play.Saves, "zora.*", SearchOption.AllDirectories).Length > 0;
+            menu.OnCharacterRemove();
+            menu.OnButtonRemoveCharacterYes();
+            menu.OnSelelectCharacterBack();
+            Play.Frames();
+            Assert.True(saved);
+            Assert.Contains("Name: Zora", screen);
+            Assert.Contains("Label: Testworld", screen);
+            Assert.DoesNotContain("Title: New character", screen);
+        }
     }
 }

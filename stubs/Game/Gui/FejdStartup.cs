@@ -114,6 +114,7 @@ public class FejdStartup : MonoBehaviour
         m_connectionFailedError = Part<TextMeshProUGUI>("ConnectionFailedError", m_connectionFailedPanel);
         m_removeCharacterName = Part<TextMeshProUGUI>("RemoveCharacterName", m_removeCharacterDialog);
         m_csNewCharacterName = Part<GuiInputField>("NewCharacterName", m_newCharacterPanel);
+        Part<PlayerCustomizaton>("Customization", m_newCharacterPanel);
         m_newWorldName = Part<GuiInputField>("NewWorldName", m_createWorldPanel);
         m_newWorldSeed = Part<GuiInputField>("NewWorldSeed", m_createWorldPanel);
         m_serverPassword = Part<GuiInputField>("ServerPassword", m_startGamePanel);
