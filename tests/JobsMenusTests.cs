@@ -166,10 +166,13 @@ namespace CyriBex.Tests
                 && f.transform.parent.parent.parent == menu.m_characterSelectScreen.transform).text = "Zora";
             Play.Frames();
             Click("Create");
+            Click("Zora");
             string screen = Play.Screen();
             bool saved = Directory.GetFiles(Play.Saves, "zora.*", SearchOption.AllDirectories).Length > 0;
             menu.OnCharacterRemove();
             menu.OnButtonRemoveCharacterYes();
+            Play.Frames();
+            Click("Tester");
             menu.OnSelelectCharacterBack();
             Play.Frames();
             Assert.True(saved);
