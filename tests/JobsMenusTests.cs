@@ -180,5 +180,22 @@ namespace CyriBex.Tests
             Assert.Contains("Label: Testworld", screen);
             Assert.DoesNotContain("Title: New character", screen);
         }
+
+        [Fact]
+        public void CompendiumListsAPickedUpItem()
+        {
+            Play.World().GetInventory().AddItem("Wood", 5, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            Play.Frames();
+            CompendiumHost.Open(null);
+            Play.Frames();
+            Click("Items");
+            Play.Frames(60);
+            string screen = Play.Screen();
+            CompendiumHost.Close();
+            InventoryGui.instance.Hide();
+            Play.Frames();
+            Assert.Contains("Label: Wood", screen);
+            Assert.DoesNotContain("Title: Compendium", Play.Screen());
+        }
     }
 }
