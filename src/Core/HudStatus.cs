@@ -144,7 +144,7 @@ namespace CyriBex.Core
             // Both layout groups are off because Place sets every row's position by hand and a
             // layout pass would override it.
             content.GetComponent<VerticalLayoutGroup>().enabled = false;
-            unit.parent.GetComponent<VerticalLayoutGroup>().enabled = false;
+            unit.GetComponent<VerticalLayoutGroup>().enabled = false;
 
             content.anchorMin = Vector2.zero; content.anchorMax = Vector2.one; content.offsetMax = content.offsetMin = Vector2.zero;
 

@@ -718,7 +718,11 @@ public class Player : Humanoid
         finally { m_isLoading = false; }
     }
 
-    public void GiveDefaultItems() { }
+    public void GiveDefaultItems()
+    {
+        foreach ((string name, int stack) in new[] { ("Hammer", 1), ("SwordIron", 1), ("Wood", 20), ("CookedMeat", 5) })
+            m_inventory.AddItem(name, stack, 1, 0, 0L, "", new Vector2i(-1, -1), false);
+    }
 }
 
 public class PlayerController : MonoBehaviour

@@ -354,11 +354,13 @@ public class SyncedList
 {
     public FileHelpers.FileLocation m_fileLocation;
     public List<string> m_list = new List<string>();
+    public string m_defaultFileComment;
 
     public SyncedList(FileHelpers.FileLocation fileLocation, string defaultFileComment)
     {
         m_fileLocation = fileLocation;
-        Load(defaultFileComment);
+        m_defaultFileComment = defaultFileComment;
+        Load();
     }
 
     // The live list: a caller edits it and then saves.
@@ -370,16 +372,13 @@ public class SyncedList
     public void Save()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(m_fileLocation.m_path));
-        File.WriteAllLines(m_fileLocation.m_path, m_list);
+        File.WriteAllText(m_fileLocation.m_path, "// " + m_defaultFileComment + "\n");
+        File.AppendAllLines(m_fileLocation.m_path, m_list);
     }
 
-    void Load(string comment)
+    void Load()
     {
-        if (!File.Exists(m_fileLocation.m_path))
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(m_fileLocation.m_path));
-            File.WriteAllText(m_fileLocation.m_path, "// " + comment + "\n");
-        }
+        if (!File.Exists(m_fileLocation.m_path)) Save();
         foreach (string line in File.ReadAllLines(m_fileLocation.m_path))
             if (line.Length > 0 && !line.StartsWith("//")) m_list.Add(line.Trim());
     }
@@ -481,6 +480,7 @@ public class ZNet : MonoBehaviour
     public void ServerLoadWorld()
     {
         if (m_world == null) return;
+        new WorldGenerator(m_world);
         m_zdoMan.Load(m_world);
     }
 
@@ -529,6 +529,7 @@ public class ZNet : MonoBehaviour
     {
         StopAll();
         if (instance == this) instance = null;
+        ZDOMan.instance = null; ZRoutedRpc.instance = null; WorldGenerator.instance = null;
     }
 
     public void StopAll()
@@ -600,6 +601,7 @@ public class ZNet : MonoBehaviour
         else
         {
             m_world = new World { m_name = pkg.ReadString(), m_seed = pkg.ReadInt(), m_uid = pkg.ReadLong() };
+            new WorldGenerator(m_world);
             m_connectionStatus = ConnectionStatus.Connected;
         }
         m_routedRpc.AddPeer(peer);
