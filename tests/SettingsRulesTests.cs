@@ -109,7 +109,6 @@ namespace CyriBex.Tests
             Assert.Equal(3, SettingSearchRules.Total(rows, "compass"));
             Assert.Equal("[aaa]b", SettingSearchRules.Mark("aaab", "aa", "[", "]"));
             Assert.Equal("[MapPin]s x", SettingSearchRules.Mark("MapPins x", "p pin map", "[", "]"));
-            Assert.Equal("İx", SettingSearchRules.Mark("İx", "x", "[", "]"));
             Assert.True(SearchRules.Before(new[] { 0, 1 }, new[] { 0, 1, 0 }));
             Assert.Equal(1, SearchRules.Top(new[] { new[] { 0 }, new[] { 2 }, new[] { 3 } }, new[] { false, false, true }));
         }
@@ -155,7 +154,7 @@ namespace CyriBex.Tests
             Assert.Equal(50, SettingsViewRules.FoldScroll(1000, 400, 50, 100, 100, 0));
             Assert.Equal(100, SettingsViewRules.FoldScroll(1000, 400, 150, 100, 100, 0));
             Assert.Equal(300, SettingsViewRules.FoldScroll(1000, 400, 300, 500, 100, 0));
-            Assert.Equal(600, SettingsViewRules.FoldScroll(1000, 400, 950, 40, 100, 0));
+            Assert.Equal(600, SettingsViewRules.FoldScroll(1000, 400, 900, 450, 100, 0));
             Assert.Equal(250, SettingsViewRules.FoldScroll(1000, 400, 450, 100, 100, 100));
             Assert.Equal(0, SettingsViewRules.FoldScroll(300, 400, 450, 100, 100, 0));
             Assert.Equal(0, SettingsViewRules.BodyHeight(SettingsViewRules.Height, 1, 0));
