@@ -46,6 +46,40 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void CharacterWritesRetrySynchronouslyWithTheSubmittedBytesAndWarnOnce()
+        {
+            var written = new List<string>();
+            var warnings = new List<string>();
+            bool syncFails = false;
+            var rules = new CharacterSaveRules((k, b) => throw new IOException("disk"),
+                (k, b) => { if (syncFails) throw new IOException("still"); written.Add(k + "=" + b[0]); }, warnings.Add);
+            var buffer = new byte[] { 1 };
+            rules.Submit("p", buffer);
+            buffer[0] = 9;
+            Assert.True(rules.Flush());
+            Assert.Equal(new[] { "p=1" }, written);
+            Assert.Equal("Character save background failed for p: disk", warnings.Single());
+
+            syncFails = true;
+            rules.Submit("q", new byte[] { 2 });
+            Assert.False(rules.Flush());
+            rules.Submit("q", new byte[] { 3 });
+            syncFails = false;
+            Assert.True(rules.Flush());
+            Assert.Equal("q=3", written.Last());
+            Assert.Single(warnings);
+            Assert.True(rules.Flush());
+            Assert.Equal(2, written.Count);
+            Assert.Throws<ArgumentException>(() => rules.Submit("", new byte[1]));
+            Exception other = null;
+            var thread = new System.Threading.Thread(() => { try { rules.Submit("p", new byte[1]); } catch (Exception e) { other = e; } });
+            thread.Start();
+            thread.Join();
+            Assert.IsType<InvalidOperationException>(other);
+            Assert.False(CharacterSaveRules.MustFlush(CharacterSaveBoundary.Normal));
+        }
+
+        [Fact]
         public void VersionSeenComparesNumbersNotText()
         {
             Assert.True(VersionSeenRules.Unseen("1.0.1", null));
