@@ -162,6 +162,90 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void WireFramesRoundTripAndRefuseForeignOversizedOrTrailingBytes()
+        {
+            string table = ModuleSetRules.Encode(new[] { E("a", "1") });
+            byte[] greeting = SuiteWire.Greeting(5, 6, "1.0.1", "1.0.0", table);
+            Assert.True(SuiteWire.TryReadGreeting(greeting, out long to, out long from, out string current, out string minimum, out string modules));
+            Assert.Equal((5L, 6L, "1.0.1", "1.0.0", table), (to, from, current, minimum, modules));
+            Assert.False(SuiteWire.TryReadGreeting(greeting.Concat(new byte[] { 0 }).ToArray(), out _, out _, out _, out _, out _));
+            Assert.False(SuiteWire.TryReadGreeting(SuiteWire.Greeting(0, 6, "1", "1", ""), out _, out _, out _, out _, out _));
+            Assert.False(SuiteWire.TryReadGreeting(SuiteWire.Greeting(5, 6, "1", "1", "1\nA=1"), out _, out _, out _, out _, out _));
+            Assert.False(SuiteWire.TryReadGreeting(SuiteWire.Greeting(5, 6, new string('9', 33), "1", ""), out _, out _, out _, out _, out _));
+            Assert.False(SuiteWire.TryReadGreeting(greeting.Take(20).ToArray(), out _, out _, out _, out _, out _));
+
+            byte[] message = SuiteWire.Message(9, "admin", "body");
+            Assert.True(SuiteWire.TryReadMessage(message, 9, out string name, out string body));
+            Assert.Equal(("admin", "body"), (name, body));
+            Assert.False(SuiteWire.TryReadMessage(message, 8, out _, out _));
+            Assert.False(SuiteWire.TryReadMessage(SuiteWire.Message(9, "Admin", "b"), 9, out _, out _));
+            Assert.False(SuiteWire.TryReadMessage(SuiteWire.Message(9, "a", new string('b', 100)), 9, out _, out _, 50));
+            byte[] badUtf8 = SuiteWire.Message(9, "a", "xy");
+            badUtf8[badUtf8.Length - 1] = 0xFF;
+            Assert.False(SuiteWire.TryReadMessage(badUtf8, 9, out _, out _));
+            Assert.Equal("blob:maps:pins", SuiteWire.BlobKey("maps", "pins"));
+            Assert.Throws<ArgumentException>(() => SuiteWire.BlobKey("maps", "a:b"));
+        }
+
+        [Fact]
+        public void VersionClaimsConflictOnAChangedPairAndSignalsNeedTheirChallenge()
+        {
+            var claims = new VersionClaims<string>();
+            Assert.Equal(VersionClaims<string>.Verdict.Validated, claims.Handshake("p", "1.0.1", "1.0.0", "1.0.1", "1.0.0"));
+            Assert.Equal(VersionClaims<string>.Verdict.Dropped, claims.Signal("p", 7, "1.0.1", "1.0.0", "1.0.1", "1.0.0"));
+            claims.Issue("p", 7);
+            Assert.Equal(VersionClaims<string>.Verdict.Kept, claims.Signal("p", 7, "1.0.1", "1.0.0", "1.0.1", "1.0.0"));
+            claims.Issue("p", 8);
+            Assert.Equal(VersionClaims<string>.Verdict.Dropped, claims.Signal("p", 9, "1.0.1", "1.0.0", "1.0.1", "1.0.0"));
+            Assert.Equal(VersionClaims<string>.Verdict.Dropped, claims.Signal("p", 8, "1.0.1", "1.0.0", "1.0.1", "1.0.0"));
+            Assert.Equal(VersionClaims<string>.Verdict.Conflict, claims.Handshake("p", "1.0.1", "1.0.0", "1.0.2", "1.0.0"));
+            Assert.Equal(VersionClaims<string>.Verdict.Conflict, claims.Handshake("p", "1.0.1", "1.0.0", "1.0.1", "1.0.0"));
+            Assert.True(claims.Conflicted("p"));
+            Assert.Equal(VersionClaims<string>.Verdict.Failed, claims.Handshake("q", "1.0.1", "1.0.0", "1.0.0", "1.0.0"));
+            Assert.Equal(VersionClaims<string>.Verdict.Conflict, claims.Handshake("q", "1.0.1", "1.0.0", "1.0.1", "1.0.0"));
+            Assert.True(claims.TakeWarning("q"));
+            Assert.False(claims.TakeWarning("q"));
+            claims.Forget("p");
+            Assert.False(claims.Conflicted("p"));
+            Assert.Equal(VersionClaims<string>.Verdict.Validated, claims.Handshake("p", "1.0.1", "1.0.0", "1.0.1", "1.0.0"));
+        }
+
+        [Fact]
+        public void LoginGateHoldsUntilReadyThenAdmitsLateOrRefusesForGood()
+        {
+            var gate = new LoginGate<int>();
+            Assert.Equal(LoginGate<int>.Entry.Pass, gate.OnPeerInfo(1, "pkg1", false, 0));
+            Assert.Equal(LoginGate<int>.Entry.Hold, gate.OnPeerInfo(1, "pkg1", false, 0, tablePending: true));
+            Assert.Equal(LoginGate<int>.Entry.Drop, gate.OnPeerInfo(1, "other", true, 0));
+            Assert.Equal(ModuleSetRules.Admission.Defer, gate.Decide(1, true, null, 10, out object release));
+            Assert.Null(release);
+            Assert.True(gate.OnReady(1, 11));
+            Assert.True(gate.IsHeld(1));
+            Assert.Equal(ModuleSetRules.Admission.Admit, gate.Decide(1, true, null, 12, out release));
+            Assert.Equal("pkg1", release);
+
+            gate.OnPeerInfo(2, "pkg2", true, 0);
+            Assert.Equal(ModuleSetRules.Admission.Late, gate.Decide(2, true, null, 45, out release));
+            Assert.Equal("pkg2", release);
+            Assert.True(gate.IsLate(2));
+
+            string local = ModuleSetRules.Encode(new[] { E("a", "1") });
+            gate.OnPeerInfo(3, "pkg3", true, 0);
+            Assert.Equal(ModuleSetRules.Admission.Defer, gate.Validate(3, local, null, true, 10, null, out _, out string refusal, localPending: true));
+            Assert.Equal(ModuleSetRules.Admission.Refuse, gate.Validate(3, null, local, true, 10, null, out _, out refusal));
+            Assert.Equal(ModuleSetRules.MissingTableMessage, refusal);
+            Assert.True(gate.IsRejected(3));
+            Assert.False(gate.OnReady(3, 11));
+            Assert.Equal(LoginGate<int>.Entry.Drop, gate.OnPeerInfo(3, "again", true, 20));
+            Assert.Equal(ModuleSetRules.Admission.Refuse, gate.Decide(3, false, null, 20, out _));
+
+            Assert.Equal(ModuleSetRules.Admission.Refuse, gate.ValidatePeer(4, true, new[] { "v mismatch" }, local, local, false, 0, null, out _, out refusal));
+            Assert.Equal("v mismatch", refusal);
+            Assert.Equal(ModuleSetRules.Admission.Admit, gate.ValidatePeer(5, true, null, local, local, false, 0, null, out _, out refusal));
+            Assert.Null(refusal);
+        }
+
+        [Fact]
         public void PackageFragmentsLengthsAndInflationStayWithinCaps()
         {
             Assert.True(SuitePackageRules.AcceptFragment(0, 1, 0, false, 0, 0, 10));
