@@ -56,6 +56,86 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void PlayerSaveKeepsWhatDoesNotFitInTheCharacterAndLoadBringsItBack()
+        {
+            var ledger = new OverflowLedgerRules();
+            var items = new[] { R("a", 1), R("b", 1, x: 1, data: 2), R("c", 150, 64, x: 5, data: 3), R("d", 2, x: 1, data: 4) };
+            var plan = PlayerInventoryRules.Save(ledger, 7, items, 2, 1, null, dedicated: r => r.Id == "d" ? Tuple.Create(1, 0) : null, native: r => r.Data[0] != 3);
+            Assert.Equal(new[] { "a", "b" }, plan.Visible.Select(r => r.Id));
+            Assert.Equal(new[] { "d", "c" }, plan.Overflow.Select(r => r.Id));
+            Assert.Equal(152, ledger.Get(7, PlayerInventoryRules.Source).Sum(r => r.Count));
+            var untouched = new OverflowLedgerRules();
+            Assert.Equal(4, PlayerInventoryRules.Save(untouched, 7, items, 2, 1, null, ledgerReadable: false).Visible.Count);
+            Assert.False(untouched.Has(7, PlayerInventoryRules.Source));
+            Assert.True(PlayerInventoryRules.TryHeldStackCount(ledger, 7, true, out int stacks));
+            Assert.Equal(2, stacks);
+            Assert.False(PlayerInventoryRules.TryHeldStackCount(ledger, 7, false, out stacks));
+
+            var character = new Dictionary<string, string> { ["other"] = "kept" };
+            OverflowLedger.Write(character, ledger);
+            var read = OverflowLedger.Read(character);
+            Assert.Equal(new[] { "d", "c" }, read.Get(7, PlayerInventoryRules.Source).Select(r => r.Id));
+            Assert.Equal("kept", character["other"]);
+            OverflowLedger.WriteRecovery(character, new OverflowLedgerRules());
+            Assert.True(OverflowLedger.TryRead(character, out var recovered));
+            Assert.False(recovered.Has(7, PlayerInventoryRules.Source));
+
+            var loaded = PlayerInventoryRules.Load(read, 7, new[] { R("a", 1) }, 8, 4, r => r.Maximum, null);
+            Assert.Equal(new[] { 1, 2, 22, 64, 64 }, loaded.Select(r => r.Count).OrderBy(c => c));
+            Assert.False(read.Has(7, PlayerInventoryRules.Source));
+            Assert.Throws<InvalidOperationException>(() => new PlayerInventoryRules.Geometry(8, 5, 4));
+            Assert.Equal("8:4:6", new PlayerInventoryRules.Geometry(8, 4, 6).ToString());
+            Assert.True(PlayerPlacementRules.BagCell(7, 3, 8, 4));
+            Assert.False(PlayerPlacementRules.BagCell(8, 0, 8, 4));
+        }
+
+        [Fact]
+        public void PlacementClaimsReservationsAndPersistenceFallbacks()
+        {
+            var policy = new PlayerPlacementRules(8, 4);
+            var claimed = R("c", 1);
+            policy.Claim(claimed, 9, 9, 3, "g");
+            policy.Reserve(1, 0);
+            Assert.True(policy.CanPlace(claimed, 9, 9));
+            Assert.False(policy.CanPlace(claimed, 0, 0));
+            Assert.False(policy.CanPlace(R("x", 1), 1, 0));
+            Assert.True(policy.CanPlace(R("x", 1), 2, 0));
+            Assert.Equal(3, policy.Maximum(claimed, 50));
+            var split = R("s", 1);
+            split.Origin = "o";
+            policy.SetMaximum(R("o", 1), 7);
+            Assert.Equal(7, policy.Maximum(split, 50));
+            Assert.Throws<ArgumentException>(() => policy.Claim(claimed, 0, 0));
+            var other = R("d", 1);
+            policy.Claim(other, 9, 9, 0, "g");
+            Assert.True(policy.CanCombine(claimed, other));
+            Assert.False(policy.CanCombine(claimed, R("e", 1, x: 9, y: 9)));
+
+            var log = new List<string>();
+            InventoryPersistenceRules.RestoreTransaction(() => throw new Exception("install"), () => log.Add("rollback"), () => log.Add("pages"),
+                () => log.Add("disable"), () => throw new Exception(), () => log.Add("changed"), () => log.Add("equip"), e => log.Add("warn " + e.Message));
+            Assert.Equal(new[] { "rollback", "pages", "disable", "rollback", "changed", "equip", "rollback", "pages", "warn install" }, log);
+            Assert.Equal(5, InventoryPersistenceRules.SaveOrFallback<int>(() => throw new Exception(), () => log.Add("rb"), () => 5, e => throw new Exception()));
+            Assert.False(InventoryPersistenceRules.TryMaterialize(new[] { R("a", 1), R("b", 1) }, r => r.Id == "a" ? "x" : null, out List<string> built));
+            Assert.Empty(built);
+            Assert.False(InventoryPersistenceRules.CanBuild(() => throw new Exception("e"), out Exception error));
+            Assert.Equal("e", error.Message);
+            var ledger = new OverflowLedgerRules();
+            ledger.Replace(1, "s", new[] { R("a", 1), R("b", 1), R("c", 1) });
+            var withheld = InventoryPersistenceRules.Withhold(ledger, 1, "s", r => r.Id != "a");
+            Assert.Equal(new[] { "b", "c" }, ledger.Tokens(1, "s"));
+            InventoryPersistenceRules.Return(ledger, 1, "s", withheld);
+            Assert.Equal(new[] { "b", "c", "a" }, ledger.Tokens(1, "s"));
+            Assert.Equal(4, InventoryPersistenceRules.VanillaRows("2"));
+            Assert.Equal(9, InventoryPersistenceRules.VanillaRows("12"));
+            Assert.Equal(4, InventoryPersistenceRules.VanillaRows("x"));
+            Assert.False(InventoryPersistenceRules.ShouldWrite(true, true, false));
+            Assert.True(InventoryPersistenceRules.ContainerSaveAllowed(false, false, false));
+            Assert.False(InventoryPersistenceRules.ContainerSaveAllowed(true, true, false));
+            Assert.Throws<InvalidOperationException>(() => InventoryPersistenceRules.GraveWithoutCustodian(new[] { R("a", 1), R("b", 1, x: 1, data: 2) }, 1, 1, null));
+        }
+
+        [Fact]
         public void DeliverySkipsReceiptedRangesAndRetainsWhatHasNoRoom()
         {
             var pending = R("p", 150000, 99999, x: 1);
