@@ -67,6 +67,67 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void GraveCommitAsksInBoundedBatchesAndCompletesOnlyTheLatestSnapshot()
+        {
+            var rules = new GraveCommitRules();
+            var first = rules.Prepare(1, new[] { new GraveCommitRules.Delivery { Owner = 2, Source = "s", Tokens = new[] { "t" } } });
+            var second = rules.Prepare(1, new GraveCommitRules.Delivery[0]);
+            first.Deliveries.First().Tokens[0] = "changed";
+            Assert.Equal("t", first.Deliveries.First().Tokens[0]);
+            Assert.False(rules.Complete(first, true, true, false));
+            Assert.False(rules.Complete(second, true, false, false));
+            Assert.False(rules.Complete(second, true, true, false));
+            Assert.True(rules.Complete(rules.Prepare(1, new GraveCommitRules.Delivery[0]), true, true, false));
+
+            var tokens = Enumerable.Range(0, 100).Select(i => "t" + i).ToArray();
+            Assert.Equal(new[] { 8, 8, 4 }, GraveCommitRules.Batches(tokens.Take(20).ToArray(), 8, true).Select(b => b.Length));
+            Assert.Single(GraveCommitRules.Batches(tokens, 8, false));
+            Assert.Equal(GraveCommitRules.MostBatches, GraveCommitRules.Batches(tokens, 8, true).Count());
+            Assert.Empty(GraveCommitRules.Batches(tokens, 0, true));
+            Assert.Equal(new[] { 1f, 2f, 4f, 8f, 10f, 10f }, new[] { 1, 2, 3, 4, 5, 9 }.Select(n => GraveCommitRules.QueryWait(true, false, n)));
+            Assert.Equal(10f, GraveCommitRules.QueryWait(true, true, 1));
+            Assert.Equal(new[] { "b", "a" }, GraveCommitRules.Confirmed(new[] { "a", "b", "c" }, new[] { "b", "x", "a", "b" }));
+            Assert.Empty(GraveCommitRules.Confirmed(new[] { "t99" }, tokens));
+
+            var epochs = Enumerable.Range(0, 20).Select(i => (long)i).ToArray();
+            var questions = GraveCommitRules.Questions(true, 5, 6, "src", tokens.Take(20).ToArray(), epochs, 8).ToList();
+            Assert.Equal(3, questions.Count);
+            Assert.True(GraveCommitRules.TryDecodeQuestion(questions[1], 8, out var q));
+            Assert.Equal((true, 5L, 6L, "src"), (q.Reconcile, q.World, q.Owner, q.Source));
+            Assert.Equal(tokens.Skip(8).Take(8), q.Tokens);
+            Assert.Equal(epochs.Skip(8).Take(8), q.Epochs);
+            Assert.False(GraveCommitRules.TryDecodeQuestion(questions[1], 7, out _));
+            Assert.False(GraveCommitRules.TryDecodeQuestion(questions[1].Concat(new byte[] { 1 }).ToArray(), 8, out _));
+            Assert.False(GraveCommitRules.TryDecodeQuestion(GraveCommitRules.EncodeQuestion(false, 5, 6, "s", new string[0], null), 8, out _));
+            Assert.True(GraveCommitRules.TryDecodeQuestion(GraveCommitRules.EncodeQuestion(true, 5, 6, "s", new[] { "a" }, new[] { 0L }), 8, out q));
+            Assert.Equal(new[] { 0L }, q.Epochs);
+            Assert.False(GraveCommitRules.TryDecodeQuestion(GraveCommitRules.EncodeQuestion(true, 5, 6, "s", new[] { "a" }, new[] { -1L }), 8, out _));
+            Assert.False(GraveCommitRules.Accept(1, 1, 0, 0, true));
+            Assert.False(GraveCommitRules.Accept(1, 2, 3, 3, true));
+            Assert.True(GraveCommitRules.Accept(1, 1, 3, 3, true));
+            Assert.False(GraveCommitRules.TrustedConnection(null, null));
+        }
+
+        [Fact]
+        public void CommitCacheAnswersOnlyItsOwnerAndSettlesMissingAndRefreshRecords()
+        {
+            var cache = new GraveCommitCacheRules();
+            Assert.True(cache.RequestRefresh("s"));
+            Assert.False(cache.RequestRefresh("s"));
+            Assert.Null(cache.Query(2, "gone", false));
+            Assert.Equal(2, cache.PrepareMissing(s => false).Single().Owner);
+            Assert.Empty(cache.PrepareMissing(s => true));
+            cache.Remember(new[] { new GraveCommitRules.Delivery { Owner = 2, Source = "s", Tokens = new[] { "t" } }, new GraveCommitRules.Delivery { Owner = 2, Source = "gone" } });
+            Assert.Empty(cache.PrepareMissing(s => false));
+            Assert.False(cache.RequestRefresh("s"));
+            Assert.Null(cache.Query(3, "s", true));
+            var got = cache.Query(2, "s", true);
+            got.Tokens[0] = "x";
+            Assert.Equal("t", cache.Query(2, "s", true).Tokens[0]);
+            Assert.Null(cache.Query(2, "gone", true).Tokens);
+        }
+
+        [Fact]
         public void DeathCardPointsToTheBodyAndSaysWhatWasLost()
         {
             Assert.Equal("north-east", DeathRules.Direction(1, 1));
