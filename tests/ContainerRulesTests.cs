@@ -60,6 +60,43 @@ namespace CyriBex.Tests
             Assert.False(ContainerAccessRules.MayLog(50, 0, true, 100));
         }
 
+        static byte[] Stored(int count, int prefab, byte x = 0, byte y = 0)
+        {
+            var bytes = new List<byte>();
+            bytes.AddRange(BitConverter.GetBytes(ContainerProjectionRules.ItemVersion));
+            bytes.AddRange(BitConverter.GetBytes((ushort)1));
+            bytes.AddRange(new byte[] { 1, 2, 3, 4, x, y, 0, 0x48 });
+            bytes.AddRange(BitConverter.GetBytes((ushort)count));
+            bytes.AddRange(BitConverter.GetBytes(prefab));
+            bytes.Add(0);
+            return bytes.ToArray();
+        }
+
+        [Fact]
+        public void ChestProjectionSplitsStacksIntoTheWorldAndRestoresTheSameBytes()
+        {
+            byte[] stored = Stored(25, 77);
+            var saved = ContainerProjectionRules.Project(stored, null, 2, p => ContainerProjectionRules.Kind.Plain(10));
+            Assert.Equal(3, BitConverter.ToUInt16(saved.Items, 4));
+            var restored = ContainerProjectionRules.Restore(saved.Items, saved.Field, p => 10, true, 2);
+            Assert.True(restored.Exact);
+            Assert.Equal(stored, restored.Items);
+            Assert.Empty(restored.Field);
+
+            Assert.Null(ContainerProjectionRules.Project(Stored(5, 77), null, 2, p => ContainerProjectionRules.Kind.Plain(10)));
+            Assert.Null(ContainerProjectionRules.Project(stored, null, 2, p => ContainerProjectionRules.Kind.Unknown));
+            Assert.Null(ContainerProjectionRules.Project(stored.Take(stored.Length - 3).ToArray(), null, 2, p => ContainerProjectionRules.Kind.Plain(10)));
+
+            var held = ContainerProjectionRules.Project(stored, null, 2, p => ContainerProjectionRules.Kind.Ours);
+            Assert.Equal(0, BitConverter.ToUInt16(held.Items, 4));
+            var back = ContainerProjectionRules.Restore(held.Items, held.Field, p => 10, true, 2);
+            Assert.Equal(stored, back.Items);
+
+            Assert.Equal(ContainerProjectionRules.StableHash("MW_A"), RuntimePrefabRules.Hash("MW_A"));
+            Assert.Null(ContainerProjectionRules.FromText("not base64!"));
+            Assert.Equal(new byte[] { 1, 2 }, ContainerProjectionRules.FromText("AQI="));
+        }
+
         static OverflowRules.Record R(string id, byte data) => new OverflowRules.Record { Id = id, Count = 1, Maximum = 1, Data = new[] { data } };
 
         [Fact]
