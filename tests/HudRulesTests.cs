@@ -111,5 +111,69 @@ namespace CyriBex.Tests
             Assert.False(HudInformationRules.LastGrave(true, 1.5f, 1.4f));
             Assert.False(HudInformationRules.LastGrave(false, 0, 0));
         }
+        [Fact]
+        public void DockPicksRowsByPriorityJoinsWhereItFitsAndReusesFitsPerShape()
+        {
+            var lines = new[]
+            {
+                new DockRules.Line("time", 1, 2, "3:05 PM"),
+                new DockRules.Line("weather", 1, 3, "Rain", "time"),
+                new DockRules.Line("day", 0, 9, "Day 4"),
+                new DockRules.Line("empty", 0, 1, ""),
+                new DockRules.Line("wind", 1, 1, "Wind", "nobody"),
+                new DockRules.Line("late", 2, 0, "Late"),
+            };
+            Assert.Equal(new[] { "Day 4", "Wind", "3:05 PM" + DockRules.JoinSeparator + "Rain" }, DockRules.Pick(lines, 3));
+            Assert.Equal(new[] { "Day 4", "Wind", "3:05 PM" }, DockRules.Pick(lines, 3, t => false));
+            Assert.Empty(DockRules.Pick(lines, -1));
+            Assert.Equal(DockRules.JoinKey("3:05 PM"), DockRules.JoinKey("12:40 AM"));
+            Assert.Equal("88:88 MM", DockRules.JoinStandIn("7:05 PM"));
+            Assert.Equal("Day 4", DockRules.WithoutRepeatedWeather("Day 4" + DockRules.JoinSeparator + "rain", "Rain"));
+            Assert.Equal(24f, DockRules.MeasuredHeight(20, 23.1f));
+            int measured = 0;
+            var fit = new DockRules.JoinFit();
+            Assert.True(fit.Fits("1:05 PM", t => { measured++; return 10; }));
+            Assert.True(fit.Fits("11:59 AM", t => { measured++; return 1e6f; }));
+            Assert.Equal(1, measured);
+            Assert.False(fit.Fits("Dawn", t => { measured++; return 1e6f; }));
+            Assert.Equal(2, measured);
+        }
+
+        [Fact]
+        public void AfflictionsRespawnReportsAndIconMattesFollowTheirRules()
+        {
+            Assert.True(AfflictionRules.IsMagicAttack("Swords", 0, true, "Staff_Fireball_projectile", "Sword"));
+            Assert.False(AfflictionRules.IsMagicAttack("Swords", 0, false, "fireball", "Sword"));
+            Assert.True(AfflictionRules.IsMagicAttack("Swords", 1, false, null, null));
+            Assert.Equal(3f, AfflictionRules.Duration(AfflictionKind.Silenced, true));
+            Assert.Equal(4f, AfflictionRules.Duration(AfflictionKind.Blinded, false));
+            Assert.False(AfflictionRules.CanApply(17.9f, 10, false));
+            Assert.True(AfflictionRules.CanApply(18, 10, false));
+            Assert.False(AfflictionRules.CanApply(99, 10, true));
+            Assert.True(AfflictionRules.Roll(0.25f, () => 0.2));
+            Assert.False(AfflictionRules.Roll(0.25f, () => 0.25));
+            Assert.False(AfflictionRules.Roll(0.5f, () => -0.1));
+            Assert.True(AfflictionRules.Roll(1, () => throw new Exception()));
+
+            Assert.True(RespawnWaitRules.Due(65, 1));
+            Assert.False(RespawnWaitRules.Due(1000, 4));
+            string line = RespawnWaitRules.Line(61.7, true, true, true, 3, new[] { "Troll", "Boar", "Troll", "" });
+            Assert.StartsWith("Respawn has waited 61 s for objects that are not created here", line);
+            Assert.EndsWith("not created=3 (Troll x2, Boar)", line);
+            Assert.Contains("for the connection", RespawnWaitRules.Line(40, false, false, false, 0, null));
+
+            uint matte = IconBakeRules.Matte(0x64320000u, 0xE4B28000u);
+            Assert.Equal(127u, matte & 255);
+            Assert.Equal((201u, 100u, 0u), (matte >> 24, (matte >> 16) & 255, (matte >> 8) & 255));
+            Assert.Equal(0u, IconBakeRules.Matte(0, 0xFFFFFF00));
+            Assert.Equal(100, IconBakeRules.VisibleBrightness(matte));
+            Assert.True(IconBakeRules.Usable(10, 1000, 160));
+            Assert.False(IconBakeRules.Usable(9, 1000, 1000));
+            Assert.False(IconBakeRules.Usable(10, 1000, 159));
+            Assert.True(IconBakeRules.RequestExpired(int.MaxValue - 100, int.MinValue + 200));
+            Assert.False(IconBakeRules.CanQueue("MW_A", 96, true));
+            Assert.True(IconBakeRules.ShouldCache(true, true, IconBakeRules.MaxRenderFailures));
+            Assert.False(IconBakeRules.ShouldCache(true, true, 1));
+        }
     }
 }
