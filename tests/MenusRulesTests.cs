@@ -37,6 +37,41 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void MenuEntriesAnchorUnderSettingsAndNativeSkinsKeepWarningsAndControls()
+        {
+            Assert.Equal(new[] { "settings", "Mods", "Quit" }, MenuButtonRules.TitleOrder(new[] { "settings", "Quit", "Mods" }));
+            Assert.Equal(new[] { "Resume", "Quit", "CyriBex" }, MenuButtonRules.PauseOrder(new[] { "Resume", "Quit" }));
+            Assert.Equal(new[] { "mods", "A" }, MenuButtonRules.InsertAfter(new[] { "mods" }, "x", "A"));
+            Assert.False(MenuButtonRules.IsPressed(true, false, false));
+            Assert.True(MenuButtonRules.IsPressed(false, false, true));
+
+            Assert.Equal(NativeImageRole.Panel, NativeSkinRules.ImageRole("dropdown list", null, true));
+            Assert.Equal(NativeImageRole.Preserve, NativeSkinRules.ImageRole("bkg", null, true));
+            Assert.Equal(NativeImageRole.Decoration, NativeSkinRules.ImageRole("Bkg", "braid_left", false));
+            Assert.Equal(NativeImageRole.Inset, NativeSkinRules.ImageRole("Selected", null, false));
+            Assert.Equal(NativeImageRole.Field, NativeSkinRules.ImageRole("Value", null, false));
+            Assert.Equal(NativeImageRole.Panel, NativeSkinRules.ImageRole("x", "woodpanel", false));
+            Assert.Equal(NativeImageRole.Preserve, NativeSkinRules.ImageRole(null, null, false));
+            Assert.True(NativeSkinRules.Heading("Item_topic"));
+            Assert.False(NativeSkinRules.Heading("topical"));
+            Assert.False(NativeSkinRules.KeepsColour("label", 0.8f, 0.7f, 0.65f));
+            Assert.False(NativeSkinRules.KeepsColour("label", 1, 0.6f, 0));
+            Assert.True(NativeSkinRules.KeepsColour("label", 1, 0.2f, 0));
+            Assert.True(NativeSkinRules.KeepsColour("label", 1, 1, 0));
+            Assert.True(NativeSkinRules.KeepsColour("label", 0, 0, 1));
+            Assert.False(NativeSkinRules.StylesText(NativeSkinScope.Buttons, true, false));
+            Assert.True(NativeSkinRules.StylesText(NativeSkinScope.Buttons, false, true));
+            Assert.True(NativeSkinRules.StylesText(NativeSkinScope.Chrome, true, false));
+            Assert.False(NativeSkinRules.StylesImages(NativeSkinScope.Buttons));
+            Assert.False(NativeSkinRules.Refont(true, false, 40, 36));
+            Assert.True(NativeSkinRules.Refont(false, false, 40, 36));
+            Assert.Equal(RequirementTone.Short, NativeSkinRules.RequirementInk(0.99f, 0.01f, 0));
+            Assert.Equal(RequirementTone.Enough, NativeSkinRules.RequirementInk(1, 1, 1));
+            Assert.Equal(RequirementTone.Other, NativeSkinRules.RequirementInk(1, 0.5f, 0));
+            Assert.Equal(5, NativeSkinRules.State(true, false, true, false));
+        }
+
+        [Fact]
         public void LoadingFolderAcceptsOnlySaneImagesAndOwnsOnlyItsTips()
         {
             byte[] png = new byte[24];
