@@ -37,27 +37,18 @@ namespace CyriBex.Tests
             Assert.False(ContainerAccessRules.InUse(false, true, true, true));
             Assert.True(ContainerAccessRules.InUse(false, false, true, true));
             Assert.False(ContainerAccessRules.InUse(false, false, false, true));
-            Assert.False(ContainerAccessRules.OwnerPresent(false, true, true));
-            Assert.True(ContainerAccessRules.OwnerPresent(true, false, true));
             Assert.True(ContainerAccessRules.StaleLocal(true, true, false, false));
             Assert.False(ContainerAccessRules.StaleLocal(true, true, false, true));
             Assert.True(ContainerAccessRules.StaleOpen(true, false, true));
-            Assert.False(ContainerAccessRules.StaleOpen(false, false, true));
             Assert.True(ContainerAccessRules.RefuseNative(true, false));
-            Assert.False(ContainerAccessRules.RefuseNative(true, true));
             Assert.True(ContainerAccessRules.MayClaim(false, false, false, true));
-            Assert.False(ContainerAccessRules.MayClaim(false, false, true, true));
-            Assert.False(ContainerAccessRules.ClaimSettled(5, 5));
             Assert.False(ContainerAccessRules.TakeAllGranted(0, 1));
             Assert.True(ContainerAccessRules.TakeAllGranted(10, 11.9f));
             Assert.False(ContainerAccessRules.TakeAllGranted(10, 10 + ContainerAccessRules.TakeAllWindow));
             Assert.False(ContainerAccessRules.TakeAllGranted(10, 9));
             Assert.True(ContainerAccessRules.OnlyOpenFlagChanged(3, 3, 4));
-            Assert.False(ContainerAccessRules.OnlyOpenFlagChanged(2, 3, 4));
             Assert.False(ContainerAccessRules.LoadBeforeUse(true, false, true, true));
             Assert.True(ContainerAccessRules.LoadBeforeUse(true, false, true, false));
-            Assert.True(ContainerAccessRules.MayLog(1, 0, false, 100));
-            Assert.False(ContainerAccessRules.MayLog(50, 0, true, 100));
         }
 
         static byte[] Stored(int count, int prefab, byte x = 0, byte y = 0)

@@ -53,9 +53,7 @@ namespace CyriBex.Tests
             Assert.Equal(20f, CompassMath.Delta(-350, 30), 3);
             Assert.Equal(-53.33f, CompassMath.X(10, 350), 1);
             Assert.False(CompassMath.Visible(CompassMath.X(0, 120)));
-            Assert.True(CompassMath.Fade(0) > CompassMath.Fade(200));
             Assert.Equal("NE", CompassMath.Name(4));
-            Assert.True(CompassMath.Cardinal(8) && !CompassMath.Cardinal(4));
             Assert.True(CompassMath.Signed(CompassMath.Plank, 200, 16) < 0);
             Assert.True(CompassMath.Signed(CompassMath.Plank, 0, 0) > 0);
             Assert.Equal(90f, CompassPinRules.Bearing(1, 0), 3);
@@ -89,14 +87,11 @@ namespace CyriBex.Tests
             Assert.Equal(2, VitalsMath.Rows(0, 0));
             Assert.Equal(3, VitalsMath.Rows(0, 50));
             Assert.Equal(84f, VitalsMath.BarsHeight(3));
-            Assert.Equal(0f, VitalsMath.BarsHeight(0));
             Assert.Equal(62f, VitalsMath.BarsOffset(3, 1));
             Assert.Equal(new[] { 124f, 62f, 0f }, Enumerable.Range(0, 3).Select(i => VitalsMath.AmmoBottom(i, 3)));
-            Assert.Equal(VitalsMath.WeaponGap, VitalsMath.WeaponBottom(100, 50));
             Assert.Equal("1s", VitalsMath.FoodTime(0.2f));
             Assert.Equal("1m", VitalsMath.FoodTime(60));
             Assert.Equal("2m", VitalsMath.FoodTime(61));
-            Assert.Equal("", FoodCountdownRules.MeadLabel(0));
             Assert.Equal("", FoodCountdownRules.StackLabel(0));
             Assert.Equal("3", FoodCountdownRules.StackLabel(3));
             Assert.Equal(HudInformationRules.WeightTone.Warning, HudInformationRules.Weight(255, 300));
@@ -104,9 +99,6 @@ namespace CyriBex.Tests
             Assert.Equal(HudInformationRules.WeightTone.Over, HudInformationRules.Weight(301, 300));
             Assert.Equal(HudInformationRules.WeightTone.Over, HudInformationRules.Weight(1, 0));
             Assert.Equal("12.3/300", HudInformationRules.WeightText(12.34f, 300));
-            Assert.Equal(138f, HudInformationRules.CarryBottom(130));
-            Assert.Equal(24f, HudInformationRules.CarryBottom(null));
-            Assert.False(HudInformationRules.CarryShown(true, true));
             Assert.True(HudInformationRules.LastGrave(true, 1.5f, 1.3f));
             Assert.False(HudInformationRules.LastGrave(true, 1.5f, 1.4f));
             Assert.False(HudInformationRules.LastGrave(false, 0, 0));

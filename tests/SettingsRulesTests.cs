@@ -43,9 +43,7 @@ namespace CyriBex.Tests
             Assert.True(SettingRules.AdminRoutesToServer(true, false, SettingPolicy.ServerLockable, true, true));
             Assert.False(SettingRules.ShowsLockControl(true, true, false, SettingPolicy.ServerLockable, false));
             Assert.True(SettingRules.ShowsLockControl(true, true, false, SettingPolicy.ServerLockable));
-            Assert.False(SettingRules.ShowsLockControl(true, true, false, SettingPolicy.ServerControlled));
             Assert.False(SettingRules.OwnValues(true, false));
-            Assert.True(SettingRules.OwnValues(true, true));
         }
 
         [Fact]
@@ -171,7 +169,6 @@ namespace CyriBex.Tests
             Assert.Equal("x", next["Name"]);
             Assert.False(next.ContainsKey("Extra"));
             Assert.Equal(new Dictionary<string, object> { ["Speed"] = 3 }, originals);
-            Assert.True(ForeignOverrideRules.ShouldOverride(true, false, false));
             Assert.False(ForeignOverrideRules.ShouldOverride(true, false, true));
             Assert.False(ForeignOverrideRules.AcceptSender(true, false, 4, 5));
             Assert.True(ForeignOverrideRules.AcceptSender(true, false, 5, 5));

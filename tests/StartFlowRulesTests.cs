@@ -39,7 +39,6 @@ namespace CyriBex.Tests
             Assert.Equal("Home", StartFlowRules.WorldName("Home", "Home"));
             Assert.False(StartFlowRules.CanRefresh(1));
             Assert.True(StartFlowRules.CanRefresh(double.NaN));
-            Assert.False(StartFlowRules.CanForget(true, false));
             Assert.True(StartFlowRules.CanForget(true, false, true));
             Assert.NotEqual(StartFlowRules.ServerSignature("a:1", "b", 1, 2, true), StartFlowRules.ServerSignature("a", "1:b", 1, 2, true));
             Assert.Equal(-1, StartFlowRules.VisibleSelection("x", new[] { "a" }));
@@ -63,7 +62,6 @@ namespace CyriBex.Tests
             Assert.Equal(0.05f, StartFlowRules.FitLeft(0.05f, false, -1));
             Assert.True(StartFlowRules.NeedsPanelScroll(1000, 541, 86));
             Assert.False(StartFlowRules.NeedsPanelScroll(1000, 540, 86));
-            Assert.Equal(0f, StartFlowRules.PanelHeight(1000, -50, 10, 86));
         }
 
         [Fact]

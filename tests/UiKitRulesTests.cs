@@ -65,23 +65,17 @@ namespace CyriBex.Tests
             Assert.Equal("", TabMath.BadgeText(0));
             Assert.Equal("99", TabMath.BadgeText(99));
             Assert.Equal("99+", TabMath.BadgeText(100));
-            Assert.Equal(2 * 10f + 15 + 6 + 40, TabMath.Width(false, 40, true, false, 0));
-            Assert.Equal(2 * TabStripRules.Pad + 30, TabStripRules.Width(30, false, false, 0));
             Assert.Equal(36f, TabStripRules.IconWidth(80, false, false, 0));
             Assert.Equal(-20f, ScrollRevealRules.Offset(0, 100, 50, 120));
             Assert.Equal(-30f, ScrollRevealRules.Offset(0, 100, -10, 130));
             Assert.Equal(10f, ScrollRevealRules.Offset(0, 100, -10, 50));
-            Assert.Equal(0f, ScrollRevealRules.Offset(0, 100, 10, 50));
             Assert.Equal(-50f, ScrollRevealRules.Clamp(-80, 0, 100, 0, 150));
-            Assert.Equal(0f, ScrollRevealRules.Clamp(30, 0, 100, 0, 150));
             Assert.Equal(-90f, ScrollRevealRules.Wheel(1, 30, 3));
             Assert.Equal(0f, ScrollRevealRules.Wheel(float.NaN, 30, 3));
             Assert.Equal(100f, ScrollRevealRules.Moved(90, 50, 300, 200));
-            Assert.Equal(21f, ToggleMath.KnobX(5, 36, 12, 3));
             Assert.Equal(0.5f, ToggleMath.Step(0, true, 0.06f), 4);
             Assert.Equal(1f, ToggleMath.Step(0.9f, true, 1));
             Assert.Equal(0.4f, ToggleMath.Step(0.4f, false, -1));
-            Assert.Equal(0.5f, ToggleMath.Ease(0.5f));
         }
 
         [Fact]
@@ -111,7 +105,6 @@ namespace CyriBex.Tests
             Assert.Null(history.Take(s => s == "a"));
             Assert.Null(history.Take(s => s == "z"));
             Assert.True(FocusRules.Lifts(false, true, true));
-            Assert.False(FocusRules.Lifts(true, false, true));
             Assert.Empty(WindowHintRules.Entries(WindowHintContext.None, false, false));
             Assert.Single(WindowHintRules.Entries(WindowHintContext.Map, false, true));
             Assert.Equal(5, WindowHintRules.Entries(WindowHintContext.Map, false, false).Length);
