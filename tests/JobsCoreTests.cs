@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using CyriBex.Core;
 using CyriBex.UI;
 using UnityEngine;
@@ -76,7 +79,35 @@ namespace CyriBex.Tests
             Assert.True(Find<KitSearch>(s => true).GetComponentInChildren<TMPro.TMP_InputField>().isFocused);
             Click(Find<KitButton>(b => b.Label == "Reset page"));
             Click(Find<KitButton>(b => b.HoverName == "Close"));
+            Play.Frames(2);
+            Assert.False(SettingsWindow.IsOpen);
+        }
+
+        [BepInPlugin("tester.lanterns", "Lanterns", "1.0.0")]
+        public class LanternsPlugin : BaseUnityPlugin
+        {
+            public ConfigEntry<bool> Bright;
+            private void Awake() => Bright = Config.Bind("General", "Bright", true, "Lanterns burn brighter.");
+        }
+
+        [Fact]
+        public void OtherPluginsSettingsAreShownAndEditedInTheWindow()
+        {
+            Play.World();
+            // A second plug-in loaded as the loader does; the list is rebuilt as after a config reload.
+            var lanterns = new GameObject("Lanterns").AddComponent<LanternsPlugin>();
+            Chainloader.PluginInfos[lanterns.Info.Metadata.GUID] = lanterns.Info;
+            OtherMods.Invalidate();
+            Play.Press(Key.F8);
+            Click(Row("Other mods"));
             Play.Frames();
+            Click(Row("Lanterns"));
+            Play.Frames();
+            Assert.Contains("Title: Lanterns", Play.Screen());
+            Click(Find<Transform>(t => t.name == "Setting General.Bright").GetComponentInChildren<KitToggle>());
+            Assert.False(lanterns.Bright.Value);
+            Assert.Contains("Bright = false", File.ReadAllText(Path.Combine(Play.Config, "tester.lanterns.cfg")));
+            Play.Press(Key.F8);
             Assert.False(SettingsWindow.IsOpen);
         }
 
