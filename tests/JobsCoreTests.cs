@@ -111,6 +111,21 @@ namespace CyriBex.Tests
             Assert.False(SettingsWindow.IsOpen);
         }
 
+        [Fact]
+        public void EnglishKeyListIsWrittenAndTheChosenLanguageFileIsLoaded()
+        {
+            Play.World();
+            string folder = Path.Combine(Play.Config, "CyriBex", "lang");
+            Assert.Contains("\"core.search_settings\": \"Search settings\"", File.ReadAllText(Path.Combine(folder, "English.json")));
+            File.WriteAllText(Path.Combine(folder, "German.json"), "{ \"core.search_settings\": \"Einstellungen suchen\" }");
+            Localization.instance.SetupLanguage("German");
+            Play.Press(Key.F8);
+            Assert.Contains("Placeholder: Einstellungen suchen", Play.Screen());
+            Play.Press(Key.F8);
+            Localization.instance.SetupLanguage("English");
+            Assert.False(SettingsWindow.IsOpen);
+        }
+
         private static void Bind(string row, Key key)
         {
             Click(Find<Transform>(t => t.name == "Setting " + row).GetComponentInChildren<KitKeyBinder>());

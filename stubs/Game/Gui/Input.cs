@@ -155,6 +155,7 @@ public class Localization
     public bool SetupLanguage(string language)
     {
         m_language = language;
+        PlatformPrefs.SetString("language", language);
         m_translations.Clear();
         if (language == "English") for (int i = 0; i < s_english.Length; i += 2) m_translations[s_english[i]] = s_english[i + 1];
         m_cache.EvictAll();
