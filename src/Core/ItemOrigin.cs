@@ -116,7 +116,7 @@ public static class ItemOrigin {
                     // The plugin's patch method is wrapped, not the game method. The snapshot then
                     // brackets only that plugin's code, and items added by other patches on the
                     // same method are not credited to it.
-                    _harmony.Patch(owner, prefix: new HarmonyMethod(typeof(ItemOrigin), nameof(BeforePatch)), postfix: new HarmonyMethod(typeof(ItemOrigin), nameof(AfterPatch)));
+                    _harmony.Patch(owner, prefix: new HarmonyMethod(typeof(ItemOrigin), nameof(BeforePatch)), finalizer: new HarmonyMethod(typeof(ItemOrigin), nameof(AfterPatch)));
                     Wrapped.Add(owner);
                 } catch (Exception ex) {
                     MwLog.Warn("item origin can't wrap " + owner.DeclaringType.FullName + "." + owner.Name + ": " + ex.Message);

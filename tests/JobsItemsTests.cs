@@ -1,0 +1,177 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using CyriBex.Core;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace CyriBex.Tests
+{
+    /// <summary>Jobs 15-25: items, inventory, containers, saves.</summary>
+    public class JobsItemsTests
+    {
+        private static ItemDrop.ItemData Item(string prefab, int stack = 1)
+        {
+            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(prefab);
+            item.m_stack = stack;
+            return item;
+        }
+
+        [Fact]
+        public void RuntimePrefabIsBuiltFromADonorAndRegisteredWithTheGame()
+        {
+            Play.World();
+            GameObject donor = ObjectDB.instance.GetItemPrefab("SwordIron");
+            RuntimePrefabs.Define("MW_JobsBlade", holder => RuntimePrefabs.Clone(donor, holder));
+            Play.Frames(2);
+            GameObject blade = RuntimePrefabs.Get("MW_JobsBlade");
+            Assert.NotNull(blade);
+            Assert.Same(blade, ObjectDB.instance.GetItemPrefab("MW_JobsBlade"));
+            Assert.Same(blade, ZNetScene.instance.GetPrefab("MW_JobsBlade"));
+            blade.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$jobs_blade";
+            Assert.Equal("$item_sword_iron", donor.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+        }
+
+        [Fact]
+        public void VanillaCatalogHoldsTheWorldsStackLimitsAndFireArrowRecipe()
+        {
+            Play.World();
+            Assert.Equal(50, VanillaItemCatalog.Maxima["Wood"]);
+            Assert.Equal(20, VanillaItemCatalog.FireOutput);
+            Assert.Equal(8, VanillaItemCatalog.FireMaterials["Resin"]);
+        }
+
+        [Fact]
+        public void IconRequestHandsTheCallerItsSpriteOnceThePrefabExists()
+        {
+            Play.World();
+            Sprite donor = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.GetIcon();
+            var ready = new List<Sprite>();
+            Assert.Same(donor, IconBake.Request("MW_JobsIcon", 64, donor, ready.Add));
+            Play.Frames(3);
+            Assert.Empty(ready);
+            RuntimePrefabs.Define("MW_JobsIcon", holder => RuntimePrefabs.Clone(ObjectDB.instance.GetItemPrefab("Hammer"), holder));
+            Play.Frames(3);
+            Assert.Equal(new[] { donor }, ready);
+        }
+
+        [BepInPlugin("jobs.items.sibling", "Sibling Armoury", "1.0.0")]
+        public class SiblingPlugin : BaseUnityPlugin
+        {
+            [HarmonyPatch(typeof(ObjectDB), "Awake"), HarmonyPostfix]
+            private static void AddItems(ObjectDB __instance)
+            {
+                if (__instance.GetItemPrefab("MW_SiblingAxe") == null)
+                {
+                    GameObject axe = Object.Instantiate(__instance.GetItemPrefab("SwordIron"));
+                    axe.name = "MW_SiblingAxe";
+                    __instance.m_items.Add(axe);
+                    __instance.UpdateRegisters();
+                }
+            }
+        }
+
+        [Fact]
+        public void TooltipOfAnItemAddedByAnotherPluginNamesThatPlugin()
+        {
+            Play.World();
+            var sibling = new GameObject("Sibling").AddComponent<SiblingPlugin>();
+            Object.DontDestroyOnLoad(sibling.gameObject);
+            Chainloader.PluginInfos[sibling.Info.Metadata.GUID] = sibling.Info;
+            var harmony = new Harmony("jobs.items.sibling");
+            harmony.PatchAll(typeof(SiblingPlugin));
+            try
+            {
+                Play.Title();
+                Play.World();
+                ItemDrop.ItemData axe = Item("MW_SiblingAxe");
+                Assert.EndsWith(">Sibling Armoury</color>", axe.GetTooltip());
+                Assert.DoesNotContain("Sibling Armoury", Item("SwordIron").GetTooltip());
+            }
+            finally
+            {
+                harmony.UnpatchSelf();
+                Chainloader.PluginInfos.Remove(sibling.Info.Metadata.GUID);
+                Object.Destroy(sibling.gameObject);
+            }
+        }
+
+        [Fact]
+        public void PackShownIsWrittenForEveryViewerAndAnnounced()
+        {
+            Player player = Play.World();
+            string pack = PackRules.All[0].Prefab;
+            var seen = new List<string>();
+            PackWorn.Changed += (p, prefab) => seen.Add(prefab);
+            PackWorn.Set(player, pack);
+            Assert.Equal(pack, player.m_nview.GetZDO().GetString(PackWorn.ZdoKey, ""));
+            Assert.Equal(new[] { pack }, seen);
+            Assert.Equal(pack, PackWorn.Current(player));
+            PackWorn.Set(player, null);
+            Assert.Equal("", player.m_nview.GetZDO().GetString(PackWorn.ZdoKey, "x"));
+        }
+
+        [Fact]
+        public void EquippingAPlainToolLeavesPlacementMode()
+        {
+            Player player = Play.World();
+            ItemDrop.ItemData sword = Item("SwordIron");
+            player.GetInventory().AddItem(sword);
+            player.SetPlaceMode(new GameObject("Pieces").AddComponent<PieceTable>());
+            Assert.True(player.EquipItem(sword));
+            Assert.False(player.InPlaceMode());
+            player.UnequipItem(sword);
+            player.GetInventory().RemoveItem(sword);
+        }
+
+        [Fact]
+        public void StacksWithDifferentItemDataDoNotMerge()
+        {
+            Player player = Play.World();
+            Inventory inventory = player.GetInventory();
+            ItemDrop.ItemData marked = Item("Resin", 5);
+            marked.m_customData["jobs.mark"] = "1";
+            inventory.AddItem(marked);
+            inventory.AddItem(Item("Resin", 5));
+            List<ItemDrop.ItemData> resin = inventory.GetAllItems().Where(i => i.m_shared.m_name == "$item_resin").ToList();
+            Assert.Equal(2, resin.Count);
+            foreach (ItemDrop.ItemData item in resin) inventory.RemoveItem(item);
+        }
+
+        [Fact]
+        public void StaminaCostsNeverGiveStaminaBack()
+        {
+            Player player = Play.World();
+            player.m_stamina = 10f;
+            player.UseStamina(-20f);
+            Assert.Equal(10f, player.GetStamina());
+        }
+
+        [Fact]
+        public void RemovingACharacterKeepsAVerifiedBackupFirst()
+        {
+            FejdStartup menu = Play.Title();
+            menu.ShowCharacterSelection();
+            Play.Frames();
+            menu.OnCharacterNew();
+            menu.m_csNewCharacterName.text = "Doomed";
+            menu.OnNewCharacterDone(false);
+            Play.Frames();
+            string file = Path.Combine(Play.Saves, "characters", "doomed.fch");
+            byte[] bytes = File.ReadAllBytes(file);
+            menu.m_profileIndex = menu.m_profiles.FindIndex(p => p.GetFilename() == "doomed");
+            menu.OnCharacterRemove();
+            menu.OnButtonRemoveCharacterYes();
+            Play.Frames();
+            Assert.False(File.Exists(file));
+            string backup = Directory.GetFiles(Path.Combine(Play.Saves, "characters", "CyriBex-backups", "local", "doomed"), "*.fch").Single();
+            Assert.Equal(bytes, File.ReadAllBytes(backup));
+        }
+    }
+}
+
+
