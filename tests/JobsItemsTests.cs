@@ -37,6 +37,21 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void ObjectWhosePrefabNoModuleSuppliesIsTriedOncePerScene()
+        {
+            Play.World();
+            var missing = new List<string>();
+            Debug.logged += Log;
+            ZDO orphan = ZDOMan.instance.CreateNewZDO(Vector3.zero, "MW_JobsGone".GetStableHashCode());
+            Play.Frames(5);
+            Debug.logged -= Log;
+            ZDOMan.instance.DestroyZDO(orphan);
+            Assert.Single(missing);
+
+            void Log(LogType type, string text) { if (text.StartsWith("Missing prefab")) missing.Add(text); }
+        }
+
+        [Fact]
         public void VanillaCatalogHoldsTheWorldsStackLimitsAndFireArrowRecipe()
         {
             Play.World();
@@ -140,6 +155,27 @@ namespace CyriBex.Tests
             List<ItemDrop.ItemData> resin = inventory.GetAllItems().Where(i => i.m_shared.m_name == "$item_resin").ToList();
             Assert.Equal(2, resin.Count);
             foreach (ItemDrop.ItemData item in resin) inventory.RemoveItem(item);
+        }
+
+        [Fact]
+        public void WorldSaveCopiesExtraDataOfSavedObjectsOnly()
+        {
+            Play.World();
+            Setting setting = CyriBex.Core.Settings.Find("core.saved_objects_extra_data");
+            Assert.True(setting.TrySetLocal("true", out _));
+            ZDO kept = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
+            kept.Persistent = true;
+            kept.Set("jobs.extra", 1f);
+            ZDO passing = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
+            passing.Set("jobs.extra", 2f);
+            ZDOMan.instance.PrepareSave();
+            Assert.True(ZDOExtraData.s_saveFloats.ContainsKey(kept.m_uid));
+            Assert.False(ZDOExtraData.s_saveFloats.ContainsKey(passing.m_uid));
+            ZDOMan.instance.m_saveData = null;
+            ZDOExtraData.ClearSave();
+            ZDOMan.instance.DestroyZDO(kept);
+            ZDOMan.instance.DestroyZDO(passing);
+            setting.ResetLocal();
         }
 
         [Fact]

@@ -571,13 +571,13 @@ public class ZNetScene : MonoBehaviour
     {
         if (ZDOMan.instance == null) return;
         foreach (ZDO zdo in new List<ZDO>(ZDOMan.instance.m_objectsByID.Values))
-            if (!m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab()) != null) CreateObject(zdo);
+            if (!m_instances.ContainsKey(zdo) && zdo.GetPrefab() != 0) CreateObject(zdo);
     }
 
     public GameObject CreateObject(ZDO zdo)
     {
         GameObject prefab = GetPrefab(zdo.GetPrefab());
-        if (prefab == null) return null;
+        if (prefab == null) { ZLog.LogWarning("Missing prefab " + zdo.GetPrefab()); return null; }
         bool disabled = ZNetView.m_forceDisableInit;
         ZNetView.m_forceDisableInit = true;
         GameObject go;
