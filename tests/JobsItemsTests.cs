@@ -178,6 +178,24 @@ namespace CyriBex.Tests
             setting.ResetLocal();
         }
 
+        private static Container Chest(Vector3 at) =>
+            Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity).GetComponent<Container>();
+
+        [Fact]
+        public void ChestLeftMarkedInUseNearThePlayerIsHealed()
+        {
+            Player player = Play.World();
+            Container near = Chest(player.transform.position + new Vector3(3f, 0f, 0f));
+            Container far = Chest(player.transform.position + new Vector3(45f, 0f, 0f));
+            near.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
+            far.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
+            Play.Frames(6 * 60);
+            Assert.Equal(0, near.m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 1));
+            Assert.Equal(1, far.m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0));
+            ZNetScene.instance.Destroy(near.gameObject);
+            ZNetScene.instance.Destroy(far.gameObject);
+        }
+
         [Fact]
         public void StaminaCostsNeverGiveStaminaBack()
         {
