@@ -99,6 +99,7 @@ public class Hud : MonoBehaviour
         m_eitrBarRoot = GuiParts.Add<RectTransform>(bars, "Eitr");
         m_adrenalineBarRoot = GuiParts.Add<RectTransform>(bars, "Adrenaline");
         m_gpRoot = GuiParts.Add<RectTransform>(root, "GuardianPower");
+        GuiParts.Add<HotkeyBar>(root, "HotKeyBar");
         m_pieceHealthRoot = GuiParts.Add<RectTransform>(root, "PieceHealth");
         m_statusEffectListRoot = GuiParts.Add<RectTransform>(root, "StatusEffects");
         m_statusEffectTemplate = GuiParts.Add<RectTransform>(m_statusEffectListRoot, "Template");

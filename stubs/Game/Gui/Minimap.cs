@@ -39,7 +39,7 @@ public class Minimap : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        m_smallRoot = GuiParts.Panel(transform, "small");
+        m_smallRoot = GuiParts.Add<Image>(transform, "small").gameObject;
         m_largeRoot = GuiParts.Panel(transform, "large");
         m_smallMarker = GuiParts.Add<RectTransform>(m_smallRoot.transform, "player_marker");
         m_largeMarker = GuiParts.Add<RectTransform>(m_largeRoot.transform, "player_marker");

@@ -1,0 +1,53 @@
+using System.IO;
+using System.Linq;
+using CyriBex.Core;
+using UnityEngine;
+using Xunit;
+
+namespace CyriBex.Tests
+{
+    /// <summary>Jobs 26-37: the HUD, driven in a world as a player or a sibling plug-in would.</summary>
+    public class JobsHudTests
+    {
+        private static void Set(string id, string value)
+        {
+            Assert.True(CyriBex.Core.Settings.Find("core." + id).TrySetLocal(value, out string error), error);
+            Play.Frames(2);
+        }
+
+        private static ItemDrop.ItemData Give(Player p, string prefab, int stack, int x, int y) =>
+            p.GetInventory().AddItem(prefab, stack, 1, 0, 0, "", new Vector2i(x, y), false);
+
+        [Fact]
+        public void HudShellShowsVitalsStripsGearAndCarryAndOffRollsBack()
+        {
+            Player p = Play.World();
+            p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 60f } });
+            ItemDrop.ItemData meat = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData.Clone();
+            p.m_foods.Add(new Player.Food { m_name = "CookedMeat", m_item = meat, m_time = 600f, m_health = 30f });
+            Give(p, "Wood", 10, 2, 1);
+            ItemDrop.ItemData sword = Give(p, "SwordIron", 1, 3, 1);
+            p.EquipItem(sword);
+            sword.m_durability = sword.GetMaxDurability() * 0.2f;
+            Play.Frames(70);
+            string screen = Play.Screen();
+            Assert.Contains("Num: 40 / 100", screen);
+            Assert.Contains("Time: 10m", screen);
+            Assert.Contains("Weight: 21.5/300", screen);
+            Assert.Contains("Name: Iron sword", screen);
+            Assert.Contains("Num: 8", screen);
+            Assert.Contains("CyriBex.MapBase", screen);
+
+            Set("hud", "false");
+            screen = Play.Screen();
+            Assert.DoesNotContain("CyriBex.Hud", screen);
+            Assert.DoesNotContain("CyriBex.MapBase", screen);
+            Assert.Equal(Hud.instance.m_rootObject.transform, Hud.instance.m_healthBarRoot.parent.parent);
+            Set("hud", "true");
+            p.UnequipAllItems();
+            p.GetInventory().RemoveAll();
+            p.m_foods.Clear();
+            p.SetHealth(100f);
+        }
+    }
+}
