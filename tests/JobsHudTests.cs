@@ -49,5 +49,28 @@ namespace CyriBex.Tests
             p.m_foods.Clear();
             p.SetHealth(100f);
         }
+    
+        [Fact]
+        public void CompassShowsPinsAndDeathPinGoesWithTheGrave()
+        {
+            Player p = Play.World();
+            Minimap map = Minimap.instance;
+            map.AddPin(p.transform.position + new Vector3(0f, 0f, 120f), Minimap.PinType.Icon0, "Camp", true, false);
+            Give(p, "Wood", 10, 0, 1);
+            Play.Frames(20);
+            Assert.Contains("120", Play.Screen());
+
+            p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 500f } });
+            Play.Frames(2);
+            TombStone grave = Object.FindObjectOfType<TombStone>();
+            Assert.NotNull(grave);
+            map.AddPin(Game.instance.GetPlayerProfile().GetDeathPoint(), Minimap.PinType.Death, "$hud_death", true, false);
+            grave.m_container.GetInventory().RemoveAll();
+            Play.Frames(3);
+            Assert.DoesNotContain(map.m_pins, pin => pin.m_type == Minimap.PinType.Death);
+            map.m_pins.Clear();
+            Play.Frames(700);
+            Assert.False(Player.m_localPlayer.IsDead());
+        }
     }
 }

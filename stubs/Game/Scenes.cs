@@ -132,6 +132,11 @@ public static class GameScenes
         Container box = chest.AddComponent<Container>();
         box.m_name = "$piece_chestwood";
         box.m_width = 5;
+        GameObject grave = new GameObject("Player_tombstone");
+        grave.transform.SetParent(s_prefabs.transform, false);
+        grave.AddComponent<ZNetView>().m_persistent = true;
+        grave.AddComponent<Container>().m_name = "$piece_tombstone";
+        grave.AddComponent<TombStone>();
         Item("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1.5f, 4, s => s.m_useDurability = true);
         Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 1, s => s.m_useDurability = true);
         Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f, 1);
