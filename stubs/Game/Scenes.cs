@@ -145,6 +145,7 @@ public static class GameScenes
         foreach (string material in new[] { "Crystal", "Coal", "Stone", "Honey", "Bronze", "Raspberry", "SurtlingCore", "Chitin", "SerpentScale", "Silver", "WolfFang", "Iron", "Copper", "FineWood", "Blueberries", "Thistle", "LeatherScraps", "DeerHide", "TrophyDraugr", "Obsidian", "BoneFragments" })
             Item(material, "$item_" + material.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material, 50, 1f, 1);
         Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.01f, 1, s => s.m_value = 1);
+        Item("Amber", "$item_amber", ItemDrop.ItemData.ItemType.Material, 20, 0.1f, 1, s => s.m_value = 5);
         Item("ArrowFire", "$item_arrow_fire", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f, 1);
         Item("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1, 1f, 4, s => s.m_armor = 1f);
         Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, 1, 1f, 1);
