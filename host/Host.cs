@@ -1,12 +1,19 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using CyriBex.Core;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
 
 namespace CyriBex.Host
 {
@@ -25,11 +32,91 @@ namespace CyriBex.Host
             Directory.CreateDirectory(Application.persistentDataPath);
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
+            LoadPlugins(Path.Combine(folder, "BepInEx", "plugins"), manager);
             Plugin = manager.AddComponent<CorePlugin>();
             Chainloader.PluginInfos[Plugin.Info.Metadata.GUID] = Plugin.Info;
             SceneManager.sceneBuilder = GameScenes.Build;
             SceneManager.LoadScene("start");
             return Plugin;
+        }
+
+        // Other plug-ins in <folder>/BepInEx/plugins, added and registered as the loader does.
+        private static void LoadPlugins(string folder, GameObject manager)
+        {
+            if (!Directory.Exists(folder)) return;
+            foreach (string file in Directory.GetFiles(folder, "*.dll"))
+            {
+                Type[] types;
+                try { types = Assembly.LoadFrom(file).GetTypes(); }
+                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                foreach (Type type in types.Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null))
+                {
+                    var plugin = (BaseUnityPlugin)manager.AddComponent(type);
+                    Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+                }
+            }
+        }
+
+        /// <summary>From the title screen: a character (made if there is none) picked, as a player does.</summary>
+        private static FejdStartup Character(string name)
+        {
+            FejdStartup menu = FejdStartup.instance;
+            menu.ShowCharacterSelection();
+            Frames(1);
+            if (menu.m_profiles == null || menu.m_profiles.Count == 0)
+            {
+                menu.OnCharacterNew();
+                menu.m_csNewCharacterName.text = name;
+                menu.OnNewCharacterDone(false);
+                Frames(1);
+            }
+            menu.OnCharacterStart();
+            Frames(1);
+            return menu;
+        }
+
+        /// <summary>Starts a world (made if there is none) with the open-server choice on: the game listens on
+        /// the loopback port given by CYRIBEX_SERVER_PORT (0 or unset: a free one, logged).</summary>
+        public static void Serve()
+        {
+            FejdStartup menu = Character("Hoster");
+            if (menu.m_world == null)
+            {
+                menu.OnWorldNew();
+                menu.m_newWorldName.text = "Shared";
+                menu.OnNewWorldDone(true);
+                Frames(1);
+            }
+            menu.m_openServerToggle.isOn = true;
+            menu.OnWorldStart();
+        }
+
+        /// <summary>Joins a server: the address typed into the server list's add field, then Join.</summary>
+        public static void Join(string address)
+        {
+            FejdStartup menu = Character("Guest");
+            menu.OnServerListTab();
+            if (!menu.m_serverListGui.m_initialized)
+            {
+                menu.m_eulaWindow.OnAccept();
+                menu.OnServerListTab();
+            }
+            menu.m_serverListGui.m_addServerTextInput.text = address;
+            menu.m_serverListGui.OnAddServer();
+            menu.JoinServer();
+        }
+
+        /// <summary>Pumps frames paced for real sockets until done() holds; false when the seconds ran out first.</summary>
+        public static bool RunUntil(Func<bool> done, double seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (clock.Elapsed.TotalSeconds > seconds) return false;
+                PlayerLoopStandIn.Frame(1f / 60f);
+                Thread.Sleep(5);
+            }
+            return true;
         }
 
         /// <summary>Runs frames of the engine's player loop (Start, Update, LateUpdate, coroutines).</summary>
@@ -38,6 +125,30 @@ namespace CyriBex.Host
             for (int i = 0; i < count; i++)
                 PlayerLoopStandIn.Frame(deltaTime);
         }
+
+        /// <summary>A key held for one frame, then released.</summary>
+        public static void Press(Key key)
+        {
+            Keyboard.current[key].Press();
+            Frames(1);
+            Keyboard.current[key].Release();
+            Frames(1);
+        }
+
+        /// <summary>A left click on the active object whose path (as the screen prints it) ends with the given one,
+        /// delivered as the engine's input module does.</summary>
+        public static bool Click(string path)
+        {
+            GameObject target = Object.FindObjectsOfType<Transform>().Select(t => t.gameObject)
+                .FirstOrDefault(g => g.activeInHierarchy && ("/" + PathOf(g.transform)).EndsWith("/" + path));
+            GameObject handler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+            if (handler == null) return false;
+            ExecuteEvents.Execute(handler, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            Frames(1);
+            return true;
+        }
+
+        private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
         /// <summary>Quits as the engine does: Application.quitting, then every object goes (OnDestroy).</summary>
         public static void Quit() => Application.Quit();

@@ -1,0 +1,144 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using BepInEx;
+using BepInEx.Configuration;
+using CyriBex.Core;
+using UnityEngine;
+using Debug = UnityEngine.Debug;
+using Xunit;
+
+namespace CyriBex.Tests
+{
+    /// <summary>A sibling plug-in (this assembly, put in each side's plug-in folder): its "Shared" entry is shared
+    /// by the server's foreign-sync list; on a client it may define content the server lacks, or forge the sender
+    /// of a routed call, as a tampered mod would.</summary>
+    [BepInPlugin("test.sibling", "Sibling", "1.0.0")]
+    public class SiblingPlugin : BaseUnityPlugin
+    {
+        private ConfigEntry<bool> _forge;
+        private bool _forged;
+
+        private void Awake()
+        {
+            ConfigEntry<string> shared = Config.Bind("General", "Shared", "default", "shared entry");
+            shared.SettingChanged += (s, e) => Debug.Log("test.sibling Shared = " + shared.Value);
+            _forge = Config.Bind("Test", "Forge", false, "send a routed call claiming the server as sender");
+            if (Config.Bind("Test", "Extra", false, "define a runtime prefab").Value)
+                RuntimePrefabs.Define("MW_SiblingOnlyThing", parent =>
+                {
+                    var thing = new GameObject("MW_SiblingOnlyThing");
+                    thing.transform.SetParent(parent, false);
+                    return thing;
+                });
+        }
+
+        private void Update()
+        {
+            ZNetPeer server = ZNet.instance?.GetServerPeer();
+            if (!_forge.Value || _forged || server == null || !server.IsReady()) return;
+            _forged = true;
+            var data = new ZRoutedRpc.RoutedRPCData { m_msgID = 1, m_senderPeerID = server.m_uid, m_targetPeerID = ZRoutedRpc.Everybody, m_methodHash = "CyriBex_ForeignConfig".GetStableHashCode() };
+            data.m_parameters.Write("forged");
+            var pkg = new ZPackage();
+            data.Serialize(pkg);
+            server.m_rpc.Invoke("RoutedRPC", pkg);
+            Debug.Log("test.sibling forged a routed call from " + server.m_uid);
+        }
+    }
+
+    public class JobsMultiplayerTests
+    {
+        private sealed class Side
+        {
+            public string Folder, Output;
+            public string Config => Path.Combine(Folder, "BepInEx", "config");
+            public string Saves => Path.Combine(Folder, "saves");
+            public void Write(string file, string text) => File.WriteAllText(Path.Combine(Config, file), text);
+        }
+
+        private static Side NewSide(string sibling = "")
+        {
+            var side = new Side { Folder = Path.Combine(Path.GetTempPath(), "cyribex-mp-" + Path.GetRandomFileName()) };
+            string plugins = Path.Combine(side.Folder, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            Directory.CreateDirectory(side.Config);
+            File.Copy(typeof(SiblingPlugin).Assembly.Location, Path.Combine(plugins, "sibling.dll"));
+            side.Write("test.sibling.cfg", "[General]\nShared = local\n[Test]\n" + sibling);
+            return side;
+        }
+
+        private static Process Start(Side side, string user, string args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(typeof(CyriBex.Host.Host).Assembly.Location);
+            info.ArgumentList.Add(side.Folder);
+            foreach (Match a in Regex.Matches(args, "\"[^\"]*\"|\\S+")) info.ArgumentList.Add(a.Value.Trim('"'));
+            info.Environment["CYRIBEX_USER_ID"] = user;
+            info.Environment["CYRIBEX_SERVER_PORT"] = "0";
+            var process = new Process { StartInfo = info };
+            var output = new StringBuilder();
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            Func<string> read = () => { lock (output) return output.ToString(); };
+            Outputs[process] = read;
+            return process;
+        }
+
+        private static readonly System.Collections.Generic.Dictionary<Process, Func<string>> Outputs = new();
+
+        /// <summary>A server host and, once it logs its port, a client host joining it by typed address; both
+        /// run to their end (bounded) and are killed if still running. Outputs land on the sides.</summary>
+        private static void Run(Side server, string serverSteps, Side client, string clientArgs)
+        {
+            Process host = Start(server, "76561190000000001", "serve " + serverSteps), guest = null;
+            try
+            {
+                string port = null;
+                var clock = Stopwatch.StartNew();
+                while (port == null && clock.Elapsed.TotalSeconds < 90 && !host.HasExited)
+                {
+                    Thread.Sleep(100);
+                    port = Regex.Match(Outputs[host](), @"Server listening on 127\.0\.0\.1:(\d+)").Groups[1].Value;
+                    if (port == "") port = null;
+                }
+                Assert.True(port != null, "no port: " + Outputs[host]());
+                guest = Start(client, "76561190000000002", clientArgs.Replace("<address>", "127.0.0.1:" + port));
+                guest.WaitForExit(120000);
+                host.WaitForExit(60000);
+            }
+            finally
+            {
+                foreach (Process p in new[] { guest, host })
+                    if (p != null && !p.HasExited) p.Kill(true);
+                host.WaitForExit();
+                guest?.WaitForExit();
+                server.Output = Outputs[host]();
+                client.Output = guest != null ? Outputs[guest]() : "";
+            }
+        }
+
+        [Fact]
+        public void MatchingClientJoinsAndAMismatchedOneIsRefusedWithTheCodeOnItsTitleScreen()
+        {
+            Side server = NewSide(), client = NewSide();
+            Run(server, "", client, "300 join <address>");
+            Assert.Contains("(Guest) joined", server.Output);
+            Assert.Contains("(Hoster) joined", client.Output);
+            Assert.Contains("hudroot", client.Output);
+
+            Side server2 = NewSide(), stranger = NewSide("Extra = true\n");
+            Run(server2, "", stranger, "join <address>");
+            string code = Regex.Match(server2.Output, @"content mismatch: core/runtime-prefabs.*Code: (\w+)").Groups[1].Value;
+            Assert.NotEqual("", code);
+            Assert.Contains("Cannot join", stranger.Output);
+            Assert.Contains("Code: <color=#FFA500>" + code, stranger.Output);
+        }
+    }
+}
