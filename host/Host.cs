@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -135,17 +136,28 @@ namespace CyriBex.Host
             Frames(1);
         }
 
-        /// <summary>A left click on the active object whose path (as the screen prints it) ends with the given one,
-        /// delivered as the engine's input module does.</summary>
+        /// <summary>A left click on the first active object whose path (as the screen prints it) ends with the given
+        /// one or whose text is the given one ("A > B": the first such B near the first A), delivered as the engine's
+        /// input module does.</summary>
         public static bool Click(string path)
         {
-            GameObject target = Object.FindObjectsOfType<Transform>().Select(t => t.gameObject)
-                .FirstOrDefault(g => g.activeInHierarchy && ("/" + PathOf(g.transform)).EndsWith("/" + path));
-            GameObject handler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+            string[] parts = path.Split(" > ");
+            Transform anchor = Find(Object.FindObjectsOfType<Transform>(), parts[0]).FirstOrDefault();
+            var near = parts.Length == 1 || anchor == null ? Find(Object.FindObjectsOfType<Transform>(), path)
+                : Ancestors(anchor).SelectMany(a => Find(a.GetComponentsInChildren<Transform>(), parts[1]));
+            GameObject handler = near.Select(t => ExecuteEvents.GetEventHandler<IPointerClickHandler>(t.gameObject)).FirstOrDefault(h => h != null);
             if (handler == null) return false;
             ExecuteEvents.Execute(handler, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
             Frames(1);
             return true;
+        }
+
+        private static IEnumerable<Transform> Find(IEnumerable<Transform> among, string path) => among.Where(t => t.gameObject.activeInHierarchy
+            && (("/" + PathOf(t)).EndsWith("/" + path) || t.GetComponent<TMP_Text>()?.text == path));
+
+        private static IEnumerable<Transform> Ancestors(Transform t)
+        {
+            for (; t != null; t = t.parent) yield return t;
         }
 
         private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;

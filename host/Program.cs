@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine.InputSystem;
 
 namespace CyriBex.Host
@@ -55,14 +56,16 @@ namespace CyriBex.Host
             return 0;
         }
 
-        // A player's input, steps separated by ';': "press <Key>" or "click <path>".
+        // A player's input, steps separated by ';': "press <Key>", "click <path>" or "wait <seconds>".
         private static void Steps(int option, string[] args)
         {
             if (option < 0) return;
             foreach (string step in args[option + 1].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 string what = step.Substring(step.IndexOf(' ') + 1);
-                bool done = step.StartsWith("press ") ? Press(Enum.Parse<Key>(what)) : Host.Click(what);
+                bool done = step.StartsWith("press ") ? Press(Enum.Parse<Key>(what))
+                    : step.StartsWith("wait ") ? Host.RunUntil(() => false, double.Parse(what, CultureInfo.InvariantCulture)) || true
+                    : Host.Click(what);
                 System.Console.WriteLine((done ? "did: " : "could not: ") + step);
             }
         }

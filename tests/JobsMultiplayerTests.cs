@@ -60,14 +60,14 @@ namespace CyriBex.Tests
             public void Write(string file, string text) => File.WriteAllText(Path.Combine(Config, file), text);
         }
 
-        private static Side NewSide(string sibling = "")
+        private static Side NewSide(string sibling = "", string shared = "local")
         {
             var side = new Side { Folder = Path.Combine(Path.GetTempPath(), "cyribex-mp-" + Path.GetRandomFileName()) };
             string plugins = Path.Combine(side.Folder, "BepInEx", "plugins");
             Directory.CreateDirectory(plugins);
             Directory.CreateDirectory(side.Config);
             File.Copy(typeof(SiblingPlugin).Assembly.Location, Path.Combine(plugins, "sibling.dll"));
-            side.Write("test.sibling.cfg", "[General]\nShared = local\n[Test]\n" + sibling);
+            side.Write("test.sibling.cfg", "[General]\nShared = " + shared + "\n[Test]\n" + sibling);
             return side;
         }
 
@@ -139,6 +139,45 @@ namespace CyriBex.Tests
             Assert.NotEqual("", code);
             Assert.Contains("Cannot join", stranger.Output);
             Assert.Contains("Code: <color=#FFA500>" + code, stranger.Output);
+        }
+
+        [Fact]
+        public void ASettingTheServerAdminLocksArrivesOnTheClientAndThePermissionIsSaved()
+        {
+            Side server = NewSide(), client = NewSide();
+            Run(server, "--joined \"press F8; click HUD; click Setting compass/Slot/Authority/CyriBex.LockButton; click Setting compass/Slot/Control/CyriBex.Toggle\"",
+                client, "600 join <address>");
+            Assert.Contains("core.compass\tAdmins", File.ReadAllText(Path.Combine(server.Config, "cyribex.permissions.txt")));
+            string screen = client.Output.Substring(client.Output.IndexOf("--- screen ---"));
+            Assert.Contains("CyriBex.Hud", screen);
+            Assert.DoesNotContain("CyriBex.Compass", screen);
+        }
+
+        [Fact]
+        public void AnAdminToggledOnTheServerPageReachesTheAdminListAndTheNamesFile()
+        {
+            Side server = NewSide(), client = NewSide();
+            Run(server, "--joined \"press F8; click Server; wait 1; click Guest > Slot/CyriBex.Toggle; wait 1\"", client, "600 join <address>");
+            Assert.Contains("Steam_76561190000000002", File.ReadAllLines(Path.Combine(server.Saves, "adminlist.txt")));
+            Assert.Contains("\"Steam_76561190000000002\": \"Guest\"", File.ReadAllText(Path.Combine(server.Config, "cyribex.admin-names.json")));
+        }
+
+        [Fact]
+        public void AnotherPluginsEntryListedForSharingArrivesOnTheClient()
+        {
+            Side server = NewSide(shared: "from-server"), client = NewSide();
+            server.Write("cyribex.foreign-sync.cfg", "[Server]\nEntries = test.sibling/General/Shared\n");
+            Run(server, "", client, "300 join <address>");
+            Assert.Contains("test.sibling Shared = from-server", client.Output);
+        }
+
+        [Fact]
+        public void ARoutedCallWithAForgedSenderIsDroppedByTheServer()
+        {
+            Side server = NewSide(), client = NewSide("Forge = true\n");
+            Run(server, "", client, "300 join <address>");
+            Assert.Contains("test.sibling forged a routed call", client.Output);
+            Assert.Contains("routed packet dropped: its sender is not the connection it arrived on", server.Output);
         }
     }
 }

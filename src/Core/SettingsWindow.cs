@@ -856,7 +856,7 @@ namespace CyriBex.Core
                 lockButton = Kit.LockButton(authority, s.Permission == SettingPermission.Admins, () =>
                 {
                     // A remote client waits for the server's answer before the row changes.
-                    SettingsSync.RequestLock(s.Id, s.Permission != default(SettingPermission), null);
+                    SettingsSync.RequestLock(s.Id, s.Permission == default(SettingPermission), null);
                     if (!SettingsSync.IsRemoteClient) refresh();
                 });
             }
