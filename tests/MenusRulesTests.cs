@@ -72,6 +72,16 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void LogNoiseIsFilteredOnlyByItsLeadingText()
+        {
+            Assert.True(NativeLogNoiseRules.IsNoise("Suport time 12"));
+            Assert.True(NativeLogNoiseRules.IsNoise("Player Ragnar wants to pickup Wood"));
+            Assert.False(NativeLogNoiseRules.IsNoise("Player Ragnar died"));
+            Assert.False(NativeLogNoiseRules.IsNoise("x hit mine rock 3"));
+            Assert.False(NativeLogNoiseRules.IsNoise(null));
+        }
+
+        [Fact]
         public void LoadingFolderAcceptsOnlySaneImagesAndOwnsOnlyItsTips()
         {
             byte[] png = new byte[24];

@@ -80,6 +80,31 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void SavedExtraDataFallsBackUnlessTheCaptureIsWholeAndCapturedIdsWin()
+        {
+            Assert.Null(SavedExtraDataRules.CaptureStatus(true, true, true, 1));
+            Assert.Equal("capture call missing", SavedExtraDataRules.CaptureStatus(true, true, true, 2));
+            Assert.Equal("capture inspection failed", SavedExtraDataRules.CaptureStatus(true, true, true, null));
+            Assert.Equal("capture unavailable", SavedExtraDataRules.CaptureStatus(true, false, true, 1));
+            Assert.Equal(SavedExtraDataRules.WriterAction.None, SavedExtraDataRules.AtWriter(false, true, true));
+            Assert.Equal(SavedExtraDataRules.WriterAction.KeepFallback, SavedExtraDataRules.AtWriter(true, true, true));
+            Assert.Equal(SavedExtraDataRules.WriterAction.MergeCapture, SavedExtraDataRules.AtWriter(true, false, false));
+            Assert.True(SavedExtraDataRules.MustFallback(true, true, false));
+            Assert.False(SavedExtraDataRules.MustFallback(true, true, null));
+            Assert.False(SavedExtraDataRules.HasForeignOwner(new[] { "miteren.cyribex", "miteren.cyribex.farming" }));
+            Assert.True(SavedExtraDataRules.HasForeignOwner(new[] { "miteren.cyribexx" }));
+            Assert.True(SavedExtraDataRules.HasForeignOwner(new string[] { null }));
+            Assert.False(SavedExtraDataRules.TryMembership(new[] { new[] { 1, 2 }, new[] { 2 } }, i => true, out _));
+            Assert.True(SavedExtraDataRules.TryMembership(new[] { new[] { 1 }, new[] { 2 } }, i => true, out var ids));
+            Assert.True(SavedExtraDataRules.MembershipMatches(new[] { new[] { 2 }, new[] { 1 } }, ids));
+            Assert.False(SavedExtraDataRules.MembershipMatches(new[] { new[] { 1, 1 } }, ids));
+            var capture = new Dictionary<int, string> { [1] = "old", [2] = "old", [3] = "keep" };
+            var merged = SavedExtraDataRules.MergeCaptured(capture, new Dictionary<int, string> { [1] = "new" }, new HashSet<int> { 1, 2 });
+            Assert.Equal(new Dictionary<int, string> { [1] = "new", [3] = "keep" }, merged);
+            Assert.Equal("old", capture[2]);
+        }
+
+        [Fact]
         public void VersionSeenComparesNumbersNotText()
         {
             Assert.True(VersionSeenRules.Unseen("1.0.1", null));

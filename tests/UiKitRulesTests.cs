@@ -79,6 +79,23 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void KeyHintCapsShortenCombosAndTallTipsScrollOnlyWhenTheyDoNotFit()
+        {
+            Assert.Equal(new[] { "Shift", "LMB" }, KeyHintMath.Caps("LeftShift + Mouse0"));
+            Assert.Empty(KeyHintMath.Caps("None"));
+            Assert.Equal("Ctrl 1", KeyHintMath.Cap("LeftControl+Alpha1"));
+            Assert.Equal("Esc", KeyHintMath.Cap(KeyHintMath.ChipCap("Escape")));
+            Assert.Equal("LMB RMB", KeyHintMath.Cap(KeyHintMath.ChipCap("LMB+RMB")));
+            Assert.Equal(164f, KeyHintMath.RowWidth(new[] { 20f, 30f, 99f }, new[] { 50f, 0f }));
+            Assert.Equal(KeyHintMath.CapHeight, KeyHintMath.CapWidth(4));
+            Assert.Equal(0f, TooltipScrollRules.View(10));
+            Assert.False(TooltipScrollRules.Needs(1064.5f, 1064));
+            Assert.True(TooltipScrollRules.Needs(1064.6f, 1064));
+            Assert.Equal(500f, TooltipScrollRules.Top(500, 1000, 1080, 300));
+            Assert.Equal(1072f + 136f, TooltipScrollRules.Top(500, 1200, 1080, 300));
+        }
+
+        [Fact]
         public void TypingHoldsOneFrameAndEscapeClosesOnlyWhenFree()
         {
             Assert.True(TypingRules.Typing(100, 101));
