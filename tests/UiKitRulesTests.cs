@@ -107,6 +107,13 @@ namespace CyriBex.Tests
             Assert.False(TypingRules.EscapeClosesWindow(false, true, false));
             Assert.True(TypingRules.EscapeClosesWindow(false, false, false));
             Assert.False(TypingRules.NativeUiInput(true, true));
+            Assert.True(NavigationRules.Score(1, 4) > NavigationRules.Score(0.2f, 1));
+            Assert.Equal(0f, NavigationRules.Score(1, 0));
+            Assert.Equal(0f, NavigationRules.CandidateScore(true, false, 1, 1));
+            Assert.True(NavigationRules.NativePlayerInput(false, false, false, true, true, true));
+            Assert.False(NavigationRules.NativePlayerInput(false, false, true, true, false, false));
+            Assert.True(NavigationRules.NativeHotkey(true, true, true, true));
+            Assert.False(NavigationRules.NativeHotkey(true, true, true, false));
             Assert.Equal("Mouse2", KeyBinderRules.MouseKey(true, true, true));
             Assert.Equal("Mouse3", KeyBinderRules.MouseKey(false, false, true));
             Assert.Equal(KeyBinderRules.Listening, KeyBinderRules.Shown(true, false, "G", null));
