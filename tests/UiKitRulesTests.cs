@@ -11,6 +11,7 @@ namespace CyriBex.Tests
         {
             Assert.Equal(0.3f, SliderMath.Snap(0.29f, 0, 1, 0.1f));
             Assert.Equal(7f, SliderMath.Snap(7.4f, 1, 10, 3));
+            Assert.Equal(1.5f, SliderMath.Snap(1.4f, 0.5f, 5, 1));
             Assert.Equal(5f, SliderMath.Snap(9, 5, 0, 1));
             Assert.Equal(0f, SliderMath.Snap(float.NaN, 0, 5, 1));
             Assert.Equal(2.37f, SliderMath.Snap(2.37f, 0, 5, 0));

@@ -15,8 +15,8 @@ namespace CyriBex.UI
             value = Math.Max(min, Math.Min(max, value));
             if (step <= 0f) return value;
             double steps = Math.Round((value - min) / (double)step, MidpointRounding.AwayFromZero);
-            // Rounded to the step's decimals so 0.1 steps give 0.3, not 0.30000001.
-            double snapped = Math.Round(min + steps * step, Decimals(step));
+            // Rounded to the decimals of step and min so 0.1 steps give 0.3, not 0.30000001.
+            double snapped = Math.Round(min + steps * step, Math.Max(Decimals(step), Decimals(Math.Abs(min))));
             return (float)Math.Max(min, Math.Min(max, snapped));
         }
 
