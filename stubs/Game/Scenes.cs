@@ -132,11 +132,18 @@ public static class GameScenes
         Container box = chest.AddComponent<Container>();
         box.m_name = "$piece_chestwood";
         box.m_width = 5;
+        GameObject grave = new GameObject("Player_tombstone");
+        grave.transform.SetParent(s_prefabs.transform, false);
+        grave.AddComponent<ZNetView>().m_persistent = true;
+        grave.AddComponent<Container>().m_name = "$piece_tombstone";
+        grave.AddComponent<TombStone>();
         Item("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1.5f, 4, s => s.m_useDurability = true);
         Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 1, s => s.m_useDurability = true);
         Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f, 1);
         Item("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 100, 0.1f, 1);
         Item("Feathers", "$item_feathers", ItemDrop.ItemData.ItemType.Material, 100, 0.1f, 1);
+        foreach (string material in new[] { "Crystal", "Coal", "Stone", "Honey", "Bronze", "Raspberry", "SurtlingCore", "Chitin", "SerpentScale", "Silver", "WolfFang", "Iron", "Copper", "FineWood", "Blueberries", "Thistle", "LeatherScraps", "DeerHide", "TrophyDraugr", "Obsidian", "BoneFragments" })
+            Item(material, "$item_" + material.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material, 50, 1f, 1);
         Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.01f, 1, s => s.m_value = 1);
         Item("Amber", "$item_amber", ItemDrop.ItemData.ItemType.Material, 20, 0.1f, 1, s => s.m_value = 5);
         Item("ArrowFire", "$item_arrow_fire", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f, 1);
