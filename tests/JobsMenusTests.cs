@@ -113,6 +113,8 @@ namespace CyriBex.Tests
             Assert.Equal(coins - 30 + 15, bag.CountItems("$item_coins"));
             StoreGui.instance.Hide();
             Object.Destroy(trader.gameObject);
+            bag.RemoveItem("$item_arrow_fire", 20);
+            bag.RemoveItem("$item_coins", 85);
             Play.Frames();
             Assert.DoesNotContain("Title: Haldor", Play.Screen());
         }
@@ -184,7 +186,8 @@ namespace CyriBex.Tests
         [Fact]
         public void CompendiumListsAPickedUpItem()
         {
-            Play.World().GetInventory().AddItem("Wood", 5, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            Inventory bag = Play.World().GetInventory();
+            bag.AddItem("Wood", 5, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
             Play.Frames();
             CompendiumHost.Open(null);
             Play.Frames();
@@ -193,9 +196,27 @@ namespace CyriBex.Tests
             string screen = Play.Screen();
             CompendiumHost.Close();
             InventoryGui.instance.Hide();
+            bag.RemoveItem("$item_wood", 5);
             Play.Frames();
             Assert.Contains("Label: Wood", screen);
             Assert.DoesNotContain("Title: Compendium", Play.Screen());
+        }
+
+        [Fact]
+        public void CursorFollowsItsSizeSettingAndGoesOff()
+        {
+            Play.Title();
+            Play.Frames();
+            int shown = Cursor.texture != null ? Cursor.texture.width : 0;
+            Set("core.cursor_size", "64");
+            int larger = Cursor.texture.width;
+            Set("core.cursor", "false");
+            bool off = Cursor.texture == null;
+            Set("core.cursor", "true");
+            Set("core.cursor_size", "32");
+            Assert.Equal(CursorRules.Pixels(32f, Screen.height), shown);
+            Assert.Equal(CursorRules.Pixels(64f, Screen.height), larger);
+            Assert.True(off);
         }
     }
 }

@@ -19,13 +19,16 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        readonly Color32[] m_pixels;
+        Color32[] m_pixels;
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Reinitialize(width, height);
+
+        public bool Reinitialize(int width, int height)
         {
             this.width = width;
             this.height = height;
             m_pixels = new Color32[width * height];
+            return true;
         }
 
         public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
