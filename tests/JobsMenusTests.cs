@@ -218,5 +218,38 @@ namespace CyriBex.Tests
             Assert.Equal(CursorRules.Pixels(64f, Screen.height), larger);
             Assert.True(off);
         }
+
+        [Fact]
+        public void LoadingScreenShowsTheWorldAndTheFolderPicture()
+        {
+            Play.World();
+            string folder = Path.Combine(Play.Config, "CyriBex", "loading");
+            Directory.CreateDirectory(folder);
+            using (Stream art = typeof(CorePlugin).Assembly.GetManifestResourceStream("CyriBex.Art.viking-portrait.png"))
+            using (Stream file = File.Create(Path.Combine(folder, "camp.png")))
+                art.CopyTo(file);
+            string screen = "";
+            var pictures = new List<int>();
+            for (int load = 0; load < 2; load++)
+            {
+                FejdStartup menu = Play.Title();
+                menu.ShowCharacterSelection();
+                Play.Frames();
+                menu.OnCharacterStart();
+                Play.Frames();
+                menu.OnWorldStart();
+                Play.Frames();
+                screen = Play.Screen();
+                RawImage picture = Object.FindObjectsOfType<RawImage>(true).First(r => r.name == "Picture");
+                pictures.Add(picture.enabled ? picture.texture.width : 0);
+                Play.Frames(20);
+            }
+            Directory.Delete(folder, true);
+            Assert.Contains("Title: Testworld", screen);
+            Assert.Contains("Loading: Loading world 50%", screen);
+            Assert.Contains(256, pictures);
+            Assert.NotNull(Player.m_localPlayer);
+            Assert.DoesNotContain("CyriBex.LoadingShade", Play.Screen());
+        }
     }
 }

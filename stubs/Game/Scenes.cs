@@ -120,6 +120,7 @@ public static class GameScenes
         s_icon = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f), 100f);
         s_prefabs.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(s_prefabs);
+        AssetBundle.Create("ui", new System.Collections.Generic.Dictionary<string, UnityEngine.Object> { ["Assets/UI/textures/large/load_bkg.png"] = new Texture2D(16, 9, TextureFormat.RGBA32, false) });
         GameObject player = new GameObject("Player");
         player.transform.SetParent(s_prefabs.transform, false);
         player.AddComponent<ZNetView>().m_persistent = true;

@@ -74,7 +74,10 @@ namespace UnityEngine
 
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.FindAll(b => b != null);
         public bool Contains(string name) => m_assets.ContainsKey(name);
-        public Object LoadAsset(string name, Type type) => m_assets.TryGetValue(name, out Object o) && type.IsInstanceOfType(o) ? o : null;
+        // An image asked for as a sprite comes as a sprite over the whole texture, as an imported picture does.
+        public Object LoadAsset(string name, Type type) => !m_assets.TryGetValue(name, out Object o) ? null
+            : type == typeof(Sprite) && o is Texture2D t ? Sprite.Create(t, new Rect(0f, 0f, t.width, t.height), new Vector2(0.5f, 0.5f), 100f)
+            : type.IsInstanceOfType(o) ? o : null;
     }
 
     public class ScriptableObject : Object
