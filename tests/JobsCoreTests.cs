@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -125,6 +126,40 @@ namespace CyriBex.Tests
             Localization.instance.SetupLanguage("English");
             Assert.False(SettingsWindow.IsOpen);
         }
+
+        [Fact]
+        public void ThemeFileIsWrittenOldOnesUpgradedOrBackedUpAndItsColoursApplied()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "cyribex-theme-" + Path.GetRandomFileName());
+            string seeded = Path.Combine(folder, "BepInEx", "config", "cyribex.theme.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(seeded));
+            File.WriteAllText(seeded, "{ \"version\": 1, \"accent\": \"#ff0000\" }");
+            var start = new ProcessStartInfo("dotnet", new[] { typeof(Host.Host).Assembly.Location, folder, "30" }) { RedirectStandardOutput = true };
+            using (Process host = Process.Start(start))
+            {
+                string output = host.StandardOutput.ReadToEnd();
+                Assert.True(host.WaitForExit(120000));
+                Assert.Contains("older palette; kept as cyribex.theme.json.v1.bak", output);
+            }
+            Assert.Contains("#ff0000", File.ReadAllText(seeded + ".v1.bak"));
+            Assert.Contains("\"version\": 5", File.ReadAllText(seeded));
+
+            Play.World();
+            string theme = Path.Combine(Play.Config, "cyribex.theme.json"), defaults = File.ReadAllText(theme);
+            // A version-2 file: its old stock panel colour is upgraded, the player's own heading colour kept.
+            File.WriteAllText(theme, "{ \"version\": 2, \"panel\": \"#21160f\", \"heading\": \"#3366cc\" }");
+            Theme.Reload();
+            Play.Press(Key.F8);
+            TMPro.TMP_Text title = Find<TMPro.TMP_Text>(t => t.text == "CyriBex" && t.name == "Title");
+            Assert.Equal("3366CC", Hex(title.color));
+            Assert.Equal("LiberationSans SDF", title.font.name);
+            Assert.Equal("1B140E", Hex(Find<Transform>(t => t.name == "Fill" && t.parent.name == "CyriBex.Panel").GetComponent<Image>().color));
+            Play.Press(Key.F8);
+            File.WriteAllText(theme, defaults);
+            Theme.Reload();
+        }
+
+        private static string Hex(Color c) => $"{Mathf.RoundToInt(c.r * 255):X2}{Mathf.RoundToInt(c.g * 255):X2}{Mathf.RoundToInt(c.b * 255):X2}";
 
         private static void Bind(string row, Key key)
         {
