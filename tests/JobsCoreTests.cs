@@ -159,6 +159,34 @@ namespace CyriBex.Tests
             Theme.Reload();
         }
 
+        [Fact]
+        public void BulkTableWritesItsExampleKeepsALastGoodCopyAndRefusedEditsKeepTheLastValidRows()
+        {
+            Play.Title();
+            BulkTable<string> table = BulkTables.Register<string>("tester", "lanterns", Lantern, example: "[{ \"name\": \"torch\" }]");
+            string file = Path.Combine(Play.Config, "CyriBex", "tester", "lanterns.json");
+            Assert.Contains("torch", File.ReadAllText(file));
+            Assert.Equal(new[] { "torch" }, table.Rows);
+            File.WriteAllText(file, "[{ \"name\": \"brazier\" }, { \"name\": 5 }]");
+            Play.World();
+            Assert.Equal(new[] { "brazier" }, table.Rows);
+            Assert.Contains("brazier", File.ReadAllText(file + ".last-good"));
+            File.WriteAllText(file, "[{ \"name\": 7 }]");
+            int mark = Play.Mark();
+            Play.Title();
+            Play.World();
+            Assert.Equal(new[] { "brazier" }, table.Rows);
+            Assert.Contains(Play.LogSince(mark), line => line.Contains("tester/lanterns.json is not usable"));
+            table.Dispose();
+        }
+
+        private static bool Lantern(System.Collections.Generic.Dictionary<string, object> fields, out string row, out string problem)
+        {
+            row = fields.TryGetValue("name", out object name) ? name as string : null;
+            problem = row == null ? "name is not text" : null;
+            return row != null;
+        }
+
         private static string Hex(Color c) => $"{Mathf.RoundToInt(c.r * 255):X2}{Mathf.RoundToInt(c.g * 255):X2}{Mathf.RoundToInt(c.b * 255):X2}";
 
         private static void Bind(string row, Key key)
