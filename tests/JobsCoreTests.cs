@@ -180,6 +180,23 @@ namespace CyriBex.Tests
             table.Dispose();
         }
 
+        [Fact]
+        public void PauseMenuShowsWorldCardsAndTheRestyledLogoutDialogLogsOut()
+        {
+            Play.World();
+            ZNet.instance.SaveWorld(true);
+            Play.Press(Key.Escape);
+            Assert.Matches(@"CyriBex.PauseCards[^$]*Name: Testworld[^$]*Line: Day: <color=#\w+>\d+ · \d+:\d\d</color>[^$]*"
+                + "Line: Saved: <color=#\\w+>Just now</color>[^$]*Line: CyriBex: <color=#\\w+>1.0.1 · 1 mod</color>", Play.Screen());
+            Find<Button>(b => b.name == "Logout").onClick.Invoke();
+            Play.Frames();
+            Assert.Contains("Title: Log out?", Play.Screen());
+            Assert.False(Menu.instance.m_logoutDialog.gameObject.activeSelf);
+            Click(Find<KitButton>(b => b.Label == "Log out"));
+            Play.Frames(20);
+            Assert.Null(Player.m_localPlayer);
+        }
+
         private static bool Lantern(System.Collections.Generic.Dictionary<string, object> fields, out string row, out string problem)
         {
             row = fields.TryGetValue("name", out object name) ? name as string : null;

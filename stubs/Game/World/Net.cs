@@ -702,6 +702,7 @@ public class ZNet : MonoBehaviour
         if (!m_isServer || m_world == null) return;
         m_zdoMan.PrepareSave();
         SaveWorldThread();
+        if (Menu.instance != null) Menu.instance.m_lastSavedDate = DateTime.Now;
     }
 
     public void SaveWorldThread()
