@@ -36,6 +36,14 @@ namespace CyriBex.Tests
             Search("");
             Click(Row("General"));
             Play.Frames();
+            foreach (IPointerEnterHandler hover in Find<Transform>(t => t.name == "Setting cursor").GetComponents<IPointerEnterHandler>())
+                hover.OnPointerEnter(new PointerEventData(EventSystem.current));
+            Play.Frames(30);
+            Assert.Contains("Uses the CyriBex pointer in place of the game's.", Play.Screen());
+            Assert.DoesNotContain("Setting cursor_size", Play.Screen());
+            Click(Row("Advanced"));
+            Play.Frames();
+            Assert.Contains("Setting cursor_size", Play.Screen());
             Click(Find<KitButton>(b => b.Label == "Reset page"));
             Assert.Contains("cursor = true", CoreConfig());
             Play.Press(Key.F8);
@@ -61,6 +69,7 @@ namespace CyriBex.Tests
         public void KeysPageRebindsWithClashChecksSavesAndRegisteredKeysFire()
         {
             Play.World();
+            Lanterns();
             int waves = 0;
             Keys.Register("tester.wave", "F6", () => waves++);
             Play.Press(Key.F6);
@@ -69,7 +78,7 @@ namespace CyriBex.Tests
             Click(Row("Keys"));
             Play.Frames();
             string keysFile = Path.Combine(Play.Config, "cyribex.keys.json");
-            foreach (Key taken in new[] { Key.F6, Key.F8, Key.E })
+            foreach (Key taken in new[] { Key.F6, Key.F8, Key.E, Key.F10 })
             {
                 Bind("key.core.search", taken);
                 Assert.False(File.Exists(keysFile) && File.ReadAllText(keysFile).Contains("core.search"));
@@ -88,17 +97,30 @@ namespace CyriBex.Tests
         public class LanternsPlugin : BaseUnityPlugin
         {
             public ConfigEntry<bool> Bright;
-            private void Awake() => Bright = Config.Bind("General", "Bright", true, "Lanterns burn brighter.");
+            private void Awake()
+            {
+                Bright = Config.Bind("General", "Bright", true, "Lanterns burn brighter.");
+                Config.Bind("Keys", "Light", new KeyboardShortcut(KeyCode.F10), "Lights the lantern.");
+            }
+        }
+
+        private static LanternsPlugin _lanterns;
+
+        // A second plug-in loaded as the loader does; the list is rebuilt as after a config reload.
+        private static LanternsPlugin Lanterns()
+        {
+            if (_lanterns != null) return _lanterns;
+            _lanterns = new GameObject("Lanterns").AddComponent<LanternsPlugin>();
+            Chainloader.PluginInfos[_lanterns.Info.Metadata.GUID] = _lanterns.Info;
+            OtherMods.Invalidate();
+            return _lanterns;
         }
 
         [Fact]
         public void OtherPluginsSettingsAreShownAndEditedInTheWindow()
         {
             Play.World();
-            // A second plug-in loaded as the loader does; the list is rebuilt as after a config reload.
-            var lanterns = new GameObject("Lanterns").AddComponent<LanternsPlugin>();
-            Chainloader.PluginInfos[lanterns.Info.Metadata.GUID] = lanterns.Info;
-            OtherMods.Invalidate();
+            LanternsPlugin lanterns = Lanterns();
             Play.Press(Key.F8);
             Click(Row("Other mods"));
             Play.Frames();
