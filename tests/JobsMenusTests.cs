@@ -1,0 +1,141 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CyriBex.Core;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace CyriBex.Tests
+{
+    /// <summary>Jobs 38-49: title screen, start flow, loading, prompts, trader, tooltips, compendium, skins, cursor, log.</summary>
+    public class JobsMenusTests
+    {
+        private static void Set(string id, string value)
+        {
+            Setting setting = CyriBex.Core.Settings.All.SelectMany(p => p.Settings).First(s => s.Id == id);
+            Assert.True(setting.TrySetLocal(value, out string error), error);
+            Play.Frames();
+        }
+
+        /// <summary>A left click on the shown button (game or kit) that carries the label.</summary>
+        private static void Click(string label)
+        {
+            Selectable button = Object.FindObjectsOfType<Selectable>().First(b => b is IPointerClickHandler && b.isActiveAndEnabled
+                && b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label));
+            ((IPointerClickHandler)button).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Play.Frames();
+        }
+
+        private sealed class Sign : TextReceiver
+        {
+            public string Text = "Hi";
+            public string GetText() => Text;
+            public void SetText(string text) => Text = text;
+        }
+
+        [Fact]
+        public void TitleMenuButtonsWearTheKitTextSkin()
+        {
+            FejdStartup menu = Play.Title();
+            Button start = menu.m_menuList.GetComponentsInChildren<Button>().First(b => b.name == "StartGame");
+            TMP_Text label = start.GetComponentInChildren<TMP_Text>();
+            Assert.Equal(Selectable.Transition.None, start.transition);
+            Assert.Equal(30f, label.fontSize);
+            Assert.Equal(TextAlignmentOptions.Center, label.alignment);
+        }
+
+        [Fact]
+        public void GameLogSpellingIsFixedAndNoiseDropped()
+        {
+            var lines = new List<string>();
+            System.Action<LogType, string> listen = (type, text) => lines.Add(text);
+            Debug.logged += listen;
+            ZLog.Log("Im still nto the owner");
+            ZLog.Log("hit mine rock 12");
+            ZLog.Log("Player 7 wants to pickup Wood");
+            ZLog.Log("Saved world");
+            Debug.logged -= listen;
+            Assert.Equal(new[] { "I'm still not the owner", "Saved world" }, lines);
+        }
+
+        [Fact]
+        public void WhatsNewShowsTheChangelogOf101AndRemembersIt()
+        {
+            FejdStartup menu = Play.Title();
+            menu.OnButtonShowChangelog();
+            Play.Frames();
+            string screen = Play.Screen();
+            menu.OnButtonShowChangelog();
+            Play.Frames();
+            Assert.Contains("Version: 1.0.1", screen);
+            Assert.Contains("Text: Restyled title menu", screen);
+            Assert.False(menu.m_changeLog.activeSelf);
+            Assert.Contains("whats_new_seen = 1.0.1", File.ReadAllText(Path.Combine(Play.Config, "miteren.cyribex.core.cfg")));
+            Assert.DoesNotContain("Version: 1.0.1", Play.Screen());
+        }
+
+        [Fact]
+        public void SignPromptOpensAsAKitDialogWithACounter()
+        {
+            Play.World();
+            var sign = new Sign();
+            TextInput.instance.RequestText(sign, "Sign text", 10);
+            Play.Frames();
+            string screen = Play.Screen();
+            Assert.Contains("Title: Sign text", screen);
+            Assert.Contains("Counter: 2 / 10", screen);
+            Object.FindObjectsOfType<TMP_InputField>().First(f => f.isActiveAndEnabled && f.name == "CyriBex.TextField").text = "Ahoy";
+            Click("OK");
+            Assert.Equal("Ahoy", sign.Text);
+            Assert.DoesNotContain("Title: Sign text", Play.Screen());
+        }
+
+        [Fact]
+        public void TraderWindowBuysSellsAndSellsAll()
+        {
+            Inventory bag = Play.World().GetInventory();
+            bag.AddItem("Coins", 100, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            bag.AddItem("Amber", 3, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            int coins = bag.CountItems("$item_coins");
+            var trader = new GameObject("Haldor").AddComponent<Trader>();
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("ArrowFire").GetComponent<ItemDrop>(), m_stack = 20, m_price = 30 });
+            StoreGui.instance.Show(trader);
+            Play.Frames();
+            Click("Fire arrow ×20");
+            Click("Buy · 30");
+            Assert.Equal(20, bag.CountItems("$item_arrow_fire"));
+            Click("Sell");
+            Click("Sell all · 15");
+            Assert.Equal(0, bag.CountItems("$item_amber"));
+            Assert.Equal(coins - 30 + 15, bag.CountItems("$item_coins"));
+            StoreGui.instance.Hide();
+            Object.Destroy(trader.gameObject);
+            Play.Frames();
+            Assert.DoesNotContain("Title: Haldor", Play.Screen());
+        }
+
+        [Fact]
+        public void HoveredItemShowsTheCompactCard()
+        {
+            Inventory bag = Play.World().GetInventory();
+            ItemDrop.ItemData sword = bag.AddItem("SwordIron", 1, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            InventoryGui.instance.Show(null);
+            Play.Frames();
+            InventoryElement cell = InventoryGui.instance.m_playerGrid.m_elements.First(e => e.m_pos.x == sword.m_gridPos.x && e.m_pos.y == sword.m_gridPos.y);
+            cell.m_tooltip.OnHoverStart(cell.gameObject);
+            Play.Frames();
+            string screen = Play.Screen();
+            cell.m_tooltip.OnPointerExit();
+            InventoryGui.instance.Hide();
+            bag.RemoveItem(sword);
+            Play.Frames();
+            Assert.Contains("Item name: Iron sword", screen);
+            Assert.Contains("Item details: Sword · One-handed · 1.5 kg", screen);
+            Assert.Contains("Label: $item_durability", screen);
+            Assert.DoesNotContain("Topic: $item_sword_iron", screen);
+        }
+    }
+}
