@@ -50,13 +50,11 @@ namespace CyriBex.Tests
             Assert.False(SettingsWindow.IsOpen);
             Assert.False(Game.IsPaused());
 
-            Menu.instance.Show();
-            Play.Frames();
+            Play.Press(Key.Escape);
             Find<Button>(b => b.name == "CyriBex.Settings").onClick.Invoke();
             Play.Frames();
             Assert.True(SettingsWindow.IsOpen);
             Play.Press(Key.F8);
-            Menu.instance.Hide();
             Play.Title();
             Find<Button>(b => b.GetComponentInChildren<TMPro.TMP_Text>()?.text == "Mods").onClick.Invoke();
             Play.Frames();
