@@ -196,6 +196,33 @@ namespace CyriBex.Tests
             ZNetScene.instance.Destroy(far.gameObject);
         }
 
+        private static List<string> Items(byte[] saved)
+        {
+            var inventory = new Inventory("saved", null, 8, 4);
+            inventory.Load(new ZPackage(saved));
+            return inventory.GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack).ToList();
+        }
+
+        [Fact]
+        public void WorldSaveKeepsItemsOnlyThisSuiteKnowsOutOfTheChestList()
+        {
+            Player player = Play.World();
+            RuntimePrefabs.Define("MW_JobsRelic", holder => RuntimePrefabs.Clone(ObjectDB.instance.GetItemPrefab("Resin"), holder));
+            Play.Frames(2);
+            Container chest = Chest(player.transform.position + new Vector3(2f, 0f, 2f));
+            chest.GetInventory().AddItem(Item("MW_JobsRelic", 3));
+            chest.GetInventory().AddItem(Item("Wood", 7));
+            chest.Save();
+            ZDOMan.instance.PrepareSave();
+            byte[] saved = ZDOExtraData.s_saveByteArrays[chest.m_nview.GetZDO().m_uid][ZDOVars.s_items];
+            Assert.Equal(new[] { "Wood x7" }, Items(saved));
+            Assert.Equal(new[] { "MW_JobsRelic x3", "Wood x7" }, Items(chest.m_nview.GetZDO().GetByteArray(ZDOVars.s_items)));
+            Assert.Contains(ZDOMan.instance.m_objectsByID.Values, zdo => zdo.GetPrefab() == "LocationProxy".GetStableHashCode()
+                && ZDOExtraData.s_saveByteArrays.ContainsKey(zdo.m_uid));
+            ZDOMan.instance.m_saveData = null;
+            ZDOExtraData.ClearSave();
+        }
+
         [Fact]
         public void StaminaCostsNeverGiveStaminaBack()
         {

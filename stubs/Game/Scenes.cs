@@ -83,7 +83,7 @@ public static class GameScenes
             arrows.m_resources = new[] { Need(prefabs, "Wood", 8), Need(prefabs, "Resin", 8), Need(prefabs, "Feathers", 2) };
             db.m_recipes.Add(arrows);
         });
-        Add<ZoneSystem>(main, "ZoneSystem");
+        Add<ZoneSystem>(main, "ZoneSystem", z => z.m_locationProxyPrefab = prefabs.Find("LocationProxy").gameObject);
         Add<EnvMan>(main, "EnvMan");
         Add<DLCMan>(main, "DLCMan");
         Camera.main.gameObject.AddComponent<GameCamera>();
@@ -125,6 +125,10 @@ public static class GameScenes
         player.AddComponent<ZNetView>().m_persistent = true;
         player.AddComponent<Player>();
         player.AddComponent<PlayerController>();
+        GameObject proxy = new GameObject("LocationProxy");
+        proxy.transform.SetParent(s_prefabs.transform, false);
+        proxy.AddComponent<ZNetView>().m_persistent = true;
+        proxy.AddComponent<LocationProxy>();
         GameObject chest = new GameObject("piece_chest_wood");
         chest.transform.SetParent(s_prefabs.transform, false);
         chest.AddComponent<ZNetView>().m_persistent = true;
