@@ -13,6 +13,13 @@ namespace CyriBex.Tests
     /// <summary>Jobs 15-25: items, inventory, containers, saves.</summary>
     public class JobsItemsTests
     {
+        private static ItemDrop.ItemData Relic(int stack)
+        {
+            RuntimePrefabs.Define("MW_JobsRelic", holder => RuntimePrefabs.Clone(ObjectDB.instance.GetItemPrefab("Resin"), holder));
+            Play.Frames(2);
+            return Item("MW_JobsRelic", stack);
+        }
+
         private static ItemDrop.ItemData Item(string prefab, int stack = 1)
         {
             ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
@@ -207,10 +214,8 @@ namespace CyriBex.Tests
         public void WorldSaveKeepsItemsOnlyThisSuiteKnowsOutOfTheChestList()
         {
             Player player = Play.World();
-            RuntimePrefabs.Define("MW_JobsRelic", holder => RuntimePrefabs.Clone(ObjectDB.instance.GetItemPrefab("Resin"), holder));
-            Play.Frames(2);
             Container chest = Chest(player.transform.position + new Vector3(2f, 0f, 2f));
-            chest.GetInventory().AddItem(Item("MW_JobsRelic", 3));
+            chest.GetInventory().AddItem(Relic(3));
             chest.GetInventory().AddItem(Item("Wood", 7));
             chest.Save();
             ZDOMan.instance.PrepareSave();
@@ -221,6 +226,51 @@ namespace CyriBex.Tests
                 && ZDOExtraData.s_saveByteArrays.ContainsKey(zdo.m_uid));
             ZDOMan.instance.m_saveData = null;
             ZDOExtraData.ClearSave();
+        }
+
+        private static void SiblingBag(bool on)
+        {
+            InventoryPersistence.InventoryEnabled = on;
+            InventoryPersistence.PlayerGeometry = on ? (inventory, records) => new PlayerInventoryRules.Geometry(8, 4, 5) : null;
+            InventoryPersistence.PlayerLayout = on ? (inventory, geometry) => inventory.m_height = geometry.BagRows : null;
+            if (Player.m_localPlayer != null) Player.m_localPlayer.GetInventory().m_height = on ? 5 : 4;
+        }
+
+        [Fact]
+        public void BagOverflowIsKeptInTheCharacterDataAndRestoredOnLoad()
+        {
+            Player player = Play.World();
+            SiblingBag(true);
+            try
+            {
+                Assert.True(player.GetInventory().AddItem(Relic(6), new Vector2i(3, 4)));
+                Game.instance.SavePlayerProfile(false);
+                var data = new ZPackage(Game.instance.GetPlayerProfile().m_playerData);
+                data.ReadInt(); data.ReadSingle(); data.ReadSingle(); data.ReadSingle(); data.ReadSingle();
+                var native = new Inventory("native", null, 8, 5);
+                native.Load(data);
+                Assert.DoesNotContain(native.GetAllItems(), i => i.m_dropPrefab.name == "MW_JobsRelic");
+                Play.Title();
+                player = Play.World();
+                ItemDrop.ItemData back = player.GetInventory().GetItemAt(3, 4);
+                Assert.Equal("MW_JobsRelic x6", back?.m_dropPrefab.name + " x" + back?.m_stack);
+                player.GetInventory().RemoveItem(back);
+                Game.instance.SavePlayerProfile(false);
+            }
+            finally { SiblingBag(false); }
+        }
+
+        [Fact]
+        public void KeptItemsStayInTheCharacterDataAcrossALogout()
+        {
+            Player player = Play.World();
+            Assert.True(InventoryPersistence.Keep(player, "kept:jobs.stash", Item("Resin", 9), 9));
+            Play.Title();
+            player = Play.World();
+            InventoryPersistence.KeptItem kept = InventoryPersistence.Kept(player, "kept:jobs.stash").Single();
+            Assert.Equal("Resin", kept.Item.m_dropPrefab.name);
+            Assert.Equal(9, kept.Item.m_stack);
+            Assert.True(InventoryPersistence.Retire(player, "kept:jobs.stash", kept.Id, kept.Item.m_stack));
         }
 
         [Fact]
@@ -254,5 +304,6 @@ namespace CyriBex.Tests
         }
     }
 }
+
 
 
