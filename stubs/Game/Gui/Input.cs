@@ -155,6 +155,7 @@ public class Localization
     public bool SetupLanguage(string language)
     {
         m_language = language;
+        PlatformPrefs.SetString("language", language);
         m_translations.Clear();
         if (language == "English") for (int i = 0; i < s_english.Length; i += 2) m_translations[s_english[i]] = s_english[i + 1];
         m_cache.EvictAll();
@@ -237,7 +238,7 @@ public class TextInput : MonoBehaviour
         m_inputField.ActivateInputField();
     }
 
-    public void OnInput() { }
+    public void OnInput() => OnEnter();
     public void OnCancel() { Hide(); }
 
     public void OnEnter()
