@@ -18,6 +18,16 @@ namespace CyriBex.Tests
         private static ItemDrop.ItemData Give(Player p, string prefab, int stack, int x, int y) =>
             p.GetInventory().AddItem(prefab, stack, 1, 0, 0, "", new Vector2i(x, y), false);
 
+        /// <summary>The printed subtree under the first node of that name (its deeper-indented lines).</summary>
+        private static string Under(string screen, string node)
+        {
+            string[] lines = screen.Split('\n');
+            int at = System.Array.FindIndex(lines, l => l.Trim() == node || l.TrimStart().StartsWith(node + ": "));
+            if (at < 0) return "";
+            int depth = lines[at].Length - lines[at].TrimStart().Length;
+            return string.Join("\n", lines.Skip(at + 1).TakeWhile(l => l.Length - l.TrimStart().Length > depth));
+        }
+
         [Fact]
         public void HudShellShowsVitalsStripsGearAndCarryAndOffRollsBack()
         {
@@ -71,6 +81,31 @@ namespace CyriBex.Tests
             map.m_pins.Clear();
             Play.Frames(700);
             Assert.False(Player.m_localPlayer.IsDead());
+        }
+    
+        [Fact]
+        public void SiblingWidgetsShowInTheDockMapSideAndEffectRail()
+        {
+            Play.World();
+            EnvMan.instance.m_environments.Add(new EnvSetup { m_name = "ThunderStorm" });
+            EnvMan.instance.SetForceEnvironment("ThunderStorm");
+            WeatherDisplayData weather = WeatherDisplay.Read();
+            HudDock.Register(DockZone.Right, "sibling.fish", "Fish", content => CyriBex.UI.Text.Create(content, "Count", "Fish caught: 7"));
+            HudMapSide.Set(null, new[] { new HudSideLine(weather.Name, HudEffectTone.Harmful, true), new HudSideLine("Clears in 2m", HudEffectTone.Dim, false) }, weather.Environment);
+            HudEffectRows.Set("sibling.blessed", "Blessed", null, "1:30", HudEffectTone.Ready);
+            Play.Frames(5);
+            string screen = Play.Screen();
+            Assert.Contains("Count: Fish caught: 7", Under(screen, "Right"));
+            Assert.Contains("Line0: Thunderstorm", Under(screen, "CyriBex.MapSide"));
+            Assert.Contains("Line1: Clears in 2m", Under(screen, "CyriBex.MapSide"));
+            Assert.Contains("Name: Blessed", Under(screen, "CyriBex.Effect.sibling.blessed"));
+            Assert.Contains("TimeText: 1:30", Under(screen, "CyriBex.Effect.sibling.blessed"));
+            HudDock.Unregister("sibling.fish");
+            HudMapSide.Clear();
+            HudEffectRows.Remove("sibling.blessed");
+            EnvMan.instance.SetForceEnvironment("");
+            Play.Frames(2);
+            Assert.DoesNotContain("Fish caught", Play.Screen());
         }
     }
 }
