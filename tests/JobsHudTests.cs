@@ -32,6 +32,8 @@ namespace CyriBex.Tests
         public void HudShellShowsVitalsStripsGearAndCarryAndOffRollsBack()
         {
             Player p = Play.World();
+            p.UnequipAllItems();
+            p.GetInventory().RemoveAll();
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 60f } });
             ItemDrop.ItemData meat = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData.Clone();
             p.m_foods.Add(new Player.Food { m_name = "CookedMeat", m_item = meat, m_time = 600f, m_health = 30f });
