@@ -109,5 +109,42 @@ namespace CyriBex.Tests
             Play.Frames(2);
             Assert.DoesNotContain("Fish caught", Play.Screen());
         }
+    
+        [Fact]
+        public void PickupFeedShowsPickedUpItems()
+        {
+            Player p = Play.World();
+            ItemDrop drop = ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab("Resin").GetComponent<ItemDrop>().m_itemData.Clone(), 5, p.transform.position, Quaternion.identity);
+            Assert.True(p.Pickup(drop.gameObject));
+            Play.Frames(3);
+            string feed = Under(Play.Screen(), "CyriBex.Pickups");
+            Assert.Contains("Text: Resin", feed);
+            Assert.Contains("Amount: +5", feed);
+            Assert.DoesNotContain("Resin", MessageHud.instance.m_messageText.text);
+        }
+    
+        [Fact]
+        public void ScreenEdgesWarnOnLowHealthAndFlashWhenEitrEmpties()
+        {
+            Player p = Play.World();
+            Transform edges = Hud.instance.m_rootObject.transform.Find("CyriBex.Hud/CyriBex.Feedback");
+            CanvasRenderer health = edges.Find("Health").GetComponent<CanvasRenderer>(), eitr = edges.Find("Eitr").GetComponent<CanvasRenderer>();
+            Play.Frames(2);
+            Assert.Equal(0f, health.GetInheritedAlpha());
+            p.SetHealth(20f);
+            p.m_maxEitr = 40f;
+            p.m_eitr = 30f;
+            Play.Frames(2);
+            Assert.True(health.GetInheritedAlpha() > 0f);
+            Assert.Equal(0f, eitr.GetInheritedAlpha());
+            p.m_eitr = 0f;
+            Play.Frames(2);
+            Assert.True(eitr.GetInheritedAlpha() > 0f);
+            p.SetHealth(100f);
+            p.m_maxEitr = 0f;
+            Play.Frames(60);
+            Assert.Equal(0f, health.GetInheritedAlpha());
+            Assert.Equal(0f, eitr.GetInheritedAlpha());
+        }
     }
 }

@@ -405,6 +405,7 @@ public class Humanoid : Character
             if (drop.m_nview != null && drop.m_nview.IsValid()) drop.m_nview.Destroy();
             else UnityEngine.Object.Destroy(go);
             if (autoequip && item.IsWeapon() && m_rightItem == null) EquipItem(item);
+            Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, item.m_stack, item.GetIcon());
         }
         return added;
     }
