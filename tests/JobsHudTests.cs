@@ -146,5 +146,22 @@ namespace CyriBex.Tests
             Assert.Equal(0f, health.GetInheritedAlpha());
             Assert.Equal(0f, eitr.GetInheritedAlpha());
         }
+    
+        static string Opened() { var t = typeof(Theme).Assembly.GetType("CyriBex.Core.HudChat"); var v = t.GetField("Visibility", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null); return v.GetType().GetField("_opened", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(v) + "/" + Chat.instance.HasFocus() + "; "; }
+        [Fact]
+        public void ConsoleAndChatArePaintedLikeTheHud()
+        {
+            Play.World();
+            Play.Press(UnityEngine.InputSystem.Key.F5);
+            Assert.Contains("CyriBex.TerminalPanel", Under(Play.Screen(), "Console"));
+            Play.Press(UnityEngine.InputSystem.Key.F5);
+            Chat.instance.AddString("<color=orange>Ragnar</color>: <color=#FFFFFFFF>Over here</color>");
+            Play.Frames(2);
+            Assert.Contains("CyriBex.TerminalPanel", Under(Play.Screen(), "Chat"));
+            Assert.Contains("<color=" + Theme.AccentHex + ">Ragnar", Chat.instance.m_output.text);
+            Assert.DoesNotContain("orange", Chat.instance.m_output.text);
+            Chat.instance.m_chatBuffer.Clear();
+            Chat.instance.UpdateChat();
+        }
     }
 }
