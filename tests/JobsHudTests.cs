@@ -163,5 +163,31 @@ namespace CyriBex.Tests
             Chat.instance.m_chatBuffer.Clear();
             Chat.instance.UpdateChat();
         }
+    
+        [Fact]
+        public void HudGivesWayToTheMapAndToACoveringWindow()
+        {
+            Play.World();
+            CanvasGroup gear = Hud.instance.m_rootObject.transform.Find("CyriBex.Hud/CyriBex.Gear").GetComponent<CanvasGroup>();
+            CanvasGroup minimap = Minimap.instance.m_smallRoot.GetComponent<CanvasGroup>();
+            Play.Press(UnityEngine.InputSystem.Key.M);
+            Assert.True(Minimap.IsOpen());
+            Assert.Equal(0f, gear.alpha);
+            Play.Press(UnityEngine.InputSystem.Key.M);
+            Assert.Equal(1f, gear.alpha);
+
+            var bag = new GameObject("SiblingBag", typeof(RectTransform));
+            bag.transform.SetParent(InventoryGui.instance.transform, false);
+            MapHide.CoverInventoryWindow("sibling.bag", bag, HudRegion.Right);
+            Play.Press(UnityEngine.InputSystem.Key.Tab);
+            Assert.True(InventoryGui.IsVisible());
+            Assert.Equal(0f, minimap.alpha);
+            Assert.Equal(1f, gear.alpha);
+            Play.Press(UnityEngine.InputSystem.Key.Tab);
+            Assert.False(InventoryGui.IsVisible());
+            Assert.Equal(1f, minimap.alpha);
+            MapHide.CoverInventoryWindow("sibling.bag", null, HudRegion.None);
+            Object.Destroy(bag);
+        }
     }
 }
