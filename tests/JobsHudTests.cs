@@ -189,5 +189,25 @@ namespace CyriBex.Tests
             MapHide.CoverInventoryWindow("sibling.bag", null, HudRegion.None);
             Object.Destroy(bag);
         }
+    
+        [Fact]
+        public void DeathCardShowsTheCauseAndRecentHitsAndASlowRespawnIsLogged()
+        {
+            Player p = Play.World();
+            int mark = Play.Mark();
+            p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 30f }, m_hitType = HitData.HitType.Burning });
+            p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 500f }, m_hitType = HitData.HitType.Fall });
+            Play.Frames(2);
+            string card = Under(Play.Screen(), "CyriBex.DeathCard");
+            Assert.Contains("Title: You died", card);
+            Assert.Contains("Hit: Burning · Fire 30", card);
+            Assert.Contains("Hit: Fall · Blunt 70", card);
+            Game.instance.RequestRespawn(40f);
+            Play.Frames(60 * 32);
+            Assert.Contains(Play.LogSince(mark), line => line.Contains("Respawn has waited 30 s for"));
+            Play.Frames(60 * 10);
+            Assert.False(Player.m_localPlayer.IsDead());
+            Assert.DoesNotContain("CyriBex.DeathCard", Play.Screen());
+        }
     }
 }
