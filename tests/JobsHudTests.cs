@@ -74,10 +74,10 @@ namespace CyriBex.Tests
 
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 500f } });
             Play.Frames(2);
-            TombStone grave = Object.FindObjectOfType<TombStone>();
-            Assert.NotNull(grave);
+            TombStone[] graves = Object.FindObjectsOfType<TombStone>();
+            Assert.NotEmpty(graves);
             map.AddPin(Game.instance.GetPlayerProfile().GetDeathPoint(), Minimap.PinType.Death, "$hud_death", true, false);
-            grave.m_container.GetInventory().RemoveAll();
+            foreach (TombStone grave in graves) grave.m_container.GetInventory().RemoveAll();
             Play.Frames(3);
             Assert.DoesNotContain(map.m_pins, pin => pin.m_type == Minimap.PinType.Death);
             map.m_pins.Clear();
