@@ -128,7 +128,7 @@ namespace CyriBex.Tests
         public void MatchingClientJoinsAndAMismatchedOneIsRefusedWithTheCodeOnItsTitleScreen()
         {
             Side server = NewSide(), client = NewSide();
-            Run(server, "", client, "300 join <address>");
+            Run(server, "", client, "120 join <address>");
             Assert.Contains("(Guest) joined", server.Output);
             Assert.Contains("(Hoster) joined", client.Output);
             Assert.Contains("hudroot", client.Output);
@@ -157,7 +157,7 @@ namespace CyriBex.Tests
         public void AnAdminToggledOnTheServerPageReachesTheAdminListAndTheNamesFile()
         {
             Side server = NewSide(), client = NewSide();
-            Run(server, "--joined \"press F8; click Server; wait 1; click Guest > Slot/CyriBex.Toggle; wait 1\"", client, "600 join <address>");
+            Run(server, "--joined \"press F8; click Server; wait 1; click Guest > Slot/CyriBex.Toggle\"", client, "600 join <address>");
             Assert.Contains("Steam_76561190000000002", File.ReadAllLines(Path.Combine(server.Saves, "adminlist.txt")));
             Assert.Contains("\"Steam_76561190000000002\": \"Guest\"", File.ReadAllText(Path.Combine(server.Config, "cyribex.admin-names.json")));
         }
@@ -167,7 +167,7 @@ namespace CyriBex.Tests
         {
             Side server = NewSide(shared: "from-server"), client = NewSide();
             server.Write("cyribex.foreign-sync.cfg", "[Server]\nEntries = test.sibling/General/Shared\n");
-            Run(server, "", client, "300 join <address>");
+            Run(server, "", client, "120 join <address>");
             Assert.Contains("test.sibling Shared = from-server", client.Output);
         }
 
@@ -175,9 +175,24 @@ namespace CyriBex.Tests
         public void ARoutedCallWithAForgedSenderIsDroppedByTheServer()
         {
             Side server = NewSide(), client = NewSide("Forge = true\n");
-            Run(server, "", client, "300 join <address>");
+            Run(server, "", client, "120 join <address>");
             Assert.Contains("test.sibling forged a routed call", client.Output);
             Assert.Contains("routed packet dropped: its sender is not the connection it arrived on", server.Output);
+        }
+
+        [Fact]
+        public void AChestsStableIdentityOutlivesAWorldSaveAndReload()
+        {
+            Player player = Play.World();
+            Vector3 at = player.transform.position + new Vector3(4f, 0f, 0f);
+            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity);
+            Play.Frames();
+            long token = StableObjectId.Ensure(chest.GetComponent<ZNetView>().GetZDO());
+            Assert.NotEqual(0L, token);
+            Play.Title();
+            Play.World();
+            Assert.Equal(at, StableObjectId.Resolve(token)?.GetPosition());
+            Play.Title();
         }
     }
 }

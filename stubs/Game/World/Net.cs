@@ -529,6 +529,7 @@ public class ZNet : MonoBehaviour
     {
         StopAll();
         if (instance == this) instance = null;
+        if (m_zdoMan != null) ZDOPool.Release(m_zdoMan.m_objectsByID);
         ZDOMan.instance = null; ZRoutedRpc.instance = null; WorldGenerator.instance = null;
     }
 
