@@ -26,11 +26,13 @@ namespace CyriBex.Host
             Host.Frames(10);
             if (mode == "serve")
             {
+                int Peers() => ZNet.instance?.GetPeers().Count ?? 0;
+                int Ready() => ZNet.instance?.GetPeerConnections() ?? 0;
                 Host.Serve();
-                Host.RunUntil(() => ZNet.instance != null && ZNet.instance.GetPeers().Count > 0, 120);
-                if (Host.RunUntil(() => ZNet.instance.GetPeers().Count == 0 || ZNet.instance.GetPeerConnections() > 0, 30) && ZNet.instance.GetPeerConnections() > 0)
+                Host.RunUntil(() => Peers() > 0, 120);
+                if (Host.RunUntil(() => Peers() == 0 || Ready() > 0, 30) && Ready() > 0)
                     Steps(joined, args);
-                Host.RunUntil(() => ZNet.instance.GetPeers().Count == 0, 120);
+                Host.RunUntil(() => Peers() == 0, 120);
             }
             else if (mode == "join")
             {

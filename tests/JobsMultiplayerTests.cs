@@ -1,4 +1,3 @@
-using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -54,7 +53,9 @@ namespace CyriBex.Tests
     {
         private sealed class Side
         {
-            public string Folder, Output;
+            public string Folder;
+            public readonly StringBuilder Log = new StringBuilder();
+            public string Output { get { lock (Log) return Log.ToString(); } }
             public string Config => Path.Combine(Folder, "BepInEx", "config");
             public string Saves => Path.Combine(Folder, "saves");
             public void Write(string file, string text) => File.WriteAllText(Path.Combine(Config, file), text);
@@ -80,21 +81,17 @@ namespace CyriBex.Tests
             info.Environment["CYRIBEX_USER_ID"] = user;
             info.Environment["CYRIBEX_SERVER_PORT"] = "0";
             var process = new Process { StartInfo = info };
-            var output = new StringBuilder();
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            DataReceivedEventHandler log = (s, e) => { if (e.Data != null) lock (side.Log) side.Log.AppendLine(e.Data); };
+            process.OutputDataReceived += log;
+            process.ErrorDataReceived += log;
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            Func<string> read = () => { lock (output) return output.ToString(); };
-            Outputs[process] = read;
             return process;
         }
 
-        private static readonly System.Collections.Generic.Dictionary<Process, Func<string>> Outputs = new();
-
         /// <summary>A server host and, once it logs its port, a client host joining it by typed address; both
-        /// run to their end (bounded) and are killed if still running. Outputs land on the sides.</summary>
+        /// run to their end (bounded) and are killed if still running.</summary>
         private static void Run(Side server, string serverSteps, Side client, string clientArgs)
         {
             Process host = Start(server, "76561190000000001", "serve " + serverSteps), guest = null;
@@ -105,10 +102,10 @@ namespace CyriBex.Tests
                 while (port == null && clock.Elapsed.TotalSeconds < 90 && !host.HasExited)
                 {
                     Thread.Sleep(100);
-                    port = Regex.Match(Outputs[host](), @"Server listening on 127\.0\.0\.1:(\d+)").Groups[1].Value;
+                    port = Regex.Match(server.Output, @"Server listening on 127\.0\.0\.1:(\d+)").Groups[1].Value;
                     if (port == "") port = null;
                 }
-                Assert.True(port != null, "no port: " + Outputs[host]());
+                Assert.True(port != null, "no port: " + server.Output);
                 guest = Start(client, "76561190000000002", clientArgs.Replace("<address>", "127.0.0.1:" + port));
                 guest.WaitForExit(120000);
                 host.WaitForExit(60000);
@@ -119,8 +116,6 @@ namespace CyriBex.Tests
                     if (p != null && !p.HasExited) p.Kill(true);
                 host.WaitForExit();
                 guest?.WaitForExit();
-                server.Output = Outputs[host]();
-                client.Output = guest != null ? Outputs[guest]() : "";
             }
         }
 
