@@ -137,5 +137,65 @@ namespace CyriBex.Tests
             Assert.Contains("Label: $item_durability", screen);
             Assert.DoesNotContain("Topic: $item_sword_iron", screen);
         }
+
+        [Fact]
+        public void GameSettingsWindowWearsTheSkinWhileRestyleIsOn()
+        {
+            Play.Title().OnSettings();
+            Play.Frames();
+            Transform tab = global::Settings.instance.transform.Find("Tabs/GameplaySettingsTab");
+            Assert.NotNull(tab.Find("CyriBex.ControlSkin"));
+            Set("core.restyle", "false");
+            Play.Frames();
+            bool offBare = tab.Find("CyriBex.ControlSkin") == null;
+            Set("core.restyle", "true");
+            Object.Destroy(global::Settings.instance.gameObject);
+            Play.Frames();
+            Assert.True(offBare);
+        }
+
+        [Fact]
+        public void CharacterSelectionMakesANewCharacterAndOffersTheWorlds()
+        {
+            Play.World();
+            FejdStartup menu = Play.Title();
+            Click("Start game");
+            Click("New character");
+            Assert.Contains("Title: New character", Play.Screen());
+            Object.FindObjectsOfType<TMP_InputField>().First(f => f.isActiveAndEnabled && f.name == "CyriBex.TextField"
+                && f.transform.parent.parent.parent == menu.m_characterSelectScreen.transform).text = "Zora";
+            Play.Frames();
+            Click("Create");
+            Click("Zora");
+            string screen = Play.Screen();
+            bool saved = Directory.GetFiles(Play.Saves, "zora.*", SearchOption.AllDirectories).Length > 0;
+            menu.OnCharacterRemove();
+            menu.OnButtonRemoveCharacterYes();
+            Play.Frames();
+            Click("Tester");
+            menu.OnSelelectCharacterBack();
+            Play.Frames();
+            Assert.True(saved);
+            Assert.Contains("Name: Zora", screen);
+            Assert.Contains("Label: Testworld", screen);
+            Assert.DoesNotContain("Title: New character", screen);
+        }
+
+        [Fact]
+        public void CompendiumListsAPickedUpItem()
+        {
+            Play.World().GetInventory().AddItem("Wood", 5, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            Play.Frames();
+            CompendiumHost.Open(null);
+            Play.Frames();
+            Click("Items");
+            Play.Frames(60);
+            string screen = Play.Screen();
+            CompendiumHost.Close();
+            InventoryGui.instance.Hide();
+            Play.Frames();
+            Assert.Contains("Label: Wood", screen);
+            Assert.DoesNotContain("Title: Compendium", Play.Screen());
+        }
     }
 }
