@@ -98,6 +98,7 @@ namespace CyriBex.Tests
             private void Awake()
             {
                 Bright = Config.Bind("General", "Bright", true, "Lanterns burn brighter.");
+                Config.Bind("General", "Range", 8, new ConfigDescription("How far the light reaches.", new AcceptableValueRange<int>(1, 20)));
                 Config.Bind("Keys", "Light", new KeyboardShortcut(KeyCode.F10), "Lights the lantern.");
             }
         }
@@ -127,7 +128,11 @@ namespace CyriBex.Tests
             Assert.Contains("Title: Lanterns", Play.Screen());
             Click(Find<Transform>(t => t.name == "Setting General.Bright").GetComponentInChildren<KitToggle>());
             Assert.False(lanterns.Bright.Value);
-            Assert.Contains("Bright = false", File.ReadAllText(Path.Combine(Play.Config, "tester.lanterns.cfg")));
+            Find<Transform>(t => t.name == "Setting General.Range").GetComponentInChildren<Slider>()
+                .OnMove(new AxisEventData(EventSystem.current) { moveDir = MoveDirection.Right });
+            string config = File.ReadAllText(Path.Combine(Play.Config, "tester.lanterns.cfg"));
+            Assert.Contains("Bright = false", config);
+            Assert.Contains("Range = 9", config);
             Play.Press(Key.F8);
             Assert.False(SettingsWindow.IsOpen);
         }
