@@ -171,12 +171,13 @@ namespace CyriBex.Tests
 
             Play.World();
             string theme = Path.Combine(Play.Config, "cyribex.theme.json"), defaults = File.ReadAllText(theme);
-            // A version-2 file: its old stock panel colour is upgraded, the player's own heading colour kept.
-            File.WriteAllText(theme, "{ \"version\": 2, \"panel\": \"#21160f\", \"heading\": \"#3366cc\" }");
+            // A version-2 file: its old stock panel colour is upgraded, the player's own heading colour and size kept.
+            File.WriteAllText(theme, "{ \"version\": 2, \"panel\": \"#21160f\", \"heading\": \"#3366cc\", \"headingSize\": 30 }");
             Theme.Reload();
             Play.Press(Key.F8);
             TMPro.TMP_Text title = Find<TMPro.TMP_Text>(t => t.text == "CyriBex" && t.name == "Title");
             Assert.Equal("3366CC", Hex(title.color));
+            Assert.Equal(30f, title.fontSize);
             Assert.Equal("LiberationSans SDF", title.font.name);
             Assert.Equal("1B140E", Hex(Find<Transform>(t => t.name == "Fill" && t.parent.name == "CyriBex.Panel").GetComponent<Image>().color));
             Play.Press(Key.F8);
