@@ -261,6 +261,30 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void BagOverflowFollowsTheDeadPlayerIntoTheGrave()
+        {
+            Player player = Play.World();
+            SiblingBag(true);
+            try
+            {
+                player.GetInventory().AddItem(Relic(4), new Vector2i(2, 4));
+                for (int cell = 0; cell < 32; cell++)
+                    if (player.GetInventory().GetItemAt(cell % 8, cell / 8) == null)
+                        player.GetInventory().AddItem(Item("Stone"), new Vector2i(cell % 8, cell / 8));
+                Game.instance.SavePlayerProfile(false);
+                SiblingBag(false);
+                InventoryPersistence.InventoryEnabled = true;
+                Play.Title();
+                player = Play.World();
+                player.OnDeath();
+                Play.Frames(2);
+                TombStone grave = Object.FindObjectsOfType<TombStone>().Single(t => t.GetOwner() == player.GetPlayerID());
+                Assert.Contains(grave.m_container.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "MW_JobsRelic" && i.m_stack == 4);
+            }
+            finally { SiblingBag(false); }
+        }
+
+        [Fact]
         public void KeptItemsStayInTheCharacterDataAcrossALogout()
         {
             Player player = Play.World();
@@ -304,6 +328,7 @@ namespace CyriBex.Tests
         }
     }
 }
+
 
 
 
