@@ -123,7 +123,7 @@ namespace CyriBex.Tests
         }
 
         [Fact]
-        public void PackShownIsWrittenForEveryViewerAndAnnounced()
+        public void PackShownIsWrittenForEveryViewerAndNeverNativelyEquipped()
         {
             Player player = Play.World();
             string pack = PackRules.All[0].Prefab;
@@ -135,6 +135,13 @@ namespace CyriBex.Tests
             Assert.Equal(pack, PackWorn.Current(player));
             PackWorn.Set(player, null);
             Assert.Equal("", player.m_nview.GetZDO().GetString(PackWorn.ZdoKey, "x"));
+            RuntimePrefabs.Define(pack, holder => RuntimePrefabs.Clone(ObjectDB.instance.GetItemPrefab("CapeDeerHide"), holder));
+            Play.Frames(2);
+            ItemDrop.ItemData worn = Item(pack);
+            player.GetInventory().AddItem(worn);
+            Assert.False(player.EquipItem(worn));
+            Assert.False(worn.m_equipped);
+            player.GetInventory().RemoveItem(worn);
         }
 
         [Fact]
