@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -35,6 +36,14 @@ namespace CyriBex.Tests
             Search("");
             Click(Row("General"));
             Play.Frames();
+            foreach (IPointerEnterHandler hover in Find<Transform>(t => t.name == "Setting cursor").GetComponents<IPointerEnterHandler>())
+                hover.OnPointerEnter(new PointerEventData(EventSystem.current));
+            Play.Frames(30);
+            Assert.Contains("Uses the CyriBex pointer in place of the game's.", Play.Screen());
+            Assert.DoesNotContain("Setting cursor_size", Play.Screen());
+            Click(Row("Advanced"));
+            Play.Frames();
+            Assert.Contains("Setting cursor_size", Play.Screen());
             Click(Find<KitButton>(b => b.Label == "Reset page"));
             Assert.Contains("cursor = true", CoreConfig());
             Play.Press(Key.F8);
@@ -60,6 +69,7 @@ namespace CyriBex.Tests
         public void KeysPageRebindsWithClashChecksSavesAndRegisteredKeysFire()
         {
             Play.World();
+            Lanterns();
             int waves = 0;
             Keys.Register("tester.wave", "F6", () => waves++);
             Play.Press(Key.F6);
@@ -68,7 +78,7 @@ namespace CyriBex.Tests
             Click(Row("Keys"));
             Play.Frames();
             string keysFile = Path.Combine(Play.Config, "cyribex.keys.json");
-            foreach (Key taken in new[] { Key.F6, Key.F8, Key.E })
+            foreach (Key taken in new[] { Key.F6, Key.F8, Key.E, Key.F10 })
             {
                 Bind("key.core.search", taken);
                 Assert.False(File.Exists(keysFile) && File.ReadAllText(keysFile).Contains("core.search"));
@@ -87,17 +97,30 @@ namespace CyriBex.Tests
         public class LanternsPlugin : BaseUnityPlugin
         {
             public ConfigEntry<bool> Bright;
-            private void Awake() => Bright = Config.Bind("General", "Bright", true, "Lanterns burn brighter.");
+            private void Awake()
+            {
+                Bright = Config.Bind("General", "Bright", true, "Lanterns burn brighter.");
+                Config.Bind("Keys", "Light", new KeyboardShortcut(KeyCode.F10), "Lights the lantern.");
+            }
+        }
+
+        private static LanternsPlugin _lanterns;
+
+        // A second plug-in loaded as the loader does; the list is rebuilt as after a config reload.
+        private static LanternsPlugin Lanterns()
+        {
+            if (_lanterns != null) return _lanterns;
+            _lanterns = new GameObject("Lanterns").AddComponent<LanternsPlugin>();
+            Chainloader.PluginInfos[_lanterns.Info.Metadata.GUID] = _lanterns.Info;
+            OtherMods.Invalidate();
+            return _lanterns;
         }
 
         [Fact]
         public void OtherPluginsSettingsAreShownAndEditedInTheWindow()
         {
             Play.World();
-            // A second plug-in loaded as the loader does; the list is rebuilt as after a config reload.
-            var lanterns = new GameObject("Lanterns").AddComponent<LanternsPlugin>();
-            Chainloader.PluginInfos[lanterns.Info.Metadata.GUID] = lanterns.Info;
-            OtherMods.Invalidate();
+            LanternsPlugin lanterns = Lanterns();
             Play.Press(Key.F8);
             Click(Row("Other mods"));
             Play.Frames();
@@ -125,6 +148,85 @@ namespace CyriBex.Tests
             Localization.instance.SetupLanguage("English");
             Assert.False(SettingsWindow.IsOpen);
         }
+
+        [Fact]
+        public void ThemeFileIsWrittenOldOnesUpgradedOrBackedUpAndItsColoursApplied()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "cyribex-theme-" + Path.GetRandomFileName());
+            string seeded = Path.Combine(folder, "BepInEx", "config", "cyribex.theme.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(seeded));
+            File.WriteAllText(seeded, "{ \"version\": 1, \"accent\": \"#ff0000\" }");
+            var start = new ProcessStartInfo("dotnet", new[] { typeof(Host.Host).Assembly.Location, folder, "30" }) { RedirectStandardOutput = true };
+            using (Process host = Process.Start(start))
+            {
+                string output = host.StandardOutput.ReadToEnd();
+                Assert.True(host.WaitForExit(120000));
+                Assert.Contains("older palette; kept as cyribex.theme.json.v1.bak", output);
+            }
+            Assert.Contains("#ff0000", File.ReadAllText(seeded + ".v1.bak"));
+            Assert.Contains("\"version\": 5", File.ReadAllText(seeded));
+
+            Play.World();
+            string theme = Path.Combine(Play.Config, "cyribex.theme.json"), defaults = File.ReadAllText(theme);
+            // A version-2 file: its old stock panel colour is upgraded, the player's own heading colour kept.
+            File.WriteAllText(theme, "{ \"version\": 2, \"panel\": \"#21160f\", \"heading\": \"#3366cc\" }");
+            Theme.Reload();
+            Play.Press(Key.F8);
+            TMPro.TMP_Text title = Find<TMPro.TMP_Text>(t => t.text == "CyriBex" && t.name == "Title");
+            Assert.Equal("3366CC", Hex(title.color));
+            Assert.Equal("LiberationSans SDF", title.font.name);
+            Assert.Equal("1B140E", Hex(Find<Transform>(t => t.name == "Fill" && t.parent.name == "CyriBex.Panel").GetComponent<Image>().color));
+            Play.Press(Key.F8);
+            File.WriteAllText(theme, defaults);
+            Theme.Reload();
+        }
+
+        [Fact]
+        public void BulkTableWritesItsExampleKeepsALastGoodCopyAndRefusedEditsKeepTheLastValidRows()
+        {
+            Play.Title();
+            BulkTable<string> table = BulkTables.Register<string>("tester", "lanterns", Lantern, example: "[{ \"name\": \"torch\" }]");
+            string file = Path.Combine(Play.Config, "CyriBex", "tester", "lanterns.json");
+            Assert.Contains("torch", File.ReadAllText(file));
+            Assert.Equal(new[] { "torch" }, table.Rows);
+            File.WriteAllText(file, "[{ \"name\": \"brazier\" }, { \"name\": 5 }]");
+            Play.World();
+            Assert.Equal(new[] { "brazier" }, table.Rows);
+            Assert.Contains("brazier", File.ReadAllText(file + ".last-good"));
+            File.WriteAllText(file, "[{ \"name\": 7 }]");
+            int mark = Play.Mark();
+            Play.Title();
+            Play.World();
+            Assert.Equal(new[] { "brazier" }, table.Rows);
+            Assert.Contains(Play.LogSince(mark), line => line.Contains("tester/lanterns.json is not usable"));
+            table.Dispose();
+        }
+
+        [Fact]
+        public void PauseMenuShowsWorldCardsAndTheRestyledLogoutDialogLogsOut()
+        {
+            Play.World();
+            ZNet.instance.SaveWorld(true);
+            Play.Press(Key.Escape);
+            Assert.Matches(@"CyriBex.PauseCards[^$]*Name: Testworld[^$]*Line: Day: <color=#\w+>\d+ · \d+:\d\d</color>[^$]*"
+                + "Line: Saved: <color=#\\w+>Just now</color>[^$]*Line: CyriBex: <color=#\\w+>1.0.1 · 1 mod</color>", Play.Screen());
+            Find<Button>(b => b.name == "Logout").onClick.Invoke();
+            Play.Frames();
+            Assert.Contains("Title: Log out?", Play.Screen());
+            Assert.False(Menu.instance.m_logoutDialog.gameObject.activeSelf);
+            Click(Find<KitButton>(b => b.Label == "Log out"));
+            Play.Frames(20);
+            Assert.Null(Player.m_localPlayer);
+        }
+
+        private static bool Lantern(System.Collections.Generic.Dictionary<string, object> fields, out string row, out string problem)
+        {
+            row = fields.TryGetValue("name", out object name) ? name as string : null;
+            problem = row == null ? "name is not text" : null;
+            return row != null;
+        }
+
+        private static string Hex(Color c) => $"{Mathf.RoundToInt(c.r * 255):X2}{Mathf.RoundToInt(c.g * 255):X2}{Mathf.RoundToInt(c.b * 255):X2}";
 
         private static void Bind(string row, Key key)
         {
