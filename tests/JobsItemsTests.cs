@@ -123,7 +123,7 @@ namespace CyriBex.Tests
         }
 
         [Fact]
-        public void PackShownIsWrittenForEveryViewerAndAnnounced()
+        public void PackShownIsWrittenForEveryViewerAndNeverNativelyEquipped()
         {
             Player player = Play.World();
             string pack = PackRules.All[0].Prefab;
@@ -135,6 +135,13 @@ namespace CyriBex.Tests
             Assert.Equal(pack, PackWorn.Current(player));
             PackWorn.Set(player, null);
             Assert.Equal("", player.m_nview.GetZDO().GetString(PackWorn.ZdoKey, "x"));
+            RuntimePrefabs.Define(pack, holder => RuntimePrefabs.Clone(ObjectDB.instance.GetItemPrefab("CapeDeerHide"), holder));
+            Play.Frames(2);
+            ItemDrop.ItemData worn = Item(pack);
+            player.GetInventory().AddItem(worn);
+            Assert.False(player.EquipItem(worn));
+            Assert.False(worn.m_equipped);
+            player.GetInventory().RemoveItem(worn);
         }
 
         [Fact]
@@ -261,6 +268,30 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void BagOverflowFollowsTheDeadPlayerIntoTheGrave()
+        {
+            Player player = Play.World();
+            SiblingBag(true);
+            try
+            {
+                player.GetInventory().AddItem(Relic(4), new Vector2i(2, 4));
+                for (int cell = 0; cell < 32; cell++)
+                    if (player.GetInventory().GetItemAt(cell % 8, cell / 8) == null)
+                        player.GetInventory().AddItem(Item("Stone"), new Vector2i(cell % 8, cell / 8));
+                Game.instance.SavePlayerProfile(false);
+                SiblingBag(false);
+                InventoryPersistence.InventoryEnabled = true;
+                Play.Title();
+                player = Play.World();
+                player.OnDeath();
+                Play.Frames(2);
+                TombStone grave = Object.FindObjectsOfType<TombStone>().Single(t => t.GetOwner() == player.GetPlayerID());
+                Assert.Contains(grave.m_container.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "MW_JobsRelic" && i.m_stack == 4);
+            }
+            finally { SiblingBag(false); }
+        }
+
+        [Fact]
         public void KeptItemsStayInTheCharacterDataAcrossALogout()
         {
             Player player = Play.World();
@@ -304,6 +335,7 @@ namespace CyriBex.Tests
         }
     }
 }
+
 
 
 
