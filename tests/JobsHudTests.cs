@@ -209,5 +209,30 @@ namespace CyriBex.Tests
             Assert.False(Player.m_localPlayer.IsDead());
             Assert.DoesNotContain("CyriBex.DeathCard", Play.Screen());
         }
+    
+        [Fact]
+        public void SiblingHitsBlindAndSilenceThePlayer()
+        {
+            Player p = Play.World();
+            Character greyling = new GameObject("Greyling").AddComponent<Character>();
+            var blinding = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
+            Afflictions.OnHit(blinding, AfflictionKind.Blinded, 1f, greyling);
+            p.Damage(blinding);
+            var silencing = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
+            Afflictions.OnHit(silencing, AfflictionKind.Silenced, 1f, greyling);
+            p.Damage(silencing);
+            Play.Frames(30);
+            Assert.Contains("AfflictionBlindness", Play.Screen());
+            Assert.Contains("Name: Blinded", Under(Play.Screen(), "StatusEffects"));
+            Assert.False(p.StartGuardianPower());
+            Assert.Equal("Silenced", MessageHud.instance.m_messageCenterText.text);
+
+            foreach (StatusEffect effect in p.GetSEMan().GetStatusEffects()) effect.Stop();
+            p.GetSEMan().GetStatusEffects().Clear();
+            p.SetHealth(100f);
+            Object.Destroy(greyling.gameObject);
+            Play.Frames(30);
+            Assert.DoesNotContain("AfflictionBlindness", Play.Screen());
+        }
     }
 }
