@@ -234,5 +234,19 @@ namespace CyriBex.Tests
             Play.Frames(30);
             Assert.DoesNotContain("AfflictionBlindness", Play.Screen());
         }
+    
+        [Fact]
+        public void MapDataFastPathSavesTheSameBytesAsTheGame()
+        {
+            Play.World();
+            Minimap map = Minimap.instance;
+            map.Explore(10, 20);
+            Minimap.PinData pin = map.AddPin(new Vector3(5f, 0f, 7f), Minimap.PinType.Icon2, "Ore", true, false);
+            map.SaveMapData();
+            Assert.Equal(MapData.Vanilla(map), map.m_savedMapData);
+            Assert.Contains(Play.LogSince(0), line => line.Contains("map data bulk copy matches vanilla"));
+            Assert.DoesNotContain(Play.LogSince(0), line => line.Contains("map data bulk copy differs") || line.Contains("map data bulk copy off"));
+            map.RemovePin(pin);
+        }
     }
 }
