@@ -248,5 +248,28 @@ namespace CyriBex.Tests
             Assert.DoesNotContain(Play.LogSince(0), line => line.Contains("map data bulk copy differs") || line.Contains("map data bulk copy off"));
             map.RemovePin(pin);
         }
+    
+        [Fact]
+        public void BuildCostCardTintsTheRequirementTiles()
+        {
+            Player p = Play.World();
+            p.GetInventory().RemoveAll();
+            Give(p, "Resin", 5, 0, 1);
+            Piece chest = ZNetScene.instance.GetPrefab("piece_chest_wood").GetComponent<Piece>();
+            Transform prefabs = chest.transform.parent;
+            chest.m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = prefabs.Find("Wood").GetComponent<ItemDrop>(), m_amount = 10 },
+                new Piece.Requirement { m_resItem = prefabs.Find("Resin").GetComponent<ItemDrop>(), m_amount = 2 },
+            };
+            Hud.instance.SetupPieceInfo(chest);
+            Transform wood = Hud.instance.m_requirementItems[0].transform, resin = Hud.instance.m_requirementItems[1].transform;
+            Assert.NotNull(wood.Find("CyriBex.CostTile"));
+            Assert.Equal((Color)Theme.Bad, wood.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            Assert.Equal((Color)Theme.Text, resin.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            chest.m_resources = new Piece.Requirement[0];
+            Hud.instance.SetupPieceInfo(null);
+            p.GetInventory().RemoveAll();
+        }
     }
 }

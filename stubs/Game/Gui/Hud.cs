@@ -86,7 +86,13 @@ public class Hud : MonoBehaviour
         m_buildSelection = GuiParts.Add<TextMeshProUGUI>(m_buildHud.transform, "SelectedPiece");
         m_pieceDescription = GuiParts.Add<TextMeshProUGUI>(m_buildHud.transform, "PieceDescription");
         m_requirementItems = new GameObject[5];
-        for (int i = 0; i < m_requirementItems.Length; i++) m_requirementItems[i] = GuiParts.Panel(m_buildHud.transform, "req" + i);
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            m_requirementItems[i] = GuiParts.Panel(m_buildHud.transform, "req" + i);
+            GuiParts.Add<Image>(m_requirementItems[i].transform, "res_icon");
+            GuiParts.Add<TextMeshProUGUI>(m_requirementItems[i].transform, "res_name");
+            GuiParts.Add<TextMeshProUGUI>(m_requirementItems[i].transform, "res_amount");
+        }
         m_hoverName = GuiParts.Add<TextMeshProUGUI>(root, "HoverName");
         m_actionName = GuiParts.Add<TextMeshProUGUI>(root, "ActionName");
         m_eventName = GuiParts.Add<TextMeshProUGUI>(root, "EventName");
@@ -181,6 +187,20 @@ public class Hud : MonoBehaviour
         m_buildSelection.text = piece != null ? piece.m_name : "";
         m_pieceDescription.text = piece != null ? piece.m_description : "";
         m_buildIcon.sprite = piece != null ? piece.m_icon : null;
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            Piece.Requirement need = piece != null && i < piece.m_resources.Length ? piece.m_resources[i] : null;
+            Transform slot = m_requirementItems[i].transform;
+            m_requirementItems[i].SetActive(need != null);
+            if (need == null) continue;
+            ItemDrop.ItemData.SharedData item = need.m_resItem.m_itemData.m_shared;
+            slot.Find("res_icon").GetComponent<Image>().sprite = item.m_icons[0];
+            slot.Find("res_name").GetComponent<TMP_Text>().text = Localization.instance.Localize(item.m_name);
+            TMP_Text amount = slot.Find("res_amount").GetComponent<TMP_Text>();
+            amount.text = need.m_amount.ToString();
+            Player player = Player.m_localPlayer;
+            amount.color = player != null && player.GetInventory().CountItems(item.m_name) < need.m_amount ? new Color(1f, 0f, 0f) : Color.white;
+        }
     }
 
     public void AdrenalineBarFlash() { m_adrenalineFlash = 1f; }
