@@ -271,5 +271,18 @@ namespace CyriBex.Tests
             Hud.instance.SetupPieceInfo(null);
             p.GetInventory().RemoveAll();
         }
+    
+        [Fact]
+        public void PinTeleportLandsOnTheGroundOnceTheAreaIsLoaded()
+        {
+            Player p = Play.World();
+            Vector3 home = p.transform.position;
+            Assert.True(PinTeleport.TryGo(p, new Vector3(200f, 100f, 300f)));
+            Play.Frames(5);
+            Assert.False(p.IsTeleporting());
+            Assert.Equal(new Vector3(200f, ZoneSystem.instance.m_waterLevel + 2f, 300f), p.transform.position);
+            p.TeleportTo(home, p.transform.rotation, true);
+            Play.Frames(5);
+        }
     }
 }

@@ -546,6 +546,7 @@ public class Player : Humanoid
         if (!m_teleporting) return;
         transform.position = m_teleportTargetPos;
         transform.rotation = m_teleportTargetRot;
+        if (ZNetScene.instance != null && !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) return;
         m_teleporting = false;
     }
 
