@@ -83,7 +83,7 @@ public static class GameScenes
             arrows.m_resources = new[] { Need(prefabs, "Wood", 8), Need(prefabs, "Resin", 8), Need(prefabs, "Feathers", 2) };
             db.m_recipes.Add(arrows);
         });
-        Add<ZoneSystem>(main, "ZoneSystem");
+        Add<ZoneSystem>(main, "ZoneSystem", z => z.m_locationProxyPrefab = prefabs.Find("LocationProxy").gameObject);
         Add<EnvMan>(main, "EnvMan");
         Add<DLCMan>(main, "DLCMan");
         Camera.main.gameObject.AddComponent<GameCamera>();
@@ -125,6 +125,10 @@ public static class GameScenes
         player.AddComponent<ZNetView>().m_persistent = true;
         player.AddComponent<Player>();
         player.AddComponent<PlayerController>();
+        GameObject proxy = new GameObject("LocationProxy");
+        proxy.transform.SetParent(s_prefabs.transform, false);
+        proxy.AddComponent<ZNetView>().m_persistent = true;
+        proxy.AddComponent<LocationProxy>();
         GameObject chest = new GameObject("piece_chest_wood");
         chest.transform.SetParent(s_prefabs.transform, false);
         chest.AddComponent<ZNetView>().m_persistent = true;
@@ -142,7 +146,10 @@ public static class GameScenes
         Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f, 1);
         Item("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 100, 0.1f, 1);
         Item("Feathers", "$item_feathers", ItemDrop.ItemData.ItemType.Material, 100, 0.1f, 1);
+        foreach (string material in new[] { "Crystal", "Coal", "Stone", "Honey", "Bronze", "Raspberry", "SurtlingCore", "Chitin", "SerpentScale", "Silver", "WolfFang", "Iron", "Copper", "FineWood", "Blueberries", "Thistle", "LeatherScraps", "DeerHide", "TrophyDraugr", "Obsidian", "BoneFragments" })
+            Item(material, "$item_" + material.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material, 50, 1f, 1);
         Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.01f, 1, s => s.m_value = 1);
+        Item("Amber", "$item_amber", ItemDrop.ItemData.ItemType.Material, 20, 0.1f, 1, s => s.m_value = 5);
         Item("ArrowFire", "$item_arrow_fire", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f, 1);
         Item("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1, 1f, 4, s => s.m_armor = 1f);
         Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, 1, 1f, 1);

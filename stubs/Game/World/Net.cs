@@ -529,6 +529,7 @@ public class ZNet : MonoBehaviour
     {
         StopAll();
         if (instance == this) instance = null;
+        if (m_zdoMan != null) ZDOPool.Release(m_zdoMan.m_objectsByID);
         ZDOMan.instance = null; ZRoutedRpc.instance = null; WorldGenerator.instance = null;
     }
 
@@ -704,6 +705,7 @@ public class ZNet : MonoBehaviour
         if (!m_isServer || m_world == null) return;
         m_zdoMan.PrepareSave();
         SaveWorldThread();
+        if (Menu.instance != null) Menu.instance.m_lastSavedDate = DateTime.Now;
     }
 
     public void SaveWorldThread()
