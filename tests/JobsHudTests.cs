@@ -209,5 +209,80 @@ namespace CyriBex.Tests
             Assert.False(Player.m_localPlayer.IsDead());
             Assert.DoesNotContain("CyriBex.DeathCard", Play.Screen());
         }
+    
+        [Fact]
+        public void SiblingHitsBlindAndSilenceThePlayer()
+        {
+            Player p = Play.World();
+            Character greyling = new GameObject("Greyling").AddComponent<Character>();
+            var blinding = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
+            Afflictions.OnHit(blinding, AfflictionKind.Blinded, 1f, greyling);
+            p.Damage(blinding);
+            var silencing = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
+            Afflictions.OnHit(silencing, AfflictionKind.Silenced, 1f, greyling);
+            p.Damage(silencing);
+            Play.Frames(30);
+            Assert.Contains("AfflictionBlindness", Play.Screen());
+            Assert.Contains("Name: Blinded", Under(Play.Screen(), "StatusEffects"));
+            Assert.False(p.StartGuardianPower());
+            Assert.Equal("Silenced", MessageHud.instance.m_messageCenterText.text);
+
+            foreach (StatusEffect effect in p.GetSEMan().GetStatusEffects()) effect.Stop();
+            p.GetSEMan().GetStatusEffects().Clear();
+            p.SetHealth(100f);
+            Object.Destroy(greyling.gameObject);
+            Play.Frames(30);
+            Assert.DoesNotContain("AfflictionBlindness", Play.Screen());
+        }
+    
+        [Fact]
+        public void MapDataFastPathSavesTheSameBytesAsTheGame()
+        {
+            Play.World();
+            Minimap map = Minimap.instance;
+            map.Explore(10, 20);
+            Minimap.PinData pin = map.AddPin(new Vector3(5f, 0f, 7f), Minimap.PinType.Icon2, "Ore", true, false);
+            map.SaveMapData();
+            Assert.Equal(MapData.Vanilla(map), map.m_savedMapData);
+            Assert.Contains(Play.LogSince(0), line => line.Contains("map data bulk copy matches vanilla"));
+            Assert.DoesNotContain(Play.LogSince(0), line => line.Contains("map data bulk copy differs") || line.Contains("map data bulk copy off"));
+            map.RemovePin(pin);
+        }
+    
+        [Fact]
+        public void BuildCostCardTintsTheRequirementTiles()
+        {
+            Player p = Play.World();
+            p.GetInventory().RemoveAll();
+            Give(p, "Resin", 5, 0, 1);
+            Piece chest = ZNetScene.instance.GetPrefab("piece_chest_wood").GetComponent<Piece>();
+            Transform prefabs = chest.transform.parent;
+            chest.m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = prefabs.Find("Wood").GetComponent<ItemDrop>(), m_amount = 10 },
+                new Piece.Requirement { m_resItem = prefabs.Find("Resin").GetComponent<ItemDrop>(), m_amount = 2 },
+            };
+            Hud.instance.SetupPieceInfo(chest);
+            Transform wood = Hud.instance.m_requirementItems[0].transform, resin = Hud.instance.m_requirementItems[1].transform;
+            Assert.NotNull(wood.Find("CyriBex.CostTile"));
+            Assert.Equal((Color)Theme.Bad, wood.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            Assert.Equal((Color)Theme.Text, resin.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            chest.m_resources = new Piece.Requirement[0];
+            Hud.instance.SetupPieceInfo(null);
+            p.GetInventory().RemoveAll();
+        }
+    
+        [Fact]
+        public void PinTeleportLandsOnTheGroundOnceTheAreaIsLoaded()
+        {
+            Player p = Play.World();
+            Vector3 home = p.transform.position;
+            Assert.True(PinTeleport.TryGo(p, new Vector3(200f, 100f, 300f)));
+            Play.Frames(5);
+            Assert.False(p.IsTeleporting());
+            Assert.Equal(new Vector3(200f, ZoneSystem.instance.m_waterLevel + 2f, 300f), p.transform.position);
+            p.TeleportTo(home, p.transform.rotation, true);
+            Play.Frames(5);
+        }
     }
 }
