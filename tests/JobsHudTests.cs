@@ -18,10 +18,22 @@ namespace CyriBex.Tests
         private static ItemDrop.ItemData Give(Player p, string prefab, int stack, int x, int y) =>
             p.GetInventory().AddItem(prefab, stack, 1, 0, 0, "", new Vector2i(x, y), false);
 
+        /// <summary>The printed subtree under the first node of that name (its deeper-indented lines).</summary>
+        private static string Under(string screen, string node)
+        {
+            string[] lines = screen.Split('\n');
+            int at = System.Array.FindIndex(lines, l => l.Trim() == node || l.TrimStart().StartsWith(node + ": "));
+            if (at < 0) return "";
+            int depth = lines[at].Length - lines[at].TrimStart().Length;
+            return string.Join("\n", lines.Skip(at + 1).TakeWhile(l => l.Length - l.TrimStart().Length > depth));
+        }
+
         [Fact]
         public void HudShellShowsVitalsStripsGearAndCarryAndOffRollsBack()
         {
             Player p = Play.World();
+            p.UnequipAllItems();
+            p.GetInventory().RemoveAll();
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 60f } });
             ItemDrop.ItemData meat = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData.Clone();
             p.m_foods.Add(new Player.Food { m_name = "CookedMeat", m_item = meat, m_time = 600f, m_health = 30f });
@@ -62,15 +74,215 @@ namespace CyriBex.Tests
 
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 500f } });
             Play.Frames(2);
-            TombStone grave = Object.FindObjectOfType<TombStone>();
-            Assert.NotNull(grave);
+            TombStone[] graves = Object.FindObjectsOfType<TombStone>();
+            Assert.NotEmpty(graves);
             map.AddPin(Game.instance.GetPlayerProfile().GetDeathPoint(), Minimap.PinType.Death, "$hud_death", true, false);
-            grave.m_container.GetInventory().RemoveAll();
+            foreach (TombStone grave in graves) grave.m_container.GetInventory().RemoveAll();
             Play.Frames(3);
             Assert.DoesNotContain(map.m_pins, pin => pin.m_type == Minimap.PinType.Death);
             map.m_pins.Clear();
             Play.Frames(700);
             Assert.False(Player.m_localPlayer.IsDead());
+        }
+    
+        [Fact]
+        public void SiblingWidgetsShowInTheDockMapSideAndEffectRail()
+        {
+            Play.World();
+            EnvMan.instance.m_environments.Add(new EnvSetup { m_name = "ThunderStorm" });
+            EnvMan.instance.SetForceEnvironment("ThunderStorm");
+            WeatherDisplayData weather = WeatherDisplay.Read();
+            HudDock.Register(DockZone.Right, "sibling.fish", "Fish", content => CyriBex.UI.Text.Create(content, "Count", "Fish caught: 7"));
+            HudMapSide.Set(null, new[] { new HudSideLine(weather.Name, HudEffectTone.Harmful, true), new HudSideLine("Clears in 2m", HudEffectTone.Dim, false) }, weather.Environment);
+            HudEffectRows.Set("sibling.blessed", "Blessed", null, "1:30", HudEffectTone.Ready);
+            Play.Frames(5);
+            string screen = Play.Screen();
+            Assert.Contains("Count: Fish caught: 7", Under(screen, "Right"));
+            Assert.Contains("Line0: Thunderstorm", Under(screen, "CyriBex.MapSide"));
+            Assert.Contains("Line1: Clears in 2m", Under(screen, "CyriBex.MapSide"));
+            Assert.Contains("Name: Blessed", Under(screen, "CyriBex.Effect.sibling.blessed"));
+            Assert.Contains("TimeText: 1:30", Under(screen, "CyriBex.Effect.sibling.blessed"));
+            HudDock.Unregister("sibling.fish");
+            HudMapSide.Clear();
+            HudEffectRows.Remove("sibling.blessed");
+            EnvMan.instance.SetForceEnvironment("");
+            Play.Frames(2);
+            Assert.DoesNotContain("Fish caught", Play.Screen());
+        }
+    
+        [Fact]
+        public void PickupFeedShowsPickedUpItems()
+        {
+            Player p = Play.World();
+            ItemDrop drop = ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab("Resin").GetComponent<ItemDrop>().m_itemData.Clone(), 5, p.transform.position, Quaternion.identity);
+            Assert.True(p.Pickup(drop.gameObject));
+            Play.Frames(3);
+            string feed = Under(Play.Screen(), "CyriBex.Pickups");
+            Assert.Contains("Text: Resin", feed);
+            Assert.Contains("Amount: +5", feed);
+            Assert.DoesNotContain("Resin", MessageHud.instance.m_messageText.text);
+        }
+    
+        [Fact]
+        public void ScreenEdgesWarnOnLowHealthAndFlashWhenEitrEmpties()
+        {
+            Player p = Play.World();
+            Transform edges = Hud.instance.m_rootObject.transform.Find("CyriBex.Hud/CyriBex.Feedback");
+            CanvasRenderer health = edges.Find("Health").GetComponent<CanvasRenderer>(), eitr = edges.Find("Eitr").GetComponent<CanvasRenderer>();
+            Play.Frames(2);
+            Assert.Equal(0f, health.GetInheritedAlpha());
+            p.SetHealth(20f);
+            p.m_maxEitr = 40f;
+            p.m_eitr = 30f;
+            Play.Frames(2);
+            Assert.True(health.GetInheritedAlpha() > 0f);
+            Assert.Equal(0f, eitr.GetInheritedAlpha());
+            p.m_eitr = 0f;
+            Play.Frames(2);
+            Assert.True(eitr.GetInheritedAlpha() > 0f);
+            p.SetHealth(100f);
+            p.m_maxEitr = 0f;
+            Play.Frames(60);
+            Assert.Equal(0f, health.GetInheritedAlpha());
+            Assert.Equal(0f, eitr.GetInheritedAlpha());
+        }
+    
+        static string Opened() { var t = typeof(Theme).Assembly.GetType("CyriBex.Core.HudChat"); var v = t.GetField("Visibility", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null); return v.GetType().GetField("_opened", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(v) + "/" + Chat.instance.HasFocus() + "; "; }
+        [Fact]
+        public void ConsoleAndChatArePaintedLikeTheHud()
+        {
+            Play.World();
+            Play.Press(UnityEngine.InputSystem.Key.F5);
+            Assert.Contains("CyriBex.TerminalPanel", Under(Play.Screen(), "Console"));
+            Play.Press(UnityEngine.InputSystem.Key.F5);
+            Chat.instance.AddString("<color=orange>Ragnar</color>: <color=#FFFFFFFF>Over here</color>");
+            Play.Frames(2);
+            Assert.Contains("CyriBex.TerminalPanel", Under(Play.Screen(), "Chat"));
+            Assert.Contains("<color=" + Theme.AccentHex + ">Ragnar", Chat.instance.m_output.text);
+            Assert.DoesNotContain("orange", Chat.instance.m_output.text);
+            Chat.instance.m_chatBuffer.Clear();
+            Chat.instance.UpdateChat();
+        }
+    
+        [Fact]
+        public void HudGivesWayToTheMapAndToACoveringWindow()
+        {
+            Play.World();
+            CanvasGroup gear = Hud.instance.m_rootObject.transform.Find("CyriBex.Hud/CyriBex.Gear").GetComponent<CanvasGroup>();
+            CanvasGroup minimap = Minimap.instance.m_smallRoot.GetComponent<CanvasGroup>();
+            Play.Press(UnityEngine.InputSystem.Key.M);
+            Assert.True(Minimap.IsOpen());
+            Assert.Equal(0f, gear.alpha);
+            Play.Press(UnityEngine.InputSystem.Key.M);
+            Assert.Equal(1f, gear.alpha);
+
+            var bag = new GameObject("SiblingBag", typeof(RectTransform));
+            bag.transform.SetParent(InventoryGui.instance.transform, false);
+            MapHide.CoverInventoryWindow("sibling.bag", bag, HudRegion.Right);
+            Play.Press(UnityEngine.InputSystem.Key.Tab);
+            Assert.True(InventoryGui.IsVisible());
+            Assert.Equal(0f, minimap.alpha);
+            Assert.Equal(1f, gear.alpha);
+            Play.Press(UnityEngine.InputSystem.Key.Tab);
+            Assert.False(InventoryGui.IsVisible());
+            Assert.Equal(1f, minimap.alpha);
+            MapHide.CoverInventoryWindow("sibling.bag", null, HudRegion.None);
+            Object.Destroy(bag);
+        }
+    
+        [Fact]
+        public void DeathCardShowsTheCauseAndRecentHitsAndASlowRespawnIsLogged()
+        {
+            Player p = Play.World();
+            int mark = Play.Mark();
+            p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 30f }, m_hitType = HitData.HitType.Burning });
+            p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 500f }, m_hitType = HitData.HitType.Fall });
+            Play.Frames(2);
+            string card = Under(Play.Screen(), "CyriBex.DeathCard");
+            Assert.Contains("Title: You died", card);
+            Assert.Contains("Hit: Burning · Fire 30", card);
+            Assert.Contains("Hit: Fall · Blunt 70", card);
+            Game.instance.RequestRespawn(40f);
+            Play.Frames(60 * 32);
+            Assert.Contains(Play.LogSince(mark), line => line.Contains("Respawn has waited 30 s for"));
+            Play.Frames(60 * 10);
+            Assert.False(Player.m_localPlayer.IsDead());
+            Assert.DoesNotContain("CyriBex.DeathCard", Play.Screen());
+        }
+    
+        [Fact]
+        public void SiblingHitsBlindAndSilenceThePlayer()
+        {
+            Player p = Play.World();
+            Character greyling = new GameObject("Greyling").AddComponent<Character>();
+            var blinding = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
+            Afflictions.OnHit(blinding, AfflictionKind.Blinded, 1f, greyling);
+            p.Damage(blinding);
+            var silencing = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
+            Afflictions.OnHit(silencing, AfflictionKind.Silenced, 1f, greyling);
+            p.Damage(silencing);
+            Play.Frames(30);
+            Assert.Contains("AfflictionBlindness", Play.Screen());
+            Assert.Contains("Name: Blinded", Under(Play.Screen(), "StatusEffects"));
+            Assert.False(p.StartGuardianPower());
+            Assert.Equal("Silenced", MessageHud.instance.m_messageCenterText.text);
+
+            foreach (StatusEffect effect in p.GetSEMan().GetStatusEffects()) effect.Stop();
+            p.GetSEMan().GetStatusEffects().Clear();
+            p.SetHealth(100f);
+            Object.Destroy(greyling.gameObject);
+            Play.Frames(30);
+            Assert.DoesNotContain("AfflictionBlindness", Play.Screen());
+        }
+    
+        [Fact]
+        public void MapDataFastPathSavesTheSameBytesAsTheGame()
+        {
+            Play.World();
+            Minimap map = Minimap.instance;
+            map.Explore(10, 20);
+            Minimap.PinData pin = map.AddPin(new Vector3(5f, 0f, 7f), Minimap.PinType.Icon2, "Ore", true, false);
+            map.SaveMapData();
+            Assert.Equal(MapData.Vanilla(map), map.m_savedMapData);
+            Assert.Contains(Play.LogSince(0), line => line.Contains("map data bulk copy matches vanilla"));
+            Assert.DoesNotContain(Play.LogSince(0), line => line.Contains("map data bulk copy differs") || line.Contains("map data bulk copy off"));
+            map.RemovePin(pin);
+        }
+    
+        [Fact]
+        public void BuildCostCardTintsTheRequirementTiles()
+        {
+            Player p = Play.World();
+            p.GetInventory().RemoveAll();
+            Give(p, "Resin", 5, 0, 1);
+            Piece chest = ZNetScene.instance.GetPrefab("piece_chest_wood").GetComponent<Piece>();
+            Transform prefabs = chest.transform.parent;
+            chest.m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = prefabs.Find("Wood").GetComponent<ItemDrop>(), m_amount = 10 },
+                new Piece.Requirement { m_resItem = prefabs.Find("Resin").GetComponent<ItemDrop>(), m_amount = 2 },
+            };
+            Hud.instance.SetupPieceInfo(chest);
+            Transform wood = Hud.instance.m_requirementItems[0].transform, resin = Hud.instance.m_requirementItems[1].transform;
+            Assert.NotNull(wood.Find("CyriBex.CostTile"));
+            Assert.Equal((Color)Theme.Bad, wood.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            Assert.Equal((Color)Theme.Text, resin.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            chest.m_resources = new Piece.Requirement[0];
+            Hud.instance.SetupPieceInfo(null);
+            p.GetInventory().RemoveAll();
+        }
+    
+        [Fact]
+        public void PinTeleportLandsOnTheGroundOnceTheAreaIsLoaded()
+        {
+            Player p = Play.World();
+            Vector3 home = p.transform.position;
+            Assert.True(PinTeleport.TryGo(p, new Vector3(200f, 100f, 300f)));
+            Play.Frames(5);
+            Assert.False(p.IsTeleporting());
+            Assert.Equal(new Vector3(200f, ZoneSystem.instance.m_waterLevel + 2f, 300f), p.transform.position);
+            p.TeleportTo(home, p.transform.rotation, true);
+            Play.Frames(5);
         }
     }
 }

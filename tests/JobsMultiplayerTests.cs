@@ -1,4 +1,3 @@
-using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -54,7 +53,9 @@ namespace CyriBex.Tests
     {
         private sealed class Side
         {
-            public string Folder, Output;
+            public string Folder;
+            public readonly StringBuilder Log = new StringBuilder();
+            public string Output { get { lock (Log) return Log.ToString(); } }
             public string Config => Path.Combine(Folder, "BepInEx", "config");
             public string Saves => Path.Combine(Folder, "saves");
             public void Write(string file, string text) => File.WriteAllText(Path.Combine(Config, file), text);
@@ -80,21 +81,17 @@ namespace CyriBex.Tests
             info.Environment["CYRIBEX_USER_ID"] = user;
             info.Environment["CYRIBEX_SERVER_PORT"] = "0";
             var process = new Process { StartInfo = info };
-            var output = new StringBuilder();
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            DataReceivedEventHandler log = (s, e) => { if (e.Data != null) lock (side.Log) side.Log.AppendLine(e.Data); };
+            process.OutputDataReceived += log;
+            process.ErrorDataReceived += log;
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            Func<string> read = () => { lock (output) return output.ToString(); };
-            Outputs[process] = read;
             return process;
         }
 
-        private static readonly System.Collections.Generic.Dictionary<Process, Func<string>> Outputs = new();
-
         /// <summary>A server host and, once it logs its port, a client host joining it by typed address; both
-        /// run to their end (bounded) and are killed if still running. Outputs land on the sides.</summary>
+        /// run to their end (bounded) and are killed if still running.</summary>
         private static void Run(Side server, string serverSteps, Side client, string clientArgs)
         {
             Process host = Start(server, "76561190000000001", "serve " + serverSteps), guest = null;
@@ -105,10 +102,10 @@ namespace CyriBex.Tests
                 while (port == null && clock.Elapsed.TotalSeconds < 90 && !host.HasExited)
                 {
                     Thread.Sleep(100);
-                    port = Regex.Match(Outputs[host](), @"Server listening on 127\.0\.0\.1:(\d+)").Groups[1].Value;
+                    port = Regex.Match(server.Output, @"Server listening on 127\.0\.0\.1:(\d+)").Groups[1].Value;
                     if (port == "") port = null;
                 }
-                Assert.True(port != null, "no port: " + Outputs[host]());
+                Assert.True(port != null, "no port: " + server.Output);
                 guest = Start(client, "76561190000000002", clientArgs.Replace("<address>", "127.0.0.1:" + port));
                 guest.WaitForExit(120000);
                 host.WaitForExit(60000);
@@ -119,8 +116,6 @@ namespace CyriBex.Tests
                     if (p != null && !p.HasExited) p.Kill(true);
                 host.WaitForExit();
                 guest?.WaitForExit();
-                server.Output = Outputs[host]();
-                client.Output = guest != null ? Outputs[guest]() : "";
             }
         }
 
@@ -128,7 +123,7 @@ namespace CyriBex.Tests
         public void MatchingClientJoinsAndAMismatchedOneIsRefusedWithTheCodeOnItsTitleScreen()
         {
             Side server = NewSide(), client = NewSide();
-            Run(server, "", client, "300 join <address>");
+            Run(server, "", client, "120 join <address>");
             Assert.Contains("(Guest) joined", server.Output);
             Assert.Contains("(Hoster) joined", client.Output);
             Assert.Contains("hudroot", client.Output);
@@ -157,7 +152,7 @@ namespace CyriBex.Tests
         public void AnAdminToggledOnTheServerPageReachesTheAdminListAndTheNamesFile()
         {
             Side server = NewSide(), client = NewSide();
-            Run(server, "--joined \"press F8; click Server; wait 1; click Guest > Slot/CyriBex.Toggle; wait 1\"", client, "600 join <address>");
+            Run(server, "--joined \"press F8; click Server; wait 1; click Guest > Slot/CyriBex.Toggle\"", client, "600 join <address>");
             Assert.Contains("Steam_76561190000000002", File.ReadAllLines(Path.Combine(server.Saves, "adminlist.txt")));
             Assert.Contains("\"Steam_76561190000000002\": \"Guest\"", File.ReadAllText(Path.Combine(server.Config, "cyribex.admin-names.json")));
         }
@@ -167,7 +162,7 @@ namespace CyriBex.Tests
         {
             Side server = NewSide(shared: "from-server"), client = NewSide();
             server.Write("cyribex.foreign-sync.cfg", "[Server]\nEntries = test.sibling/General/Shared\n");
-            Run(server, "", client, "300 join <address>");
+            Run(server, "", client, "120 join <address>");
             Assert.Contains("test.sibling Shared = from-server", client.Output);
         }
 
@@ -175,9 +170,24 @@ namespace CyriBex.Tests
         public void ARoutedCallWithAForgedSenderIsDroppedByTheServer()
         {
             Side server = NewSide(), client = NewSide("Forge = true\n");
-            Run(server, "", client, "300 join <address>");
+            Run(server, "", client, "120 join <address>");
             Assert.Contains("test.sibling forged a routed call", client.Output);
             Assert.Contains("routed packet dropped: its sender is not the connection it arrived on", server.Output);
+        }
+
+        [Fact]
+        public void AChestsStableIdentityOutlivesAWorldSaveAndReload()
+        {
+            Player player = Play.World();
+            Vector3 at = player.transform.position + new Vector3(4f, 0f, 0f);
+            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity);
+            Play.Frames();
+            long token = StableObjectId.Ensure(chest.GetComponent<ZNetView>().GetZDO());
+            Assert.NotEqual(0L, token);
+            Play.Title();
+            Play.World();
+            Assert.Equal(at, StableObjectId.Resolve(token)?.GetPosition());
+            Play.Title();
         }
     }
 }
