@@ -251,5 +251,22 @@ namespace CyriBex.Tests
             Assert.NotNull(Player.m_localPlayer);
             Assert.DoesNotContain("CyriBex.LoadingShade", Play.Screen());
         }
+
+        [Fact]
+        public void CampfireSeatsTheCharacterWithItsName()
+        {
+            Play.World();
+            FejdStartup menu = Play.Title();
+            menu.ShowCharacterSelection();
+            Play.Frames(5);
+            string screen = Play.Screen();
+            bool seated = Object.FindObjectsOfType<Player>().Any(p => Object.FindObjectsOfType<Chair>().Any(c => c.m_attachPoint.position == p.transform.position));
+            menu.OnSelelectCharacterBack();
+            Play.Frames();
+            Assert.Contains("CyriBex.CampNames", screen);
+            Assert.Contains("Text: Tester", screen);
+            Assert.True(seated);
+            Assert.DoesNotContain("CyriBex.CampNames", Play.Screen());
+        }
     }
 }

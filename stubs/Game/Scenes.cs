@@ -56,6 +56,10 @@ public static class GameScenes
         Common(new Vector3(0f, 1.5f, 5f));
         Transform statics = new GameObject("Static").transform;
         new GameObject("MenuFire").transform.SetParent(statics, false);
+        GameObject ground = new GameObject("Ground");
+        ground.transform.SetParent(statics, false);
+        ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
+        ground.transform.position = new Vector3(0f, -0.5f, 0f);
         Transform gui = Canvas("GUI");
         FejdStartup menu = Add<FejdStartup>(gui, "StartGui", f => f.m_playerPrefab = Prefabs().Find("Player").gameObject);
         Popups(gui);
@@ -120,11 +124,16 @@ public static class GameScenes
         s_icon = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f), 100f);
         s_prefabs.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(s_prefabs);
-        AssetBundle.Create("ui", new System.Collections.Generic.Dictionary<string, UnityEngine.Object> { ["Assets/UI/textures/large/load_bkg.png"] = new Texture2D(16, 9, TextureFormat.RGBA32, false) });
+        AssetBundle.Create("game", new System.Collections.Generic.Dictionary<string, UnityEngine.Object>
+        {
+            ["Assets/UI/textures/large/load_bkg.png"] = new Texture2D(16, 9, TextureFormat.RGBA32, false),
+            ["Assets/GameElements/Pieces/piece_logbench01.prefab"] = LogBench(),
+        });
         GameObject player = new GameObject("Player");
         player.transform.SetParent(s_prefabs.transform, false);
         player.AddComponent<ZNetView>().m_persistent = true;
         player.AddComponent<Player>();
+        new GameObject("Visual").AddComponent<Animator>().transform.SetParent(player.transform, false);
         player.AddComponent<PlayerController>();
         GameObject proxy = new GameObject("LocationProxy");
         proxy.transform.SetParent(s_prefabs.transform, false);
@@ -156,6 +165,29 @@ public static class GameScenes
         Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, 1, 1f, 1);
         Item("CookedMeat", "$item_cookedmeat", ItemDrop.ItemData.ItemType.Consumable, 20, 0.5f, 1, s => { s.m_food = 30f; s.m_foodStamina = 10f; s.m_foodBurnTime = 1200f; s.m_foodRegen = 2f; });
         return s_prefabs.transform;
+    }
+
+    // A log bench seating two, kept outside the networked prefabs.
+    static GameObject LogBench()
+    {
+        GameObject assets = new GameObject("Assets");
+        assets.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(assets);
+        GameObject bench = new GameObject("piece_logbench01");
+        bench.transform.SetParent(assets.transform, false);
+        BoxCollider log = bench.AddComponent<BoxCollider>();
+        log.center = new Vector3(0f, 0.25f, 0f);
+        log.size = new Vector3(2f, 0.5f, 0.5f);
+        for (int i = 0; i < 2; i++)
+        {
+            GameObject seat = new GameObject("Seat" + i);
+            seat.transform.SetParent(bench.transform, false);
+            seat.transform.localPosition = new Vector3(i == 0 ? -0.5f : 0.5f, 0.5f, 0f);
+            Transform attach = new GameObject("AttachPoint").transform;
+            attach.SetParent(seat.transform, false);
+            seat.AddComponent<Chair>().m_attachPoint = attach;
+        }
+        return bench;
     }
 
     static void Item(string prefab, string name, ItemDrop.ItemData.ItemType type, int stack, float weight, int quality, Action<ItemDrop.ItemData.SharedData> more = null)
