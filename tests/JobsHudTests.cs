@@ -49,6 +49,7 @@ namespace CyriBex.Tests
             Assert.Contains("Name: Iron sword", screen);
             Assert.Contains("Num: 8", screen);
             Assert.Contains("CyriBex.MapBase", screen);
+            Assert.Contains("Line0: Meadows", Under(screen, "core.status"));
 
             Set("hud", "false");
             screen = Play.Screen();
@@ -71,6 +72,15 @@ namespace CyriBex.Tests
             Give(p, "Wood", 10, 0, 1);
             Play.Frames(20);
             Assert.Contains("120", Play.Screen());
+            Character eikthyr = new GameObject("Eikthyr").AddComponent<Character>(), elder = new GameObject("Elder").AddComponent<Character>();
+            eikthyr.m_boss = elder.m_boss = true;
+            EnemyHud.instance.ShowHud(eikthyr);
+            EnemyHud.instance.ShowHud(elder);
+            Play.Frames(2);
+            float[] bars = EnemyHud.instance.m_huds.Values.Select(h => h.m_gui.transform.position.y).OrderByDescending(y => y).ToArray();
+            Assert.True(bars[0] > bars[1] && bars[0] < Hud.instance.m_rootObject.transform.Find("CyriBex.Hud/CyriBex.Compass").position.y);
+            Object.Destroy(eikthyr.gameObject);
+            Object.Destroy(elder.gameObject);
 
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 500f } });
             Play.Frames(2);
