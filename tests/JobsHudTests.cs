@@ -41,6 +41,10 @@ namespace CyriBex.Tests
             ItemDrop.ItemData sword = Give(p, "SwordIron", 1, 3, 1);
             p.EquipItem(sword);
             sword.m_durability = sword.GetMaxDurability() * 0.2f;
+            StatusEffect rested = ScriptableObject.CreateInstance<StatusEffect>();
+            rested.name = rested.m_name = "Rested";
+            rested.m_ttl = 300f;
+            p.GetSEMan().AddStatusEffect(rested);
             Play.Frames(70);
             string screen = Play.Screen();
             Assert.Contains("Num: 40 / 100", screen);
@@ -50,6 +54,7 @@ namespace CyriBex.Tests
             Assert.Contains("Num: 8", screen);
             Assert.Contains("CyriBex.MapBase", screen);
             Assert.Contains("Line0: Meadows", Under(screen, "core.status"));
+            Assert.Contains("CyriBex.Slot", Under(screen, "Rested"));
 
             Set("hud", "false");
             screen = Play.Screen();
@@ -60,6 +65,7 @@ namespace CyriBex.Tests
             p.UnequipAllItems();
             p.GetInventory().RemoveAll();
             p.m_foods.Clear();
+            p.GetSEMan().GetStatusEffects().Clear();
             p.SetHealth(100f);
         }
     
