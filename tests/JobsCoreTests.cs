@@ -50,13 +50,11 @@ namespace CyriBex.Tests
             Assert.False(SettingsWindow.IsOpen);
             Assert.False(Game.IsPaused());
 
-            Menu.instance.Show();
-            Play.Frames();
+            Play.Press(Key.Escape);
             Find<Button>(b => b.name == "CyriBex.Settings").onClick.Invoke();
             Play.Frames();
             Assert.True(SettingsWindow.IsOpen);
             Play.Press(Key.F8);
-            Menu.instance.Hide();
             Play.Title();
             Find<Button>(b => b.GetComponentInChildren<TMPro.TMP_Text>()?.text == "Mods").onClick.Invoke();
             Play.Frames();
@@ -100,6 +98,7 @@ namespace CyriBex.Tests
             private void Awake()
             {
                 Bright = Config.Bind("General", "Bright", true, "Lanterns burn brighter.");
+                Config.Bind("General", "Range", 8, new ConfigDescription("How far the light reaches.", new AcceptableValueRange<int>(1, 20)));
                 Config.Bind("Keys", "Light", new KeyboardShortcut(KeyCode.F10), "Lights the lantern.");
             }
         }
@@ -129,7 +128,11 @@ namespace CyriBex.Tests
             Assert.Contains("Title: Lanterns", Play.Screen());
             Click(Find<Transform>(t => t.name == "Setting General.Bright").GetComponentInChildren<KitToggle>());
             Assert.False(lanterns.Bright.Value);
-            Assert.Contains("Bright = false", File.ReadAllText(Path.Combine(Play.Config, "tester.lanterns.cfg")));
+            Find<Transform>(t => t.name == "Setting General.Range").GetComponentInChildren<Slider>()
+                .OnMove(new AxisEventData(EventSystem.current) { moveDir = MoveDirection.Right });
+            string config = File.ReadAllText(Path.Combine(Play.Config, "tester.lanterns.cfg"));
+            Assert.Contains("Bright = false", config);
+            Assert.Contains("Range = 9", config);
             Play.Press(Key.F8);
             Assert.False(SettingsWindow.IsOpen);
         }
@@ -168,12 +171,13 @@ namespace CyriBex.Tests
 
             Play.World();
             string theme = Path.Combine(Play.Config, "cyribex.theme.json"), defaults = File.ReadAllText(theme);
-            // A version-2 file: its old stock panel colour is upgraded, the player's own heading colour kept.
-            File.WriteAllText(theme, "{ \"version\": 2, \"panel\": \"#21160f\", \"heading\": \"#3366cc\" }");
+            // A version-2 file: its old stock panel colour is upgraded, the player's own heading colour and size kept.
+            File.WriteAllText(theme, "{ \"version\": 2, \"panel\": \"#21160f\", \"heading\": \"#3366cc\", \"headingSize\": 30 }");
             Theme.Reload();
             Play.Press(Key.F8);
             TMPro.TMP_Text title = Find<TMPro.TMP_Text>(t => t.text == "CyriBex" && t.name == "Title");
             Assert.Equal("3366CC", Hex(title.color));
+            Assert.Equal(30f, title.fontSize);
             Assert.Equal("LiberationSans SDF", title.font.name);
             Assert.Equal("1B140E", Hex(Find<Transform>(t => t.name == "Fill" && t.parent.name == "CyriBex.Panel").GetComponent<Image>().color));
             Play.Press(Key.F8);
