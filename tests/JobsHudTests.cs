@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using CyriBex.Core;
 using UnityEngine;
@@ -41,6 +40,10 @@ namespace CyriBex.Tests
             ItemDrop.ItemData sword = Give(p, "SwordIron", 1, 3, 1);
             p.EquipItem(sword);
             sword.m_durability = sword.GetMaxDurability() * 0.2f;
+            StatusEffect rested = ScriptableObject.CreateInstance<StatusEffect>();
+            rested.name = rested.m_name = "Rested";
+            rested.m_ttl = 300f;
+            p.GetSEMan().AddStatusEffect(rested);
             Play.Frames(70);
             string screen = Play.Screen();
             Assert.Contains("Num: 40 / 100", screen);
@@ -49,6 +52,8 @@ namespace CyriBex.Tests
             Assert.Contains("Name: Iron sword", screen);
             Assert.Contains("Num: 8", screen);
             Assert.Contains("CyriBex.MapBase", screen);
+            Assert.Contains("Line0: Meadows", Under(screen, "core.status"));
+            Assert.Contains("CyriBex.Slot", Under(screen, "Rested"));
 
             Set("hud", "false");
             screen = Play.Screen();
@@ -59,6 +64,7 @@ namespace CyriBex.Tests
             p.UnequipAllItems();
             p.GetInventory().RemoveAll();
             p.m_foods.Clear();
+            p.GetSEMan().GetStatusEffects().Clear();
             p.SetHealth(100f);
         }
     
@@ -71,6 +77,15 @@ namespace CyriBex.Tests
             Give(p, "Wood", 10, 0, 1);
             Play.Frames(20);
             Assert.Contains("120", Play.Screen());
+            Character eikthyr = new GameObject("Eikthyr").AddComponent<Character>(), elder = new GameObject("Elder").AddComponent<Character>();
+            eikthyr.m_boss = elder.m_boss = true;
+            EnemyHud.instance.ShowHud(eikthyr);
+            EnemyHud.instance.ShowHud(elder);
+            Play.Frames(2);
+            float[] bars = EnemyHud.instance.m_huds.Values.Select(h => h.m_gui.transform.position.y).OrderByDescending(y => y).ToArray();
+            Assert.True(bars[0] > bars[1] && bars[0] < Hud.instance.m_rootObject.transform.Find("CyriBex.Hud/CyriBex.Compass").position.y);
+            Object.Destroy(eikthyr.gameObject);
+            Object.Destroy(elder.gameObject);
 
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 500f } });
             Play.Frames(2);
