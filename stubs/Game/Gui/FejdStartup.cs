@@ -317,6 +317,7 @@ public class FejdStartup : MonoBehaviour
         ZNet.m_world = m_world;
         ZNet.m_isServer = true;
         ZNet.m_openServer = m_openServerToggle.isOn;
+        ZNet.m_serverPassword = m_serverPassword.text;
         TransitionToMainScene();
     }
 

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using GUIFramework;
+using TMPro;
 using UnityEngine;
 
 public enum OnlineBackendType { None, Steamworks, PlayFab, CustomSocket }
@@ -416,6 +418,7 @@ public class ZNet : MonoBehaviour
     public static long m_uid;
     public static string m_serverHost = "";
     public static int m_serverPort;
+    public static string m_serverPassword = "";
 
     public RectTransform m_passwordDialog;
     public RectTransform m_connectingDialog;
@@ -453,6 +456,10 @@ public class ZNet : MonoBehaviour
         m_adminList = new SyncedList(new FileHelpers.FileLocation(FileHelpers.FileSource.Local, Path.Combine(dir, "adminlist.txt")), "List admin players ID  ONE per line");
         // A client holds the server's list, as it arrives.
         if (!m_isServer) m_adminList.m_list.Clear();
+        m_passwordDialog = GuiParts.Add<RectTransform>(transform, "PasswordDialog");
+        GuiParts.Add<TextMeshProUGUI>(m_passwordDialog, "Topic").text = "$menu_password";
+        GuiParts.Add<GuiInputField>(m_passwordDialog, "Password").OnInputSubmit.AddListener(OnPasswordEnter);
+        m_passwordDialog.gameObject.SetActive(false);
     }
 
     public void Start()
@@ -564,10 +571,22 @@ public class ZNet : MonoBehaviour
     public void RPC_ServerHandshake(ZRpc rpc)
     {
         if (GetPeer(rpc) == null) return;
-        rpc.Invoke("ClientHandshake", false, m_uid.ToString());
+        rpc.Invoke("ClientHandshake", m_serverPassword.Length > 0, m_uid.ToString());
     }
 
-    public void RPC_ClientHandshake(ZRpc rpc, bool needPassword, string salt) => SendPeerInfo(rpc, FejdStartup.ServerPassword ?? "");
+    // A server that wants a password gets the one typed on the title screen, or else the player is asked for it here.
+    public void RPC_ClientHandshake(ZRpc rpc, bool needPassword, string salt)
+    {
+        if (!needPassword || FejdStartup.ServerPassword != null) { SendPeerInfo(rpc, FejdStartup.ServerPassword ?? ""); return; }
+        m_passwordDialog.gameObject.SetActive(true);
+        m_passwordDialog.GetComponentInChildren<GuiInputField>().ActivateInputField();
+    }
+
+    void OnPasswordEnter(string password)
+    {
+        m_passwordDialog.gameObject.SetActive(false);
+        if (GetServerRPC() != null) SendPeerInfo(GetServerRPC(), password);
+    }
 
     public void SendPeerInfo(ZRpc rpc, string password = "")
     {
@@ -591,9 +610,9 @@ public class ZNet : MonoBehaviour
         uint network = pkg.ReadUInt();
         peer.m_refPos = pkg.ReadVector3();
         peer.m_playerName = pkg.ReadString();
-        if (m_isServer && network != Version.c_networkVersion)
+        if (m_isServer && (network != Version.c_networkVersion || pkg.ReadString() != m_serverPassword))
         {
-            rpc.Invoke("Error", (int)ConnectionStatus.ErrorVersion);
+            rpc.Invoke("Error", (int)(network != Version.c_networkVersion ? ConnectionStatus.ErrorVersion : ConnectionStatus.ErrorPassword));
             Disconnect(peer);
             return;
         }
