@@ -44,6 +44,22 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void ScopedPrefabsGoWhenTheScopeIsDisposedAndTheWorldCloses()
+        {
+            Play.World();
+            RuntimePrefabScope scope = RuntimePrefabs.CreateScope("jobs");
+            scope.Define("MW_JobsScoped", holder => RuntimePrefabs.Clone(ObjectDB.instance.GetItemPrefab("Wood"), holder));
+            Play.Frames(2);
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab("MW_JobsScoped"));
+            scope.Dispose();
+            Assert.True(RuntimePrefabs.Defined("MW_JobsScoped"));
+            Play.Title();
+            Assert.False(RuntimePrefabs.Defined("MW_JobsScoped"));
+            Play.World();
+            Assert.Null(ObjectDB.instance.GetItemPrefab("MW_JobsScoped"));
+        }
+
+        [Fact]
         public void ObjectWhosePrefabNoModuleSuppliesIsTriedOncePerScene()
         {
             Play.World();
