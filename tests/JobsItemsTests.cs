@@ -1,12 +1,16 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
 using CyriBex.Core;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using Debug = UnityEngine.Debug;
 
 namespace CyriBex.Tests
 {
@@ -320,6 +324,87 @@ namespace CyriBex.Tests
             Assert.True(InventoryPersistence.Retire(player, "kept:jobs.stash", kept.Id, kept.Item.m_stack));
         }
 
+        /// <summary>A sibling in this assembly (the hosts load it from their plug-in folder): on the server it places a
+        /// chest of wood by the player; on a client it asks for every chest it sees through ContainerAccess.Prepare.</summary>
+        [BepInPlugin("jobs.items.chests", "Chest Sibling", "1.0.0")]
+        public class ChestSibling : BaseUnityPlugin
+        {
+            private string _role;
+            private bool _done;
+
+            private void Awake() => _role = Config.Bind("Test", "Chests", "", "place or take").Value;
+
+            private void Update()
+            {
+                if (_done || _role == "" || ZNetScene.instance == null || Player.m_localPlayer == null) return;
+                if (_role == "place")
+                {
+                    Chest(Player.m_localPlayer.transform.position + new Vector3(2f, 0f, 0f)).GetInventory().AddItem(Item("Wood", 5));
+                    _done = true;
+                    Debug.Log("jobs.items placed a chest");
+                    return;
+                }
+                foreach (Container chest in Object.FindObjectsOfType<Container>())
+                    if (chest.m_nview?.GetZDO() != null && ContainerAccess.Prepare(chest, true))
+                    {
+                        _done = true;
+                        Debug.Log("jobs.items chest handed over: owner " + chest.m_nview.IsOwner() + ", " + string.Join(",", chest.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " x" + i.m_stack)));
+                    }
+            }
+        }
+
+        private static Process Start(string role, string user, List<StringBuilder> outputs, params string[] args)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "cyribex-chests-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "plugins"));
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+            File.Copy(typeof(ChestSibling).Assembly.Location, Path.Combine(folder, "BepInEx", "plugins", "sibling.dll"));
+            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "jobs.items.chests.cfg"), "[Test]\nChests = " + role + "\n");
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(typeof(CyriBex.Host.Host).Assembly.Location);
+            info.ArgumentList.Add(folder);
+            foreach (string a in args) info.ArgumentList.Add(a);
+            info.Environment["CYRIBEX_USER_ID"] = user;
+            info.Environment["CYRIBEX_SERVER_PORT"] = "0";
+            var output = new StringBuilder();
+            outputs.Add(output);
+            var process = new Process { StartInfo = info };
+            process.OutputDataReceived += (o, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (o, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        [Fact]
+        public void AClientsAskForAServerChestHandsItOverWithItsItems()
+        {
+            var outputs = new List<StringBuilder>();
+            string Read(int i) { lock (outputs[i]) return outputs[i].ToString(); }
+            Process server = Start("place", "76561190000000011", outputs, "120", "serve"), client = null;
+            try
+            {
+                var clock = Stopwatch.StartNew();
+                string port = "";
+                while (port == "" && clock.Elapsed.TotalSeconds < 90 && !server.HasExited)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    port = Regex.Match(Read(0), @"Server listening on 127\.0\.0\.1:(\d+)").Groups[1].Value;
+                }
+                Assert.True(port != "", Read(0));
+                client = Start("take", "76561190000000012", outputs, "600", "join", "127.0.0.1:" + port);
+                client.WaitForExit(120000);
+                server.WaitForExit(60000);
+            }
+            finally
+            {
+                foreach (Process p in new[] { client, server }) if (p != null) { if (!p.HasExited) p.Kill(true); p.WaitForExit(); }
+            }
+            Assert.Contains("jobs.items placed a chest", Read(0));
+            Assert.Contains("jobs.items chest handed over: owner True, $item_wood x5", Read(1));
+        }
+
         [Fact]
         public void StaminaCostsNeverGiveStaminaBack()
         {
@@ -351,6 +436,7 @@ namespace CyriBex.Tests
         }
     }
 }
+
 
 
 

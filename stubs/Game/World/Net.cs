@@ -510,6 +510,7 @@ public class ZNet : MonoBehaviour
                 if (peer.m_server) ConnectionLost(ConnectionStatus.ErrorDisconnected);
             }
         }
+        m_zdoMan?.SendZDOs();
         m_syncTimer += dt;
         if (m_syncTimer < 1f) return;
         m_syncTimer = 0f;

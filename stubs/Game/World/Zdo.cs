@@ -348,7 +348,65 @@ public class ZDOMan
 
     public static long GetSessionID() => instance != null ? instance.m_sessionID : 0L;
 
-    public void AddPeer(ZNetPeer peer) => m_peers.Add(peer);
+    // Revisions last sent to or received from each peer: an object goes out again once one of them moves on.
+    readonly Dictionary<ZNetPeer, Dictionary<ZDOID, (uint, ushort)>> m_peerRevisions = new Dictionary<ZNetPeer, Dictionary<ZDOID, (uint, ushort)>>();
+
+    public void AddPeer(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        m_peerRevisions[peer] = new Dictionary<ZDOID, (uint, ushort)>();
+        peer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => RPC_ZDOData(peer, pkg));
+    }
+
+    public void SendZDOs()
+    {
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (!peer.IsReady()) continue;
+            List<ZDO> toSync = new List<ZDO>();
+            CreateSyncList(null, toSync);
+            Send(peer, toSync);
+        }
+    }
+
+    void Send(ZNetPeer peer, List<ZDO> toSync)
+    {
+        if (!m_peerRevisions.TryGetValue(peer, out var sent)) return;
+        List<byte[]> changed = new List<byte[]>();
+        foreach (ZDO zdo in toSync)
+        {
+            if (sent.TryGetValue(zdo.m_uid, out var revision) && revision == (zdo.DataRevision, zdo.OwnerRevision)) continue;
+            sent[zdo.m_uid] = (zdo.DataRevision, zdo.OwnerRevision);
+            ZPackage one = new ZPackage();
+            zdo.Serialize(one);
+            changed.Add(one.GetArray());
+        }
+        if (changed.Count == 0) return;
+        ZPackage pkg = new ZPackage();
+        pkg.Write(changed.Count);
+        foreach (byte[] one in changed) pkg.Write(one);
+        peer.m_rpc.Invoke("ZDOData", pkg);
+    }
+
+    void RPC_ZDOData(ZNetPeer peer, ZPackage pkg)
+    {
+        var sent = m_peerRevisions[peer];
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            ZPackage one = new ZPackage(pkg.ReadByteArray());
+            ZDOID id = one.ReadZDOID();
+            uint data = one.ReadUInt();
+            ushort owner = one.ReadUShort();
+            one.SetPos(0);
+            ZDO zdo = GetZDO(id);
+            if (zdo != null && data <= zdo.DataRevision && owner <= zdo.OwnerRevision) continue;
+            if (zdo == null) zdo = m_objectsByID[id] = ZDOPool.Create();
+            else { int index = SectorIndex(zdo.GetSector()); if (index >= 0) m_objectsBySector[index]?.Remove(zdo); }
+            zdo.Deserialize(one);
+            AddToSector(zdo);
+            sent[id] = (zdo.DataRevision, zdo.OwnerRevision);
+        }
+    }
 
     int SectorIndex(Vector2s sector)
     {
@@ -392,8 +450,13 @@ public class ZDOMan
     public bool m_portalsDirty;
     public void SetDirtyPortals() => m_portalsDirty = true;
 
-    // Sends the object to a peer at once: here the data is shared in-process, so its revision moves on.
-    public void ForceSendZDO(long peerID, ZDOID id) { ZDO zdo = GetZDO(id); if (zdo != null) zdo.IncreaseDataRevision(); }
+    // Sends the object to a peer at once.
+    public void ForceSendZDO(long peerID, ZDOID id)
+    {
+        ZDO zdo = GetZDO(id);
+        ZNetPeer peer = m_peers.Find(p => p.m_uid == peerID);
+        if (zdo != null && peer != null) Send(peer, new List<ZDO> { zdo });
+    }
 
     public void FindSectorObjects(Vector2s sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
     {
@@ -497,6 +560,8 @@ public class ZDOPeer
 public class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
+    // The object a scene is creating this view for, so components see it from their Awake on.
+    public static ZDO m_initZDO;
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
@@ -505,6 +570,7 @@ public class ZNetView : MonoBehaviour
 
     public void Awake()
     {
+        if (m_initZDO != null) { m_zdo = m_initZDO; m_initZDO = null; return; }
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.Persistent = m_persistent;
@@ -581,8 +647,9 @@ public class ZNetScene : MonoBehaviour
         bool disabled = ZNetView.m_forceDisableInit;
         ZNetView.m_forceDisableInit = true;
         GameObject go;
+        ZNetView.m_initZDO = zdo;
         try { go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
-        finally { ZNetView.m_forceDisableInit = disabled; }
+        finally { ZNetView.m_forceDisableInit = disabled; ZNetView.m_initZDO = null; }
         go.name = prefab.name;
         ZNetView view = go.GetComponent<ZNetView>();
         if (view != null) { view.SetZDO(zdo); m_instances[zdo] = view; }
