@@ -113,6 +113,8 @@ namespace CyriBex.Tests
             Assert.Equal(coins - 30 + 15, bag.CountItems("$item_coins"));
             StoreGui.instance.Hide();
             Object.Destroy(trader.gameObject);
+            bag.RemoveItem("$item_arrow_fire", 20);
+            bag.RemoveItem("$item_coins", 85);
             Play.Frames();
             Assert.DoesNotContain("Title: Haldor", Play.Screen());
         }
@@ -184,7 +186,8 @@ namespace CyriBex.Tests
         [Fact]
         public void CompendiumListsAPickedUpItem()
         {
-            Play.World().GetInventory().AddItem("Wood", 5, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            Inventory bag = Play.World().GetInventory();
+            bag.AddItem("Wood", 5, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
             Play.Frames();
             CompendiumHost.Open(null);
             Play.Frames();
@@ -193,9 +196,77 @@ namespace CyriBex.Tests
             string screen = Play.Screen();
             CompendiumHost.Close();
             InventoryGui.instance.Hide();
+            bag.RemoveItem("$item_wood", 5);
             Play.Frames();
             Assert.Contains("Label: Wood", screen);
             Assert.DoesNotContain("Title: Compendium", Play.Screen());
+        }
+
+        [Fact]
+        public void CursorFollowsItsSizeSettingAndGoesOff()
+        {
+            Play.Title();
+            Play.Frames();
+            int shown = Cursor.texture != null ? Cursor.texture.width : 0;
+            Set("core.cursor_size", "64");
+            int larger = Cursor.texture.width;
+            Set("core.cursor", "false");
+            bool off = Cursor.texture == null;
+            Set("core.cursor", "true");
+            Set("core.cursor_size", "32");
+            Assert.Equal(CursorRules.Pixels(32f, Screen.height), shown);
+            Assert.Equal(CursorRules.Pixels(64f, Screen.height), larger);
+            Assert.True(off);
+        }
+
+        [Fact]
+        public void LoadingScreenShowsTheWorldAndTheFolderPicture()
+        {
+            Play.World();
+            string folder = Path.Combine(Play.Config, "CyriBex", "loading");
+            Directory.CreateDirectory(folder);
+            using (Stream art = typeof(CorePlugin).Assembly.GetManifestResourceStream("CyriBex.Art.viking-portrait.png"))
+            using (Stream file = File.Create(Path.Combine(folder, "camp.png")))
+                art.CopyTo(file);
+            string screen = "";
+            var pictures = new List<int>();
+            for (int load = 0; load < 2; load++)
+            {
+                FejdStartup menu = Play.Title();
+                menu.ShowCharacterSelection();
+                Play.Frames();
+                menu.OnCharacterStart();
+                Play.Frames();
+                menu.OnWorldStart();
+                Play.Frames();
+                screen = Play.Screen();
+                RawImage picture = Object.FindObjectsOfType<RawImage>(true).First(r => r.name == "Picture");
+                pictures.Add(picture.enabled ? picture.texture.width : 0);
+                Play.Frames(20);
+            }
+            Directory.Delete(folder, true);
+            Assert.Contains("Title: Testworld", screen);
+            Assert.Contains("Loading: Loading world 50%", screen);
+            Assert.Contains(256, pictures);
+            Assert.NotNull(Player.m_localPlayer);
+            Assert.DoesNotContain("CyriBex.LoadingShade", Play.Screen());
+        }
+
+        [Fact]
+        public void CampfireSeatsTheCharacterWithItsName()
+        {
+            Play.World();
+            FejdStartup menu = Play.Title();
+            menu.ShowCharacterSelection();
+            Play.Frames(5);
+            string screen = Play.Screen();
+            bool seated = Object.FindObjectsOfType<Player>().Any(p => Object.FindObjectsOfType<Chair>().Any(c => c.m_attachPoint.position == p.transform.position));
+            menu.OnSelelectCharacterBack();
+            Play.Frames();
+            Assert.Contains("CyriBex.CampNames", screen);
+            Assert.Contains("Text: Tester", screen);
+            Assert.True(seated);
+            Assert.DoesNotContain("CyriBex.CampNames", Play.Screen());
         }
     }
 }
