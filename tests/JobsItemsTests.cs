@@ -329,6 +329,7 @@ namespace CyriBex.Tests
             menu.OnCharacterRemove();
             menu.OnButtonRemoveCharacterYes();
             Play.Frames();
+            menu.OnCharacterLeft(); // the removed character was the pick: a player steps to one that is left
             Assert.False(File.Exists(file));
             string backup = Directory.GetFiles(Path.Combine(Play.Saves, "characters", "CyriBex-backups", "local", "doomed"), "*.fch").Single();
             Assert.Equal(bytes, File.ReadAllBytes(backup));

@@ -855,6 +855,13 @@ namespace CyriBex.Core
                 StartWorldSelection.Pick(menu, menu.m_profiles[menu.m_profileIndex]);
             }
             private static void CharacterStepFinished() { if (_nativeStep > 0) _nativeStep--; }
+            // A character made on the game's form is picked as the game selected it, like a step.
+            [HarmonyPrefix, HarmonyPatch(typeof(FejdStartup), "OnNewCharacterDone")]
+            private static void CharacterMade() { _nativeStep++; }
+            [HarmonyPostfix, HarmonyPatch(typeof(FejdStartup), "OnNewCharacterDone")]
+            private static void CharacterMadeEnded(FejdStartup __instance) { if (Enabled && !__instance.m_newCharacterPanel.activeSelf) CharacterStepped(__instance); }
+            [HarmonyFinalizer, HarmonyPatch(typeof(FejdStartup), "OnNewCharacterDone")]
+            private static void CharacterMadeFinished() { CharacterStepFinished(); }
             [HarmonyPrefix, HarmonyPatch(typeof(FejdStartup), "UpdateGamepad")]
             private static void GamepadBegins(FejdStartup __instance, out MoveState __state)
             {
