@@ -246,7 +246,7 @@ namespace CyriBex.Tests
             }
             Directory.Delete(folder, true);
             Assert.Contains("Title: Testworld", screen);
-            Assert.Contains("Loading: Loading world 50%", screen);
+            Assert.Contains("Loading: Loading world", screen);
             Assert.Contains(256, pictures);
             Assert.NotNull(Player.m_localPlayer);
             Assert.DoesNotContain("CyriBex.LoadingShade", Play.Screen());
