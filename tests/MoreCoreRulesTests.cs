@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using CyriBex.Core;
 using UnityEngine;
 using Xunit;
@@ -73,6 +74,23 @@ namespace CyriBex.Tests
             Assert.True(record.Matches((byte[])record.Hash.Clone()));
             Assert.False(new ContainerStoreRules.Record(5, Vector3.zero, new byte[] { 2 }).Matches(record.Hash));
             Assert.Throws<InvalidDataException>(() => ContainerStoreRules.Unpack(new byte[ContainerStoreRules.MaxPages + 1][]));
+
+            var stored = new List<byte>(BitConverter.GetBytes(ContainerProjectionRules.ItemVersion));
+            stored.AddRange(BitConverter.GetBytes((ushort)1));
+            stored.AddRange(new byte[] { 1, 2, 3, 4, 0, 0, 0, 0x48, 25, 0, 77, 0, 0, 0, 0 });
+            var custody = ContainerProjectionRules.DetachCustody(ContainerProjectionRules.Project(stored.ToArray(), null, 2, p => ContainerProjectionRules.Kind.Ours));
+            var good = ContainerStoreRules.Pack(new[] { new ContainerStoreRules.Record(9, new Vector3(1, 2, 3), custody) });
+            var back = ContainerStoreRules.Unpack(good)[9];
+            Assert.Equal(custody, back.Items);
+            Assert.Equal(new Vector3(1, 2, 3), back.Position);
+            var split = new[] { good[0].Take(10).ToArray(), good[0].Skip(10).ToArray() };
+            Assert.Throws<InvalidDataException>(() => ContainerStoreRules.Unpack(split));
+            Assert.Throws<InvalidDataException>(() => ContainerStoreRules.Unpack(new[] { good[0].Concat(new byte[] { 0 }).ToArray() }));
+            var twice = ContainerStoreRules.Pack(new[] { new ContainerStoreRules.Record(9, Vector3.zero, custody), new ContainerStoreRules.Record(9, Vector3.zero, custody) });
+            Assert.Throws<InvalidDataException>(() => ContainerStoreRules.Unpack(twice));
+            Assert.Equal(2, ContainerStoreRules.Unpack(ContainerStoreRules.Pack(new[] { new ContainerStoreRules.Record(9, Vector3.zero, custody), new ContainerStoreRules.Record(8, Vector3.zero, custody) })).Count);
+            Assert.Throws<InvalidDataException>(() => ContainerStoreRules.Unpack(ContainerStoreRules.Pack(new[] { new ContainerStoreRules.Record(0, Vector3.zero, custody) })));
+            Assert.Throws<InvalidDataException>(() => ContainerStoreRules.Unpack(ContainerStoreRules.Pack(new[] { new ContainerStoreRules.Record(9, new Vector3(float.NaN, 0, 0), custody) })));
         }
 
         [Fact]
