@@ -21,11 +21,9 @@ namespace CyriBex.Host
     /// <summary>The mod loader's and the engine's part: boots the plug-in, pumps frames, prints the screen.</summary>
     public static class Host
     {
-        public static CorePlugin Plugin { get; private set; }
-
         /// <summary>Loader paths and the game's save folder under the folder; the plug-in added as the loader
         /// does (Awake runs every module's Init), registered, then the game's start scene loaded.</summary>
-        public static CorePlugin Boot(string folder)
+        public static void Boot(string folder)
         {
             folder = Path.GetFullPath(folder);
             Paths.SetRoot(folder);
@@ -34,11 +32,10 @@ namespace CyriBex.Host
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
             LoadPlugins(Path.Combine(folder, "BepInEx", "plugins"), manager);
-            Plugin = manager.AddComponent<CorePlugin>();
-            Chainloader.PluginInfos[Plugin.Info.Metadata.GUID] = Plugin.Info;
+            var plugin = manager.AddComponent<CorePlugin>();
+            Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
             SceneManager.sceneBuilder = GameScenes.Build;
             SceneManager.LoadScene("start");
-            return Plugin;
         }
 
         // Other plug-ins in <folder>/BepInEx/plugins, added and registered as the loader does.
