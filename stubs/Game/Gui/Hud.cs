@@ -371,12 +371,6 @@ public class MessageHud : MonoBehaviour
         }
     }
 
-    public void ShowBiomeFoundMsg(string text, bool playStinger)
-    {
-        m_biomeFoundName = text;
-        if (m_biomeMsgInstance == null) m_biomeMsgInstance = GuiParts.Panel(transform, "BiomeFound");
-    }
-
     public void UpdateBiomeFound(float dt)
     {
         if (m_biomeMsgInstance == null || m_biomeFoundName == null) return;

@@ -275,7 +275,6 @@ public class TextViewer : MonoBehaviour
 
     public void OnDestroy() { if (instance == this) instance = null; }
     public bool IsVisible() => m_root.activeSelf;
-    public void ShowText(string topic, string text) { m_topic.text = topic; m_text.text = text; m_root.SetActive(true); }
     public void Hide() { m_root.SetActive(false); }
 }
 

@@ -67,8 +67,6 @@ public class Menu : MonoBehaviour
     }
 
     public void OnQuit() { m_quitDialog.gameObject.SetActive(true); m_menuDialog.gameObject.SetActive(false); }
-    public void OnQuitNo() { m_quitDialog.gameObject.SetActive(false); m_menuDialog.gameObject.SetActive(true); }
-    public void OnQuitYes() { Application.Quit(); }
     public void OnLogout() { m_logoutDialog.gameObject.SetActive(true); m_menuDialog.gameObject.SetActive(false); }
     public void OnLogoutNo() { m_logoutDialog.gameObject.SetActive(false); m_menuDialog.gameObject.SetActive(true); }
     public void OnLogoutYes() { m_logoutDialog.gameObject.SetActive(false); Hide(); Game.instance.Logout(); }

@@ -136,12 +136,6 @@ public class BuildUi : MonoBehaviour
         if (Hud.instance != null) Hud.instance.m_pieceSelectionVisible = true;
     }
 
-    public void CloseBuildMenu()
-    {
-        m_open = false;
-        gameObject.SetActive(false);
-        if (Hud.instance != null) Hud.instance.m_pieceSelectionVisible = false;
-    }
 }
 
 public class PlayerCustomizaton : MonoBehaviour

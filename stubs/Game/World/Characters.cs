@@ -273,7 +273,6 @@ public class Character : MonoBehaviour
     public virtual string GetHoverName() => m_name;
     public int GetLevel() => m_level;
     public bool IsBoss() => m_boss;
-    public virtual bool IsPlayer() => false;
     public virtual bool IsDead() => GetHealth() <= 0f;
     public virtual bool IsPVPEnabled() => false;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
@@ -534,7 +533,6 @@ public class Player : Humanoid
 
     public long GetPlayerID() => m_playerID;
     public override string GetHoverName() => m_playerName;
-    public override bool IsPlayer() => true;
     public override bool IsPVPEnabled() => m_pvp;
 
     public void OnSpawned(bool spawnValkyrie) { }

@@ -704,13 +704,6 @@ public class Container : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0, false);
     }
 
-    public bool Interact(Humanoid character, bool hold, bool alt)
-    {
-        if (hold || !CheckAccess(Game.instance.GetPlayerProfile().GetPlayerID())) return false;
-        m_nview.InvokeRPC("RequestOpen", Game.instance.GetPlayerProfile().GetPlayerID());
-        return true;
-    }
-
     public void RPC_RequestOpen(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;

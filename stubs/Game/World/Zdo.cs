@@ -738,8 +738,6 @@ public class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
 
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
-    public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
-    public float GetGroundHeight(Vector3 p) => 0f;
 }
 
 public enum GlobalKeys
