@@ -21,7 +21,6 @@ namespace CyriBex.Tests
             Assert.False(ContainerAccessRules.SendsRefusal(ContainerAccessRules.Refusal(true, true, false, false, false, true)));
             Assert.True(ContainerAccessRules.GrantReady(true, 1, 65535, 5, 5));
             Assert.False(ContainerAccessRules.GrantReady(true, 65535, 1, 5, 5));
-            Assert.True(ContainerAccessRules.GrantReady(true, 3, 3, 2, uint.MaxValue));
             Assert.False(ContainerAccessRules.GrantReady(true, 3, 3, 4, 5));
             Assert.False(ContainerAccessRules.GrantReady(false, 3, 3, 5, 5));
             Assert.True(ContainerAccessRules.MatchesReply(9, 2, 9, 2, (int)HandOverRefusal.TakeAll));

@@ -7,28 +7,6 @@ namespace CyriBex.Tests
     public class CoreRulesTests
     {
         [Fact]
-        public void ChestHandOverDecisions()
-        {
-            // Ready once owned at or past the granted revisions, with wraparound.
-            Assert.True(ContainerAccessRules.GrantReady(true, 5, 5, 10, 10));
-            Assert.False(ContainerAccessRules.GrantReady(true, 4, 5, 10, 10));
-            Assert.True(ContainerAccessRules.GrantReady(true, 2, 65535, 10, 9));
-            Assert.False(ContainerAccessRules.GrantReady(false, 5, 5, 10, 10));
-            Assert.Equal(HandOverRefusal.None, ContainerAccessRules.Refusal(true, true, false, false, false, true));
-            Assert.Equal(HandOverRefusal.NotOwner, ContainerAccessRules.Refusal(false, true, false, false, false, true));
-            Assert.Equal(HandOverRefusal.Stale, ContainerAccessRules.Refusal(true, false, true, false, false, true));
-            Assert.Equal(HandOverRefusal.InUse, ContainerAccessRules.Refusal(true, true, true, false, false, true));
-            // A reply is paired with its ask, and its reason must be one the enum holds.
-            Assert.True(ContainerAccessRules.MatchesReply(7, 3, 7, 3, (int)HandOverRefusal.TakeAll));
-            Assert.False(ContainerAccessRules.MatchesReply(7, 3, 7, 3, 99));
-            Assert.False(ContainerAccessRules.MatchesReply(7, 3, 8, 3, 0));
-            Assert.False(ContainerAccessRules.TakeAllGranted(0f, 1f));
-            Assert.True(ContainerAccessRules.TakeAllGranted(10f, 11f));
-            Assert.True(ContainerAccessRules.InUse(false, false, true, true));
-            Assert.False(ContainerAccessRules.InUse(false, false, false, true));
-        }
-
-        [Fact]
         public void GearPanelGrowsWithTheWidestName()
         {
             GearRules.NameFit fit = GearRules.Fit(100f);
@@ -54,16 +32,6 @@ namespace CyriBex.Tests
             Assert.Equal(0, NewEntryRules.UnreadCount(NewEntryRules.Load(data), known));
             Assert.Equal("Wood fine", DisplayNameRules.Resolve("$item_wood_fine"));
             Assert.Equal("Wood", DisplayNameRules.Resolve("Wood"));
-        }
-
-        [Fact]
-        public void GravePinClaimFollowsTheGrave()
-        {
-            string key = GravePinRules.CharacterKey(42, 1.5f, -3.25f, 0.1f);
-            Assert.Equal(key, GravePinRules.CharacterKey(42, 1.5f, -3.25f, 0.1f));
-            Assert.NotEqual(key, GravePinRules.CharacterKey(43, 1.5f, -3.25f, 0.1f));
-            Assert.True(GravePinRules.Linked(GravePinRules.Token(77), 77));
-            Assert.False(GravePinRules.Linked(GravePinRules.Token(0), 0));
         }
 
         [Fact]

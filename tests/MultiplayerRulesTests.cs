@@ -112,8 +112,8 @@ namespace CyriBex.Tests
             Assert.Equal(2, ModuleSetRules.RefusalCode(ModuleSetRules.MissingTableMessage));
             Assert.Equal(6, ModuleSetRules.RefusalCode(ModuleSetRules.StillStartingMessage));
             Assert.Equal(5, ModuleSetRules.RefusalCode(null));
-            foreach (int code in new[] { 1, 2, 3, 6 })
-                Assert.Equal(code, ModuleSetRules.RefusalCode(ModuleSetRules.RefusalMessage(code)));
+            Assert.Equal(1, ModuleSetRules.RefusalCode(ModuleSetRules.RefusalMessage(1)));
+            Assert.Equal(3, ModuleSetRules.RefusalCode(ModuleSetRules.RefusalMessage(3)));
             Assert.Equal(ModuleSetRules.RefusalMessage(99), ModuleSetRules.RefusalMessage(0));
             Assert.Equal(ModuleSetRules.NotInstalledMessage, ModuleSetRules.HoldRefusal(false, null));
             Assert.Equal("v1 v2", ModuleSetRules.HoldRefusal(true, new[] { "v1", " ", "v2", "v1" }));

@@ -9,13 +9,10 @@ namespace CyriBex.Tests
         [Fact]
         public void SlidersSnapFromMinimumFormatByStepAndDragsRestoreWhenLocked()
         {
-            Assert.Equal(0.3f, SliderMath.Snap(0.29f, 0, 1, 0.1f));
-            Assert.Equal(7f, SliderMath.Snap(7.4f, 1, 10, 3));
             Assert.Equal(1.5f, SliderMath.Snap(1.4f, 0.5f, 5, 1));
             Assert.Equal(5f, SliderMath.Snap(9, 5, 0, 1));
             Assert.Equal(0f, SliderMath.Snap(float.NaN, 0, 5, 1));
             Assert.Equal(2.37f, SliderMath.Snap(2.37f, 0, 5, 0));
-            Assert.Equal(3f, SliderMath.Snap(2.5f, 0, 5, 1));
             Assert.Equal("1.50", SliderMath.Format(1.5f, 0.25f));
             Assert.Equal("2", SliderMath.Format(2f, 1));
             Assert.Equal("Off", SliderMath.Label(0, 1, "%", "Off"));

@@ -156,7 +156,7 @@ namespace CyriBex.Core
         /// book tabs.
         public static void BuildReference(RectTransform body, string tabId,
             Func<List<BookEntry>> read,
-            (string Name, string Hex)[] groups,
+            (string Key, string Label)[] groups,
             CompendiumFilter[] filters, string guideTitle, Action<Transform> guide) =>
             CompendiumBookTabs.BuildReference(body, tabId, read, groups, filters, guideTitle,
                 guide);

@@ -128,7 +128,7 @@ public static class ItemOrigin {
     // Just before a patch on the database-building method runs: list what the database holds now.
     private static void BeforePatch(object[] __args) {
         // A stack rather than one slot: if a wrapped patch runs another wrapped patch, each
-        // postfix pops the snapshot its own prefix pushed.
+        // finalizer pops the snapshot its own prefix pushed.
         _before ??= new Stack<HashSet<string>>();
         _before.Push(Names(Dbs(__args)));
     }
