@@ -226,10 +226,10 @@ namespace CyriBex.Tests
         }
     
         [Fact]
-        public void SiblingHitsBlindAndSilenceThePlayer()
+        public void SiblingHitsBlindAndSilenceThePlayerAndDeafenACreatureForAWhile()
         {
             Player p = Play.World();
-            Character greyling = new GameObject("Greyling").AddComponent<Character>();
+            Character greyling = new GameObject("Greyling", typeof(ZNetView), typeof(BaseAI)).AddComponent<Character>();
             var blinding = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
             Afflictions.OnHit(blinding, AfflictionKind.Blinded, 1f, greyling);
             p.Damage(blinding);
@@ -245,9 +245,17 @@ namespace CyriBex.Tests
             foreach (StatusEffect effect in p.GetSEMan().GetStatusEffects()) effect.Stop();
             p.GetSEMan().GetStatusEffects().Clear();
             p.SetHealth(100f);
-            Object.Destroy(greyling.gameObject);
             Play.Frames(30);
             Assert.DoesNotContain("AfflictionBlindness", Play.Screen());
+
+            var hushing = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
+            Afflictions.OnHit(hushing, AfflictionKind.Hushed, 1f, p);
+            greyling.Damage(hushing);
+            Play.Frames(2);
+            Assert.Equal(0f, greyling.m_baseAI.m_hearRange);
+            Play.Frames(60 * 5);
+            Assert.Equal(9999f, greyling.m_baseAI.m_hearRange);
+            greyling.m_nview.Destroy();
         }
     
         [Fact]

@@ -265,6 +265,12 @@ public class Character : MonoBehaviour
 
     public virtual void OnDestroy() => s_characters.Remove(this);
 
+    // The owner ticks its status effects (Player.Update overrides this and ticks its own).
+    public virtual void Update()
+    {
+        if (m_nview != null && m_nview.IsOwner()) m_seman.Update(Time.deltaTime);
+    }
+
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public SEMan GetSEMan() => m_seman;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", GetMaxHealth()) : m_health;
@@ -505,7 +511,7 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    public void Update()
+    public override void Update()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         TakeInput();
