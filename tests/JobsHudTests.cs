@@ -265,7 +265,7 @@ namespace CyriBex.Tests
             Minimap map = Minimap.instance;
             map.Explore(10, 20);
             Minimap.PinData pin = map.AddPin(new Vector3(5f, 0f, 7f), Minimap.PinType.Icon2, "Ore", true, false);
-            map.SaveMapData();
+            Game.instance.SavePlayerProfile(false);
             Assert.Equal(MapData.Vanilla(map), map.m_savedMapData);
             Assert.Contains(Play.LogSince(0), line => line.Contains("map data bulk copy matches vanilla"));
             Assert.DoesNotContain(Play.LogSince(0), line => line.Contains("map data bulk copy differs") || line.Contains("map data bulk copy off"));

@@ -152,6 +152,7 @@ public class Game : MonoBehaviour
         if (Player.m_localPlayer != null)
         {
             m_profile.SavePlayerData(Player.m_localPlayer);
+            if (Minimap.instance != null) Minimap.instance.SaveMapData();
             if (setLogoutPoint) m_profile.SetLogoutPoint(Player.m_localPlayer.transform.position);
         }
         m_profile.Save();
