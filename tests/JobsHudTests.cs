@@ -285,13 +285,23 @@ namespace CyriBex.Tests
                 new Piece.Requirement { m_resItem = prefabs.Find("Wood").GetComponent<ItemDrop>(), m_amount = 10 },
                 new Piece.Requirement { m_resItem = prefabs.Find("Resin").GetComponent<ItemDrop>(), m_amount = 2 },
             };
-            Hud.instance.SetupPieceInfo(chest);
+            PieceTable table = new GameObject("Pieces").AddComponent<PieceTable>();
+            table.m_pieces.Add(chest.gameObject);
+            p.SetPlaceMode(table);
+            Hud.instance.m_buildUi.OpenBuildMenu();
+            Play.Frames(2);
             Transform wood = Hud.instance.m_requirementItems[0].transform, resin = Hud.instance.m_requirementItems[1].transform;
             Assert.NotNull(wood.Find("CyriBex.CostTile"));
             Assert.Equal((Color)Theme.Bad, wood.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
             Assert.Equal((Color)Theme.Text, resin.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            Assert.Contains("CyriBex.PieceName: Wood chest", Under(Play.Screen(), "requirements"));
+            p.SetPlaceMode(null);
+            Hud.instance.m_pieceSelectionVisible = false;
+            Hud.instance.m_buildUi.gameObject.SetActive(false);
+            Play.Frames(2);
+            Assert.DoesNotContain("Wood chest", Play.Screen());
             chest.m_resources = new Piece.Requirement[0];
-            Hud.instance.SetupPieceInfo(null);
+            Object.Destroy(table.gameObject);
             p.GetInventory().RemoveAll();
         }
     

@@ -81,14 +81,17 @@ public class Hud : MonoBehaviour
         m_loadingScreen = GuiParts.Add<CanvasGroup>(transform, "LoadingBlack");
         m_loadingImage = GuiParts.Add<Image>(m_loadingScreen.transform, "LoadingImage");
         m_loadingTip = GuiParts.Add<TextMeshProUGUI>(m_loadingScreen.transform, "LoadingTip");
-        m_buildIcon = GuiParts.Add<Image>(m_buildHud.transform, "BuildIcon");
-        m_snappingIcon = GuiParts.Add<Image>(m_buildHud.transform, "SnappingIcon");
-        m_buildSelection = GuiParts.Add<TextMeshProUGUI>(m_buildHud.transform, "SelectedPiece");
-        m_pieceDescription = GuiParts.Add<TextMeshProUGUI>(m_buildHud.transform, "PieceDescription");
+        Transform info = GuiParts.Panel(m_buildHud.transform, "PieceInfo").transform;
+        Transform selected = GuiParts.Panel(info, "selected").transform;
+        Transform requirements = GuiParts.Panel(info, "requirements").transform;
+        m_buildIcon = GuiParts.Add<Image>(selected, "BuildIcon");
+        m_snappingIcon = GuiParts.Add<Image>(selected, "SnappingIcon");
+        m_buildSelection = GuiParts.Add<TextMeshProUGUI>(selected, "SelectedPiece");
+        m_pieceDescription = GuiParts.Add<TextMeshProUGUI>(selected, "PieceDescription");
         m_requirementItems = new GameObject[5];
         for (int i = 0; i < m_requirementItems.Length; i++)
         {
-            m_requirementItems[i] = GuiParts.Panel(m_buildHud.transform, "req" + i);
+            m_requirementItems[i] = GuiParts.Panel(requirements, "req" + i);
             GuiParts.Add<Image>(m_requirementItems[i].transform, "res_icon");
             GuiParts.Add<TextMeshProUGUI>(m_requirementItems[i].transform, "res_name");
             GuiParts.Add<TextMeshProUGUI>(m_requirementItems[i].transform, "res_amount");
@@ -128,6 +131,8 @@ public class Hud : MonoBehaviour
         if (player == null) return;
         UpdateCrosshair(player, 0f);
         UpdateStatusEffects(player.GetSEMan().GetStatusEffects());
+        m_buildHud.SetActive(player.InPlaceMode());
+        if (player.InPlaceMode()) SetupPieceInfo(player.m_buildPieces.GetSelectedPiece());
     }
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
@@ -184,8 +189,8 @@ public class Hud : MonoBehaviour
 
     public void SetupPieceInfo(Piece piece)
     {
-        m_buildSelection.text = piece != null ? piece.m_name : "";
-        m_pieceDescription.text = piece != null ? piece.m_description : "";
+        m_buildSelection.text = piece != null ? Localization.instance.Localize(piece.m_name) : "";
+        m_pieceDescription.text = piece != null ? Localization.instance.Localize(piece.m_description) : "";
         m_buildIcon.sprite = piece != null ? piece.m_icon : null;
         for (int i = 0; i < m_requirementItems.Length; i++)
         {

@@ -893,6 +893,9 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
+    public int m_selectedPiece;
+
+    public Piece GetSelectedPiece() => m_selectedPiece < m_pieces.Count ? m_pieces[m_selectedPiece].GetComponent<Piece>() : null;
 }
 
 public class Recipe : ScriptableObject
