@@ -310,10 +310,13 @@ namespace CyriBex.Tests
         {
             Player p = Play.World();
             Vector3 home = p.transform.position;
-            Assert.True(PinTeleport.TryGo(p, new Vector3(200f, 100f, 300f)));
+            Assert.True(PinTeleport.TryGo(p, new Vector3(30f, 100f, 40f)));
             Play.Frames(5);
             Assert.False(p.IsTeleporting());
-            Assert.Equal(new Vector3(200f, ZoneSystem.instance.m_waterLevel + 2f, 300f), p.transform.position);
+            Assert.Equal(new Vector3(30f, 47.5f + 2f, 40f), p.transform.position);
+            Assert.True(PinTeleport.TryGo(p, new Vector3(600f, 100f, 800f)));
+            Play.Frames(5);
+            Assert.Equal(new Vector3(600f, ZoneSystem.instance.m_waterLevel + 2f, 800f), p.transform.position);
             p.TeleportTo(home, p.transform.rotation, true);
             Play.Frames(5);
         }

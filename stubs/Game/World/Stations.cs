@@ -159,7 +159,10 @@ public class WorldGenerator
     public static WorldGenerator instance;
     public World m_world;
     public WorldGenerator(World world) { m_world = world; instance = this; }
-    public float GetHeight(Vector3 point) => 0f;
+    public float GetHeight(Vector3 point) => Ground(point);
+
+    // The stand-in world's ground: 50 at the spawn (the origin), sinking under the water level of 30 beyond 400.
+    public static float Ground(Vector3 point) => 50f - new Vector2(point.x, point.z).magnitude / 20f;
 }
 
 public enum UGCType { CharacterName, WorldName, ServerName, Text, Chat }

@@ -737,7 +737,7 @@ public class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
 
-    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = WorldGenerator.Ground(p); return true; }
 }
 
 public enum GlobalKeys
