@@ -226,10 +226,10 @@ namespace CyriBex.Tests
         }
     
         [Fact]
-        public void SiblingHitsBlindAndSilenceThePlayer()
+        public void SiblingHitsBlindAndSilenceThePlayerAndDeafenACreatureForAWhile()
         {
             Player p = Play.World();
-            Character greyling = new GameObject("Greyling").AddComponent<Character>();
+            Character greyling = new GameObject("Greyling", typeof(ZNetView), typeof(BaseAI)).AddComponent<Character>();
             var blinding = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
             Afflictions.OnHit(blinding, AfflictionKind.Blinded, 1f, greyling);
             p.Damage(blinding);
@@ -245,9 +245,17 @@ namespace CyriBex.Tests
             foreach (StatusEffect effect in p.GetSEMan().GetStatusEffects()) effect.Stop();
             p.GetSEMan().GetStatusEffects().Clear();
             p.SetHealth(100f);
-            Object.Destroy(greyling.gameObject);
             Play.Frames(30);
             Assert.DoesNotContain("AfflictionBlindness", Play.Screen());
+
+            var hushing = new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5f } };
+            Afflictions.OnHit(hushing, AfflictionKind.Hushed, 1f, p);
+            greyling.Damage(hushing);
+            Play.Frames(2);
+            Assert.Equal(0f, greyling.m_baseAI.m_hearRange);
+            Play.Frames(60 * 5);
+            Assert.Equal(9999f, greyling.m_baseAI.m_hearRange);
+            greyling.m_nview.Destroy();
         }
     
         [Fact]
@@ -257,7 +265,7 @@ namespace CyriBex.Tests
             Minimap map = Minimap.instance;
             map.Explore(10, 20);
             Minimap.PinData pin = map.AddPin(new Vector3(5f, 0f, 7f), Minimap.PinType.Icon2, "Ore", true, false);
-            map.SaveMapData();
+            Game.instance.SavePlayerProfile(false);
             Assert.Equal(MapData.Vanilla(map), map.m_savedMapData);
             Assert.Contains(Play.LogSince(0), line => line.Contains("map data bulk copy matches vanilla"));
             Assert.DoesNotContain(Play.LogSince(0), line => line.Contains("map data bulk copy differs") || line.Contains("map data bulk copy off"));
@@ -277,13 +285,23 @@ namespace CyriBex.Tests
                 new Piece.Requirement { m_resItem = prefabs.Find("Wood").GetComponent<ItemDrop>(), m_amount = 10 },
                 new Piece.Requirement { m_resItem = prefabs.Find("Resin").GetComponent<ItemDrop>(), m_amount = 2 },
             };
-            Hud.instance.SetupPieceInfo(chest);
+            PieceTable table = new GameObject("Pieces").AddComponent<PieceTable>();
+            table.m_pieces.Add(chest.gameObject);
+            p.SetPlaceMode(table);
+            Hud.instance.m_buildUi.OpenBuildMenu();
+            Play.Frames(2);
             Transform wood = Hud.instance.m_requirementItems[0].transform, resin = Hud.instance.m_requirementItems[1].transform;
             Assert.NotNull(wood.Find("CyriBex.CostTile"));
             Assert.Equal((Color)Theme.Bad, wood.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
             Assert.Equal((Color)Theme.Text, resin.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            Assert.Contains("CyriBex.PieceName: Wood chest", Under(Play.Screen(), "requirements"));
+            p.SetPlaceMode(null);
+            Hud.instance.m_pieceSelectionVisible = false;
+            Hud.instance.m_buildUi.gameObject.SetActive(false);
+            Play.Frames(2);
+            Assert.DoesNotContain("Wood chest", Play.Screen());
             chest.m_resources = new Piece.Requirement[0];
-            Hud.instance.SetupPieceInfo(null);
+            Object.Destroy(table.gameObject);
             p.GetInventory().RemoveAll();
         }
     
@@ -292,10 +310,13 @@ namespace CyriBex.Tests
         {
             Player p = Play.World();
             Vector3 home = p.transform.position;
-            Assert.True(PinTeleport.TryGo(p, new Vector3(200f, 100f, 300f)));
+            Assert.True(PinTeleport.TryGo(p, new Vector3(30f, 100f, 40f)));
             Play.Frames(5);
             Assert.False(p.IsTeleporting());
-            Assert.Equal(new Vector3(200f, ZoneSystem.instance.m_waterLevel + 2f, 300f), p.transform.position);
+            Assert.Equal(new Vector3(30f, 47.5f + 2f, 40f), p.transform.position);
+            Assert.True(PinTeleport.TryGo(p, new Vector3(600f, 100f, 800f)));
+            Play.Frames(5);
+            Assert.Equal(new Vector3(600f, ZoneSystem.instance.m_waterLevel + 2f, 800f), p.transform.position);
             p.TeleportTo(home, p.transform.rotation, true);
             Play.Frames(5);
         }
