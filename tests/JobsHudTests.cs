@@ -34,8 +34,13 @@ namespace CyriBex.Tests
             p.UnequipAllItems();
             p.GetInventory().RemoveAll();
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 60f } });
-            ItemDrop.ItemData meat = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData.Clone();
-            p.m_foods.Add(new Player.Food { m_name = "CookedMeat", m_item = meat, m_time = 600f, m_health = 30f });
+            // Meat (20 min), raspberries (10 min) and a mead (5 min), each eaten so that all end within a minute.
+            p.EatFood(Give(p, "CookedMeat", 1, 0, 2));
+            Play.Frames(1, 600f);
+            p.EatFood(Give(p, "Raspberry", 1, 1, 2));
+            Play.Frames(1, 300f);
+            p.EatFood(Give(p, "MeadHealthMinor", 2, 2, 2));
+            Play.Frames(1, 249.5f);
             Give(p, "Wood", 10, 2, 1);
             ItemDrop.ItemData sword = Give(p, "SwordIron", 1, 3, 1);
             p.EquipItem(sword);
@@ -47,13 +52,15 @@ namespace CyriBex.Tests
             Play.Frames(70);
             string screen = Play.Screen();
             Assert.Contains("Num: 40 / 100", screen);
-            Assert.Contains("Time: 10m", screen);
-            Assert.Contains("Weight: 21.5/300", screen);
+            foreach (string strip in new[] { "Food0", "Food1", "Mead0" }) Assert.Contains("Time: 50s", Under(screen, strip));
+            Assert.Contains("Weight: 22.5/300", screen);
             Assert.Contains("Name: Iron sword", screen);
             Assert.Contains("Num: 8", screen);
             Assert.Contains("CyriBex.MapBase", screen);
             Assert.Contains("Line0: Meadows", Under(screen, "core.status"));
             Assert.Contains("CyriBex.Slot", Under(screen, "Rested"));
+            Play.Frames(60);
+            foreach (string strip in new[] { "Food0", "Food1", "Mead0" }) Assert.Contains("Time: 49s", Under(Play.Screen(), strip));
 
             Set("hud", "false");
             screen = Play.Screen();

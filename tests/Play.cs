@@ -25,7 +25,7 @@ namespace CyriBex.Tests
         public static string Config => Path.Combine(Folder, "BepInEx", "config");
         public static string Saves => Path.Combine(Folder, "saves");
 
-        public static void Frames(int count = 1) => HostProgram.Frames(count);
+        public static void Frames(int count = 1, float deltaTime = 1f / 60f) => HostProgram.Frames(count, deltaTime);
         public static string Screen() => HostProgram.Screen();
 
         /// <summary>Log lines (loader log) written since a mark taken with <see cref="Mark"/>.</summary>

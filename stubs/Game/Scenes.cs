@@ -86,6 +86,7 @@ public static class GameScenes
             arrows.m_amount = 20;
             arrows.m_resources = new[] { Need(prefabs, "Wood", 8), Need(prefabs, "Resin", 8), Need(prefabs, "Feathers", 2) };
             db.m_recipes.Add(arrows);
+            db.m_StatusEffects.Add(prefabs.Find("MeadHealthMinor").GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect);
         });
         Add<ZoneSystem>(main, "ZoneSystem", z => z.m_locationProxyPrefab = prefabs.Find("LocationProxy").gameObject);
         Add<EnvMan>(main, "EnvMan");
@@ -156,7 +157,7 @@ public static class GameScenes
         Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f, 1);
         Item("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 100, 0.1f, 1);
         Item("Feathers", "$item_feathers", ItemDrop.ItemData.ItemType.Material, 100, 0.1f, 1);
-        foreach (string material in new[] { "Crystal", "Coal", "Stone", "Honey", "Bronze", "Raspberry", "SurtlingCore", "Chitin", "SerpentScale", "Silver", "WolfFang", "Iron", "Copper", "FineWood", "Blueberries", "Thistle", "LeatherScraps", "DeerHide", "TrophyDraugr", "Obsidian", "BoneFragments" })
+        foreach (string material in new[] { "Crystal", "Coal", "Stone", "Honey", "Bronze", "SurtlingCore", "Chitin", "SerpentScale", "Silver", "WolfFang", "Iron", "Copper", "FineWood", "Blueberries", "Thistle", "LeatherScraps", "DeerHide", "TrophyDraugr", "Obsidian", "BoneFragments" })
             Item(material, "$item_" + material.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material, 50, 1f, 1);
         Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.01f, 1, s => s.m_value = 1);
         Item("Amber", "$item_amber", ItemDrop.ItemData.ItemType.Material, 20, 0.1f, 1, s => s.m_value = 5);
@@ -164,6 +165,13 @@ public static class GameScenes
         Item("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1, 1f, 4, s => s.m_armor = 1f);
         Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, 1, 1f, 1);
         Item("CookedMeat", "$item_cookedmeat", ItemDrop.ItemData.ItemType.Consumable, 20, 0.5f, 1, s => { s.m_food = 30f; s.m_foodStamina = 10f; s.m_foodBurnTime = 1200f; s.m_foodRegen = 2f; });
+        Item("Raspberry", "$item_raspberry", ItemDrop.ItemData.ItemType.Consumable, 50, 1f, 1, s => { s.m_food = 7f; s.m_foodStamina = 20f; s.m_foodBurnTime = 600f; s.m_foodRegen = 1f; });
+        StatusEffect mead = ScriptableObject.CreateInstance<StatusEffect>();
+        mead.name = "Potion_health_minor";
+        mead.m_name = "$item_mead_hp_minor";
+        mead.m_ttl = 300f;
+        mead.m_icon = s_icon;
+        Item("MeadHealthMinor", "$item_mead_hp_minor", ItemDrop.ItemData.ItemType.Consumable, 10, 1f, 1, s => s.m_consumeStatusEffect = mead);
         return s_prefabs.transform;
     }
 

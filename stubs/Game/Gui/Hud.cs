@@ -127,7 +127,7 @@ public class Hud : MonoBehaviour
         UpdateBlackScreen(player, Time.deltaTime);
         if (player == null) return;
         UpdateCrosshair(player, 0f);
-        UpdateStatusEffects(player.GetSEMan().GetStatusEffects());
+        UpdateStatusEffects(new List<StatusEffect>(player.GetSEMan().GetStatusEffects()));
     }
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
