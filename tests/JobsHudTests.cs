@@ -42,7 +42,7 @@ namespace CyriBex.Tests
             p.EatFood(Give(p, "MeadHealthMinor", 2, 2, 2));
             Play.Frames(1, 249.5f);
             Give(p, "Wood", 10, 2, 1);
-            ItemDrop.ItemData sword = Give(p, "SwordIron", 1, 3, 1);
+            ItemDrop.ItemData sword = Give(p, "SwordIron", 1, 3, 0);
             p.EquipItem(sword);
             sword.m_durability = sword.GetMaxDurability() * 0.2f;
             StatusEffect rested = ScriptableObject.CreateInstance<StatusEffect>();
@@ -53,6 +53,7 @@ namespace CyriBex.Tests
             string screen = Play.Screen();
             Assert.Contains("Num: 40 / 100", screen);
             foreach (string strip in new[] { "Food0", "Food1", "Mead0" }) Assert.Contains("Time: 50s", Under(screen, strip));
+            Assert.Contains("CyriBex.WornNum: 4", Under(screen, "HotKeyBar"));
             Assert.Contains("Weight: 22.5/300", screen);
             Assert.Contains("Name: Iron sword", screen);
             Assert.Contains("Num: 8", screen);
@@ -66,6 +67,7 @@ namespace CyriBex.Tests
             screen = Play.Screen();
             Assert.DoesNotContain("CyriBex.Hud", screen);
             Assert.DoesNotContain("CyriBex.MapBase", screen);
+            Assert.DoesNotContain("CyriBex.WornNum", screen);
             Assert.Equal(Hud.instance.m_rootObject.transform, Hud.instance.m_healthBarRoot.parent.parent);
             Set("hud", "true");
             p.UnequipAllItems();

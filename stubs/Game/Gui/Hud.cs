@@ -226,8 +226,19 @@ public class HotkeyBar : MonoBehaviour
 
     public void Awake()
     {
-        m_elementPrefab = GuiParts.Panel(transform, "ElementPrefab");
+        // The element prefab is an asset, not a child of the bar.
+        m_elementPrefab = GuiParts.Add<Button>(null, "ElementPrefab").gameObject;
         m_elementPrefab.SetActive(false);
+        Transform element = m_elementPrefab.transform;
+        GuiParts.Add<Image>(element, "bkg");
+        Transform selected = GuiParts.Panel(element, "selected").transform;
+        GuiParts.Add<Image>(selected, "shadow");
+        GuiParts.Add<Image>(selected, "selected inner");
+        GuiParts.Add<Image>(element, "icon");
+        GuiParts.Add<TextMeshProUGUI>(element, "amount");
+        GuiParts.Add<Image>(element, "equiped");
+        GuiParts.Add<Image>(element, "queued");
+        GuiParts.Add<TextMeshProUGUI>(element, "binding");
     }
 
     public void Update()
@@ -248,9 +259,9 @@ public class HotkeyBar : MonoBehaviour
             go.SetActive(true);
             ((RectTransform)go.transform).anchoredPosition = new Vector2(m_elements.Count * m_elementSpace, 0f);
             var data = new ElementData { m_go = go };
-            data.m_icon = GuiParts.Add<Image>(go.transform, "icon");
-            data.m_amount = GuiParts.Add<TextMeshProUGUI>(go.transform, "amount");
-            data.m_equiped = GuiParts.Panel(go.transform, "equiped");
+            data.m_icon = go.transform.Find("icon").GetComponent<Image>();
+            data.m_amount = go.transform.Find("amount").GetComponent<TMP_Text>();
+            data.m_equiped = go.transform.Find("equiped").gameObject;
             m_elements.Add(data);
         }
         foreach (ElementData e in m_elements) { e.m_used = false; e.m_icon.sprite = null; e.m_amount.text = ""; e.m_equiped.SetActive(false); }
