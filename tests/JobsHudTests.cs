@@ -96,17 +96,21 @@ namespace CyriBex.Tests
             Object.Destroy(eikthyr.gameObject);
             Object.Destroy(elder.gameObject);
 
+            int wood = p.GetInventory().CountItems("$item_wood"), day = EnvMan.instance.GetDay();
+            p.transform.position += new Vector3(6f, 0f, 8f);   // away from the spot where other tests die
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 500f } });
-            Play.Frames(2);
+            Play.Frames(700);
             TombStone[] graves = Object.FindObjectsOfType<TombStone>();
-            Assert.NotEmpty(graves);
-            map.AddPin(Game.instance.GetPlayerProfile().GetDeathPoint(), Minimap.PinType.Death, "$hud_death", true, false);
+            Assert.Contains(graves, grave => grave.m_container.GetInventory().CountItems("$item_wood") == wood);
+            Assert.False(Player.m_localPlayer.IsDead());
+            Assert.Empty(Player.m_localPlayer.GetInventory().GetAllItems());
+            Set("compass_pin_names", "true");
+            Assert.Contains("Name: Day " + day, Under(Play.Screen(), "PinRow"));
+            Set("compass_pin_names", "false");
             foreach (TombStone grave in graves) grave.m_container.GetInventory().RemoveAll();
             Play.Frames(3);
             Assert.DoesNotContain(map.m_pins, pin => pin.m_type == Minimap.PinType.Death);
             map.m_pins.Clear();
-            Play.Frames(700);
-            Assert.False(Player.m_localPlayer.IsDead());
         }
     
         [Fact]

@@ -150,7 +150,7 @@ public class Localization
         "error_alreadyconnected", "Already connected", "error_banned", "You are banned", "error_full", "Server is full",
         "item_sword_iron", "Iron sword", "item_hammer", "Hammer", "item_wood", "Wood", "item_resin", "Resin", "item_feathers", "Feathers", "item_coins", "Coins",
         "item_arrow_fire", "Fire arrow", "item_cape_deerhide", "Deer hide cape", "item_beltstrength", "Megingjord", "item_cookedmeat", "Cooked meat", "item_raspberry", "Raspberries", "item_mead_hp_minor", "Minor healing mead",
-        "msg_inuse", "In use", "msg_newpiece", "New piece", "msg_newrecipe", "New recipe", "msg_added", "Added", "msg_noroom", "No room", "piece_tombstone", "Tombstone", "piece_chestwood", "Wood chest", "biome_meadows", "Meadows" };
+        "msg_inuse", "In use", "msg_newpiece", "New piece", "msg_newrecipe", "New recipe", "msg_added", "Added", "msg_noroom", "No room", "piece_tombstone", "Tombstone", "hud_mapday", "Day", "piece_chestwood", "Wood chest", "biome_meadows", "Meadows" };
 
     public bool SetupLanguage(string language)
     {

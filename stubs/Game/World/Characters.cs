@@ -673,6 +673,7 @@ public class Player : Humanoid
             container.GetInventory().MoveInventoryToGrave(m_inventory);
             TombStone stone = grave.GetComponent<TombStone>();
             stone.Setup(m_playerName, m_playerID);
+            Minimap.instance?.AddPin(transform.position, Minimap.PinType.Death, "$hud_mapday " + EnvMan.instance.GetDay(), true, false);
         }
         if (Game.instance == null) return;
         Game.instance.GetPlayerProfile().m_playerStats[0][PlayerStatType.Deaths] += 1f;

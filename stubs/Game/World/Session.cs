@@ -135,13 +135,19 @@ public class Game : MonoBehaviour
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         if (Player.m_localPlayer != null && !Player.m_localPlayer.IsDead()) return Player.m_localPlayer;
-        if (Player.m_localPlayer != null) Player.m_localPlayer.m_nview.Destroy();
+        bool respawn = Player.m_localPlayer != null;
+        if (respawn)
+        {
+            m_profile.SavePlayerData(Player.m_localPlayer);
+            Player.m_localPlayer.m_nview.Destroy();
+        }
         GameObject go = m_playerPrefab != null ? UnityEngine.Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity) : new GameObject("Player");
         if (go.GetComponent<ZNetView>() == null) go.AddComponent<ZNetView>();
         Player player = go.GetComponent<Player>() ?? go.AddComponent<Player>();
         if (ZNet.instance != null) ZNet.instance.SetCharacterID(player.GetZDOID());
         player.SetLocalPlayer();
         m_profile.LoadPlayerData(player);
+        if (respawn) player.SetHealth(player.GetMaxHealth());
         player.OnSpawned(m_firstSpawn);
         m_firstSpawn = false;
         return player;
