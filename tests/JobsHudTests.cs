@@ -34,10 +34,15 @@ namespace CyriBex.Tests
             p.UnequipAllItems();
             p.GetInventory().RemoveAll();
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 60f } });
-            ItemDrop.ItemData meat = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData.Clone();
-            p.m_foods.Add(new Player.Food { m_name = "CookedMeat", m_item = meat, m_time = 600f, m_health = 30f });
+            // Meat (20 min), raspberries (10 min) and a mead (5 min), each eaten so that all end within a minute.
+            p.EatFood(Give(p, "CookedMeat", 1, 0, 2));
+            Play.Frames(1, 600f);
+            p.EatFood(Give(p, "Raspberry", 1, 1, 2));
+            Play.Frames(1, 300f);
+            p.EatFood(Give(p, "MeadHealthMinor", 2, 2, 2));
+            Play.Frames(1, 249.5f);
             Give(p, "Wood", 10, 2, 1);
-            ItemDrop.ItemData sword = Give(p, "SwordIron", 1, 3, 1);
+            ItemDrop.ItemData sword = Give(p, "SwordIron", 1, 3, 0);
             p.EquipItem(sword);
             sword.m_durability = sword.GetMaxDurability() * 0.2f;
             StatusEffect rested = ScriptableObject.CreateInstance<StatusEffect>();
@@ -47,18 +52,22 @@ namespace CyriBex.Tests
             Play.Frames(70);
             string screen = Play.Screen();
             Assert.Contains("Num: 40 / 100", screen);
-            Assert.Contains("Time: 10m", screen);
-            Assert.Contains("Weight: 21.5/300", screen);
+            foreach (string strip in new[] { "Food0", "Food1", "Mead0" }) Assert.Contains("Time: 50s", Under(screen, strip));
+            Assert.Contains("CyriBex.WornNum: 4", Under(screen, "HotKeyBar"));
+            Assert.Contains("Weight: 22.5/300", screen);
             Assert.Contains("Name: Iron sword", screen);
             Assert.Contains("Num: 8", screen);
             Assert.Contains("CyriBex.MapBase", screen);
             Assert.Contains("Line0: Meadows", Under(screen, "core.status"));
             Assert.Contains("CyriBex.Slot", Under(screen, "Rested"));
+            Play.Frames(60);
+            foreach (string strip in new[] { "Food0", "Food1", "Mead0" }) Assert.Contains("Time: 49s", Under(Play.Screen(), strip));
 
             Set("hud", "false");
             screen = Play.Screen();
             Assert.DoesNotContain("CyriBex.Hud", screen);
             Assert.DoesNotContain("CyriBex.MapBase", screen);
+            Assert.DoesNotContain("CyriBex.WornNum", screen);
             Assert.Equal(Hud.instance.m_rootObject.transform, Hud.instance.m_healthBarRoot.parent.parent);
             Set("hud", "true");
             p.UnequipAllItems();
@@ -87,17 +96,21 @@ namespace CyriBex.Tests
             Object.Destroy(eikthyr.gameObject);
             Object.Destroy(elder.gameObject);
 
+            int wood = p.GetInventory().CountItems("$item_wood"), day = EnvMan.instance.GetDay();
+            p.transform.position += new Vector3(6f, 0f, 8f);   // away from the spot where other tests die
             p.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 500f } });
-            Play.Frames(2);
+            Play.Frames(700);
             TombStone[] graves = Object.FindObjectsOfType<TombStone>();
-            Assert.NotEmpty(graves);
-            map.AddPin(Game.instance.GetPlayerProfile().GetDeathPoint(), Minimap.PinType.Death, "$hud_death", true, false);
+            Assert.Contains(graves, grave => grave.m_container.GetInventory().CountItems("$item_wood") == wood);
+            Assert.False(Player.m_localPlayer.IsDead());
+            Assert.Empty(Player.m_localPlayer.GetInventory().GetAllItems());
+            Set("compass_pin_names", "true");
+            Assert.Contains("Name: Day " + day, Under(Play.Screen(), "PinRow"));
+            Set("compass_pin_names", "false");
             foreach (TombStone grave in graves) grave.m_container.GetInventory().RemoveAll();
             Play.Frames(3);
             Assert.DoesNotContain(map.m_pins, pin => pin.m_type == Minimap.PinType.Death);
             map.m_pins.Clear();
-            Play.Frames(700);
-            Assert.False(Player.m_localPlayer.IsDead());
         }
     
         [Fact]
