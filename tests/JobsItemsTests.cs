@@ -253,6 +253,11 @@ namespace CyriBex.Tests
                 && ZDOExtraData.s_saveByteArrays.ContainsKey(zdo.m_uid));
             ZDOMan.instance.m_saveData = null;
             ZDOExtraData.ClearSave();
+            ZDOID id = chest.m_nview.GetZDO().m_uid;
+            Play.Restart();
+            chest = ZNetScene.instance.FindInstance(id).GetComponent<Container>();
+            Assert.Equal(new[] { "MW_JobsRelic x3", "Wood x7" }, chest.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack).OrderBy(s => s));
+            ZNetScene.instance.Destroy(chest.gameObject);
         }
 
         private static void SiblingBag(bool on)

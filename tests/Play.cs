@@ -52,6 +52,15 @@ namespace CyriBex.Tests
             return FejdStartup.instance;
         }
 
+        /// <summary>The world saved and opened again as a new host process would: back on the title screen, with no
+        /// session id (each process makes its own), then in the world.</summary>
+        public static Player Restart()
+        {
+            Title();
+            ZNet.m_uid = 0L;
+            return World();
+        }
+
         /// <summary>In a world with the local player: from the title screen, a character and a world are made
         /// if none exist, then started, through the title screen's own methods.</summary>
         public static Player World()

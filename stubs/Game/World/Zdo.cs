@@ -293,7 +293,8 @@ public class ZDO
     }
 
     public void Deserialize(ZPackage pkg) => Read(pkg);
-    public void Load(ZPackage pkg, int version) => Read(pkg);
+    // A saved owner was a session of an earlier run: loaded objects start without one.
+    public void Load(ZPackage pkg, int version) { Read(pkg); m_owner = 0L; }
 
     void Read(ZPackage pkg)
     {
