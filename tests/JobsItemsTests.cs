@@ -329,13 +329,15 @@ namespace CyriBex.Tests
             Assert.True(InventoryPersistence.Retire(player, "kept:jobs.stash", kept.Id, kept.Item.m_stack));
         }
 
-        /// <summary>A sibling in this assembly (the hosts load it from their plug-in folder): on the server it places a
-        /// chest of wood by the player; on a client it asks for every chest it sees through ContainerAccess.Prepare.</summary>
+        /// <summary>A sibling in this assembly (the hosts load it from their plug-in folder): on the server it places two
+        /// chests of wood by the player and, at quit, tells how many have no owner; on a client it asks the server to give
+        /// the chests an identity, then asks for them through ContainerAccess.Prepare.</summary>
         [BepInPlugin("jobs.items.chests", "Chest Sibling", "1.0.0")]
         public class ChestSibling : BaseUnityPlugin
         {
             private string _role;
             private bool _done;
+            private Container[] _chests;
 
             private void Awake() => _role = Config.Bind("Test", "Chests", "", "place or take").Value;
 
@@ -344,17 +346,31 @@ namespace CyriBex.Tests
                 if (_done || _role == "" || ZNetScene.instance == null || Player.m_localPlayer == null) return;
                 if (_role == "place")
                 {
-                    Chest(Player.m_localPlayer.transform.position + new Vector3(2f, 0f, 0f)).GetInventory().AddItem(Item("Wood", 5));
+                    _chests = new[] { 2f, -2f }.Select(x => Chest(Player.m_localPlayer.transform.position + new Vector3(x, 0f, 0f))).ToArray();
+                    foreach (Container chest in _chests) chest.GetInventory().AddItem(Item("Wood", 5));
                     _done = true;
                     Debug.Log("jobs.items placed a chest");
+                    return;
+                }
+                ZDO[] seen = Object.FindObjectsOfType<Container>().Select(c => c.m_nview?.GetZDO()).Where(z => z != null).ToArray();
+                if (seen.Length < 2 || seen.Any(z => StableObjectId.Read(z) == 0L))
+                {
+                    if (Time.frameCount % 30 == 0) foreach (ZDO zdo in seen) StableObjectId.Request(zdo);
                     return;
                 }
                 foreach (Container chest in Object.FindObjectsOfType<Container>())
                     if (chest.m_nview?.GetZDO() != null && ContainerAccess.Prepare(chest, true))
                     {
                         _done = true;
-                        Debug.Log("jobs.items chest handed over: owner " + chest.m_nview.IsOwner() + ", " + string.Join(",", chest.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " x" + i.m_stack)));
+                        Debug.Log("jobs.items chest handed over: owner " + chest.m_nview.IsOwner() + ", " + string.Join(",", chest.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " x" + i.m_stack))
+                            + "; chests with an identity: " + seen.Length);
+                        break;
                     }
+            }
+
+            private void OnApplicationQuit()
+            {
+                if (_chests != null) Debug.Log("jobs.items chests without an owner: " + _chests.Count(c => !c.m_nview.GetZDO().HasOwner()));
             }
         }
 
@@ -407,7 +423,8 @@ namespace CyriBex.Tests
                 foreach (Process p in new[] { client, server }) if (p != null) { if (!p.HasExited) p.Kill(true); p.WaitForExit(); }
             }
             Assert.Contains("jobs.items placed a chest", Read(0));
-            Assert.Contains("jobs.items chest handed over: owner True, $item_wood x5", Read(1));
+            Assert.Contains("jobs.items chest handed over: owner True, $item_wood x5; chests with an identity: 2", Read(1));
+            Assert.Contains("jobs.items chests without an owner: 2", Read(0));
         }
 
         [Fact]

@@ -531,7 +531,8 @@ public class Player : Humanoid
         if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID); m_nview.GetZDO().Set(ZDOVars.s_playerName, name); }
     }
 
-    public long GetPlayerID() => m_playerID;
+    // Only the local player has m_playerID; a remote player's id comes with its object.
+    public long GetPlayerID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, m_playerID) : m_playerID;
     public override string GetHoverName() => m_playerName;
     public override bool IsPVPEnabled() => m_pvp;
 

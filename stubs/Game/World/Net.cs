@@ -672,6 +672,8 @@ public class ZNet : MonoBehaviour
         if (!m_peers.Remove(peer)) return;
         m_routedRpc.RemovePeer(peer);
         m_zdoMan.m_peers.Remove(peer);
+        // The server releases what the departed peer owned.
+        if (m_isServer) foreach (ZDO zdo in m_zdoMan.m_objectsByID.Values) if (zdo.GetOwner() == peer.m_uid) zdo.SetOwner(0L);
         peer.Dispose();
         if (m_isServer && peer.IsReady()) SendPlayerList();
     }
