@@ -349,7 +349,7 @@ namespace CyriBex.Tests
                     _chests = new[] { 2f, -2f }.Select(x => Chest(Player.m_localPlayer.transform.position + new Vector3(x, 0f, 0f))).ToArray();
                     foreach (Container chest in _chests) chest.GetInventory().AddItem(Item("Wood", 5));
                     _done = true;
-                    Debug.Log("jobs.items placed a chest");
+                    Debug.Log("jobs.items placed the chests");
                     return;
                 }
                 ZDO[] seen = Object.FindObjectsOfType<Container>().Select(c => c.m_nview?.GetZDO()).Where(z => z != null).ToArray();
@@ -422,7 +422,7 @@ namespace CyriBex.Tests
             {
                 foreach (Process p in new[] { client, server }) if (p != null) { if (!p.HasExited) p.Kill(true); p.WaitForExit(); }
             }
-            Assert.Contains("jobs.items placed a chest", Read(0));
+            Assert.Contains("jobs.items placed the chests", Read(0));
             Assert.Contains("jobs.items chest handed over: owner True, $item_wood x5; chests with an identity: 2", Read(1));
             Assert.Contains("jobs.items chests without an owner: 2", Read(0));
         }
