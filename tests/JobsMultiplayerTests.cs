@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -176,17 +177,17 @@ namespace CyriBex.Tests
         }
 
         [Fact]
-        public void AChestsStableIdentityOutlivesAWorldSaveAndReload()
+        public void AChestsABedsAndAPortalsStableIdentitiesOutliveAWorldSaveAndANewProcess()
         {
             Player player = Play.World();
-            Vector3 at = player.transform.position + new Vector3(4f, 0f, 0f);
-            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity);
+            string[] pieces = { "piece_chest_wood", "bed", "portal_wood" };
+            GameObject[] placed = pieces.Select((name, i) => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(name),
+                player.transform.position + new Vector3(4f, 0f, 2f * i), Quaternion.identity)).ToArray();
             Play.Frames();
-            long token = StableObjectId.Ensure(chest.GetComponent<ZNetView>().GetZDO());
-            Assert.NotEqual(0L, token);
-            Play.Title();
-            Play.World();
-            Assert.Equal(at, StableObjectId.Resolve(token)?.GetPosition());
+            long[] tokens = placed.Select(piece => StableObjectId.Ensure(piece.GetComponent<ZNetView>().GetZDO())).ToArray();
+            Assert.DoesNotContain(0L, tokens);
+            Play.Restart();
+            Assert.Equal(pieces.Select(name => (int?)name.GetStableHashCode()), tokens.Select(token => StableObjectId.Resolve(token)?.GetPrefab()));
             Play.Title();
         }
     }

@@ -139,13 +139,11 @@ public static class GameScenes
         proxy.transform.SetParent(s_prefabs.transform, false);
         proxy.AddComponent<ZNetView>().m_persistent = true;
         proxy.AddComponent<LocationProxy>();
-        GameObject chest = new GameObject("piece_chest_wood");
-        chest.transform.SetParent(s_prefabs.transform, false);
-        chest.AddComponent<ZNetView>().m_persistent = true;
-        chest.AddComponent<Piece>().m_name = "$piece_chestwood";
-        Container box = chest.AddComponent<Container>();
+        Container box = Piece("piece_chest_wood", "$piece_chestwood").AddComponent<Container>();
         box.m_name = "$piece_chestwood";
         box.m_width = 5;
+        Piece("bed", "$piece_bed").AddComponent<Bed>();
+        Piece("portal_wood", "$piece_portal").AddComponent<TeleportWorld>();
         GameObject grave = new GameObject("Player_tombstone");
         grave.transform.SetParent(s_prefabs.transform, false);
         grave.AddComponent<ZNetView>().m_persistent = true;
@@ -165,6 +163,16 @@ public static class GameScenes
         Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, 1, 1f, 1);
         Item("CookedMeat", "$item_cookedmeat", ItemDrop.ItemData.ItemType.Consumable, 20, 0.5f, 1, s => { s.m_food = 30f; s.m_foodStamina = 10f; s.m_foodBurnTime = 1200f; s.m_foodRegen = 2f; });
         return s_prefabs.transform;
+    }
+
+    // A building piece saved with the world.
+    static GameObject Piece(string prefab, string name)
+    {
+        GameObject go = new GameObject(prefab);
+        go.transform.SetParent(s_prefabs.transform, false);
+        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<Piece>().m_name = name;
+        return go;
     }
 
     // A log bench seating two, kept outside the networked prefabs.
