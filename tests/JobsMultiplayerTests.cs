@@ -159,6 +159,22 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void AClientTheServerListsAsAdminLocksARowAndRevokesAnOfflineAdminWhileAnUnlistedOneIsRefused()
+        {
+            foreach (bool listed in new[] { true, false })
+            {
+                Side server = NewSide(), client = NewSide();
+                Directory.CreateDirectory(server.Saves);
+                File.WriteAllLines(Path.Combine(server.Saves, "adminlist.txt"), listed ? new[] { "Steam_76561190000000002", "Steam_76561190000000003" } : new[] { "Steam_76561190000000003" });
+                Run(server, "", client, "600 join <address> --joined \"press F8; click HUD; click Setting compass/Slot/Authority/CyriBex.LockButton; "
+                    + "click Server; wait 1; click Steam_76561190000000003 > Slot/CyriBex.Toggle; wait 1\"");
+                string permissions = Path.Combine(server.Config, "cyribex.permissions.txt");
+                Assert.Equal(listed, File.Exists(permissions) && File.ReadAllText(permissions).Contains("core.compass\tAdmins"));
+                Assert.Equal(listed, !File.ReadAllLines(Path.Combine(server.Saves, "adminlist.txt")).Contains("Steam_76561190000000003"));
+            }
+        }
+
+        [Fact]
         public void AnotherPluginsEntryListedForSharingArrivesOnTheClient()
         {
             Side server = NewSide(shared: "from-server"), client = NewSide();

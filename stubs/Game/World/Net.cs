@@ -19,15 +19,18 @@ public interface ISocket
     void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec);
 }
 
-public class ZSteamSocket : ISocket
+// The game's default connection, carrying the loopback transport; its host name is the remote account.
+public class ZSteamSocket : ISocket, IDisposable
 {
-    public string m_hostName = "";
-    public bool IsConnected() => true;
-    public void Send(ZPackage pkg) { }
-    public ZPackage Recv() => null;
-    public string GetHostName() => m_hostName;
+    readonly ZTcpSocket m_socket;
+    public ZSteamSocket(ZTcpSocket socket) { m_socket = socket; }
+    public bool IsConnected() => m_socket.IsConnected();
+    public void Send(ZPackage pkg) => m_socket.Send(pkg);
+    public ZPackage Recv() => m_socket.Recv();
+    public string GetHostName() => m_socket.GetHostName();
     public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
-    { localQuality = remoteQuality = outByteSec = inByteSec = 0f; ping = 0; }
+        => m_socket.GetConnectionQuality(out localQuality, out remoteQuality, out ping, out outByteSec, out inByteSec);
+    public void Dispose() => m_socket.Dispose();
 }
 
 public class ZPackage
@@ -413,7 +416,7 @@ public class ZNet : MonoBehaviour
     public static bool m_openServer;
     public static bool m_loadError;
     public static World m_world;
-    public static OnlineBackendType m_onlineBackend = OnlineBackendType.None;
+    public static OnlineBackendType m_onlineBackend = OnlineBackendType.Steamworks;
     public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
     public static long m_uid;
     public static string m_serverHost = "";
@@ -498,13 +501,13 @@ public class ZNet : MonoBehaviour
             for (ZTcpSocket socket = m_listener.Accept(); socket != null; socket = m_listener.Accept())
             {
                 ZLog.Log("Connection from " + socket.GetAddress());
-                OnNewConnection(new ZNetPeer(socket, false));
+                OnNewConnection(new ZNetPeer(new ZSteamSocket(socket), false));
             }
         if (m_connecting != null && !m_connecting.IsConnecting())
         {
             ZTcpSocket socket = m_connecting;
             m_connecting = null;
-            if (socket.IsConnected()) OnNewConnection(new ZNetPeer(socket, true));
+            if (socket.IsConnected()) OnNewConnection(new ZNetPeer(new ZSteamSocket(socket), true));
             else ConnectionLost(ConnectionStatus.ErrorConnectFailed);
         }
         foreach (ZNetPeer peer in m_peers.ToArray())
