@@ -222,7 +222,6 @@ public class HotkeyBar : MonoBehaviour
     public float m_elementSpace = 70f;
     public List<ElementData> m_elements = new List<ElementData>();
     public List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
-    public int m_selected;
 
     public void Awake()
     {

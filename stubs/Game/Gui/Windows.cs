@@ -188,39 +188,16 @@ public abstract class PopupBase
 {
 }
 
-public class WarningPopup : PopupBase
-{
-    public string m_header;
-    public string m_text;
-    public Action m_okCallback;
-
-    public WarningPopup(string header, string text, Action okCallback) { m_header = header; m_text = text; m_okCallback = okCallback; }
-}
-
-public class YesNoPopup : PopupBase
-{
-    public string m_header;
-    public string m_text;
-    public Action m_yesCallback;
-    public Action m_noCallback;
-
-    public YesNoPopup(string header, string text, Action yesCallback, Action noCallback) { m_header = header; m_text = text; m_yesCallback = yesCallback; m_noCallback = noCallback; }
-}
-
 public class UnifiedPopup : MonoBehaviour
 {
     public static UnifiedPopup instance;
     public GameObject popupUIParent;
-    public TMP_Text headerText;
-    public TMP_Text bodyText;
     public Stack<PopupBase> popupStack = new Stack<PopupBase>();
 
     public void Awake()
     {
         instance = this;
         popupUIParent = GuiParts.Panel(transform, "PopupUI");
-        headerText = GuiParts.Add<TextMeshProUGUI>(popupUIParent.transform, "Header");
-        bodyText = GuiParts.Add<TextMeshProUGUI>(popupUIParent.transform, "Body");
         popupUIParent.SetActive(false);
     }
 
@@ -228,22 +205,7 @@ public class UnifiedPopup : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.popupUIParent.activeSelf;
 
-    public static void Push(PopupBase popup) { if (instance != null) { instance.popupStack.Push(popup); instance.Show(); } }
-
-    public static void Pop()
-    {
-        if (instance == null || instance.popupStack.Count == 0) return;
-        instance.popupStack.Pop();
-        if (instance.popupStack.Count > 0) instance.Show(); else instance.popupUIParent.SetActive(false);
-    }
-
-    public void Show()
-    {
-        PopupBase top = popupStack.Peek();
-        headerText.text = top is WarningPopup w ? w.m_header : top is YesNoPopup y ? y.m_header : "";
-        bodyText.text = top is WarningPopup w2 ? w2.m_text : top is YesNoPopup y2 ? y2.m_text : "";
-        popupUIParent.SetActive(true);
-    }
+    public void Show() => popupUIParent.SetActive(true);
 }
 
 public class AchievementUnlockPopup : MonoBehaviour

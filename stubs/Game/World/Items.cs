@@ -120,9 +120,7 @@ public class ItemDrop : MonoBehaviour
         public int GetValue() => m_shared.m_value * m_stack;
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetArmor() => GetArmor(m_quality, m_worldLevel);
         public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Math.Max(0, quality - 1) * m_shared.m_armorPerLevel + worldLevel * 2f;
-        public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
         public HitData.DamageTypes GetDamage(int quality, float worldLevel)
         {
             HitData.DamageTypes damage = m_shared.m_damages.Clone();
@@ -131,10 +129,8 @@ public class ItemDrop : MonoBehaviour
         }
         public float GetBaseBlockPower() => GetBaseBlockPower(m_quality);
         public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
-        public float GetBlockPower(float skillFactor) => GetBlockPower(m_quality, skillFactor);
         public float GetBlockPower(int quality, float skillFactor) => GetBaseBlockPower(quality) * (1f + skillFactor * 0.5f);
         public float GetBlockPowerTooltip(int quality) => GetBlockPower(quality, Player.m_localPlayer != null ? Player.m_localPlayer.GetSkillFactor(Skills.SkillType.Blocking) : 0f);
-        public float GetDeflectionForce() => GetDeflectionForce(m_quality);
         public float GetDeflectionForce(int quality) => m_shared.m_deflectionForce + Math.Max(0, quality - 1) * m_shared.m_deflectionForcePerLevel;
         public string GetChainTooltip(int quality, float skillLevel) => "";
         public string GetProjectileTooltip(int itemQuality) => "";
@@ -300,7 +296,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -830,7 +825,6 @@ public class TombStone : MonoBehaviour
     }
 
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
-    public bool IsOwner() => Game.instance != null && GetOwner() == Game.instance.GetPlayerProfile().GetPlayerID();
 
     public void Update() => UpdateDespawn();
 
@@ -844,7 +838,6 @@ public class TombStone : MonoBehaviour
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public Sprite m_icon;
 }
 
 public class Piece : MonoBehaviour
@@ -934,7 +927,6 @@ public class Beehive : MonoBehaviour
 
 public class Chair : MonoBehaviour
 {
-    public string m_name = "Chair";
     public Transform m_attachPoint;
     public string m_attachAnimation = "attach_chair";
 }

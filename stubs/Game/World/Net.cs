@@ -45,8 +45,6 @@ public class ZPackage
     public void Write(ZPackage pkg) { Write(pkg.GetArray()); }
     public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
     public void Write(byte value) => m_writer.Write(value);
-    public void Write(sbyte value) => m_writer.Write(value);
-    public void Write(char value) => m_writer.Write(value);
     public void Write(short value) => m_writer.Write(value);
     public void Write(ushort value) => m_writer.Write(value);
     public void Write(int value) => m_writer.Write(value);
@@ -60,7 +58,6 @@ public class ZPackage
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
     public void Write(Vector2i v) { m_writer.Write(v.x); m_writer.Write(v.y); }
-    public void Write(Vector2s v) { m_writer.Write(v.x); m_writer.Write(v.y); }
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
     public void WriteCompressed(ZPackage pkg)
     {
@@ -73,8 +70,6 @@ public class ZPackage
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public short ReadShort() => m_reader.ReadInt16();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
@@ -180,15 +175,12 @@ public class ZRpc : IDisposable
     public ZRpc(ISocket socket) { m_socket = socket; }
     public ZRpc() { }
 
-    public bool IsConnected() => m_socket == null || m_socket.IsConnected();
     public void Dispose() { m_functions.Clear(); m_socket = null; }
 
     void Add(string name, Delegate d, params Type[] types) { int h = name.GetStableHashCode(); m_functions[h] = d; m_types[h] = types; }
     public void Register(string name, Action<ZRpc> f) => Add(name, f);
     public void Register<T>(string name, Action<ZRpc, T> f) => Add(name, f, typeof(T));
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => Add(name, f, typeof(T), typeof(U));
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
-    public void Register<T, U, V, W>(string name, Action<ZRpc, T, U, V, W> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(W));
     public void Unregister(string name) { int h = name.GetStableHashCode(); m_functions.Remove(h); m_types.Remove(h); }
 
     public void Invoke(string method, params object[] parameters)
@@ -283,11 +275,8 @@ public class ZRoutedRpc
     public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
 
     void Add(string name, Delegate d, params Type[] types) => m_functions[name.GetStableHashCode()] = new RoutedMethod { m_action = d, m_types = types };
-    public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
-    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(W));
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
@@ -368,7 +357,6 @@ public class SyncedList
     // The live list: a caller edits it and then saves.
     public List<string> GetList() => m_list;
     public bool Contains(string s) => m_list.Contains(s);
-    public void Add(string s) { if (!m_list.Contains(s)) { m_list.Add(s); Save(); } }
     public void Remove(string s) { if (m_list.Remove(s)) Save(); }
 
     public void Save()

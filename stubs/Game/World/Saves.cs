@@ -100,7 +100,6 @@ public static class FileHelpers
         _ => "$file_source_unknown"
     };
 
-    public static bool Exists(string path, FileSource source) => File.Exists(path);
     public static void Delete(string path, FileSource source) => File.Delete(path);
 }
 

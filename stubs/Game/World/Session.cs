@@ -31,8 +31,6 @@ namespace Splatform
             m_userID = (filter ? userID * FilterKey : userID).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public bool IsValid => !string.IsNullOrEmpty(m_platform.m_name) && !string.IsNullOrEmpty(m_userID);
-
         // The filtered form hides an account number (top byte 0 or 1) behind a reversible multiplication.
         public static PlatformUserID FilterPlatformUserID(PlatformUserID user)
             => ulong.TryParse(user.m_userID, out ulong number) && !IsPlatformUserIDNumberFiltered(user) ? new PlatformUserID(user.m_platform, number, true) : user;
@@ -50,8 +48,6 @@ namespace Splatform
         public bool Equals(PlatformUserID other) => m_platform == other.m_platform && m_userID == other.m_userID;
         public override bool Equals(object obj) => obj is PlatformUserID other && Equals(other);
         public override int GetHashCode() => m_platform.GetHashCode() ^ (m_userID ?? "").GetHashCode();
-        public static bool operator ==(PlatformUserID a, PlatformUserID b) => a.Equals(b);
-        public static bool operator !=(PlatformUserID a, PlatformUserID b) => !a.Equals(b);
         public override string ToString() => m_platform + "_" + m_userID;
     }
 }
@@ -272,8 +268,6 @@ public class ServerMatchmakingData
     public string m_serverName = "";
     public string m_gameVersion = "";
     public uint m_networkVersion;
-    public uint m_playerCount;
-    public uint m_playerLimit;
     public bool m_isPasswordProtected;
     public bool m_isCrossplay;
     public bool m_online;

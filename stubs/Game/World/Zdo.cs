@@ -23,9 +23,7 @@ public struct Vector2i
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
-    public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
-    public override bool Equals(object obj) => obj is Vector2i other && this == other;
+    public override bool Equals(object obj) => obj is Vector2i other && x == other.x && y == other.y;
     public override int GetHashCode() => x * 65536 + y;
     public override string ToString() => "(" + x + ", " + y + ")";
 }
@@ -101,7 +99,6 @@ public static class ZDOExtraData
     public static bool Set(ZDOID id, int hash, byte[] value) => Put(s_byteArrays, id, hash, value);
     public static bool GetFloat(ZDOID id, int hash, out float value) => Get(s_floats, id, hash, out value);
     public static bool GetVec3(ZDOID id, int hash, out Vector3 value) => Get(s_vec3, id, hash, out value);
-    public static bool GetQuaternion(ZDOID id, int hash, out Quaternion value) => Get(s_quats, id, hash, out value);
     public static bool GetInt(ZDOID id, int hash, out int value) => Get(s_ints, id, hash, out value);
     public static bool GetLong(ZDOID id, int hash, out long value) => Get(s_longs, id, hash, out value);
     public static bool GetString(ZDOID id, int hash, out string value) => Get(s_strings, id, hash, out value);
@@ -241,24 +238,16 @@ public class ZDO
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => ZDOExtraData.GetFloat(m_uid, hash, out float v) ? v : defaultValue;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => ZDOExtraData.GetVec3(m_uid, hash, out Vector3 v) ? v : defaultValue;
     public bool GetVec3(int hash, out Vector3 value) => ZDOExtraData.GetVec3(m_uid, hash, out value);
     public bool GetVec3(string name, out Vector3 value) => GetVec3(name.GetStableHashCode(), out value);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => ZDOExtraData.GetQuaternion(m_uid, hash, out Quaternion v) ? v : defaultValue;
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => ZDOExtraData.GetInt(m_uid, hash, out int v) ? v : defaultValue;
-    public bool GetInt(int hash, out int value) => ZDOExtraData.GetInt(m_uid, hash, out value);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => ZDOExtraData.GetLong(m_uid, hash, out long v) ? v : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => ZDOExtraData.GetInt(m_uid, hash, out int v) ? v != 0 : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => ZDOExtraData.GetString(m_uid, hash, out string v) ? v : defaultValue;
-    public bool GetString(int hash, out string value) => ZDOExtraData.GetString(m_uid, hash, out value);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => ZDOExtraData.GetByteArray(m_uid, hash, out byte[] v) ? v : defaultValue;
-    public ZDOID GetZDOID(string name) => new ZDOID(GetLong(name + "_u"), (uint)GetLong(name + "_i"));
     public bool RemoveInt(int hash) => ZDOExtraData.Remove(m_uid, hash);
     public void RemoveByteArray(int hash) { if (ZDOExtraData.Remove(m_uid, hash)) IncreaseDataRevision(); }
 
@@ -584,15 +573,11 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.m_uid != ZDOID.None;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public void ClaimOwnership() { if (!IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     void Add(string name, Delegate d, params Type[] types) => m_functions[name.GetStableHashCode()] = new ZRoutedRpc.RoutedMethod { m_action = d, m_types = types };
-    public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
-    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(W));
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)
@@ -734,8 +719,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
-    public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
 
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
 }

@@ -194,5 +194,5 @@ namespace UnityEngine.Rendering
 namespace UnityEngine.TextCore.LowLevel
 {
     // src names this namespace in a using; nothing in it is called.
-    public enum GlyphRenderMode { SDFAA = 4165 }
+    public enum GlyphRenderMode { }
 }

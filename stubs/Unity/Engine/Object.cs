@@ -52,14 +52,6 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.m_dontDestroy = true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            T first = null;
-            foreach (Object o in s_live)
-                if (o is T t && Found(o, includeInactive) && (first is null || o.m_id < first.m_id)) first = t;
-            return first;
-        }
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
@@ -469,11 +461,6 @@ namespace UnityEngine
         {
             if (routine == null || !m_coroutines.Remove(routine)) return;
             routine.m_done = true;
-        }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in m_coroutines.ToArray())
-                if (c.m_root == routine) StopCoroutine(c);
         }
         public void StopAllCoroutines()
         {

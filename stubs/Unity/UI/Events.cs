@@ -10,7 +10,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { _calls.Add(call); }
-        public void RemoveListener(UnityAction call) { _calls.Remove(call); }
         public void Invoke()
         {
             foreach (UnityAction call in _calls.ToArray()) call();

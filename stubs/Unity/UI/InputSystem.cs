@@ -177,7 +177,6 @@ namespace UnityEngine.InputSystem.Controls
         public virtual bool isPressed { get { return _down; } }
         public virtual bool wasPressedThisFrame { get { return Edge() == Time.frameCount && _down; } }
         public virtual bool wasReleasedThisFrame { get { return Edge() == Time.frameCount && !_down; } }
-        public float ReadValue() { return isPressed ? 1f : 0f; }
     }
 
     public class KeyControl : ButtonControl

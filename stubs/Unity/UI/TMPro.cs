@@ -276,7 +276,6 @@ namespace TMPro
     {
         public class OptionData
         {
-            public OptionData(string text) { this.text = text; }
             public string text;
         }
 
@@ -294,8 +293,6 @@ namespace TMPro
             get { return _value; }
             set { Set(value, true); }
         }
-
-        public void SetValueWithoutNotify(int input) { Set(input, false); }
 
         private void Set(int input, bool notify)
         {
