@@ -9,7 +9,7 @@ public class Minimap : MonoBehaviour
 {
     public enum MapMode { None, Small, Large }
 
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
+    public enum PinType { Icon0, Icon1, Icon2, Death = 4, Shout = 7, Player = 10, Ping = 12 }
 
     public class PinData
     {

@@ -129,7 +129,7 @@ public class TabHandler : MonoBehaviour
 }
 
 public enum WorldPresets { Default, Casual, Easy, Normal, Hard, Hardcore, Immersive, Hammer }
-public enum WorldModifiers { Combat, DeathPenalty, Resources, Raids, Portals }
+public enum WorldModifiers { }
 
 public static class WorldModifiersExtensions
 {

@@ -5,8 +5,8 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+    public enum DamageModifier { Normal, Ignore }
+    public enum HitType { Fall = 3, Drowning, Burning, Poisoned = 7, Water, Smoke, Impact = 11 }
 
     [Flags]
     public enum DamageType { Damage = 0, Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
@@ -83,9 +83,8 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9,
-        BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103,
-        Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999
+        Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9,
+        BloodMagic = 10, Unarmed = 11, Pickaxes = 12, Crossbows = 14, Fishing = 104
     }
 
     public float m_DeathLowerFactor = 0.25f;
@@ -137,13 +136,13 @@ public class Attack
 public static class Heightmap
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { None = 0, Meadows = 1 }
 }
 
 public class StatusEffect : ScriptableObject
 {
     [Flags]
-    public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4 }
+    public enum StatusAttribute { None = 0 }
 
     public string m_name = "";
     public string m_category = "";

@@ -9,9 +9,9 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16,
-            Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24
+            Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
+            Ammo = 9, Legs = 11, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16,
+            Shoulder = 17, Utility = 18, Tool = 19, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24
         }
 
         public class SharedData
@@ -842,8 +842,8 @@ public class CraftingStation : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public enum PieceCategory { }
+    public enum ComfortGroup { }
 
     public class Requirement
     {
@@ -958,5 +958,5 @@ public class Trader : MonoBehaviour
 
 public class Talker : MonoBehaviour
 {
-    public enum Type { Whisper, Normal, Shout, Ping }
+    public enum Type { Shout, Ping }
 }

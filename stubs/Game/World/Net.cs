@@ -8,7 +8,7 @@ using GUIFramework;
 using TMPro;
 using UnityEngine;
 
-public enum OnlineBackendType { None, Steamworks, PlayFab, CustomSocket }
+public enum OnlineBackendType { None, Steamworks }
 
 public interface ISocket
 {
@@ -383,7 +383,7 @@ public static class Version
 
 public class ZNet : MonoBehaviour
 {
-    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull }
+    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword }
 
     public struct PlayerInfo
     {

@@ -25,7 +25,7 @@ public static class StringExtensionMethods
 
 public static class Utils
 {
-    public enum IterativeSearchType { DepthFirst, BreadthFirst }
+    public enum IterativeSearchType { DepthFirst }
 
     public static string s_saveDataPath;
 
@@ -49,28 +49,12 @@ public static class Utils
 
     public static Transform FindChild(Transform aParent, string aName, IterativeSearchType searchType = IterativeSearchType.DepthFirst)
     {
-        if (searchType == IterativeSearchType.DepthFirst)
+        for (int i = 0; i < aParent.childCount; i++)
         {
-            for (int i = 0; i < aParent.childCount; i++)
-            {
-                Transform child = aParent.GetChild(i);
-                if (child.name == aName) return child;
-                Transform found = FindChild(child, aName, searchType);
-                if (found != null) return found;
-            }
-            return null;
-        }
-        Queue<Transform> queue = new Queue<Transform>();
-        queue.Enqueue(aParent);
-        while (queue.Count > 0)
-        {
-            Transform t = queue.Dequeue();
-            for (int i = 0; i < t.childCount; i++)
-            {
-                Transform child = t.GetChild(i);
-                if (child.name == aName) return child;
-                queue.Enqueue(child);
-            }
+            Transform child = aParent.GetChild(i);
+            if (child.name == aName) return child;
+            Transform found = FindChild(child, aName, searchType);
+            if (found != null) return found;
         }
         return null;
     }
@@ -246,7 +230,7 @@ public static class SaveSystem
 
 public class World
 {
-    public enum SaveDataError { None, BadVersion, LoadError, Corrupt, MissingMeta, MissingDB }
+    public enum SaveDataError { None, Corrupt, MissingMeta }
 
     public string m_name = "";
     public string m_worldName = "";
@@ -313,7 +297,7 @@ public class World
     }
 }
 
-public enum PlayerStatType { Deaths, EnemyKills, BossKills, TimeInBase, TimeOutOfBase, ItemsPickedUp, Builds, Crafts, Jumps }
+public enum PlayerStatType { Deaths, EnemyKills, BossKills, TimeInBase, TimeOutOfBase }
 
 public class PlayerProfile
 {

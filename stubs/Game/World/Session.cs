@@ -236,7 +236,7 @@ public class LocationProxy : MonoBehaviour
 {
 }
 
-public enum ServerJoinDataType { None, Dedicated, SteamUser, PlayFabUser }
+public enum ServerJoinDataType { None, Dedicated }
 
 public struct ServerJoinData : IEquatable<ServerJoinData>
 {

@@ -162,7 +162,7 @@ public class WorldGenerator
     public float GetHeight(Vector3 point) => 0f;
 }
 
-public enum UGCType { CharacterName, WorldName, ServerName, Text, Chat }
+public enum UGCType { CharacterName }
 
 public static class CensorShittyWords
 {

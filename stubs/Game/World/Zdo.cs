@@ -57,7 +57,7 @@ public class ZDOConnectionHashData
 // Values of all objects, by object id and key hash.
 public static class ZDOExtraData
 {
-    public enum Type { Float, Vec3, Quat, Int, Long, String, ByteArray }
+    public enum Type { Float, Vec3, Quat, Int, Long, String }
 
     public static Dictionary<ZDOID, BinarySearchDictionary<int, float>> s_floats = new();
     public static Dictionary<ZDOID, BinarySearchDictionary<int, Vector3>> s_vec3 = new();
@@ -122,7 +122,7 @@ public static class ZDOExtraData
         System.Collections.IDictionary table = type switch
         {
             Type.Float => s_floats, Type.Vec3 => s_vec3, Type.Quat => s_quats, Type.Int => s_ints,
-            Type.Long => s_longs, Type.String => s_strings, _ => s_byteArrays
+            Type.Long => s_longs, _ => s_strings
         };
         List<ZDOID> ids = new List<ZDOID>();
         foreach (System.Collections.DictionaryEntry entry in table)
@@ -183,7 +183,7 @@ public static class ZDOVars
 
 public class ZDO
 {
-    public enum ObjectType : byte { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType : byte { }
 
     public ZDOID m_uid = ZDOID.None;
     public bool Persistent;
@@ -725,8 +725,5 @@ public class ZoneSystem : MonoBehaviour
 
 public enum GlobalKeys
 {
-    PlayerDamage, EnemyDamage, WorldLevel, EventRate, ResourceRate, StaminaRate, MoveStaminaRate, StaminaRegenRate,
-    SkillGainRate, SkillReductionRate, EnemySpeedSize, EnemyLevelUpRate, PlayerEvents, Fire, DeathKeepEquip,
-    DeathDeleteItems, DeathDeleteUnequipped, DeathSkillsReset, NoBuildCost, NoCraftCost, AllPiecesUnlocked,
-    AllRecipesUnlocked, NoWorkbench, NoMap, NoPortals, NoBossPortals, DungeonBuild, TeleportAll, Preset, NonServerOption
+    DeathSkillsReset, AllPiecesUnlocked, AllRecipesUnlocked, TeleportAll
 }

@@ -1,12 +1,10 @@
 // Stand-in for the Unity engine: canvases and canvas groups (property holders; the layout maths lives in RectTransform).
-using System;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
-    [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+    public enum AdditionalCanvasShaderChannels { }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour

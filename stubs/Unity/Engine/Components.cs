@@ -67,7 +67,7 @@ namespace UnityEngine
         public LightShadows shadows;
     }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Trigger = 9 }
 
     public class AnimatorControllerParameter
     {
@@ -75,7 +75,7 @@ namespace UnityEngine
         public AnimatorControllerParameterType type;
     }
 
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public enum AnimatorUpdateMode { Normal }
 
     public sealed class Animator : Behaviour
     {
@@ -111,7 +111,7 @@ namespace UnityEngine
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), size);
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct RaycastHit
     {

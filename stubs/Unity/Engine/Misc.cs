@@ -28,7 +28,7 @@ namespace UnityEngine
         JoystickButton14, JoystickButton15, JoystickButton16, JoystickButton17, JoystickButton18, JoystickButton19
     }
 
-    public enum CursorMode { Auto, ForceSoftware }
+    public enum CursorMode { Auto }
 
     public static class Cursor
     {
@@ -100,7 +100,7 @@ namespace UnityEngine
         public WeightedMode weightedMode;
     }
 
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+    public enum WrapMode { ClampForever = 8 }
 
     [Serializable]
     public class AnimationCurve
@@ -110,7 +110,7 @@ namespace UnityEngine
         public WrapMode postWrapMode = WrapMode.ClampForever;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerCenter, LowerRight }
 
     [Serializable]
     public class RectOffset
@@ -121,8 +121,8 @@ namespace UnityEngine
         public int horizontal => left + right;
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13 }
+    public enum ColorSpace { Linear = 1 }
     public enum RenderTextureFormat { ARGB32 = 0 }
 
     public static class QualitySettings
@@ -185,9 +185,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
+    public enum ShadowCastingMode { Off, On }
+    public enum AmbientMode { Flat = 3 }
     public enum DefaultReflectionMode { Skybox, Custom }
 }
 

@@ -312,8 +312,8 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour, IScrollHandler
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum MovementType { Elastic, Clamped }
+        public enum ScrollbarVisibility { AutoHide }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         public RectTransform content, viewport;

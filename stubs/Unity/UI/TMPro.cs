@@ -11,17 +11,16 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight,
-        MidlineLeft, Midline, MidlineRight, CaplineLeft, Capline, CaplineRight,
-        BaselineLeft, Baseline, BaselineRight
+        MidlineLeft, MidlineRight, CaplineLeft, BaselineRight
     }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace }
 
     [System.Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum FontStyles { Normal = 0 }
 
-    public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
+    public enum FontWeight { Regular = 400, Bold = 700 }
 
     public interface ITextPreprocessor
     {
@@ -153,9 +152,9 @@ namespace TMPro
 
     public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, ILayoutElement
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public enum CharacterValidation { None, Digit, Integer, Decimal, Alphanumeric, Name, Regex, EmailAddress, CustomValidator }
+        public enum ContentType { Password = 7 }
+        public enum LineType { SingleLine }
+        public enum CharacterValidation { }
         public class SubmitEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SelectionEvent : UnityEvent<string> { }
