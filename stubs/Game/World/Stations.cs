@@ -165,7 +165,7 @@ public class WorldGenerator
     public static float Ground(Vector3 point) => 50f - new Vector2(point.x, point.z).magnitude / 20f;
 }
 
-public enum UGCType { CharacterName, WorldName, ServerName, Text, Chat }
+public enum UGCType { CharacterName }
 
 public static class CensorShittyWords
 {
