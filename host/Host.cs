@@ -22,7 +22,8 @@ namespace CyriBex.Host
     public static class Host
     {
         /// <summary>Loader paths and the game's save folder under the folder; the plug-in added as the loader
-        /// does (Awake runs every module's Init), registered, then the game's start scene loaded.</summary>
+        /// does (Awake runs every module's Init), registered, then the other plug-ins (their Awake may use it),
+        /// then the game's start scene loaded.</summary>
         public static void Boot(string folder)
         {
             folder = Path.GetFullPath(folder);
@@ -31,9 +32,9 @@ namespace CyriBex.Host
             Directory.CreateDirectory(Application.persistentDataPath);
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
-            LoadPlugins(Path.Combine(folder, "BepInEx", "plugins"), manager);
             var plugin = manager.AddComponent<CorePlugin>();
             Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+            LoadPlugins(Path.Combine(folder, "BepInEx", "plugins"), manager);
             SceneManager.sceneBuilder = GameScenes.Build;
             SceneManager.LoadScene("start");
         }
