@@ -135,17 +135,24 @@ namespace CyriBex.Host
         }
 
         /// <summary>A left click on the first active object whose path (as the screen prints it) ends with the given
-        /// one or whose text is the given one ("A > B": the first such B near the first A), delivered as the engine's
-        /// input module does.</summary>
+        /// one or whose text is the given one ("A > B": the first such B near the first A), made as a player makes it
+        /// once the screen has settled (a frame): the pointer over its middle, the left button pressed for a frame,
+        /// then released; the engine's input module delivers it.</summary>
         public static bool Click(string path)
         {
+            Frames(1);
             string[] parts = path.Split(" > ");
             Transform anchor = Find(Object.FindObjectsOfType<Transform>(), parts[0]).FirstOrDefault();
             var near = parts.Length == 1 || anchor == null ? Find(Object.FindObjectsOfType<Transform>(), path)
                 : Ancestors(anchor).SelectMany(a => Find(a.GetComponentsInChildren<Transform>(), parts[1]));
-            GameObject handler = near.Select(t => ExecuteEvents.GetEventHandler<IPointerClickHandler>(t.gameObject)).FirstOrDefault(h => h != null);
-            if (handler == null) return false;
-            ExecuteEvents.Execute(handler, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            Transform target = near.FirstOrDefault(t => ExecuteEvents.GetEventHandler<IPointerClickHandler>(t.gameObject) != null);
+            if (target == null) return false;
+            var corners = new Vector3[4];
+            ((RectTransform)target).GetWorldCorners(corners);
+            Mouse.current.position.Set((corners[0] + corners[2]) / 2f);
+            Mouse.current.leftButton.Press();
+            Frames(1);
+            Mouse.current.leftButton.Release();
             Frames(1);
             return true;
         }

@@ -261,6 +261,13 @@ namespace CyriBex.Tests
             Play.Frames(5);
             string screen = Play.Screen();
             bool seated = Object.FindObjectsOfType<Player>().Any(p => Object.FindObjectsOfType<Chair>().Any(c => c.m_attachPoint.position == p.transform.position));
+            menu.OnCharacterNew();
+            menu.m_csNewCharacterName.text = "Second";
+            menu.OnNewCharacterDone(false);
+            Play.Frames(5);
+            // The name picks its character; the session's first mouse press only starts the press count.
+            Assert.True(CyriBex.Host.Host.Click("CyriBex.CampNames > Tester") && CyriBex.Host.Host.Click("CyriBex.CampNames > Tester"));
+            Assert.Equal("Tester", menu.m_profiles[menu.m_profileIndex].GetName());
             menu.OnSelelectCharacterBack();
             Play.Frames();
             Assert.Contains("CyriBex.CampNames", screen);
