@@ -99,6 +99,7 @@ namespace CyriBex.Tests
             {
                 Bright = Config.Bind("General", "Bright", true, "Lanterns burn brighter.");
                 Config.Bind("General", "Range", 8, new ConfigDescription("How far the light reaches.", new AcceptableValueRange<int>(1, 20)));
+                Config.Bind("General", "Glow", 0.5f, new ConfigDescription("How strong the glow is.", new AcceptableValueRange<float>(0f, 1f)));
                 Config.Bind("Keys", "Light", new KeyboardShortcut(KeyCode.F10), "Lights the lantern.");
             }
         }
@@ -126,6 +127,7 @@ namespace CyriBex.Tests
             Click(Row("Lanterns"));
             Play.Frames();
             Assert.Contains("Title: Lanterns", Play.Screen());
+            Assert.Matches(@"Setting General\.Glow[^:]*: Glow[^:]*Value: 0\.5\n", Play.Screen());
             Click(Find<Transform>(t => t.name == "Setting General.Bright").GetComponentInChildren<KitToggle>());
             Assert.False(lanterns.Bright.Value);
             Find<Transform>(t => t.name == "Setting General.Range").GetComponentInChildren<Slider>()

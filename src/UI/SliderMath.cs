@@ -20,10 +20,11 @@ namespace CyriBex.UI
             return (float)Math.Max(min, Math.Min(max, snapped));
         }
 
-        // As many decimals as the step has: step 0.25 shows 1.50, step 1 shows 2.
+        // As many decimals as the step has: step 0.25 shows 1.50, step 1 shows 2. A free slider
+        // (step 0) shows the value's own, up to two: 0.5 shows 0.5.
         public static string Format(float value, float step)
         {
-            int decimals = Decimals(step);
+            int decimals = step > 0f ? Decimals(step) : Math.Min(2, Decimals(Math.Abs(value)));
             return value.ToString(decimals > 0 ? "F" + decimals : "0", CultureInfo.InvariantCulture);
         }
 
