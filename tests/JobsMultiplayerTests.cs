@@ -13,13 +13,13 @@ using Xunit;
 namespace CyriBex.Tests
 {
     /// <summary>A sibling plug-in (this assembly, put in each side's plug-in folder): its "Shared" entry is shared
-    /// by the server's foreign-sync list; on a client it may define content the server lacks, or forge the sender
-    /// of a routed call, as a tampered mod would.</summary>
+    /// by the server's foreign-sync list; it says when it sees the compass locked on the server; on a client it may
+    /// define content the server lacks, or forge the sender of a routed call, as a tampered mod would.</summary>
     [BepInPlugin("test.sibling", "Sibling", "1.0.0")]
     public class SiblingPlugin : BaseUnityPlugin
     {
         private ConfigEntry<bool> _forge;
-        private bool _forged;
+        private bool _forged, _sawLock;
 
         private void Awake()
         {
@@ -37,6 +37,7 @@ namespace CyriBex.Tests
 
         private void Update()
         {
+            if (!_sawLock && (_sawLock = CyriBex.Core.Settings.IsLockedOnServer("core.compass"))) Debug.Log("test.sibling sees core.compass locked on the server");
             ZNetPeer server = ZNet.instance?.GetServerPeer();
             if (!_forge.Value || _forged || server == null || !server.IsReady()) return;
             _forged = true;
@@ -143,6 +144,7 @@ namespace CyriBex.Tests
             Run(server, "--joined \"press F8; click HUD; click Setting compass/Slot/Authority/CyriBex.LockButton; click Setting compass/Slot/Control/CyriBex.Toggle\"",
                 client, "600 join <address>");
             Assert.Contains("core.compass\tAdmins", File.ReadAllText(Path.Combine(server.Config, "cyribex.permissions.txt")));
+            Assert.Contains("test.sibling sees core.compass locked on the server", client.Output);
             string screen = client.Output.Substring(client.Output.IndexOf("--- screen ---"));
             Assert.Contains("CyriBex.Hud", screen);
             Assert.DoesNotContain("CyriBex.Compass", screen);

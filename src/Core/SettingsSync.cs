@@ -111,7 +111,7 @@ namespace CyriBex.Core
         public static bool IsLockedOnServer(string id)
         {
             var s = Settings.Find(id);
-            return s != null && PermissionOnServer(s) == SettingPermission.Admins;
+            return s != null && s.Permission == SettingPermission.Admins;
         }
 
         internal static bool ShowsPermissionControl(Setting setting)
