@@ -171,16 +171,25 @@ namespace CyriBex.Tests
             Click("Zora");
             string screen = Play.Screen();
             bool saved = Directory.GetFiles(Play.Saves, "zora.*", SearchOption.AllDirectories).Length > 0;
+            // Zora played in Testworld is the pair the next start picks; removed, the pick follows the game's.
+            Host.Host.Click("Enter world");
+            Play.Frames(20);
+            string played = Player.m_localPlayer?.GetHoverName();
+            menu = Play.Title();
+            string remembered = File.ReadAllText(Path.Combine(Play.Config, "cyribex.start-selection.json"));
+            Click("Start game");
             menu.OnCharacterRemove();
-            menu.OnButtonRemoveCharacterYes();
-            Play.Frames();
-            Click("Tester");
-            menu.OnSelelectCharacterBack();
-            Play.Frames();
+            Click("Remove");
+            Host.Host.Click("Enter world");
+            Play.Frames(20);
             Assert.True(saved);
             Assert.Contains("Name: Zora", screen);
             Assert.Contains("Label: Testworld", screen);
             Assert.DoesNotContain("Title: New character", screen);
+            Assert.Equal("Zora", played);
+            Assert.Contains("\"World\":{\"File\":\"Testworld\"", remembered);
+            Assert.Contains("\"Character\":{\"File\":\"zora\"", remembered);
+            Assert.Equal("Tester", Player.m_localPlayer?.GetHoverName());
         }
 
         [Fact]

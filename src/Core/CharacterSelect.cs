@@ -862,6 +862,13 @@ namespace CyriBex.Core
             private static void CharacterMadeEnded(FejdStartup __instance) { if (Enabled && !__instance.m_newCharacterPanel.activeSelf) CharacterStepped(__instance); }
             [HarmonyFinalizer, HarmonyPatch(typeof(FejdStartup), "OnNewCharacterDone")]
             private static void CharacterMadeFinished() { CharacterStepFinished(); }
+            // After a removal the pick follows the character the game selects, like a step.
+            [HarmonyPrefix, HarmonyPatch(typeof(FejdStartup), "OnButtonRemoveCharacterYes")]
+            private static void CharacterRemoving() { _nativeStep++; }
+            [HarmonyPostfix, HarmonyPatch(typeof(FejdStartup), "OnButtonRemoveCharacterYes")]
+            private static void CharacterRemoved(FejdStartup __instance, bool __runOriginal) { if (Enabled && __runOriginal) CharacterStepped(__instance); }
+            [HarmonyFinalizer, HarmonyPatch(typeof(FejdStartup), "OnButtonRemoveCharacterYes")]
+            private static void CharacterRemoveFinished() { CharacterStepFinished(); }
             [HarmonyPrefix, HarmonyPatch(typeof(FejdStartup), "UpdateGamepad")]
             private static void GamepadBegins(FejdStartup __instance, out MoveState __state)
             {

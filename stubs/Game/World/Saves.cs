@@ -80,7 +80,7 @@ public static class Utils
 
 public static class FileHelpers
 {
-    public enum FileSource { Auto, Local, Cloud, Legacy }
+    public enum FileSource { Local = 2, Cloud = 4, Legacy = 8 }
     public enum FileHelperType { Binary, Stream }
 
     public struct FileLocation
