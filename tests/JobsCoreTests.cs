@@ -145,11 +145,25 @@ namespace CyriBex.Tests
             Assert.Contains("\"core.search_settings\": \"Search settings\"", File.ReadAllText(Path.Combine(folder, "English.json")));
             File.WriteAllText(Path.Combine(folder, "German.json"), "{ \"core.search_settings\": \"Einstellungen suchen\" }");
             Localization.instance.SetupLanguage("German");
+            string prefs = File.ReadAllText(Path.Combine(Play.Saves, "prefs.txt"));
             Play.Press(Key.F8);
             Assert.Contains("Placeholder: Einstellungen suchen", Play.Screen());
             Play.Press(Key.F8);
             Localization.instance.SetupLanguage("English");
             Assert.False(SettingsWindow.IsOpen);
+            Assert.Contains("language=German", prefs);
+
+            // The next start sets the saved language up (the game stand-in has no German words, so its keys show).
+            string next = Path.Combine(Path.GetTempPath(), "cyribex-lang-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(next, "saves"));
+            File.WriteAllText(Path.Combine(next, "saves", "prefs.txt"), "language=German\n");
+            var start = new ProcessStartInfo("dotnet", new[] { typeof(Host.Host).Assembly.Location, next, "30" }) { RedirectStandardOutput = true };
+            using (Process host = Process.Start(start))
+            {
+                string output = host.StandardOutput.ReadToEnd();
+                Assert.True(host.WaitForExit(120000));
+                Assert.Contains("Text: $menu_start", output);
+            }
         }
 
         [Fact]

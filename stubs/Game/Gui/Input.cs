@@ -135,7 +135,7 @@ public class Localization
 
     public static Localization instance
     {
-        get { if (s_instance == null) { s_instance = new Localization(); s_instance.SetupLanguage("English"); } return s_instance; }
+        get { if (s_instance == null) { s_instance = new Localization(); s_instance.SetupLanguage(PlatformPrefs.GetString("language", "English")); } return s_instance; }
     }
 
     // The game's English words for the keys its own screens (these stand-ins) and the plug-in's native lookups show.
@@ -156,6 +156,7 @@ public class Localization
     {
         m_language = language;
         PlatformPrefs.SetString("language", language);
+        PlatformPrefs.Save();
         m_translations.Clear();
         if (language == "English") for (int i = 0; i < s_english.Length; i += 2) m_translations[s_english[i]] = s_english[i + 1];
         m_cache.EvictAll();
