@@ -99,6 +99,8 @@ namespace CyriBex.Tests
                 Play.Press(Key.DownArrow);
                 Play.Press(Key.Enter);
                 Assert.Equal(new[] { "A", "B" }, pressed);
+                // That Enter also opened the game's chat, whose box would take the pointer at the screen centre.
+                Chat.instance.m_input.OnDeselect(null);
                 Object.Destroy(front.gameObject);
                 Object.Destroy(back.gameObject);
                 Play.Frames();
@@ -148,8 +150,9 @@ namespace CyriBex.Tests
         public void ATooltipTallerThanTheScreenScrollsWithTheWheel()
         {
             Play.World();
-            // A game tooltip whose box runs taller than the screen.
+            // A game tooltip whose box runs taller than the screen, beside a slot at the screen centre.
             var prefab = new GameObject("TallTooltip", typeof(RectTransform));
+            ((RectTransform)prefab.transform).anchoredPosition = new Vector2(400f, 0f);
             var box = new GameObject("Bkg", typeof(RectTransform), typeof(Image));
             box.transform.SetParent(prefab.transform, false);
             ((RectTransform)box.transform).sizeDelta = new Vector2(300f, 2400f);
@@ -159,12 +162,21 @@ namespace CyriBex.Tests
             UITooltip tooltip = slot.AddComponent<UITooltip>();
             tooltip.m_tooltipPrefab = prefab;
             tooltip.m_text = "Many lines";
+            // The pointer on the slot opens it (pinned below the top margin); off the slot, it closes.
+            Mouse.current.position.Set(new Vector2(Screen.width / 2f, Screen.height / 2f));
+            Play.Frames(2);
+            var corners = new Vector3[4];
+            UITooltip.m_tooltip.transform.GetChild(0).GetComponent<RectTransform>().GetWorldCorners(corners);
+            Assert.Equal(Screen.height - TooltipScrollRules.Margin, corners[1].y, 1);
+            Mouse.current.position.Set(Vector2.zero);
+            Play.Frames();
+            Assert.Null(UITooltip.m_tooltip);
+
+            // The wheel needs the pointer over the tooltip, off the slot: from here it is opened as the slot does.
             tooltip.OnHoverStart(slot);
             Play.Frames();
             RectTransform shown = (RectTransform)UITooltip.m_tooltip.transform.GetChild(0);
-            var corners = new Vector3[4];
             shown.GetWorldCorners(corners);
-            Assert.Equal(Screen.height - TooltipScrollRules.Margin, corners[1].y, 1);
 
             Mouse.current.position.Set(new Vector2((corners[0].x + corners[2].x) / 2f, Screen.height / 2f));
             Mouse.current.scroll.Set(new Vector2(0f, -120f));

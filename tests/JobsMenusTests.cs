@@ -29,6 +29,15 @@ namespace CyriBex.Tests
             Play.Frames();
         }
 
+        // The mouse over an object's centre (or off every object) for a frame, as a player moves it.
+        private static void Hover(Transform target)
+        {
+            var corners = new Vector3[4];
+            if (target != null) ((RectTransform)target).GetWorldCorners(corners);
+            UnityEngine.InputSystem.Mouse.current.position.Set(target != null ? (Vector2)((corners[0] + corners[2]) / 2f) : new Vector2(-1f, -1f));
+            Play.Frames();
+        }
+
         private sealed class Sign : TextReceiver
         {
             public string Text = "Hi";
@@ -123,14 +132,13 @@ namespace CyriBex.Tests
         public void HoveredItemShowsTheCompactCard()
         {
             Inventory bag = Play.World().GetInventory();
-            ItemDrop.ItemData sword = bag.AddItem("SwordIron", 1, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            ItemDrop.ItemData sword = bag.AddItem("SwordIron", 1, 1, 0, 0L, "", new Vector2i(7, 3), false, false, false);
             InventoryGui.instance.Show(null);
             Play.Frames();
             InventoryElement cell = InventoryGui.instance.m_playerGrid.m_elements.First(e => e.m_pos.x == sword.m_gridPos.x && e.m_pos.y == sword.m_gridPos.y);
-            cell.m_tooltip.OnHoverStart(cell.gameObject);
-            Play.Frames();
+            Hover(cell.transform);
             string screen = Play.Screen();
-            cell.m_tooltip.OnPointerExit();
+            Hover(null);
             InventoryGui.instance.Hide();
             bag.RemoveItem(sword);
             Play.Frames();

@@ -328,6 +328,7 @@ public class MessageHud : MonoBehaviour
         instance = this;
         m_messageText = GuiParts.Add<TextMeshProUGUI>(transform, "TopLeftMessage");
         m_messageCenterText = GuiParts.Add<TextMeshProUGUI>(transform, "CenterMessage");
+        m_messageCenterText.raycastTarget = false;
         m_messageIcon = GuiParts.Add<Image>(transform, "MessageIcon");
         for (int i = 0; i < 4; i++) { GameObject card = GuiParts.Panel(transform, "UnlockMessage" + i); card.SetActive(false); m_unlockMessages.Add(card); }
     }

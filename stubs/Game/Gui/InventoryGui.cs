@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 public class InventoryGui : MonoBehaviour
 {
@@ -328,7 +329,7 @@ public class GuiBar : MonoBehaviour
     }
 }
 
-public class UITooltip : MonoBehaviour
+public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 {
     public static UITooltip m_current;
     public static GameObject m_tooltip;
@@ -366,7 +367,8 @@ public class UITooltip : MonoBehaviour
         UpdateTextElements();
     }
 
-    public void OnPointerExit() { if (m_current == this) HideTooltip(); }
+    public void OnPointerEnter(PointerEventData eventData) => OnHoverStart(gameObject);
+    public void OnPointerExit(PointerEventData eventData) { if (m_current == this) HideTooltip(); }
 
     public void UpdateTextElements()
     {
