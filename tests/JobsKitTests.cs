@@ -54,14 +54,23 @@ namespace CyriBex.Tests
             Play.Frames();
             Assert.False(player.TakeInput());
             Play.Press(Key.Escape);
+            Play.Press(Key.M);
+            Play.Press(Key.Tab);
             Assert.True(second == null);
             Assert.True(first != null);
+            Assert.False(Menu.IsVisible() || Minimap.IsOpen() || InventoryGui.IsVisible());
             Assert.False(player.TakeInput());
             Gamepad.current = new Gamepad();
             try { Press(Gamepad.current.buttonEast); }
             finally { Gamepad.current = null; }
             Assert.True(first == null);
+            Assert.False(Menu.IsVisible());
             Assert.True(player.TakeInput());
+            // With no window open, Escape is the game's again: the pause menu.
+            Play.Press(Key.Escape);
+            Assert.True(Menu.IsVisible());
+            Play.Press(Key.Escape);
+            Assert.False(Menu.IsVisible());
 
             // A focused field on the HUD holds movement and the game's bound keys too.
             KitPanel notes = Kit.Panel(Hud.instance.m_rootObject.transform, "Notes");

@@ -121,7 +121,7 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null) return;
-        if (ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyButtonY"))
+        if (!TextInput.IsVisible() && (ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyButtonY")))
         {
             if (IsVisible()) Hide(); else Show(null);
             return;

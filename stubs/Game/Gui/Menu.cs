@@ -37,6 +37,7 @@ public class Menu : MonoBehaviour
 
     public void Update()
     {
+        if (TextInput.IsVisible()) return;
         if (ZInput.GetKeyDown(KeyCode.Escape, true) || ZInput.GetButtonDown("JoyMenu") || ZInput.GetButtonDown("JoyButtonB"))
         {
             if (m_settingsInstance != null) { Destroy(m_settingsInstance); m_settingsInstance = null; }

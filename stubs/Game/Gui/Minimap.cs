@@ -54,6 +54,7 @@ public class Minimap : MonoBehaviour
 
     public void Update()
     {
+        if (TextInput.IsVisible()) return;
         if (ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         else if (m_mode == MapMode.Large && ZInput.GetKeyDown(KeyCode.Escape, true)) SetMapMode(MapMode.Small);
     }
