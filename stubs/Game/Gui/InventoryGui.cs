@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 public class InventoryGui : MonoBehaviour
 {
@@ -120,7 +121,7 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null) return;
-        if (ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyButtonY"))
+        if (!TextInput.IsVisible() && (ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyButtonY")))
         {
             if (IsVisible()) Hide(); else Show(null);
             return;
@@ -328,7 +329,7 @@ public class GuiBar : MonoBehaviour
     }
 }
 
-public class UITooltip : MonoBehaviour
+public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 {
     public static UITooltip m_current;
     public static GameObject m_tooltip;
@@ -366,7 +367,8 @@ public class UITooltip : MonoBehaviour
         UpdateTextElements();
     }
 
-    public void OnPointerExit() { if (m_current == this) HideTooltip(); }
+    public void OnPointerEnter(PointerEventData eventData) => OnHoverStart(gameObject);
+    public void OnPointerExit(PointerEventData eventData) { if (m_current == this) HideTooltip(); }
 
     public void UpdateTextElements()
     {
