@@ -188,6 +188,7 @@ namespace CyriBex.Tests
             Click("Start game");
             menu.OnCharacterRemove();
             Click("Remove");
+            string picked = menu.m_profiles[menu.m_profileIndex].GetName();
             Host.Host.Click("Enter world");
             Play.Frames(20);
             Assert.True(saved);
@@ -197,7 +198,8 @@ namespace CyriBex.Tests
             Assert.Equal("Zora", played);
             Assert.Contains("\"World\":{\"File\":\"Testworld\"", remembered);
             Assert.Contains("\"Character\":{\"File\":\"zora\"", remembered);
-            Assert.Equal("Tester", Player.m_localPlayer?.GetHoverName());
+            Assert.NotEqual("Zora", picked);
+            Assert.Equal(picked, Player.m_localPlayer?.GetHoverName());
         }
 
         [Fact]
