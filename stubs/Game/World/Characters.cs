@@ -524,14 +524,12 @@ public class Player : Humanoid
     public static List<Player> GetAllPlayers() => s_players;
 
     // Eats one of a consumable: a food burns down from its burn time; a mead starts its effect instead.
-    public bool EatFood(ItemDrop.ItemData item)
+    public void EatFood(ItemDrop.ItemData item)
     {
         ItemDrop.ItemData.SharedData shared = item.m_shared;
-        if (shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable) return false;
         if (shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(shared.m_consumeStatusEffect, true);
         else m_foods.Add(new Food { m_name = shared.m_name, m_item = item.Clone(), m_time = shared.m_foodBurnTime, m_health = shared.m_food, m_stamina = shared.m_foodStamina, m_eitr = shared.m_foodEitr });
         m_inventory.RemoveItem(item, 1);
-        return true;
     }
 
     public void SetLocalPlayer()
