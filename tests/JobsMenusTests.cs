@@ -179,6 +179,12 @@ namespace CyriBex.Tests
             Click("Zora");
             string screen = Play.Screen();
             bool saved = Directory.GetFiles(Play.Saves, "zora.*", SearchOption.AllDirectories).Length > 0;
+            // The picker takes a player's first clicks: New world; the Join tab behind the licence, declined, then
+            // accepted; Add server.
+            bool newWorld = Host.Host.Click("New world") && Play.Screen().Contains("Title: New world") && Host.Host.Click("Cancel");
+            bool declined = Host.Host.Click("Join game") && Host.Host.Click("Decline") && !PlatformPrefs.GetBool("EulaAccepted", false);
+            bool addServer = Host.Host.Click("Join game") && Host.Host.Click("Accept") && Host.Host.Click("Add server")
+                && Play.Screen().Contains("Title: Add server") && Host.Host.Click("Cancel") && Host.Host.Click("Worlds");
             // Zora played in Testworld is the pair the next start picks; removed, the pick follows the game's.
             Host.Host.Click("Enter world");
             Play.Frames(20);
@@ -192,6 +198,7 @@ namespace CyriBex.Tests
             Host.Host.Click("Enter world");
             Play.Frames(20);
             Assert.True(saved);
+            Assert.True(newWorld && declined && addServer);
             Assert.Contains("Name: Zora", screen);
             Assert.Contains("Label: Testworld", screen);
             Assert.DoesNotContain("Title: New character", screen);

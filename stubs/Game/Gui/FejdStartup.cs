@@ -86,6 +86,7 @@ public class FejdStartup : MonoBehaviour
         m_cameraMarkerCharacter = Part<Transform>("CameraMarkerCharacter");
         m_characterPreviewPoint = Part<Transform>("CharacterPreviewPoint");
         m_characterSelectScreen = Panel("CharacterSelectScreen");
+        var screen = (RectTransform)m_characterSelectScreen.transform; screen.anchorMin = Vector2.zero; screen.anchorMax = Vector2.one; screen.sizeDelta = Vector2.zero;
         m_selectCharacterPanel = Panel("SelectCharacter");
         m_newCharacterPanel = Panel("NewCharacter");
         m_newCharacterError = Panel("NewCharacterError", m_newCharacterPanel);

@@ -226,8 +226,8 @@ public class EulaWindow : MonoBehaviour
     public void Awake()
     {
         m_window = GuiParts.Panel(transform, "Window");
-        GuiParts.LabelButton(m_window.transform, "Accept", "$menu_accept", OnAccept);
-        GuiParts.LabelButton(m_window.transform, "Decline", "$menu_decline", () => SetOpen(false));
+        ((RectTransform)GuiParts.LabelButton(m_window.transform, "Accept", "$menu_accept", OnAccept).transform).anchoredPosition = new Vector2(-60f, 0f);
+        ((RectTransform)GuiParts.LabelButton(m_window.transform, "Decline", "$menu_decline", () => SetOpen(false)).transform).anchoredPosition = new Vector2(60f, 0f);
         m_window.SetActive(false);
     }
 
