@@ -159,9 +159,9 @@ namespace CyriBex.Tests
         public void ATooltipTallerThanTheScreenScrollsWithTheWheel()
         {
             Play.World();
-            // A game tooltip whose box runs taller than the screen, beside a slot at the screen centre.
+            // A game tooltip whose box runs taller than the screen and covers a slot at the screen centre.
             var prefab = new GameObject("TallTooltip", typeof(RectTransform));
-            ((RectTransform)prefab.transform).anchoredPosition = new Vector2(400f, 0f);
+            ((RectTransform)prefab.transform).anchoredPosition = new Vector2(100f, 0f);
             var box = new GameObject("Bkg", typeof(RectTransform), typeof(Image));
             box.transform.SetParent(prefab.transform, false);
             ((RectTransform)box.transform).sizeDelta = new Vector2(300f, 2400f);
@@ -171,23 +171,16 @@ namespace CyriBex.Tests
             UITooltip tooltip = slot.AddComponent<UITooltip>();
             tooltip.m_tooltipPrefab = prefab;
             tooltip.m_text = "Many lines";
-            // The pointer on the slot opens it (pinned below the top margin); off the slot, it closes.
+            // The pointer on the slot opens it (pinned below the top margin, kept open over its slot), then moves
+            // onto the tooltip off the slot.
             Mouse.current.position.Set(new Vector2(Screen.width / 2f, Screen.height / 2f));
-            Play.Frames(2);
-            var corners = new Vector3[4];
-            UITooltip.m_tooltip.transform.GetChild(0).GetComponent<RectTransform>().GetWorldCorners(corners);
-            Assert.Equal(Screen.height - TooltipScrollRules.Margin, corners[1].y, 1);
-            Mouse.current.position.Set(Vector2.zero);
-            Play.Frames();
-            Assert.Null(UITooltip.m_tooltip);
-
-            // The wheel needs the pointer over the tooltip, off the slot: from here it is opened as the slot does.
-            tooltip.OnHoverStart(slot);
-            Play.Frames();
+            Play.Frames(3);
             RectTransform shown = (RectTransform)UITooltip.m_tooltip.transform.GetChild(0);
+            var corners = new Vector3[4];
             shown.GetWorldCorners(corners);
-
-            Mouse.current.position.Set(new Vector2((corners[0].x + corners[2].x) / 2f, Screen.height / 2f));
+            Assert.Equal(Screen.height - TooltipScrollRules.Margin, corners[1].y, 1);
+            Mouse.current.position.Set(new Vector2(corners[2].x - 20f, Screen.height / 2f));
+            Play.Frames();
             Mouse.current.scroll.Set(new Vector2(0f, -120f));
             Play.Frames();
             Mouse.current.scroll.Set(Vector2.zero);
@@ -195,6 +188,10 @@ namespace CyriBex.Tests
             float top = corners[1].y;
             shown.GetWorldCorners(corners);
             Assert.True(corners[1].y > top + 40f, "the wheel reveals the lower lines: top " + top + " -> " + corners[1].y);
+            // Off both, it closes.
+            Mouse.current.position.Set(Vector2.zero);
+            Play.Frames();
+            Assert.Null(UITooltip.m_tooltip);
             UITooltip.HideTooltip();
             Object.Destroy(slot);
             Object.Destroy(prefab);

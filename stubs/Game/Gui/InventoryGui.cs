@@ -329,7 +329,7 @@ public class GuiBar : MonoBehaviour
     }
 }
 
-public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+public class UITooltip : MonoBehaviour, IPointerEnterHandler
 {
     public static UITooltip m_current;
     public static GameObject m_tooltip;
@@ -368,7 +368,16 @@ public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
     }
 
     public void OnPointerEnter(PointerEventData eventData) => OnHoverStart(gameObject);
-    public void OnPointerExit(PointerEventData eventData) { if (m_current == this) HideTooltip(); }
+
+    // Open while the pointer is over its element or over the tooltip itself; over neither, it closes.
+    public void LateUpdate()
+    {
+        if (m_current != this || EventSystem.current == null) return;
+        var hits = new List<RaycastResult>();
+        EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = ZInput.pointerPosition }, hits);
+        Transform over = hits.Count > 0 ? hits[0].gameObject.transform : null;
+        if (over == null || (!over.IsChildOf(transform) && (m_tooltip == null || !over.IsChildOf(m_tooltip.transform)))) HideTooltip();
+    }
 
     public void UpdateTextElements()
     {
