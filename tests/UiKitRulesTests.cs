@@ -18,6 +18,7 @@ namespace CyriBex.Tests
             Assert.Equal("Off", SliderMath.Label(0, 1, "%", "Off"));
             Assert.Equal("4%", SliderMath.Label(4, 1, "%", "Off"));
             Assert.Equal(10f, SliderMath.ValueBoxWidth(0, 10, 1, "", "Nothing at all", s => s.Length > 5 ? 9.5f : 1));
+            Assert.Equal("0.75".Length, SliderMath.ValueBoxWidth(0, 1, 0, "", "", s => s.Length));
 
             var drag = new SliderDrag();
             Assert.True(drag.Begin(1, 5));

@@ -38,6 +38,7 @@ namespace CyriBex.UI
         // Wide enough for the widest readout the slider can show: either end, or the zero label.
         public static float ValueBoxWidth(float min, float max, float step, string unit, string zero, Func<string, float> measure)
         {
+            if (step <= 0f) step = 0.01f;
             float width = Math.Max(measure(Label(min, step, unit, zero)), measure(Label(max, step, unit, zero)));
             if (!string.IsNullOrEmpty(zero)) width = Math.Max(width, measure(zero));
             return (float)Math.Ceiling(width);
