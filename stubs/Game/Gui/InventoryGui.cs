@@ -372,11 +372,9 @@ public class UITooltip : MonoBehaviour, IPointerEnterHandler
     // Open while the pointer is over its element or over the tooltip itself; over neither, it closes.
     public void LateUpdate()
     {
-        if (m_current != this || EventSystem.current == null) return;
-        var hits = new List<RaycastResult>();
-        EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = ZInput.pointerPosition }, hits);
-        Transform over = hits.Count > 0 ? hits[0].gameObject.transform : null;
-        if (over == null || (!over.IsChildOf(transform) && (m_tooltip == null || !over.IsChildOf(m_tooltip.transform)))) HideTooltip();
+        if (m_current != this) return;
+        bool Over(RectTransform rect) => rect != null && RectTransformUtility.RectangleContainsScreenPoint(rect, ZInput.pointerPosition, null);
+        if (!Over(transform as RectTransform) && (m_tooltip == null || !Array.Exists(m_tooltip.GetComponentsInChildren<RectTransform>(), Over))) HideTooltip();
     }
 
     public void UpdateTextElements()
