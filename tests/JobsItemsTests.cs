@@ -330,7 +330,7 @@ namespace CyriBex.Tests
         }
 
         /// <summary>A sibling in this assembly (the hosts load it from their plug-in folder): on the server it places two
-        /// chests of wood by the player and, at quit, tells how many have no owner; on a client it asks the server to give
+        /// chests of wood by the player and, at quit, tells how many the host holds again; on a client it asks the server to give
         /// the chests an identity, then asks for them through ContainerAccess.Prepare.</summary>
         [BepInPlugin("jobs.items.chests", "Chest Sibling", "1.0.0")]
         public class ChestSibling : BaseUnityPlugin
@@ -370,7 +370,7 @@ namespace CyriBex.Tests
 
             private void OnApplicationQuit()
             {
-                if (_chests != null) Debug.Log("jobs.items chests without an owner: " + _chests.Count(c => !c.m_nview.GetZDO().HasOwner()));
+                if (_chests != null) Debug.Log("jobs.items chests back with the host: " + _chests.Count(c => c.m_nview.IsOwner()));
             }
         }
 
@@ -424,7 +424,7 @@ namespace CyriBex.Tests
             }
             Assert.Contains("jobs.items placed the chests", Read(0));
             Assert.Contains("jobs.items chest handed over: owner True, $item_wood x5; chests with an identity: 2", Read(1));
-            Assert.Contains("jobs.items chests without an owner: 2", Read(0));
+            Assert.Contains("jobs.items chests back with the host: 2", Read(0));
         }
 
         [Fact]

@@ -508,6 +508,12 @@ public class ZNet : MonoBehaviour
                 if (peer.m_server) ConnectionLost(ConnectionStatus.ErrorDisconnected);
             }
         }
+        // The server hands ownerless saved objects to the host's own area and to each ready peer's.
+        if (m_isServer)
+        {
+            m_zdoMan.GiveOwnerless(GetReferencePosition(), m_uid);
+            foreach (ZNetPeer peer in m_peers) if (peer.IsReady()) m_zdoMan.GiveOwnerless(peer.GetRefPos(), peer.m_uid);
+        }
         m_zdoMan?.SendZDOs();
         m_syncTimer += dt;
         if (m_syncTimer < 1f) return;

@@ -436,6 +436,14 @@ public class ZDOMan
         ZDOPool.Release(zdo);
     }
 
+    // A saved object without an owner goes to the player in whose area (the zones around the position) it lies.
+    public void GiveOwnerless(Vector3 position, long uid)
+    {
+        List<ZDO> near = new List<ZDO>();
+        FindSectorObjects(ZoneSystem.GetZone(position), new SimulationDistance(1, 0, false), near);
+        foreach (ZDO zdo in near) if (zdo.Persistent && !zdo.HasOwner()) zdo.SetOwner(uid);
+    }
+
     public void SetDirtySector(ZDO zdo) => m_dirtySectors.Add(zdo);
     public bool m_portalsDirty;
     public void SetDirtyPortals() => m_portalsDirty = true;
