@@ -132,7 +132,7 @@ public static class GameScenes
         });
         GameObject player = new GameObject("Player");
         player.transform.SetParent(s_prefabs.transform, false);
-        player.AddComponent<ZNetView>().m_persistent = true;
+        player.AddComponent<ZNetView>();
         player.AddComponent<Player>();
         new GameObject("Visual").AddComponent<Animator>().transform.SetParent(player.transform, false);
         player.AddComponent<PlayerController>();

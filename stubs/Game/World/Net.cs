@@ -669,8 +669,10 @@ public class ZNet : MonoBehaviour
         if (!m_peers.Remove(peer)) return;
         m_routedRpc.RemovePeer(peer);
         m_zdoMan.m_peers.Remove(peer);
-        // The server releases what the departed peer owned.
-        if (m_isServer) foreach (ZDO zdo in m_zdoMan.m_objectsByID.Values) if (zdo.GetOwner() == peer.m_uid) zdo.SetOwner(0L);
+        // The server releases what the departed peer owned; what the world does not keep (its character) goes with it.
+        if (m_isServer)
+            foreach (ZDO zdo in new List<ZDO>(m_zdoMan.m_objectsByID.Values))
+                if (zdo.GetOwner() == peer.m_uid) { if (zdo.Persistent) zdo.SetOwner(0L); else m_zdoMan.DestroyZDO(zdo); }
         peer.Dispose();
         if (m_isServer && peer.IsReady()) SendPlayerList();
     }
