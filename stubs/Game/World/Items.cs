@@ -674,12 +674,12 @@ public class Container : MonoBehaviour
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
         if (m_nview == null || m_nview.GetZDO() == null) return;
-        m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
-        m_nview.Register<bool>("OpenRespons", RPC_OpenResponse);
-        m_nview.Register<long>("RequestTakeAll", RPC_RequestTakeAll);
-        m_nview.Register<bool>("TakeAllRespons", RPC_TakeAllResponse);
-        m_nview.Register<long>("RequestStack", RPC_RequestStack);
-        m_nview.Register<bool>("StackResponse", RPC_StackResponse);
+        m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);
+        m_nview.Register<bool>("RPC_OpenResponse", RPC_OpenResponse);
+        m_nview.Register<long>("RPC_RequestTakeAll", RPC_RequestTakeAll);
+        m_nview.Register<bool>("RPC_TakeAllResponse", RPC_TakeAllResponse);
+        m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
+        m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
         Load();
     }
 
@@ -704,16 +704,16 @@ public class Container : MonoBehaviour
         if (!m_nview.IsOwner()) return;
         if ((IsInUse() || (m_autoDestroyEmpty && m_inventory.NrOfItems() == 0)) && uid != ZNet.GetUID())
         {
-            m_nview.InvokeRPC(uid, "OpenRespons", false);
+            m_nview.InvokeRPC(uid, "RPC_OpenResponse", false);
             return;
         }
         if (!CheckAccess(playerID))
         {
-            m_nview.InvokeRPC(uid, "OpenRespons", false);
+            m_nview.InvokeRPC(uid, "RPC_OpenResponse", false);
             return;
         }
         m_nview.GetZDO().SetOwner(uid);
-        m_nview.InvokeRPC(uid, "OpenRespons", true);
+        m_nview.InvokeRPC(uid, "RPC_OpenResponse", true);
     }
 
     public void RPC_OpenResponse(long uid, bool granted)
@@ -728,11 +728,11 @@ public class Container : MonoBehaviour
         if (!m_nview.IsOwner()) return;
         if (IsInUse() && uid != ZNet.GetUID() || !CheckAccess(playerID))
         {
-            m_nview.InvokeRPC(uid, "StackResponse", false);
+            m_nview.InvokeRPC(uid, "RPC_StackResponse", false);
             return;
         }
         m_nview.GetZDO().SetOwner(uid);
-        m_nview.InvokeRPC(uid, "StackResponse", true);
+        m_nview.InvokeRPC(uid, "RPC_StackResponse", true);
     }
 
     public void RPC_StackResponse(long uid, bool granted)
@@ -755,13 +755,13 @@ public class Container : MonoBehaviour
         if (!m_nview.IsOwner()) return;
         if (IsInUse() && uid != ZNet.GetUID() || !CheckAccess(playerID))
         {
-            m_nview.InvokeRPC(uid, "TakeAllRespons", false);
+            m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", false);
             return;
         }
         if (Time.time - m_lastTakeAllTime < 2f) return;
         m_lastTakeAllTime = Time.time;
         m_nview.GetZDO().SetOwner(uid);
-        m_nview.InvokeRPC(uid, "TakeAllRespons", true);
+        m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", true);
     }
 
     public void RPC_TakeAllResponse(long uid, bool granted)
