@@ -219,15 +219,19 @@ namespace CyriBex.Tests
         public void ChestLeftMarkedInUseNearThePlayerIsHealed()
         {
             Player player = Play.World();
-            Container near = Chest(player.transform.position + new Vector3(3f, 0f, 0f));
-            Container far = Chest(player.transform.position + new Vector3(45f, 0f, 0f));
-            near.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
-            far.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
+            ZDOID far = Chest(player.transform.position + new Vector3(45f, 0f, 0f)).m_nview.GetZDO().m_uid;
+            ZDOID near = Chest(player.transform.position + new Vector3(3f, 0f, 0f)).m_nview.GetZDO().m_uid;
+            // Each chest is open in the window when the world is saved, so it comes back marked in use.
+            foreach (ZDOID open in new[] { far, near })
+            {
+                InventoryGui.instance.Show(ZNetScene.instance.FindInstance(open).GetComponent<Container>());
+                Play.Restart();
+            }
             Play.Frames(6 * 60);
-            Assert.Equal(0, near.m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 1));
-            Assert.Equal(1, far.m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0));
-            ZNetScene.instance.Destroy(near.gameObject);
-            ZNetScene.instance.Destroy(far.gameObject);
+            Assert.Equal(0, ZDOMan.instance.GetZDO(near).GetInt(ZDOVars.s_inUse, 1));
+            Assert.Equal(1, ZDOMan.instance.GetZDO(far).GetInt(ZDOVars.s_inUse, 0));
+            ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(near));
+            ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(far));
         }
 
         private static List<string> Items(byte[] saved)

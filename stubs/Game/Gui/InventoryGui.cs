@@ -97,7 +97,10 @@ public class InventoryGui : MonoBehaviour
         m_player.gameObject.SetActive(true);
         m_crafting.gameObject.SetActive(true);
         m_infoPanel.gameObject.SetActive(true);
+        // The chest shown is marked in use; one shown before is let go.
+        if (m_currentContainer != null && m_currentContainer != container) m_currentContainer.SetInUse(false);
         m_currentContainer = container;
+        if (container != null) container.SetInUse(true);
         m_container.gameObject.SetActive(container != null);
         m_inventoryGroup.SetActive(true);
         SetActiveGroup(activeGroup, false);
@@ -108,6 +111,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (!m_animatorOpen) return;
         m_animatorOpen = false;
+        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_player.gameObject.SetActive(false);
         m_container.gameObject.SetActive(false);
