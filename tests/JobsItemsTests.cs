@@ -219,15 +219,19 @@ namespace CyriBex.Tests
         public void ChestLeftMarkedInUseNearThePlayerIsHealed()
         {
             Player player = Play.World();
-            Container near = Chest(player.transform.position + new Vector3(3f, 0f, 0f));
-            Container far = Chest(player.transform.position + new Vector3(45f, 0f, 0f));
-            near.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
-            far.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
+            ZDOID far = Chest(player.transform.position + new Vector3(45f, 0f, 0f)).m_nview.GetZDO().m_uid;
+            ZDOID near = Chest(player.transform.position + new Vector3(3f, 0f, 0f)).m_nview.GetZDO().m_uid;
+            // Each chest is open in the window when the world is saved, so it comes back marked in use.
+            foreach (ZDOID open in new[] { far, near })
+            {
+                InventoryGui.instance.Show(ZNetScene.instance.FindInstance(open).GetComponent<Container>());
+                Play.Restart();
+            }
             Play.Frames(6 * 60);
-            Assert.Equal(0, near.m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 1));
-            Assert.Equal(1, far.m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0));
-            ZNetScene.instance.Destroy(near.gameObject);
-            ZNetScene.instance.Destroy(far.gameObject);
+            Assert.Equal(0, ZDOMan.instance.GetZDO(near).GetInt(ZDOVars.s_inUse, 1));
+            Assert.Equal(1, ZDOMan.instance.GetZDO(far).GetInt(ZDOVars.s_inUse, 0));
+            ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(near));
+            ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(far));
         }
 
         private static List<string> Items(byte[] saved)
@@ -330,7 +334,7 @@ namespace CyriBex.Tests
         }
 
         /// <summary>A sibling in this assembly (the hosts load it from their plug-in folder): on the server it places two
-        /// chests of wood by the player and, at quit, tells how many have no owner; on a client it asks the server to give
+        /// chests of wood by the player and, at quit, tells how many the host holds again; on a client it asks the server to give
         /// the chests an identity, then asks for them through ContainerAccess.Prepare.</summary>
         [BepInPlugin("jobs.items.chests", "Chest Sibling", "1.0.0")]
         public class ChestSibling : BaseUnityPlugin
@@ -370,7 +374,7 @@ namespace CyriBex.Tests
 
             private void OnApplicationQuit()
             {
-                if (_chests != null) Debug.Log("jobs.items chests without an owner: " + _chests.Count(c => !c.m_nview.GetZDO().HasOwner()));
+                if (_chests != null) Debug.Log("jobs.items chests back with the host: " + _chests.Count(c => c.m_nview.IsOwner()));
             }
         }
 
@@ -424,7 +428,7 @@ namespace CyriBex.Tests
             }
             Assert.Contains("jobs.items placed the chests", Read(0));
             Assert.Contains("jobs.items chest handed over: owner True, $item_wood x5; chests with an identity: 2", Read(1));
-            Assert.Contains("jobs.items chests without an owner: 2", Read(0));
+            Assert.Contains("jobs.items chests back with the host: 2", Read(0));
         }
 
         [Fact]
