@@ -15,15 +15,24 @@ namespace CyriBex.Core
             // Writing to ".new" and flushing to disk before the swap means an interrupted save
             // leaves the existing file intact. CreateNew throws if a ".new" file is left over.
             string work = destination + ".new";
-            using (FileStream file = new FileStream(work, FileMode.CreateNew,
-                FileAccess.Write, FileShare.None))
+            FileStream file = new FileStream(work, FileMode.CreateNew,
+                FileAccess.Write, FileShare.None);
+            try
             {
-                Write(file, profileBytes); file.Flush(true);
+                using (file)
+                {
+                    Write(file, profileBytes); file.Flush(true);
+                }
+                // The previous file is kept as ".old".
+                if (File.Exists(destination)) File.Replace(work, destination,
+                    destination + ".old");
+                else File.Move(work, destination);
             }
-            // The previous file is kept as ".old".
-            if (File.Exists(destination)) File.Replace(work, destination,
-                destination + ".old");
-            else File.Move(work, destination);
+            catch
+            {
+                File.Delete(work);
+                throw;
+            }
         }
         public static void Write(Stream destination, byte[] profileBytes)
         {
