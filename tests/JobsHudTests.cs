@@ -111,6 +111,14 @@ namespace CyriBex.Tests
             Play.Frames(3);
             Assert.DoesNotContain(map.m_pins, pin => pin.m_type == Minimap.PinType.Death);
             map.m_pins.Clear();
+
+            // With the band off and nothing under it, a sibling's content still brings the compass back.
+            Set("compass", "false");
+            HudParts.CompassContentHeight = 40f;
+            Play.Frames(2);
+            Assert.Contains("ContentGlass", Under(Play.Screen(), "CyriBex.Compass"));
+            HudParts.CompassContentHeight = 0f;
+            Set("compass", "true");
         }
     
         [Fact]

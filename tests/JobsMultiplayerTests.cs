@@ -148,7 +148,7 @@ namespace CyriBex.Tests
             Assert.Contains("test.sibling sees core.compass locked on the server", client.Output);
             string screen = client.Output.Substring(client.Output.IndexOf("--- screen ---"));
             Assert.Contains("CyriBex.Hud", screen);
-            Assert.DoesNotContain("CyriBex.Compass", screen);
+            Assert.DoesNotContain("CompassGlass", screen);
         }
 
         [Fact]

@@ -38,6 +38,10 @@ namespace CyriBex.Core
         /// </summary>
         private bool _layoutSeen;
         /// <summary>
+        /// True while the compass has nothing to show and has released its published layout.
+        /// </summary>
+        private bool _parked;
+        /// <summary>
         /// 32 marks at 11.25 degrees cover 0 to 348.75: one full turn, with no second mark at 360.
         /// </summary>
         private readonly Mark[] _marks = new Mark[32];
@@ -235,14 +239,24 @@ namespace CyriBex.Core
             if (!shown && !hasContent)
             {
                 // No band and nothing under it: nothing of the compass is left behind.
-                if (gameObject.activeSelf)
+                if (!_parked)
                 {
-                    // Deactivating the host runs OnDisable, which releases the published layout as
-                    // well.
-                    gameObject.SetActive(false);
+                    // The host stays active so LateUpdate keeps running; only the published layout
+                    // is released.
+                    _parked = true;
+                    ReleaseLayout();
                 }
                 Bottom = null;
                 return;
+            }
+            if (_parked)
+            {
+                _parked = false;
+                if (Slot == null)
+                {
+                    Slot = _slot;
+                    Strip = _strip;
+                }
             }
             if (!gameObject.activeSelf)
             {
