@@ -315,14 +315,15 @@ namespace CyriBex.Core {
                 UnityEngine.Object.Destroy(child.gameObject);
             }
             if (entry == null) yield break;
+            var old = page.Detail.childCount;
             if (CompendiumHost.BuildEntryDetail(page.Detail, entry)) {
                 var line = Line(page.Detail, 48f);
                 line.SetSiblingIndex(0);
                 // The line was added last and then moved to index 0, so the host's first child,
-                // taken as the heading, is now at index 1. With a single child there is no heading
-                // to move.
-                if (page.Detail.childCount > 1) {
-                    var heading = page.Detail.GetChild(1);
+                // taken as the heading, now follows the old rows still pending destruction. With
+                // no host child there is no heading to move.
+                if (page.Detail.childCount > old + 1) {
+                    var heading = page.Detail.GetChild(old + 1);
                     heading.SetParent(line, false);
                     var titleSize = heading.GetComponent<LayoutElement>() ?? heading.gameObject.AddComponent<LayoutElement>();
                     titleSize.minWidth = titleSize.preferredWidth = 0f; titleSize.flexibleWidth = 1f;
