@@ -155,7 +155,8 @@ namespace CyriBex.Core
                     // appears once, with the group and Detail of the first tool table that lists
                     // it.
                     if (!seen.Add(prefab)) continue;
-                    if (!includeHidden && !player.IsRecipeKnown(piece.m_name)) continue;
+                    if (!includeHidden && !CompendiumBookRules.Unlocked(
+                        player.IsRecipeKnown(piece.m_name), all, player.m_noPlacementCost)) continue;
 
                     List<BookPart> inputs = new List<BookPart>();
                     if (piece.m_resources != null)
@@ -286,7 +287,7 @@ namespace CyriBex.Core
                         Add(result,player, stationPrefab,stationName,stationUnlocked,
                             c.m_from,c.m_to,1,Math.Max(1,c.m_producedItems),PositiveDuration(fermenter.m_fermentationDuration));
                     }
-                foreach (BookEntry entry in result) yield return entry;
+                foreach (BookEntry entry in result) if (includeHidden || entry.Known) yield return entry;
             }
         }
 
