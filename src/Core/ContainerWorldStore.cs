@@ -74,8 +74,9 @@ namespace CyriBex.Core
                     if (payload != null && payload.Length != 0)
                         ZDOExtraData.Set(zdo.m_uid, PayloadHash, Array.Empty<byte>());
                     // Only an unbroken run from 1 is kept for reuse: pages 1, 2 and 5 keep 1 and
-                    // 2.
+                    // 2. Any other page loses its index and is no longer read as a page.
                     if (item.Key == _pages.Count + 1) _pages.Add(zdo);
+                    else zdo.Set(PageHash, 0);
                 }
                 _invalid = false;
                 return true;
