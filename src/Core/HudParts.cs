@@ -222,7 +222,7 @@ public static class HudParts
         text.color = Theme.HudDim;
         HudText.Shadow(text);
         text.alignment = TextAlignmentOptions.Left;
-        float width = text.GetPreferredValues(value).x;
+        float width = text.GetPreferredValues(text.text).x;
         RectTransform label = text.rectTransform;
         label.anchorMin = Vector2.zero;
         label.anchorMax = new Vector2(0f, 1f);
