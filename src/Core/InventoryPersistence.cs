@@ -1691,7 +1691,8 @@ namespace CyriBex.Core
             {
                 var graves = new Dictionary<Inventory, OverflowRules.Projection>();
                 ledger = CharacterSnapshot(owner, false, out _, graves);
-                projection = graves[inventory];
+                projection = Planned(ledger, ownerId, source,
+                    () => GraveInventoryRules.Snapshot(ledger, ownerId, source, Records(inventory), PlayerInventoryPersistence.ProjectItems, true));
             }
             else
             {
