@@ -196,8 +196,11 @@ namespace CyriBex.Core
             // A throwing undo must not leave the rest of the surface behind.
             for (int i = Entries.Count - 1; i >= 0; i--)
                 if (i < Entries.Count) // an undo may have removed more than itself
-                    try { Entries[i].Value.Invoke(); }
-                    catch (Exception ex) { if (warn != null) warn("ledger undo '" + Entries[i].Key + "' failed: " + LedgerRules.Reason(ex)); }
+                {
+                    KeyValuePair<string, Action> entry = Entries[i];
+                    try { entry.Value.Invoke(); }
+                    catch (Exception ex) { if (warn != null) warn("ledger undo '" + entry.Key + "' failed: " + LedgerRules.Reason(ex)); }
+                }
             // Unlike the other undos, entries stay in the list while theirs run. Both lists are
             // cleared only after every undo has run.
             Entries.Clear();
