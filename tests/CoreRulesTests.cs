@@ -21,6 +21,13 @@ namespace CyriBex.Tests
         }
 
         [Fact]
+        public void AModuleWhoseStartFailsIsNotLeftLoaded()
+        {
+            Assert.Throws<System.InvalidOperationException>(() => ModuleLife.Start("tests.failing", () => throw new System.InvalidOperationException()));
+            Assert.False(ModuleLife.Loaded("tests.failing"));
+        }
+
+        [Fact]
         public void CompendiumCountsOnlyLaterDiscoveriesAsNew()
         {
             var data = new Dictionary<string, string>();

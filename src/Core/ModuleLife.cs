@@ -76,6 +76,7 @@ namespace CyriBex.Core
             {
                 // Records from a failed start are undone, and the exception still reaches the
                 // caller.
+                Modules.Remove(module);
                 Ledger.UndoOwner(owner, Warn);
                 throw;
             }
