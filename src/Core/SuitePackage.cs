@@ -30,7 +30,7 @@ namespace CyriBex.Core
             int assemblyLimit = SuitePackageBuilder.AssemblyLimit)
             => length >= 0 && length <= sliceLimit && duplicate == (length == 0) && index >= 0 && index < count &&
                (duplicate || existing < count && existing < assemblyLimit && bytes + length <= totalLimit &&
-                total + length <= globalLimit && sender + length <= globalLimit && (bytes > 0 || senders < assemblyLimit));
+                total + length <= globalLimit && sender + length <= totalLimit && (bytes > 0 || senders < assemblyLimit));
     }
 #endif
 
