@@ -114,7 +114,7 @@ namespace CyriBex.Tests
             Assert.True(NavigationRules.NativeHotkey(true, true, true, true));
             Assert.False(NavigationRules.NativeHotkey(true, true, true, false));
             Assert.Equal("Mouse2", KeyBinderRules.MouseKey(true, true, true));
-            Assert.Equal("Mouse3", KeyBinderRules.MouseKey(false, false, true));
+            Assert.Equal("Mouse4", KeyBinderRules.MouseKey(false, false, true));
             Assert.Equal(KeyBinderRules.Listening, KeyBinderRules.Shown(true, false, "G", null));
             Assert.Equal(KeyBinderRules.Unbound, KeyBinderRules.Shown(false, false, "", null));
             Assert.Contains("H", KeyBinderRules.Shown(false, true, "G", "H"));

@@ -15,8 +15,8 @@ public static class KeyBinderRules
         // Checked in this order, so with several buttons pressed at once middle wins, then back,
         // then forward.
         if (middle) return "Mouse2";
-        if (back) return "Mouse4";
-        return forward ? "Mouse3" : null;
+        if (back) return "Mouse3";
+        return forward ? "Mouse4" : null;
     }
 
     /// <summary>the text for the key a row holds right now</summary>
