@@ -176,8 +176,9 @@ public class KitList : MonoBehaviour
     {
         // The layout components are only disabled, not destroyed; a second call reuses the virtual
         // list already on the object.
-        _rows.enabled = false;
-        Content.GetComponent<ContentSizeFitter>().enabled = false;
+        if (_rows != null) _rows.enabled = false;
+        var fit = Content.GetComponent<ContentSizeFitter>();
+        if (fit != null) fit.enabled = false;
         var v = GetComponent<KitVirtualList>() ?? gameObject.AddComponent<KitVirtualList>();
         v.Set(this, _scroll, count, height, bind);
         return v;
