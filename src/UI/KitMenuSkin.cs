@@ -68,7 +68,7 @@ internal static class KitMenuSkin
                 var align = text.alignment;
                 undo.Add(() => { if (text != null) text.alignment = align; });
                 text.alignment = pause
-                    ? TextAlignmentOptions.MidlineLeft | TextAlignmentOptions.Left
+                    ? TextAlignmentOptions.MidlineLeft
                     : TextAlignmentOptions.Center;
             }
         }
