@@ -417,7 +417,7 @@ namespace CyriBex.Core
 
         public static bool Unlocked(bool known, bool allUnlocked, bool noPlacementCost)
         {
-            return known;
+            return known || allUnlocked || noPlacementCost;
         }
 
         public static bool ConversionKnown(bool stationKnown, bool inputKnown)
