@@ -31,7 +31,7 @@ public sealed class KitMeter : MonoBehaviour
         meter._track = Parts.Round("Track", rect, 2f);
         meter._fill = Parts.Round("Fill", meter._track.transform, 2f);
         meter._text = Text.Create(rect, "Value", "");
-        meter._text.alignment = TextAlignmentOptions.MidlineLeft | TextAlignmentOptions.Left;
+        meter._text.alignment = TextAlignmentOptions.MidlineLeft;
         meter.Restyle();
         return meter;
     }
