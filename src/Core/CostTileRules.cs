@@ -55,16 +55,16 @@ namespace CyriBex.Core {
     // even counts, which lands 4px between neighbours at this width.
     public static float TileCenter(int column, int count) => (column - (count - 1) * 0.5f) * 60f;
 
-    // Card geometry with our fixed-height text rows: width, height, where
-    // the cost tiles end (6px gap below them), and where the description
-    // and then the name row end above that.
-    public static (float width, float height, float costBottom, float infoBottom) Card(
+    // Card geometry with our fixed-height text rows: width, where the name
+    // row ends, where the description ends (6px above the cost tiles, so
+    // where the cost area ends), and the total height.
+    public static (float width, float nameBottom, float descriptionBottom, float height) Card(
         int count, float metaSize, float nameHeight, float descriptionHeight) {
       // With no tiles the cost area is 0 and gets no header gap. Three tiles at size 14 give width
       // 176 and costBottom 80 + 6 = 86.
       var costBottom = count > 0 ? Height(metaSize) + HeaderGap : 0f;
-      var infoBottom = costBottom + descriptionHeight;
-      return (RowWidth(count), infoBottom, costBottom, infoBottom + nameHeight);
+      var nameBottom = costBottom + descriptionHeight;
+      return (RowWidth(count), nameBottom, costBottom, nameBottom + nameHeight);
     }
 
     // Native hover header: the name as is, and the description flattened to
