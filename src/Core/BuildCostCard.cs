@@ -155,7 +155,7 @@ namespace CyriBex.Core
                 IgnoreLayout(card);
                 // As first sibling, the card draws behind the tiles and the text.
                 card.SetAsFirstSibling();
-                HudShell.PanelBox(card, 8f);
+                HudShell.PanelBox(card, CostTileRules.CardRadius);
                 _fallback = card.GetComponent<RoundedBox>();
 
                 _name = HeaderLine(row, "CyriBex.PieceName", TextRole.Subheading);
@@ -247,7 +247,7 @@ namespace CyriBex.Core
                         if (_hudBox != null)
                         {
                             _hudRadius = _hudBox.RadiusOverride;
-                            _hudBox.RadiusOverride = 8f;
+                            _hudBox.RadiusOverride = CostTileRules.CardRadius;
                             _hudBox.Refresh();
                         }
                     }

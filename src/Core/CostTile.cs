@@ -116,7 +116,7 @@ namespace CyriBex.Core {
       box.SetAsFirstSibling();
       RoundedBox.Inset(box, 0f);
       _box = RoundedBox.Attach(box.gameObject, false);
-      _box.RadiusOverride = 6;
+      _box.RadiusOverride = CostTileRules.TileRadius;
       _box.BorderOverride = 1;
       // The backing must not take pointer events meant for the card.
       _box.Fill.raycastTarget = false;

@@ -49,11 +49,11 @@ namespace CyriBex.Core {
     }
 
     // Row width: 60px per tile, less the last 4px gap.
-    public static float RowWidth(int count) => count <= 0 ? 0f : count * 60f - 4f;
+    public static float RowWidth(int count) => count <= 0 ? 0f : count * (Width + TileGap) - TileGap;
 
     // Tiles are spread 60px apart around the card center, both odd and
     // even counts, which lands 4px between neighbours at this width.
-    public static float TileCenter(int column, int count) => (column - (count - 1) * 0.5f) * 60f;
+    public static float TileCenter(int column, int count) => (column - (count - 1) * 0.5f) * (Width + TileGap);
 
     // Card geometry with our fixed-height text rows: width, where the name
     // row ends, where the description ends (6px above the cost tiles, so
