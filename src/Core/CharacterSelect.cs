@@ -335,7 +335,7 @@ namespace CyriBex.Core
             {
                 _profiles = menu.m_profiles.ToArray();
                 Words();
-                _panel = Kit.Panel(menu.m_selectCharacterPanel.transform, Say("mw_characters"), 380f);
+                _panel = Kit.Panel(menu.m_selectCharacterPanel.transform, Say("mw_characters"), CharacterSelectRules.PanelWidth);
                 _panel.BodySpacing = 12f;
                 Kit.Label(_panel.HeadEnd, "Count", _profiles.Length.ToString()).color = Theme.TextDim;
                 ((RectTransform)_panel.transform).pivot = Vector2.one;
@@ -419,7 +419,7 @@ namespace CyriBex.Core
             _chosenName = Kit.Label(go.transform, "Name", "");
             _chosenName.font = Theme.HeadingFont;
             Theme.StyleText(_chosenName, TextRole.WindowTitle);
-            _chosenName.fontSize = 40f;
+            _chosenName.fontSize = CharacterSelectRules.TitleSize;
             _chosenName.color = Theme.Heading;
             // Rich text is off, so markup in a character name is shown as typed.
             _chosenName.richText = false;
@@ -587,7 +587,7 @@ namespace CyriBex.Core
             // The chosen-character block is centred horizontally at 17% of the screen height
             // (183.6 pixels on a 1080-pixel screen). With its bottom-centre pivot, it grows upward
             // from there.
-            Vector2 chosen = new Vector2(Screen.width * 0.5f, Screen.height * 0.17f);
+            Vector2 chosen = new Vector2(Screen.width * 0.5f, Screen.height * CharacterSelectRules.TitleFromBottom);
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, chosen, cam, out Vector2 tl)) return;
             _chosen.anchorMin = _chosen.anchorMax = parent.pivot;
             _chosen.anchoredPosition = tl;
@@ -597,7 +597,7 @@ namespace CyriBex.Core
             // Fit waits until Position has measured the screen height. The list's full height is
             // the profile count times the 60-unit row.
             if (_panel == null || _list == null || _profiles == null || _screenHeight <= 0f) return;
-            StartFlow.FitList(_panel, _list, _screenHeight, rebuild, _profiles.Length * 60f);
+            StartFlow.FitList(_panel, _list, _screenHeight, rebuild, _profiles.Length * CharacterSelectRules.RowHeight);
         }
         // Virtualised: at most one window of real rows at a time, with two
         // height-only spacers standing in for the rest.
@@ -620,16 +620,16 @@ namespace CyriBex.Core
             bool align = pin || index != _seenIndex;
             if (align) AlignScroll(index);
             float height = _scroll.viewport != null ? _scroll.viewport.rect.height : 0f;
-            int first = CharacterSelectRules.FirstVisible(_profiles.Length, _scroll.verticalNormalizedPosition, height, 60f);
+            int first = CharacterSelectRules.FirstVisible(_profiles.Length, _scroll.verticalNormalizedPosition, height, CharacterSelectRules.RowHeight);
             // This is the number of row slots the viewport can show, at least 1. A 300-unit
             // viewport gives 5.
-            int visible = height > 60f ? (int)Math.Ceiling(height / 60f) : 1;
+            int visible = height > CharacterSelectRules.RowHeight ? (int)Math.Ceiling(height / CharacterSelectRules.RowHeight) : 1;
             bool holds = index < 0 || index >= _profiles.Length || (_from >= 0 && index >= _from && index < _to);
             // Keep the current window when it already contains both the selection and every
             // visible slot. Scrolling within the bound rows then costs nothing.
             if (!align && holds && _from >= 0 && first >= _from && first + visible <= _to) { _seenIndex = index; return; }
             // Windows hold at most 12 rows, or fewer when there are fewer profiles.
-            int start = CharacterSelectRules.WindowStart(_profiles.Length, 12, index, first, align), end = Math.Min(_profiles.Length, start + Math.Min(12, _profiles.Length));
+            int start = CharacterSelectRules.WindowStart(_profiles.Length, CharacterSelectRules.RowWindow, index, first, align), end = Math.Min(_profiles.Length, start + Math.Min(CharacterSelectRules.RowWindow, _profiles.Length));
             _seenIndex = index;
             if (start == _from && end == _to) return;
             BindWindow(menu, start, end);
@@ -637,7 +637,7 @@ namespace CyriBex.Core
         private static void AlignScroll(int index)
         {
             if (_scroll == null || _profiles == null || index < 0 || index >= _profiles.Length) return;
-            const float slot = 60f;
+            const float slot = CharacterSelectRules.RowHeight;
             float height = _scroll.viewport != null ? _scroll.viewport.rect.height : 0f;
             if (height < slot) height = slot;
             float maxScroll = _profiles.Length * slot - height;
@@ -685,7 +685,7 @@ namespace CyriBex.Core
                 _rows.Clear();
                 // The spacers stand in for the unbound rows. With 30 profiles and a window of
                 // 10..22, _above is 600 units tall and _below is 480.
-                if (_above != null) _above.minHeight = _above.preferredHeight = start * 60f;
+                if (_above != null) _above.minHeight = _above.preferredHeight = start * CharacterSelectRules.RowHeight;
                 for (int i = start; i < end; i++)
                 {
                     CharacterSelectRow row;
@@ -698,7 +698,7 @@ namespace CyriBex.Core
                 }
                 if (_below != null)
                 {
-                    _below.minHeight = _below.preferredHeight = (_profiles.Length - end) * 60f;
+                    _below.minHeight = _below.preferredHeight = (_profiles.Length - end) * CharacterSelectRules.RowHeight;
                     _below.transform.SetSiblingIndex(1 + end - start);
                 }
                 _from = start; _to = end; _painted = int.MinValue;
@@ -736,7 +736,7 @@ namespace CyriBex.Core
                 // Every row is exactly 60 units tall. The spacers, AlignScroll, FirstVisible, the
                 // visible-row count and Fit all assume the same 60-unit slot, so changing this
                 // height alone puts scrolling and windowing out of step.
-                layout.minHeight = layout.preferredHeight = 60f;
+                layout.minHeight = layout.preferredHeight = CharacterSelectRules.RowHeight;
                 CharacterSelectRow row = button.gameObject.AddComponent<CharacterSelectRow>();
                 row.Menu = menu; row.Profile = profile; row.List = list; row.Button = button; row.Index = index;
                 return row;
