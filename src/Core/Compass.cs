@@ -44,7 +44,7 @@ namespace CyriBex.Core
         /// <summary>
         /// 32 marks at 11.25 degrees cover 0 to 348.75: one full turn, with no second mark at 360.
         /// </summary>
-        private readonly Mark[] _marks = new Mark[32];
+        private readonly Mark[] _marks = new Mark[CompassMath.Marks];
         private readonly Vector3[] _c = new Vector3[4];
         /// <summary>
         /// NaN never equals a yaw, so the first frame with a camera always places every mark.
@@ -59,7 +59,7 @@ namespace CyriBex.Core
             rt.pivot = new Vector2(0.5f, 1f);
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 1f);
             rt.anchoredPosition = new Vector2(0f, -HudLayoutRules.CompassTop(HudLayout.Width));
-            rt.sizeDelta = new Vector2(600f, 44f);
+            rt.sizeDelta = new Vector2(CompassMath.Width, CompassMath.CompassOnlyHeight);
             MapHide.RegisterTop(host, true);
             // The band's own glass, as a child of the band.
             GameObject bg = new GameObject("CompassGlass", typeof(RectTransform));
@@ -69,7 +69,7 @@ namespace CyriBex.Core
             bl.anchorMin = bl.anchorMax = new Vector2(0.5f, 1f);
             bl.anchoredPosition = new Vector2(0f, 4f);
             // Sized for no pins; LateUpdate resizes it from PinsHeight.
-            bl.sizeDelta = new Vector2(600f, HudGlassRules.CompassHeight(0f));
+            bl.sizeDelta = new Vector2(CompassMath.Width, HudGlassRules.CompassHeight(0f));
             HudShell.CaptionBox(bl);
             bg.SetActive(Enabled);
             // The content glass is a sibling of the band glass; it only shows while there is content.
@@ -86,7 +86,7 @@ namespace CyriBex.Core
             sr.anchorMin = new Vector2(0f, 1f); sr.anchorMax = new Vector2(1f, 1f);
             sr.pivot = new Vector2(0.5f, 1f);
             sr.anchoredPosition = new Vector2(0f, 0f);
-            sr.sizeDelta = new Vector2(0f, 26f);
+            sr.sizeDelta = new Vector2(0f, CompassMath.StripHeight);
             Compass c = host.AddComponent<Compass>();
             c._strip = sr;
             c._bandGlass = bl;
@@ -117,7 +117,7 @@ namespace CyriBex.Core
             rr.pivot = new Vector2(0.5f, 1f);
             // Starts just under the 26-pixel strip; LateUpdate moves it down by the pin track plus
             // a 4-pixel gap.
-            rr.anchoredPosition = new Vector2(0f, -26f);
+            rr.anchoredPosition = new Vector2(0f, -CompassMath.StripHeight);
             rr.sizeDelta = new Vector2(0f, 0f);
             c._slot = rr;
             c._glass = (RectTransform)cg.transform;
@@ -223,7 +223,7 @@ namespace CyriBex.Core
             }
             if (shown)
             {
-                Vector2 bandSize = new Vector2(600f, HudGlassRules.CompassHeight(PinsHeight));
+                Vector2 bandSize = new Vector2(CompassMath.Width, HudGlassRules.CompassHeight(PinsHeight));
                 if (_bandGlass.sizeDelta != bandSize)
                 {
                     _bandGlass.sizeDelta = bandSize;
@@ -268,7 +268,7 @@ namespace CyriBex.Core
             {
                 // Example: with no pins the slot sits at -30, which is 26 for the strip plus the
                 // 4-pixel gap. With the band hidden, content starts at the top.
-                float slotY = shown ? -(26f + PinsHeight + 4f) : 0f;
+                float slotY = shown ? -(CompassMath.StripHeight + PinsHeight + 4f) : 0f;
                 // The tolerance keeps small float drift from rewriting the RectTransform every
                 // frame.
                 if (Mathf.Abs(_slot.anchoredPosition.y - slotY) > 0.1f)
@@ -279,17 +279,17 @@ namespace CyriBex.Core
 
             // The sizer's own height: the band and any content under it, with a floor while
             // the band is alone.
-            float barBottom = 26f + PinsHeight + 4f;
+            float barBottom = CompassMath.StripHeight + PinsHeight + 4f;
             // Example: a band alone with no pins gives max(44, 30) = 44, and with a 20-pixel pin
             // track it gives 50. Adding 100 of content gives 130. With the band hidden, only the
             // content counts.
             float bottom = shown
-                ? (hasContent ? barBottom + ContentHeight : Mathf.Max(44f, barBottom))
+                ? (hasContent ? barBottom + ContentHeight : Mathf.Max(CompassMath.CompassOnlyHeight, barBottom))
                 : 0f + ContentHeight;
             RectTransform rt = (RectTransform)transform;
             if (Mathf.Abs(rt.sizeDelta.y - bottom) > 0.5f)
             {
-                rt.sizeDelta = new Vector2(600f, bottom);
+                rt.sizeDelta = new Vector2(CompassMath.Width, bottom);
             }
             if (_glass != null)
             {
@@ -360,7 +360,7 @@ namespace CyriBex.Core
             float delta = CompassMath.Delta(yaw, i * 11.25f); // -180..+180, already folded
             // At 2.6666667 px per degree, adjacent marks 11.25 degrees apart land 30 px apart, and
             // a mark 90 degrees off sits 240 px from centre.
-            float x = delta * 2.6666667f; // deg -> px
+            float x = delta * CompassMath.PerDegree; // deg -> px
             bool on = CompassMath.Visible(x);
             // Hidden marks skip everything below, so their position, alpha and colour may be stale
             // when they reappear; the change checks then rewrite them.

@@ -398,8 +398,8 @@ namespace CyriBex.Core
                 var rt = (RectTransform)go.transform;
                 rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(CompassPinRules.AnchorX, CompassPinRules.AnchorY);
                 // Sits 26 units below the top of the driver's rect.
-                rt.anchoredPosition = new Vector2(0f, -26f);
-                rt.sizeDelta = new Vector2(600f, CompassPinRules.RowHeight);
+                rt.anchoredPosition = new Vector2(0f, -CompassMath.StripHeight);
+                rt.sizeDelta = new Vector2(CompassMath.Width, CompassPinRules.RowHeight);
                 _row = rt;
             }
 
