@@ -45,7 +45,7 @@ namespace CyriBex.Core
         /// 32 marks at 11.25 degrees cover 0 to 348.75: one full turn, with no second mark at 360.
         /// </summary>
         private readonly Mark[] _marks = new Mark[CompassMath.Marks];
-        private readonly Vector3[] _c = new Vector3[4];
+        private readonly Vector3[] _corners = new Vector3[4];
         /// <summary>
         /// NaN never equals a yaw, so the first frame with a camera always places every mark.
         /// </summary>
@@ -327,28 +327,28 @@ namespace CyriBex.Core
                     : (Camera.main != null ? Camera.main.transform : null);
                 if (cam != null)
                 {
-                    float o = cam.eulerAngles.y;
+                    float yaw = cam.eulerAngles.y;
                     // The compare is exact: any yaw change re-places all 32 marks, and an
                     // unchanged yaw costs nothing.
-                    if (o != _yaw)
+                    if (yaw != _yaw)
                     {
-                        _yaw = o;
+                        _yaw = yaw;
                         for (int i = 0; i < _marks.Length; i++)
                         {
-                            Place(_marks[i], i, o);
+                            Place(_marks[i], i, yaw);
                         }
                     }
                 }
             }
 
             // The compass's own corners, published for the rest of the HUD.
-            rt.GetWorldCorners(_c);
-            Bottom = _c[0].y;
-            if (!_layoutSeen || _layoutMin != _c[0] || _layoutMax != _c[2])
+            rt.GetWorldCorners(_corners);
+            Bottom = _corners[0].y;
+            if (!_layoutSeen || _layoutMin != _corners[0] || _layoutMax != _corners[2])
             {
                 _layoutSeen = true;
-                _layoutMin = _c[0];
-                _layoutMax = _c[2];
+                _layoutMin = _corners[0];
+                _layoutMax = _corners[2];
                 HudParts.CompassLayoutChanged();
             }
         }
@@ -393,11 +393,11 @@ namespace CyriBex.Core
             }
             // Stored as an int so the -1 start differs from both states, and the first pass always
             // sets a colour.
-            int shown = CompassMath.Facing(delta) ? 1 : 0;
-            if (m.Gold != shown)
+            int facing = CompassMath.Facing(delta) ? 1 : 0;
+            if (m.Gold != facing)
             {
-                m.Gold = shown;
-                m.Text.color = shown == 1 ? Theme.Accent : Theme.Heading;
+                m.Gold = facing;
+                m.Text.color = facing == 1 ? Theme.Accent : Theme.Heading;
                 Theme.NormalizeText(m.Text);
             }
         }
