@@ -109,7 +109,7 @@ namespace CyriBex.Core
             card.pivot = new Vector2(0.5f, 1f);
             card.anchorMin = card.anchorMax = new Vector2(0.5f, 1f);
             // Hangs from the top centre, 300 px down.
-            card.anchoredPosition = new Vector2(0f, -300f);
+            card.anchoredPosition = new Vector2(0f, -DeathRules.Top);
 
             CanvasGroup group = root.AddComponent<CanvasGroup>();
             // The card takes no input, so the screen behind it stays usable.
@@ -124,7 +124,7 @@ namespace CyriBex.Core
             fit.horizontalFit = fit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
             TMP_Text title = OverlayParts.Title(root.transform, "Title",
-                Lang.T("core.you_died", "You died"), 64f);
+                Lang.T("core.you_died", "You died"), DeathRules.TitleSize);
             HudText.Style(title, true);
             title.color = Theme.Heading;
             title.alignment = TextAlignmentOptions.Center;
@@ -142,7 +142,7 @@ namespace CyriBex.Core
             cause.alignment = TextAlignmentOptions.Center;
             Parts.Size(Parts.Rect("Gap", root.transform).gameObject, 0f, 14f);
 
-            KitPanel panel = Kit.Panel(root.transform, null, 520f);
+            KitPanel panel = Kit.Panel(root.transform, null, DeathRules.CardWidth);
             panel.BodySpacing = 16f;
             RectTransform rows = Parts.Rect("Rows", panel.Content);
             VerticalLayoutGroup list = rows.gameObject.AddComponent<VerticalLayoutGroup>();
