@@ -149,7 +149,7 @@ namespace CyriBex.Core
             list.childControlWidth = list.childControlHeight = true;
             list.childForceExpandWidth = true;
             list.childForceExpandHeight = false;
-            bool death = DeathRules.SkillsLost(skillsReset, skillsLowered, factor);
+            bool skillsLost = DeathRules.SkillsLost(skillsReset, skillsLowered, factor);
             foreach (KeyValuePair<string, string> row in DeathRules.Rows(
                 DeathRules.Skills(skillsReset, skillsLowered, factor),
                 DeathRules.Grave(position.x - bed.x, position.z - bed.z, true),
@@ -157,7 +157,7 @@ namespace CyriBex.Core
             {
                 KitStat stat = Kit.Stat(rows, DeathRules.RowText(row.Key), row.Value);
                 // Only the Skills row is toned, and only when this death lost skills.
-                if (row.Key == "Skills" && death) stat.Set(row.Value, null, StatMath.Tone.Down);
+                if (row.Key == "Skills" && skillsLost) stat.Set(row.Value, null, StatMath.Tone.Down);
             }
             // With no recent hits, the section and its heading are left out.
             if (DeathRecap.Hits.Count > 0)
