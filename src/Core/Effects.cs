@@ -120,17 +120,17 @@ internal class Effects : MonoBehaviour
         }
         // The list top follows the status lines and caption above it. Writing only on change
         // avoids dirtying the layout every frame.
-        Vector2 vector = new Vector2(-38f, -(HudMatchRules.EffectsTop(HudStatus.LineCount) + HudStatus.CaptionExtra + HudLayout.CaptionOffset));
-        if (_hud.m_statusEffectListRoot.anchoredPosition != vector)
+        Vector2 listPos = new Vector2(-38f, -(HudMatchRules.EffectsTop(HudStatus.LineCount) + HudStatus.CaptionExtra + HudLayout.CaptionOffset));
+        if (_hud.m_statusEffectListRoot.anchoredPosition != listPos)
         {
-            _hud.m_statusEffectListRoot.anchoredPosition = vector;
+            _hud.m_statusEffectListRoot.anchoredPosition = listPos;
         }
         Player localPlayer = Player.m_localPlayer;
         StatusEffect effect = null;
-        float num = 0f;
+        float cooldown = 0f;
         if (localPlayer != null)
         {
-            localPlayer.GetGuardianPowerHUD(out effect, out num);
+            localPlayer.GetGuardianPowerHUD(out effect, out cooldown);
         }
         HudEffectRows.CopyShown(_draw);
         // When the last shown row is the selected guardian, that row stands in for the power and
@@ -138,7 +138,7 @@ internal class Effects : MonoBehaviour
         HudEffectRows.Row row = ((_draw.Count > 0 && _draw[_draw.Count - 1].SelectedGuardian) ? _draw[_draw.Count - 1] : null);
         // Extra rows are numbered after the game's own rows: with 3 game rows the first extra row
         // gets index 3.
-        int num2 = _hud.m_statusEffects.Count;
+        int rowIndex = _hud.m_statusEffects.Count;
         // Keys are gathered first because the dictionary cannot change while it is enumerated.
         _removed.Clear();
         foreach (string key in _rows.Keys)
@@ -156,33 +156,33 @@ internal class Effects : MonoBehaviour
             }
             _rows.Remove(item);
         }
-        float num3 = 0f;
+        float detailsAbove = 0f;
         // Detail text wraps to at least 240 wide, even when the panel is narrower.
         float wrap = Mathf.Max(240f, EffectMath.DetailWidth(_plate.sizeDelta.x));
         foreach (HudEffectRows.Row draw in _draw)
         {
-            // num3 sums detail heights, so each later row is pushed down by all detail text above
-            // it.
-            num3 += Draw(draw, num2++, num3, wrap);
+            // detailsAbove sums detail heights, so each later row is pushed down by all detail
+            // text above it.
+            detailsAbove += Draw(draw, rowIndex++, detailsAbove, wrap);
         }
-        bool flag = effect != null && row == null;
-        if (_power.gameObject.activeSelf != flag)
+        bool showPower = effect != null && row == null;
+        if (_power.gameObject.activeSelf != showPower)
         {
-            _power.gameObject.SetActive(flag);
+            _power.gameObject.SetActive(showPower);
         }
         // The power row counts toward the panel height only while it is visible.
-        HudShell.EffectCount = num2 + (flag ? 1 : 0);
-        HudShell.EffectDetails = num3;
-        if (!flag)
+        HudShell.EffectCount = rowIndex + (showPower ? 1 : 0);
+        HudShell.EffectDetails = detailsAbove;
+        if (!showPower)
         {
             FitPlate();
             return;
         }
         // The power row sits after every other row and below all their detail text.
-        Vector2 vector2 = new Vector2(0f, EffectMath.RowY(num2, num3));
-        if (_power.anchoredPosition != vector2)
+        Vector2 powerPos = new Vector2(0f, EffectMath.RowY(rowIndex, detailsAbove));
+        if (_power.anchoredPosition != powerPos)
         {
-            _power.anchoredPosition = vector2;
+            _power.anchoredPosition = powerPos;
         }
         if (_powerIcon.sprite != effect.m_icon)
         {
@@ -196,10 +196,10 @@ internal class Effects : MonoBehaviour
             _powerIcon.color = color;
         }
         // A cooldown at or below zero shows in the ready colour.
-        Color color2 = ((num <= 0f) ? Theme.Good : HudShell.EffectTimerColour);
-        if (_powerTime.color != color2)
+        Color timeColor = ((cooldown <= 0f) ? Theme.Good : HudShell.EffectTimerColour);
+        if (_powerTime.color != timeColor)
         {
-            _powerTime.color = color2;
+            _powerTime.color = timeColor;
         }
         // Localizing and measuring happen only when the power changes, not every frame.
         if (!(_shownPowerKey == effect.m_name))
@@ -215,11 +215,11 @@ internal class Effects : MonoBehaviour
         // Rounded up so the text changes once per second: 12.3 s gives 13. Anything at or below 0
         // gives 0, which shows the ready text. The field starts at int.MinValue, so the first
         // frame always writes.
-        int num4 = ((num > 0f) ? Mathf.CeilToInt(num) : 0);
-        if (num4 != _shownCooldownSecs)
+        int seconds = ((cooldown > 0f) ? Mathf.CeilToInt(cooldown) : 0);
+        if (seconds != _shownCooldownSecs)
         {
-            _shownCooldownSecs = num4;
-            _powerTime.text = ((num4 > 0) ? StatusEffect.GetTimeString(num, false, false) : Localization.instance.Localize("$hud_ready"));
+            _shownCooldownSecs = seconds;
+            _powerTime.text = ((seconds > 0) ? StatusEffect.GetTimeString(cooldown, false, false) : Localization.instance.Localize("$hud_ready"));
         }
         // A null tooltip becomes empty, which hides the detail and adds no height.
         HudShell.EffectDetails += DrawDetail(_powerView, Localization.instance.Localize(effect.GetTooltipString() ?? ""), wrap);
@@ -243,29 +243,28 @@ internal class Effects : MonoBehaviour
         {
             entries.Add(_power);
         }
-        float num = 0f;
-        foreach (RectTransform item3 in entries)
+        float width = 0f;
+        foreach (RectTransform entry in entries)
         {
-            Transform item = item3;
-            TMP_Text component = item.Find("Name").GetComponent<TMP_Text>();
-            TMP_Text component2 = item.Find("TimeText").GetComponent<TMP_Text>();
+            TMP_Text nameText = entry.Find("Name").GetComponent<TMP_Text>();
+            TMP_Text timeText = entry.Find("TimeText").GetComponent<TMP_Text>();
             // The widest row wins; a hidden timer adds no width.
-            num = Mathf.Max(num, EffectMath.RowWidth(component.preferredWidth, component2.gameObject.activeSelf ? component2.preferredWidth : 0f));
+            width = Mathf.Max(width, EffectMath.RowWidth(nameText.preferredWidth, timeText.gameObject.activeSelf ? timeText.preferredWidth : 0f));
         }
         // Any detail text widens rows to at least 280 so the wrapped text has room.
-        num = Mathf.Max(num, (HudShell.EffectDetails > 0f) ? 280f : 0f);
-        foreach (RectTransform item4 in entries)
+        width = Mathf.Max(width, (HudShell.EffectDetails > 0f) ? 280f : 0f);
+        foreach (RectTransform entry in entries)
         {
-            LayoutRow(item4, num);
+            LayoutRow(entry, width);
         }
-        float num2 = HudGlassRules.EffectsHeight(HudShell.EffectCount, HudShell.EffectDetails);
+        float height = HudGlassRules.EffectsHeight(HudShell.EffectCount, HudShell.EffectDetails);
         // The panel hides whenever its height is zero, so nothing is left to back.
-        if (_plate.gameObject.activeSelf != num2 > 0f)
+        if (_plate.gameObject.activeSelf != height > 0f)
         {
-            _plate.gameObject.SetActive(num2 > 0f);
+            _plate.gameObject.SetActive(height > 0f);
         }
         // Adds 16 of padding beyond the widest row.
-        _plate.sizeDelta = new Vector2(num + 16f, num2);
+        _plate.sizeDelta = new Vector2(width + 16f, height);
     }
 
     /// <summary>
@@ -274,57 +273,57 @@ internal class Effects : MonoBehaviour
     /// </summary>
     private static void LayoutRow(RectTransform entry, float width)
     {
-        Vector2 vector = new Vector2(width, 32f);
-        if (entry.sizeDelta != vector)
+        Vector2 size = new Vector2(width, 32f);
+        if (entry.sizeDelta != size)
         {
-            entry.sizeDelta = vector;
+            entry.sizeDelta = size;
         }
-        RectTransform rectTransform = entry.Find("Icon") as RectTransform;
-        RectTransform rectTransform2 = entry.Find("CyriBex.Slot") as RectTransform;
+        RectTransform icon = entry.Find("Icon") as RectTransform;
+        RectTransform slot = entry.Find("CyriBex.Slot") as RectTransform;
         // The icon centre sits 16 in from the left edge: for width 200 that is x = -84.
-        Vector2 vector2 = new Vector2((0f - width) * 0.5f + 16f, 0f);
-        if (rectTransform.anchoredPosition != vector2)
+        Vector2 iconPos = new Vector2((0f - width) * 0.5f + 16f, 0f);
+        if (icon.anchoredPosition != iconPos)
         {
-            rectTransform.anchoredPosition = vector2;
+            icon.anchoredPosition = iconPos;
         }
-        if (rectTransform2 != null && rectTransform2.anchoredPosition != vector2)
+        if (slot != null && slot.anchoredPosition != iconPos)
         {
-            rectTransform2.anchoredPosition = vector2;
+            slot.anchoredPosition = iconPos;
         }
-        RectTransform rectTransform3 = entry.Find("Cooldown") as RectTransform;
-        if (rectTransform3 != null)
+        RectTransform cooldown = entry.Find("Cooldown") as RectTransform;
+        if (cooldown != null)
         {
             // Centre anchors give the cooldown the icon's coordinates so it lands over the icon.
             Vector2 center = new Vector2(0.5f, 0.5f);
-            rectTransform3.pivot = center;
-            rectTransform3.anchorMax = center;
-            rectTransform3.anchorMin = center;
-            rectTransform3.anchoredPosition = vector2;
+            cooldown.pivot = center;
+            cooldown.anchorMax = center;
+            cooldown.anchorMin = center;
+            cooldown.anchoredPosition = iconPos;
         }
-        TMP_Text component = entry.Find("TimeText").GetComponent<TMP_Text>();
-        float num = (component.gameObject.activeSelf ? component.preferredWidth : 0f);
+        TMP_Text timeText = entry.Find("TimeText").GetComponent<TMP_Text>();
+        float timeWidth = (timeText.gameObject.activeSelf ? timeText.preferredWidth : 0f);
         // The timer starts 40 in from the left. The name goes after it, by NameLeft, using the
         // timer's width.
         float x = (0f - width) * 0.5f + 40f;
-        PlaceText(component, x, num);
-        PlaceText(entry.Find("Name").GetComponent<TMP_Text>(), (0f - width) * 0.5f + EffectMath.NameLeft(num));
+        PlaceText(timeText, x, timeWidth);
+        PlaceText(entry.Find("Name").GetComponent<TMP_Text>(), (0f - width) * 0.5f + EffectMath.NameLeft(timeWidth));
     }
 
     private static void PlaceText(TMP_Text text, float x, float width = 0f)
     {
-        RectTransform component = text.rectTransform;
+        RectTransform rect = text.rectTransform;
         // A left-middle pivot makes x the text's left edge.
-        component.pivot = new Vector2(0f, 0.5f);
-        Vector2 vector = new Vector2(x, 0f);
-        if (component.anchoredPosition != vector)
+        rect.pivot = new Vector2(0f, 0.5f);
+        Vector2 pos = new Vector2(x, 0f);
+        if (rect.anchoredPosition != pos)
         {
-            component.anchoredPosition = vector;
+            rect.anchoredPosition = pos;
         }
         // A width of 0 means the text's preferred width.
-        Vector2 vector2 = new Vector2((width > 0f) ? width : text.preferredWidth, 32f);
-        if (component.sizeDelta != vector2)
+        Vector2 size = new Vector2((width > 0f) ? width : text.preferredWidth, 32f);
+        if (rect.sizeDelta != size)
         {
-            component.sizeDelta = vector2;
+            rect.sizeDelta = size;
         }
         text.alignment = TextAlignmentOptions.Left;
     }
@@ -336,71 +335,71 @@ internal class Effects : MonoBehaviour
     private float Draw(HudEffectRows.Row row, int index, float above, float wrap)
     {
         // A row is rebuilt when missing or when its object has been destroyed.
-        if (!_rows.TryGetValue(row.Key, out var row2) || row2.Rect == null)
+        if (!_rows.TryGetValue(row.Key, out var view) || view.Rect == null)
         {
-            RectTransform rectTransform = Object.Instantiate(_hud.m_statusEffectTemplate, _hud.m_statusEffectListRoot);
-            rectTransform.name = "CyriBex.Effect." + row.Key;
-            HudShell.EffectSlot(rectTransform, out var _);
-            Transform transform = rectTransform.Find("Cooldown");
-            if (transform != null)
+            RectTransform entry = Object.Instantiate(_hud.m_statusEffectTemplate, _hud.m_statusEffectListRoot);
+            entry.name = "CyriBex.Effect." + row.Key;
+            HudShell.EffectSlot(entry, out var _);
+            Transform cooldown = entry.Find("Cooldown");
+            if (cooldown != null)
             {
-                transform.gameObject.SetActive(value: false);
+                cooldown.gameObject.SetActive(value: false);
             }
-            row2 = new EffectView
+            view = new EffectView
             {
-                Rect = rectTransform,
-                Name = rectTransform.Find("Name").GetComponent<TMP_Text>(),
-                Icon = rectTransform.Find("Icon").GetComponent<Image>(),
-                Time = rectTransform.Find("TimeText").GetComponent<TMP_Text>()
+                Rect = entry,
+                Name = entry.Find("Name").GetComponent<TMP_Text>(),
+                Icon = entry.Find("Icon").GetComponent<Image>(),
+                Time = entry.Find("TimeText").GetComponent<TMP_Text>()
             };
-            _rows[row.Key] = row2;
+            _rows[row.Key] = view;
         }
-        if (!row2.Rect.gameObject.activeSelf)
+        if (!view.Rect.gameObject.activeSelf)
         {
-            row2.Rect.gameObject.SetActive(value: true);
+            view.Rect.gameObject.SetActive(value: true);
         }
-        Vector2 vector = new Vector2(0f, EffectMath.RowY(index, above));
-        if (row2.Rect.anchoredPosition != vector)
+        Vector2 pos = new Vector2(0f, EffectMath.RowY(index, above));
+        if (view.Rect.anchoredPosition != pos)
         {
-            row2.Rect.anchoredPosition = vector;
+            view.Rect.anchoredPosition = pos;
         }
         // Named forces the first pass to size the name, even when the template already held the
         // same text.
-        if (!row2.Named || row2.Name.text != row.Name)
+        if (!view.Named || view.Name.text != row.Name)
         {
-            row2.Named = true;
-            if (row2.Name.text != row.Name)
+            view.Named = true;
+            if (view.Name.text != row.Name)
             {
-                row2.Name.text = row.Name;
+                view.Name.text = row.Name;
             }
-            float preferredWidth = row2.Name.preferredWidth;
-            if (row2.Name.rectTransform.rect.width != preferredWidth)
+            float preferredWidth = view.Name.preferredWidth;
+            if (view.Name.rectTransform.rect.width != preferredWidth)
             {
-                row2.Name.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, preferredWidth);
+                view.Name.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, preferredWidth);
             }
         }
-        if (row2.Icon.sprite != row.Icon)
+        if (view.Icon.sprite != row.Icon)
         {
-            row2.Icon.sprite = row.Icon;
+            view.Icon.sprite = row.Icon;
         }
-        if (row2.Icon.color != Color.white)
+        if (view.Icon.color != Color.white)
         {
-            row2.Icon.color = Color.white;
+            view.Icon.color = Color.white;
         }
-        if (!row2.Time.gameObject.activeSelf)
+        if (!view.Time.gameObject.activeSelf)
         {
-            row2.Time.gameObject.SetActive(value: true);
+            view.Time.gameObject.SetActive(value: true);
         }
-        if (row2.Time.text != row.Time)
+        if (view.Time.text != row.Time)
         {
-            row2.Time.text = row.Time;
+            view.Time.text = row.Time;
         }
         Color color = HudEffectBoard.ToneColor(row.Tone);
-        if (row2.Time.color != color)
+        if (view.Time.color != color)
         {
-            row2.Time.color = color;
+            view.Time.color = color;
         }
-        return DrawDetail(row2, row.Detail, wrap);
+        return DrawDetail(view, row.Detail, wrap);
     }
 
     private static float DrawDetail(EffectView view, string detail, float wrap)
@@ -420,20 +419,20 @@ internal class Effects : MonoBehaviour
         float y;
         if (view.Detail == null)
         {
-            TextMeshProUGUI textMeshProUGUI = HudText.Create(view.Rect, "CyriBex.Detail", "");
-            textMeshProUGUI.fontSize = 12f;
-            textMeshProUGUI.color = Theme.HudDim;
-            textMeshProUGUI.alignment = TextAlignmentOptions.TopLeft;
-            textMeshProUGUI.textWrappingMode = TextWrappingModes.Normal;
-            textMeshProUGUI.overflowMode = TextOverflowModes.Overflow;
-            textMeshProUGUI.raycastTarget = false;
-            HudText.Shadow(textMeshProUGUI);
-            RectTransform rectTransform2 = textMeshProUGUI.rectTransform;
+            TextMeshProUGUI text = HudText.Create(view.Rect, "CyriBex.Detail", "");
+            text.fontSize = 12f;
+            text.color = Theme.HudDim;
+            text.alignment = TextAlignmentOptions.TopLeft;
+            text.textWrappingMode = TextWrappingModes.Normal;
+            text.overflowMode = TextOverflowModes.Overflow;
+            text.raycastTarget = false;
+            HudText.Shadow(text);
+            RectTransform rect = text.rectTransform;
             // Top-right anchor and pivot, 34 below the top: the text sits under the 32-high row
             // with a gap of 2 and extends left from the row's right edge.
-            rectTransform2.anchorMax = rectTransform2.pivot = rectTransform2.anchorMin = Vector2.one;
-            rectTransform2.anchoredPosition = new Vector2(0f, -34f);
-            view.Detail = textMeshProUGUI;
+            rect.anchorMax = rect.pivot = rect.anchorMin = Vector2.one;
+            rect.anchoredPosition = new Vector2(0f, -34f);
+            view.Detail = text;
         }
         if (!view.Detail.gameObject.activeSelf)
         {
