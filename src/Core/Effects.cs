@@ -304,7 +304,7 @@ internal class Effects : MonoBehaviour
         float timeWidth = (timeText.gameObject.activeSelf ? timeText.preferredWidth : 0f);
         // The timer starts 40 in from the left. The name goes after it, by NameLeft, using the
         // timer's width.
-        float x = (0f - width) * 0.5f + 40f;
+        float x = (0f - width) * 0.5f + EffectMath.TimeLeft;
         PlaceText(timeText, x, timeWidth);
         PlaceText(entry.Find("Name").GetComponent<TMP_Text>(), (0f - width) * 0.5f + EffectMath.NameLeft(timeWidth));
     }
@@ -420,7 +420,7 @@ internal class Effects : MonoBehaviour
         if (view.Detail == null)
         {
             TextMeshProUGUI text = HudText.Create(view.Rect, "CyriBex.Detail", "");
-            text.fontSize = 12f;
+            text.fontSize = EffectMath.DetailSize;
             text.color = Theme.HudDim;
             text.alignment = TextAlignmentOptions.TopLeft;
             text.textWrappingMode = TextWrappingModes.Normal;
