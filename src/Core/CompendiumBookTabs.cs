@@ -123,7 +123,7 @@ namespace CyriBex.Core {
             Transform content = page.Groups == null ? stack.transform : BuildReferenceControls(page, stack.transform);
             var row = new GameObject("Columns", typeof(RectTransform));
             row.transform.SetParent(content, false);
-            var rowLayout = row.AddComponent<HorizontalLayoutGroup>(); rowLayout.spacing = 16f; rowLayout.childControlWidth = rowLayout.childControlHeight = true; rowLayout.childForceExpandWidth = false; rowLayout.childForceExpandHeight = true;
+            var rowLayout = row.AddComponent<HorizontalLayoutGroup>(); rowLayout.spacing = CompendiumLayoutRules.Spacing; rowLayout.childControlWidth = rowLayout.childControlHeight = true; rowLayout.childForceExpandWidth = false; rowLayout.childForceExpandHeight = true;
             var rowSize = row.AddComponent<LayoutElement>(); rowSize.flexibleHeight = 1f; rowSize.minHeight = rowSize.preferredHeight = 0f; rowSize.minWidth = 0f;
             // Catalog pages get no Kind of their own, so the first entry's kind picks the column
             // share. An empty catalog falls back to the page's Kind.
