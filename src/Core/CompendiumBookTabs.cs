@@ -214,8 +214,8 @@ namespace CyriBex.Core {
                 // Counts are taken after the filters and the new-only view but before the group
                 // filter, so each chip keeps its group's size whichever group is picked. A name
                 // missing from the lookup counts 0.
-                var ranking = entries.ToLookup(entry => entry.Group, StringComparer.Ordinal);
-                for (var g = 0; g < page.GroupChips.Length; g++) { page.GroupChips[g].On = g == page.Group; page.GroupChips[g].SetCount(g == 0 ? entries.Count : ranking[page.Groups[g - 1].Name].Count()); }
+                var byGroup = entries.ToLookup(entry => entry.Group, StringComparer.Ordinal);
+                for (var g = 0; g < page.GroupChips.Length; g++) { page.GroupChips[g].On = g == page.Group; page.GroupChips[g].SetCount(g == 0 ? entries.Count : byGroup[page.Groups[g - 1].Name].Count()); }
                 if (page.Group > 0) entries.RemoveAll(e => e.Group != page.Groups[page.Group - 1].Name);
             }
             var rows = new List<BookEntry>();
@@ -247,8 +247,7 @@ namespace CyriBex.Core {
             if (page.Groups == null) CompendiumNames.Bind(label, TextRole.List);
             else { label.textWrappingMode = TextWrappingModes.NoWrap; label.overflowMode = TextOverflowModes.Ellipsis; var nativeSwatch = row.Lead.Find("Category swatch"); if (!string.IsNullOrEmpty(entry.Detail) && entry.Id == null && ColorUtility.TryParseHtmlString("#" + entry.Detail, out var color)) { var swatch = nativeSwatch == null ? Kit.Swatch(row.Lead) : nativeSwatch.GetComponent<Image>(); swatch.gameObject.SetActive(true); swatch.color = color; } else if (nativeSwatch != null) nativeSwatch.gameObject.SetActive(false); }
             // Station level is shown only on header rows.
-            var station = entry.StationLevel > 0 && entry.Id == null ? RowMath.Count(entry.StationLevel) : "";
-            row.Meta = station;
+            row.Meta = entry.StationLevel > 0 && entry.Id == null ? RowMath.Count(entry.StationLevel) : "";
             if (page.Kind == BookKind.Piece) Kit.HoverName(row, entry.Id == null ? "" : entry.Name);
             row.Slot.gameObject.SetActive(entry.Id != null);
             if (entry.Id == null) {
