@@ -108,7 +108,7 @@ namespace CyriBex.Core
                     Kind = BookKind.Recipe,
                     Name = Loc(shared.m_name),
                     Prefab = outputPrefab,
-                    Group = stationKey ?? "Hand",
+                    Group = stationKey ?? CompendiumBookRules.Hand,
                     Station = stationKey,
                     StationLevel = stationKey != null ? Math.Max(1, recipe.m_minStationLevel) : 0,
                     Known = unlocked,
@@ -331,7 +331,7 @@ namespace CyriBex.Core
                     Kind=BookKind.Conversion,
                     Name=Lang.T("core.from_to","{0} to {1}",inputs.Count>0?inputs[0].Name:stationName,name),
                     Prefab=prefab,
-                    Group="Growing",Station=stationName,Detail=detail!=null?Lang.T("core.grows_in_duration","grows in {0}",detail):null,
+                    Group=CompendiumBookRules.GrowingGroup,Station=stationName,Detail=detail!=null?Lang.T("core.grows_in_duration","grows in {0}",detail):null,
                     Known=CompendiumBookRules.ConversionKnown(stationKnown, inputsKnown, ItemLearned(output)),Inputs=inputs.ToArray(),
                     Outputs=new[]{new BookPart(prefab,name,Math.Max(1,pickable.m_amount))}});
             }
