@@ -342,7 +342,6 @@ namespace CyriBex.Core
             ItemDrop drop=pickable.m_itemPrefab!=null?pickable.m_itemPrefab.GetComponent<ItemDrop>():null;
             if(drop==null||pickable.m_amount<=0) return;
                 string name=Loc(SharedName(drop)),prefab=Utils.GetPrefabName(drop.gameObject);
-                string group="Gathering";
                 // The station label is the override name when set, otherwise the item's own name.
                 string station=string.IsNullOrEmpty(pickable.m_overrideName)
                     ? name
@@ -353,7 +352,7 @@ namespace CyriBex.Core
                 // Known here depends only on the material, not on any station.
                 list.Add(new BookEntry{Id=CompendiumBookRules.IdFor(BookKind.Conversion,CompendiumBookRules.ConversionKey(stationPrefab,prefab)),
                     Kind=BookKind.Conversion,Name=name,Prefab=prefab,
-                    Group=group,Station=station,Detail=rate!=null?Lang.T("core.regrows_in","regrows in {0}",rate):null,
+                    Group=CompendiumBookRules.GatheringGroup,Station=station,Detail=rate!=null?Lang.T("core.regrows_in","regrows in {0}",rate):null,
                     Known=player.IsKnownMaterial(SharedName(drop)),Outputs=new[]{new BookPart(prefab,name,Math.Max(1,pickable.m_amount))}});
         }
 
@@ -479,9 +478,8 @@ namespace CyriBex.Core
         {
             if (SourceCache != null) yield break;
             CompendiumBookRules.SourceIndex index = new CompendiumBookRules.SourceIndex();
-            foreach (BookEntry source in CompendiumHost.Entries("recipes"))
+            foreach (BookEntry recipe in CompendiumHost.Entries("recipes"))
             {
-                BookEntry recipe = source;
                 yield return null;
                 // Only known recipes and conversions feed sources, so hidden ones never show where
                 // an item comes from.
@@ -490,9 +488,8 @@ namespace CyriBex.Core
                     index.Add(output.Prefab,new BookSource(SourceKind.Crafted,
                         CompendiumBookRules.StationLine(recipe.Station,recipe.StationLevel),""));
             }
-            foreach (BookEntry source in CompendiumHost.Entries("conversions"))
+            foreach (BookEntry row in CompendiumHost.Entries("conversions"))
             {
-                BookEntry row = source;
                 yield return null;
                 if(!row.Known)continue;
                 List<string> inputs=new List<string>();
@@ -521,7 +518,7 @@ namespace CyriBex.Core
                     // A missing kill stat leaves killCount at 0, so such creatures rely on a held
                     // trophy.
                     if (kills != null) kills.TryGetValue(character.m_name, out killCount);
-                    bool metByKill = false;
+                    bool trophyHeld = false;
                     // A creature also counts as met when the player holds any trophy it drops.
                     foreach (CharacterDrop.Drop potential in creature.m_drops)
                     {
@@ -529,9 +526,9 @@ namespace CyriBex.Core
                         if (drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null
                             && drop.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy
                             && trophies != null && trophies.Contains(Utils.GetPrefabName(potential.m_prefab)))
-                            metByKill = true;
+                            trophyHeld = true;
                     }
-                    if (!CompendiumBookRules.CreatureMet(killCount, metByKill)) continue;
+                    if (!CompendiumBookRules.CreatureMet(killCount, trophyHeld)) continue;
                     string creatureName = Loc(character.m_name);
                     // Once a creature is met, all its drops are listed, not only trophies, each
                     // with its chance and amount range.
