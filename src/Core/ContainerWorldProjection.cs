@@ -10,7 +10,7 @@ namespace CyriBex.Core
     public static class ContainerWorldProjection
     {
         private const string PatchId = "miteren.cyribex.core.containerprojection";
-        private static readonly int FieldHash = StringExtensionMethods.GetStableHashCode("miteren.cyribex.unload.v1");
+        private static readonly int FieldHash = StringExtensionMethods.GetStableHashCode(ContainerProjectionRules.FieldKey);
         private static readonly ContainerProjectionSession Session = new ContainerProjectionSession();
         private static readonly Dictionary<int, int> Widths = new Dictionary<int, int>();
         private static readonly Dictionary<int, ContainerProjectionRules.Kind> Kinds = new Dictionary<int, ContainerProjectionRules.Kind>();

@@ -11,7 +11,7 @@ namespace CyriBex.Core
 {
     public static class StableObjectId
     {
-        internal static readonly int Hash = "cyribex.core.object-id.v1".GetStableHashCode();
+        internal static readonly int Hash = Key.GetStableHashCode();
         private const string Key = "cyribex.core.object-id.v1";
         private static readonly StableObjectIdRules<ZDOID> Index =
             new StableObjectIdRules<ZDOID>();
