@@ -34,28 +34,28 @@ namespace CyriBex.Core
             if (lifted != null && lifted.Count > 0)
             {
                 var host = new OverflowLedgerRules();
-                host.Replace(owner, "inventory:player",
+                host.Replace(owner, PlayerInventoryRules.Source,
                     lifted.Select(r => r.Copy(r.Count)));
                 // An InvalidOperationException from import is ignored, so the lifted records are
                 // still merged.
                 try { import?.Invoke(host); }
                 catch (InvalidOperationException) { }
                 List<OverflowRules.Record> saved =
-                    ledger.Get(owner, "inventory:player");
+                    ledger.Get(owner, PlayerInventoryRules.Source);
                 var checkpoint = saved.ToDictionary(r => r.Id, StringComparer.Ordinal);
                 // Host records are adopted when their Id is new or their count or data differs
                 // from the saved checkpoint. Adopted records are placed ahead of the saved ones.
-                var adopted = host.Get(owner, "inventory:player").Where(r =>
+                var adopted = host.Get(owner, PlayerInventoryRules.Source).Where(r =>
                     !checkpoint.TryGetValue(r.Id, out OverflowRules.Record match) ||
                     r.Count != match.Count || !r.Data.SequenceEqual(match.Data));
-                ledger.Replace(owner, "inventory:player",
+                ledger.Replace(owner, PlayerInventoryRules.Source,
                     PlainSaveRules.Distinct(adopted, checkpoint.Keys).Concat(saved));
             }
             List<OverflowRules.Record> staged;
             // Staged records are placed ahead of everything already in the ledger.
             if (stagedPlayers.TryGetValue(player, out staged))
-                ledger.Replace(owner, "inventory:player",
-                    staged.Concat(ledger.Get(owner, "inventory:player")));
+                ledger.Replace(owner, PlayerInventoryRules.Source,
+                    staged.Concat(ledger.Get(owner, PlayerInventoryRules.Source)));
             // A complete read clears the player's unreadable mark. An incomplete read marks the
             // player and warns on every call.
             if (complete) unreadable.Remove(player);

@@ -135,8 +135,7 @@ namespace CyriBex.Core
             IEnumerable<OverflowRules.Record> moved, Func<OverflowRules.Record, bool> eligible,
             Func<List<OverflowRules.Record>, List<OverflowRules.Record>> project = null)
         {
-            const string playerSource = "inventory:player";
-            var player = ledger.Get(owner, playerSource);
+            var player = ledger.Get(owner, PlayerInventoryRules.Source);
             var live = moved.ToList();
             if (project != null) live.AddRange(project(live.Select(r => r.Copy(r.Count)).ToList()));
             // Drops player ranges that lie wholly inside a moved range of the same origin. The
@@ -146,7 +145,7 @@ namespace CyriBex.Core
             var transferring = player.Where(eligible).ToList();
             var grave = ledger.Get(owner, source);
             grave.AddRange(transferring);
-            ledger.Replace(owner, playerSource, player.Where(r => !transferring.Contains(r)));
+            ledger.Replace(owner, PlayerInventoryRules.Source, player.Where(r => !transferring.Contains(r)));
             ledger.Replace(owner, source, grave);
         }
 
@@ -192,7 +191,7 @@ namespace CyriBex.Core
         {
             // A null project always fits. Otherwise the plan must produce zero overflow against a
             // throwaway ledger.
-            return project == null || PlayerInventoryRules.Save(new OverflowLedgerRules(), 1L, visible, width, height, project, "inventory:player")
+            return project == null || PlayerInventoryRules.Save(new OverflowLedgerRules(), 1L, visible, width, height, project, PlayerInventoryRules.Source)
                 .Overflow.Count == 0;
         }
 
