@@ -155,7 +155,7 @@ public sealed class HistoricalTableArchiveRules : IDisposable
         {
             if(reader.ReadInt32()!=1)throw new InvalidDataException("Unknown historical table archive schema");
             // 512 is MaxNamespaces × MaxVersionsPerNamespace (16 × 32).
-            int count=ReadLength(reader,512);
+            int count=ReadLength(reader,MaxNamespaces*MaxVersionsPerNamespace);
             for(int i=0;i<count;i++)
             {
                 // Bytes above 127 are rejected because ASCII decoding would turn them into a
