@@ -40,8 +40,8 @@ namespace CyriBex.Core
         /// <summary>
         /// These hashes are matched against routed RPC data in ReadNativeGrant.
         /// </summary>
-        private static readonly int OpenHash = "RPC_OpenResponse".GetStableHashCode();
-        private static readonly int StackHash = "RPC_StackResponse".GetStableHashCode();
+        private static readonly int OpenHash = OpenResponse.GetStableHashCode();
+        private static readonly int StackHash = StackResponse.GetStableHashCode();
         private const string OpenResponse = "RPC_OpenResponse";
         private const string StackResponse = "RPC_StackResponse";
         private const string OpenRequest = "RPC_RequestOpen";
