@@ -327,9 +327,9 @@ namespace CyriBex.Core
             {
                 // If the local copy was current before the flag write, adopt the revision that
                 // write produced. Clearing the flag alone then does not look like newer data.
-                bool noData = chest.m_lastRevision == zdo.DataRevision;
+                bool wasCurrent = chest.m_lastRevision == zdo.DataRevision;
                 zdo.Set(ZDOVars.s_inUse, 0);
-                if (noData)
+                if (wasCurrent)
                 {
                     chest.m_lastRevision = zdo.DataRevision;
                 }
