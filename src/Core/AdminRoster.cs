@@ -45,10 +45,10 @@ internal static partial class AdminRoster
             ZNet net = ZNet.instance;
             if (!_enabled || net == null) return false;
             // A server needs an open world with a local host. A client only needs a server peer.
-            bool cyriBex = net.IsServer()
+            bool joinable = net.IsServer()
                 ? Joinable(net) && HasHost
                 : net.GetServerPeer() != null;
-            return AdminRosterRules.Visible(cyriBex,
+            return AdminRosterRules.Visible(joinable,
                 net.IsServer() || ModuleSetParity.MayTalk, net.IsServer(),
                 SettingsSync.CanAdmin);
         }
