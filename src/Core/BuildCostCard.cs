@@ -67,13 +67,13 @@ namespace CyriBex.Core
             }
             if (_header == null)
             {
-                Transform info = hud.m_buildSelection != null ? hud.m_buildSelection.transform.parent : null;
-                Transform host = info != null ? info.parent : null;
-                RectTransform row = host != null ? host.Find("requirements") as RectTransform : null;
-                // If any step of the path is missing, or the host is not under the build HUD, the
-                // header stays null and is retried on the next call.
-                if (row == null || !host.IsChildOf(hud.m_buildHud.transform)) return;
-                _header = new PieceHeader(info, row, host);
+                Transform selected = hud.m_buildSelection != null ? hud.m_buildSelection.transform.parent : null;
+                Transform info = selected != null ? selected.parent : null;
+                RectTransform row = info != null ? info.Find("requirements") as RectTransform : null;
+                // If any step of the path is missing, or the info plate is not under the build HUD,
+                // the header stays null and is retried on the next call.
+                if (row == null || !info.IsChildOf(hud.m_buildHud.transform)) return;
+                _header = new PieceHeader(selected, row, info);
             }
             _header.Show(hud, piece != null, visible);
         }
