@@ -170,13 +170,12 @@ internal static class CompactItemTips
             var tip = Model(item, quality, stamp);
             // Without a ComparisonTarget the default tuple is all null, so no comparison is drawn.
             var (worn, relation, eaten, activeMead) = ItemTips.ComparisonTarget?.Invoke(item) ?? default;
-            ItemDrop.ItemData shown = worn;
-            var stamps = default(Stamp);
+            var wornStamp = default(Stamp);
             ItemTooltip compare = null;
-            if (ItemTips.UsesCompactCard(shown))
+            if (ItemTips.UsesCompactCard(worn))
             {
-                stamps = new Stamp(shown, shown.m_quality);
-                var wornModel = Model(shown, shown.m_quality, stamps);
+                wornStamp = new Stamp(worn, worn.m_quality);
+                var wornModel = Model(worn, worn.m_quality, wornStamp);
                 compare = ItemTips.CompareModels(tip, wornModel, relation,
                     ItemTips.EatenFoodRows(eaten),
                     // Food rows belong to the eaten food; nothing inverts.
@@ -189,9 +188,9 @@ internal static class CompactItemTips
             _item = item;
             _open = tooltip;
             _showing = stamp;
-            _compared = compare != null ? shown : null;
+            _compared = compare != null ? worn : null;
             _comparedEffect = activeMead;
-            _comparisonStamp = stamps;
+            _comparisonStamp = wornStamp;
             // This is recomputed after _item and _compared are set, because the tick depends on
             // them. Reusing the earlier value would mismatch on the next frame and redraw every
             // frame.
@@ -232,10 +231,10 @@ internal static class CompactItemTips
         }
         if (item.m_shared.m_consumeStatusEffect == null) return default;
         int active = player.GetSEMan()?.GetStatusEffects().Count ?? 0;
-        int minutes = item == _item && _comparedEffect != null
+        int seconds = item == _item && _comparedEffect != null
             ? Mathf.CeilToInt(_comparedEffect.GetRemaningTime())
             : 0;
-        return (active, minutes);
+        return (active, seconds);
     }
 
     /// <summary>
