@@ -341,10 +341,10 @@ namespace CyriBex.Core
             // With no reference callback every reference-type value is named by its type name
             // alone, so two different objects of one type count as equal. When the callback
             // returns null, the object's fields are walked instead.
-            string inert = reference != null ? reference(value) : type.Name;
-            if (inert != null)
+            string referenceName = reference != null ? reference(value) : type.Name;
+            if (referenceName != null)
             {
-                sb.Append(inert.Length).Append(':').Append(inert);
+                sb.Append(referenceName.Length).Append(':').Append(referenceName);
                 return;
             }
 
@@ -571,11 +571,11 @@ namespace CyriBex.Core
             foreach (string id in old.OrderBy(s => s, StringComparer.Ordinal))
             {
                 string target = id;
-                string otherKind;
+                string canonical;
                 if (id.StartsWith(itemPrefix, StringComparison.Ordinal)
-                    && variantBases.TryGetValue(id.Substring(itemPrefix.Length), out otherKind) && otherKind != id.Substring(itemPrefix.Length))
+                    && variantBases.TryGetValue(id.Substring(itemPrefix.Length), out canonical) && canonical != id.Substring(itemPrefix.Length))
                 {
-                    target = IdFor(BookKind.Item, otherKind);
+                    target = IdFor(BookKind.Item, canonical);
                     changed = true;
                 }
 
