@@ -101,7 +101,7 @@ namespace CyriBex.Core
 
             // This is set once a tracked sighting is taken. Only the first Tracked sighting in
             // list order gets the range exemption and the Tracked flag.
-            var nearestSignal = false;
+            var trackedTaken = false;
             for (var i = 0; i < pins.Count; i++)
             {
                 var sighting = pins[i];
@@ -120,8 +120,8 @@ namespace CyriBex.Core
                     || (category == Category.Grave && !o.Grave))
                     continue;
 
-                var first = sighting.Tracked && !nearestSignal;
-                nearestSignal |= first;
+                var first = sighting.Tracked && !trackedTaken;
+                trackedTaken |= first;
                 // Range uses horizontal distance. A pin at dx 150, dz 200 is 250 away, so it is
                 // dropped at the default range of 200 unless exempt.
                 if (!matchedGrave && !first && category != Category.Signal && distance > o.Range)
@@ -273,14 +273,14 @@ namespace CyriBex.Core
         /// </summary>
         public sealed class LabelCache
         {
-            private (string n, float d, bool names, bool dist) _inputs;
+            private (string name, float distance, bool names, bool distances) _inputs;
             private string _text;
 
             public string Read(string name, float distance, bool names, bool distances)
             {
                 var next = (name, distance, names, distances);
-                if (_text != null && _inputs.n == next.name && _inputs.d == next.distance
-                    && _inputs.names == next.names && _inputs.dist == next.distances)
+                if (_text != null && _inputs.name == next.name && _inputs.distance == next.distance
+                    && _inputs.names == next.names && _inputs.distances == next.distances)
                     return _text;
                 _inputs = next;
                 return _text = Label(name, distance, names, distances);
