@@ -52,7 +52,7 @@ namespace CyriBex.Core
         /// Returns the problem, or null.</summary>
         public static string Commit(string path, string packed, int maxBytes)
         {
-            var path2 = LastGoodPath(path);
+            var lastGood = LastGoodPath(path);
             try
             {
                 // ReadLastGood gives null on any failure, so an unreadable copy always gets
@@ -62,9 +62,9 @@ namespace CyriBex.Core
                 // The copy is written beside the target and then swapped in, so a failed write
                 // leaves the previous copy whole. File.Replace needs an existing target and
                 // File.Move refuses one, hence the branch.
-                File.WriteAllText(path2 + ".tmp", packed, new UTF8Encoding(false));
-                if (File.Exists(path2)) File.Replace(path2 + ".tmp", path2, null);
-                else File.Move(path2 + ".tmp", path2);
+                File.WriteAllText(lastGood + ".tmp", packed, new UTF8Encoding(false));
+                if (File.Exists(lastGood)) File.Replace(lastGood + ".tmp", lastGood, null);
+                else File.Move(lastGood + ".tmp", lastGood);
 
                 return null;
             }

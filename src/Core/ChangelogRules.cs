@@ -67,11 +67,11 @@ namespace CyriBex.Core
                 // Cleared only after ToArray, since GroupBy is deferred and reads Sections.
                 version.Sections.Clear();
 
-                foreach (var items in sections)
+                foreach (var modSections in sections)
                 {
-                    var notes = new NotesSection {Mod = items.Key};
+                    var notes = new NotesSection {Mod = modSections.Key};
                     // The cap applies after merging, keeping the first five items in file order.
-                    notes.Items.AddRange(items.SelectMany(part => part.Items).Take(MaxBulletsPerMod));
+                    notes.Items.AddRange(modSections.SelectMany(part => part.Items).Take(MaxBulletsPerMod));
                     version.Sections.Add(notes);
                 }
             }

@@ -211,9 +211,9 @@ public static class ContainerProjectionRules
         bool equipment = false, hideTitle = false;
         if (version >= 104)
         {
-            int count2 = reader.ReadInt32();
-            if (count2 < 0 || count2 > 32767) throw new InvalidDataException("pairs");
-            for (int i = 0; i < count2 * 2; i++) values.Add(reader.ReadString());
+            int storedPairs = reader.ReadInt32();
+            if (storedPairs < 0 || storedPairs > 32767) throw new InvalidDataException("pairs");
+            for (int i = 0; i < storedPairs * 2; i++) values.Add(reader.ReadString());
         }
         if (version >= 105) world = reader.ReadInt32();
         if (version >= 106) equipment = reader.ReadBoolean();
@@ -237,7 +237,7 @@ public static class ContainerProjectionRules
         {
             int pairCount = values.Count / 2;
             // Pair counts under 128 take one byte. Larger ones set the high bit and spread 15 bits
-            // over two bytes, which is why count2 is capped at 32767.
+            // over two bytes, which is why storedPairs is capped at 32767.
             if (pairCount < 128) writer.Write((byte)pairCount); else { writer.Write((byte)(128 | (pairCount >> 8))); writer.Write((byte)pairCount); }
             foreach (string value in values) writer.Write(value);
         }

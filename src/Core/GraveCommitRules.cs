@@ -98,9 +98,9 @@ namespace CyriBex.Core
         public static IEnumerable<byte[]> Questions(bool reconcile, long world, long owner, string source, string[] tokens, long[] epochs, int size)
         {
             int start = 0;
-            // bb is the batch's offset into tokens, which keeps each epoch slice aligned with its
-            // tokens.
-            foreach (var b in Batches(tokens, size, reconcile)) { int bb = start; start += b.Length; yield return EncodeQuestion(reconcile, world, owner, source, b, epochs == null ? null : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(epochs, bb), b.Length))); }
+            // offset is the batch's offset into tokens, which keeps each epoch slice aligned with
+            // its tokens.
+            foreach (var batch in Batches(tokens, size, reconcile)) { int offset = start; start += batch.Length; yield return EncodeQuestion(reconcile, world, owner, source, batch, epochs == null ? null : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(epochs, offset), batch.Length))); }
         }
         public static bool Eligible(int prefab, int gravePrefab) { return prefab == gravePrefab; }
         /// <summary>
