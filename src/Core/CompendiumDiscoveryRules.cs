@@ -5,9 +5,8 @@ namespace CyriBex.Core
         public static bool Changed(System.ValueTuple<int, int, int> before,
             System.ValueTuple<int, int, int> after)
         {
-            System.ValueTuple<int, int, int> oldValue = before, newValue = after;
-            return oldValue.Item1 != newValue.Item1 || oldValue.Item2 != newValue.Item2 ||
-                oldValue.Item3 != newValue.Item3;
+            return before.Item1 != after.Item1 || before.Item2 != after.Item2 ||
+                before.Item3 != after.Item3;
         }
     }
 }

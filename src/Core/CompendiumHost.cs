@@ -445,9 +445,8 @@ namespace CyriBex.Core
                 Tabs.Find(t => t.Id == _active)?.OnHide?.Invoke();
                 foreach (Transform n in _body)
                 {
-                    var component = (Component)n;
-                    component.gameObject.SetActive(false);
-                    Object.Destroy(component.gameObject);
+                    n.gameObject.SetActive(false);
+                    Object.Destroy(n.gameObject);
                 }
                 _loading = _body.GetComponent<CompendiumHostedPage>().StartCoroutine(
                     LoadAndShow(id));
