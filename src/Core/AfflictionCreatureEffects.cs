@@ -11,11 +11,11 @@ namespace CyriBex.Core
         BaseAI ai;
         Character character;
         ZNetView view;
-        bool hearing;
-        bool vision;
+        bool hushApplied;
+        bool blindApplied;
         float range;
         float angle;
-        float hear;
+        float savedHearRange;
 
         internal static void Init()
         {
@@ -61,31 +61,31 @@ namespace CyriBex.Core
             bool blind = character.GetSEMan().HaveStatusEffect(StringExtensionMethods.GetStableHashCode("MW_Blinded"));
             // Originals are saved only on the change into the affliction. Later frames would
             // otherwise save the reduced value as the original.
-            if (deaf && !hearing)
+            if (deaf && !hushApplied)
             {
-                hear = ai.m_hearRange;
-                hearing = true;
+                savedHearRange = ai.m_hearRange;
+                hushApplied = true;
                 ai.m_hearRange = 0f;
             }
-            if (!deaf && hearing)
+            if (!deaf && hushApplied)
             {
-                ai.m_hearRange = hear;
-                hearing = false;
+                ai.m_hearRange = savedHearRange;
+                hushApplied = false;
             }
-            if (blind && !vision)
+            if (blind && !blindApplied)
             {
                 range = ai.m_viewRange;
                 angle = ai.m_viewAngle;
-                vision = true;
+                blindApplied = true;
                 // A view range of 30 becomes 10.5, and an angle of 90 becomes 45.
                 ai.m_viewRange = range * 0.35f;
                 ai.m_viewAngle = angle * 0.5f;
             }
-            if (!blind && vision)
+            if (!blind && blindApplied)
             {
                 ai.m_viewRange = range;
                 ai.m_viewAngle = angle;
-                vision = false;
+                blindApplied = false;
             }
         }
 
@@ -95,10 +95,10 @@ namespace CyriBex.Core
             // call do nothing.
             if (ai != null)
             {
-                if (hearing) ai.m_hearRange = hear;
-                if (vision) { ai.m_viewRange = range; ai.m_viewAngle = angle; }
+                if (hushApplied) ai.m_hearRange = savedHearRange;
+                if (blindApplied) { ai.m_viewRange = range; ai.m_viewAngle = angle; }
             }
-            hearing = vision = false;
+            hushApplied = blindApplied = false;
         }
 
         void OnDestroy()
