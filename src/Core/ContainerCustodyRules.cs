@@ -31,11 +31,11 @@ namespace CyriBex.Core
     public static void ValidateNative(IEnumerable<int> stacks)
     {
       int count = 0;
-      foreach (int one in stacks)
+      foreach (int stack in stacks)
       {
         // Count is checked before the value, so the 65536th entry fails even when its stack is
         // valid. Each stack must lie in 1..65535. An empty sequence passes.
-        if (++count > NativeRecordLimit || one < 1 || one > NativeRecordLimit) throw new InvalidOperationException("Container inventory exceeds the native save format");
+        if (++count > NativeRecordLimit || stack < 1 || stack > NativeRecordLimit) throw new InvalidOperationException("Container inventory exceeds the native save format");
       }
     }
 

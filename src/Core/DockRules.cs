@@ -49,19 +49,19 @@ namespace CyriBex.Core
         public static string JoinStandIn(string text)
         {
             if (string.IsNullOrEmpty(text)) return "";
-            var width = new StringBuilder(text.Length + 4);
+            var standIn = new StringBuilder(text.Length + 4);
             for (int i = 0; i < text.Length;)
             {
                 if (!char.IsDigit(text[i]))
                 {
-                    width.Append(text[i++]);
+                    standIn.Append(text[i++]);
                     continue;
                 }
                 int start = i;
                 while (i < text.Length && char.IsDigit(text[i])) i++;
-                width.Append('8', Math.Max(2, i - start));
+                standIn.Append('8', Math.Max(2, i - start));
             }
-            return width.Replace(" AM", " MM").Replace(" PM", " MM").ToString();
+            return standIn.Replace(" AM", " MM").Replace(" PM", " MM").ToString();
         }
 
         /// <summary>Removes a trailing separator and weather name when the text already
