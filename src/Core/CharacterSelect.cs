@@ -588,9 +588,9 @@ namespace CyriBex.Core
             // (183.6 pixels on a 1080-pixel screen). With its bottom-centre pivot, it grows upward
             // from there.
             Vector2 chosen = new Vector2(Screen.width * 0.5f, Screen.height * CharacterSelectRules.TitleFromBottom);
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, chosen, cam, out Vector2 tl)) return;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, chosen, cam, out Vector2 chosenPos)) return;
             _chosen.anchorMin = _chosen.anchorMax = parent.pivot;
-            _chosen.anchoredPosition = tl;
+            _chosen.anchoredPosition = chosenPos;
         }
         private static void Fit(bool rebuild)
         {
