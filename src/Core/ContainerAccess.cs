@@ -40,8 +40,8 @@ namespace CyriBex.Core
         /// <summary>
         /// These hashes are matched against routed RPC data in ReadNativeGrant.
         /// </summary>
-        private static readonly int OpenHash = "RPC_OpenResponse".GetStableHashCode();
-        private static readonly int StackHash = "RPC_StackResponse".GetStableHashCode();
+        private static readonly int OpenHash = OpenResponse.GetStableHashCode();
+        private static readonly int StackHash = StackResponse.GetStableHashCode();
         private const string OpenResponse = "RPC_OpenResponse";
         private const string StackResponse = "RPC_StackResponse";
         private const string OpenRequest = "RPC_RequestOpen";
@@ -327,9 +327,9 @@ namespace CyriBex.Core
             {
                 // If the local copy was current before the flag write, adopt the revision that
                 // write produced. Clearing the flag alone then does not look like newer data.
-                bool noData = chest.m_lastRevision == zdo.DataRevision;
+                bool wasCurrent = chest.m_lastRevision == zdo.DataRevision;
                 zdo.Set(ZDOVars.s_inUse, 0);
-                if (noData)
+                if (wasCurrent)
                 {
                     chest.m_lastRevision = zdo.DataRevision;
                 }
