@@ -274,20 +274,20 @@ namespace CyriBex.Core {
             RectTransform foot = HudShell.Stretch("Foot", _shade.transform);
             // The foot covers the bottom 36% of the screen, fading to 66% black at the bottom
             // edge.
-            foot.anchorMax = new Vector2(1f, 0.36f);
+            foot.anchorMax = new Vector2(1f, LoadingProgressRules.FootShare);
             KitGradient footing = foot.gameObject.AddComponent<KitGradient>();
             footing.Top = new Color(0f, 0f, 0f, 0f);
-            footing.Bottom = new Color(0f, 0f, 0f, 0.66f);
+            footing.Bottom = new Color(0f, 0f, 0f, LoadingProgressRules.FootAlpha);
             footing.raycastTarget = false;
 
             _text = Parts.Rect("Text", _shade.transform);
             _text.anchorMin = _text.anchorMax = _text.pivot = new Vector2(0.5f, 0f);
             // The pivot is at the bottom, so the stack grows upward from 54 units above the bottom
             // edge.
-            _text.anchoredPosition = new Vector2(0f, 54f);
-            _text.sizeDelta = new Vector2(1100f, 0f);
+            _text.anchoredPosition = new Vector2(0f, LoadingProgressRules.Foot);
+            _text.sizeDelta = new Vector2(LoadingProgressRules.TextWidth, 0f);
             VerticalLayoutGroup stack = _text.gameObject.AddComponent<VerticalLayoutGroup>();
-            stack.spacing = 8f;
+            stack.spacing = LoadingProgressRules.Gap;
             stack.childAlignment = TextAnchor.LowerCenter;
             stack.childControlWidth = stack.childControlHeight = true;
             stack.childForceExpandWidth = stack.childForceExpandHeight = false;
@@ -297,18 +297,18 @@ namespace CyriBex.Core {
             group.blocksRaycasts = false;
             group.interactable = false;
 
-            _name = OverlayParts.Title(_text, "World", "", 40f);
+            _name = OverlayParts.Title(_text, "World", "", LoadingProgressRules.TitleSize);
             HudText.Shadow(_name);
             _day = Line("Day", Theme.FontSize);
             _day.gameObject.SetActive(false);
             _bar = Kit.Progress(_text, KitProgress.Kind.Thin);
-            Parts.Size(_bar.gameObject, 420f, 0f);
+            Parts.Size(_bar.gameObject, LoadingProgressRules.LineWidth, 0f);
             _line = _bar.gameObject.AddComponent<CanvasGroup>();
             _line.alpha = 0f;
             _label = Line("Loading", Theme.FontSize);
             _tipGap = Parts.Rect("TipGap", _text).gameObject;
-            Parts.Size(_tipGap, 0f, 18f);
-            _tip = Line("Tip", 20f);
+            Parts.Size(_tipGap, 0f, LoadingProgressRules.TipGap);
+            _tip = Line("Tip", LoadingProgressRules.TipSize);
             _tip.textWrappingMode = TextWrappingModes.Normal;
             // _lastTip is null after a build, so "" differs from it and hides the tip and its gap.
             SetTip("");
@@ -388,7 +388,7 @@ namespace CyriBex.Core {
             // The lookup runs once per build, and a null result is cached too.
             if (_startArtTried) return _startArt;
             _startArtTried = true;
-            return _startArt = LoadingArt.Find<Sprite>("Assets/UI/textures/large/load_bkg.png");
+            return _startArt = LoadingArt.Find<Sprite>(LoadingArtRules.DefaultPath);
         }
         // ---- Scene loading --------------------------------------------------------
 
