@@ -36,8 +36,8 @@ public static class HudLayoutRules
     /// </summary>
     public static float CaptionTop(float width, float sideHeight)
     {
-        if (!(sideHeight > 0f)) { return 238f; }
-        return Math.Max(238f, SideTop(width) + sideHeight + 8f + 4f);
+        if (!(sideHeight > 0f)) { return HudMatchRules.TextTop; }
+        return Math.Max(HudMatchRules.TextTop, SideTop(width) + sideHeight + 8f + 4f);
     }
 
     /// <summary>
@@ -101,7 +101,7 @@ public static class HudMapSideRules
     /// </summary>
     public static bool ClearsCaption(int titles, int lines)
     {
-        return Top + Height(titles, lines) <= Right;
+        return Top + Height(titles, lines) <= HudMatchRules.TextTop;
     }
 
     /// <summary>

@@ -821,7 +821,7 @@ namespace CyriBex.Core
             {
                 PruneLive();
                 // Boss bars stack downward, below the compass when its lower edge is known.
-                float stacked = 78f;
+                float stacked = HudMatchRules.BossTop;
                 // Ordering by instance id keeps the stacking order stable from frame to frame,
                 // whatever order the dictionary yields.
                 foreach (EnemyHud.HudData data in __instance.m_huds.Values.OrderBy(e => e.m_character != null ? e.m_character.GetInstanceID() : 0))

@@ -139,8 +139,8 @@ namespace CyriBex.Core
             HudMapSide.Build(unit.parent);
 
             unit.anchorMax = unit.anchorMin = unit.pivot = Vector2.one;
-            unit.anchoredPosition = new Vector2(-30f, -238f);
-            unit.sizeDelta = new Vector2(400f, 500f);
+            unit.anchoredPosition = new Vector2(-HudMatchRules.Inset, -HudMatchRules.TextTop);
+            unit.sizeDelta = new Vector2(HudMatchRules.TextWidth, 500f);
             // Both layout groups are off because Place sets every row's position by hand and a
             // layout pass would override it.
             content.GetComponent<VerticalLayoutGroup>().enabled = false;
@@ -157,7 +157,7 @@ namespace CyriBex.Core
             _plate.gameObject.SetActive(false);   // nothing boxed until a line exists
 
             var le = content.parent.GetComponent<LayoutElement>();
-            le.preferredWidth = 400f;
+            le.preferredWidth = HudMatchRules.TextWidth;
             le.preferredHeight = 500f;
 
             // Row 0 is the heading; wrapping is on so a long line grows taller instead of being
@@ -202,7 +202,7 @@ namespace CyriBex.Core
             if (_content == null) return;
 
             var unit = (RectTransform)_content.transform.parent;
-            var at = new Vector2(-30f, -(238f + HudLayout.CaptionOffset));
+            var at = new Vector2(-HudMatchRules.Inset, -(HudMatchRules.TextTop + HudLayout.CaptionOffset));
             if (unit.anchoredPosition != at) unit.anchoredPosition = at;
 
             PositionTracked();                    // reflow as soon as the extra caption height changes, not only on feed refresh
@@ -230,7 +230,7 @@ namespace CyriBex.Core
                 // 384 is the 400 width less the 8 inset on each side.
                 float h = DockRules.MeasuredHeight(DockRules.LineHeight(i), t.GetPreferredValues(t.text, 384f, float.PositiveInfinity).y);
                 // Heights 20 then 18 give tops 238 and 258, placed at y 0 and -20.
-                Place(t, 238f + y, h, 8f);
+                Place(t, HudMatchRules.TextTop + y, h, 8f);
                 y += h;
             }
             // Only the overflow past the standard block counts: rows totalling 60 against a block
@@ -256,7 +256,7 @@ namespace CyriBex.Core
                 : HudMatchRules.TrackedTop(LineCount, HudShell.EffectCount, HudShell.EffectDetails);
             // Tracked rows add 18 plus 22 per row below the head, so two rows end 62 below it;
             // subtracting 238 matches Place's coordinates.
-            Bottom = _content.transform.TransformPoint(new Vector3(0f, -(tracked_top + CaptionExtra - 238f), 0f)).y;
+            Bottom = _content.transform.TransformPoint(new Vector3(0f, -(tracked_top + CaptionExtra - HudMatchRules.TextTop), 0f)).y;
             // Hides the whole unit when neither list has anything to show.
             if (panel != null && panel.activeSelf != any) panel.SetActive(any);
         }
@@ -279,8 +279,8 @@ namespace CyriBex.Core
             if (text == null) return;
             var rt = text.rectTransform;
             rt.anchorMax = rt.pivot = rt.anchorMin = Vector2.one;
-            rt.anchoredPosition = new Vector2(-inset, -(top - 238f));
-            rt.sizeDelta = new Vector2(400f - inset * 2f, height);
+            rt.anchoredPosition = new Vector2(-inset, -(top - HudMatchRules.TextTop));
+            rt.sizeDelta = new Vector2(HudMatchRules.TextWidth - inset * 2f, height);
         }
 
         static void FitPlate(int shown)
@@ -298,7 +298,7 @@ namespace CyriBex.Core
                 float pw = t.GetPreferredValues(t.text).x;
                 if (pw > w) w = pw;
             }
-            _plate.sizeDelta = new Vector2(DockRules.CaptionWidth(w, 400f), _captionHeight);
+            _plate.sizeDelta = new Vector2(DockRules.CaptionWidth(w, HudMatchRules.TextWidth), _captionHeight);
             _plate.anchoredPosition = new Vector2(0f, 4f);
         }
 

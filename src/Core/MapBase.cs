@@ -32,8 +32,8 @@ namespace CyriBex.Core
             // Anchor and pivot sit at the top-right corner, so the map's top-right lies 30 px in
             // from each edge, 200 square.
             small.anchorMin = small.anchorMax = small.pivot = Vector2.one;
-            small.anchoredPosition = new Vector2(-30f, -30f);
-            small.sizeDelta = new Vector2(200, 200);
+            small.anchoredPosition = new Vector2(-HudMatchRules.Inset, -HudMatchRules.Inset);
+            small.sizeDelta = new Vector2(HudMatchRules.MapSize, HudMatchRules.MapSize);
 
             Minimap m = Minimap.instance;
             if (m != null)
@@ -64,7 +64,7 @@ namespace CyriBex.Core
             Color color = graphic.color;
             // The null check skips graphics destroyed before a restore.
             _undo.Add(() => { if (graphic != null) { graphic.sprite = sprite; graphic.color = color; } });
-            marker.sizeDelta = new Vector2(20, 20);
+            marker.sizeDelta = new Vector2(HudMatchRules.MarkerSize, HudMatchRules.MarkerSize);
             graphic.sprite = CyriBex.UI.Glyphs.Get("heading");
             graphic.color = Theme.Accent;
         }
