@@ -387,8 +387,8 @@ namespace CyriBex.Core
                 if (worn != null)
                 {
                     local.Add(CyriBex.UI.EquipMark.Apply(worn, Theme.RadiusSmall, binding));
-                    GameObject top = WornNumber(worn, bar, slot);
-                    local.Add(() => DestroyDetached(top));
+                    GameObject number = WornNumber(worn, bar, slot);
+                    local.Add(() => DestroyDetached(number));
                 }
                 if (binding != null)
                 {
@@ -425,10 +425,10 @@ namespace CyriBex.Core
         // Slot number printed on top of the worn marker.
         private static GameObject WornNumber(Image worn, HotkeyBar bar, Transform el)
         {
-            float set = bar.m_elementSpace;
+            float spacing = bar.m_elementSpace;
             // The number comes from the element's x position. With x=124 and a spacing of 62, that
             // is slot 3. A spacing of 0 or less falls back to 1.
-            int i = set > 0 ? Mathf.RoundToInt(el.localPosition.x / set) + 1 : 1;
+            int i = spacing > 0 ? Mathf.RoundToInt(el.localPosition.x / spacing) + 1 : 1;
             var num = HudText.Create(worn.transform, "CyriBex.WornNum", i.ToString());
             num.fontSize = 11;
             Theme.NormalizeText(num);

@@ -251,12 +251,12 @@ namespace CyriBex.Core
             var panel = _content.transform.parent != null ? _content.transform.parent.gameObject : null;
             bool any = shown + n > 0;
             // Bottom is the screen-space lower edge and tracks the live caption height.
-            float tracked_top = n > 0
+            float trackedBottom = n > 0
                 ? HudMatchRules.TrackedTop(LineCount, HudShell.EffectCount, HudShell.EffectDetails) + 18f + n * 22f
                 : HudMatchRules.TrackedTop(LineCount, HudShell.EffectCount, HudShell.EffectDetails);
             // Tracked rows add 18 plus 22 per row below the head, so two rows end 62 below it;
             // subtracting 238 matches Place's coordinates.
-            Bottom = _content.transform.TransformPoint(new Vector3(0f, -(tracked_top + CaptionExtra - HudMatchRules.TextTop), 0f)).y;
+            Bottom = _content.transform.TransformPoint(new Vector3(0f, -(trackedBottom + CaptionExtra - HudMatchRules.TextTop), 0f)).y;
             // Hides the whole unit when neither list has anything to show.
             if (panel != null && panel.activeSelf != any) panel.SetActive(any);
         }

@@ -18,7 +18,7 @@ namespace CyriBex.Core
         internal static float Right;
 
         private RectTransform _small;
-        private readonly Vector3[] _c = new Vector3[4];
+        private readonly Vector3[] _corners = new Vector3[4];
         // Every suppression we applied, so a theme that no longer wants it can be put back exactly
         // where it was - not set to "on", which would be a lie if vanilla had turned the graphic
         // off itself. Each entry records the graphic, the value to restore, and what to do.
@@ -104,11 +104,11 @@ namespace CyriBex.Core
             {
                 return;
             }
-            _small.GetWorldCorners(_c);
-            Bottom = _c[0].y;
+            _small.GetWorldCorners(_corners);
+            Bottom = _corners[0].y;
             // Corner 0 is bottom-left and corner 3 bottom-right, in world space.
-            Left = _c[0].x;
-            Right = _c[3].x;
+            Left = _corners[0].x;
+            Right = _corners[3].x;
         }
     }
 }
