@@ -319,7 +319,7 @@ namespace CyriBex.Core
                     id = Guid.NewGuid().ToString("N");
                 return Record(item, id);
             }).ToList();
-            return PlayerInventoryRules.RecoverySave<byte[]>(records, Live(owner), owner.GetPlayerID(), 8, PlayerRows(owner),
+            return PlayerInventoryRules.RecoverySave<byte[]>(records, Live(owner), owner.GetPlayerID(), InventoryPersistenceRules.VanillaWidth, PlayerRows(owner),
                 visible =>
                 {
                     var package = new ZPackage();
@@ -425,7 +425,7 @@ namespace CyriBex.Core
 
         private static byte[] SafeLiveBytes(Inventory inventory, Player owner)
         {
-            return PlayerInventoryRules.SaveSafeLive<byte[]>(Records(inventory), Live(owner), owner.GetPlayerID(), 8, PlayerRows(owner), !UnreadableCharacters.Contains(owner), owner.m_customData,
+            return PlayerInventoryRules.SaveSafeLive<byte[]>(Records(inventory), Live(owner), owner.GetPlayerID(), InventoryPersistenceRules.VanillaWidth, PlayerRows(owner), !UnreadableCharacters.Contains(owner), owner.m_customData,
                 visible => WriteNative(visible, r =>
                 {
                     if (LiveItems[inventory].TryGetValue(r.Id, out var live)) return live;
@@ -447,7 +447,7 @@ namespace CyriBex.Core
             var source = GraveSource(zdo);
             var character = new Dictionary<string, string>(owner.m_customData);
             List<OverflowRules.Record> visible = null;
-            var bytes = PlayerInventoryRules.SaveSafeLive<byte[]>(Records(inventory), Live(owner), owner.GetPlayerID(), 8, 255, !UnreadableCharacters.Contains(owner), character,
+            var bytes = PlayerInventoryRules.SaveSafeLive<byte[]>(Records(inventory), Live(owner), owner.GetPlayerID(), InventoryPersistenceRules.VanillaWidth, InventoryPersistenceRules.GraveHeight, !UnreadableCharacters.Contains(owner), character,
                 plan =>
                 {
                     visible = plan;
@@ -506,9 +506,9 @@ namespace CyriBex.Core
                 item.m_stack = record.Count;
                 item.m_gridPos = new Vector2i(record.X, record.Y);
                 if (record.NativeTag != null)
-                    item.m_customData["mw.inventory.extra"] = record.NativeTag;
+                    item.m_customData[PlainSaveRules.TagKey] = record.NativeTag;
                 else
-                    item.m_customData.Remove("mw.inventory.extra");
+                    item.m_customData.Remove(PlainSaveRules.TagKey);
                 item.Save(package);
             }
             return package.GetArray();
@@ -1320,8 +1320,8 @@ namespace CyriBex.Core
                 {
                     // Grave grids grow to fit the furthest record but are never smaller than 8×4.
                     // Records reaching X 9 and Y 2 give a 10×4 grid.
-                    inventory.m_width = Math.Max(8, records.Count == 0 ? 0 : records.Max(r => r.X + 1));
-                    inventory.m_height = Math.Max(4, records.Count == 0 ? 0 : records.Max(r => r.Y + 1));
+                    inventory.m_width = Math.Max(InventoryPersistenceRules.VanillaWidth, records.Count == 0 ? 0 : records.Max(r => r.X + 1));
+                    inventory.m_height = Math.Max(InventoryPersistenceRules.VanillaHeight, records.Count == 0 ? 0 : records.Max(r => r.Y + 1));
                 }
                 inventory.UpdateTotalWeight();
                 // commit runs last, after weight is updated. An exception from it still rolls the
@@ -1375,8 +1375,8 @@ namespace CyriBex.Core
                                 if (PlayerRestoreOrder != null)
                                     return (int)PlayerRestoreOrder(inventory, record, next);
                                 if (PlayerSlot?.Invoke(inventory, record) == null)
-                                    return record.Y < next.BaseRows ? 3 : 2;
-                                return ReadItem(inventory, record).m_customData.TryGetValue("mw.inventory.slot", out var slot) && (slot == "PACK" || slot == "BACKPACK") ? 0 : 1;
+                                    return record.Y < next.BaseRows ? (int)PlayerRestorePhase.BaseRows : (int)PlayerRestorePhase.ExtraRows;
+                                return ReadItem(inventory, record).m_customData.TryGetValue(InventoryStackRules.SlotMark, out var slot) && (slot == "PACK" || slot == "BACKPACK") ? (int)PlayerRestorePhase.Pack : (int)PlayerRestorePhase.Slotted;
                             },
                             installed =>
                             {
@@ -1521,8 +1521,8 @@ namespace CyriBex.Core
         /// </summary>
         private static bool Lift(Player player, ItemDrop.ItemData item)
         {
-            if (!LiftedPlayers.TryGetValue(player, out var lifted) || !item.m_customData.TryGetValue("mw.inventory.extra", out var text)) return false;
-            item.m_customData.Remove("mw.inventory.extra");
+            if (!LiftedPlayers.TryGetValue(player, out var lifted) || !item.m_customData.TryGetValue(PlainSaveRules.TagKey, out var text)) return false;
+            item.m_customData.Remove(PlainSaveRules.TagKey);
             if (!PlainSaveRules.TryRead(text, out PlainSaveRules.Tag tag) || !PlainSaveRules.Honored(tag, item.m_gridPos.x, item.m_gridPos.y)) return false;
             item.m_gridPos = new Vector2i(tag.X, tag.Y);
             lifted.Add(new KeyValuePair<OverflowRules.Record, PlainSaveRules.Tag>(Record(item, Guid.NewGuid().ToString("N")), tag));
@@ -1540,7 +1540,7 @@ namespace CyriBex.Core
             {
                 try
                 {
-                    if (ItemDrop.ItemData.Load(new ZPackage(record.Data), (Version.Item)NativeVersion).Item2.m_customData.TryGetValue("mw.inventory.extra", out var text) &&
+                    if (ItemDrop.ItemData.Load(new ZPackage(record.Data), (Version.Item)NativeVersion).Item2.m_customData.TryGetValue(PlainSaveRules.TagKey, out var text) &&
                         PlainSaveRules.TryRead(text, out PlainSaveRules.Tag tag) && PlainSaveRules.Honored(tag, record.X, record.Y))
                     {
                         record.X = tag.X;
@@ -1635,7 +1635,7 @@ namespace CyriBex.Core
             var records = Records(player.GetInventory());
             if (!CharacterReadable(player))
             {
-                projection = PlayerInventoryRules.Save(ledger, player.GetPlayerID(), records, 8, PlayerRows(player), PlayerInventoryPersistence.ProjectItems, PlayerSource, false, null, null);
+                projection = PlayerInventoryRules.Save(ledger, player.GetPlayerID(), records, InventoryPersistenceRules.VanillaWidth, PlayerRows(player), PlayerInventoryPersistence.ProjectItems, PlayerSource, false, null, null);
                 return ledger;
             }
             var geometry = Geometry(player.GetInventory());
@@ -1648,9 +1648,9 @@ namespace CyriBex.Core
         private static Vector2i ProjectionSize(Inventory inventory, Player player, Container container)
         {
             if (container == null || container.GetComponent<TombStone>() == null)
-                return container == null ? new Vector2i(8, PlayerRows(player)) : Sizes[inventory];
+                return container == null ? new Vector2i(InventoryPersistenceRules.VanillaWidth, PlayerRows(player)) : Sizes[inventory];
             // Grave projections use an 8×255 grid.
-            return new Vector2i(8, 255);
+            return new Vector2i(InventoryPersistenceRules.VanillaWidth, InventoryPersistenceRules.GraveHeight);
         }
 
         private static void Project(Inventory inventory, ZPackage package, Player player, Container container)
@@ -1828,7 +1828,7 @@ namespace CyriBex.Core
             if (item == null) return;
             // Slot markers other than @bag are removed, and the record bytes are rewritten to
             // match.
-            if (item.m_customData.TryGetValue("mw.inventory.slot", out var slot) && slot != "@bag" && item.m_customData.Remove("mw.inventory.slot"))
+            if (item.m_customData.TryGetValue(InventoryStackRules.SlotMark, out var slot) && slot != "@bag" && item.m_customData.Remove(InventoryStackRules.SlotMark))
                 record.Data = Record(item, record.Id).Data;
         }
 

@@ -178,7 +178,7 @@ public static class InventoryPersistenceRules
 
     public static bool ContainerSaveAllowed(bool integrated, bool hasZdo, bool owner) => !integrated || (hasZdo && owner);
     /// <summary>Parses a row count clamped to 4..9, defaulting to 4.</summary>
-    public static int VanillaRows(string value) => int.TryParse(value, out var n) ? Math.Max(4, Math.Min(9, n)) : 4;
+    public static int VanillaRows(string value) => int.TryParse(value, out var n) ? Math.Max(VanillaHeight, Math.Min(9, n)) : VanillaHeight;
     /// <summary>Resolves either every record or none.</summary>
     public static bool TryMaterialize<T>(IEnumerable<OverflowRules.Record> records, Func<OverflowRules.Record, T> resolve, out List<T> items) where T : class
     {
@@ -216,7 +216,7 @@ public static class InventoryPersistenceRules
     public static OverflowRules.Projection GraveWithoutCustodian(IEnumerable<OverflowRules.Record> records, int width, int height, Func<List<OverflowRules.Record>, List<OverflowRules.Record>> project)
     {
         // A fresh ledger keeps this check out of any shared ledger state.
-        var observed = PlayerInventoryRules.Save(new OverflowLedgerRules(), 1L, records, width, height, project, "inventory:player", true, null, null);
+        var observed = PlayerInventoryRules.Save(new OverflowLedgerRules(), 1L, records, width, height, project, PlayerInventoryRules.Source, true, null, null);
         if (observed.Overflow.Count != 0) throw new InvalidOperationException("Grave overflow custodian is unavailable");
         return observed;
     }
