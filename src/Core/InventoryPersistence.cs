@@ -3104,9 +3104,9 @@ namespace CyriBex.Core
             /// items, equipped items and items that PrepareGraveItem refuses stay with the player.
             /// Unbuildable records move under the grave source and remain in custody.
             /// </summary>
-            static void MovedCore(Inventory __instance)
+            static void MovedCore(Inventory inventory)
             {
-                if (_moving == null || !CharacterReadable(_moving) || !Containers.TryGetValue(__instance, out var grave)) return;
+                if (_moving == null || !CharacterReadable(_moving) || !Containers.TryGetValue(inventory, out var grave)) return;
                 var ledger = Live(_moving).Clone();
                 var source = GraveSource(grave.m_nview.GetZDO());
                 var held = ledger.Get(_moving.GetPlayerID(), PlayerSource);
@@ -3121,8 +3121,8 @@ namespace CyriBex.Core
                     return true;
                 }).ToList();
                 var buildable = moved.Where(r => Buildable(r)).ToList();
-                var installed = GraveInventoryRules.Native(Records(__instance).Concat(buildable), IsCoin);
-                if (!Install(__instance, installed))
+                var installed = GraveInventoryRules.Native(Records(inventory).Concat(buildable), IsCoin);
+                if (!Install(inventory, installed))
                     throw new InvalidOperationException("Native grave installation deferred");
                 ledger.Replace(_moving.GetPlayerID(), PlayerSource, held.Except(moved));
                 ledger.Replace(_moving.GetPlayerID(), source, ledger.Get(_moving.GetPlayerID(), source).Concat(moved.Except(buildable)));
