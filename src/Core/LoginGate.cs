@@ -25,7 +25,7 @@ namespace CyriBex.Core
             held[key] = package;
             // The deadline is 45 in the units of now. Keys with no entry read as double.MaxValue
             // in Deadline.
-            deadlines[key] = now + 45d;
+            deadlines[key] = now + ModuleSetRules.ServerReadyTimeout;
             return Entry.Hold;
         }
 
@@ -86,15 +86,15 @@ namespace CyriBex.Core
                 {
                     // A key with no deadline reads as double.MaxValue, so it keeps deferring here.
                     if (now < Deadline(key)) return ModuleSetRules.Admission.Defer;
-                    refusal = "The CyriBex server is still starting. Try again in a moment.";
+                    refusal = ModuleSetRules.StillStartingMessage;
                     return Decide(key, waits, refusal, now, out release);
                 }
                 // A missing client table is refused at once. A present table waits for the
                 // deadline, then is refused with the server-side reason.
                 if (table != null && now < Deadline(key)) return ModuleSetRules.Admission.Defer;
                 refusal = table == null
-                    ? "CyriBex content mismatch: missing client module table. Install the same suite package as the server."
-                    : "CyriBex refused the join: the server's CyriBex content failed to build; the server admin should check the server log.";
+                    ? ModuleSetRules.MissingTableMessage
+                    : ModuleSetRules.ServerBuildFailedMessage;
                 return Decide(key, waits, refusal, now, out release);
             }
             // The deferred check is passed only to a waiting peer that has not reported ready yet.

@@ -244,7 +244,7 @@ namespace CyriBex.Core
             if (reason != null && reason.StartsWith("CyriBex content mismatch:", StringComparison.Ordinal))
                 return 4;
             if (reason == StillStartingMessage)
-                return 6;
+                return StillStartingCode;
             return 5;
         }
 
@@ -259,7 +259,7 @@ namespace CyriBex.Core
                 case 3: return ServerBuildFailedMessage;
                 case 4: return "CyriBex content mismatch. Install the same modules and suite package as the server.";
                 case 5: return "CyriBex version mismatch. Install the same suite package as the server.";
-                case 6: return StillStartingMessage;
+                case StillStartingCode: return StillStartingMessage;
                 default: return "CyriBex refused the join. Check that the client and server use the same suite package.";
             }
         }
