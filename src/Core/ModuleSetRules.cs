@@ -133,10 +133,10 @@ namespace CyriBex.Core
             }
             // Version header "1", then sorted key=value lines. {b=2, a=1} encodes as
             // "1\na=1\nb=2", and an empty set as "1\n".
-            var w = "1\n" + string.Join("\n", set.Select(e => e.Key + "=" + e.Value));
-            if (w.Length > Limit)
+            var encoded = "1\n" + string.Join("\n", set.Select(e => e.Key + "=" + e.Value));
+            if (encoded.Length > Limit)
                 throw new ArgumentException("Content table too large");
-            return w;
+            return encoded;
         }
 
         /// <summary>
