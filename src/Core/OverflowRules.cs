@@ -152,14 +152,14 @@ namespace CyriBex.Core
             // When the recovery marker key exists, only keys under the recovery prefix are read,
             // with the prefix stripped and the marker itself left out. Otherwise all custom data
             // is read.
-            if (customData.ContainsKey("miteren.cyribex.overflow.v1.recovery:"))
+            if (customData.ContainsKey(OverflowLedgerRules.RecoveryPrefix))
                 return OverflowLedgerRules.TryReadCharacter(
                     customData.Where(p => p.Key.StartsWith(
-                        "miteren.cyribex.overflow.v1.recovery:",
+                        OverflowLedgerRules.RecoveryPrefix,
                         StringComparison.Ordinal) &&
-                        p.Key != "miteren.cyribex.overflow.v1.recovery:"
+                        p.Key != OverflowLedgerRules.RecoveryPrefix
                     ).ToDictionary(
-                        p => p.Key.Substring("miteren.cyribex.overflow.v1.recovery:".Length),
+                        p => p.Key.Substring(OverflowLedgerRules.RecoveryPrefix.Length),
                         p => p.Value), out ledger);
             return OverflowLedgerRules.TryReadCharacter(
                 customData, out ledger);
@@ -169,7 +169,7 @@ namespace CyriBex.Core
             OverflowLedgerRules ledger)
         {
             // Once the recovery marker exists, every write stays in recovery form.
-            if (customData.ContainsKey("miteren.cyribex.overflow.v1.recovery:"))
+            if (customData.ContainsKey(OverflowLedgerRules.RecoveryPrefix))
             {
                 WriteRecovery(customData, ledger);
                 return;
@@ -177,7 +177,7 @@ namespace CyriBex.Core
             var values = ledger.CharacterPages();
             // Unreadable pages are added to the page set passed to RestoreCharacter.
             foreach (var page in customData.Where(p => p.Key.StartsWith(
-                "miteren.cyribex.overflow.v1.unreadable:", StringComparison.Ordinal)))
+                OverflowLedgerRules.UnreadablePrefix, StringComparison.Ordinal)))
                 values[page.Key] = page.Value;
             OverflowLedgerRules.RestoreCharacter(customData, values);
         }
@@ -188,29 +188,29 @@ namespace CyriBex.Core
             var values = ledger.CharacterPages();
             // Recovery pages that fail to read are first copied under a new unreadable prefix with
             // a fresh Guid, so earlier copies are not overwritten.
-            if (customData.ContainsKey("miteren.cyribex.overflow.v1.recovery:") &&
+            if (customData.ContainsKey(OverflowLedgerRules.RecoveryPrefix) &&
                 !TryRead(customData, out _))
             {
-                string unreadablePrefix = "miteren.cyribex.overflow.v1.unreadable:" +
+                string unreadablePrefix = OverflowLedgerRules.UnreadablePrefix +
                     Guid.NewGuid().ToString("N") + ":";
                 foreach (var page in customData.Where(p => p.Key.StartsWith(
-                    "miteren.cyribex.overflow.v1.recovery:",
+                    OverflowLedgerRules.RecoveryPrefix,
                     StringComparison.Ordinal)).ToArray())
                     customData[unreadablePrefix + page.Key] = page.Value;
             }
             // Every recovery key is removed, the marker included, before the marker and the new
             // pages are written.
             foreach (var key in customData.Keys.Where(k =>
-                k.StartsWith("miteren.cyribex.overflow.v1.recovery:",
+                k.StartsWith(OverflowLedgerRules.RecoveryPrefix,
                     StringComparison.Ordinal)).ToArray())
                 customData.Remove(key);
-            customData["miteren.cyribex.overflow.v1.recovery:"] = "1";
+            customData[OverflowLedgerRules.RecoveryPrefix] = "1";
             foreach (var page in values)
-                customData["miteren.cyribex.overflow.v1.recovery:" + page.Key] =
+                customData[OverflowLedgerRules.RecoveryPrefix + page.Key] =
                     page.Value;
             var shadowPages = customData.Where(p =>
-                p.Key == "miteren.cyribex.overflow.v1" ||
-                p.Key.StartsWith("miteren.cyribex.overflow.v1.shadows.v1:",
+                p.Key == OverflowLedgerRules.Key ||
+                p.Key.StartsWith(OverflowLedgerRules.ShadowPagePrefix,
                 StringComparison.Ordinal)).ToArray();
             // Shadow pages that read as a valid ledger are copied under a new unreadable prefix
             // and removed from their original keys.
@@ -219,7 +219,7 @@ namespace CyriBex.Core
                     shadowPages.ToDictionary(p => p.Key, p => p.Value),
                     out _))
             {
-                string unreadablePrefix = "miteren.cyribex.overflow.v1.unreadable:" +
+                string unreadablePrefix = OverflowLedgerRules.UnreadablePrefix +
                     Guid.NewGuid().ToString("N") + ":";
                 foreach (var page in shadowPages)
                 {
