@@ -270,7 +270,7 @@ public static class OverflowRules
         var live=visible.Select(i=>{Validate(i);return i.Copy(i.Count);}).ToList(); if(live.Count>MaxRecords)throw new System.InvalidOperationException("Inventory overflow record limit exceeded"); var liveIds=new HashSet<string>(live.Select(i=>i.Id)); if(liveIds.Count!=live.Count)throw new System.InvalidOperationException("Duplicate inventory record identity");
         // Live rows are combined before the ledger is merged in, so a ledger record meets one row
         // per combinable group.
-        if(canCombine!=null){var fixedRows=new List<Record>();foreach(var item in live){var existing=fixedRows.Find(r=>canCombine(r,item)&&(canMerge==null||(canMerge(r)&&canMerge(item))));if(existing==null)fixedRows.Add(item);else existing.Count=checked(existing.Count+item.Count);}live=fixedRows;}
+        if(canCombine!=null){var combinedRows=new List<Record>();foreach(var item in live){var existing=combinedRows.Find(r=>canCombine(r,item)&&(canMerge==null||(canMerge(r)&&canMerge(item))));if(existing==null)combinedRows.Add(item);else existing.Count=checked(existing.Count+item.Count);}live=combinedRows;}
         var ids=new HashSet<string>();long bytes=live.Sum(i=>(long)i.Data.Length);if(bytes>MaxBytes)throw new System.InvalidOperationException("Inventory overflow byte limit exceeded");
         foreach(var saved in ledger){Validate(saved);if(!ids.Add(saved.Id))throw new System.InvalidOperationException("Duplicate inventory escrow identity");bytes+=saved.Data.Length;if(bytes>MaxBytes)throw new System.InvalidOperationException("Inventory overflow byte limit exceeded");
             // A ledger record joins a live row only in the same cell with equal or combinable
