@@ -44,14 +44,14 @@ internal static class ItemTooltipConsumable {
             && effect.m_attributes == StatusEffect.StatusAttribute.None;
         List<string> fallback = ItemTooltipText.Details(description,
             line => ItemTooltipText.HasToken(line, MeadTokens), suppress ? effect.m_tooltip : null,
-            ItemTooltipNative.Local, Lang.Language == "English");
+            ItemTooltipNative.Local, Lang.Language == LangRules.English);
         // Upfront-only stats with no leftover text show as "Instant" rather than as a duration.
         bool emptyEffect = suppress && fallback.Count == 0 && localStats
             && status.m_healthOverTime == 0f && status.m_staminaOverTime == 0f && status.m_eitrOverTime == 0f;
         // The raw m_tooltip is read unfiltered only when neither details nor stat rows would
         // otherwise show anything.
         if (fallback.Count == 0 && !localStats)
-            fallback = ItemTooltipText.Details(effect.m_tooltip, null, null, ItemTooltipNative.Local, Lang.Language == "English");
+            fallback = ItemTooltipText.Details(effect.m_tooltip, null, null, ItemTooltipNative.Local, Lang.Language == LangRules.English);
 
         // When not active, the full ttl is shown as the cooldown.
         float remaining = active ? Math.Max(0f, effect.GetRemaningTime()) : maximum;
@@ -168,7 +168,7 @@ internal static class ItemTooltipFallback {
             foreach (TooltipStat row in card.Stats) seen.Add(row.Key);
             StatusEffect effect = item.m_shared.m_consumeStatusEffect;
             return Clean(text, item.m_shared.m_description, seen, skipped, ItemTooltipNative.Local,
-                Lang.Language == "English", item.m_shared.m_subtitle,
+                Lang.Language == LangRules.English, item.m_shared.m_subtitle,
                 effect != null ? effect.GetTooltipString() + "\n" + effect.m_name : "");
         } catch (Exception e) {
             MwLog.WarnOnce("items.native-tip-details", "Native item tooltip details: " + e.Message);

@@ -127,7 +127,7 @@ namespace CyriBex.Core
                     float shownBlock = player == null ? block : item.GetBlockPowerTooltip(quality);
                     // The gain compares raw block power at this quality with quality 1. Example:
                     // 10 plus 5 per level at quality 3 gives 20 against 10.
-                    Stat("$item_blockarmor", shownBlock, "", true, Lang.T("core.tooltip_block_armor", "Block armor"), ItemTooltipText.Gain(s.m_blockPower + (quality - 1) * s.m_blockPowerPerLevel, s.m_blockPower));
+                    Stat("$item_blockarmor", shownBlock, "", true, ItemOutputStats.BlockArmorLabel, ItemTooltipText.Gain(s.m_blockPower + (quality - 1) * s.m_blockPowerPerLevel, s.m_blockPower));
                 }
                 float block2 = item.GetDeflectionForce(quality);
                 if(block2 > 1f) { Stat("$item_blockforce", block2, "", true, null, ItemTooltipText.Gain(block2, s.m_deflectionForce)); }
@@ -294,7 +294,7 @@ namespace CyriBex.Core
                 // part, or on an empty row when there are no parts.
                 if (type == ItemDrop.ItemData.ItemType.Trinket || type == ItemDrop.ItemData.ItemType.Utility)
                 {
-                    foreach (string part in ItemTooltipText.Details(text, null, null, Local, Lang.Language == "English"))
+                    foreach (string part in ItemTooltipText.Details(text, null, null, Local, Lang.Language == LangRules.English))
                     {
                         tip.Bonuses.Add((name, part));
                         name = "";
@@ -314,7 +314,7 @@ namespace CyriBex.Core
             if (drop == null || player == null || drop.m_itemData?.m_shared == null) { return ""; }
             // Passes true when the viewed quality is not the item's own.
             string text = ItemDrop.ItemData.GetTooltip(drop.m_itemData, quality, quality != item.m_quality, item.m_worldLevel, -1, true);
-            return string.Join("\n", ItemTooltipText.Details(text, null, null, Local, Lang.Language == "English"));
+            return string.Join("\n", ItemTooltipText.Details(text, null, null, Local, Lang.Language == LangRules.English));
         }
 
         internal static string Local(string text)
@@ -335,13 +335,13 @@ namespace CyriBex.Core
         {
             string plain = ItemTooltipText.Plain(text);
             // Non-English text is only stripped to plain text.
-            return Lang.Language != "English" ? plain : ItemTooltipText.Name(plain);
+            return Lang.Language != LangRules.English ? plain : ItemTooltipText.Name(plain);
         }
 
         internal static string Label(string text)
         {
             string plain = ItemTooltipText.Plain(text);
-            return Lang.Language != "English" ? plain : ItemTooltipText.Label(ItemTooltipText.English(plain));
+            return Lang.Language != LangRules.English ? plain : ItemTooltipText.Label(ItemTooltipText.English(plain));
         }
 
         internal static string TokenLabel(string token)

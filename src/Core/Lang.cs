@@ -46,7 +46,7 @@ namespace CyriBex.Core
     // key the language lacks.
     public sealed class LangBook
     {
-        public static readonly LangBook None = new LangBook("English", null);
+        public static readonly LangBook None = new LangBook(LangRules.English, null);
 
         readonly Dictionary<string, string> words;
 
