@@ -71,7 +71,7 @@ namespace CyriBex.Core
 
             _button = Object.Instantiate(settings, settings.transform.parent);
             _button.name = "CyriBex.Mods";
-            _button.GetComponentInChildren<TMP_Text>(true).text = "Mods";
+            _button.GetComponentInChildren<TMP_Text>(true).text = MenuButtonRules.Mods;
             // A fresh click event stops the clone from also running the settings button's copied
             // persistent listeners.
             _button.onClick = new Button.ButtonClickedEvent();
