@@ -129,8 +129,8 @@ namespace CyriBex.Core
                     // 10 plus 5 per level at quality 3 gives 20 against 10.
                     Stat("$item_blockarmor", shownBlock, "", true, ItemOutputStats.BlockArmorLabel, ItemTooltipText.Gain(s.m_blockPower + (quality - 1) * s.m_blockPowerPerLevel, s.m_blockPower));
                 }
-                float block2 = item.GetDeflectionForce(quality);
-                if(block2 > 1f) { Stat("$item_blockforce", block2, "", true, null, ItemTooltipText.Gain(block2, s.m_deflectionForce)); }
+                float deflection = item.GetDeflectionForce(quality);
+                if(deflection > 1f) { Stat("$item_blockforce", deflection, "", true, null, ItemTooltipText.Gain(deflection, s.m_deflectionForce)); }
                 if (s.m_timedBlockBonus > 1f) { Stat("$item_parrybonus", s.m_timedBlockBonus, "×", true); }
                 Num("$item_parryadrenaline", s.m_perfectBlockAdrenaline);
             }
