@@ -231,7 +231,7 @@ public static class HudDock
             HudStatus.Tick();
             // Slots only count when bar height is also known. Otherwise the zone uses the bars
             // alone, or its default when there are none.
-            Above(DockZone.BottomCentre, Vitals.SlotsTop.HasValue && Vitals.BarsTop.HasValue ? Mathf.Max(Vitals.BarsTop.Value, Vitals.SlotsTop.Value) : (float?)Vitals.BarsTop);
+            Above(DockZone.BottomCentre, Vitals.SlotsTop.HasValue && Vitals.BarsTop.HasValue ? Mathf.Max(Vitals.BarsTop.Value, Vitals.SlotsTop.Value) : Vitals.BarsTop);
             Above(DockZone.BottomRight, null);
             Below(DockZone.TopCentre, Compass.Bottom);
             Below(DockZone.UnderMinimap, HudStatus.Bottom ?? MapBase.Bottom);
