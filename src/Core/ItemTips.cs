@@ -62,13 +62,13 @@ public static class ItemTips {
         return tooltip != null && Items.TryGetValue(tooltip, out Binding binding) && binding.Passive;
     }
 
-    internal static void Fill(UITooltip __instance) {
-        if (!TryGet(__instance, out ItemDrop.ItemData item) || item.m_shared == null) {
+    internal static void Fill(UITooltip tooltip) {
+        if (!TryGet(tooltip, out ItemDrop.ItemData item) || item.m_shared == null) {
             return;
         }
-        __instance.m_topic = item.m_shared.m_name;
+        tooltip.m_topic = item.m_shared.m_name;
         // The compact card is drawn from the model, so the stock text is cleared for it.
-        __instance.m_text = UsesCompactCard(item) ? "" : item.GetTooltip(-1);
+        tooltip.m_text = UsesCompactCard(item) ? "" : item.GetTooltip(-1);
     }
 
     /// Lets other mods add to an item card model after it is built.
