@@ -294,7 +294,7 @@ namespace CyriBex.Core {
         /// The stable form is tried first. With either form, the world parsed from the source must
         /// equal the given world.
         /// </summary>
-        internal static bool InWorld(string source, long world) { long p,t;uint id;return (TryStableSource(source,out p,out t)||TrySource(source,out p,out t,out id)) && p==world; }
+        internal static bool InWorld(string source, long world) { long sourceWorld,tokenOrUser;uint id;return (TryStableSource(source,out sourceWorld,out tokenOrUser)||TrySource(source,out sourceWorld,out tokenOrUser,out id)) && sourceWorld==world; }
         internal static bool LegacyIdCanIdentify(long user) { return user != 1L; }
         public static OverflowDestination Destination(bool sameWorld, bool correctOwner, bool? sourceExists, bool loaded, bool authoritative) {
             // Waiting comes first while the world, owner or existence of the source is uncertain.
