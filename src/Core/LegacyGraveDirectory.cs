@@ -215,8 +215,8 @@ internal static class LegacyGraveDirectory
         // Two are enough to tell one source from several.
         var sources = ledger.Sources(owner)
             .Where(source =>
-                OverflowRecoveryRules.TrySource(source, out var stable, out _, out _) &&
-                stable == world)
+                OverflowRecoveryRules.TrySource(source, out var sourceWorld, out _, out _) &&
+                sourceWorld == world)
             .Take(2).ToArray();
         return sources.Length switch
         {
@@ -267,7 +267,7 @@ internal static class LegacyGraveRecoveryRules
         long world, IDictionary<string, int> pages, IReadOnlyList<Stone> stones)
     {
         var legacy = pages.Where(p => p.Value > 0 &&
-            OverflowRecoveryRules.TrySource(p.Key, out var stable, out _, out _) && stable == world)
+            OverflowRecoveryRules.TrySource(p.Key, out var sourceWorld, out _, out _) && sourceWorld == world)
             .ToArray();
         if (legacy.Length == 0) return new(StringComparer.Ordinal);
         var claimants = stones.Where(s => !s.HasStablePage &&
@@ -276,13 +276,13 @@ internal static class LegacyGraveRecoveryRules
         var proof = new Dictionary<string, long[]>(StringComparer.Ordinal);
         foreach (var page in legacy)
         {
-            var count = claimants.Where(s => s.Pending == page.Value).ToArray();
-            var current = count.Where(s => s.ReceiptSource == page.Key).ToArray();
-            var other = claimants.Any(s => s.Pending == -1 && CouldHold(s, page.Key, page.Value));
+            var sameCount = claimants.Where(s => s.Pending == page.Value).ToArray();
+            var naming = sameCount.Where(s => s.ReceiptSource == page.Key).ToArray();
+            var corruptCouldHold = claimants.Any(s => s.Pending == -1 && CouldHold(s, page.Key, page.Value));
             // A stone naming this page wins. Otherwise, a corrupt stone that could hold the page
             // blocks any guess. Failing both, stones with the same count and no source remain.
-            proof.Add(page.Key, current.Length > 0 ? current.Select(s => s.Token).ToArray()
-                : other ? [] : count.Where(s => string.IsNullOrEmpty(s.ReceiptSource))
+            proof.Add(page.Key, naming.Length > 0 ? naming.Select(s => s.Token).ToArray()
+                : corruptCouldHold ? [] : sameCount.Where(s => string.IsNullOrEmpty(s.ReceiptSource))
                 .Select(s => s.Token).ToArray());
         }
         var contenders = proof.Values.SelectMany(tokens => tokens)
