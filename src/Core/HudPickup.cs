@@ -360,10 +360,10 @@ namespace CyriBex.Core
                 // The higher of text and icon sets the message top, and both move by one shift so
                 // they stay aligned. Example: a top at depth 150 with a target of 120 gives a
                 // shift of 30 upward.
-                float measurer = TopDepth(text, false);
+                float messageTop = TopDepth(text, false);
                 if (icon != null)
-                    measurer = Mathf.Min(measurer, TopDepth(icon, false));
-                Vector3 shift = _list.parent.TransformVector(new Vector3(0f, measurer - top, 0f));
+                    messageTop = Mathf.Min(messageTop, TopDepth(icon, false));
+                Vector3 shift = _list.parent.TransformVector(new Vector3(0f, messageTop - top, 0f));
                 // Shifts under 0.1 units are skipped so the message does not jitter every frame.
                 if (shift.sqrMagnitude < 0.01f) return;
 
@@ -461,8 +461,8 @@ namespace CyriBex.Core
                 // game may add new ones.
                 if (UnlockRows && MessageHud.instance != null)
                 {
-                    foreach (GameObject inputCard in MessageHud.instance.m_unlockMessages)
-                        if (inputCard != null) _nativeCards.Hide(inputCard.transform);
+                    foreach (GameObject card in MessageHud.instance.m_unlockMessages)
+                        if (card != null) _nativeCards.Hide(card.transform);
                 }
                 else _nativeCards.Restore();
                 float now = Time.unscaledTime;
@@ -546,22 +546,22 @@ namespace CyriBex.Core
                 }
                 // With no row shown, bottom stays at gainsTop and the native message is placed
                 // from 10 above it.
-                float receivedBottom = bottom > gainsTop ? bottom : gainsTop - 10f;
+                float stackBottom = bottom > gainsTop ? bottom : gainsTop - 10f;
 
                 if (_canvas == null) _canvas = GetComponentInParent<Canvas>();
                 // Overlay canvases need a null camera for screen conversion.
                 Camera cam = _canvas != null && _canvas.renderMode != RenderMode.ScreenSpaceOverlay
                     ? _canvas.worldCamera : null;
                 Vector3 spot = parent.TransformPoint(
-                    new Vector3(parent.rect.xMin, parent.rect.yMax - receivedBottom, 0f));
+                    new Vector3(parent.rect.xMin, parent.rect.yMax - stackBottom, 0f));
                 // This screen height covers only the rows, before the native cards are considered.
                 StackBottomScreen = RectTransformUtility.WorldToScreenPoint(cam, spot).y;
 
                 float? native = CardsBottom();
                 // The native message goes below whichever is deeper: the rows or a visible native
                 // card.
-                if (native != null && native.Value > receivedBottom) receivedBottom = native.Value;
-                PlaceNative(PickupFeed.Below(receivedBottom));
+                if (native != null && native.Value > stackBottom) stackBottom = native.Value;
+                PlaceNative(PickupFeed.Below(stackBottom));
             }
         }
     }
