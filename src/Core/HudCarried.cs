@@ -94,9 +94,9 @@ public sealed class CarriedFilter
         var items=Predicates();
         for(int i=0;i<items.Length;i++)
         {
-            bool emitted;try{emitted=items[i](prefabName);}
-            catch(Exception ex){MwLog.Warn("A MEAD slot filter threw for "+prefabName+": "+ex.Message);emitted=false;}
-            if(emitted)return true;
+            bool excluded;try{excluded=items[i](prefabName);}
+            catch(Exception ex){MwLog.Warn("A MEAD slot filter threw for "+prefabName+": "+ex.Message);excluded=false;}
+            if(excluded)return true;
         }
         return false;
     }
