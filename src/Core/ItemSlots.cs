@@ -48,16 +48,16 @@ public static class ItemSlots {
         if (cell == null) {
             return;   // The panel has been destroyed (the restore dialog); materialising a marker node there would leak it.
         }
-        if (!Dots.TryGetValue(cell, out SocketDots btn)) {
+        if (!Dots.TryGetValue(cell, out SocketDots dots)) {
             if (item == null || _socketProvider == null) {
                 return;   // Nothing renderable (and nothing already defer-bound to tear down), so no node.
             }
-            btn = cell.gameObject.AddComponent<SocketDots>();
-            Dots.Add(cell, btn);
+            dots = cell.gameObject.AddComponent<SocketDots>();
+            Dots.Add(cell, dots);
         }
         // Once a marker exists it is rebound even with a null item or provider, so it can clear
         // what it showed.
-        btn.Bind(cell, item);
+        dots.Bind(cell, item);
     }
 
     public static void Refresh(Component slot, ItemDrop.ItemData item) {
