@@ -999,17 +999,17 @@ namespace CyriBex.Core
                 other = MenuId;
                 return BindResult.Reserved;
             }
-            foreach (KeyEntry other2 in _entries)
+            foreach (KeyEntry existing in _entries)
             {
-                if (!ReferenceEquals(other2, e))
+                if (!ReferenceEquals(existing, e))
                 {
-                    if (other2.Combo.Equals(combo))
+                    if (existing.Combo.Equals(combo))
                     {
                         // With no entry, as from CheckForeign, any equal combo clashes whatever
                         // its scope.
-                        if (e == null || KeyScopeRules.Overlap(e.Scope, other2.Scope))
+                        if (e == null || KeyScopeRules.Overlap(e.Scope, existing.Scope))
                         {
-                            other = other2.Id;
+                            other = existing.Id;
                             return BindResult.Clash;
                         }
                     }
