@@ -101,25 +101,25 @@ public static class ItemOrigin {
                 continue;
             }
             foreach (Patch patch in info.Prefixes.Concat(info.Postfixes)) {
-                MethodInfo owner = patch.PatchMethod;
+                MethodInfo patchMethod = patch.PatchMethod;
                 // patch.owner is the Harmony id, so one ordinal prefix test excludes every
                 // instance this library creates. Wrapped is keyed by patch method, so a method
                 // patching both Awake and CopyOtherDB is wrapped once.
-                if (owner == null || Wrapped.Contains(owner) || patch.owner.StartsWith("miteren.cyribex.core", StringComparison.Ordinal)) {
+                if (patchMethod == null || Wrapped.Contains(patchMethod) || patch.owner.StartsWith("miteren.cyribex.core", StringComparison.Ordinal)) {
                     continue;   // ours, or already wrapped
                 }
                 // Only methods with a known plugin owner are watched: a patch with no plugin behind it would attribute game content already in the database to nobody in particular.
-                if (PluginName(owner.DeclaringType.Assembly) == null) {
+                if (PluginName(patchMethod.DeclaringType.Assembly) == null) {
                     continue;
                 }
                 try {
                     // The plugin's patch method is wrapped, not the game method. The snapshot then
                     // brackets only that plugin's code, and items added by other patches on the
                     // same method are not credited to it.
-                    _harmony.Patch(owner, prefix: new HarmonyMethod(typeof(ItemOrigin), nameof(BeforePatch)), finalizer: new HarmonyMethod(typeof(ItemOrigin), nameof(AfterPatch)));
-                    Wrapped.Add(owner);
+                    _harmony.Patch(patchMethod, prefix: new HarmonyMethod(typeof(ItemOrigin), nameof(BeforePatch)), finalizer: new HarmonyMethod(typeof(ItemOrigin), nameof(AfterPatch)));
+                    Wrapped.Add(patchMethod);
                 } catch (Exception ex) {
-                    MwLog.Warn("item origin can't wrap " + owner.DeclaringType.FullName + "." + owner.Name + ": " + ex.Message);
+                    MwLog.Warn("item origin can't wrap " + patchMethod.DeclaringType.FullName + "." + patchMethod.Name + ": " + ex.Message);
                 }
             }
         }
