@@ -49,8 +49,8 @@ public static class IconBake{
   // Layer 31 is private to the copy; if the game has named it, baking is skipped.
   if(!string.IsNullOrEmpty(LayerMask.LayerToName(Layer))){MwLog.WarnOnce("IconBake.layer","Icon bake layer is reserved by the game; using donor icons.");return null;}
   var host=new GameObject("CyriBex.IconBake");host.SetActive(false);host.transform.position=new Vector3(10000,-10000,10000);
-  var meshes=new List<Mesh>();RenderTexture temp=null;Texture2D pixels=null;Texture2D black=null;Sprite sprite=null;
-  var oldTemp=RenderTexture.active;
+  var meshes=new List<Mesh>();RenderTexture temp=null;Texture2D pixels=null;Texture2D scratch=null;Sprite sprite=null;
+  var previousActive=RenderTexture.active;
   try{
    var excluded=new HashSet<Renderer>();
    // Renderers that appear only in lower LOD levels are excluded, so only the level 0 set is
@@ -81,13 +81,13 @@ public static class IconBake{
    var masks=retained.Select(l=>l.cullingMask).ToArray();
    var fog=RenderSettings.fog;var ambientMode=RenderSettings.ambientMode;var ambient=RenderSettings.ambientLight;var reflectionIntensity=RenderSettings.reflectionIntensity;
    var reflectionMode=RenderSettings.defaultReflectionMode;var reflection=RenderSettings.customReflectionTexture;
-   black=new Texture2D(job.Size,job.Size,TextureFormat.RGBA32,false);
+   scratch=new Texture2D(job.Size,job.Size,TextureFormat.RGBA32,false);
    Color32[] onBlack,onWhite;
    try{
     for(var i=0;i<retained.Length;i++)retained[i].cullingMask&=int.MaxValue;RenderSettings.fog=false;RenderSettings.ambientMode=UnityEngine.Rendering.AmbientMode.Flat;RenderSettings.ambientLight=new Color(.45f,.45f,.45f);
     RenderSettings.defaultReflectionMode=UnityEngine.Rendering.DefaultReflectionMode.Custom;RenderSettings.customReflectionTexture=Studio();RenderSettings.reflectionIntensity=1f;
     // The difference between the black and white renders yields per-pixel transparency.
-    onBlack=Capture(camera,black,Color.black);onWhite=Capture(camera,black,Color.white);
+    onBlack=Capture(camera,scratch,Color.black);onWhite=Capture(camera,scratch,Color.white);
    }finally{
     for(var i=0;i<retained.Length;i++)if(retained[i])retained[i].cullingMask=masks[i];RenderSettings.fog=fog;RenderSettings.ambientMode=ambientMode;RenderSettings.ambientLight=ambient;RenderSettings.defaultReflectionMode=reflectionMode;RenderSettings.customReflectionTexture=reflection;RenderSettings.reflectionIntensity=reflectionIntensity;
    }
@@ -100,7 +100,7 @@ public static class IconBake{
    sprite=Sprite.Create(pixels,new Rect(0,0,job.Size,job.Size),new Vector2(.5f,.5f),100);sprite.name="CyriBex.Icon."+job.Name+"."+job.Size;
    // Teardown destroys these via Owned; the catch destroys them instead on an exception.
    Owned.Add(pixels);Owned.Add(sprite);return sprite;
-  }catch{if(sprite)UnityEngine.Object.Destroy(sprite);if(pixels)UnityEngine.Object.Destroy(pixels);throw;}finally{host.SetActive(false);RenderTexture.active=oldTemp;if(temp)RenderTexture.ReleaseTemporary(temp);if(black)UnityEngine.Object.Destroy(black);foreach(var m in meshes)UnityEngine.Object.Destroy(m);UnityEngine.Object.Destroy(host);}
+  }catch{if(sprite)UnityEngine.Object.Destroy(sprite);if(pixels)UnityEngine.Object.Destroy(pixels);throw;}finally{host.SetActive(false);RenderTexture.active=previousActive;if(temp)RenderTexture.ReleaseTemporary(temp);if(scratch)UnityEngine.Object.Destroy(scratch);foreach(var m in meshes)UnityEngine.Object.Destroy(m);UnityEngine.Object.Destroy(host);}
  }
  /// <summary>
  /// Shifts the camera to centre the silhouette, rolls it about its view axis and sets the
