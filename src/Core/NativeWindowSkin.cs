@@ -890,9 +890,9 @@ namespace CyriBex.Core
             var font = text.font;
             var material = text.fontSharedMaterial;
             var color = text.color;
-            var role = heading ? Theme.HeadingFont : Theme.BodyFont;
+            var themeFont = heading ? Theme.HeadingFont : Theme.BodyFont;
             bool refont = false;
-            if (role != null && role != font)
+            if (themeFont != null && themeFont != font)
             {
                 bool wraps = text.textWrappingMode != TextWrappingModes.NoWrap;
                 float width = text.rectTransform.rect.width;
@@ -910,8 +910,8 @@ namespace CyriBex.Core
                         // The new font is set only to measure its preferred width. The finally
                         // block puts the old font and material back when the text does not fit or
                         // measuring throws.
-                        text.font = role;
-                        text.fontSharedMaterial = role.material;
+                        text.font = themeFont;
+                        text.fontSharedMaterial = themeFont.material;
                         refont = NativeSkinRules.Refont(
                             wraps,
                             text.enableAutoSizing,
@@ -956,8 +956,8 @@ namespace CyriBex.Core
             });
             if (refont)
             {
-                text.font = role;
-                text.fontSharedMaterial = role.material;
+                text.font = themeFont;
+                text.fontSharedMaterial = themeFont.material;
             }
             if (recolour)
             {
@@ -1356,13 +1356,13 @@ namespace CyriBex.Core
                 {
                     continue;
                 }
-                var art = image.name.ToLowerInvariant();
+                var lowerName = image.name.ToLowerInvariant();
                 // The target graphic is already hidden as the plate. Other backing art is hidden
                 // by name or by decoration role.
                 if (image != graphic
-                    && (art == "selected" || art == "background" || art.Contains("border")
+                    && (lowerName == "selected" || lowerName == "background" || lowerName.Contains("border")
                         || NativeSkinRules.ImageRole(
-                            art,
+                            lowerName,
                             image.sprite != null ? image.sprite.name : null,
                             false) == NativeImageRole.Decoration))
                 {
@@ -1370,7 +1370,7 @@ namespace CyriBex.Core
                     continue;
                 }
                 // Arrows stay visible and are only recoloured.
-                if (art.Contains("arrow"))
+                if (lowerName.Contains("arrow"))
                 {
                     Keep(image);
                     image.color = Theme.Icon;
@@ -1416,11 +1416,11 @@ namespace CyriBex.Core
             // target and palette agree.
             native.transition = Selectable.Transition.None;
             native.targetGraphic = target;
-            if (target is Image renderedState)
+            if (target is Image image)
             {
                 // An override sprite left by a SpriteSwap transition would otherwise keep drawing
                 // over the rounded sprite.
-                renderedState.overrideSprite = null;
+                image.overrideSprite = null;
             }
             native.colors = palette;
             native.transition = Selectable.Transition.ColorTint;
