@@ -231,7 +231,7 @@ public static class HudMapSide
             if (_glyph.enabled != (_icon != null)) { _glyph.enabled = _icon != null; }
         }
         // Adds the 4 px bottom pad to match y's 4 px start.
-        Vector2 size2 = new Vector2(width, y + 4f);
-        if (_plate.sizeDelta != size2) { _plate.sizeDelta = size2; ScreenWindows.Invalidate(); }
+        Vector2 plateSize = new Vector2(width, y + 4f);
+        if (_plate.sizeDelta != plateSize) { _plate.sizeDelta = plateSize; ScreenWindows.Invalidate(); }
     }
 }
