@@ -318,8 +318,8 @@ public static class InventoryStackRules
         // A null item counts as stackable. The registered hooks take precedence in this order
         // before the envelope-prefix check.
         if (item == null) return true;
-        if (PlayerInventoryPersistence.CanMergeItemData is { } recordAccess)
-            return recordAccess(item);
+        if (PlayerInventoryPersistence.CanMergeItemData is { } canMergeItem)
+            return canMergeItem(item);
         if (PlayerInventoryPersistence.CanMergeItems is { } canMerge)
             return canMerge(InventoryItemRecords.Record(item, "stack-guard", item.m_shared.m_maxStackSize));
         return item.m_customData == null || !item.m_customData.Keys.Any(key => key.StartsWith(EquipmentEnvelopePrefix, StringComparison.Ordinal));
