@@ -92,13 +92,13 @@ namespace CyriBex.Core
                 var isMe = player != null && pl.m_characterID == me;
                 var d = pl.m_position - here;
                 var peer = ZNet.instance.GetPeers().Find(q => q.m_characterID == pl.m_characterID);
-                int? loss = null;
-                // Loss stays null, shown without a figure, when no peer or socket matches the
+                int? ping = null;
+                // Ping stays null, shown without a figure, when no peer or socket matches the
                 // player.
-                if (peer != null && peer.m_socket != null) { float l, r, z, s, a; int lp; peer.m_socket.GetConnectionQuality(out l, out r, out lp, out z, out a); loss = lp; }
+                if (peer != null && peer.m_socket != null) { float l, r, z, s, a; int ms; peer.m_socket.GetConnectionQuality(out l, out r, out ms, out z, out a); ping = ms; }
                 // A distance is passed on only for public positions and only when a local player
                 // exists to measure from.
-                row.Meta = PauseRules.PlayerMeta(isMe, pl.m_publicPosition && player != null, CompassPinRules.Distance(d.x, d.z), isMe && ZNet.instance.IsServer(), loss);
+                row.Meta = PauseRules.PlayerMeta(isMe, pl.m_publicPosition && player != null, CompassPinRules.Distance(d.x, d.z), isMe && ZNet.instance.IsServer(), ping);
             }
         }
 
