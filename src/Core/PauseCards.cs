@@ -56,8 +56,8 @@ namespace CyriBex.Core
             // Pinned to the bottom-right corner: 40 units in from the right edge and 60 up from
             // the bottom.
             rt.pivot = rt.anchorMin = rt.anchorMax = new Vector2(1f, 0f);
-            rt.anchoredPosition = new Vector2(-40f, 60f);
-            var vlg = host.AddComponent<VerticalLayoutGroup>(); vlg.spacing = 20f; vlg.childControlWidth = vlg.childControlHeight = true; vlg.childForceExpandWidth = vlg.childForceExpandHeight = false;
+            rt.anchoredPosition = new Vector2(-PauseRules.Margin, 60f);
+            var vlg = host.AddComponent<VerticalLayoutGroup>(); vlg.spacing = PauseRules.CardGap; vlg.childControlWidth = vlg.childControlHeight = true; vlg.childForceExpandWidth = vlg.childForceExpandHeight = false;
             var fit = host.AddComponent<ContentSizeFitter>(); fit.horizontalFit = fit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
             var net = ZNet.instance;
@@ -69,7 +69,7 @@ namespace CyriBex.Core
 
         private static void Players(Transform parent, List<ZNet.PlayerInfo> players)
         {
-            var card = Kit.Panel(parent, Lang.T("core.players", "Players"), 400f);
+            var card = Kit.Panel(parent, Lang.T("core.players", "Players"), PauseRules.CardWidth);
             card.GetComponent<LayoutElement>().minHeight = 240f;
             var count = Kit.Label(card.HeadEnd, "Count", PauseRules.PlayerCount(players.Count));
             count.fontSize = Theme.TextSize(TextRole.Meta);
@@ -81,7 +81,7 @@ namespace CyriBex.Core
             if (PauseRules.PlayersScroll(players.Count))
             {
                 // The scroll area is four rows tall.
-                var list = Kit.List(card.Content, 4f * RowMath.RowHeight(true, false));
+                var list = Kit.List(card.Content, PauseRules.PlayerRows * RowMath.RowHeight(true, false));
                 list.Bare = true;
                 rows = list.Content;
             }
@@ -104,7 +104,7 @@ namespace CyriBex.Core
 
         private static void World(Transform parent, Menu menu, ZNet net)
         {
-            var card = Kit.Panel(parent, null, 400f);
+            var card = Kit.Panel(parent, null, PauseRules.CardWidth);
             card.GetComponent<LayoutElement>().minHeight = 200f;
             Kit.Section(card.Content, Lang.T("core.world", "World"), null, false);
             Theme.StyleText(Kit.Label(card.Content, "Name", net != null ? net.GetWorldName() : ""), TextRole.Subheading);
