@@ -323,11 +323,11 @@ namespace CyriBex.Core
 
         public override bool TrySetLocal(string text, out string error)
         {
-            string id;
+            string message;
             // On failure, the out string from Keys.Set becomes the error. Changed is raised only
             // when the result is Ok.
-            var changed = Keys.Set(KeyId, text, out id) == BindResult.Ok;
-            error = changed ? null : id;
+            var changed = Keys.Set(KeyId, text, out message) == BindResult.Ok;
+            error = changed ? null : message;
             if (changed) RaiseChanged();
             return changed;
         }
