@@ -237,11 +237,11 @@ public static class PlayerInventoryRules {
         // ledger, any earlier live page is left in place.
         var result=serialize();
         if (pending!=null) {
-            var social=pending.CharacterPages();
-            var marker=owner.ToString(CultureInfo.InvariantCulture)+":"+PageRevision(character)+":"+PageRevision(social);
+            var pages=pending.CharacterPages();
+            var marker=owner.ToString(CultureInfo.InvariantCulture)+":"+PageRevision(character)+":"+PageRevision(pages);
             ClearLivePage(character);
             character[LivePageKey]=marker;
-            foreach (var p in social) character[LivePageKey+":"+p.Key]=p.Value;
+            foreach (var p in pages) character[LivePageKey+":"+p.Key]=p.Value;
         }
         return result;
     }
