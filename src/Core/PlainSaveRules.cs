@@ -17,7 +17,7 @@ public static class PlainSaveRules
     public static bool Writable(bool buildable,bool cyriBexOnly){return buildable&&!cyriBexOnly;}
     public static Place Target(bool writable,bool droppable){return writable?(droppable?Place.Below:Place.Bag):Place.Kept;}
     public static List<KeyValuePair<int,int>> FreeCells(IEnumerable<OverflowRules.Record> visible,int columns,int rows)
-    {var used=new HashSet<long>(visible.Select(r=>((long)r.Y<<32)|(uint)r.X));var cells=new List<KeyValuePair<int,int>>();for(int y=0;y<rows;y++)for(int x=0;x<Math.Min(8,columns);x++)if(!used.Contains(((long)y<<32)|(uint)x))cells.Add(new KeyValuePair<int,int>(x,y));return cells;}
+    {var used=new HashSet<long>(visible.Select(r=>((long)r.Y<<32)|(uint)r.X));var cells=new List<KeyValuePair<int,int>>();for(int y=0;y<rows;y++)for(int x=0;x<Math.Min(Columns,columns);x++)if(!used.Contains(((long)y<<32)|(uint)x))cells.Add(new KeyValuePair<int,int>(x,y));return cells;}
     public static int FloorRow(int nativeRows) {return Math.Max(MinRows,Math.Min(MaxRows,nativeRows));}
     public const int Columns=8,MinRows=4,MaxRows=9,LastRow=254;
     public static string Write(Tag tag){return string.Join(":",new[]{tag.X,tag.Y,tag.SavedX,tag.SavedY}.Select((int v)=>v.ToString(CultureInfo.InvariantCulture)))+":"+tag.Group;}

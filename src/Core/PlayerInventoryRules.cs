@@ -63,7 +63,7 @@ public static class PlayerInventoryRules {
         var plan=new OverflowRules.Projection();
         foreach (var item in items) {
             OverflowRules.Record r=item.Copy(item.Count);
-            if (r.X<Math.Min(8,geometry.Width)&&r.Y<Math.Min(nativeRows,geometry.BaseRows)&&(dedicated==null||dedicated(r)==null)&&native(r)&&r.Count<=Math.Min(ushort.MaxValue,r.Maximum)) plan.Visible.Add(r); else plan.Overflow.Add(r);
+            if (r.X<Math.Min(PlainSaveRules.Columns,geometry.Width)&&r.Y<Math.Min(nativeRows,geometry.BaseRows)&&(dedicated==null||dedicated(r)==null)&&native(r)&&r.Count<=Math.Min(ushort.MaxValue,r.Maximum)) plan.Visible.Add(r); else plan.Overflow.Add(r);
         }
         plan.Overflow.AddRange(pending.Get(owner,Source));
         OverflowRules.Project(plan.Visible.Concat(plan.Overflow));
@@ -74,7 +74,7 @@ public static class PlayerInventoryRules {
     /// test treats as outside.
     /// </summary>
     static List<KeyValuePair<int,int>> BagCells(List<OverflowRules.Record> visible, Geometry geometry, int nativeRows) =>
-        PlainSaveRules.FreeCells(visible,Math.Min(8,geometry.Width),Math.Min(nativeRows,geometry.BaseRows));
+        PlainSaveRules.FreeCells(visible,Math.Min(PlainSaveRules.Columns,geometry.Width),Math.Min(nativeRows,geometry.BaseRows));
     internal static T SaveWhole<T>(IEnumerable<OverflowRules.Record> items, OverflowLedgerRules pending, long owner, Geometry geometry, int nativeRows, IDictionary<string,string> character, Func<List<OverflowRules.Record>,T> serialize, Func<OverflowRules.Record,bool> native, Func<OverflowRules.Record,Tuple<int,int>> dedicated=null, Func<OverflowRules.Record,PlainSaveRules.Place> place=null) {
         // Works on a clone, so the caller's ledger is untouched if anything below throws.
         var next=pending.Clone();
@@ -132,7 +132,7 @@ public static class PlayerInventoryRules {
     /// 4 to base 6, y 5 becomes 7 and y 2 stays.
     /// </summary>
     internal static void RemapRows(OverflowLedgerRules ledger, long owner, Geometry from, Geometry to) => ledger.Replace(owner,Source,ledger.Get(owner,Source).Select(r=>{
-        if (r.Y>=from.BaseRows) r.Y=Math.Min(254,Math.Max(0,r.Y+to.BaseRows-from.BaseRows));
+        if (r.Y>=from.BaseRows) r.Y=Math.Min(PlainSaveRules.LastRow,Math.Max(0,r.Y+to.BaseRows-from.BaseRows));
         return r;
     }));
     internal static Geometry Align(OverflowLedgerRules pending, long owner, Geometry held, Geometry current) {
