@@ -46,9 +46,9 @@ public static class PlayerInventoryPersistence
 
     private static void KeepRowsKey(Player player)
     {
-      string current = player.TryGetUniqueKeyValue("invrows", out string value) ? value : null;
+      string current = player.TryGetUniqueKeyValue(PlainSaveRules.RowsKey, out string value) ? value : null;
       string safe = PlainSaveRules.RowsValue(current);
-      if (safe != current) player.AddUniqueKeyValue("invrows", safe);
+      if (safe != current) player.AddUniqueKeyValue(PlainSaveRules.RowsKey, safe);
     }
 
     [HarmonyPatch(typeof(Player), nameof(Player.Save))]
