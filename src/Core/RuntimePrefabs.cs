@@ -86,8 +86,8 @@ namespace CyriBex.Core
 
         public static void RemoveOwned<T>(IEnumerable<List<T>> lists, IEnumerable<T> owned)
         {
-            var owner = new HashSet<T>(owned);
-            foreach (List<T> list in lists) list.RemoveAll(owner.Contains);
+            var ours = new HashSet<T>(owned);
+            foreach (List<T> list in lists) list.RemoveAll(ours.Contains);
         }
 
         public static List<T>[] LiveLists<T>(List<WeakReference> references)
@@ -358,13 +358,13 @@ namespace CyriBex.Core
                             Transform[] before = holder.transform.Cast<Transform>().ToArray();
                             try
                             {
-                                GameObject built2 = def.Build(holder.transform);
-                                if (built2 == null) return;
-                                if (built2.transform.parent != holder.transform)
+                                GameObject prefab = def.Build(holder.transform);
+                                if (prefab == null) return;
+                                if (prefab.transform.parent != holder.transform)
                                     throw new InvalidOperationException("Prefab must be built under the inactive holder");
-                                built2.name = name;
-                                built2.SetActive(true);
-                                def.Prefab = built2;
+                                prefab.name = name;
+                                prefab.SetActive(true);
+                                def.Prefab = prefab;
                                 built = true; builtCount++;
                             }
                             finally
