@@ -383,12 +383,12 @@ namespace CyriBex.Core
             bool pad = KitNavigation.PadActive && selection != null && _side != null && selection.transform.IsChildOf(_side.transform);
             // Captured before _pageId and _foreign change, so ShouldResetScroll compares the old
             // module with the new one.
-            string keepFoldsCommittedTo = PageModule;
+            string previousModule = PageModule;
             _pageId = id;
             _foreign = foreign;
             BuildSide();
             BuildRows();
-            if (SettingRules.ShouldResetScroll(keepFoldsCommittedTo, PageModule)) ResetScroll();
+            if (SettingRules.ShouldResetScroll(previousModule, PageModule)) ResetScroll();
             // BuildSide has just replaced the side rows, which destroys the one that held focus.
             // Focus moves to the newly selected page row.
             if (pad && _window.DefaultFocus != null) _window.DefaultFocus.Select();
