@@ -127,7 +127,7 @@ namespace CyriBex.Core
         // content column with its head and scroll. The tip strip at the foot resizes the body to fit.
         private static void Build()
         {
-            _window = Kit.Window("CyriBex", 1180, 1);
+            _window = Kit.Window("CyriBex", SettingsViewRules.Width, 1);
             Menu menu = Menu.instance;
             PauseCancel.Open(menu);
             if (menu != null && menu.m_root != null) Pause.Block(menu.m_root);
@@ -142,7 +142,7 @@ namespace CyriBex.Core
             Parts.Size(body.gameObject, 0, height);
             _side = Kit.List(body, height);
             _side.Bare = true;
-            Parts.Size(_side.gameObject, 226, 0);
+            Parts.Size(_side.gameObject, SettingsViewRules.Side, 0);
             Image rule = Parts.Flat("Rule", body);
             rule.color = Theme.Line;
             Parts.Size(rule.gameObject, 1, 0);
@@ -208,7 +208,7 @@ namespace CyriBex.Core
                 ResetScroll();
             });
             _search.HitCount = q => SettingSearchRules.Total(Searchable(), q);
-            Parts.Size(_search.gameObject, 300, 0);
+            Parts.Size(_search.gameObject, SettingsViewRules.Search, 0);
             _close = _window.AddClose(Close);
         }
 
@@ -218,7 +218,7 @@ namespace CyriBex.Core
         {
             RectTransform head = Parts.Rect("PageHead", parent);
             Parts.Row(head.gameObject, 8, TextAnchor.MiddleLeft);
-            Parts.Size(head.gameObject, 0, 34);
+            Parts.Size(head.gameObject, 0, SettingsViewRules.PageHead);
             _back = Kit.Button(head, Lang.T("core.other_mods", "Other mods"), () => Show(OtherId), false);
             _back.Glyph = "left";
             _back.Size = ButtonSize.Compact;
@@ -276,7 +276,7 @@ namespace CyriBex.Core
             // Clamped: the content never scrolls past its ends.
             scroll.movementType = ScrollRect.MovementType.Clamped;
             scroll.RowHeight = RowMath.RowHeight(true, false);
-            scroll.Rows = 3f;
+            scroll.Rows = SettingsViewRules.WheelRows;
             KitScrollbar.Create(go.transform, 0, true).Attach(scroll);
             _scroll = scroll;
             return rows;
