@@ -171,10 +171,10 @@ namespace CyriBex.Core
                         var reach = (width[i] + width[other]) * 0.5f + gap;
                         // No lift when the name already sits at or above the floor, or wholly
                         // below the other with the gap. The 0.01 tolerance absorbs rounding.
-                        var long_ = y[i] >= floor - LiftTolerance || y[i] + height[i] + gap <= y[other] + LiftTolerance;
+                        var clearVertically = y[i] >= floor - LiftTolerance || y[i] + height[i] + gap <= y[other] + LiftTolerance;
                         // Names whose centres are at least half their summed widths plus the gap
                         // apart do not overlap.
-                        if (gapX >= reach || long_)
+                        if (gapX >= reach || clearVertically)
                             continue;
                         y[i] = floor;
                         raised = true;
