@@ -166,7 +166,7 @@ namespace CyriBex.Core
                         if (!Placeable(other, x, bottom, width, height, shown))
                             continue;
                         // A nearer name at 10 with height 20 and gap 4 sets the floor at 34.
-                        var floor = (float)(y[other] + height[other] + gap);
+                        var floor = y[other] + height[other] + gap;
                         var gapX = Math.Abs(x[i] - x[other]);
                         var reach = (width[i] + width[other]) * 0.5f + gap;
                         // No lift when the name already sits at or above the floor, or wholly
