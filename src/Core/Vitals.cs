@@ -89,10 +89,10 @@ namespace CyriBex.Core
         internal static Vitals Create(Transform parent, bool bars, bool food)
         {
             // The bars and the strips share one horizontal offset; with food hidden the bars stay centred.
-            var bkt = HudCarried.Counts;
+            var counts = HudCarried.Counts;
             // The bars and the strips share one horizontal offset. With food hidden, the bars stay
             // centred.
-            float barsOffset = VitalsMath.BarsOffset(bkt.Food, bkt.Mead);
+            float barsOffset = VitalsMath.BarsOffset(counts.Food, counts.Mead);
             var go = Bare(parent, "Vitals", new Vector2(0.5f, 0f), new Vector2(food ? barsOffset : 0f, Base));
             var panelRect = (RectTransform)go.transform;
             var column = go.AddComponent<VerticalLayoutGroup>();
@@ -608,14 +608,14 @@ namespace CyriBex.Core
                 // backings cleared to Color.clear above.
                 if (!graphic.enabled || graphic.color.a < 0.05f || graphic.rectTransform == _infoBox || graphic.transform.IsChildOf(_infoBox)) continue;
                 Vector3 a, b;
-                if (graphic is TMP_Text type)
+                if (graphic is TMP_Text text)
                 {
-                    if (string.IsNullOrEmpty(type.text)) continue;
-                    var local = type.textBounds;
+                    if (string.IsNullOrEmpty(text.text)) continue;
+                    var local = text.textBounds;
                     // Text is measured by its glyph bounds, not its rect, so the box hugs the
                     // words actually drawn.
                     if (local.size.x <= 0f) continue;
-                    a = type.rectTransform.TransformPoint(local.min); b = type.rectTransform.TransformPoint(local.max);
+                    a = text.rectTransform.TransformPoint(local.min); b = text.rectTransform.TransformPoint(local.max);
                 }
                 else
                 {
@@ -638,7 +638,7 @@ namespace CyriBex.Core
 
             // The canvas's world scale turns the fixed unit margins (Outset, 8) into world units
             // for the corner maths below.
-            var canvas = transform.lossyScale.y;
+            var scale = transform.lossyScale.y;
             float fit = 1f; // extra shrink when the piece panel would pass under the piece view above it.
             if (hud.m_buildUi != null && hud.m_buildUi.gameObject.activeInHierarchy)
             {
@@ -649,7 +649,7 @@ namespace CyriBex.Core
                 glyph.GetWorldCorners(_c);
                 // The room between the piece view's bottom and the bars' top, each less an outset
                 // margin, in world units. A negative value means there is no room at all.
-                float over = _c[0].y - Outset * canvas - (barsTop + Outset * canvas);
+                float over = _c[0].y - Outset * scale - (barsTop + Outset * scale);
                 // Built from _infoScale, the scale remembered before any shrink, not from the
                 // current scale. The fit is therefore worked out from the unshrunk size each
                 // frame, and an earlier shrink does not feed back into the next one.
@@ -662,13 +662,13 @@ namespace CyriBex.Core
                 _slots.GetWorldCorners(_c);
                 // This only applies when the panel's bottom would sit lower than 8 units above the
                 // food strip's top.
-                if (barsTop + Outset * canvas < _c[1].y + 8f * canvas)
+                if (barsTop + Outset * scale < _c[1].y + 8f * scale)
                 {
                     // The panel is centred on centreX, so its full width must fit in twice the
                     // room between the centre and the food strip's right edge plus an 8-unit gap.
                     // For example, a centre at 960 and a strip edge at 700 give 2 × (960 − 708) =
                     // 504 at canvas scale 1.
-                    float availW = 2f * (centreX - (_c[2].x + 8f * canvas));
+                    float availW = 2f * (centreX - (_c[2].x + 8f * scale));
                     float w = _infoBox.sizeDelta.x * _infoScale.x * _info.parent.lossyScale.x;
                     // Whichever constraint is tighter wins. The scale is never taken above what
                     // FitScale returns for either.
@@ -682,14 +682,14 @@ namespace CyriBex.Core
             _infoBox.GetWorldCorners(_g);
             // This moves the box's horizontal middle onto centreX and its bottom to Outset above
             // barsTop. The whole panel moves, not the box, so its parts keep their layout.
-            var shift = new Vector3(centreX - (_g[0].x + _g[2].x) * 0.5f, barsTop + Outset * canvas - _g[0].y, 0f);
+            var shift = new Vector3(centreX - (_g[0].x + _g[2].x) * 0.5f, barsTop + Outset * scale - _g[0].y, 0f);
             if (_slots != null && _slots.gameObject.activeInHierarchy)
             {
                 _slots.GetWorldCorners(_c);
                 // The edges passed in are the box's edges after the centring shift, so the nudge
                 // is measured from where the panel is about to be.
                 shift.x += PieceInfoRules.ClearLeftPanel(_g[0].x + shift.x, _g[2].x + shift.x,
-                    _g[0].y + shift.y, _c[0].x, _c[2].x, _c[1].y, 8f * canvas);
+                    _g[0].y + shift.y, _c[0].x, _c[2].x, _c[1].y, 8f * scale);
             }
             // A squared length of 0.25 is half a unit of movement.
             if (shift.sqrMagnitude > 0.25f) _info.position += shift;   // a settled panel is not moved every frame.
@@ -894,13 +894,13 @@ namespace CyriBex.Core
                 }
                 // The cooldown rides the keycap face, repainted only when the whole second changes;
                 // the keycap is on when the attack is ready.
-                int showFace = secInfo.RemainingSeconds > 0.05f
+                int secondsLeft = secInfo.RemainingSeconds > 0.05f
                     ? Mathf.CeilToInt(secInfo.RemainingSeconds) : 0;
-                if (showFace != _secShown)
+                if (secondsLeft != _secShown)
                 {
-                    _secShown = showFace;
-                    _secKeycap.Label = showFace > 0 ? showFace + "s" : _secKey;
-                    _secKeycap.On = showFace == 0;
+                    _secShown = secondsLeft;
+                    _secKeycap.Label = secondsLeft > 0 ? secondsLeft + "s" : _secKey;
+                    _secKeycap.On = secondsLeft == 0;
                 }
                 return;
             }
