@@ -301,8 +301,8 @@ namespace CyriBex.Core
         {
             // A child of the strip, hung from its top-left corner, so it moves and hides with it.
             var box = CyriBex.UI.Parts.Rect(text + "Caption", strip);
-            ((RectTransform)box).pivot = new Vector2(0f, 1f);
-            ((RectTransform)box).anchorMin = ((RectTransform)box).anchorMax = new Vector2(0f, 1f);
+            box.pivot = new Vector2(0f, 1f);
+            box.anchorMin = box.anchorMax = new Vector2(0f, 1f);
             box.anchoredPosition = new Vector2(left, 0);
             HudShell.CaptionBox(box);
             var name = HudParts.Header(box, "Head " + text, text, Theme.HudText);
@@ -818,7 +818,7 @@ namespace CyriBex.Core
                 y = canvas.InverseTransformPoint(_c[0]).y - canvas.rect.yMin;
             }
             // Only a chat window that is actually visible counts.
-            var chat = Chat.instance != null ? ((Terminal)Chat.instance).m_chatWindow : null;
+            var chat = Chat.instance != null ? Chat.instance.m_chatWindow : null;
             var chatCanvasGroup = chat != null ? chat.GetComponent<CanvasGroup>() : null;
             if (chat != null && chat.gameObject.activeInHierarchy &&
                 (chatCanvasGroup == null || chatCanvasGroup.alpha > 0.05f))
