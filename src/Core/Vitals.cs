@@ -517,9 +517,8 @@ namespace CyriBex.Core
                 UnityEngine.Object.Destroy(_infoBox.gameObject);
                 _infoBox = null;
             }
-            var hud2 = Hud.instance;
-            if (hud2 != null && hud2.m_buildSelection != null) hud2.m_buildSelection.alignment = _nameAlign;
-            if (hud2 != null && hud2.m_pieceDescription != null) hud2.m_pieceDescription.alignment = _descAlign;
+            if (hud != null && hud.m_buildSelection != null) hud.m_buildSelection.alignment = _nameAlign;
+            if (hud != null && hud.m_pieceDescription != null) hud.m_pieceDescription.alignment = _descAlign;
             if (_icon != null) { _icon.localScale = _iconScale; _icon.anchoredPosition = _iconPos; _icon = null; }
             if (_texts != null)
             {
