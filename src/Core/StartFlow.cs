@@ -554,9 +554,9 @@ namespace CyriBex.Core
         {
             rect.anchorMin = rect.anchorMax = rect.pivot = anchor;
             rect.anchoredPosition = at;
-            var doge = rect.GetComponent<LayoutElement>();
+            var layout = rect.GetComponent<LayoutElement>();
             // ignoreLayout keeps parent layout groups from moving a rect placed by anchors.
-            if (doge != null) doge.ignoreLayout = true;
+            if (layout != null) layout.ignoreLayout = true;
         }
     }
 }
