@@ -110,7 +110,7 @@ namespace CyriBex.Core
                     _passwordError.gameObject.SetActive(failureVisible);
                     // Setting 0.1 schedules a fit once the new error line has had a frame to lay
                     // out.
-                    _fitLeft = 0.1f;
+                    _fitLeft = StartFlowRules.FitSeconds;
                 }
             }
             bool resized = Resized();
@@ -160,8 +160,8 @@ namespace CyriBex.Core
             // The character list is built after this panel; keep the create form above it.
             if (menu.m_newCharacterPanel != null) menu.m_newCharacterPanel.transform.SetAsLastSibling();
             _panel.BodySpacing = 12f;
-            Place((RectTransform)_panel.transform, new Vector2(40f, -40f), new Vector2(0f, 1f));
-            _fitLeft = 0.1f;   // let the strip settle before the first fit
+            Place((RectTransform)_panel.transform, new Vector2(40f, -StartFlowRules.PanelTop), new Vector2(0f, 1f));
+            _fitLeft = StartFlowRules.FitSeconds;   // let the strip settle before the first fit
 
             KitTabStrip tabs = Kit.TabStrip(_panel.HeadSlot);
             _worlds = tabs.Tab(Localize("$menu_worlds"), () => Switch(menu, "worlds"));
@@ -185,7 +185,7 @@ namespace CyriBex.Core
                 menu.OnToggleSamePlatformOnly(menu.m_samePlatformOnlyToggleJoinPanel);
             });
 
-            _list = Kit.List(_panel.Content, 130f);
+            _list = Kit.List(_panel.Content, StartFlowRules.MinList);
 
             _worldDetails = TipParts.Stack(_panel.Content, "World modifiers", false, 4f);
             Kit.Section(_worldDetails, Localize("$menu_serveroptions"));
@@ -251,7 +251,7 @@ namespace CyriBex.Core
             // The back button is anchored bottom-left, mirroring the panel's 40-unit top-left
             // inset.
             backRect.anchorMin = backRect.anchorMax = backRect.pivot = Vector2.zero;
-            backRect.anchoredPosition = new Vector2(40f, 40f);
+            backRect.anchoredPosition = new Vector2(StartFlowRules.BackInset, StartFlowRules.BackInset);
             // The character list can rebuild after this panel; size the back
             // button to its own text whenever that happens.
             var fit = _back.AddComponent<ContentSizeFitter>();
@@ -363,7 +363,7 @@ namespace CyriBex.Core
             float height = StartFlowRules.ListHeight(screen, chrome, need, floor, StartFlowRules.ListFloor(need));
             bool scrolls = StartFlowRules.NeedsPanelScroll(screen, chrome, floor);
             // With the panel scrolling, the list keeps its fixed reading height.
-            if (scrolls) height = 130f;
+            if (scrolls) height = StartFlowRules.MinList;
             // The 0.5 tolerance stops layout writes for sub-pixel differences each tick.
             if (Mathf.Abs(rule.preferredHeight - height) >= 0.5f || Mathf.Abs(rule.minHeight - height) >= 0.5f)
                 rule.minHeight = rule.preferredHeight = height;
@@ -488,13 +488,13 @@ namespace CyriBex.Core
                 Buttons(menu);
                 // This runs a second fit after the server rows settle, on top of the immediate
                 // one.
-                _fitLeft = 0.1f;
+                _fitLeft = StartFlowRules.FitSeconds;
                 return;
             }
 
             IReadOnlyList<World> all = StartWorldSelection.Resolve(menu, SaveSystem.GetWorldList(), true);
             Worlds.Clear(); Worlds.AddRange(all);
-            _fitLeft = 0.1f;
+            _fitLeft = StartFlowRules.FitSeconds;
             if (Worlds.Count == 0)
                 Kit.Label(_list.Content, "Empty", Lang.T("core.no_worlds", "No worlds")).color = Theme.TextDim;
             int[] visible = StartFlowRules.Filter(Worlds.Select(w => StartFlowRules.WorldName(w.m_name, w.m_worldName)).ToArray(), _query);
@@ -508,7 +508,7 @@ namespace CyriBex.Core
                 row.Meta = Localize(FileHelpers.GetSourceString(world.m_fileSource)); row.Selected = Same(menu.m_world, world);
                 // Clicks are ignored while LoadMainSceneIfBackendSelected is pending. A click
                 // selects the world, marks only this row, and refits.
-                row.OnClick = () => { if (!StartFlowRules.MayStart(menu.IsInvoking("LoadMainSceneIfBackendSelected"))) return; menu.m_world = world; foreach (KitRow r in _list.GetComponentsInChildren<KitRow>()) r.Selected = r == row; WorldDetails(world); Fit(true); _fitLeft = 0.1f; };
+                row.OnClick = () => { if (!StartFlowRules.MayStart(menu.IsInvoking("LoadMainSceneIfBackendSelected"))) return; menu.m_world = world; foreach (KitRow r in _list.GetComponentsInChildren<KitRow>()) r.Selected = r == row; WorldDetails(world); Fit(true); _fitLeft = StartFlowRules.FitSeconds; };
             }
             WorldDetails(menu.m_world);
             Fit(true);
