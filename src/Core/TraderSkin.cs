@@ -221,13 +221,13 @@ namespace CyriBex.Core
                     changed = !Same(current[i], _stock[i]);
                 if (_selling)
                 {
-                    var now = new List<ItemDrop.ItemData>();
-                    Player.m_localPlayer.GetInventory().GetValuableItems(now);
-                    now.RemoveAll(IsCoin);
-                    changed |= now.Count != _sellable.Count;
+                    var sellableNow = new List<ItemDrop.ItemData>();
+                    Player.m_localPlayer.GetInventory().GetValuableItems(sellableNow);
+                    sellableNow.RemoveAll(IsCoin);
+                    changed |= sellableNow.Count != _sellable.Count;
                     // Sellable items are compared by reference, so a new item object causes a
                     // rebuild even when it has the same name.
-                    for (int i = 0; !changed && i < now.Count; i++) changed = now[i] != _sellable[i];
+                    for (int i = 0; !changed && i < sellableNow.Count; i++) changed = sellableNow[i] != _sellable[i];
                 }
                 // A full rebuild happens only when the contents change; otherwise only prices,
                 // counts and selection are updated.
@@ -443,8 +443,8 @@ namespace CyriBex.Core
                             Player.m_localPlayer.Message(MessageHud.MessageType.Center, TraderRules.BlockMessage(blocked));
                             break;
                         }
-                        string prototype = trade.m_prefab != null ? trade.m_prefab.m_itemData.m_shared.m_name : null;
-                        int countBefore = prototype != null ? Player.m_localPlayer.GetInventory().CountItems(prototype) : 0;
+                        string itemName = trade.m_prefab != null ? trade.m_prefab.m_itemData.m_shared.m_name : null;
+                        int countBefore = itemName != null ? Player.m_localPlayer.GetInventory().CountItems(itemName) : 0;
                         int coinsBefore = Coins;
                         // The native OnBuyItem acts on m_selectedItem, so the selection is set on
                         // each pass.
@@ -452,7 +452,7 @@ namespace CyriBex.Core
                         Store.OnBuyItem();
                         // Stop when neither coins nor item count moved; a refused native purchase
                         // would otherwise repeat for every remaining pass.
-                        if (Coins == coinsBefore && (prototype == null || Player.m_localPlayer.GetInventory().CountItems(prototype) == countBefore))
+                        if (Coins == coinsBefore && (itemName == null || Player.m_localPlayer.GetInventory().CountItems(itemName) == countBefore))
                             break;
                     }
                 }
