@@ -131,7 +131,7 @@ namespace CyriBex.Core
             {
                 _panel = Kit.Panel(Root.Transform,
                     (Store.m_trader != null ? Localize(Store.m_trader.m_name) : Lang.T("core.trader", "Trader")),
-                    560);
+                    TraderRules.PanelWidth);
                 RectTransform rect = (RectTransform)_panel.transform;
                 rect.pivot = new Vector2(0, 1);
                 rect.anchorMin = rect.anchorMax = new Vector2(0, 1);
@@ -363,11 +363,11 @@ namespace CyriBex.Core
             static TMP_Text Price(Transform parent)
             {
                 RectTransform group = Parts.Rect("Price", parent);
-                Parts.Row(group.gameObject, 5, TextAnchor.MiddleRight);
+                Parts.Row(group.gameObject, TraderRules.CoinGap, TextAnchor.MiddleRight);
                 Image coin = Parts.Flat("Coin", group);
                 coin.sprite = Glyphs.Get("coin");
                 coin.color = Theme.Accent;
-                Parts.Size(coin.gameObject, 14, 14);
+                Parts.Size(coin.gameObject, TraderRules.CoinSize, TraderRules.CoinSize);
                 TMP_Text text = Kit.Label(group, "Amount", "");
                 text.alignment = TextAlignmentOptions.Right;
                 text.color = Colour(PriceTone.Text);
