@@ -357,8 +357,8 @@ namespace CyriBex.Core
                 local.Add(CyriBex.UI.EquipMark.Apply(frame, radius,
                     bound == null ? null : bound.GetComponent<TMP_Text>()));
             }
-            Transform kept = slot.Find("selected");
-            var ring = kept == null ? null : kept.GetComponent<Image>();
+            Transform selected = slot.Find("selected");
+            var ring = selected == null ? null : selected.GetComponent<Image>();
             if (ring != null)
             {
                 Keep(ring, local);
@@ -913,17 +913,17 @@ namespace CyriBex.Core
             // Null when the inventory is hidden, so the caller keeps the hotbar edge.
             if (gui == null || !InventoryGui.IsVisible()) return null;
             float? lowest = null;
-            Action<RectTransform> Consider = delegate(RectTransform box2)
+            Action<RectTransform> Consider = delegate(RectTransform rect)
             {
-                if (box2 == null) return;
-                Vector2 c = ToScreen(box2, 0);             // bottom-left
+                if (rect == null) return;
+                Vector2 c = ToScreen(rect, 0);             // bottom-left
                 // A panel overlaps only if its right edge lies past left and its left edge lies
                 // before right. Touching edges do not count. With a span of 100 to 300, a panel
                 // from 250 to 500 counts, and one from 300 to 500 does not.
-                if (ToScreen(box2, 2).x <= left || c.x >= right) return;
+                if (ToScreen(rect, 2).x <= left || c.x >= right) return;
                 if (!lowest.HasValue || c.y < lowest.Value) lowest = c.y;
             };
-            Action<Transform> box = delegate(Transform t)
+            Action<Transform> considerPanel = delegate(Transform t)
             {
                 // Inactive panels do not count.
                 if (t == null || !t.gameObject.activeInHierarchy) return;
@@ -934,18 +934,18 @@ namespace CyriBex.Core
                 // panel's own.
                 if (bkg != null && bkg != rt) Consider(bkg);
             };
-            box(gui.m_player);
-            box(gui.m_container);
-            box(gui.m_infoPanel);
-            box(gui.m_crafting);
+            considerPanel(gui.m_player);
+            considerPanel(gui.m_container);
+            considerPanel(gui.m_infoPanel);
+            considerPanel(gui.m_crafting);
             if (gui.m_playerGrid != null)
-                box(gui.m_playerGrid.transform);
+                considerPanel(gui.m_playerGrid.transform);
             // Includes only active objects, so hidden equipment windows are ignored.
             foreach (Transform equip in gui.GetComponentsInChildren<Transform>(false))
                 if (equip.name == "CyriBex.Equipment")
-                    box(equip);
+                    considerPanel(equip);
             for (int i = 0; i < CyriBex.UI.ScreenWindows.Count; i++)
-                box(CyriBex.UI.ScreenWindows.Shown(i));
+                considerPanel(CyriBex.UI.ScreenWindows.Shown(i));
             return lowest;
         }
 
