@@ -885,7 +885,7 @@ namespace CyriBex.Core
             Fresh(msg.Find("UnlockMessage/icon_bkg"), Theme.Slot, Theme.Line, Theme.RadiusSmall, 1f);
             Transform head = msg.Find("UnlockMessage/UnlockTitle");
             if (head != null)
-                ((Graphic)head.GetComponent<TMP_Text>()).color = Theme.Heading;
+                head.GetComponent<TMP_Text>().color = Theme.Heading;
         }
 
         // Like Box, but records nothing for Restore.
