@@ -45,7 +45,7 @@ namespace CyriBex.Core {
   }
 
   public sealed class ServerBlobChannel : System.IDisposable {
-    SuiteSession.Channel value;
+    SuiteSession.Channel channel;
     SuiteSession sync;
     bool wasAuthority;
     public string Module { get; }
@@ -60,8 +60,8 @@ namespace CyriBex.Core {
       Module = module;
       Name = name;
       MaxBytes = maxBytes;
-      value = sync.Register(SuiteWire.BlobKey(module, name), maxBytes, null);
-      value.Received += Changed;
+      channel = sync.Register(SuiteWire.BlobKey(module, name), maxBytes, null);
+      channel.Received += Changed;
       // Seeded so that SourceOfTruthChanged fires only on a real change, not on the first
       // notification.
       wasAuthority = sync.IsSourceOfTruth;
@@ -71,8 +71,8 @@ namespace CyriBex.Core {
     /// <summary>
     /// Empty before any value arrives and after disposal.
     /// </summary>
-    public string Value => value?.Value ?? "";
-    public bool IsDisposed => value == null;
+    public string Value => channel?.Value ?? "";
+    public bool IsDisposed => channel == null;
 
     // Only meaningful while inbound. On the writer this would be its own echo.
     public bool FromServer => sync != null && !sync.IsSourceOfTruth;
@@ -88,9 +88,9 @@ namespace CyriBex.Core {
     // False for not-yet-serving, a bound violation, or a send rejected by the transport.
     public bool TrySet(string text) {
       // The disposed check runs first, so sync is non-null for IsAuthority and Publish.
-      if (value == null || !IsAuthority || !ServerBlobRules.WithinBound(text, MaxBytes))
+      if (channel == null || !IsAuthority || !ServerBlobRules.WithinBound(text, MaxBytes))
         return false;
-      return sync.Publish(value, text);
+      return sync.Publish(channel, text);
     }
 
     void Changed(string text) => Raise(Received, text, "received");
@@ -114,15 +114,15 @@ namespace CyriBex.Core {
     }
 
     public void Dispose() {
-      // Dispose is idempotent, because value is null after the first call.
-      if (value == null) return;
-      value.Received -= Changed;
+      // Dispose is idempotent, because channel is null after the first call.
+      if (channel == null) return;
+      channel.Received -= Changed;
       sync.AuthorityChanged -= TruthChanged;
-      sync.Unregister(value);
+      sync.Unregister(channel);
       // This runs while Module and Name are still set. Forget removes the entry only if it still
       // maps to this instance.
       ServerBlobs.Forget(this);
-      value = null;
+      channel = null;
       sync = null;
       // Clearing the events releases subscriber references held by a disposed channel.
       Received = null;
