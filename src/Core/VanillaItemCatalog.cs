@@ -164,7 +164,7 @@ namespace CyriBex.Core
                 || maxima == null || materials.Any(p => string.IsNullOrEmpty(p.Key)
                     || p.Key.Length > 128 || p.Key.StartsWith("MW_", StringComparison.Ordinal)
                     || p.Value < 1)
-                || !RequiredMaterials.Concat(materials.Keys).All(n => maxima.TryGetValue(n, out var slot) && slot > 0 && slot <= ushort.MaxValue))
+                || !RequiredMaterials.Concat(materials.Keys).All(n => maxima.TryGetValue(n, out var maximum) && maximum > 0 && maximum <= ushort.MaxValue))
                 return false;
             // Copies are frozen, so later edits to the input dictionaries never reach the catalog.
             frozenMaterials = new ReadOnlyDictionary<string, int>(materials.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal));
