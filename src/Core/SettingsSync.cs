@@ -163,11 +163,11 @@ namespace CyriBex.Core
             if (!IsRemoteClient)
             {
                 // A local change counts as coming from an authenticated admin.
-                var full = SetServerValue(setting, value, true, true, out var message);
-                if (full && ZNet.instance != null && ZNet.IsOpenServer())
+                var applied = SetServerValue(setting, value, true, true, out var message);
+                if (applied && ZNet.instance != null && ZNet.IsOpenServer())
                     MwLog.Debug("Settings: " + (Game.instance?.GetPlayerProfile()?.GetName() ?? "Server") + " changed " + setting.Id);
                 reply?.Invoke(message);
-                return full;
+                return applied;
             }
             // On a client the result says only whether the request was sent, not whether the
             // server took it.
