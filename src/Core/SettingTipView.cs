@@ -206,7 +206,7 @@ namespace CyriBex.Core
                 avoidMax = label != null ? Of(label).xMax : avoidBounds.xMin;
             }
             SettingTips.TipSpot spot = SettingTips.Place(_byFocus,
-                (float)size.x, (float)size.y,
+                size.x, size.y,
                 mouseX, mouseY,
                 avoidBounds.xMin, avoidBounds.yMin, avoidBounds.xMax, avoidBounds.yMax,
                 avoidMax,
@@ -214,7 +214,7 @@ namespace CyriBex.Core
                 bounds.xMax - Inset, bounds.yMax - Inset);
             // A spot that does not fit counts as a collision. After that, registered rows are
             // checked, then the row's own siblings. The first hit ends both loops.
-            bool collides = !SettingTips.Fits(spot, (float)size.x, (float)size.y,
+            bool collides = !SettingTips.Fits(spot, size.x, size.y,
                 avoidBounds.xMin, avoidBounds.yMin, avoidBounds.xMax, avoidBounds.yMax, avoidMax,
                 bounds.xMin + Inset, bounds.yMin + Inset,
                 bounds.xMax - Inset, bounds.yMax - Inset);
@@ -223,7 +223,7 @@ namespace CyriBex.Core
                 if (collides) break;
                 if (sib == null || sib == target || !sib.isActiveAndEnabled) continue;
                 Rect row = Of((RectTransform)sib.transform);
-                collides = SettingTips.Hits(spot.Left, spot.Top, (float)size.x, (float)size.y,
+                collides = SettingTips.Hits(spot.Left, spot.Top, size.x, size.y,
                     row.xMin, row.yMin, row.xMax, row.yMax);
             }
             Transform parent = target.transform.parent;
@@ -232,7 +232,7 @@ namespace CyriBex.Core
                 RectTransform sib = parent.GetChild(k) as RectTransform;
                 if (sib == null || sib == target.transform || !sib.gameObject.activeInHierarchy) continue;
                 Rect row = Of(sib);
-                collides = SettingTips.Hits(spot.Left, spot.Top, (float)size.x, (float)size.y,
+                collides = SettingTips.Hits(spot.Left, spot.Top, size.x, size.y,
                     row.xMin, row.yMin, row.xMax, row.yMax);
             }
             if (collides)
@@ -240,7 +240,7 @@ namespace CyriBex.Core
                 // On a collision the footer wins if there is one. Otherwise the box goes to the
                 // strip position.
                 if (ShowFooter(target.Tip)) return;
-                spot = SettingTips.Strip((float)size.x, (float)size.y,
+                spot = SettingTips.Strip(size.x, size.y,
                     bounds.xMin + Inset, bounds.yMin + Inset,
                     bounds.xMax - Inset, bounds.yMax - Inset);
             }
