@@ -86,7 +86,7 @@ namespace CyriBex.Core
             // floats.
             if (!footer) return view;
             view._footer = panel.Foot;
-            view._footHeight = 96f;
+            view._footHeight = SettingTips.FooterHeight;
             LayoutElement footerLayout = view._footer.GetComponent<LayoutElement>();
             // This 96 is also the smallest height ShowFooter will set.
             footerLayout.minHeight = footerLayout.preferredHeight = view._footHeight;
@@ -270,7 +270,7 @@ namespace CyriBex.Core
             _footText.text = tip;
             // The height is the text height plus 8 + 8 vertical padding, at least 96. For example,
             // 120 of text gives 136.
-            float height = Mathf.Max(96f, _footText.GetPreferredValues(tip, innerWidth, 0f).y + 16f);
+            float height = Mathf.Max(SettingTips.FooterHeight, _footText.GetPreferredValues(tip, innerWidth, 0f).y + 16f);
             // Changes under half a unit leave the footer and the reserve callback alone.
             if (Mathf.Abs(height - _footHeight) < 0.5f) return true;
             _footHeight = height;
