@@ -286,11 +286,11 @@ namespace CyriBex.Core
                 // Value allows 192 KiB + 170 = 196,778 bytes, the same cap ReadValue applies to
                 // one slice frame. Reply allows 262,224, greetings 16,474, and any other message
                 // 49,232.
-                case SuiteSession.Message.Welcome: return 16 * 1024 + 90;
-                case SuiteSession.Message.Value: return 192 * 1024 + 170;
-                case SuiteSession.Message.Refusal: return 32;
-                case SuiteSession.Message.Reply: return 256 * 1024 + 80;
-                default: return 48 * 1024 + 80;
+                case SuiteSession.Message.Welcome: return SuiteWire.GreetingBytes;
+                case SuiteSession.Message.Value: return SuiteWire.MaxFrameBytes;
+                case SuiteSession.Message.Refusal: return SuiteWire.RefusalFrameBytes;
+                case SuiteSession.Message.Reply: return SuiteWire.MaxReplyBytes + SuiteWire.MessageOverhead;
+                default: return SuiteWire.MaxRequestBytes + SuiteWire.MessageOverhead;
             }
         }
 
@@ -319,7 +319,7 @@ namespace CyriBex.Core
                     // A refusal is only honoured from the server after Hello, wrapped for this
                     // peer's nonce under the "join" operation.
                     if (!peer.RemoteIsServer || !connection.SentHello
-                        || !SuiteWire.TryReadMessage(frame, peer.Nonce, out var operation, out var refused, 48 * 1024)
+                        || !SuiteWire.TryReadMessage(frame, peer.Nonce, out var operation, out var refused, SuiteWire.MaxRequestBytes)
                         || operation != "join" || !SuiteWire.TryReadRefusal(refused, out int code, out var marker))
                         return false;
                     connection.Rejected = true;
@@ -668,14 +668,14 @@ namespace CyriBex.Core
         {
             key = null; value = null;
             if (Closed || !RemoteIsServer || !VersionAccepted
-                || frame == null || frame.Length > SuitePackageRules.SliceBytes + 170)
+                || frame == null || frame.Length > SuiteWire.MaxFrameBytes)
                 return FrameResult.Dropped;
             try
             {
                 using (var reader = new BinaryReader(new MemoryStream(frame, false)))
                 {
                     if (reader.ReadInt64() != Nonce) return FrameResult.Dropped;
-                    key = SuiteWire.ReadText(reader, 128 + 6);
+                    key = SuiteWire.ReadText(reader, SuiteWire.MaxKeyBytes);
                     if (!SuiteWire.ValidKey(key)) return FrameResult.Dropped;
                     int limit = bound(key);
                     int total = reader.ReadInt32();
