@@ -247,9 +247,9 @@ namespace CyriBex.Core
             int count = SuiteWire.SliceCount(bytes.Length);
             for (int slice = 0; slice < count; slice++)
             {
-                int offset = slice * 196608;
+                int offset = slice * SuitePackageRules.SliceBytes;
                 int length = Math.Min(
-                    196608, bytes.Length - offset);
+                    SuitePackageRules.SliceBytes, bytes.Length - offset);
                 send(peer, SuiteSession.Message.Value,
                     SuiteWire.ValueFrame(peer.RemoteNonce, channel.Key,
                         channel.Sequence, bytes.Length, slice, count,

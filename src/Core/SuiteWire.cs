@@ -172,7 +172,7 @@ namespace CyriBex.Core
         /// and 196609 gives 2.
         /// </summary>
         internal static int SliceCount(int size) =>
-            Math.Max(1, (size + 196608 - 1) / 196608);
+            Math.Max(1, (size + SuitePackageRules.SliceBytes - 1) / SuitePackageRules.SliceBytes);
         public static byte[] ValueFrame(long recipient, string key,
             long sequence, int total, int index, int count,
             byte[] value, int offset, int length) =>
