@@ -211,8 +211,8 @@ namespace CyriBex.Core
             _campTurn = chair.rotation;
             _fitRight = _fitLeft = _fitFov = _fitAspect = -1f;
             _groundMask = LayerMask.GetMask("Default", "static_solid", "terrain");
-            _lightOffset = Vector3.up * 4.2f + toChair * 1.4f;
-            _lightTurn = Quaternion.LookRotation(Vector3.up * 1.1f - _lightOffset);
+            _lightOffset = Vector3.up * TitlePartyRules.LightHeight + toChair * TitlePartyRules.LightForward;
+            _lightTurn = Quaternion.LookRotation(Vector3.up * TitlePartyRules.LightAim - _lightOffset);
             _framed = true;
             return true;
         }
@@ -313,7 +313,7 @@ namespace CyriBex.Core
                 foreach (var probe in _benches) if (probe != null && hit.transform.IsChildOf(probe.transform)) { bench = true; break; }
                 // Bench logs, menu figures and chairs never count as ground, and neither does any
                 // face with normal.y below 0.9, which is steeper than about 26 degrees.
-                if (bench || hit.normal.y < 0.9f) continue;
+                if (bench || hit.normal.y < TitlePartyRules.LevelNormal) continue;
                 // The highest qualifying hit wins. A probe with no hit leaves y at negative
                 // infinity and returns false.
                 y = Mathf.Max(y, hit.point.y);
@@ -408,7 +408,7 @@ namespace CyriBex.Core
             // nothing visible.
             member.Object.SetActive(false);
             // Slots 0–3 are bench seats (bench slot/2, chair slot), and slot 4 and above stand.
-            if (member.Slot >= 4) { PlaceStanding(member); return; }
+            if (member.Slot >= TitlePartyRules.BenchSeats) { PlaceStanding(member); return; }
             if (!Bench(member.Slot / 2)) return;
             var spot = _chairs[member.Slot];
             if (spot == null || member.Animator == null) return;
@@ -451,7 +451,7 @@ namespace CyriBex.Core
             member.Placed = true; member.Grounded = false;
             member.At = Flat(at - _origin);
             member.Body = new Bounds(at + Vector3.up * 0.9f, new Vector3(0.9f, 1.8f, 0.9f));
-            member.NameAt = at + Vector3.up * 2f;
+            member.NameAt = at + Vector3.up * TitlePartyRules.NameHeight;
             member.Object.SetActive(true);
             _hoverStale = _namesStale = true;
         }
@@ -482,9 +482,9 @@ namespace CyriBex.Core
             // A new light appears directly at the target, and a re-enabled light jumps there. Only
             // an already visible light glides, over 0.45 s in MoveLight.
             var offset = _lightOffset;
-            _lightTurn = Quaternion.LookRotation(Vector3.up * 1.1f - offset);
+            _lightTurn = Quaternion.LookRotation(Vector3.up * TitlePartyRules.LightAim - offset);
             var from = at + offset;
-            if (_light == null) { var go = new GameObject("CyriBex.CampLight"); go.transform.SetPositionAndRotation(from, _lightTurn); _light = go.AddComponent<Light>(); _light.type = LightType.Spot; _light.color = new Color(1f, 0.8f, 0.58f); _light.intensity = 1.6f; _light.range = 9f; _light.spotAngle = 36f; _light.shadows = LightShadows.None; _lightMoving = false; }
+            if (_light == null) { var go = new GameObject("CyriBex.CampLight"); go.transform.SetPositionAndRotation(from, _lightTurn); _light = go.AddComponent<Light>(); _light.type = LightType.Spot; _light.color = new Color(TitlePartyRules.LightRed, TitlePartyRules.LightGreen, TitlePartyRules.LightBlue); _light.intensity = TitlePartyRules.LightIntensity; _light.range = TitlePartyRules.LightRange; _light.spotAngle = TitlePartyRules.LightAngle; _light.shadows = LightShadows.None; _lightMoving = false; }
             else if (!_light.enabled) { _light.transform.position = from; _light.enabled = true; _lightMoving = false; }
             else { _lightFrom = _light.transform.position; _lightAt = from; _lightElapsed = 0f; _lightMoving = true; }
             _light.transform.rotation = _lightTurn;
@@ -612,7 +612,7 @@ namespace CyriBex.Core
                 member.Name.sizeDelta = new Vector2(width + 8f, Mathf.Ceil(size * 1.3f));
                 bool underlined = TitlePartyRules.NameUnderlined(chosen);
                 member.Underline.gameObject.SetActive(underlined);
-                if (underlined) { member.Underline.color = Theme.Accent; member.Underline.rectTransform.sizeDelta = new Vector2(width, 2f); }
+                if (underlined) { member.Underline.color = Theme.Accent; member.Underline.rectTransform.sizeDelta = new Vector2(width, TitlePartyRules.UnderlineHeight); }
             }
         }
 
@@ -645,7 +645,7 @@ namespace CyriBex.Core
                 width[i] = member.NameText.preferredWidth; height[i] = member.NameText.preferredHeight;
             }
             // Overlapping visible labels are pushed upward, keeping a gap of 4 between them.
-            var lifted = TitlePartyRules.LiftNames(nameX, nameY, width, height, depth, visible, 4f);
+            var lifted = TitlePartyRules.LiftNames(nameX, nameY, width, height, depth, visible, TitlePartyRules.NameGap);
             for (int i = 0; i < _party.Count; i++) if (visible[i] && lifted[i] != nameY[i]) _party[i].Name.anchoredPosition = new Vector2(nameX[i], lifted[i]);
         }
 
