@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace CyriBex.Core;
 
-// {{MW System Logic}} Restore skin edits in reverse and exactly once.
+// Restore skin edits in reverse and exactly once.
 public static class SkinJournal
 {
     /// <summary>

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace CyriBex.Core;
 
-// {{MW System Logic}} Cache skinned slots per stable grid until it changes.
+// Cache skinned slots per stable grid until it changes.
 public sealed class SkinnedSlots<TGrid, TSlot> where TSlot : class
 {
     private const int Limit = 64;

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace CyriBex.Core;
 
-// {{MW System Logic}} Small modal and vendor surfaces on the kit language.
+// Small modal and vendor surfaces on the kit language.
 internal static class SmallSkins
 {
     private const string CounterName = "CyriBex.Counter";

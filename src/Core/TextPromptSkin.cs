@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace CyriBex.Core;
 
-// {{MW System Logic}} Present Sign and Console text prompts with vanilla ownership.
+// Present Sign and Console text prompts with vanilla ownership.
 internal static class TextPromptSkin
 {
     private static Driver _driver;
