@@ -89,8 +89,8 @@ namespace CyriBex.UI
    foreach(var pair in pairs){
     // A stat wider than half the content takes a full-width row of its own; narrower stats fill
     // rows two at a time.
-    float childWidth=StatWidth(pair.Required,width);bool paired=childWidth==width;
-    if(mainRow==null||paired){
+    float childWidth=StatWidth(pair.Required,width);bool fullRow=childWidth==width;
+    if(mainRow==null||fullRow){
      mainRow=TipParts.Stack(main,"Stat row",true,ColumnGap,null);
      if(card!=null)cardRow=TipParts.Stack(card,"Stat row",true,ColumnGap,null);
     }
@@ -98,7 +98,7 @@ namespace CyriBex.UI
     AddStat(mainRow,pair.Hovered,childWidth,card==null?0f:height);
     if(card!=null)AddStat(cardRow,pair.Worn,childWidth,height);
     // The card row is always created together with the main row, so both close at the same time.
-    if(paired||mainRow.childCount==2)mainRow=null;
+    if(fullRow||mainRow.childCount==2)mainRow=null;
    }
    return width;
   }
