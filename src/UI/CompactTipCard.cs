@@ -131,7 +131,7 @@ namespace CyriBex.UI
     previous=bonus.Color;
     var row=TipParts.Stack(root,"Enchantment",true,6f,null);
     // A color that fails to parse gets no swatch at all.
-    if(ColorUtility.TryParseHtmlString("#"+bonus.Color,out var pigment))((Graphic)Kit.Swatch(row)).color=pigment;
+    if(ColorUtility.TryParseHtmlString("#"+bonus.Color,out var pigment))Kit.Swatch(row).color=pigment;
     // Zero minimum and preferred width make long text wrap instead of widening the card.
     var line=TipParts.Size(Bonus(row,bonus.Name,bonus.Effect,small),1f,0f,0f);line.minWidth=line.preferredWidth=0f;
    }
