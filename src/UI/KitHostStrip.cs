@@ -379,12 +379,12 @@ namespace CyriBex.UI
 
             // Save before HideActive: deactivated children drop out of GetComponentsInChildren and
             // out of the sibling ordinals, so a later save would miss every field and scroll.
-            var text = SaveRefit();
+            var saved = SaveRefit();
             var id = _active;
             HideActive();
             Open(id);
-            RestoreRefit(text, false);
-            _restore = text;
+            RestoreRefit(saved, false);
+            _restore = saved;
             // The selection pass runs in LateUpdate on the second frame or later. A refit at frame
             // 100 restores selections from frame 102.
             _restoreFrame = Time.frameCount + 2;
@@ -455,9 +455,9 @@ namespace CyriBex.UI
             if (_tabWrap == null || _panel == null) return;
             if (_restore != null && Time.frameCount >= _restoreFrame)
             {
-                var text = _restore;
+                var saved = _restore;
                 _restore = null;
-                RestoreRefit(text, true);
+                RestoreRefit(saved, true);
             }
 
             // The tabs' own measured widths.
