@@ -235,10 +235,10 @@ namespace CyriBex.UI
         }
         static void Corner(Transform host, string name, bool show, bool far, float height, float inset, float share)
         {
-            var host2 = host.Find(name);
+            var found = host.Find(name);
             if (!show)
             {
-                if (host2 != null) RebuildSafe.SetActive(host2.gameObject, false);
+                if (found != null) RebuildSafe.SetActive(found.gameObject, false);
                 return;
             }
             var ghost = Layer(host, name, Corners, share, true);
