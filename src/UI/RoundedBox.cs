@@ -64,14 +64,14 @@ namespace CyriBex.UI
             if (CanvasUpdateRegistry.IsRebuildingLayout() || CanvasUpdateRegistry.IsRebuildingGraphics()) { _resize = true; return; }
             if (Fill == null || Border == null) return;
             var size = ((RectTransform)transform).rect;
-            var btw = BorderOverride > 0f ? BorderOverride : Theme.BorderWidth;
+            var borderWidth = BorderOverride > 0f ? BorderOverride : Theme.BorderWidth;
             // Radius comes from the override, else the window radius for panels, else the theme
             // radius, and is clamped to the size.
             var radius = ShapeMath.ClampRadius(RadiusOverride > 0f ? RadiusOverride : Panel ? Theme.RadiusWindow : Theme.Radius, size.width, size.height);
             Fill.sprite = Shapes.Fill(radius);
             HudShell.Px(Fill);
-            if (Panel) PanelLook.Apply(Fill, radius, btw, Hud);
-            else { Border.sprite = Shapes.Ring(radius, btw); }
+            if (Panel) PanelLook.Apply(Fill, radius, borderWidth, Hud);
+            else { Border.sprite = Shapes.Ring(radius, borderWidth); }
             HudShell.Px(Border);
             if (Shadow != null)
             {
