@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using LA = CyriBex.UI.MotifMath;
 
 namespace CyriBex.UI {
 	/// <summary>
@@ -40,7 +39,7 @@ namespace CyriBex.UI {
 			_elapsed += Time.unscaledDeltaTime;
 			// Checked before stepping, so the last frame lands exactly at 1. For example, Rise is
 			// done at 0.05 + 0.55 = 0.6 s.
-			if (LA.Done(_elapsed, Delay, Length)) { Finish(); return; }
+			if (MotifMath.Done(_elapsed, Delay, Length)) { Finish(); return; }
 			Step(Progress());
 		}
 
@@ -50,9 +49,9 @@ namespace CyriBex.UI {
 		/// <summary>
 		/// Any Kind other than Rise or Drift takes the Drop timings.
 		/// </summary>
-		private float Delay { get { return Kind == Cue.Rise ? LA.RiseDelay : Kind == Cue.Drift ? LA.DriftDelay : LA.DropDelay; } }
-		private float Length { get { return Kind == Cue.Rise ? LA.RiseTime : Kind == Cue.Drift ? LA.DriftTime : LA.DropTime; } }
-		private float Progress() { return LA.Ease(_elapsed, Delay, Length); }
+		private float Delay { get { return Kind == Cue.Rise ? MotifMath.RiseDelay : Kind == Cue.Drift ? MotifMath.DriftDelay : MotifMath.DropDelay; } }
+		private float Length { get { return Kind == Cue.Rise ? MotifMath.RiseTime : Kind == Cue.Drift ? MotifMath.DriftTime : MotifMath.DropTime; } }
+		private float Progress() { return MotifMath.Ease(_elapsed, Delay, Length); }
 
 		private void Step(float e) {
 			RectTransform rt = (RectTransform)transform;
@@ -60,7 +59,7 @@ namespace CyriBex.UI {
 			if (Kind == Cue.Drift) {
 				// At e = 0 the panel sits Drift (16) units below Rest, and at e = 1 exactly on
 				// Rest.
-				rt.anchoredPosition = Rest - new Vector2(0f, LA.Drift * (1f - e));
+				rt.anchoredPosition = Rest - new Vector2(0f, MotifMath.Drift * (1f - e));
 				if (fill != null) fill.canvasRenderer.SetAlpha(e);
 				return;
 			}

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using LA = CyriBex.Core.Ledger;
 using CyriBex.Core;
 
 namespace CyriBex.UI {
@@ -43,7 +42,7 @@ namespace CyriBex.UI {
 			Apply();
 			Theme.Changed += Apply;
 			// On teardown the look is dropped, so a rebuild starts from nothing.
-			LA.Add("mead glass", () => {
+			Ledger.Add("mead glass", () => {
 				Theme.Changed -= Apply;
 				// A changer added across a rebuild must not mistake old art for fresh.
 				_on = false;
@@ -198,8 +197,8 @@ namespace CyriBex.UI {
 			tex.Apply(false, true);
 			Sprite s = Sprite.Create(tex, new Rect(0f, 0f, w, h), new Vector2(0.5f, 0.5f), ppu, 0, SpriteMeshType.Tight, border);
 			s.name = name;
-			Action releaseTexture = LA.Own("look texture", () => { if (tex != null) UnityEngine.Object.Destroy(tex); });
-			Action releaseSprite = LA.Own("look sprite", () => { if (s != null) UnityEngine.Object.Destroy(s); });
+			Action releaseTexture = Ledger.Own("look texture", () => { if (tex != null) UnityEngine.Object.Destroy(tex); });
+			Action releaseSprite = Ledger.Own("look sprite", () => { if (s != null) UnityEngine.Object.Destroy(s); });
 			// The sprite goes first, then the texture it draws from. Each is destroyed only if
 			// still alive.
 			release = () => { releaseSprite(); releaseTexture(); };
