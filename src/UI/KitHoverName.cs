@@ -120,8 +120,8 @@ namespace CyriBex.UI
             var button = (UnityEngine.RectTransform)transform;
             // Matches the button's scale relative to the tip's parent, clamped to 0.5–2. The
             // 0.0001 floor avoids dividing by zero. Example: button 1.5 and parent 1 give 1.5.
-            var inverseScale = UnityEngine.Mathf.Clamp(button.lossyScale.y / UnityEngine.Mathf.Max(0.0001f, parent.lossyScale.y), 0.5f, 2f);
-            _label.localScale = UnityEngine.Vector3.one * inverseScale;
+            var relativeScale = UnityEngine.Mathf.Clamp(button.lossyScale.y / UnityEngine.Mathf.Max(0.0001f, parent.lossyScale.y), 0.5f, 2f);
+            _label.localScale = UnityEngine.Vector3.one * relativeScale;
             var rect = button.rect;
             var buttonPosition = ScreenWindows.In(button, button.TransformPoint(new UnityEngine.Vector3(rect.center.x, rect.yMax, 0)), parent);
             var left = area.xMin + 4f; var right = area.xMax - 4f;
@@ -132,16 +132,16 @@ namespace CyriBex.UI
                 var besideLeft = ScreenWindows.In(_beside, _beside.TransformPoint(new UnityEngine.Vector3(beside.xMin, beside.center.y)), parent).x;
                 var besideRight = ScreenWindows.In(_beside, _beside.TransformPoint(new UnityEngine.Vector3(beside.xMax, beside.center.y)), parent).x;
                 var buttonCentreY = ScreenWindows.In(button, button.TransformPoint((UnityEngine.Vector3)rect.center), parent).y;
-                var placement = HoverNameRules.Beside(besideLeft, besideRight, buttonCentreY, width * inverseScale, height * inverseScale, left, bottom, right, top);
+                var placement = HoverNameRules.Beside(besideLeft, besideRight, buttonCentreY, width * relativeScale, height * relativeScale, left, bottom, right, top);
                 // Below 16 scaled units only the padding would fit, so the tip is hidden instead.
-                if (placement.Item3 < 16f * inverseScale) { Hide(); return; }
+                if (placement.Width < 16f * relativeScale) { Hide(); return; }
                 // The placed width is in parent units, and dividing by the scale turns it back
                 // into local size.
-                _label.sizeDelta = new UnityEngine.Vector2(placement.Item3 / inverseScale, height);
-                _label.anchoredPosition = new UnityEngine.Vector2(placement.Item1, placement.Item2);
+                _label.sizeDelta = new UnityEngine.Vector2(placement.Width / relativeScale, height);
+                _label.anchoredPosition = new UnityEngine.Vector2(placement.Left, placement.Bottom);
             }
             else
-            { var placement = HoverNameRules.Place(buttonPosition.x, buttonPosition.y, width * inverseScale, height * inverseScale, left, bottom, right, top); _label.anchoredPosition = new UnityEngine.Vector2(placement.Item1, placement.Item2); }
+            { var placement = HoverNameRules.Place(buttonPosition.x, buttonPosition.y, width * relativeScale, height * relativeScale, left, bottom, right, top); _label.anchoredPosition = new UnityEngine.Vector2(placement.Left, placement.Top); }
             var box = _label.GetComponent<RoundedBox>(); box.RadiusOverride = Theme.RadiusTip;
             box.Fill.color = Theme.Tip; box.Border.color = Theme.Border; box.Refresh();
         }
