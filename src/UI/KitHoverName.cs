@@ -77,7 +77,7 @@ namespace CyriBex.UI
         {
             // Unscaled time, so the half second also passes while the game is paused. The control
             // may have been disabled or emptied while waiting, hence the second check.
-            yield return new UnityEngine.WaitForSecondsRealtime(0.5f); _delay = null;
+            yield return new UnityEngine.WaitForSecondsRealtime(HoverNameRules.Delay); _delay = null;
             if (!Usable) { Hide(); yield break; }
             _label = Parts.Rect("CyriBex.HoverName", Core.Root.Transform);
             var group = _label.gameObject.AddComponent<UnityEngine.CanvasGroup>();
