@@ -44,7 +44,7 @@ namespace CyriBex.UI
             // The rounded mask image clips the cells to the capsule without drawing itself.
             rect.gameObject.AddComponent<Mask>().showMaskGraphic = false;
 
-            var row = (HorizontalLayoutGroup)Parts.Row(rect.gameObject, 0f, TextAnchor.MiddleLeft);
+            var row = Parts.Row(rect.gameObject, 0f, TextAnchor.MiddleLeft);
             // Cells share the row's width.
             row.childForceExpandWidth = true;
             options = options ?? new string[0];
@@ -65,7 +65,7 @@ namespace CyriBex.UI
             RectTransform cell = Parts.Rect("Choice" + i, transform);
             Image fill = cell.gameObject.AddComponent<Image>();
             _fills.Add(fill);
-            var row = (HorizontalLayoutGroup)Parts.Row(cell.gameObject, 0f, TextAnchor.MiddleCenter);
+            var row = Parts.Row(cell.gameObject, 0f, TextAnchor.MiddleCenter);
             row.padding = new RectOffset(10, 10, 0, 0);
             Parts.Size(cell.gameObject, 0f, 26f);
             cell.gameObject.AddComponent<Hit>().Init(this, i);

@@ -50,7 +50,7 @@ namespace CyriBex.UI
             GameObject go = toast.gameObject;
             // Width 0 here; the size fitter below sets the real width from the padded content.
             Parts.Size(go, 0f, 32f);
-            ((LayoutGroup)Parts.Row(go, 8f, TextAnchor.MiddleLeft)).padding = new RectOffset(12, 12, 0, 0);
+            Parts.Row(go, 8f, TextAnchor.MiddleLeft).padding = new RectOffset(12, 12, 0, 0);
             ContentSizeFitter fit = go.AddComponent<ContentSizeFitter>();
             fit.horizontalFit = fit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
