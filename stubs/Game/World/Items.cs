@@ -485,8 +485,7 @@ public class Inventory
     public bool AddItem(int prefabHash, int stack, float durability, Vector2i pos, bool equipped, int quality, int variant, long crafterID,
         string crafterName, Dictionary<string, string> customData, int worldLevel, bool pickedUp, bool cheated, bool silent)
     {
-        bool added = AddItem(prefabHash, stack, durability, pos, equipped, quality, variant, crafterID, crafterName, customData, worldLevel, pickedUp, cheated);
-        return added;
+        return AddItem(prefabHash, stack, durability, pos, equipped, quality, variant, crafterID, crafterName, customData, worldLevel, pickedUp, cheated);
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)
