@@ -98,10 +98,9 @@ namespace CyriBex.UI
             RectTransform root = (RectTransform)slot;
             Vector2 oldSize = root.sizeDelta;
             float size = 56f;
-            float size0 = 1f;
             // The factor maps the current width to 56. A 64-wide slot gives 56 / 64 = 0.875. The
             // width is floored at 1, so a zero-width rect cannot divide by zero.
-            float factor = size / Mathf.Max(size0, root.rect.width);
+            float factor = size / Mathf.Max(1f, root.rect.width);
             List<System.Action> undo = new List<System.Action>();
             GuiBar[] bars = slot.GetComponentsInChildren<GuiBar>(true);
             float[] barWidths = new float[bars.Length];
