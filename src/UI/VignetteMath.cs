@@ -25,8 +25,7 @@ namespace CyriBex.UI
             // Distance to the nearer side edge, as a share of the side band.
             float lx = Math.Min(x, 1f - x) / SideShare;
             float side = SideAlpha * Fade(lx);
-            float by = Fade(y / BottomShare);
-            float bottom = BottomAlpha * by;
+            float bottom = BottomAlpha * Fade(y / BottomShare);
             // The two layers combine like stacked shading. At a corner, 0.55 and 0.50 give 1 -
             // 0.45 × 0.5 = 0.775.
             return 1f - (1f - side) * (1f - bottom);
