@@ -233,10 +233,9 @@ public class KitSlider : MonoBehaviour
     private void CancelDrag()
     {
         if (!_drag.Active) return;
-        var interactable = _slider.interactable;
         // The value left by the drag is passed in, and the drag state returns the value to show.
         // OnChanged fires only when it reports a change.
-        var changed = _drag.End(_slider.value, interactable, out var restored);
+        var changed = _drag.End(_slider.value, _slider.interactable, out var restored);
         SetDisplayValue(restored);
         if (changed) OnChanged?.Invoke(restored);
     }
