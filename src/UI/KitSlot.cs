@@ -297,7 +297,7 @@ rt.sizeDelta = new Vector2(side, side);
                 if (_valueText != null) Theme.StyleText(_valueText, TextRole.List);
                 _themeVersion = Theme.Version; _measuredWidth = -1f;
             }
-            var dir = _tone == StatMath.Tone.Up ? Theme.Good : _tone == StatMath.Tone.Down ? Theme.Bad : Theme.StatValue;
+            var toneColor = _tone == StatMath.Tone.Up ? Theme.Good : _tone == StatMath.Tone.Down ? Theme.Bad : Theme.StatValue;
             if (_columns)
             {
                 string label = StatMath.ColumnLabel(_label);
@@ -306,20 +306,20 @@ rt.sizeDelta = new Vector2(side, side);
                 _text.color = string.IsNullOrWhiteSpace(_value) ? Theme.Text : Theme.TextDim;
                 string marked = _difference
                     ? StatMath.DifferenceValue(_value, _baseline,
-                        "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(dir), Theme.TextSize(TextRole.Meta))
+                        "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(toneColor), Theme.TextSize(TextRole.Meta))
                     : StatMath.ColumnValue(_value, _baseline,
                         "#" + ColorUtility.ToHtmlStringRGB(_baselineColor ?? Theme.TextDim));
                 if (_valueText.text != marked) _valueText.text = marked;
                 // A plain tone, or a difference that has its own text, uses the normal text
                 // colour. Otherwise the whole value takes the up or down colour.
-                _valueText.color = _difference && (_tone == StatMath.Tone.Plain || !string.IsNullOrEmpty(_baseline)) ? Theme.Text : dir;
+                _valueText.color = _difference && (_tone == StatMath.Tone.Plain || !string.IsNullOrEmpty(_baseline)) ? Theme.Text : toneColor;
                 // The width of the difference markup changes with its content, so the split must
                 // be measured again.
                 if (_difference) _measuredWidth = -1f;
                 Paint(); Place(); return;
             }
             string line = TypographyRules.StatLine(_label, _value, _baseline,
-                "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(dir),
+                "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(toneColor),
                 "#" + ColorUtility.ToHtmlStringRGB(_baselineColor ?? Theme.TextDim));
             if (_text.text != line) { _text.text = line; _measuredWidth = -1f; }
             Paint(); Place();
