@@ -75,9 +75,9 @@ rt.sizeDelta = new Vector2(side, side);
             d._icon = Parts.Flat("Icon", rt); d._icon.preserveAspect = true; Centre(d._icon.rectTransform, SlotMath.Icon(size), 0);
             // The worn corner is a fixed fraction of the side: a 96-wide slot gets a 27-unit
             // square in its top-left corner.
-            d._worn = Parts.Flat("Worn", rt); var wornRT = d._worn.rectTransform; const float wornWidth = 27f / 96f;
+            d._worn = Parts.Flat("Worn", rt); var wornRT = d._worn.rectTransform; const float wornWidth = EquipMark.Leg / EquipMark.Grid;
             wornRT.anchorMin = new Vector2(0, 1 - wornWidth); wornRT.anchorMax = new Vector2(wornWidth, 1); wornRT.offsetMin = wornRT.offsetMax = Vector2.zero;
-            d._worn.sprite = Shapes.Corner(radius, 16 - 0.25f); d._worn.type = Image.Type.Simple;
+            d._worn.sprite = Shapes.Corner(radius, EquipMark.Leg); d._worn.type = Image.Type.Simple;
             d._durTrack = Parts.Round("Durability", rt, 1);
             var durRT = d._durTrack.rectTransform; durRT.anchorMin = Vector2.zero; durRT.anchorMax = new Vector2(1, 0); durRT.pivot = new Vector2(0.5f, 0);
             // Inset 6 on each side and spanning 3 to 5 above the bottom, so the track is 2 tall.
