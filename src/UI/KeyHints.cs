@@ -20,7 +20,7 @@ namespace CyriBex.UI
         /// </summary>
         const string RootName = "CyriBex.KeyHints";
         // Distance of the bar from the bottom of the screen.
-        const float BottomMargin = 28f;
+        const float BottomMargin = KeyHintMath.BarBottom;
 
         static WindowHintContext _context = WindowHintContext.None;
         static Setting<bool> _on;
@@ -309,21 +309,21 @@ namespace CyriBex.UI
         {
             // The strip gets 16px lateral padding and a fixed 44px height; other rows have none.
             RectOffset pad = strip ? new RectOffset(16, 16, 0, 0) : new RectOffset();
-            RectTransform bar = TipParts.Stack(parent, "CyriBex.Hints", true, 18, pad);
+            RectTransform bar = TipParts.Stack(parent, "CyriBex.Hints", true, KeyHintMath.Gap, pad);
             bar.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = false;
-            if (strip) TipParts.Size(bar, 0, 0, 44);
+            if (strip) TipParts.Size(bar, 0, 0, KeyHintMath.StripHeight);
             if (rows == null) return bar;
             foreach (string[] item in rows)
             {
                 // Each entry is key id then label. Entries with fewer than two parts are skipped.
                 if (item == null || item.Length < 2) continue;
-                RectTransform cell = TipParts.Stack(bar, "Hint", true, 6, null);
+                RectTransform cell = TipParts.Stack(bar, "Hint", true, KeyHintMath.PairGap, null);
                 cell.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = false;
                 if (!string.IsNullOrEmpty(item[1]))
                 {
                     // The label is localised under a key derived from its own text, with the text
                     // as fallback.
-                    TipParts.Label(cell, "Text", Lang.Derived("hint." + LangRules.Slug(item[1]), item[1]), 18,
+                    TipParts.Label(cell, "Text", Lang.Derived("hint." + LangRules.Slug(item[1]), item[1]), KeyHintMath.LabelSize,
                         Theme.Text, false, false, false, TextAlignmentOptions.Left);
                 }
                 Cap(cell, KeyHintMath.ChipCap(item[0]));
@@ -342,14 +342,14 @@ namespace CyriBex.UI
             chip.gameObject.AddComponent<CanvasGroup>().blocksRaycasts = false;
             RectTransform ct = (RectTransform)chip.transform;
             // The minimum width equals the 26px height, so a one-character cap is at least square.
-            TipParts.Size(ct, 0, 0, 26).minWidth = 26; // cap height
+            TipParts.Size(ct, 0, 0, KeyHintMath.CapHeight).minWidth = KeyHintMath.CapHeight; // cap height
             return ct;
         }
 
         // One cap per key of a combo.
         public static RectTransform Caps(Transform parent, string combo)
         {
-            RectTransform strip = TipParts.Stack(parent, "Caps", true, 3, null);
+            RectTransform strip = TipParts.Stack(parent, "Caps", true, KeyHintMath.CapGap, null);
             strip.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = false;
             foreach (string cap in KeyHintMath.Caps(combo)) Cap(strip, cap);
             return strip;
@@ -491,7 +491,7 @@ namespace CyriBex.UI
             {
                 // A missing-binding result becomes the display text of the first plain binding
                 // of that button, or an empty cap when there is none.
-                if (__result == null || !__result.StartsWith("MISSING KEY BINDING", StringComparison.Ordinal)) return;
+                if (__result == null || !__result.StartsWith(KeyHintMath.MissingBinding, StringComparison.Ordinal)) return;
                 // Any missing binding shows as an empty cap unless a usable binding is found
                 // below.
                 __result = "";
