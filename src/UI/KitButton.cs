@@ -294,7 +294,7 @@ namespace CyriBex.UI
             _size.minHeight = _size.preferredHeight = height;
             if (_glyph != null)
             {
-                float glyph = _glyphSize > 0 ? _glyphSize : 16;
+                float glyph = _glyphSize > 0 ? _glyphSize : ButtonMath.Glyph;
                 Parts.Size(_glyph.gameObject, glyph, glyph);
             }
             // Square buttons get no side padding, so a glyph fits the square.
@@ -309,7 +309,7 @@ namespace CyriBex.UI
                 var rect = _glyph.rectTransform;
                 rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
                 rect.anchoredPosition = Vector2.zero;
-                rect.sizeDelta = Vector2.one * (_glyphSize > 0 ? _glyphSize : 16);
+                rect.sizeDelta = Vector2.one * (_glyphSize > 0 ? _glyphSize : ButtonMath.Glyph);
             }
             // FixedWidth is checked first, so it wins over Square and Fit.
             if (_fixedWidth > 0)
@@ -334,7 +334,7 @@ namespace CyriBex.UI
             {
                 // Inside a row a fixed narrow width, elsewhere stretch to share the width.
                 _size.minWidth = -1;
-                _size.preferredWidth = inRow ? 72 : 144;
+                _size.preferredWidth = inRow ? ButtonMath.RowWidth : ButtonMath.LegacyWidth;
                 _size.flexibleWidth = inRow ? 0 : 1;
             }
             _box.RadiusOverride = Theme.Radius;
@@ -466,8 +466,8 @@ namespace CyriBex.UI
             chip.transition = Transition.None;
             chip.OnClick = onClick;
             chip._box = RoundedBox.Attach(rect.gameObject);
-            chip._box.RadiusOverride = 6;
-            chip._box.BorderOverride = 1;
+            chip._box.RadiusOverride = ChipMath.Radius;
+            chip._box.BorderOverride = ChipMath.Border;
             // A plate and its edge, inset one pixel inside the body.
             chip._plate = Parts.Round("Plate", rect, 6);
             Parts.Ignore(chip._plate.gameObject);
@@ -475,8 +475,8 @@ namespace CyriBex.UI
             chip._stroke = RoundedBox.Ring(rect, "PlateEdge");
             RoundedBox.Inset(chip._stroke.rectTransform, 1);
             chip.targetGraphic = chip._box.Fill;
-            Parts.Size(rect.gameObject, 0, 26);
-            var row = Parts.Row(rect.gameObject, 6, TextAnchor.MiddleCenter);
+            Parts.Size(rect.gameObject, 0, ChipMath.Height);
+            var row = Parts.Row(rect.gameObject, ChipMath.Gap, TextAnchor.MiddleCenter);
             // The sides are padded by 10, and the label and count are 6 apart.
             row.padding = new RectOffset(10, 10, 0, 0);
             chip._label = Text.Create(rect, "Label", label ?? "");
