@@ -73,13 +73,13 @@ namespace CyriBex.UI
 
         public void Touch()
         {
-            _owed = ClipMaskRules.Owe(_owed, 1);
+            _owed = ClipMaskRules.Owe(_owed, ClipMaskRules.MovedPasses);
         }
 
         private void Redrawn()
         {
             // Called from the dirty-vertices and dirty-layout callbacks registered in Listen.
-            _owed = ClipMaskRules.Owe(_owed, 2);
+            _owed = ClipMaskRules.Owe(_owed, ClipMaskRules.RedrawnPasses);
         }
 
         /// <summary>
