@@ -18,7 +18,7 @@ namespace CyriBex.UI
         /// <summary>
         /// Seconds the card stays before it fades.
         /// </summary>
-        private float _hold = 2.5f;
+        private float _hold = ToastMath.Hold;
         private float _age;
 
         public RectTransform Rect { get { return (RectTransform)transform; } }
@@ -49,8 +49,8 @@ namespace CyriBex.UI
 
             GameObject go = toast.gameObject;
             // Width 0 here; the size fitter below sets the real width from the padded content.
-            Parts.Size(go, 0f, 32f);
-            Parts.Row(go, 8f, TextAnchor.MiddleLeft).padding = new RectOffset(12, 12, 0, 0);
+            Parts.Size(go, 0f, ToastMath.Height);
+            Parts.Row(go, ToastMath.Gap, TextAnchor.MiddleLeft).padding = new RectOffset(12, 12, 0, 0);
             ContentSizeFitter fit = go.AddComponent<ContentSizeFitter>();
             fit.horizontalFit = fit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
@@ -78,9 +78,9 @@ namespace CyriBex.UI
         {
             // Unscaled, so it still counts down while something else has paused time.
             _age += Time.unscaledDeltaTime;
-            _group.alpha = ToastMath.Alpha(_age, _hold, 0.4f);
+            _group.alpha = ToastMath.Alpha(_age, _hold, ToastMath.Fade);
             // The toast removes its own object when done, so held references go stale afterwards.
-            if (ToastMath.Done(_age, _hold, 0.4f)) { Destroy(gameObject); }
+            if (ToastMath.Done(_age, _hold, ToastMath.Fade)) { Destroy(gameObject); }
         }
 
         private void OnEnable()
