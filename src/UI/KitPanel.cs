@@ -170,7 +170,7 @@ namespace CyriBex.UI
     void EnsureHead()
     {
       if (_head != null) return;
-      _head = Row("Head", 52f);
+      _head = Row("Head", PanelMath.TitleRow);
       // The head takes the body's index and pushes the body down; the rule goes between them,
       // giving Head, HeadLine, Body.
       _head.SetSiblingIndex(_body.GetSiblingIndex());
@@ -206,7 +206,7 @@ namespace CyriBex.UI
       if (_foot != null) return;
       // Both go after the body, giving Body, FootLine, Foot.
       _footLine = Line("FootLine");
-      _foot = Row("Foot", 56f);
+      _foot = Row("Foot", PanelMath.FootRow);
       Restyle();
     }
 
@@ -216,7 +216,7 @@ namespace CyriBex.UI
       go.transform.SetParent(transform, false);
       var layout = go.AddComponent<HorizontalLayoutGroup>();
       layout.padding = new RectOffset(16, 16, 0, 0);
-      layout.spacing = 8f;
+      layout.spacing = PanelMath.RowGap;
       layout.childAlignment = TextAnchor.MiddleLeft;
       layout.childControlWidth = layout.childControlHeight = true;
       layout.childForceExpandWidth = layout.childForceExpandHeight = false;
@@ -237,7 +237,7 @@ namespace CyriBex.UI
         return (RectTransform)go.transform;
       }
       var layout = go.AddComponent<HorizontalLayoutGroup>();
-      layout.spacing = 8f;
+      layout.spacing = PanelMath.RowGap;
       layout.childAlignment = TextAnchor.MiddleLeft;
       layout.childControlWidth = layout.childControlHeight = true;
       layout.childForceExpandWidth = layout.childForceExpandHeight = false;
@@ -251,7 +251,7 @@ namespace CyriBex.UI
       var image = go.AddComponent<Image>();
       image.raycastTarget = false;
       var element = go.AddComponent<LayoutElement>();
-      element.minHeight = element.preferredHeight = 1f;
+      element.minHeight = element.preferredHeight = PanelMath.Hairline;
       element.flexibleHeight = 0f;
       return image;
     }
