@@ -13,7 +13,7 @@ namespace CyriBex.UI
         {
             // Each bar takes its height plus a 1-unit hairline, e.g. panel 300 with both gives 300
             // - 53 - 57 = 190.
-            var height = panel - (title ? TitleRow + 1f : 0f) - (foot ? FootRow + 1f : 0f);
+            var height = panel - (title ? TitleRow + Hairline : 0f) - (foot ? FootRow + Hairline : 0f);
             return Math.Max(0f, height);
         }
         public static float PanelHeight(float content, bool title, bool foot)
@@ -21,8 +21,8 @@ namespace CyriBex.UI
             // Padding on both sides plus the bars, e.g. content 100 with a title gives 100 + 28 +
             // 53 = 181.
             var height = Math.Max(0f, content) + 2f * PadY;
-            if (title) height += TitleRow + 1f;
-            if (foot) height += FootRow + 1f;
+            if (title) height += TitleRow + Hairline;
+            if (foot) height += FootRow + Hairline;
             return height;
         }
         public static float BodyWidth(float panel)
