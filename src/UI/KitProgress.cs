@@ -20,7 +20,7 @@ namespace CyriBex.UI
       var bar = rect.gameObject.AddComponent<KitProgress>();
       bar._kind = kind;
       // The fill is a plain rectangle clipped by a Mask over the track.
-      var radius = cornerRadius ?? ProgressRules.Radius(kind == Kind.Thin ? 4f : 18f);
+      var radius = cornerRadius ?? ProgressRules.Radius(kind == Kind.Thin ? ProgressRules.ThinHeight : ProgressRules.BarHeight);
       if (kind == Kind.InButton) {
         Parts.Ignore(rect.gameObject);
         Parts.Stretch(rect);
@@ -30,7 +30,7 @@ namespace CyriBex.UI
         radius = Theme.Radius;
       } else {
         // Fixed height with zero minimum width, stretching to fill the row.
-        Parts.Size(rect.gameObject, 0f, kind == Kind.Thin ? 4f : 18f).flexibleWidth = 1f;
+        Parts.Size(rect.gameObject, 0f, kind == Kind.Thin ? ProgressRules.ThinHeight : ProgressRules.BarHeight).flexibleWidth = 1f;
       }
       bar._track = rect.gameObject.AddComponent<Image>();
       bar._track.sprite = Shapes.Fill(radius);
@@ -77,7 +77,7 @@ namespace CyriBex.UI
       var edgePivot = new Vector2(1f, 0.5f);
       // The anchors collapse to the fill's end, so with the right-side pivot the edge is a 2-unit
       // strip ending there. At 0.5 in a 200-wide button it spans 98 to 100.
-      var edgeSize = new Vector2(2f, 0f);
+      var edgeSize = new Vector2(ProgressRules.EdgeWidth, 0f);
       if (edge.anchorMin != edgeMin) edge.anchorMin = edgeMin;
       if (edge.anchorMax != max) edge.anchorMax = max;
       if (edge.pivot != edgePivot) edge.pivot = edgePivot;
