@@ -81,18 +81,18 @@ public sealed class KitMeter : MonoBehaviour
             Parts.Left(_glyph.rectTransform, 0f, 16f, 16f);
             // A 16-unit glyph plus an 8-unit gap. For example, a 90-wide track then spans 24 to
             // 114 and the label starts at 122.
-            left = 24f;
+            left = MeterMath.Lead;
         }
         // Text width plus 2, capped by the room left after the glyph and gap. With MaxWidth 120
         // and a glyph the cap is 88. An infinite MaxWidth leaves it uncapped.
-        var valueWidth = Mathf.Min(Parts.Width(_text) + 2f, Mathf.Max(0f, _maxWidth - left - 8f));
+        var valueWidth = Mathf.Min(Parts.Width(_text) + 2f, Mathf.Max(0f, _maxWidth - left - MeterMath.Gap));
         var track = MeterMath.FitTrack(_maxWidth, _glyph != null, _trackWidth, valueWidth);
         Parts.Left(_track.rectTransform, left, track, 4f);
         Parts.Left(_fill.rectTransform, 0f, MeterMath.Fill(track, _fraction), 4f);
         // Nothing is drawn when the fraction is zero or negative.
         _fill.enabled = _fraction > 0f;
         _text.overflowMode = TextOverflowModes.Ellipsis;
-        Parts.Left(_text.rectTransform, left + track + 8f, valueWidth, 20f);
+        Parts.Left(_text.rectTransform, left + track + MeterMath.Gap, valueWidth, 20f);
         _size.minWidth = _size.preferredWidth = MeterMath.Width(_glyph != null, track, valueWidth);
         _size.flexibleWidth = 0f;
     }
