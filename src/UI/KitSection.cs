@@ -80,7 +80,7 @@ namespace CyriBex.UI
             // With width 200, hint 30 and caption 250, the caption gets min(252, 160) = 160 and
             // wraps; the floor of 1 keeps it positive when the hint fills the row.
             float labelWidth = Mathf.Min(label + 2f,
-                Mathf.Max(1f, width - (meta > 0f ? meta + 10f : 0f)));
+                Mathf.Max(1f, width - (meta > 0f ? meta + SectionMath.Gap : 0f)));
             float height = Mathf.Max(LineHeight, _label.GetPreferredValues(
                 _label.text, labelWidth, 0f).y);
             var elem = GetComponent<LayoutElement>();
@@ -102,8 +102,8 @@ namespace CyriBex.UI
             line.anchorMax = new Vector2(1f, 0.5f);
             // The hairline starts 10 past the caption's unwrapped width and ends 10 before the
             // hint; the half-unit offsets make it 1 tall at mid-height.
-            line.offsetMin = new Vector2(label > 0f ? label + 10f : 0f, -0.5f);
-            line.offsetMax = new Vector2(-(meta > 0f ? meta + 10f : 0f), 0.5f);
+            line.offsetMin = new Vector2(label > 0f ? label + SectionMath.Gap : 0f, -0.5f);
+            line.offsetMax = new Vector2(-(meta > 0f ? meta + SectionMath.Gap : 0f), 0.5f);
         }
     }
 }
