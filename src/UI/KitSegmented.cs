@@ -36,9 +36,9 @@ namespace CyriBex.UI
             KitSegmented group = rect.gameObject.AddComponent<KitSegmented>();
             group.OnChanged = onChanged;
 
-            Parts.Size(rect.gameObject, 0f, 26f).flexibleWidth = 0f;
+            Parts.Size(rect.gameObject, 0f, SegmentedMath.Height).flexibleWidth = 0f;
             group._mask = rect.gameObject.AddComponent<Image>();
-            group._mask.sprite = Shapes.Fill(6f);
+            group._mask.sprite = Shapes.Fill(SegmentedMath.Radius);
             group._mask.type = Image.Type.Sliced;
             group._mask.raycastTarget = false;
             // The rounded mask image clips the cells to the capsule without drawing itself.
@@ -52,7 +52,7 @@ namespace CyriBex.UI
 
             // Added after the cells, so the ring draws over them.
             group._ring = RoundedBox.Ring(rect, "CyriBex.Border");
-            group._ring.sprite = Shapes.Ring(6f, 1f);
+            group._ring.sprite = Shapes.Ring(SegmentedMath.Radius, 1f);
             // Set directly, not through Choose, so creation raises no OnChanged; the index is
             // clamped to the option count.
             group._index = SegmentedMath.Clamp(index, options.Length);
@@ -67,7 +67,7 @@ namespace CyriBex.UI
             _fills.Add(fill);
             var row = Parts.Row(cell.gameObject, 0f, TextAnchor.MiddleCenter);
             row.padding = new RectOffset(10, 10, 0, 0);
-            Parts.Size(cell.gameObject, 0f, 26f);
+            Parts.Size(cell.gameObject, 0f, SegmentedMath.Height);
             cell.gameObject.AddComponent<Hit>().Init(this, i);
 
             _labels.Add(Text.Create(cell, "Label", label ?? ""));
