@@ -68,7 +68,7 @@ namespace CyriBex.UI
             s._max = Math.Max(min, max);
             s._value = StepperMath.Clamp(value, s._min, s._max);
 
-            Parts.Row(r.gameObject, 6f, TextAnchor.MiddleLeft);
+            Parts.Row(r.gameObject, StepperMath.Gap, TextAnchor.MiddleLeft);
 
             // The lambdas read s._value and the bounds at click time, so later SetRange calls
             // apply to them.
@@ -79,7 +79,7 @@ namespace CyriBex.UI
 
             s._text = Text.Create(r, "Value", "");
             s._text.alignment = TextAlignmentOptions.Center;
-            Parts.Size(s._text.gameObject, 30f, 0f);
+            Parts.Size(s._text.gameObject, StepperMath.ValueWidth, 0f);
 
             s._plus = Kit.Button(r, null, () => s.Set(StepperMath.Step(s._value, +1, s._min, s._max), true), false);
             s._plus.Glyph = "plus";
