@@ -157,7 +157,7 @@ namespace CyriBex.UI
             tab.targetGraphic = hit;
 
             tab._size = go.AddComponent<LayoutElement>();
-            tab._layout = Parts.Row(go, 6f, TextAnchor.MiddleCenter);
+            tab._layout = Parts.Row(go, TabMath.Gap, TextAnchor.MiddleCenter);
 
             tab._plate = Parts.Round("Plate", go.transform, 6f);
             Parts.Ignore(tab._plate.gameObject);
@@ -166,7 +166,7 @@ namespace CyriBex.UI
             RoundedBox.Inset(tab._stroke.rectTransform, 1f);
 
             tab._glyph = Parts.Flat("Glyph", go.transform);
-            Parts.Size(tab._glyph.gameObject, 15f, 15f);
+            Parts.Size(tab._glyph.gameObject, TabMath.Glyph, TabMath.Glyph);
             tab._glyph.gameObject.SetActive(false);
 
             tab._label = Text.Create(go.transform, "Label", label);
@@ -174,7 +174,7 @@ namespace CyriBex.UI
 
             tab._lock = Parts.Flat("Lock", go.transform);
             tab._lock.sprite = Glyphs.Get("lock");
-            Parts.Size(tab._lock.gameObject, 15f, 15f);
+            Parts.Size(tab._lock.gameObject, TabMath.Lock, TabMath.Lock);
 
             tab._badge = Parts.Round("Badge", go.transform, 4f);
             tab._badgeSize = Parts.Size(tab._badge.gameObject, 16f, 16f);
@@ -250,7 +250,7 @@ namespace CyriBex.UI
             if (_strip)
             {
                 // Strip glyphs grow from the 15px used elsewhere to 16px.
-                if (_glyph.gameObject.activeSelf) Parts.Size(_glyph.gameObject, 16f, 16f);
+                if (_glyph.gameObject.activeSelf) Parts.Size(_glyph.gameObject, TabStripRules.Glyph, TabStripRules.Glyph);
                 _size.preferredWidth = TabStripRules.Width(Parts.Width(_label), _glyph.gameObject.activeSelf, _locked, badgeWidth);
             }
             else
@@ -280,7 +280,7 @@ namespace CyriBex.UI
             bool chosen = _open;
             _label.gameObject.SetActive(chosen);
             // An unchosen tab centres the 16px icon: (Height - 16) / 2 on each side.
-            int pad = chosen ? Mathf.RoundToInt(TabStripRules.Pad) : Mathf.RoundToInt((TabStripRules.Height - 16f) * 0.5f);
+            int pad = chosen ? Mathf.RoundToInt(TabStripRules.Pad) : Mathf.RoundToInt((TabStripRules.Height - TabStripRules.Glyph) * 0.5f);
             Parts.Pad(_layout, pad, pad, 0, 0);
             _layout.spacing = TabStripRules.Gap;
             // The chosen tab shows its name, so it clears the hover name.
@@ -288,7 +288,7 @@ namespace CyriBex.UI
             // Recomputed here because Open changes reach FitIcon through Paint without running
             // Restyle.
             float badgeWidth = TabMath.BadgeText(_count).Length > 0 ? TabMath.BadgeWidth(Parts.Width(_badgeText)) : 0f;
-            if (_glyph.gameObject.activeSelf) Parts.Size(_glyph.gameObject, 16f, 16f);
+            if (_glyph.gameObject.activeSelf) Parts.Size(_glyph.gameObject, TabStripRules.Glyph, TabStripRules.Glyph);
             _size.preferredWidth = TabStripRules.IconWidth(chosen ? Parts.Width(_label) : 0f, chosen, _locked, badgeWidth);
             _size.minWidth = _size.preferredWidth;
         }
