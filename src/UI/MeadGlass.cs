@@ -74,12 +74,12 @@ namespace CyriBex.UI {
 			// When Ramp hit its cache, _ramp is unchanged and the live sprite is not released.
 			if (_ramp != retiredRamp && retiredRelease != null) retiredRelease();
 			// The bubbles fill the bottom corners, tinted with the foam.
-			PanelLook.Corners.Put(LookPlace.Corners, 256f, 256f, 1f, 0f);
+			PanelLook.Corners.Put(LookPlace.Corners, MotifMath.BubbleSize, MotifMath.BubbleSize, 1f, 0f);
 			PanelLook.Corners.Paint(() => Theme.Foam, 0f, true);
 			PanelLook.Corners.Set(Bubbles(), null, Image.Type.Simple, 1f);
 			// The mark leads the title row in the heading colour; the drop hangs under
 			// the chosen cell in the accent.
-			PanelLook.TitleRow.Put(LookPlace.Lead, 17f, 21f, 1f, 0f);
+			PanelLook.TitleRow.Put(LookPlace.Lead, MotifMath.MarkWidth, MotifMath.MarkHeight, 1f, 0f);
 			PanelLook.TitleRow.Paint(() => Theme.Heading, 1f, false);
 			PanelLook.TitleRow.Set(Mark(), null, Image.Type.Simple, 1f);
 			PanelLook.ChosenMark.Put(LookPlace.Hang, MotifMath.DropWidth, MotifMath.DropHeight, 1f, 0f);
@@ -107,7 +107,7 @@ namespace CyriBex.UI {
 			_rampRadius = radius; _rampLinear = linear; _rampHoney = stateHoney; _rampUnder = under; _rampStrength = strength;
 			int w = ShapeMath.TextureSize(radius);
 			// The corner rows plus a fixed 64-row fade. For example, radius 12 gives 76 rows.
-			int h = radius + 64;
+			int h = radius + MotifMath.RampRows;
 			// In linear the alpha is recounted against the honey and the panel under
 			// it, so both colour spaces paint one hue.
 			float stateLuma = TintMath.Luma(stateHoney.r, stateHoney.g, stateHoney.b);
@@ -119,7 +119,7 @@ namespace CyriBex.UI {
 			for (int y = 0; y < h; y++) {
 				// The ramp, in alpha only; linear remeasures that alpha against the
 				// colour above, keeping the same curve.
-				float a = y < radius ? 1f : MotifMath.Ramp((y - radius + 0.5f) / 64f);
+				float a = y < radius ? 1f : MotifMath.Ramp((y - radius + 0.5f) / MotifMath.RampRows);
 				// Guards the division: a zero sheet keeps the plain ramp alpha.
 				if (linear && sheet > 0f) {
 					a = Mathf.Clamp01(TintMath.LinearAlpha(stateLuma, underLuma, strength * a) / sheet);
@@ -141,7 +141,7 @@ namespace CyriBex.UI {
 		/// <summary>The stroked rings of the logo, grain-weight so they hum at low fill.</summary>
 		private static Sprite Bubbles() {
 			if (_bubbles != null) return _bubbles;
-			int n = 256;
+			int n = MotifMath.BubbleSize;
 			Color32[] px = new Color32[n * n];
 			for (int y = 0; y < n; y++) for (int x = 0; x < n; x++)
 				px[y * n + x] = new Color32(255, 255, 255, (byte)(MotifMath.Bubble(x, y) * 255f + 0.5f));
