@@ -203,8 +203,8 @@ namespace CyriBex.UI
             // width per MotifMath.ShowsBubbles.
             var bubbles = allowCorners && !Corners.Empty && MotifMath.ShowsBubbles(width, hud);
             // Near and far corners use different alpha shares, 0.45 and 0.31.
-            Corner(host, CornerName, bubbles, false, height, inset, 0.45f);
-            Corner(host, CornerFarName, bubbles, true, height, inset, 0.31f);
+            Corner(host, CornerName, bubbles, false, height, inset, MotifMath.BubbleLeft);
+            Corner(host, CornerFarName, bubbles, true, height, inset, MotifMath.BubbleRight);
             var lipShare = hud ? _lipHud : _lip;
             var lipHost = host.Find(LipName);
             // With no straight top edge between the two arcs (width 40, radius 20), the lip is
