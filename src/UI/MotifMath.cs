@@ -74,7 +74,7 @@ namespace CyriBex.UI {
 		public static bool ShowsBubbles(float width, bool hud) { return !hud && width >= BubbleMinWidth; }
 
 		/// <summary>The bubble fill, keyed to the poured channel's height: empty at 0, full by 256.</summary>
-		public static float BubbleFill(float innerHeight) { return innerHeight <= 0f ? 0f : Math.Min(1f, innerHeight / 256f); }
+		public static float BubbleFill(float innerHeight) { return innerHeight <= 0f ? 0f : Math.Min(1f, innerHeight / BubbleSize); }
 
 		/// <summary>The grain at one texel centre, at weight 1: the rings, and the nose arc.</summary>
 		public static float Bubble(int x, int y) {
