@@ -163,7 +163,7 @@ namespace CyriBex.UI
             row._bg.canvasRenderer.cullTransparentMesh = false;
             row.targetGraphic = row._bg;
 
-            row._layout = Parts.Row(go, 10, TextAnchor.MiddleLeft);
+            row._layout = Parts.Row(go, RowMath.Gap, TextAnchor.MiddleLeft);
             row._size = go.AddComponent<LayoutElement>();
 
             row.Lead = Parts.Rect("Lead", go.transform);
@@ -313,7 +313,7 @@ namespace CyriBex.UI
             // The taller of the texts and the slot decides the height - a tree row
             // with a switch and a two-line name both have to fit.
             float wanted = Mathf.Max(LayoutUtility.GetPreferredHeight(_texts),
-                LayoutUtility.GetPreferredHeight(Slot)) + 8;
+                LayoutUtility.GetPreferredHeight(Slot)) + RowMath.Pad;
             // Texts wanting 36 and a slot wanting 24 give 44, and the minHeight set by Restyle is
             // the floor.
             float height = Mathf.Max(_size.minHeight, wanted);
