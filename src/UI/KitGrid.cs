@@ -25,13 +25,13 @@ namespace CyriBex.UI
         {
             // The first slot replaces the spacing and width expansion set in Create, and every
             // later call sets them again.
-            _layout.spacing = 6f; _layout.childForceExpandWidth = false;
+            _layout.spacing = SlotMath.Gap; _layout.childForceExpandWidth = false;
             // A row starts whenever the count is a multiple of the columns. With 3 columns, items
             // 0, 3 and 6 each open a new row.
             if (_count % _columns == 0)
             {
                 RectTransform row = Parts.Rect("Row", transform);
-                Parts.Row(row.gameObject, 6f, TextAnchor.MiddleLeft);
+                Parts.Row(row.gameObject, SlotMath.Gap, TextAnchor.MiddleLeft);
                 _row = row;
             }
             _count++;
