@@ -54,7 +54,7 @@ namespace CyriBex.UI
             // A flexible spacer takes the free width, which pushes the buttons row to the right.
             space.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
             d._buttons = Parts.Rect("Buttons", foot);
-            Parts.Row(d._buttons.gameObject, 8f, TextAnchor.MiddleRight);
+            Parts.Row(d._buttons.gameObject, DialogMath.ButtonGap, TextAnchor.MiddleRight);
             return d;
         }
 
