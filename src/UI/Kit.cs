@@ -110,7 +110,7 @@ public static class Kit
     }
 
     // One composed modal: title, inputs, answers.
-    public static KitDialog Dialog(string title, float width = 420f)
+    public static KitDialog Dialog(string title, float width = DialogMath.Width)
     {
         return KitDialog.Create(title, width);
     }
