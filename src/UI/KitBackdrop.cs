@@ -237,7 +237,7 @@ namespace CyriBex.UI
                 slots.Add(Windows[i].transform.GetSiblingIndex());
                 float dim;
                 // A window with no dim entry counts as fully dimmed.
-                asks.Add(Dim.TryGetValue(Windows[i], out dim) ? dim : 1f);
+                asks.Add(Dim.TryGetValue(Windows[i], out dim) ? dim : BackdropMath.Full);
             }
             int behind = BackdropMath.Behind(slots, asks);
             // A negative result leaves the backdrop where it is.
