@@ -159,7 +159,7 @@ internal static class KitMenuSkin
             Theme.StyleText(text, TextRole.WindowTitle);
             // These are set after StyleText so they override whatever it applied.
             text.enableAutoSizing = false;
-            text.fontSize = 30f;
+            text.fontSize = MenuTextMath.Size;
             text.color = Theme.Text;
         }
         // DestroyImmediate removes a state left by an earlier styling before the new one exists,
