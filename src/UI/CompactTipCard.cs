@@ -89,8 +89,8 @@ namespace CyriBex.UI
    foreach(var pair in pairs){
     // A stat wider than half the content takes a full-width row of its own; narrower stats fill
     // rows two at a time.
-    float childWidth=StatWidth(pair.Required,width);bool paired=childWidth==width;
-    if(mainRow==null||paired){
+    float childWidth=StatWidth(pair.Required,width);bool fullRow=childWidth==width;
+    if(mainRow==null||fullRow){
      mainRow=TipParts.Stack(main,"Stat row",true,ColumnGap,null);
      if(card!=null)cardRow=TipParts.Stack(card,"Stat row",true,ColumnGap,null);
     }
@@ -98,7 +98,7 @@ namespace CyriBex.UI
     AddStat(mainRow,pair.Hovered,childWidth,card==null?0f:height);
     if(card!=null)AddStat(cardRow,pair.Worn,childWidth,height);
     // The card row is always created together with the main row, so both close at the same time.
-    if(paired||mainRow.childCount==2)mainRow=null;
+    if(fullRow||mainRow.childCount==2)mainRow=null;
    }
    return width;
   }
@@ -131,7 +131,7 @@ namespace CyriBex.UI
     previous=bonus.Color;
     var row=TipParts.Stack(root,"Enchantment",true,6f,null);
     // A color that fails to parse gets no swatch at all.
-    if(ColorUtility.TryParseHtmlString("#"+bonus.Color,out var pigment))((Graphic)Kit.Swatch(row)).color=pigment;
+    if(ColorUtility.TryParseHtmlString("#"+bonus.Color,out var pigment))Kit.Swatch(row).color=pigment;
     // Zero minimum and preferred width make long text wrap instead of widening the card.
     var line=TipParts.Size(Bonus(row,bonus.Name,bonus.Effect,small),1f,0f,0f);line.minWidth=line.preferredWidth=0f;
    }

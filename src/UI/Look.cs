@@ -203,8 +203,8 @@ namespace CyriBex.UI
             // width per MotifMath.ShowsBubbles.
             var bubbles = allowCorners && !Corners.Empty && MotifMath.ShowsBubbles(width, hud);
             // Near and far corners use different alpha shares, 0.45 and 0.31.
-            Corner(host, CornerName, bubbles, false, height, inset, 0.45f);
-            Corner(host, CornerFarName, bubbles, true, height, inset, 0.31f);
+            Corner(host, CornerName, bubbles, false, height, inset, MotifMath.BubbleLeft);
+            Corner(host, CornerFarName, bubbles, true, height, inset, MotifMath.BubbleRight);
             var lipShare = hud ? _lipHud : _lip;
             var lipHost = host.Find(LipName);
             // With no straight top edge between the two arcs (width 40, radius 20), the lip is
@@ -235,10 +235,10 @@ namespace CyriBex.UI
         }
         static void Corner(Transform host, string name, bool show, bool far, float height, float inset, float share)
         {
-            var host2 = host.Find(name);
+            var found = host.Find(name);
             if (!show)
             {
-                if (host2 != null) RebuildSafe.SetActive(host2.gameObject, false);
+                if (found != null) RebuildSafe.SetActive(found.gameObject, false);
                 return;
             }
             var ghost = Layer(host, name, Corners, share, true);
