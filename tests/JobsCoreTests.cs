@@ -101,6 +101,13 @@ namespace CyriBex.Tests
                 Config.Bind("General", "Range", 8, new ConfigDescription("How far the light reaches.", new AcceptableValueRange<int>(1, 20)));
                 Config.Bind("General", "Glow", 0.5f, new ConfigDescription("How strong the glow is.", new AcceptableValueRange<float>(0f, 1f)));
                 Config.Bind("Keys", "Light", new KeyboardShortcut(KeyCode.F10), "Lights the lantern.");
+                for (int i = 1; i <= 12; i++)
+                    Config.Bind("General", "Tint" + i, true, new ConfigDescription("A tint.", null, new ConfigurationManagerAttributes { IsAdvanced = true }));
+            }
+
+            private sealed class ConfigurationManagerAttributes
+            {
+                public bool? IsAdvanced;
             }
         }
 
@@ -135,6 +142,14 @@ namespace CyriBex.Tests
             string config = File.ReadAllText(Path.Combine(Play.Config, "tester.lanterns.cfg"));
             Assert.Contains("Bright = false", config);
             Assert.Contains("Range = 9", config);
+            // Opening the long advanced fold scrolls its last row into view.
+            ScrollRect scroll = Find<ScrollRect>(s => s.content != null && s.content.Find("Advanced") != null);
+            Click(Find<KitRow>(r => r.name == "Advanced" && r.transform.parent == scroll.content));
+            Play.Frames();
+            Vector3[] last = new Vector3[4], view = new Vector3[4];
+            ((RectTransform)scroll.content.Find("Setting General.Tint12")).GetWorldCorners(last);
+            scroll.viewport.GetWorldCorners(view);
+            Assert.InRange(last[0].y, view[0].y - 0.5f, view[1].y);
             Play.Press(Key.F8);
             Assert.False(SettingsWindow.IsOpen);
         }

@@ -588,9 +588,9 @@ namespace CyriBex.Core
             // This drops the old rows' Changed handlers before those rows go, so a setting change
             // no longer calls a refresh for a destroyed row.
             Unsubscribe();
-            // Unity carries out Destroy at the end of the frame, so the old rows stay children of
-            // _rows until then.
-            foreach (Transform child in _rows) UnityEngine.Object.Destroy(child.gameObject);
+            // Unity carries out Destroy at the end of the frame, so the old rows are taken out of
+            // _rows first; otherwise they would stay in its layout and name lookups until then.
+            foreach (Transform child in _rows.Cast<Transform>().ToList()) { child.SetParent(null, false); UnityEngine.Object.Destroy(child.gameObject); }
             _first = true;
 
             if (Searching) { BuildHits(); return; }
